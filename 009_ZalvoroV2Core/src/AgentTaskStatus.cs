@@ -1,0 +1,12 @@
+namespace Zalvoro.V2.Core;
+
+public enum AgentTaskStatus
+{
+    Created,
+    Running,
+    WaitingUser,
+    Paused,
+    Completed,
+    Failed,
+    Cancelled
+}

@@ -1,0 +1,8 @@
+namespace Zalvoro.V2.Core;
+
+public enum AuthorizationOutcome
+{
+    Allowed,
+    RequiresUserApproval,
+    Denied
+}

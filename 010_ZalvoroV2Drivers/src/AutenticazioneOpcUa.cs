@@ -1,0 +1,7 @@
+namespace Zalvoro.V2.Drivers;
+
+public enum AutenticazioneOpcUa
+{
+    Anonima = 0,
+    Utente = 1,
+}

@@ -1,0 +1,6 @@
+namespace Zalvoro.V2.Drivers;
+
+public interface IPlcAcquisitionTime
+{
+    DateTimeOffset? AcquiredAt(string address);
+}

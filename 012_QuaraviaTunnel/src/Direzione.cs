@@ -1,0 +1,7 @@
+namespace Quaravia.Tunnel;
+
+public enum Direzione
+{
+    VersoImpianto = 0,
+    VersoTecnico = 1,
+}

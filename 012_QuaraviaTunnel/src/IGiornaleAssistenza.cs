@@ -1,0 +1,6 @@
+namespace Quaravia.Tunnel;
+
+public interface IGiornaleAssistenza
+{
+    void Registra(EventoAssistenza evento);
+}

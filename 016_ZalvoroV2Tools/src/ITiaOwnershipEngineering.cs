@@ -1,0 +1,6 @@
+namespace Zalvoro.V2.Tools;
+
+public interface ITiaOwnershipEngineering
+{
+    bool OwnershipEngineeringDaVerificare { get; }
+}

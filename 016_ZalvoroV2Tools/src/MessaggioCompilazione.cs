@@ -1,0 +1,8 @@
+using System.Text.Json;
+using Zalvoro.V2.Core;
+using Zalvoro.V2.Documenti;
+using Zalvoro.V2.Drivers;
+
+namespace Zalvoro.V2.Tools;
+
+public sealed record MessaggioCompilazione(string Stato, string Dove, string Testo);

@@ -1,0 +1,3 @@
+namespace Zalvoro.V2.Local;
+
+public sealed class ConfermaRichiesta(string domanda) : Exception(domanda);
