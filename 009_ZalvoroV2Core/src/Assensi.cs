@@ -2,6 +2,9 @@ namespace Zalvoro.V2.Core;
 
 public static class Assensi
 {
+    /// <summary>Se lo strumento è il comando di terminale (esegui_comando).</summary>
+    public static bool EUnComando(string strumento) => strumento == "esegui_comando";
+
     public static bool ConImpronta(EffectClass classe) =>
         classe == EffectClass.EngineeringWrite || classe == EffectClass.PhysicalOperation;
 

@@ -15,7 +15,7 @@ public sealed record ToolCallRequestedPayload(
 
 public sealed record AuthorizationPayload(
     string CallId, string ToolName, EffectClass Effect, string? TargetFingerprint,
-    string Reason, string GrantId);
+    string Reason, string GrantId, string? DecisoDa = null);
 
 public sealed record ToolCallStartedPayload(
     string CallId, string ToolName, EffectClass Effect, string ConsumedGrantId);

@@ -70,8 +70,8 @@ public sealed class ExecutionPointPolicy : IAuthorizationPolicy
                 {
                     // Si hay un permiso que lo cubre, se permite; si no, se pregunta al operador.
                     var (g, motivo) = _grants.TrovaCheCopre(
-                        r.Project.ProjectId, r.Effect, fingerprint: null,
-                        intentToolName: r.ToolName, bersaglio: r.Bersaglio, now);
+                        r.Project.ProjectId, r.Effect, targetFingerprint: null,
+                        nomeStrumento: r.ToolName, attributi: r.Bersaglio, now);
                     // When no grant covers the request, the store's explanation is appended after
                     // a space; an empty explanation adds nothing.
                     if (g is null)
@@ -88,7 +88,7 @@ public sealed class ExecutionPointPolicy : IAuthorizationPolicy
             case EffectClass.RuntimeRead:
                 {
                     // Permiso de conexión del proyecto, no ligado a una huella.
-                    var g = _grants.FindUsable(r.Project.ProjectId, r.Effect, fingerprint: null, now);
+                    var g = _grants.FindUsable(r.Project.ProjectId, r.Effect, targetFingerprint: null, now);
                     if (g is null)
                         return new(AuthorizationOutcome.RequiresUserApproval,
                             "lettura dal sistema reale: serve l'autorizzazione della connessione per questo progetto");
@@ -138,8 +138,8 @@ public sealed class ExecutionPointPolicy : IAuthorizationPolicy
                     // Se busca con huella nula (ningún permiso de huella determinada lo vale) y sólo
                     // vale si su ámbito nombra bloques y la instalación lo admite para esta petición.
                     var (bottega, motivoDiNo) = _grants.TrovaCheCopre(
-                        r.Project.ProjectId, r.Effect, fingerprint: null,
-                        intentToolName: r.ToolName, bersaglio: r.Bersaglio, now);
+                        r.Project.ProjectId, r.Effect, targetFingerprint: null,
+                        nomeStrumento: r.ToolName, attributi: r.Bersaglio, now);
                     // A bottega grant whose Blocco is empty is ignored here, and the store's
                     // explanation is kept.
                     if (bottega is not null && bottega.Delimitazione.Blocco.Length > 0)

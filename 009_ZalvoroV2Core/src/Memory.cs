@@ -89,10 +89,6 @@ public sealed record MemoryEntry(
         return PlantMarkers.Any(m => hay.Contains(m, StringComparison.Ordinal));
     }
 }
-/// <summary>
-/// Esito di un'autorizzazione: quattro esiti possibili.
-/// </summary>
-public enum AuthorizationOutcome { Allow, Deny, NeedsApprove, NeedsReview }
 
 public sealed record AuthorizationRequest(
     Project Project,

@@ -62,8 +62,6 @@ public enum StopReason
 /// <summary>Come si conclude la verifica portata a termine dall'agente Codex durante un turno.</summary>
 public enum EsitoRisposta { Ignoto, Conclusa, Strumenti, Troncata, Rifiuto }
 
-/// <summary>Quanta capacità di ragionamento impiegare per un'intenzione (FR6.4-030x).</summary>
-public enum ModelIntensity { Rapida, Normale, Approfondita, Massima }
 
 /// <summary>Un turno di conversazione con il modello (FR6.4, test doc/61 §6).</summary>
 public enum ModelRole { System, User, Assistant, ToolResult }

@@ -20,7 +20,7 @@ public sealed record EsitoDiritto(
     string Motivo,
     string Dettaglio = "")
 {
-    public bool Consente => Stato is StatoDiritto.NonNecessario or StatoDiritto.Verificato or StatoDiritto.Imposto;
-    public bool Verificato => Stato is StatoDiritto.Verificato or StatoDiritto.Imposto;
+    public bool Consente => Stato is StatoDiritto.Valido or StatoDiritto.InTolleranza;
+    public bool Verificato => Stato is StatoDiritto.Valido or StatoDiritto.InTolleranza;
     public static EsitoDiritto Ignoto(Diritto d, string motivo) => new(d, StatoDiritto.Sconosciuto, motivo);
 }

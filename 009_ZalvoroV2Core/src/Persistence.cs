@@ -1,7 +1,6 @@
 namespace Zalvoro.V2.Core;
 
 // --- Memoria (FR6.4-040..062), onestà interattiva ---
-public enum MemoryScope { UserPreference, ProjectFact, GeneralLesson }
 
 // --- Autorizzazioni (FR6.4-063..092), onestà interattiva ---
 
@@ -18,7 +17,7 @@ public enum EffectClass
 // --- Supply chain delle fonti ---
 // Qui è presidiata la fonte; nessuna fonte dichiara una soglia di confidenza:
 // stabilire quanto una fonte basti è lavoro riservato al Banco (doc/75 §4.2).
-public enum SourceKind { Document, SourceCode, ToolResult, LiveSample, UserStatement, ModelInference }
+public enum SourceKind { Document, SourceCode, ToolResult, LiveSample, UserStatement, ModelInference, ProjectFile, ArchiveExport, EngineeringResult, CompilationLog }
 public enum StatoCollegamento
 {
     NonCollegato, InCorso, Autenticato, Indisponibile,

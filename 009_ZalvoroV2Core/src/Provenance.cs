@@ -10,24 +10,6 @@ namespace Zalvoro.V2.Core;
 // La procedencia distingue lo observado de lo inferido y pone la fecha que lo mide.
 // No sustituye a la autorización: un campo observado y bien fechado describe un estado, no da permiso para cambiarlo.
 
-public enum SourceKind
-{
-    /// <summary>Muestra tomada en el momento indicado de un sistema real (OPC UA, S7 en tiempo real…).</summary>
-    LiveSample,
-
-    /// <summary>
-    /// No kind other than LiveSample proves current state. These kinds are described by the
-    /// fallback branch with their revision and hash prefix.
-    /// </summary>
-    ProjectFile,
-    ArchiveExport,
-    EngineeringResult,
-    CompilationLog,
-    /// <summary>Lo ha modelado o deducido el modelo. No es una medición aunque se presente con columnas.</summary>
-    ModelInference,
-    UserStatement
-}
-
 /// <summary>
 /// Quality defaults to Good, but MaxAge defaults to null, so a new live sample proves nothing until
 /// MaxAge is given.
@@ -69,7 +51,7 @@ public sealed record Provenance(
         // age. The hash is cut to at most 12 characters, and a shorter hash is shown whole.
         return Kind switch
         {
-            SourceKind.LiveSample when Quality == SampleQuality.Error
+            SourceKind.LiveSample when Quality == SampleQuality.Absent
                 => $"campione assente da {Reference}: nessun valore osservato",
             SourceKind.LiveSample when !ProvesCurrentState(now)
                 => $"campione {Quality} da {Reference} acquisito {CapturedAt:O} (età {now - CapturedAt:g}): non prova lo stato attuale",

@@ -49,8 +49,8 @@ public sealed record BudgetSettledPayload(
     string ReservationId,
     long InputTokens,
     long OutputTokens,
-    decimal? Cost,
-    string CostNote);
+    decimal? Cost = null,
+    string CostNote = "");
 
 /// <summary>A reservation released unused. Carries the reason.</summary>
 public sealed record BudgetReleasedPayload(
@@ -63,7 +63,8 @@ public sealed record BudgetReleasedPayload(
 public sealed record TaskStoppedPayload(
     AgentTaskStatus Status,
     StopReason Reason,
-    string Detail);
+    string Detail,
+    TimeSpan? Lavorato = null);
 
 /// <summary>
 /// A model response was cut off. Carries the reason the provider gave, the
