@@ -334,7 +334,7 @@ public static class Programma
             {
                 ["name"] = s["nome"]?.GetValue<string>() ?? "",
                 ["description"] = s["descrizione"]?.GetValue<string>() ?? "",
-                ["inputSchema"] = s["schema"]?.DeepClone() ?? new JsonObject { ["type"] = "object" },
+                ["inputSchema"] = s["schemaParametri"]?.DeepClone() ?? new JsonObject { ["type"] = "object" },
             });
         }
         return elenco;
@@ -365,7 +365,7 @@ public static class Programma
         // GetValue throws and the request ends as an internal error.
         var ok = esito?["ok"]?.GetValue<bool>() ?? false;
         var testo = ok
-            ? (esito?["risultato"]?.GetValue<string>() ?? "{}")
+            ? (esito?["risultatoJson"]?.GetValue<string>() ?? "{}")
             : (esito?["motivo"]?.GetValue<string>() ?? "operazione non riuscita");
 
         // The text is wrapped as the single text item of the content array.
