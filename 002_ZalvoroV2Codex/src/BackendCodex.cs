@@ -77,7 +77,7 @@ public sealed partial class BackendCodex : IBackendAgente, IAsyncDisposable
     public BackendCodex(OpzioniCodex o) => _o = o;
 
     public string Nome => "codex";
-    public ModoBackend Modo => ModoBackend.Agente;
+    public ModoBackend Modo => ModoBackend.Codex;
 
     public event Action<EventoAgente>? Evento;
     public event Action<ApprovazioneRichiesta>? Approvazione;
@@ -95,7 +95,7 @@ public sealed partial class BackendCodex : IBackendAgente, IAsyncDisposable
             if (_o.Provider is { } modalita)
                 File.WriteAllText(Path.Combine(_o.Casa, "config.toml"),
                     modalita.Configurazione(_o.Modello));
-            var c = ClienteAppServer.Avvia(_o.Eseguibile, _o.Casa, _o.CartellaLavoro, _o.ArgomentiPrima, _o.Ambiente,
+            var c = ClienteAppServer.Avvia(_o.Eseguibile, _o.Casa, _o.CartellaLavoro, _o.Prima, _o.Ambiente,
                 senzaCredenzialiCloud: _o.SenzaCredenzialiCloud);
             c.Notifica += AllaNotifica;
             c.Richiesta += AllaRichiesta;
@@ -123,14 +123,14 @@ public sealed partial class BackendCodex : IBackendAgente, IAsyncDisposable
     public async Task<StatoBackend> StatoAsync(CancellationToken ct)
     {
         if (_o.Eseguibile.Length == 0 || !File.Exists(_o.Eseguibile))
-            return new StatoBackend(Modo, StatoCollegamento.NonTrovato, ContoAgente.Nessuno, null,
+            return new StatoBackend(Modo, StatoCollegamento.Indisponibile, ContoAgente.Nessuno, null,
                 "Il motore dell'agente non è disponibile su questa macchina. Installalo, oppure lavora in modalità interna con una chiave API.", _o.Versione);
         ClienteAppServer c;
         try { c = await ClienteAsync(ct); }
-        catch (PonteCodexException e) { return new(Modo, StatoCollegamento.NonTrovato, ContoAgente.Nessuno, null, e.Message, _o.Versione); }
+        catch (PonteCodexException e) { return new(Modo, StatoCollegamento.Indisponibile, ContoAgente.Nessuno, null, e.Message, _o.Versione); }
 
         if (_o.Provider is { } provider)
-            return new(Modo, StatoCollegamento.Collegato,
+            return new(Modo, StatoCollegamento.Autenticato,
                 new ContoAgente(provider.Id == "zalvoro-managed" ? "zalvoro" : "apiKey", null, _o.Modello),
                 null, "Provider configurato. Disponibilit\u00e0 e saldo vengono verificati alla richiesta, senza fallback.", _o.Versione);
 
@@ -144,16 +144,16 @@ public sealed partial class BackendCodex : IBackendAgente, IAsyncDisposable
             var tipo = corpo["type"]?.GetValue<string>() ?? "";
             var conto = new ContoAgente(tipo, corpo["email"]?.GetValue<string>(), corpo["planType"]?.GetValue<string>());
             var quota = await QuotaAsync(c, ct);
-            return new(Modo, StatoCollegamento.Collegato, conto, quota, "", _o.Versione);
+            return new(Modo, StatoCollegamento.Autenticato, conto, quota, "", _o.Versione);
         }
         catch (RispostaErroreException e)
         {
-            return new(Modo, StatoCollegamento.Errore, ContoAgente.Nessuno, null,
+            return new(Modo, StatoCollegamento.ErroreServizio, ContoAgente.Nessuno, null,
                 "Il motore dell'agente ha risposto con un errore: " + e.Errore.Messaggio, _o.Versione);
         }
         catch (PonteCodexException e)
         {
-            return new(Modo, StatoCollegamento.NonTrovato, ContoAgente.Nessuno, null, e.Message, _o.Versione);
+            return new(Modo, StatoCollegamento.Indisponibile, ContoAgente.Nessuno, null, e.Message, _o.Versione);
         }
     }
 
@@ -375,12 +375,30 @@ public sealed partial class BackendCodex : IBackendAgente, IAsyncDisposable
     {
         return i switch
         {
-            ModelIntensity.Instant => "low",
-            ModelIntensity.Balanced => "medium",
-            ModelIntensity.Deep => "high",
-            ModelIntensity.Ultra => "ultra",
+            ModelIntensity.Rapida => "low",
+            ModelIntensity.Normale => "medium",
+            ModelIntensity.Approfondita => "high",
+            ModelIntensity.Massima => "ultra",
             _ => "medium"
         };
+    }
+
+    /// <summary>
+    /// Lo slancio da mandare: quello voluto se il modello lo ammette (o se non dice cosa ammette),
+    /// altrimenti il piu' alto ammesso che non lo superi, o in mancanza il piu' basso ammesso.
+    /// </summary>
+    private static string Sforzo(ModelIntensity i, IReadOnlyList<string> ammessi)
+    {
+        var voluto = SforzoVoluto(i);
+        if (ammessi.Count == 0 || ammessi.Contains(voluto)) return voluto;
+        static int Grado(string s)
+        {
+            for (var k = 0; k < SforziNoti.Count; k++) if (SforziNoti[k] == s) return k;
+            return int.MaxValue;
+        }
+        var noti = ammessi.Where(s => Grado(s) != int.MaxValue).OrderBy(Grado).ToList();
+        if (noti.Count == 0) return ammessi[0];
+        return noti.LastOrDefault(s => Grado(s) <= Grado(voluto)) ?? noti[0];
     }
 
     /// <summary>
@@ -526,7 +544,7 @@ public sealed partial class BackendCodex : IBackendAgente, IAsyncDisposable
             esito = await c.ChiamaAsync("turn/steer", new JsonObject
             {
                 ["threadId"] = sessioneId, ["expectedTurnId"] = turnoId, ["input"] = Ingresso(testo, allegati)
-            }, ct: ct, timeout: TimeSpan.FromSeconds(30));
+            }, ct: ct, attesa: TimeSpan.FromSeconds(30));
         }
         catch (RispostaErroreException e)
         {
@@ -581,9 +599,9 @@ public sealed partial class BackendCodex : IBackendAgente, IAsyncDisposable
             "execCommandApproval" or "applyPatchApproval" =>
                 new JsonObject { ["decision"] = DecisioneLegacy(decisione) },
             "mcpServer/elicitation/request" =>
-                decisione is DecisioneUmana.Accetta or DecisioneUmana.AccettaSessione
+                decisione is DecisioneUmana.Approva or DecisioneUmana.ApprovaSempre
                     ? new JsonObject { ["action"] = "accept", ["content"] = new JsonObject() }
-                    : new JsonObject { ["action"] = decisione == DecisioneUmana.Annulla ? "cancel" : "decline" },
+                    : new JsonObject { ["action"] = decisione == DecisioneUmana.NegaEFerma ? "cancel" : "decline" },
             "item/tool/requestUserInput" => null,
             _ => null
         };
@@ -645,19 +663,19 @@ public sealed partial class BackendCodex : IBackendAgente, IAsyncDisposable
 
     static string Decisione(DecisioneUmana d) => d switch
     {
-        DecisioneUmana.Accetta => "accept",
-        DecisioneUmana.AccettaSessione => "acceptForSession",
-        DecisioneUmana.Rifiuta => "decline",
-        DecisioneUmana.Annulla => "cancel",
+        DecisioneUmana.Approva => "accept",
+        DecisioneUmana.ApprovaSempre => "acceptForSession",
+        DecisioneUmana.Nega => "decline",
+        DecisioneUmana.NegaEFerma => "cancel",
         _ => "decline"
     };
 
     static string DecisioneLegacy(DecisioneUmana d) => d switch
     {
-        DecisioneUmana.Accetta => "approved",
-        DecisioneUmana.AccettaSessione => "approved_for_session",
-        DecisioneUmana.Rifiuta => "denied",
-        DecisioneUmana.Annulla => "abort",
+        DecisioneUmana.Approva => "approved",
+        DecisioneUmana.ApprovaSempre => "approved_for_session",
+        DecisioneUmana.Nega => "denied",
+        DecisioneUmana.NegaEFerma => "abort",
         _ => "denied"
     };
 
@@ -690,10 +708,10 @@ public sealed partial class BackendCodex : IBackendAgente, IAsyncDisposable
         GenereApprovazione? g = r.Metodo switch
         {
             "item/commandExecution/requestApproval" or "execCommandApproval" => GenereApprovazione.Comando,
-            "item/fileChange/requestApproval" or "applyPatchApproval" => GenereApprovazione.FileSystem,
-            "item/permissions/requestApproval" => GenereApprovazione.Permessi,
+            "item/fileChange/requestApproval" or "applyPatchApproval" => GenereApprovazione.ModificaFile,
+            "item/permissions/requestApproval" => GenereApprovazione.Permesso,
             "item/tool/requestUserInput" => GenereApprovazione.Domanda,
-            "mcpServer/elicitation/request" => GenereApprovazione.Strumento,
+            "mcpServer/elicitation/request" => GenereApprovazione.Elicitazione,
             _ => null
         };
         if (g is null)
@@ -706,17 +724,17 @@ public sealed partial class BackendCodex : IBackendAgente, IAsyncDisposable
         var a = new ApprovazioneRichiesta(r.Id.ToString(), g.Value, sessione,
             Descrivi(g.Value, r.Params), r.Params?.ToJsonString(Protocollo.Json) ?? "{}");
         Approvazione?.Invoke(a);
-        Manda(TipoEventoAgente.RichiestaUmana, sessione, null, r.Id.ToString(), a.Descrizione, a.DettagliJson);
+        Manda(TipoEventoAgente.ApprovazioneRichiesta, sessione, null, r.Id.ToString(), a.Descrizione, a.DettagliJson);
     }
 
     static string Descrivi(GenereApprovazione g, JsonNode? p) => g switch
     {
         GenereApprovazione.Comando => "Il motore chiede di eseguire un comando: " +
             (p?["command"]?.ToString() ?? p?["item"]?["command"]?.ToString() ?? "non indicato"),
-        GenereApprovazione.FileSystem => "Il motore chiede di modificare dei file.",
-        GenereApprovazione.Permessi => "Il motore chiede un permesso aggiuntivo.",
+        GenereApprovazione.ModificaFile => "Il motore chiede di modificare dei file.",
+        GenereApprovazione.Permesso => "Il motore chiede un permesso aggiuntivo.",
         GenereApprovazione.Domanda => "Uno strumento chiede un dato.",
-        GenereApprovazione.Strumento => "Un server di strumenti chiede una conferma.",
+        GenereApprovazione.Elicitazione => "Un server di strumenti chiede una conferma.",
         _ => "Richiesta del motore."
     };
 
@@ -736,7 +754,7 @@ public sealed partial class BackendCodex : IBackendAgente, IAsyncDisposable
             case "item/agentMessage/delta":
                 {
                     var item = p?["itemId"]?.GetValue<string>();
-                    Manda(TipoEventoAgente.MessaggioTestuale, sessione, turno, item, p?["delta"]?.GetValue<string>() ?? "", "",
+                    Manda(TipoEventoAgente.TestoParziale, sessione, turno, item, p?["delta"]?.GetValue<string>() ?? "", "",
                         fase: FaseMessaggio(sessione, item));
                     break;
                 }
@@ -745,7 +763,7 @@ public sealed partial class BackendCodex : IBackendAgente, IAsyncDisposable
                     var piano = p?["plan"]?.AsArray().OfType<JsonObject>()
                         .Select(x => new PassoPianoAgente(x["step"]?.GetValue<string>() ?? "", x["status"]?.GetValue<string>() ?? ""))
                         .ToArray() ?? [];
-                    Manda(TipoEventoAgente.PianoAggiornato, sessione, turno, "piano-" + turno, p?["explanation"]?.GetValue<string>() ?? "", "",
+                    Manda(TipoEventoAgente.Piano, sessione, turno, "piano-" + turno, p?["explanation"]?.GetValue<string>() ?? "", "",
                         stato: "updated", piano: piano);
                     break;
                 }
@@ -781,19 +799,19 @@ public sealed partial class BackendCodex : IBackendAgente, IAsyncDisposable
             case "thread/compacted":
                 turno ??= _turni.GetValueOrDefault(sessione);
                 if (!_compattazioniAnnunciate.TryGetValue(sessione, out var giaAnnunciata) || (turno is not null && giaAnnunciata != turno))
-                    Manda(TipoEventoAgente.ContestoCompattato, sessione, turno, null,
+                    Manda(TipoEventoAgente.Compattazione, sessione, turno, null,
                         "Il motore ha compattato il proprio contesto.", "", stato: "completed");
                 break;
             case "serverRequest/resolved" when (p?["requestId"] is { } ris):
                 // Il motore conferma che la richiesta è risolta: non è più in attesa di decisione.
                 var idr = ris.ToString()!;
                 if (_pendenti.TryRemove(idr, out _))
-                    Manda(TipoEventoAgente.RichiestaRisolta, sessione, null, idr, "", "");
+                    Manda(TipoEventoAgente.ApprovazioneDecaduta, sessione, null, idr, "", "");
                 break;
             case "error":
                 // Il resoconto del motore si ripulisce, e si srotolano gli involucri JSON,
                 // prima di mostrarlo all'utente.
-                Manda(TipoEventoAgente.ErroreTurno, sessione, turno, null,
+                Manda(TipoEventoAgente.Errore, sessione, turno, null,
                     ClienteAppServer.Ripulisci(TestoErrore(p)), "");
                 break;
         }
@@ -850,7 +868,7 @@ public sealed partial class BackendCodex : IBackendAgente, IAsyncDisposable
             case "agentMessage":
                 var fase = item["phase"]?.GetValue<string>();
                 if (fase is "commentary" or "final_answer" && id is not null) _fasiMessaggi[(sessione, id)] = fase;
-                Manda(concluso ? TipoEventoAgente.MessaggioCompleto : TipoEventoAgente.MessaggioIniziato, sessione, turno, id,
+                Manda(concluso ? TipoEventoAgente.MessaggioAgente : TipoEventoAgente.MessaggioIniziato, sessione, turno, id,
                     item["text"]?.GetValue<string>() ?? "", "", fase: FaseMessaggio(sessione, id), stato: concluso ? "completed" : "inProgress");
                 break;
             case "reasoning":
@@ -859,14 +877,14 @@ public sealed partial class BackendCodex : IBackendAgente, IAsyncDisposable
                     var riassunto = string.Join("\n\n", item["summary"]?.AsArray().OfType<JsonValue>()
                         .Select(x => x.TryGetValue<string>(out var t) ? t : "")
                         .Where(x => !string.IsNullOrWhiteSpace(x)) ?? []);
-                    if (riassunto.Length > 0) Manda(TipoEventoAgente.ProcessoDecisione, sessione, turno, id, riassunto, "", stato: "completed");
+                    if (riassunto.Length > 0) Manda(TipoEventoAgente.Ragionamento, sessione, turno, id, riassunto, "", stato: "completed");
                 }
                 break;
             case "plan":
-                Manda(TipoEventoAgente.PianoAggiornato, sessione, turno, id, item["text"]?.GetValue<string>() ?? "", "", stato: concluso ? "completed" : "inProgress");
+                Manda(TipoEventoAgente.Piano, sessione, turno, id, item["text"]?.GetValue<string>() ?? "", "", stato: concluso ? "completed" : "inProgress");
                 break;
             case "mcpToolCall":
-                Manda(concluso ? TipoEventoAgente.StrumentoEseguito : TipoEventoAgente.StrumentoIniziato, sessione, turno, id,
+                Manda(concluso ? TipoEventoAgente.StrumentoConcluso : TipoEventoAgente.StrumentoIniziato, sessione, turno, id,
                     item["server"]?.GetValue<string>() + "." + item["tool"]?.GetValue<string>(), "", stato: Stato(item));
                 break;
             case "commandExecution":
@@ -874,19 +892,19 @@ public sealed partial class BackendCodex : IBackendAgente, IAsyncDisposable
                     item["command"]?.GetValue<string>() ?? "", "", stato: Stato(item));
                 break;
             case "fileChange":
-                if (concluso) Manda(TipoEventoAgente.FileSystem, sessione, turno, id, "", "", stato: Stato(item));
+                if (concluso) Manda(TipoEventoAgente.ModificaFile, sessione, turno, id, "", "", stato: Stato(item));
                 break;
             case "collabAgentToolCall":
                 var ricevitori = item["receiverThreadIds"]?.AsArray().OfType<JsonValue>()
                     .Select(x => x.TryGetValue<string>(out var t) ? t : "")
                     .Where(x => x.Length > 0)
                     .ToArray() ?? [];
-                Manda(TipoEventoAgente.RichiestaAgente, sessione, turno, id, item["tool"]?.GetValue<string>() ?? "", "",
+                Manda(TipoEventoAgente.Collaborazione, sessione, turno, id, item["tool"]?.GetValue<string>() ?? "", "",
                     stato: Stato(item), agenti: ricevitori);
                 break;
             case "contextCompaction":
                 _compattazioniAnnunciate[sessione] = turno ?? "";
-                Manda(TipoEventoAgente.ContestoCompattato, sessione, turno, id, "", "", stato: concluso ? "completed" : "inProgress");
+                Manda(TipoEventoAgente.Compattazione, sessione, turno, id, "", "", stato: concluso ? "completed" : "inProgress");
                 break;
         }
     }

@@ -11,14 +11,18 @@ namespace Zalvoro.V2.Codex;
 /// Omitted options default to empty strings, read-only mode on, cloud credentials not withheld, and
 /// null for the collections and the provider.
 /// </summary>
+/// <param name="Prima">Gli argomenti messi davanti ad <c>app-server</c> (da <see cref="ScopertaCodex.ArgomentiPrima"/>).</param>
+/// <param name="AvvioDiretto">Il motore parte come processo a se' dall'eseguibile indicato, senza shell: e' il solo
+/// modo in cui <see cref="ClienteAppServer.Avvia"/> lo avvia.</param>
 public sealed record OpzioniCodex(
     string Eseguibile,
     string Casa,
     string CartellaLavoro,
     string Modello = "",
     bool SoloLettura = true,
-    IReadOnlyList<string>? ArgomentiPrima = null,
+    IReadOnlyList<string>? Prima = null,
     IReadOnlyDictionary<string, string>? Ambiente = null,
     string Versione = "",
     ProviderCodex? Provider = null,
-    bool SenzaCredenzialiCloud = false);
+    bool SenzaCredenzialiCloud = false,
+    bool AvvioDiretto = true);

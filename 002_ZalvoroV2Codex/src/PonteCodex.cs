@@ -17,6 +17,8 @@ public sealed class PonteCodexException : Exception
 /// </remarks>
 public sealed class RispostaErroreException : Exception
 {
+    public RispostaErroreException(ErroreProtocollo errore) : base(errore.ToString()) => Errore = errore;
+
     public ErroreProtocollo Errore { get; }
 }
 

@@ -32,7 +32,7 @@ public sealed record MessaggioInArrivo(Protocollo.Genere Genere, IdRichiesta? Id
         if (nodo is not JsonObject oggetto)
             return null;
         Protocollo.Genere genere = Protocollo.Riconosci(oggetto);
-        if (genere == Protocollo.Genere.Sconosciuto)
+        if (genere == Protocollo.Genere.Nulla)
             return null;
         IdRichiesta? id = null;
         if (oggetto["id"] is JsonValue valoreId)

@@ -10,7 +10,7 @@ public interface ISchedaLivello2 : IAsyncDisposable
 
     Task ApriAsync(CancellationToken ct);
 
-    Task<byte[]> LeggiTramaAsync(CancellationToken ct);
+    Task<byte[]?> LeggiTramaAsync(CancellationToken ct);
 
     Task ScriviTramaAsync(ReadOnlyMemory<byte> trama, CancellationToken ct);
 }

@@ -614,7 +614,7 @@ public sealed partial class SessionePostazione
         var testoFinale = $"Prima trama {verso} scartata per questo motivo: {FiltroTrame.Descrivi(motivo)}. " +
             $"Le successive si contano soltanto.";
         var contatori = r.Contatori.PerGiornale();
-        Registra(TipoEventoAssistenza.ScartoRete, testoFinale, contatori: contatori);
+        Registra(TipoEventoAssistenza.TramaScartata, testoFinale, contatori: contatori);
     }
 
     /// <summary>Ogni <see cref="OpzioniRete.IntervalloContatori"/> registra il conto fin li'.</summary>
@@ -627,7 +627,7 @@ public sealed partial class SessionePostazione
                 await Task.Delay(r.Opzioni.IntervalloContatori, _tempo, _vita.Token);
                 var testoFinale = $"Rete dell'impianto: {r.Contatori.Riassunto()}.";
                 var contatori = r.Contatori.PerGiornale();
-                Registra(TipoEventoAssistenza.ConteggioRete, testoFinale, contatori: contatori);
+                Registra(TipoEventoAssistenza.ContatoriRete, testoFinale, contatori: contatori);
             }
         }
         catch (OperationCanceledException) { }

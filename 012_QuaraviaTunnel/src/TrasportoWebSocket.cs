@@ -12,6 +12,7 @@ public sealed class TrasportoWebSocket(WebSocket ws) : ITrasporto
     // Scritture WebSocket da fili diversi sono ammesse soltanto in sequenza.
     private readonly SemaphoreSlim _invio = new(1, 1);
     private readonly CancellationTokenSource _vita = new();
+    private int _chiuso;
 
     /// <summary>Perché il collegamento è caduto, quando non per volere nostro.</summary>
     public string? MotivoChiusura { get; private set; }
@@ -75,6 +76,8 @@ public sealed class TrasportoWebSocket(WebSocket ws) : ITrasporto
     /// <summary>Chiude il socket lasciando al ponte il tempo di ricevere la chiusura.</summary>
     public async ValueTask DisposeAsync()
     {
+        // La sessione chiude il trasporto e poi il canale sopra di esso: la seconda volta non c'e' piu' niente da fare.
+        if (Interlocked.Exchange(ref _chiuso, 1) == 1) return;
         try
         {
             if (_socket.State is WebSocketState.Open or WebSocketState.CloseReceived)
