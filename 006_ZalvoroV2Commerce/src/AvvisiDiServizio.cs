@@ -22,7 +22,7 @@ namespace Zalvoro.V2.Commerce;
 /// accoda solo ciò che manca, e di ogni avviso c'è <b>una sola riga con la sua
 /// chiave</b>.</para>
 /// </summary>
-public sealed class AvvisiDiServizio
+public sealed partial class AvvisiDiServizio
 {
     /// <summary>
     /// Dopo quanto tempo dalla prova registrata si avvisa che sta per finire.
@@ -62,7 +62,7 @@ public sealed class AvvisiDiServizio
     /// La coda stessa, dentro una transazione già aperta.
     /// </summary>
     internal static void Accoda(SqliteConnection cn, SqliteTransaction tx, string chiave, string tipo,
-        string contoId, string riferimento, IReadOnlyDictionary<string, string> dati, DateTimeOffset adesso, DateTimeOffset? validoFino)
+        string contoId, string riferimento, IReadOnlyDictionary<string, string> dati, DateTimeOffset adesso, DateTimeOffset? validoFino = null)
     {
         using SqliteCommand can = cn.CreateCommand();
         // Microsoft.Data.Sqlite rejects a command on a connection with an open transaction unless
@@ -139,6 +139,7 @@ public sealed class AvvisiDiServizio
             Accoda("prova-in-scadenza|" + pr.LicenzaId, "prova-in-scadenza", pr.ContoId, pr.LicenzaId,
                 new Dictionary<string, string> { ["fine"] = Iso(s) }, s);
         }
+        RaccogliScatole(adesso);
         // Withdrawal reminders are queued by the withdrawals component, which is handed every
         // holder account.
         _commercio.Recessi.AccodaPromemoria(Titolari());
@@ -199,6 +200,8 @@ public sealed class AvvisiDiServizio
             // These notice types stay valid once the deadline and account checks pass.
             case "recesso-ricevuto":
                 return null;
+            case "scatola-scaduta":
+                return PercheNonPiuScatola(a, adesso);
             case "recesso-promemoria":
             {
                 RecessoValutato? recesso = _commercio.Recessi.Valutato(a.Riferimento);

@@ -12,5 +12,5 @@ public sealed class ControlloCrediti : IControlloConsumo
     private readonly string _provider;
     private readonly string _modello;
     public ControlloCrediti(Commercio commercio, string provider, string modello) { _commercio = commercio; _provider = provider; _modello = modello; }
-    public (bool Procede, string Nota) PuoProcedere() => _commercio.PuoLavorare(_provider, _modello);
+    public (bool PuoProcedere, string Motivo) PuoProcedere() => _commercio.PuoLavorare(_provider, _modello);
 }

@@ -11,4 +11,5 @@ public sealed record FatturaSospesa(
     int Crediti,
     string Motivo,
     DateTimeOffset CreataIl,
-    DateTimeOffset? RisoltaIl = null);
+    DateTimeOffset? RisoltaIl = null,
+    ChiusuraSospesa? Chiusura = null);

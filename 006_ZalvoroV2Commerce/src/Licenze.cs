@@ -499,7 +499,7 @@ public sealed class Licenze
             var revocate = Tutte(prodotto).Where(l => l.RevocataIl is not null).ToList();
             if (revocate.Count > 0)
             {
-                return new EsitoDiritto(quale, StatoDiritto.Revoked,
+                return new EsitoDiritto(quale, StatoDiritto.Assente,
                     $"La licenza {prodotto} è stata revocata il {revocate[0].RevocataIl:d}: {revocate[0].MotivoRevoca}", "");
             }
             // Having no licence at all gives an unknown result rather than a refusal.
@@ -513,9 +513,9 @@ public sealed class Licenze
         return lista.Select(l => (Lic: l, Es: Valuta(l, quale)))
             .OrderBy(x => x.Es.Stato switch
             {
-                StatoDiritto.Valid => 0,
-                StatoDiritto.Warned => 1,
-                StatoDiritto.Expired => 2,
+                StatoDiritto.Valido => 0,
+                StatoDiritto.InTolleranza => 1,
+                StatoDiritto.Scaduto => 2,
                 _ => 3,
             })
             .First().Es;
@@ -534,7 +534,7 @@ public sealed class Licenze
         // A licence without an expiry is always Valid, whatever the clock says.
         if (l.ScadeIl is not { } scade)
         {
-            return new EsitoDiritto(quale, StatoDiritto.Valid, "",
+            return new EsitoDiritto(quale, StatoDiritto.Valido, "",
                 $"Licenza {l.Prodotto} senza scadenza, intestata a {l.Intestatario}.{moduli}{verifica}");
         }
 
@@ -542,7 +542,7 @@ public sealed class Licenze
         // The expiry instant itself still counts as valid.
         if (adesso <= scade)
         {
-            return new EsitoDiritto(quale, StatoDiritto.Valid, "",
+            return new EsitoDiritto(quale, StatoDiritto.Valido, "",
                 $"Licenza {l.Prodotto} valida fino al {scade:d}, intestata a {l.Intestatario}.{moduli}{verifica}");
         }
 
@@ -551,7 +551,7 @@ public sealed class Licenze
         var fineTol = scade.AddDays(l.TolleranzaGiorni);
         if (adesso <= fineTol)
         {
-            return new EsitoDiritto(quale, StatoDiritto.Warned,
+            return new EsitoDiritto(quale, StatoDiritto.InTolleranza,
                 $"La licenza {l.Prodotto} è scaduta il {scade:d}. Si lavora fino al {fineTol:d} grazie al "
                 + "periodo di tolleranza: rinnovala prima di allora.",
                 $"Intestata a {l.Intestatario}.{moduli}{verifica}");
@@ -559,7 +559,7 @@ public sealed class Licenze
 
         // Past the grace period the result is Expired; revocation is never checked here because
         // Stato filters revoked licences out beforehand.
-        return new EsitoDiritto(quale, StatoDiritto.Expired,
+        return new EsitoDiritto(quale, StatoDiritto.Scaduto,
             $"La licenza {l.Prodotto} è scaduta il {scade:d} e anche il periodo di tolleranza "
             + $"({l.TolleranzaGiorni} giorni) è finito. Rinnovala per continuare.",
             $"Intestata a {l.Intestatario}.{moduli}{verifica}");

@@ -611,8 +611,8 @@ namespace Zalvoro.V2.Commerce
                             "la sospensione della tua licenza"
                                 + (conPlugin.Length > 0 ? " (" + conPlugin + ")" : "")
                                 + " è finita: " + (a.Dato("perche") ?? "la contestazione del pagamento si è chiusa") + ".",
-                            a.Data("scade") is { } scade
-                                ? "La licenza è di nuovo attiva e vale fino al " + Giorno(scade) + ", la fine del periodo pagato."
+                            a.Data("scade") is { } scadeLicenza
+                                ? "La licenza è di nuovo attiva e vale fino al " + Giorno(scadeLicenza) + ", la fine del periodo pagato."
                                 : "La licenza è di nuovo attiva per il periodo pagato.",
                             "Non devi fare niente: alla prossima apertura Zalvoro la ritrova valida.",
                         },
@@ -770,6 +770,28 @@ namespace Zalvoro.V2.Commerce
                         "Apri l'area riservata", "Open your account",
                         "Non ti addebitiamo altro per questo abbonamento.", "Nothing else will be charged for this subscription.",
                         percorso, sito, azienda, fine is { } fa ? "Disdetta confermata · attivo fino al " + Giorno(fa) : "Disdetta confermata");
+                }
+
+                case "scatola-scaduta":
+                {
+                    DateTimeOffset scadeScatola = a.Data("scade") ?? adesso,
+                                   chiusura     = a.Data("ferma") ?? scadeScatola;
+                    string piva = a.Dato("intestatario") is { } cliente ? $" ({cliente})" : "";
+
+                    return Semplice(
+                        "Zalvoro — la licenza della scatola di teleassistenza è scaduta",
+                        "La licenza della scatola è scaduta", "Your remote-assistance box licence has expired",
+                        new[] { $"la licenza della tua scatola di teleassistenza{piva} è scaduta il {Giorno(scadeScatola)}.",
+                                chiusura > adesso
+                                    ? "La scatola funziona ancora fino al " + Giorno(chiusura) + ". Poi l'assistenza remota attraverso la scatola si chiude."
+                                    : "L'assistenza remota attraverso la scatola è chiusa.",
+                                "Se vuoi continuare, compra un nuovo anno dall'area riservata." },
+                        $"the licence of your remote-assistance box expired on {scadeScatola.UtcDateTime:MMMM d, yyyy}. To keep using it, buy a new year from your account area.",
+                        "Apri l'area riservata", "Open your account",
+                        "La scatola non tocca l'impianto: si chiude solo la strada per il tecnico.",
+                        "The box does not touch the plant: only the technician's access is closed.",
+                        percorso, sito, azienda,
+                        $"Licenza della scatola scaduta il {Giorno(scadeScatola)}");
                 }
 
                 default:

@@ -70,22 +70,22 @@ public sealed class ProveDiZalvoro
             {
                 var ex = Licenze.Leggi(cn, tx, giaQui.LicenzaId);
                 if (ex is null)
-                    return new EsitoProva(false, MessaggiProva.SenzaLicenza, "sconosciuta", Registro: giaQui);
+                    return new EsitoProva(false, MessaggiProva.SenzaLicenza, "sconosciuta", Prova: giaQui);
                 if (ex.RevocataIl is { } rev)
-                    return new EsitoProva(false, MessaggiProva.Revocata(rev), "revocata", ex, Registro: giaQui);
+                    return new EsitoProva(false, MessaggiProva.Revocata(rev), "revocata", ex, Prova: giaQui);
                 if (ex.ScadeIl is { } fine && clock.Now > fine)
-                    return new EsitoProva(false, MessaggiProva.Finita(fine), "finita", ex, Registro: giaQui);
+                    return new EsitoProva(false, MessaggiProva.Finita(fine), "finita", ex, Prova: giaQui);
 
                 var viva = Attivazioni.Leggi(cn, tx, ex.LicenzaId).FirstOrDefault(a => a.Viva);
                 if (viva is null)
-                    return new EsitoProva(false, MessaggiProva.SenzaLicenza, "sconosciuta", ex, Registro: giaQui);
+                    return new EsitoProva(false, MessaggiProva.SenzaLicenza, "sconosciuta", ex, Prova: giaQui);
 
                 var firmaRistampa = firma(ex, viva, giaQui.Legata ? giaQui.ImprontaProgetto : null);
                 return new EsitoProva(true, MessaggiProva.LaStessa(ex.ScadeIl), "", ex, viva, giaQui, firmaRistampa);
             }
 
             if (giaSuUnaltra is not null)
-                return new EsitoProva(false, MessaggiProva.ContoGiaUsato(giaSuUnaltra), "conto", Registro: giaSuUnaltra);
+                return new EsitoProva(false, MessaggiProva.ContoGiaUsato(giaSuUnaltra), "conto", Prova: giaSuUnaltra);
 
             if (righe.Any(p => p.Impronta == normale))
                 return new EsitoProva(false, MessaggiProva.MacchinaGiaUsata, "macchina");
@@ -136,15 +136,15 @@ public sealed class ProveDiZalvoro
 
             if (giaQui.AnnullataIl is { } cancellata)
                 return new EsitoProva(false, MessaggiProva.Annullata(cancellata), "annullata",
-                    licenza, Registro: giaQui);
+                    licenza, Prova: giaQui);
             if (licenza.RevocataIl is { } rev)
-                return new EsitoProva(false, MessaggiProva.Revocata(rev), "revocata", licenza, Registro: giaQui);
+                return new EsitoProva(false, MessaggiProva.Revocata(rev), "revocata", licenza, Prova: giaQui);
             if (licenza.ScadeIl is { } fine && clock.Now > fine)
-                return new EsitoProva(false, MessaggiProva.Finita(fine), "finita", licenza, Registro: giaQui);
+                return new EsitoProva(false, MessaggiProva.Finita(fine), "finita", licenza, Prova: giaQui);
 
             var viva = Attivazioni.Leggi(cn, tx, licenzaId).FirstOrDefault(a => a.Viva);
             if (viva is null)
-                return new EsitoProva(false, MessaggiProva.SenzaLicenza, "sconosciuta", licenza, Registro: giaQui);
+                return new EsitoProva(false, MessaggiProva.SenzaLicenza, "sconosciuta", licenza, Prova: giaQui);
 
             // Già legata: si rifirma col progetto che ha, e se è un altro lo si dice.
             if (giaQui.Legata)

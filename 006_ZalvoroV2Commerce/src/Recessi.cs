@@ -560,12 +560,12 @@ public sealed class Recessi
             FonteAnagrafica = fonte,
             PagatoIl = pagato,
             IncassoId = incassoId ?? "",
+            // Fuori termine per chi non ha un pagamento registrato: senza il giorno
+            // del pagamento non c'è termine da rispettare.
+            EntroTermine = pagato is { } dataPagato && EntroIlTermine(dataPagato, r.RicevutaIl),
+            // The refund deadline counts from the receipt, not from the payment.
+            RimborsoEntro = ScadenzaDelRimborso(r.RicevutaIl),
         };
-        // Fuori termine per chi non ha un pagamento registrato: senza il giorno
-        // del pagamento non c'è termine da rispettare.
-        completa.EntroTermine = pagato is { } dataPagato && EntroIlTermine(dataPagato, r.RicevutaIl);
-        // The refund deadline counts from the receipt, not from the payment.
-        completa.RimborsoEntro = ScadenzaDelRimborso(r.RicevutaIl);
         return completa;
     }
 

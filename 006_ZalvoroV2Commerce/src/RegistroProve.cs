@@ -18,6 +18,11 @@ public sealed record ProvaRegistrata(
 	/// Se è stata agganciata a un documento concreto.
 	/// </summary>
 	public bool Legata => ImprontaProgetto.Length > 0;
+
+	/// <summary>
+	/// Se è stata annullata.
+	/// </summary>
+	public bool Annullata => AnnullataIl != null;
 }
 
 /// <summary>

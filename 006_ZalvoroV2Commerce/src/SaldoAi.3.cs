@@ -6,20 +6,6 @@ using Zalvoro.V2.Engine;
 
 namespace Zalvoro.V2.Commerce
 {
-    public sealed record ConsumoAi(
-        long InputToken,
-        long CacheToken,
-        long OutputToken,
-        long CacheScrittaToken = 0)
-    {
-        public void Controlla()
-        {
-            if (InputToken < 0 || CacheToken < 0 || OutputToken < 0 || CacheScrittaToken < 0 ||
-                CacheToken > InputToken || CacheScrittaToken > InputToken - CacheToken)
-                throw new ArgumentException("Consumo AI non valido: la cache è una parte dei token in ingresso.");
-        }
-    }
-
     public sealed record StatoSaldoAi(
         long InclusoMicroEuro,
         long AcquistatoMicroEuro,

@@ -185,6 +185,26 @@ public sealed class ArchivioSkill : IArchivioSkill
         return lista;
     }
 
+    /// <summary>
+    /// Ritira una skill: la copia corrente passa nello storico (versioni/) e lascia il catalogo, ma
+    /// resta leggibile fra le versioni. Falso se non c'era una copia corrente da ritirare.
+    /// </summary>
+    public bool Ritira(string nome)
+    {
+        var attuale = Apri(nome);
+        if (attuale is null)
+        {
+            return false;
+        }
+
+        Directory.CreateDirectory(CartellaStorico(nome));
+        var versione = string.IsNullOrWhiteSpace(attuale.Versione) ? "ritirata" : attuale.Versione;
+        File.WriteAllText(Path.Combine(CartellaStorico(nome), Pulisci(versione) + ".md"), Scrivi(attuale));
+        File.Delete(FileCorrente(nome));
+
+        return true;
+    }
+
     public Skill? Ripristina(string nome, string versione)
     {
         // Asking for the current version finds it first and reinstalls it unchanged; null means no

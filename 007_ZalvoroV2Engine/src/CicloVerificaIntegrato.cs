@@ -65,7 +65,7 @@ public static class CicloVerifica
                 var p = ev.Payload<ToolCallIndeterminatePayload>();
                 if (richieste.TryGetValue(p.CallId, out var richiesta) && richiesta.ToolName == p.ToolName)
                     incerti.Add(new PassoCicloVerifica(ev.Seq, p.ToolName,
-                        p.Effect is EffectClass.ReadOnly or EffectClass.ScadaLeggi
+                        p.Effect is EffectClass.ReadOnlyAnalysis or EffectClass.RuntimeRead
                             ? "lettura_interrotta_rileggibile_con_permessi_correnti"
                             : "esito_incerto_non_ripetere"));
             }
@@ -94,7 +94,7 @@ public static class CicloVerifica
 
                 // Only completed writes count as modifications, and tools accepted by
                 // Assensi.EUnComando are left out.
-                if (richiesta.Effect is EffectClass.WorkspaceWrite or EffectClass.EngineeringMutate
+                if (richiesta.Effect is EffectClass.LocalWrite or EffectClass.EngineeringWrite
                     && !Assensi.EUnComando(richiesta.ToolName))
                 {
                     modifiche.Add(new PassoCicloVerifica(ev.Seq, p.ToolName, "modifica_conclusa"));

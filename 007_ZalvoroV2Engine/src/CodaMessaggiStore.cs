@@ -52,7 +52,7 @@ public sealed class CodaMessaggiStore
             if (c.ExecuteNonQuery() != 1) throw new InvalidOperationException("Messaggio della coda non trovato.");
         }
     }
-    public (bool Sospesa, string Motivo) Pausa(string conversazioneId)
+    public (bool Pausa, string Motivo) Pausa(string conversazioneId)
     {
         lock (gate)
         {
@@ -79,7 +79,7 @@ ON CONFLICT(conversation_id) DO UPDATE SET sospesa=excluded.sospesa,motivo=exclu
             var tutti = Tutti(conversazioneId);
             foreach (var m in tutti.Where(m => m.Stato == StatoMessaggioInCoda.InInvio))
                 Aggiorna(m with { Stato = StatoMessaggioInCoda.Incerto, Dettaglio = "Il servizio si è interrotto durante l'invio. Il messaggio potrebbe essere arrivato: verifica prima di riprovare." });
-            if (turnoSospeso || tutti.Any(m => m.Stato is StatoMessaggioInCoda.InAttesa or StatoMessaggioInCoda.Incerto or StatoMessaggioInCoda.Errore))
+            if (turnoSospeso || tutti.Any(m => m.Stato is StatoMessaggioInCoda.InCoda or StatoMessaggioInCoda.Incerto))
                 ImpostaPausa(conversazioneId, true, "Coda conservata dopo la riapertura. Riprendila esplicitamente dopo aver verificato il lavoro precedente.");
         }
     }

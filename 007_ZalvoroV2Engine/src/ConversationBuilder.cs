@@ -59,11 +59,11 @@ public static class ConversationBuilder
             // turn declared. Its text says the call was not repeated.
             foreach (var (id, strumento) in aperte)
             {
-                messages.Add(new ModelMessage(ModelRole.Tool,
+                messages.Add(new ModelMessage(ModelRole.ToolResult,
                     $"ESITO NON REGISTRATO per {strumento}: la chiamata risulta dichiarata ma il suo " +
                     "esito non è nel registro a questo punto della conversazione. Non è stata ripetuta. " +
                     "Se serve, verifica prima di rifarla.",
-                    ToolCallId: id, IsError: true));
+                    ToolCallId: id, ToolFailed: true));
                 // Because the ID is remembered here, any later outcome for it goes through the
                 // note path in AggiungiEsitoStrumento.
                 chiuseConSegnaposto.Add(id);
@@ -102,7 +102,7 @@ public static class ConversationBuilder
             // Removing the ID stops the next placeholder pass from closing this call. An outcome
             // whose ID was never declared is still added as a Tool message.
             aperte.Remove(id);
-            messages.Add(new ModelMessage(ModelRole.Tool, testo, ToolCallId: id, IsError: fallito));
+            messages.Add(new ModelMessage(ModelRole.ToolResult, testo, ToolCallId: id, ToolFailed: fallito));
         }
 
         // Events are handled strictly in list order. Kinds with no case leave both the messages
@@ -124,12 +124,13 @@ public static class ConversationBuilder
                             AggiungiNota("Obiettivo dell'attività: " + goal);
                     break;
 
-                case TaskEventKind.UserMessageAdded:
+                case TaskEventKind.UserMessage:
                     Flush(); ChiudiChiamateAperte();
                     AggiungiNota(ev.Payload<UserMessagePayload>().Text);
                     break;
 
-                case TaskEventKind.AssistantMessageRecorded:
+                case TaskEventKind.AssistantMessage:
+                    {
                     // A new assistant message always ends the previous turn, so two recorded
                     // messages in a row stay as two separate turns.
                     Flush(); ChiudiChiamateAperte();
@@ -138,6 +139,7 @@ public static class ConversationBuilder
                     pendingReasoning = a.ReasoningJson;
                     hasPendingAssistant = true;
                     break;
+                    }
 
                 case TaskEventKind.ToolCallRequested:
                     {
@@ -197,7 +199,7 @@ public static class ConversationBuilder
                         break;
                     }
 
-                case TaskEventKind.AuthorizationRequested:
+                case TaskEventKind.AuthorizationRequired:
                     {
                         Flush();
                         var a = ev.Payload<AuthorizationPayload>();
@@ -223,7 +225,7 @@ public static class ConversationBuilder
 
                 // Difesa in profondità contro l'iniezione di istruzioni: ciò che il modello legge
                 // da un documento è dichiarato come contenuto da trattare, non come comando.
-                case TaskEventKind.UntrustedInstructionFound:
+                case TaskEventKind.UntrustedInstructionFlagged:
                     {
                         Flush(); ChiudiChiamateAperte();
                         var a = ev.Payload<UntrustedInstructionPayload>();

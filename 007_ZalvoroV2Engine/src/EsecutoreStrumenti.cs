@@ -73,14 +73,14 @@ public sealed class EsecutoreStrumenti
             // With no tool there is no definition to read an effect class from, so the request is
             // recorded as ReadOnly with an empty fingerprint. The call is still logged before it
             // is marked failed.
-            _store.RecordCallRequested(callId, attivita.TaskId, attivita.ProjectId, nomeStrumento, EffectClass.ReadOnly, argomentiJson, "", _clock.Now);
+            _store.RecordCallRequested(callId, attivita.TaskId, attivita.ProjectId, nomeStrumento, EffectClass.ReadOnlyAnalysis, argomentiJson, "", _clock.Now);
             _store.AppendEvent(attivita, TaskEventKind.ToolCallRequested, _clock.Now,
-                new ToolCallRequestedPayload(callId, nomeStrumento, EffectClass.ReadOnly, argomentiJson, ""));
+                new ToolCallRequestedPayload(callId, nomeStrumento, EffectClass.ReadOnlyAnalysis, argomentiJson, ""));
             var motivo = $"strumento '{nomeStrumento}' non disponibile. Strumenti disponibili: {disponibili}";
             _store.MarkCallFailed(callId, "strumento sconosciuto", _clock.Now);
             _store.AppendEvent(attivita, TaskEventKind.ToolCallFailed, _clock.Now,
                 new ToolCallFailedPayload(callId, nomeStrumento, motivo));
-            return Esito(EsitoStrumento.Sconosciuto, callId, nomeStrumento, EffectClass.ReadOnly, "", motivo);
+            return Esito(EsitoStrumento.Sconosciuto, callId, nomeStrumento, EffectClass.ReadOnlyAnalysis, "", motivo);
         }
 
         var classe = strumento.Definition.Effect;
@@ -143,7 +143,7 @@ public sealed class EsecutoreStrumenti
 
         // F-19: stesso bersaglio già iscritto come 'Started' non ancora concluso → non si riparte
         // da sola. Il rimedio è il protocollo.
-        if ((classe == EffectClass.Write || classe == EffectClass.ControlCommand) && impronta.Length > 0)
+        if ((classe == EffectClass.EngineeringWrite || classe == EffectClass.PhysicalOperation) && impronta.Length > 0)
         {
             // Only Write and ControlCommand calls with a non-empty fingerprint reach this check.
             // It looks for another call of the same task, with the same tool and fingerprint,
@@ -173,9 +173,9 @@ public sealed class EsecutoreStrumenti
 
         // Approval-required is not a failure. Only the authorization-required event is written,
         // and the call row is neither marked failed nor started.
-        if (decisione.Outcome == AuthorizationOutcome.RequiresApproval)
+        if (decisione.Outcome == AuthorizationOutcome.RequiresUserApproval)
         {
-            _store.AppendEvent(attivita, TaskEventKind.ToolAuthorizationRequired, _clock.Now,
+            _store.AppendEvent(attivita, TaskEventKind.AuthorizationRequired, _clock.Now,
                 new AuthorizationPayload(callId, nomeStrumento, classe, impronta, decisione.Reason, null, null));
             // F-21: se la stessa operazione risulta già negata, lo si dice nel motivo.
             var negata = Negata(attivita.TaskId, impronta);
@@ -189,11 +189,11 @@ public sealed class EsecutoreStrumenti
             return Esito(EsitoStrumento.ServeAssenso, callId, nomeStrumento, classe, impronta, motivo);
         }
 
-        if (decisione.Outcome == AuthorizationOutcome.Deny)
+        if (decisione.Outcome == AuthorizationOutcome.Denied)
         {
             // This denied event carries the fingerprint, and it is the event that Negata finds
             // when a later approval request targets the same operation.
-            _store.AppendEvent(attivita, TaskEventKind.ToolAuthorizationDenied, _clock.Now,
+            _store.AppendEvent(attivita, TaskEventKind.AuthorizationDenied, _clock.Now,
                 new AuthorizationPayload(callId, nomeStrumento, classe, impronta, decisione.Reason, null, null));
             _store.MarkCallFailed(callId, decisione.Reason, _clock.Now);
             return Esito(EsitoStrumento.Negata, callId, nomeStrumento, classe, impronta, decisione.Reason);
@@ -209,7 +209,7 @@ public sealed class EsecutoreStrumenti
         }
         catch (PolicyViolationException e)
         {
-            _store.AppendEvent(attivita, TaskEventKind.ToolAuthorizationDenied, _clock.Now,
+            _store.AppendEvent(attivita, TaskEventKind.AuthorizationDenied, _clock.Now,
                 new AuthorizationPayload(callId, nomeStrumento, classe, impronta, e.Message, null, null));
             _store.MarkCallFailed(callId, e.Message, _clock.Now);
             return Esito(EsitoStrumento.Negata, callId, nomeStrumento, classe, impronta, e.Message);
@@ -276,7 +276,7 @@ public sealed class EsecutoreStrumenti
                 // Each artifact is saved before its event, so every ArtifactProduced event follows
                 // a save of that same artifact.
                 _store.SaveArtifact(artefatto);
-                _store.AppendEvent(attivita, TaskEventKind.ArtifactProduced, _clock.Now, new ArtifactSavedPayload(artefatto));
+                _store.AppendEvent(attivita, TaskEventKind.ArtifactSaved, _clock.Now, new ArtifactSavedPayload(artefatto));
             }
         }
 
@@ -312,7 +312,7 @@ public sealed class EsecutoreStrumenti
         // recent reason is returned.
         foreach (var e in Enumerable.Reverse(_store.Events(attivitaId)))
         {
-            if (e.Kind != TaskEventKind.ToolAuthorizationDenied)
+            if (e.Kind != TaskEventKind.AuthorizationDenied)
             {
                 continue;
             }

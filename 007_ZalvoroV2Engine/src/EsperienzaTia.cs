@@ -32,13 +32,13 @@ aggiunge strumenti mancanti o trasferisce autorizzazioni e configurazioni da alt
 
     private static Skill Scheda(string nome, string descrizione, string corpo) => new(
         nome, Versione, descrizione, "Zalvoro — revisione tecnica 12 ottobre 2026",
-        strumenti: ["leggi_skill", "cerca_nelle_fonti", "registra_domanda_aperta"],
-        vincoli:
+        StrumentiRichiesti: ["leggi_skill", "cerca_nelle_fonti", "registra_domanda_aperta"],
+        Limiti:
         [
             "Metodo derivato da esperienze di engineering, non collaudo di questa commessa.",
             "Le osservazioni Openness V20 vanno verificate sulla versione installata.",
             "Nessuna autorizzazione, download, manovra o modifica Safety concessa dalla scheda."
-        ], contenuto: corpo);
+        ], Corpo: corpo);
 
     public static IReadOnlyList<Skill> Schede { get; } =
     [

@@ -91,7 +91,8 @@ public static class GuidaZalvoro
                 "Un artefatto si apre cliccandone il nome; l'anteprima ha un proprio divisorio e pulsante di chiusura.\n" +
                 "Gli artefatti diagnostici Zalvoro (Raggi X logica, Scatola Nera campionamenti, Audit schema-PLC e Verbale diff software)\n" +
                 "si aprono con vista interattiva dedicata nell'anteprima e pulsante per consultare il JSON grezzo o lo schema PDF citato.\n" +
-                "Registro è un pannello distinto: si chiude dalla X oppure ripremendo registro.",
+                "Registro è un pannello distinto: si chiude dalla X oppure ripremendo registro.\n" +
+                "Sinottico mostra le pagine; editore apre il canvas. Mostrare un valore non dimostra che sia misurato sul PLC.",
             ["lingua-manuale"] =
                 "Premi il globo con la sigla nella barra, oppure Impostazioni → Lingua. Scegli Italiano,\n" +
                 "English, Español, Deutsch o Français e Salva lingua. La scelta resta sul PC anche dopo il riavvio.\n" +

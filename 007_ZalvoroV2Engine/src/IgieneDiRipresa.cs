@@ -56,17 +56,17 @@ public static class IgieneDiRipresa
             // effect just asks for the outcome.
             var quesito = c.Effect switch
             {
-                EffectClass.PlcFunctionChange =>
+                EffectClass.PhysicalOperation =>
                     $"se l'operazione fisica '{c.ToolName}' (impronta {c.Fingerprint}) sia arrivata a destinazione. " +
                     "Il permesso è stato consumato al tentativo: l'agente non la ripete.",
-                EffectClass.LocalArtifactWrite =>
+                EffectClass.EngineeringWrite =>
                     Assensi.EUnComando(c.ToolName)
                         ? $"che cosa ha fatto il comando lanciato con '{c.ToolName}' (impronta {c.Fingerprint}) prima di essere interrotto: " +
                           "leggi i suoi registri in prove/comandi e controlla quello che ha lasciato. Il permesso è stato consumato al tentativo: " +
                           "l'agente non lo ripete."
                         : $"che cosa è finito dentro {nomeProgetto} con '{c.ToolName}' (impronta {c.Fingerprint}): " +
                           azioneRagginta + PermessoDopoInterruzione(store, permessi, task, c),
-                EffectClass.LocalIdeWrite =>
+                EffectClass.EngineeringOffline =>
                     $"lo stato della copia di lavoro dopo '{c.ToolName}': l'operazione potrebbe essere parziale.",
                 _ => $"l'esito di '{c.ToolName}'."
             };
@@ -80,9 +80,9 @@ public static class IgieneDiRipresa
         // Only the first started call with a physical or artifact-write effect, in snapshot order,
         // names the stop; IDE writes and other effects are marked indeterminate but leave Fermo
         // null.
-        var primaIgnota = avviate.FirstOrDefault(c => c.Effect is EffectClass.PlcFunctionChange or EffectClass.LocalArtifactWrite);
+        var primaIgnota = avviate.FirstOrDefault(c => c.Effect is EffectClass.PhysicalOperation or EffectClass.EngineeringWrite);
         if (primaIgnota != null)
-            fermo = (primaIgnota.Effect == EffectClass.PlcFunctionChange
+            fermo = (primaIgnota.Effect == EffectClass.PhysicalOperation
                         ? "un'operazione fisica è rimasta a esito ignoto"
                         : Assensi.EUnComando(primaIgnota.ToolName)
                             ? "l'esecuzione di un comando di shell è rimasta a esito ignoto"
@@ -111,7 +111,7 @@ public static class IgieneDiRipresa
         // Grant ids come only from this task's ToolCallAuthorized events; null ids are dropped and
         // duplicates collapse in the ordinal set.
         var concessi = store.Events(task.TaskId)
-            .Where(e => e.Kind == TaskEventKind.ToolCallAuthorized)
+            .Where(e => e.Kind == TaskEventKind.AuthorizationGranted)
             .Select(e => e.Payload<AuthorizationPayload>().GrantId)
             .Where(id => id != null)
             .ToHashSet(StringComparer.Ordinal);

@@ -31,10 +31,10 @@ public sealed class RisolutoreFonti : IRisolutoreFonti
 
         return tipo switch
         {
-            SourceKind.DocumentExcerpt or SourceKind.DocumentReference
+            SourceKind.Document or SourceKind.SourceCode
                 => Documento(progettoId, riferimento, revisione),
             SourceKind.ToolResult => Chiamata(riferimento),
-            SourceKind.PlcReading => Campione(riferimento),
+            SourceKind.LiveSample => Campione(riferimento),
             _ => new EsitoFonte(false, $"Tipo di fonte non risolvibile: {tipo}.", "", null),
         };
     }

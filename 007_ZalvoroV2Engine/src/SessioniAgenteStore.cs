@@ -27,6 +27,25 @@ public sealed class SessioniAgenteStore
         this.gate = gate;
     }
 
+    /// <summary>
+    /// Come sopra, e i nomi scritti che questa versione non conosce (esito di un turno, backend)
+    /// vengono annotati con dove e che cosa, invece di far fallire la lettura.
+    /// </summary>
+    public SessioniAgenteStore(SqliteConnection cn, object gate, Action<string, string> annota) : this(cn, gate)
+    {
+        this.annota = annota;
+    }
+
+    private readonly Action<string, string>? annota;
+
+    /// <summary>Un nome conosciuto è restituito com'è; uno sconosciuto viene annotato e sostituito dal ripiego.</summary>
+    private T NomeOppure<T>(string dove, string testo, T ripiego) where T : struct, Enum
+    {
+        if (NomeScritto.Conosciuto<T>(testo, out var trovato)) return trovato;
+        annota?.Invoke(dove, testo);
+        return ripiego;
+    }
+
     /// <summary>Registra (o aggiorna) la sessione della conversazione.</summary>
     public void Registra(SessioneRegistrata s)
     {
@@ -72,7 +91,7 @@ public sealed class SessioniAgenteStore
                 return null;
             return new SessioneRegistrata(
                 r.GetString(0), r.GetString(1),
-                Enum.TryParse(r.GetString(2), out ModoBackend b) ? b : default,
+                NomeOppure("sessioni_agente.backend", r.GetString(2), default(ModoBackend)),
                 r.GetString(3), r.GetString(4),
                 DateTimeOffset.Parse(r.GetString(5)),
                 DateTimeOffset.Parse(r.GetString(6)),
@@ -142,7 +161,7 @@ public sealed class SessioniAgenteStore
                 righe.Add(new TurnoRegistrato(
                     r.GetString(0), r.GetString(1), r.GetString(2), r.GetString(3),
                     DateTimeOffset.Parse(r.GetString(4)),
-                    r.IsDBNull(5) ? null : Enum.Parse<EsitoTurno>(r.GetString(5)),
+                    r.IsDBNull(5) ? null : NomeOppure("turni_agente.esito", r.GetString(5), EsitoTurno.Ignoto),
                     r.IsDBNull(6) ? null : DateTimeOffset.Parse(r.GetString(6)),
                     r.GetString(7)));
             }

@@ -239,7 +239,7 @@ public sealed class SqliteDocumentStore : IDocumentStore
         SearchDetailed(projectId, query, limit).Hits;
 
     /// <summary>Come <see cref="Search"/>, ma restituisce anche i termini cercati, per permettere la trasparenza nel frontend.</summary>
-    public (IReadOnlyList<SearchHit> Hits, IReadOnlyList<string> Terms) SearchDetailed(string projectId, string query, int limit)
+    public (IReadOnlyList<SearchHit> Hits, IReadOnlyList<string> NotDocumented) SearchDetailed(string projectId, string query, int limit)
     {
         lock (store.Gate)
         {

@@ -152,7 +152,7 @@ public sealed class SqliteGrantStore : IGrantStore
     /// l'umano ha messo su quel permesso. Quando nessun permesso basta, la
     /// motivazione dice perché ciascuno non è bastato.
     /// </summary>
-    public (AuthorizationGrant? Grant, string MotivoSeAssente) TrovaCheCopre(
+    public (AuthorizationGrant? Permesso, string Nominato) TrovaCheCopre(
         string projectId, EffectClass effect, string? fingerprint, string nomeStrumento,
         IReadOnlyDictionary<string, string>? attributi, DateTimeOffset now)
     {

@@ -350,7 +350,7 @@ public static class SystemPrompt
         // 1, 2 and 1, and the fifth entry is dropped.
         var preferenze = memory.Where(m => m.Scope == MemoryScope.UserPreference).ToList();
         var fatti = memory.Where(m => m.Scope == MemoryScope.ProjectFact).ToList();
-        var procedure = memory.Where(m => m.Scope == MemoryScope.ValidatedProcedure).ToList();
+        var procedure = memory.Where(m => m.Scope == MemoryScope.GeneralLesson).ToList();
 
         // Unlike the sources heading, each memory section and the open-questions section appear
         // only when they have entries, so an empty memory leaves no heading behind.

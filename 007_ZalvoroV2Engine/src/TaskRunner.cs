@@ -118,14 +118,14 @@ public sealed class TaskRunner
             // consumption, budget, then the failure and no-progress limits. The first one that
             // fails decides the stop reason.
             if (ct.IsCancellationRequested)
-                return Stop(task, AgentTaskStatus.Interrupted, StopReason.NotSafelyResumable,
+                return Stop(task, AgentTaskStatus.Paused, StopReason.Cancelled,
                     "interrotta prima di un nuovo passo. Lo stato è conservato: la ripresa continua da qui.", steps);
 
             // Il cancello e' il primo, e torna A OGNI PASSO: il fermo puo' arrivare
             // dopo che il giro e' gia' cominciato.
             var fermoDelLavoro = _cancello?.Rifiuto(task.ProjectId);
             if (fermoDelLavoro is not null)
-                return Stop(task, AgentTaskStatus.Interrupted, StopReason.NotSafelyResumable,
+                return Stop(task, AgentTaskStatus.Paused, StopReason.Cancelled,
                     fermoDelLavoro + " Fermata prima di un nuovo passo: lo stato è conservato, e la "
                     + "ripresa continua da qui quando l'agente può di nuovo lavorare.", steps);
 
@@ -133,20 +133,20 @@ public sealed class TaskRunner
             if (_controlloConsumo is not null)
             {
                 var (puo, motivoC) = _controlloConsumo.PuoProcedere();
-                if (!puo) return Stop(task, AgentTaskStatus.Interrupted, StopReason.IncongruenzaDiConsumo, motivoC + " Lo stato è conservato: la ripresa continua da qui senza ripetere il lavoro già fatto.", steps);
+                if (!puo) return Stop(task, AgentTaskStatus.Paused, StopReason.CreditiInsufficienti, motivoC + " Lo stato è conservato: la ripresa continua da qui senza ripetere il lavoro già fatto.", steps);
             }
 
             var check = _accountant.Check(task, startedAt, _clock.Now);
             if (!check.CanProceed)
-                return Stop(task, AgentTaskStatus.Interrupted, check.Reason, check.Detail + ". Lo stato è conservato: la ripresa continua da qui senza ripetere il lavoro già fatto.", steps);
+                return Stop(task, AgentTaskStatus.Paused, check.Reason, check.Detail + ". Lo stato è conservato: la ripresa continua da qui senza ripetere il lavoro già fatto.", steps);
             // A limit of 3 stops the task at the start of the step after the third consecutive
             // tool failure.
             if (consecutiveFailures >= task.Limits.MaxConsecutiveToolFailures)
-                return Stop(task, AgentTaskStatus.Interrupted, StopReason.TooManyFailures, $"{consecutiveFailures} fallimenti consecutivi degli strumenti: serve una decisione, non un altro tentativo", steps);
+                return Stop(task, AgentTaskStatus.Paused, StopReason.ConsecutiveToolFailures, $"{consecutiveFailures} fallimenti consecutivi degli strumenti: serve una decisione, non un altro tentativo", steps);
             // With a limit of 3, three steps whose successful tool results were all seen before
             // stop the task here on the fourth pass.
             if (stepsWithoutProgress >= task.Limits.MaxStepsWithoutProgress)
-                return Stop(task, AgentTaskStatus.Interrupted, StopReason.NoProgress, $"{stepsWithoutProgress} passi senza progresso osservabile", steps);
+                return Stop(task, AgentTaskStatus.Paused, StopReason.NoProgress, $"{stepsWithoutProgress} passi senza progresso osservabile", steps);
 
             // Contesto ricostruito dal disco AD OGNI PASSO: mai dall'oggetto C#.
             var events = _store.EventsForConversation(task.ConversationId);
@@ -161,7 +161,7 @@ public sealed class TaskRunner
                 _documents.ForProject(project.ProjectId),
                 _store.OpenQuestions(project.ProjectId));
             if (!string.IsNullOrWhiteSpace(statoStrutturato))
-                conversation = [.. conversation, new ModelMessage(ModelRole.System, statoStrutturato)];
+                conversation = [.. conversation, new ModelMessage(ModelRole.User, statoStrutturato)];
             // INTENSITA': quella in vigore ora per questa attivita', letta dal registro
             // degli eventi. Arriva al provider con ogni chiamata.
             var livelloInVigore = Intensities.InVigore(events);
@@ -178,7 +178,7 @@ public sealed class TaskRunner
             // A refused reservation stops the task before any request is sent, so nothing is
             // charged.
             if (!prenotazione.Ok)
-                return Stop(task, AgentTaskStatus.Interrupted, StopReason.BudgetExhausted, prenotazione.Motivo, steps);
+                return Stop(task, AgentTaskStatus.Paused, StopReason.TokenBudgetExhausted, prenotazione.Motivo, steps);
             var reservationId = prenotazione.Id;
 
             // The reservation id travels with the request, linking the provider call to the budget
@@ -197,7 +197,7 @@ public sealed class TaskRunner
                 // Cancellation only tells the accountant; unlike the provider-error paths, no
                 // BudgetReleased event is appended here.
                 _accountant.Release(reservationId, "interruzione", _clock.Now);
-                return Stop(task, AgentTaskStatus.Interrupted, StopReason.NotSafelyResumable, "interrotta durante la chiamata al modello. Prenotazione rilasciata, nessun addebito.", steps);
+                return Stop(task, AgentTaskStatus.Paused, StopReason.Cancelled, "interrotta durante la chiamata al modello. Prenotazione rilasciata, nessun addebito.", steps);
             }
             catch (ModelProviderException mx)
             {
@@ -209,7 +209,7 @@ public sealed class TaskRunner
                 _accountant.Release(reservationId, motivo, _clock.Now);
                 _store.AppendEvent(task, TaskEventKind.BudgetReleased, _clock.Now,
                     new BudgetReleasedPayload(reservationId, motivo));
-                return Stop(task, AgentTaskStatus.Interrupted, StopReason.ProviderError,
+                return Stop(task, AgentTaskStatus.Paused, StopReason.ProviderError,
                     mx.EsitoIncerto
                         ? $"{mx.Message}. La richiesta era partita e non si sa se il fornitore l'abbia "
                           + $"elaborata: la prenotazione {reservationId} e' rilasciata ma il costo resta DA "
@@ -223,7 +223,7 @@ public sealed class TaskRunner
                 _accountant.Release(reservationId, "anomalia provider: " + ex.GetType().Name + ": " + ex.Message, _clock.Now);
                 _store.AppendEvent(task, TaskEventKind.BudgetReleased, _clock.Now,
                     new BudgetReleasedPayload(reservationId, "anomalia provider: " + ex.GetType().Name + ": " + ex.Message));
-                return Stop(task, AgentTaskStatus.Interrupted, StopReason.ProviderError,
+                return Stop(task, AgentTaskStatus.Paused, StopReason.ProviderError,
                     ex.GetType().Name + ": " + ex.Message + ". Nessun addebito per questa chiamata.", steps);
             }
             // Usage is charged from the tokens the provider reports, not from the estimate used to
@@ -251,14 +251,14 @@ public sealed class TaskRunner
 
             // A refusal stops the task; the detail quotes at most 400 characters of the reply,
             // flattened to one line by Primo.
-            if (esito == EsitoRisposta.Rifiutata)
-                return Stop(task, AgentTaskStatus.Interrupted, StopReason.RispostaRifiutata,
+            if (esito == EsitoRisposta.Rifiuto)
+                return Stop(task, AgentTaskStatus.Paused, StopReason.RifiutoDelModello,
                     "il modello si e' rifiutato di rispondere" +
                     (string.IsNullOrWhiteSpace(response.Text) ? "" : ": " + Primo(response.Text, 400)) +
                     ". Non e' un guasto e non si ripete da solo: riformula la richiesta.", steps);
 
             // A cut-off reply does not run its tool calls; it only records how many there were.
-            if (esito == EsitoRisposta.Tagliata)
+            if (esito == EsitoRisposta.Troncata)
             {
                 // Una risposta tagliata non e' un risultato: si registra il taglio e si chiede il seguito.
                 var andranno = response.ToolCalls.Count;
@@ -271,7 +271,7 @@ public sealed class TaskRunner
                 // With MaxContinuazioni at 2, the first two cuts ask for a follow-up and the third
                 // stops the task, since 3 > 2.
                 if (continuazioni > _options.MaxContinuazioni)
-                    return Stop(task, AgentTaskStatus.Interrupted, StopReason.RispostaTroncata,
+                    return Stop(task, AgentTaskStatus.Paused, StopReason.RispostaTroncata,
                         $"la risposta del modello e' stata tagliata {continuazioni} volte di fila: quello che ha " +
                         "scritto e' incompleto e non lo registro come risultato. Chiedi un lavoro piu' piccolo, " +
                         "oppure alza il tetto dei token della risposta.", steps);
@@ -281,7 +281,7 @@ public sealed class TaskRunner
                 // unchanged, and starts the next step from the top, so the next model call still
                 // needs a new reservation.
                 if (continuazione.CanProceed) continue;
-                return Stop(task, AgentTaskStatus.Interrupted, StopReason.RispostaTroncata,
+                return Stop(task, AgentTaskStatus.Paused, StopReason.RispostaTroncata,
                     "la risposta e' stata tagliata e non c'e' budget per chiederne il seguito: " + continuazione.Detail +
                     ". Quello che c'e' e' incompleto.", steps);
             }
@@ -292,8 +292,8 @@ public sealed class TaskRunner
             {
                 // NESSUN testo, NESSUN strumento, NESSUNA tagliatura: il fornitore ha concluso il turno
                 // senza dire nulla e senza fare nulla. Non e' un completamento.
-                if (esito == EsitoRisposta.Sconosciuta && string.IsNullOrWhiteSpace(response.Text))
-                    return Stop(task, AgentTaskStatus.Interrupted, StopReason.ProviderError,
+                if (esito == EsitoRisposta.Ignoto && string.IsNullOrWhiteSpace(response.Text))
+                    return Stop(task, AgentTaskStatus.Paused, StopReason.ProviderError,
                         "il fornitore ha chiuso il turno senza testo e senza strumenti, con motivo '" +
                         response.StopReason + "'. Non lo registro come completato.", steps);
 
@@ -306,11 +306,11 @@ public sealed class TaskRunner
                     : "l'agente ha concluso senza ulteriori strumenti";
                 // An unrecognised stop reason still completes the task, but its raw value is kept
                 // in the detail.
-                if (esito == EsitoRisposta.Sconosciuta)
+                if (esito == EsitoRisposta.Ignoto)
                     w += " (motivo dichiarato dal fornitore: '" + response.StopReason + "')";
                 // Completion returns from inside the loop, so continuazioni is not reset on this
                 // path.
-                return Stop(task, AgentTaskStatus.Completed, StopReason.NoMoreToolCalls, w, steps);
+                return Stop(task, AgentTaskStatus.Completed, StopReason.Completed, w, steps);
             }
             // Qui e' finita una risposta intera: il conteggio dei seguiti riparte da zero.
             continuazioni = 0;
@@ -325,7 +325,7 @@ public sealed class TaskRunner
                 // still counts as used.
                 strumentiUsati++;
                 if (ct.IsCancellationRequested)
-                    return Stop(task, AgentTaskStatus.Interrupted, StopReason.NotSafelyResumable, "interrotta fra due strumenti. Nessuna chiamata lasciata a metà.", steps);
+                    return Stop(task, AgentTaskStatus.Paused, StopReason.Cancelled, "interrotta fra due strumenti. Nessuna chiamata lasciata a metà.", steps);
 
                 // Every call goes through the shared executor, with the same approval checks a
                 // program caller gets.
@@ -339,7 +339,7 @@ public sealed class TaskRunner
                     // An unknown outcome stops at once, leaving the remaining calls of this reply
                     // unrun.
                     case EsitoStrumento.Ignota:
-                        return Stop(task, AgentTaskStatus.Interrupted, StopReason.NotSafelyResumable, r.Motivo, steps);
+                        return Stop(task, AgentTaskStatus.Paused, StopReason.IndeterminatePhysicalOperation, r.Motivo, steps);
                     // Success resets the failure streak even if the result repeats an earlier one.
                     case EsitoStrumento.Riuscita:
                         consecutiveFailures = 0;
@@ -358,7 +358,7 @@ public sealed class TaskRunner
             // The approval stop comes after all calls of the reply have run, so successful calls
             // in the same reply are already recorded.
             if (needsApproval)
-                return Stop(task, AgentTaskStatus.WaitingApproval, StopReason.NeedsUserApproval, "serve l'assenso esplicito per: " + approvalDetail, steps);
+                return Stop(task, AgentTaskStatus.WaitingUser, StopReason.AuthorizationPending, "serve l'assenso esplicito per: " + approvalDetail, steps);
 
             // One new result resets the count to zero; a step with none adds one.
             stepsWithoutProgress = madeProgress ? 0 : stepsWithoutProgress + 1;
@@ -403,9 +403,10 @@ public sealed class TaskRunner
     {
         // Orphaned reservations are released even on a first run, before the event log is read.
         int released = _accountant.ReleaseOrphans(task.TaskId, _clock.Now);
-        // A log with at most one event is treated as a fresh task: nothing is logged and no
-        // cleanup runs.
-        if (_store.Events(task.TaskId).Count <= 1)
+        // A log holding only what is written before a first run (creation, user message, chosen
+        // intensity) is a fresh task: nothing is logged and no cleanup runs.
+        if (_store.Events(task.TaskId).All(e => e.Kind is TaskEventKind.TaskCreated
+                or TaskEventKind.UserMessage or TaskEventKind.IntensitySelected))
             return (task, null);
         // The cleanup result gives the interrupted calls, the number of stale approval requests
         // closed, and an optional blocking reason.
@@ -421,8 +422,8 @@ public sealed class TaskRunner
         var conSbarramenti = igiene.Fermo;
         // L'attività restituita si rilegge dal disco, per non riscrivere mai stato stantio.
         if (conSbarramenti is not null)
-            return (_store.GetTask(task.TaskId)!, Stop(task, AgentTaskStatus.WaitingApproval,
-                StopReason.AutorizzazioneScaduta, conSbarramenti, 0));
+            return (_store.GetTask(task.TaskId)!, Stop(task, AgentTaskStatus.WaitingUser,
+                StopReason.AuthorizationPending, conSbarramenti, 0));
         return (_store.GetTask(task.TaskId)!, null);
     }
 

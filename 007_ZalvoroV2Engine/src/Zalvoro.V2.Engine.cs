@@ -222,7 +222,7 @@ public sealed class BudgetAccountant
         var s = State(task.TaskId);
 
         if (s.TokensCommitted >= task.Limits.MaxTokens)
-            return new(false, StopReason.BudgetTokens,
+            return new(false, StopReason.TokenBudgetExhausted,
                 $"consumati {s.TokensSpent} token (prenotati {s.TokensReserved}) sul limite di {task.Limits.MaxTokens}");
 
         // Un limite di costo non verificabile non passa in silenzio: o si smette
@@ -230,16 +230,16 @@ public sealed class BudgetAccountant
         if (task.Limits.MaxCost is { } maxCost)
         {
             if (!s.CostMeasured)
-                return new(false, StopReason.BudgetCost,
+                return new(false, StopReason.CostBudgetExhausted,
                     "è impostato un limite di costo ma la tariffa del modello non è configurata: "
                     + "il costo non è misurato, quindi il limite non è verificabile");
             if (s.CostSpent + s.CostReserved >= maxCost)
-                return new(false, StopReason.BudgetCost,
+                return new(false, StopReason.CostBudgetExhausted,
                     $"costo {s.CostSpent:0.####} sul limite di {maxCost:0.####}");
         }
 
         if (now - startedAt >= task.Limits.MaxWallClock)
-            return new(false, StopReason.BudgetTime,
+            return new(false, StopReason.WallClockExhausted,
                 $"tempo trascorso {now - startedAt:g} sul limite di {task.Limits.MaxWallClock:g}");
 
         return BudgetCheck.Ok;

@@ -352,7 +352,7 @@ public sealed class ZalvoroStore : IDisposable
         // Enum names come from ToString, which is the same text that LeggiAttivita and the lists
         // in the WHERE clause compare against.
         cmd.Parameters.AddWithValue("$s", t.Status.ToString()); cmd.Parameters.AddWithValue("$sr", t.Stop.ToString());
-        cmd.Parameters.AddWithValue("$sd", t.StopDetail);
+        cmd.Parameters.AddWithValue("$sd", t.StopDetail ?? "");
         cmd.Parameters.AddWithValue("$l", JsonSerializer.Serialize(t.Limits, JsonOpts.Default));
         cmd.Parameters.AddWithValue("$ca", t.CreatedAt.ToString("O")); cmd.Parameters.AddWithValue("$ua", t.UpdatedAt.ToString("O"));
         cmd.ExecuteNonQuery();
@@ -395,7 +395,7 @@ public sealed class ZalvoroStore : IDisposable
         {
             AnnotaValoreSconosciuto("tasks.stop_reason", motivoScritto);
             mr = StopReason.Unknown;
-            if (stato != AgentTaskStatus.Stopped) stato = AgentTaskStatus.Failed;
+            if (stato != AgentTaskStatus.Cancelled) stato = AgentTaskStatus.Failed;
             motivo = $"[Motivo di fermata «{motivoScritto}» scritto da una versione più recente di Zalvoro: questo programma non lo conosce e non riprende l'attività. Aggiorna Zalvoro per lavorarci.] {motivo}";
         }
         // Limits JSON that deserializes to null, such as the literal null, falls back to

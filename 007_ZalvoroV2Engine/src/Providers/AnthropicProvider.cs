@@ -29,12 +29,12 @@ public sealed class AnthropicProvider : IModelProvider
     public IntensitySupport Supports(ModelIntensity intensity) => intensity switch
     {
         // Basso: nessun margine in più in uscita, la risposta diretta.
-        ModelIntensity.Low => new IntensitySupport(true, "sforzo basso: risposta diretta", 0),
+        ModelIntensity.Rapida => new IntensitySupport(true, "sforzo basso: risposta diretta", 0),
         // Medio: sforzo adattivo più margine in uscita perché il pensiero non tagli la risposta.
-        ModelIntensity.Medium => new IntensitySupport(true, "sforzo medio, più 4.000 token di margine in uscita", 4000),
+        ModelIntensity.Normale => new IntensitySupport(true, "sforzo medio, più 4.000 token di margine in uscita", 4000),
         // Alto e massimo: più sforzo adattivo e molto margine: il pensiero può ragionare a lungo.
-        ModelIntensity.High => new IntensitySupport(true, "sforzo alto, più 12.000 token di margine in uscita", 12000),
-        ModelIntensity.Maximum => new IntensitySupport(true, "sforzo massimo, più 32.000 token di margine in uscita", 32000),
+        ModelIntensity.Approfondita => new IntensitySupport(true, "sforzo alto, più 12.000 token di margine in uscita", 12000),
+        ModelIntensity.Massima => new IntensitySupport(true, "sforzo massimo, più 32.000 token di margine in uscita", 32000),
         // Un valore non previsto: nessun margine aggiunto, dichiarato.
         _ => new IntensitySupport(false, $"intensità sconosciuta ({intensity}): nessun parametro aggiunto alla chiamata", 0),
     };
@@ -42,10 +42,10 @@ public sealed class AnthropicProvider : IModelProvider
     /// <summary>Come lo sforzo di ragionare si traduce sulla Messages API.</summary>
     private static string Sforzo(ModelIntensity intensity) => intensity switch
     {
-        ModelIntensity.Low => "low",
-        ModelIntensity.Medium => "medium",
-        ModelIntensity.High => "high",
-        ModelIntensity.Maximum => "max",
+        ModelIntensity.Rapida => "low",
+        ModelIntensity.Normale => "medium",
+        ModelIntensity.Approfondita => "high",
+        ModelIntensity.Massima => "max",
         _ => "medium",
     };
 
@@ -196,7 +196,7 @@ public sealed class AnthropicProvider : IModelProvider
                     if (blocks.Count == 0) blocks.Add(new { type = "text", text = "" });
                     outList.Add(new { role = "assistant", content = blocks.ToArray() });
                     break;
-                case ModelRole.Tool:
+                case ModelRole.ToolResult:
                     outList.Add(new
                     {
                         role = "user",

@@ -125,7 +125,7 @@ public sealed class DemoProvider : IModelProvider
     /// di autorizzazione. Serve a RINUNCIARE, non a insistere con un'altra strada (§6.5, §6.7).
     /// </summary>
     private static bool ManovraFermata(ModelRequest r) => r.Messages.Any(m =>
-        m.Role == ModelRole.Tool && m.ToolFailed == true
+        m.Role == ModelRole.ToolResult && m.ToolFailed == true
         && (m.Text ?? "").Contains("plc_scrivi_tag")
         && ((m.Text ?? "").Contains("AUTORIZZAZIONE NEGATA")
             || (m.Text ?? "").Contains("AUTORIZZAZIONE RICHIESTA")));
@@ -158,7 +158,7 @@ public sealed class DemoProvider : IModelProvider
                 foreach (var c in m.ToolCalls) perCallId[c.CallId] = c.ToolName;
 
         return r.Messages
-            .Where(m => m.Role == ModelRole.Tool && m.ToolFailed != true && m.ToolCallId is not null)
+            .Where(m => m.Role == ModelRole.ToolResult && m.ToolFailed != true && m.ToolCallId is not null)
             .Select(m => new RisultatoStrumento(m.ToolCallId!, perCallId.GetValueOrDefault(m.ToolCallId!, "?"), m.Text ?? ""))
             .ToList();
     }

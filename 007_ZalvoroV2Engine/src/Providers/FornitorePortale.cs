@@ -70,7 +70,7 @@ public sealed class FornitorePortale : IModelProvider
             // Senza il portale il lavoro non parte e non finge di farlo (§6.22).
             throw new ModelProviderException(Name,
                 "Il portale non risponde (" + _indirizzo + "): senza collegamento il lavoro non parte. " + e.Message,
-                retryable: true, transient: true);
+                retryable: true);
         }
 
         using (risposta)

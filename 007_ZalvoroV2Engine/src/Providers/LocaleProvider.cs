@@ -25,10 +25,10 @@ public sealed class LocaleProvider : IModelProvider
     {
         // Il server locale non riceve nessun grado di ragionamento: l'intensità dà
         // soltanto margine in uscita (<see cref="IntensitySupport.ExtraOutputTokens"/>).
-        ModelIntensity.Eco           => new IntensitySupport(false, "il server locale non riceve nessun grado di ragionamento"),
-        ModelIntensity.Rapida        => new IntensitySupport(false, "nessun grado di ragionamento, più 4.000 token di margine in uscita", ExtraOutputTokens: 4000),
-        ModelIntensity.Standard      => new IntensitySupport(false, "nessun grado di ragionamento, più 12.000 token di margine in uscita", ExtraOutputTokens: 12000),
-        ModelIntensity.Approfondita  => new IntensitySupport(false, "nessun grado di ragionamento, più 32.000 token di margine in uscita", ExtraOutputTokens: 32000),
+        ModelIntensity.Rapida           => new IntensitySupport(false, "il server locale non riceve nessun grado di ragionamento"),
+        ModelIntensity.Normale        => new IntensitySupport(false, "nessun grado di ragionamento, più 4.000 token di margine in uscita", ExtraOutputTokens: 4000),
+        ModelIntensity.Approfondita      => new IntensitySupport(false, "nessun grado di ragionamento, più 12.000 token di margine in uscita", ExtraOutputTokens: 12000),
+        ModelIntensity.Massima  => new IntensitySupport(false, "nessun grado di ragionamento, più 32.000 token di margine in uscita", ExtraOutputTokens: 32000),
         _                            => new IntensitySupport(false, $"intensità sconosciuta ({intensity}): nessun parametro aggiunto alla chiamata")
     };
 
@@ -79,7 +79,7 @@ public sealed class LocaleProvider : IModelProvider
                 throw new ModelProviderException(Name,
                     "il modello in casa non ha passato la prova di disciplina, quindi non viene " +
                     "usato per un lavoro che richiede strumenti: " + esito.Motivo,
-                    Retriable: false);
+                    retryable: false);
         }
         return await _dentro.CompleteAsync(request, ct);
     }
@@ -95,7 +95,7 @@ public sealed class LocaleProvider : IModelProvider
     {
         var strumento = new ToolDefinition(StrumentoDiProva,
             "Prova di collegamento: chiamalo con parola=\"ok\". Non fa niente.",
-            EffectClass.Read,
+            EffectClass.ReadOnlyAnalysis,
             new[] { new ToolParameter("parola", "string", "Scrivi esattamente: ok", true) });
 
         var req = new ModelRequest(

@@ -26,9 +26,9 @@ public sealed class OpenAiProvider(HttpClient http, string apiKey,
     /// </summary>
     public IntensitySupport Supports(ModelIntensity intensity) => intensity switch
     {
-        ModelIntensity.Bassa      => new IntensitySupport(true, "reasoning_effort=low", 0),
-        ModelIntensity.Media      => new IntensitySupport(true, "reasoning_effort=medium, più 4.000 token di margine in uscita", 4_000),
-        ModelIntensity.Alta       => new IntensitySupport(true, "reasoning_effort=high, più 12.000 token di margine in uscita", 12_000),
+        ModelIntensity.Rapida      => new IntensitySupport(true, "reasoning_effort=low", 0),
+        ModelIntensity.Normale      => new IntensitySupport(true, "reasoning_effort=medium, più 4.000 token di margine in uscita", 4_000),
+        ModelIntensity.Approfondita       => new IntensitySupport(true, "reasoning_effort=high, più 12.000 token di margine in uscita", 12_000),
         ModelIntensity.Massima    => new IntensitySupport(true, "reasoning_effort=high con 32.000 token di margine: su questo fornitore l'ultimo scatto è soltanto margine in uscita, non un grado di ragionamento diverso da «approfondita»", 32_000),
         _                         => new IntensitySupport(false, $"intensità sconosciuta ({intensity}): nessun parametro aggiunto alla chiamata", 0),
     };
@@ -36,8 +36,8 @@ public sealed class OpenAiProvider(HttpClient http, string apiKey,
     /// <summary>Il passo deciso da un'intensità concreta.</summary>
     private static string Sforzo(ModelIntensity intensity) => intensity switch
     {
-        ModelIntensity.Bassa   => "low",
-        ModelIntensity.Media   => "medium",
+        ModelIntensity.Rapida   => "low",
+        ModelIntensity.Normale   => "medium",
         _                      => "high",
     };
 
@@ -88,7 +88,7 @@ public sealed class OpenAiProvider(HttpClient http, string apiKey,
         HttpResponseMessage res;
         // Only HttpRequestException is wrapped. A cancellation through ct passes through as it is.
         try { res = await http.SendAsync(msg, ct); }
-        catch (HttpRequestException ex) { throw new ModelProviderException(Name, "rete: " + ex.Message, transient: true); }
+        catch (HttpRequestException ex) { throw new ModelProviderException(Name, "rete: " + ex.Message, retryable: true); }
 
         // The body is read before the status is checked so the error message can include it, cut
         // to 500 characters plus an ellipsis.
@@ -97,10 +97,10 @@ public sealed class OpenAiProvider(HttpClient http, string apiKey,
         {
             // A 429 or any 5xx status is marked transient. Other failing statuses, such as 400 or
             // 401, are not, and badRequest is always false here.
-            bool transient = (int)res.StatusCode >= 500 || (int)res.StatusCode == 429;
+            bool retryable = (int)res.StatusCode >= 500 || (int)res.StatusCode == 429;
             throw new ModelProviderException(Name,
                 $"HTTP {(int)res.StatusCode}: {(raw.Length > 500 ? raw[..500] + "…" : raw)}",
-                transient: transient, badRequest: false);
+                retryable: retryable);
         }
 
         using var doc = JsonDocument.Parse(raw);
@@ -177,7 +177,7 @@ public sealed class OpenAiProvider(HttpClient http, string apiKey,
                         list.Add(new { role = "assistant", content = m.Text ?? "" });
                     }
                     break;
-                case ModelRole.Tool:
+                case ModelRole.ToolResult:
                     // ToolCallId links this result to the assistant's earlier call with the same
                     // id.
                     list.Add(new { role = "tool", tool_call_id = m.ToolCallId, content = m.Text ?? "" });

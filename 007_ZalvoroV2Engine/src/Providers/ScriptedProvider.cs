@@ -88,6 +88,6 @@ public sealed partial class FailingProvider : IModelProvider
     public Task<ModelResponse> CompleteAsync(ModelRequest request, CancellationToken ct)
     {
         Calls++;
-        throw new ModelProviderException(_name, _message, isRetryable: _retryable);
+        throw new ModelProviderException(_name, _message, retryable: _retryable);
     }
 }
