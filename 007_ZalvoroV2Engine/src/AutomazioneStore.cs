@@ -39,7 +39,7 @@ public sealed class AutomazioneStore
             Unico(cmd, "un comando di nome '" + c.Nome + "' c'è già");
             tx.Commit();
         }
-        _modello.RegistraUtilizzo(new Utilizzo(c.TagId, GenereUtilizzo.NelComando, c.ComandoId, "comando " + c.Nome));
+        _modello.RegistraUtilizzo(new Utilizzo(c.TagId, GenereUtilizzo.Comando, c.ComandoId, "comando " + c.Nome));
         return c;
     }
     public IReadOnlyList<Comando> Comandi(string projectId)
@@ -84,7 +84,7 @@ public sealed class AutomazioneStore
             cmd.ExecuteNonQuery();
             tx.Commit();
         }
-        foreach (string id in k.TagCitati) _modello.RegistraUtilizzo(new Utilizzo(id, GenereUtilizzo.NelComando, k.ComandoId, "contratto del comando " + c.Nome));
+        foreach (string id in k.TagCitati) _modello.RegistraUtilizzo(new Utilizzo(id, GenereUtilizzo.Comando, k.ComandoId, "contratto del comando " + c.Nome));
         return k;
     }
     public ContrattoComando Contratto(Comando c) => Contratti(c.ProjectId).GetValueOrDefault(c.ComandoId) ?? ContrattoComando.Nudo(c.ComandoId, c.ProjectId, c.Revisione);
@@ -104,7 +104,7 @@ public sealed class AutomazioneStore
     private int? PeriodoLettura(Tag? tag)
     {
         if (tag is null) return null;
-        foreach (Recapito rc in _modello.Recapiti(tag.DeviceId)) if (rc.Ambiente == Ambiente.Esercizio) return rc.PollMs;
+        foreach (Recapito rc in _modello.Recapiti(tag.DeviceId)) if (rc.Ambiente == Ambiente.Impianto) return rc.PollMs;
         return null;
     }
 
@@ -131,7 +131,7 @@ public sealed class AutomazioneStore
             Unico(cmd, "un parametro di nome '" + p.Nome + "' c'è già");
             tx.Commit();
         }
-        _modello.RegistraUtilizzo(new Utilizzo(p.TagId, GenereUtilizzo.NelParametro, p.ParametroId, "parametro " + p.Nome));
+        _modello.RegistraUtilizzo(new Utilizzo(p.TagId, GenereUtilizzo.Parametro, p.ParametroId, "parametro " + p.Nome));
         return p;
     }
     public IReadOnlyList<Parametro> Parametri(string projectId)
@@ -168,7 +168,7 @@ public sealed class AutomazioneStore
             Unico(cmd, "un allarme di nome '" + a.Nome + "' c'è già");
             tx.Commit();
         }
-        _modello.RegistraUtilizzo(new Utilizzo(a.TagId, GenereUtilizzo.NellAllarme, a.AllarmeId, "allarme " + a.Nome));
+        _modello.RegistraUtilizzo(new Utilizzo(a.TagId, GenereUtilizzo.Allarme, a.AllarmeId, "allarme " + a.Nome));
         return a;
     }
     public IReadOnlyList<Allarme> Allarmi(string projectId)

@@ -98,9 +98,9 @@ public sealed class BaseScadaStore
         // L'uso delle voci di ricetta è un fatto del progetto: chi non c'è più perde l'uso.
         foreach (var v in esistente?.Voci ?? [])
             if (!t.Voci.Any(x => x.Tag == v.Tag))
-                modello.DimenticaUtilizzo(v.Tag, Scada.GenereUtilizzo.VoceRicetta, "ricetta:" + nome);
+                modello.DimenticaUtilizzo(v.Tag, Scada.GenereUtilizzo.Ricetta, "ricetta:" + nome);
         foreach (var v in t.Voci)
-            modello.RegistraUtilizzo(new(v.Tag, Scada.GenereUtilizzo.VoceRicetta, "ricetta:" + nome, "ricetta " + nome));
+            modello.RegistraUtilizzo(new(v.Tag, Scada.GenereUtilizzo.Ricetta, "ricetta:" + nome, "ricetta " + nome));
         return t with { Nome = nome };
     }
 
@@ -109,7 +109,7 @@ public sealed class BaseScadaStore
         var r = Ricetta(projectId, nome);
         if (r is null) return false;
         Togli(projectId, GenereRicetta, r.Nome);
-        foreach (var v in r.Voci) modello.DimenticaUtilizzo(v.Tag, Scada.GenereUtilizzo.VoceRicetta, "ricetta:" + r.Nome);
+        foreach (var v in r.Voci) modello.DimenticaUtilizzo(v.Tag, Scada.GenereUtilizzo.Ricetta, "ricetta:" + r.Nome);
         return true;
     }
 

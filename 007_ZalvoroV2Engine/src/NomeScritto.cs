@@ -10,7 +10,7 @@ using System.Security.Cryptography;
 using System.Text.Json;
 using Microsoft.Data.Sqlite;
 using Zalvoro.V2.Core;
-//using Zalvoro.V2.Scada;
+using Zalvoro.V2.Scada;
 
 namespace Zalvoro.V2.Engine;
 

@@ -574,7 +574,7 @@ public sealed class ProgettoScadaStore
                 uscita.Add(new SorgentePlc(r.GetString(0), r.GetString(1), r.GetString(2), r.GetString(3),
                     this.hw.NomeOppure("plc_sources.tipo", r.GetString(4), TipoBlocco.PlcProgram), r.GetString(5),
                     r.IsDBNull(6) ? null : r.GetInt32(6),
-                    this.hw.NomeOppure("plc_sources.ritenzione", r.GetString(7), Ritenzione.Scratch),
+                    this.hw.NomeOppure("plc_sources.ritenzione", r.GetString(7), Ritenzione.Nessuna),
                     this.hw.NomeOppure("plc_sources.accesso", r.GetString(8), AccessoBlocco.Sconosciuto),
                     r.GetString(9), r.GetString(10), r.GetString(11), r.GetString(12),
                     DateTimeOffset.Parse(r.GetString(13)), r.IsDBNull(14) ? null : r.GetString(14)));
@@ -591,7 +591,7 @@ public sealed class ProgettoScadaStore
         => new(r.GetString(0), r.GetString(1), r.GetString(2), r.GetString(3), r.GetString(4),
             r.GetString(5), r.GetInt32(6),
             r.IsDBNull(7) ? null : System.Text.Json.JsonSerializer.Deserialize<Scala>(r.GetString(7)),
-            this.hw.NomeOppure("tags.origine", r.GetString(8), OrigineTag.Derivato),
+            this.hw.NomeOppure("tags.origine", r.GetString(8), OrigineTag.Calcolata),
             this.hw.NomeOppure("tags.accesso", r.GetString(9), AccessoTag.Lettura),
             r.GetString(10),
             r.IsDBNull(11) ? null : r.GetString(11),

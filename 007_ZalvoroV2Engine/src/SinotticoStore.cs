@@ -256,11 +256,11 @@ VALUES ($i,$p,$g,$x,$y,$l,$a,$e,$pr);
 
         var booleano = Validazione.Booleano(tag.Tipo);
         var numerico = Validazione.Numerico(tag.Tipo);
-        if (porta.Attesa == TipoPorta.Bool && !booleano)
+        if (porta.Attesa == TipoPorta.Booleana && !booleano)
             throw new ArgumentException(
                 $"La porta '{porta.Nome}' di '{simbolo.Genere}' vuole un Bool, e '{tag.Nome}' è {tag.Tipo}. " +
                 "Collegato così il simbolo resterebbe sempre grigio, senza dire perché.");
-        if (porta.Attesa == TipoPorta.Numero && !numerico)
+        if (porta.Attesa == TipoPorta.Numerica && !numerico)
             throw new ArgumentException(
                 $"La porta '{porta.Nome}' di '{simbolo.Genere}' vuole un numero, e '{tag.Nome}' è {tag.Tipo}.");
         if (porta.Scrivibile && tag.Accesso != AccessoTag.LetturaScrittura)

@@ -57,6 +57,8 @@ public enum StopReason
     /// risposta troncata per un motivo esatto: quella invita a riprovare, questa
     /// chiede di cambiare richiesta (doc/86 §6 I3).
     RifiutoDelModello,
+    /// Motivo scritto da una versione più recente: letto, non riconosciuto.
+    Unknown,
 }
 
 /// <summary>Come si conclude la verifica portata a termine dall'agente Codex durante un turno.</summary>

@@ -45,7 +45,7 @@ public enum StatoDiritto { Sconosciuto, Valido, InTolleranza, Scaduto, Assente, 
 /// </summary>
 public enum SampleQuality { Absent, Good, Uncertain, Bad, Stale }
 
-public enum WorkStage { Specified, Proposed, Implemented, Compiled, Simulated, Installed, FieldVerified }
+public enum WorkStage { Specified, Proposed, Implemented, Compiled, Simulated, Installed, FieldVerified, Unknown }
 public enum TaskEventKind
 {
     TaskCreated, UserMessage, AssistantMessage, IntensitySelected, ToolCallRequested, AuthorizationRequired, AuthorizationGranted, AuthorizationDenied,
@@ -62,4 +62,6 @@ public enum TaskEventKind
     // separarle in due eventi significava riscriverli, e un `ItemCompleted` registrato
     // in ritardo avrebbe rimesso in coda un comando di Codex *dopo* le parole finali.
     AttivitaAgente,
+    // Una richiesta di approvazione del motore dell'agente, e la sua risposta (ApprovazioneMotorePayload).
+    ApprovazioneMotore,
 }
