@@ -76,7 +76,7 @@ public static class Bersagli
     if (porta is < 1 or > 65535) { errori.Add($"La porta {porta} è fuori dall'intervallo 1..65535."); }
   }
 
-  internal static int? LeggiBase(IReadOnlyDictionary<string, string>? opzioni, List<string>? errori)
+  internal static int? LeggiBase(IReadOnlyDictionary<string, string>? opzioni, List<string>? errori = null)
   {
     var v = Valore(opzioni, ParametriProtocollo.Base);
     if (v is null) { return null; }
@@ -89,7 +89,7 @@ public static class Bersagli
   /// L'ordine delle parole di un valore a più registri. Su un dispositivo: sono caratteristiche della
   /// macchina, non del cavo verso di lei.
   /// </summary>
-  internal static OrdineModbus? LeggiOrdine(IReadOnlyDictionary<string, string>? opzioni, List<string>? errori)
+  internal static OrdineModbus? LeggiOrdine(IReadOnlyDictionary<string, string>? opzioni, List<string>? errori = null)
   {
     var v = Valore(opzioni, ParametriProtocollo.Ordine);
     if (v is null) { return null; }

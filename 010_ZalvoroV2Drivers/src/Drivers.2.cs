@@ -20,7 +20,7 @@ public interface IPlcReader : IDisposable
     void Disconnect();
 
     Task<PlcSample> ReadAsync(string address, PlcDataType dataType, CancellationToken ct = default);
-    Task<IReadOnlyList<PlcSample>> ReadManyAsync(IReadOnlyList<(string Address, PlcDataType Type)> items,
+    Task<IReadOnlyList<PlcSample>> ReadManyAsync(IReadOnlyList<(string Address, PlcDataType DataType)> items,
                                                  CancellationToken ct = default);
 }
 

@@ -12,7 +12,6 @@ using System.Globalization;
 using System.Net.Sockets;
 using System.Runtime.CompilerServices;
 using System.Text;
-using libplctag;
 using libplctag.NativeImport;
 using Zalvoro.V2.Core;
 using static libplctag.NativeImport.plctag;
@@ -33,7 +32,7 @@ namespace Zalvoro.V2.Drivers;
 /// <c>Udt_1.NomeProgramma</c> come <c>String</c>.
 /// </para>
 /// </summary>
-public sealed class EtherNetIpDriver : IPlcController, IPlcReader, IDisposable
+public sealed partial class EtherNetIpDriver : IPlcController, IPlcReader, IDisposable
 {
     /// <summary>Richieste CIP tenute in volo insieme: più di così farebbe solo violenza alla PLC lenta.</summary>
     public const int MassimoInVolo = 64;
@@ -460,6 +459,8 @@ public sealed class EtherNetIpDriver : IPlcController, IPlcReader, IDisposable
             tipo = TipoDelTag(t.Handle);
             var capacita = plc_tag_get_size(t.Handle);
             if (capacita < 0) throw new EtherNetIpDriverException($"dimensione del tag non leggibile ({Nome(capacita)})");
+            t.TipoCip = tipo;
+            t.Dimensione = capacita;
 
             // All items of a group share the same tag text, so the first item's bit decides
             // whether the whole group addresses a bit.
@@ -516,16 +517,6 @@ public sealed class EtherNetIpDriver : IPlcController, IPlcReader, IDisposable
                 risultati[v.Indice] = PlcSample.Bad(items[v.Indice].Address, items[v.Indice].DataType, ora, e.Message);
             }
         }
-    }
-
-    /// <summary>
-    /// Pairs the library handle with the key it is stored under, so Dimentica can tell whether this
-    /// instance is still the registered one.
-    /// </summary>
-    private sealed class Aperto(string nome, int handle)
-    {
-        public string Nome { get; } = nome;
-        public int Handle { get; } = handle;
     }
 
     /// <summary><paramref name="Indice"/> è la posizione in <c>items</c>: due indirizzi identici non si sovrascrivono.</summary>

@@ -241,65 +241,6 @@ public sealed partial class ModbusDriver : IPlcController, IPlcReader, IDisposab
             return ex.Message;
         }
     }
-
-    /// <summary>
-    ///   La transazione Modbus:
-    ///   - una risposta di eccezione arriva intera e non chiude il socket;
-    ///   - un timeout o un errore di trasporto chiudono il socket, e il driver ritenta il
-    ///     collegamento alla lettura successiva.
-    /// </summary>
-    private async Task<T> TransazioneAsync<T>(
-        Func<ModbusTcpClient, CancellationToken, Task<T>> operazione,
-        CancellationToken ct)
-    {
-        // Needs a live client; after Chiudi the fields are null and this throws before anything is
-        // sent.
-        var client = _client
-            ?? throw new ModbusDriverException($"Non collegato a {Endpoint}.");
-        // Counted before sending, so failed and rejected requests are counted too.
-        RichiesteInviate++;
-
-        using var limite = CancellationTokenSource.CreateLinkedTokenSource(ct);
-        try
-        {
-            // The first limit reaches the client through the token.
-            limite.CancelAfter(_tempi.Risposta);
-            // WaitAsync: un TcpClient che non risponde (firewall che ingoia i pacchetti, cavo
-            // tolto proprio a metà giro) lascia pendere la cancellazione del socket per forza
-            // del socket stesso — il gate resterebbe preso e ReadManyAsync non tornerebbe mai più.
-            return await operazione(client, limite.Token)
-                .WaitAsync(_tempi.Risposta + TimeSpan.FromMilliseconds(500), ct);
-        }
-        catch (ModbusException ex) when (RispostaDiEccezione(ex))
-        {
-            // Una risposta di eccezione arriva intera, con la funzione e il codice: il
-            // collegamento è intonso, la richiesta è stata solo rifiutata (indirizzo fuori
-            // dal campo del PLC: codice 2, il più comune). Non si chiude niente.
-            throw;
-        }
-        catch (OperationCanceledException) when (ct.IsCancellationRequested)
-        {
-            Chiudi();
-            throw;
-        }
-        catch (Exception ex) when (ex is OperationCanceledException or TimeoutException)
-        {
-            // Both the token limit and the WaitAsync backstop end here: the link is closed because
-            // a late reply could still be on its way.
-            Chiudi();
-            throw new ModbusDriverException(
-                $"Nessuna risposta da {Endpoint} entro {_tempi.Risposta.TotalMilliseconds:0} ms "
-                + $"(l'unit id {_target.UnitId} è quello giusto?): collegamento chiuso.");
-        }
-        catch (Exception ex)
-        {
-            // Any other failure, including a ModbusException whose code is OK or not a defined
-            // code, is treated as a broken link.
-            Chiudi();
-            throw new ModbusDriverException($"Collegamento con {Endpoint} caduto: {ex.Message}");
-        }
-    }
-
     /// <summary>
     /// A real exception response carries a code that is not OK and is named in the enum; anything
     /// else is not treated as a reply from the device.
@@ -536,33 +477,6 @@ public sealed partial class ModbusDriver : IPlcController, IPlcReader, IDisposab
         }
     }
 
-    private async Task<byte[]> LeggiTabellaAsync(AreaModbus area, int inizio, int quanti, CancellationToken ct)
-    {
-        // The unit id goes out as one byte.
-        var unita = (byte)_target.UnitId;
-        // Coil and discrete-input reads take the start and count as they are; register reads cast
-        // them to ushort.
-        var dati = await TransazioneAsync(async (c, t) => area switch
-        {
-            AreaModbus.Coil => (await c.ReadCoilsAsync(unita, inizio, quanti, t)).ToArray(),
-            AreaModbus.IngressoDiscreto => (await c.ReadDiscreteInputsAsync(unita, inizio, quanti, t)).ToArray(),
-            AreaModbus.RegistroIngresso => (await c.ReadInputRegistersAsync(unita, (ushort)inizio, (ushort)quanti, t)).ToArray(),
-            _ => (await c.ReadHoldingRegistersAsync(unita, (ushort)inizio, (ushort)quanti, t)).ToArray(),
-        }, ct);
-        // Bits come packed eight per byte and registers as two bytes each: 10 coils need 2 bytes,
-        // 3 registers need 6.
-        var attesi = DiBit(area) ? (quanti + 7) / 8 : quanti * 2;
-        if (dati.Length < attesi)
-        {
-            // A short reply is treated like a transport error: the link is closed and the next
-            // read reconnects.
-            Chiudi();
-            throw new ModbusDriverException(
-                $"Risposta di {Endpoint} troppo corta ({dati.Length} byte invece di {attesi}): collegamento chiuso.");
-        }
-        return dati;
-    }
-
     private object Decodifica(byte[] dati, int relativo, ModbusAddress indirizzo)
     {
         // Bits are packed starting from the lowest bit: relative position 10 is bit 2 of byte 1.
@@ -642,6 +556,26 @@ public sealed partial class ModbusDriver : IPlcController, IPlcReader, IDisposab
             default:
                 throw new ModbusDriverException($"Tipo non gestito su Modbus: {tipo}");
         }
+    }
+
+    /// <summary>
+    /// La scrittura per chi comanda: la via di <see cref="IPlcWriter"/>, poi la rilettura. Un rifiuto
+    /// diventa un esito non accettato con il motivo, non un'eccezione.
+    /// </summary>
+    public async Task<PlcWriteOutcome> WriteAsync(string address, PlcDataType dataType, object value, CancellationToken ct = default)
+    {
+        var istante = _clock.Now;
+        if (!PlcValueParser.TryConvert(value, dataType, out var convertito, out var rifiuto))
+            return new PlcWriteOutcome(address, dataType, value, false, istante, null, rifiuto);
+        try
+        {
+            await ((IPlcWriter)this).WriteAsync(address, dataType, convertito!, ct);
+        }
+        catch (Exception ex) when (ex is ModbusDriverException or PlcAddressException or ObjectDisposedException)
+        {
+            return new PlcWriteOutcome(address, dataType, convertito, false, istante, null, ex.Message);
+        }
+        return new PlcWriteOutcome(address, dataType, convertito, true, istante, await ReadAsync(address, dataType, ct), null);
     }
 
     /// <summary>

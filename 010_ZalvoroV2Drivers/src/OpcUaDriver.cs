@@ -515,10 +515,10 @@ public sealed class OpcUaDriver : IPlcController, IPlcReader, IDisposable
         // A non-empty File means the certificate was saved, so the message names that file and the
         // trusted folder it must be moved into.
         string dove = c.File.Length > 0
-            ? $"sposta il file «{c.File}» nella cartella «{postazione.CartellaDeiFidati}», e alla lettura successiva il server " +
+            ? $"sposta il file «{c.File}» nella cartella «{Path.Combine(postazione.Fidati, "certs")}», e alla lettura successiva il server " +
               "viene riconosciuto."
-            : $"il certificato però non si è potuto salvare nella cartella «{postazione.CartellaDeiRifiutati}»: controlla che vi si " +
-              $"possa scrivere e riprova la lettura; il file che comparirà lì va spostato nella cartella «{postazione.CartellaDeiFidati}».";
+            : $"il certificato però non si è potuto salvare nella cartella «{Path.Combine(postazione.Rifiutati, "certs")}»: controlla che vi si " +
+              $"possa scrivere e riprova la lettura; il file che comparirà lì va spostato nella cartella «{Path.Combine(postazione.Fidati, "certs")}».";
         // The exception also carries the certificate and the error, so callers can show them apart
         // from the message text.
         return new(
@@ -580,7 +580,7 @@ public sealed class OpcUaDriver : IPlcController, IPlcReader, IDisposable
     private UserIdentity Identita()
     {
         // Anonymous access needs no credential and never consults the postazione.
-        if (_target.Autenticazione == AutenticazioneOpcUa.Anonimo) return new UserIdentity();
+        if (_target.Autenticazione == AutenticazioneOpcUa.Anonima) return new UserIdentity();
         string nome = _target.Credenziale ?? "";
         CredenzialeOpcUa? c;
         // Any error from the postazione becomes an OpcUaDriverException, so ApriAsync keeps its

@@ -38,6 +38,6 @@ public sealed record PlcSample(
     /// La provenienza allegata al campione: un campo di un PLC con l'indirizzo in sorgente.
     /// </summary>
     public Provenance ToProvenance(TimeSpan maxAge)
-        => new(SourceKind.PlcField, "campo:" + Address, CapturedAt, MaxAge: maxAge,
+        => new(SourceKind.LiveSample, "campo:" + Address, CapturedAt, MaxAge: maxAge,
                Quality: Quality, Note: Error);
 }

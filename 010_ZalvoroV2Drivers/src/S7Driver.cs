@@ -12,7 +12,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using Zalvoro.V2.Core.Targets;
 using Sharp7;
 
 namespace Zalvoro.V2.Drivers;
@@ -21,7 +20,7 @@ namespace Zalvoro.V2.Drivers;
 /// Controllo comune e lettura campioni di un <strong>PLC Siemens S7</strong>,
 /// parlato via S7 sopra TCP.
 /// </summary>
-public sealed class S7Driver : IPlcController, IPlcReader, IDisposable
+public sealed partial class S7Driver : IPlcController, IPlcReader, IDisposable
 {
     /// <summary>
     /// Dimensione massima della finestra che un'unica lettura deve contenere.

@@ -2,9 +2,6 @@
 using System.Globalization;
 using System.Linq;
 using System.Text.RegularExpressions;
-using Zalvoro.V2.Domain;
-using Zalvoro.V2.Drivers.Execution;
-using Zalvoro.V2.Drivers.OpcUa;
 
 namespace Zalvoro.V2.Drivers
 {
@@ -15,7 +12,7 @@ namespace Zalvoro.V2.Drivers
 
     public static class FabbricaDriver
     {
-        public static global::Zalvoro.V2.Drivers.IPlcReader Apri(global::Zalvoro.V2.Drivers.IPlcTarget bersaglio, global::Zalvoro.V2.Drivers.Execution.IClockLike orologio, global::Zalvoro.V2.Drivers.OpcUa.PostazioneOpcUa? postazione = null)
+        public static global::Zalvoro.V2.Drivers.IPlcReader Apri(global::Zalvoro.V2.Drivers.IPlcTarget bersaglio, global::Zalvoro.V2.Drivers.IClockLike orologio, global::Zalvoro.V2.Drivers.PostazioneOpcUa? postazione = null)
         {
             return bersaglio switch
             {
@@ -29,6 +26,10 @@ namespace Zalvoro.V2.Drivers
             };
         }
 
+        /// <summary>Come <see cref="Apri"/>, per chi comanda anche: ogni driver aperto qui è un controllore.</summary>
+        public static global::Zalvoro.V2.Drivers.IPlcController ApriControllore(global::Zalvoro.V2.Drivers.IPlcTarget bersaglio, global::Zalvoro.V2.Drivers.IClockLike orologio, global::Zalvoro.V2.Drivers.PostazioneOpcUa? postazione = null)
+            => (global::Zalvoro.V2.Drivers.IPlcController)Apri(bersaglio, orologio, postazione);
+
         public static string NonImplementato(string protocollo)
         {
             DriverDescriptor? descrittore = DriverRegistry.Find(protocollo);
@@ -41,7 +42,7 @@ namespace Zalvoro.V2.Drivers
         }
     }
 
-    public sealed record ModbusAddress(global::Zalvoro.V2.Drivers.AreaModbus Area, int Offset, int? Bit, global::Zalvoro.V2.Domain.PlcDataType DataType, string Original) : global::System.IEquatable<global::Zalvoro.V2.Drivers.ModbusAddress>
+    public sealed record ModbusAddress(global::Zalvoro.V2.Drivers.AreaModbus Area, int Offset, int? Bit, global::Zalvoro.V2.Drivers.PlcDataType DataType, string Original) : global::System.IEquatable<global::Zalvoro.V2.Drivers.ModbusAddress>
     {
         private static readonly Regex Modicon = new Regex("^([0134])([0-9]{4,5})(?:\\.([0-9]+))?$", RegexOptions.Compiled);
         private static readonly Regex Corta = new Regex("^(HR|IR|DI|C)([0-9]+)(?:\\.([0-9]+))?$", RegexOptions.Compiled);
@@ -56,7 +57,7 @@ namespace Zalvoro.V2.Drivers
 
         public bool SoloLettura => Area is AreaModbus.IngressoDiscreto or AreaModbus.RegistroIngresso;
 
-        public static int? RegistriPer(global::Zalvoro.V2.Domain.PlcDataType t)
+        public static int? RegistriPer(global::Zalvoro.V2.Drivers.PlcDataType t)
         {
             switch (t)
             {
@@ -78,7 +79,7 @@ namespace Zalvoro.V2.Drivers
             }
         }
 
-        public static global::Zalvoro.V2.Drivers.ModbusAddress Parse(string address, global::Zalvoro.V2.Domain.PlcDataType dataType, int? baseIndirizzi)
+        public static global::Zalvoro.V2.Drivers.ModbusAddress Parse(string address, global::Zalvoro.V2.Drivers.PlcDataType dataType, int? baseIndirizzi)
         {
             if (string.IsNullOrWhiteSpace(address))
             {
@@ -233,11 +234,11 @@ namespace Zalvoro.V2.Drivers
         }
     }
 
-    public sealed record OpcUaNodeId(int? IndiceSpazio, string? UriSpazio, char Genere, string Identificatore, global::Zalvoro.V2.Domain.PlcDataType DataType, string Original) : global::System.IEquatable<global::Zalvoro.V2.Drivers.OpcUaNodeId>
+    public sealed record OpcUaNodeId(int? IndiceSpazio, string? UriSpazio, char Genere, string Identificatore, global::Zalvoro.V2.Drivers.PlcDataType DataType, string Original) : global::System.IEquatable<global::Zalvoro.V2.Drivers.OpcUaNodeId>
     {
         private static readonly Regex Forma = new Regex("^(?:(?:ns=([0-9]+)|nsu=([^;]+));)?([isgb])=(.+)$", RegexOptions.Compiled | RegexOptions.Singleline);
 
-        public static global::Zalvoro.V2.Drivers.OpcUaNodeId Parse(string address, global::Zalvoro.V2.Domain.PlcDataType dataType)
+        public static global::Zalvoro.V2.Drivers.OpcUaNodeId Parse(string address, global::Zalvoro.V2.Drivers.PlcDataType dataType)
         {
             if (string.IsNullOrWhiteSpace(address))
             {

@@ -140,7 +140,7 @@ public static class Verificatore
         using (documento)
         foreach (var elemento in documento.RootElement.EnumerateArray())
         {
-            var nome = Stringa(elemento, "Nome") ?? "";
+            var nome = Stringa(elemento, "nome") ?? "";
             var riferimento = Stringa(elemento, "tag") ?? "";
             if (!Enum.TryParse<Zalvoro.V2.Scada.GenereComando>(Stringa(elemento, "genere"), true, out var genere))
             {
@@ -155,16 +155,16 @@ public static class Verificatore
                     $"Il comando '{nome}' dichiara un ruolo minimo sconosciuto."));
                 continue;
             }
-            var comando = new Zalvoro.V2.Scada.Comando(nome, "", nome, genere, riferimento, ruolo, Stringa(elemento, "conferma") ?? "", "");
+            var comando = new Zalvoro.V2.Scada.Comando(nome, "", nome, genere, riferimento, ruolo, Stringa(elemento, "confermaChiave") ?? "", "");
             // `contratto` è la coppia innesco→esito: dove il pacchetto la
             // nomina la riporto, altrimenti il comando resta nudo.
             Zalvoro.V2.Scada.ContrattoComando contratto;
             if (elemento.TryGetProperty("contratto", out var fb) && fb.ValueKind == JsonValueKind.Object)
                 contratto = new Zalvoro.V2.Scada.ContrattoComando(nome, "",
                     Stringa(fb, "innesco"), Stringa(fb, "sequenza"), Stringa(fb, "ack"), Stringa(fb, "argomento"),
-                    Stringa(fb, "esitoFisico"),
+                    Stringa(fb, "esito"),
                     !fb.TryGetProperty("esitoAttivoQuandoVero", out var atv) || atv.GetBoolean(),
-                    fb.TryGetProperty("finestraMs", out var fin) && fin.ValueKind == JsonValueKind.Number ? fin.GetInt32() : 3000,
+                    fb.TryGetProperty("finestraOsservazioneMs", out var fin) && fin.ValueKind == JsonValueKind.Number ? fin.GetInt32() : 3000,
                     "");
             else
                 contratto = Zalvoro.V2.Scada.ContrattoComando.Nudo(nome, "", "");
@@ -192,10 +192,11 @@ public static class Verificatore
         foreach (var riga in documento.RootElement.EnumerateArray())
         {
             var codice = Zalvoro.V2.Drivers.Protocolli.DiUnPacchetto(
-                riga.TryGetProperty("Driver", out var d) && d.ValueKind == JsonValueKind.String ? d.GetString() : null);
+                riga.TryGetProperty("driver", out var d) && d.ValueKind == JsonValueKind.String ? d.GetString()
+                : Stringa(riga, "protocollo"));
             if (!Driver.Conosciuto(codice))
             {
-                var nome = riga.TryGetProperty("Nome", out var n) && n.ValueKind == JsonValueKind.String ? n.GetString() : "?";
+                var nome = riga.TryGetProperty("nome", out var n) && n.ValueKind == JsonValueKind.String ? n.GetString() : "?";
                 guasti.Add(new Guasto("progetto/dispositivi.json", $"Il dispositivo «{nome}»: {Driver.NonConosciuto(codice)}"));
             }
         }
@@ -270,13 +271,13 @@ public static class Verificatore
                 e.TryGetProperty("dispositivo", out var d) ? d.GetString() ?? "" : "",
                 nome,
                 e.TryGetProperty("Tipo", out var tp) ? tp.GetString() ?? "" : "",
-                e.TryGetProperty("Unita", out var u) ? u.GetString() ?? "" : "",
+                e.TryGetProperty("unita", out var u) ? u.GetString() ?? "" : "",
                 0, null,
                 Enum.TryParse<Zalvoro.V2.Scada.OrigineTag>(e.TryGetProperty("origine", out var o) ? o.GetString() : null, true, out var ot) ? ot : default,
                 Enum.TryParse<Zalvoro.V2.Scada.AccessoTag>(e.TryGetProperty("accesso", out var a) ? a.GetString() : null, true, out var at) ? at : default,
                 e.TryGetProperty("Indirizzo", out var i) ? i.GetString() ?? "" : "",
                 null,
-                e.TryGetProperty("scadutoDopoMs", out var s) ? s.GetInt32() : 5000,
+                e.TryGetProperty("scadutoDopo", out var s) ? s.GetInt32() : 5000,
                 "", "", null);
         }
         return tag;
@@ -293,7 +294,7 @@ public static class Verificatore
             var id = r.TryGetProperty("id", out var i) ? i.GetString() ?? "" : "";
             if (id.Length == 0 || !r.TryGetProperty("recapiti", out var elenco)) continue;
             foreach (var rec in elenco.EnumerateArray())
-                if (rec.TryGetProperty("PollMs", out var p)) { periodi[id] = p.GetInt32(); break; }
+                if (rec.TryGetProperty("polling", out var p)) { periodi[id] = p.GetInt32(); break; }
         }
         return periodi;
     }

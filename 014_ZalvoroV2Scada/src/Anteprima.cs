@@ -119,8 +119,8 @@ public static class Anteprima
                 bool booleena = dichiarata?.Attesa == TipoPorta.Booleana;
                 bool principale = string.Equals(l.Porta, portaBooleana, StringComparison.OrdinalIgnoreCase);
                 ProfiloVisuale profilo = principale ? simbolo.Profilo
-                    : string.Equals(l.Porta, "guasto", StringComparison.OrdinalIgnoreCase) ? ProfiloVisuale.Allarme
-                    : ProfiloVisuale.Telemetria;
+                    : string.Equals(l.Porta, "guasto", StringComparison.OrdinalIgnoreCase) ? ProfiloVisuale.SpiaDiAllarme
+                    : ProfiloVisuale.SpiaDigitale;
                 var ingressi = principale
                     ? new Ingressi(c, comando, guasto, guastoCollegato)
                     : new Ingressi(c, null, null, false);

@@ -83,8 +83,7 @@ public static class Automazione
 					"e un contratto sparso su due macchine scriverebbe di qua e aspetterebbe la risposta di là."));
 		}
 
-		var osservabile = k.TagEsitoFisicoId is not null || c.Genere is GenereComando.Aggancio
-			or GenereComando.AgganciEDemolizione;
+		var osservabile = k.TagEsitoFisicoId is not null || c.Genere is GenereComando.Mailbox;
 		if (k.FinestraOsservazioneMs <= 0)
 			fuori.Add(new Difetto("finestraOsservazioneMs", "La finestra di osservazione dev'essere positiva."));
 		else if (osservabile && periodoLetturaMs is { } periodo && periodo > 0)

@@ -203,7 +203,7 @@ public static class BaseScada
                 d.Add(new Difetto("voci", $"{chi}: il tag «{v.Tag}» non esiste in questo progetto."));
                 continue;
             }
-            if (t.Origine != OrigineTag.PLC)
+            if (t.Origine != OrigineTag.Plc)
                 d.Add(new Difetto("voci",
                     $"{chi}: «{t.Nome}» è {t.Origine}, non un tag del PLC: una ricetta scrive nel PLC."));
             if (t.Accesso != AccessoTag.LetturaScrittura)
@@ -329,7 +329,7 @@ public static class BaseScada
                 d.Add(new Difetto("serie", $"Il tag «{r.Tag}» non esiste in questo progetto."));
                 continue;
             }
-            if (t.Origine != OrigineTag.PLC)
+            if (t.Origine != OrigineTag.Plc)
                 d.Add(new Difetto("serie", $"«{t.Nome}» è {t.Origine}: il runtime storicizza quello che legge " +
                                            "dal PLC."));
             if (CampoDelTipo(t.Tipo) is null)

@@ -4,6 +4,7 @@ public enum AccessoBlocco
 {
     Standard,
     Ottimizzato,
+    Sconosciuto,
 }
 
 public enum AccessoTag
@@ -16,6 +17,7 @@ public enum Ambiente
 {
     Banco,
     Impianto,
+    Offline,
 }
 
 [Obsolete("Usa Stato e Semaforo: qui «falso» e «guasto» sono lo stesso colore.")]
@@ -38,6 +40,7 @@ public enum GenereDispositivo
     Plc,
     Hmi,
     PcRuntime,
+    Sconosciuto,
 }
 
 public enum GenereUtilizzo
@@ -48,6 +51,7 @@ public enum GenereUtilizzo
     Parametro,
     Ricetta,
     Storico,
+    Task,
 }
 
 public enum Gravita
@@ -104,6 +108,7 @@ public enum TipoBlocco
     OB,
     DB,
     UDT,
+    PlcProgram,
 }
 
 public enum TipoPorta

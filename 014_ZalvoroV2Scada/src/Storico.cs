@@ -15,4 +15,4 @@ public sealed record StoricoScada(
     public static StoricoScada Predefinito => new(1, 30, 200, 365, Array.Empty<SerieStorico>());
 }
 
-public sealed record SerieStorico(string Tag, string Etichetta);
+public sealed record SerieStorico(string Tag, int OgniS, double Banda);
