@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Zalvoro.V2.Core;
-using Zalvoro.V2.Drivers;
 using Zalvoro.V2.Documenti;
 
 namespace Zalvoro.V2.Tools;

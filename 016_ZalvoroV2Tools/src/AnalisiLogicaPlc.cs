@@ -12,7 +12,6 @@ using System.Text.RegularExpressions;
 using System.Xml;
 using System.Xml.Linq;
 using Zalvoro.V2.Core;
-using Zalvoro.V2.Drivers;
 
 namespace Zalvoro.V2.Tools;
 

@@ -30,7 +30,7 @@ public sealed class AnalizzaCatenaLogicaTool(
     public ToolDefinition Definition { get; } = new(
         "analizza_catena_logica",
         "Ricostruisce offline l'albero dei consensi e degli interblocchi di una bobina/uscita da un blocco .xml (SimaticML KOP/FUP/SCL) o .scl/.st, risolvendo gli indirizzi dalle tabelle tag e incrociando le pagine degli schemi elettrici PDF importati. Non apre connessioni verso il PLC; salva l'albero interattivo in artefatti/diagnosi/*.diagnosi-plc.json.",
-        EffectClass.ProposalCreating,
+        EffectClass.LocalWrite,
         new ToolParameter[] {
             new(
                 "area",

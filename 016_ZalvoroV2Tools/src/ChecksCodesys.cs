@@ -20,7 +20,7 @@ public sealed class CodesysEsportaNativoTool : IToolHandler
     public CodesysEsportaNativoTool(AmbienteCodesysReale env)
     {
         ce = env;
-        Definition = new ToolDefinition("codesys_esporta_nativo", "Esporta l'applicazione della copia CODESYS/Machine Expert gia aperta in XML nativo, inclusi GUID/albero/visualizzazioni. Non modifica la copia. Usa poi codesys_analizza_export per ricavare identita e collocazione prima di generare una schermata.", EffectClass.ScritturaValidataLocale,
+        Definition = new ToolDefinition("codesys_esporta_nativo", "Esporta l'applicazione della copia CODESYS/Machine Expert gia aperta in XML nativo, inclusi GUID/albero/visualizzazioni. Non modifica la copia. Usa poi codesys_analizza_export per ricavare identita e collocazione prima di generare una schermata.", EffectClass.EngineeringOffline,
             new[] { new ToolParameter("destinazione", "string", "Nuovo file .xml in lavoro", true), new ToolParameter("id_dispositivo", "string", "Dispositivo se piu applicazioni presenti", false) });
     }
 
@@ -56,7 +56,7 @@ public sealed class CodesysImportaVisualizzazioneTool : IToolHandler
     public CodesysImportaVisualizzazioneTool(AmbienteCodesysReale env)
     {
         ce = env;
-        Definition = new ToolDefinition("codesys_importa_visualizzazione", "Importa UNA NUOVA visualizzazione XML nativa nella copia CODESYS/Machine Expert gia aperta. Conserva archivio, controlla identita e contenitore, rifiuta nomi/GUID esistenti, salva solo dopo rilettura. Richiede assenso engineering per il contenuto esatto. Poi usa il normale strumento di compilazione: importato non significa compilato.", EffectClass.ScritturaGate,
+        Definition = new ToolDefinition("codesys_importa_visualizzazione", "Importa UNA NUOVA visualizzazione XML nativa nella copia CODESYS/Machine Expert gia aperta. Conserva archivio, controlla identita e contenitore, rifiuta nomi/GUID esistenti, salva solo dopo rilettura. Richiede assenso engineering per il contenuto esatto. Poi usa il normale strumento di compilazione: importato non significa compilato.", EffectClass.EngineeringWrite,
             new[] { new ToolParameter("percorso", "string", "XML generato in lavoro", true), new ToolParameter("id_dispositivo", "string", "Dispositivo se piu applicazioni presenti", false) });
     }
 

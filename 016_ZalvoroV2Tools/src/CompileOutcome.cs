@@ -1,5 +1,3 @@
-using Zalvoro.V2.Drivers;
-using Zalvoro.V2.Drivers.Plc;
 
 namespace Zalvoro.V2.Tools;
 

@@ -56,7 +56,7 @@ public sealed class ConfrontaSoftwarePlcTool : IToolHandler
                 "DB e le tabelle tag in modifiche leggibili: reti aggiunte/rimosse, contatti NO/NC invertiti, rami di bypass " +
                 "aggiunti, parametri FB/FC cambiati, StartValue DB modificati e variazioni d'interfaccia che impattano i " +
                 "DB di istanza. Salva artefatti/verbali/*.diff-plc.json e il verbale stampabile *.md.",
-            EffectClass: EffectClass.WriteLocal,
+            Effect: EffectClass.LocalWrite,
             Parameters:
             [
                 new ToolParameter("prima", "string",
@@ -117,7 +117,7 @@ public sealed class ConfrontaSoftwarePlcTool : IToolHandler
                 var descrizione = DescriviBreve(fileDopo!, ct);
                 risultati.Add(new OggettoConfrontato(
                     descrizione.Nome, descrizione.Tipo, descrizione.Linguaggio, "aggiunto",
-                    Sha256Prima: null, Sha256Dopo: Fingerprint.Sha256File(fileDopo!), ImpattoIstanzaDb: false,
+                    Sha256Prima: null, Sha256Dopo: ContrattoDatiTia.HashFile(fileDopo!), ImpattoIstanzaDb: false,
                     Dettagli:
                     [
                         new ModificaDettaglio(
@@ -134,7 +134,7 @@ public sealed class ConfrontaSoftwarePlcTool : IToolHandler
                 var descrizione = DescriviBreve(filePrima!, ct);
                 risultati.Add(new OggettoConfrontato(
                     descrizione.Nome, descrizione.Tipo, descrizione.Linguaggio, "rimosso",
-                    Sha256Prima: Fingerprint.Sha256File(filePrima!), Sha256Dopo: null, ImpattoIstanzaDb: false,
+                    Sha256Prima: ContrattoDatiTia.HashFile(filePrima!), Sha256Dopo: null, ImpattoIstanzaDb: false,
                     Dettagli:
                     [
                         new ModificaDettaglio(
@@ -147,8 +147,8 @@ public sealed class ConfrontaSoftwarePlcTool : IToolHandler
             {
                 // Hashing comes first so that byte-identical files skip the costlier logical
                 // analysis entirely.
-                var shaPrima = Fingerprint.Sha256File(filePrima!);
-                var shaDopo = Fingerprint.Sha256File(fileDopo!);
+                var shaPrima = ContrattoDatiTia.HashFile(filePrima!);
+                var shaDopo = ContrattoDatiTia.HashFile(fileDopo!);
                 if (shaPrima == shaDopo)
                 {
                     var descrizione = DescriviBreve(fileDopo!, ct);
@@ -249,11 +249,11 @@ public sealed class ConfrontaSoftwarePlcTool : IToolHandler
         // Artifacts are built only after both writes, so the hash and size describe the files as
         // written.
         var artifact = new Artifact(Guid.NewGuid().ToString("n"), ctx.Project.ProjectId, ctx.TaskId,
-            relJson, "json", Fingerprint.Sha256File(fullJson), new FileInfo(fullJson).Length,
-            WorkStage.Produce, $"{titolo} ({modificati.Length} oggetti toccati)", istante);
+            relJson, "json", ContrattoDatiTia.HashFile(fullJson), new FileInfo(fullJson).Length,
+            WorkStage.Proposed, $"{titolo} ({modificati.Length} oggetti toccati)", istante);
         var report = new Artifact(Guid.NewGuid().ToString("n"), ctx.Project.ProjectId, ctx.TaskId,
-            relMd, "report", Fingerprint.Sha256File(fullMd), new FileInfo(fullMd).Length,
-            WorkStage.Produce, "Verbale Modifiche Markdown — " + titolo, istante);
+            relMd, "report", ContrattoDatiTia.HashFile(fullMd), new FileInfo(fullMd).Length,
+            WorkStage.Proposed, "Verbale Modifiche Markdown — " + titolo, istante);
 
         // The returned result holds at most 30 modified objects; the full list exists only in the
         // saved JSON.
@@ -261,9 +261,9 @@ public sealed class ConfrontaSoftwarePlcTool : IToolHandler
             new { artefattoVista = "artefatti/" + relJson, artifactId = artifact.ArtifactId, artefattoVerbaleMd = "artefatti/" + relMd,
                 artifactIdVerbaleMd = report.ArtifactId, progettiTiaDistinti = progettiDistinti, riepilogo,
                 oggettiModificati = modificati.Take(30).ToArray(), nota = payload.limiti },
-            new Provenance(SourceKind: SourceKind.Deterministico,
-                SourceDescriptor: $"confronta_software_plc ({prima.DescrizioneOrigine} -> {dopo.DescrizioneOrigine})",
-                ObservedAt: istante),
+            new Provenance(Kind: SourceKind.ToolResult,
+                Reference: $"confronta_software_plc ({prima.DescrizioneOrigine} -> {dopo.DescrizioneOrigine})",
+                CapturedAt: istante),
             artifacts: new[] { artifact, report });
     }
 
@@ -687,7 +687,7 @@ public sealed class ConfrontaSoftwarePlcTool : IToolHandler
                 var filePercorso = project.Workspace.ResolveInside(area, Path.Combine(Path.GetDirectoryName(percorso) ?? "", Path.GetFileName(voce.File)));
                 // Every file is hashed again. One missing or mismatched file aborts loading of the
                 // whole version.
-                if (!File.Exists(filePercorso) || Fingerprint.Sha256File(filePercorso) != voce.Sha256)
+                if (!File.Exists(filePercorso) || ContrattoDatiTia.HashFile(filePercorso) != voce.Sha256)
                     throw new InvalidOperationException($"File export alterato o mancante per '{voce.Nome}' in '{specifica}'.");
                 if (voce.Tipo == "tabella_variabili")
                 {

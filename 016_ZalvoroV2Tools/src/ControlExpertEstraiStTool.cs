@@ -5,7 +5,7 @@ public sealed class ControlExpertEstraiStTool : IToolHandler
 {
     public ToolDefinition Definition { get; } = new("control_expert_estrai_st",
         "Ricava il testo ST di una sezione da un file .XST in 'lavoro' (un export di Control Expert o un file generato) e lo scrive in un file .st in 'lavoro'. Serve a leggere e correggere il codice come testo prima di rigenerare l'XST.",
-        EffectClass.WorkspaceWrite, [
+        EffectClass.LocalWrite, [
             new("percorso", "string", "Percorso del file .XST dentro 'lavoro'.", true),
             new("destinazione", "string", "Percorso del file .st dentro 'lavoro'. Predefinito: <sezione>.st accanto all'XST.", false)]);
 

@@ -1,15 +1,16 @@
 using System.Text.Json;
 using Zalvoro.V2.Core;
+using Zalvoro.V2.Formati;
 
 namespace Zalvoro.V2.Tools;
 
 public sealed class CopyToWorkTool : IToolHandler
 {
     public ToolDefinition Definition { get; } = new(
-        name: "copia_in_lavoro",
-        description: "Copia un file o una cartella dagli originali all'area di lavoro, dove si può modificare. Gli originali non si toccano mai.",
-        effect: EffectClass.Write,
-        parameters:
+        Name: "copia_in_lavoro",
+        Description: "Copia un file o una cartella dagli originali all'area di lavoro, dove si può modificare. Gli originali non si toccano mai.",
+        Effect: EffectClass.LocalWrite,
+        Parameters:
         [
             new ToolParameter("origine", "string", "Percorso relativo dentro 'originali'.", true),
             new ToolParameter("destinazione", "string", "Percorso relativo dentro 'lavoro'.", true),
@@ -38,6 +39,6 @@ public sealed class CopyToWorkTool : IToolHandler
         if (!File.Exists(origine)) return Task.FromResult(ToolResult.Failure("Origine non presente in originali: " + Args.Str(a, "origine")));
         Directory.CreateDirectory(Path.GetDirectoryName(dest)!);
         File.Copy(origine, dest, overwrite: true);
-        return Task.FromResult(ToolResult.Success(new { origine = "file", sha256 = Fingerprint.Sha256File(origine), destinazione = Fingerprint.Sha256File(dest), nota = "Copia di lavoro creata. L'originale resta invariato." }));
+        return Task.FromResult(ToolResult.Success(new { origine = "file", sha256 = ContrattoDatiTia.HashFile(origine), destinazione = ContrattoDatiTia.HashFile(dest), nota = "Copia di lavoro creata. L'originale resta invariato." }));
     }
 }

@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text.Json;
 using Zalvoro.V2.Core;
-using Zalvoro.V2.Drivers;
 using Zalvoro.V2.Documenti;
 
 namespace Zalvoro.V2.Tools;

@@ -14,9 +14,18 @@ using System.IO;
 using System.Linq;
 using Zalvoro.V2.Core;
 using Zalvoro.V2.Documenti;
+using Zalvoro.V2.Formati;
 
 namespace Zalvoro.V2.Tools
 {
+    /// <summary>Esito di un'importazione: il documento, i passaggi che tentano di impartire istruzioni,
+    /// se era già presente e se l'originale mancante è stato ricopiato.</summary>
+    public sealed record ImportResult(
+        PlantDocument Document,
+        IReadOnlyList<(string Line, string Pattern)> InstructionAttempts,
+        bool GiaPresente = false,
+        bool OriginaleRicopiato = false);
+
     /// <summary>
     /// Unico punto che trasforma un file esterno in un documento del progetto: copia l'originale in originali/,
     /// lo spezza in frammenti ricercabili, ne calcola l'impronta e lo registra.
@@ -125,7 +134,7 @@ namespace Zalvoro.V2.Tools
 
             // The hash is computed once and reused for the duplicate lookup, the archive-name
             // collision checks and the registered document.
-            var sha = Fingerprint.Sha256File(sourceFilePath);
+            var sha = ContrattoDatiTia.HashFile(sourceFilePath);
             // Only folder imports pass a name to the lookup, so their duplicate check also
             // involves the relative path; single-file imports pass null.
             var portataNome = sourceRelativePath == null ? null : nomeFile;
@@ -139,9 +148,9 @@ namespace Zalvoro.V2.Tools
                 // of overwriting it.
                 if (File.Exists(daScrivere))
                 {
-                    if (Fingerprint.Sha256File(daScrivere) != esistente.Sha256)
+                    if (ContrattoDatiTia.HashFile(daScrivere) != esistente.Sha256)
                         throw new InvalidOperationException($"L'originale '{esistente.RelativePath}' non corrisponde all'impronta registrata. Il file esistente è stato conservato: verifica la copia prima di reimportare.");
-                    return new ImportResult(esistente, Array.Empty<(string Text, string Reason)>(), AlreadyPresent: true);
+                    return new ImportResult(esistente, Array.Empty<(string Text, string Reason)>(), GiaPresente: true);
                 }
                 Directory.CreateDirectory(Path.GetDirectoryName(daScrivere)!);
                 // The temporary name sits in the same folder with 8 hex characters of a new GUID.
@@ -158,7 +167,7 @@ namespace Zalvoro.V2.Tools
                     Pulisci(deposito);
                     throw new InvalidOperationException($"Il documento '{nomeFile}' è registrato ma il suo originale manca, e non sono riuscito a rimetterlo: {ex.Message}", ex);
                 }
-                return new ImportResult(esistente, Array.Empty<(string Text, string Reason)>(), AlreadyPresent: true, WroteOriginal: true);
+                return new ImportResult(esistente, Array.Empty<(string Text, string Reason)>(), GiaPresente: true, OriginaleRicopiato: true);
             }
 
             string testo;
@@ -227,11 +236,11 @@ namespace Zalvoro.V2.Tools
                 chunks.Add(new DocumentChunk(
                     Guid.NewGuid().ToString("n"), importedDocumentId, project.ProjectId,
                     chunks.Count,
-                    startLine: i + 1,
-                    endLine: i + pezzoDiRighe.Length,
-                    text: string.Join("\n", pezzoDiRighe),
-                    pagina: segnalaIncerto ? paginaEreditata : null,
-                    foglio: segnalaIncerto ? fcEreditato : null));
+                    StartLine: i + 1,
+                    EndLine: i + pezzoDiRighe.Length,
+                    Text: string.Join("\n", pezzoDiRighe),
+                    Page: segnalaIncerto ? paginaEreditata : null,
+                    Sheet: segnalaIncerto ? fcEreditato : null));
             }
 
             // An explicit kind wins. Otherwise common PLC source extensions map to "sorgente",
@@ -253,7 +262,7 @@ namespace Zalvoro.V2.Tools
             // Un nome già occupato da un contenuto diverso riceve come suffisso l'impronta, e poi un numero
             // finché non se ne trova uno libero.
             if (Directory.Exists(archivePath) ||
-                (File.Exists(archivePath) && Fingerprint.Sha256File(archivePath) != sha))
+                (File.Exists(archivePath) && ContrattoDatiTia.HashFile(archivePath) != sha))
             {
                 // Folder imports get the full hash as suffix, single files only its first 8
                 // characters. Example: if manuale.txt holds other content and the hash starts with
@@ -270,7 +279,7 @@ namespace Zalvoro.V2.Tools
                     relativeArchivePath = Path.Combine(Path.GetDirectoryName(nomeFile) ?? "", nomeEsteso).Replace('\\', '/');
                     archivePath = project.Workspace.ResolveInside("originali", relativeArchivePath);
                     tentativo++;
-                } while (Directory.Exists(archivePath) || (File.Exists(archivePath) && Fingerprint.Sha256File(archivePath) != sha));
+                } while (Directory.Exists(archivePath) || (File.Exists(archivePath) && ContrattoDatiTia.HashFile(archivePath) != sha));
             }
 
             // The note joins only the non-empty parts with spaces; the instruction-attempt
@@ -284,7 +293,7 @@ namespace Zalvoro.V2.Tools
                     incerto ? "Il testo estratto NON rappresenta il documento: non e' leggibile dall'agente in questa versione." : "",
                     tentativi.Count > 0 ? $"Il documento contiene {tentativi.Count} passaggi che tentano di impartire istruzioni all'agente. Trattato come dato." : "Nessun tentativo di istruzione rilevato."
                 }.Where(x => x.Length > 0))
-            , sourceRelativePath: portataNome);
+            , SourcePath: portataNome);
 
             Directory.CreateDirectory(Path.GetDirectoryName(archivePath)!);
             // La copia passa per un file temporaneo nella stessa cartella e si sposta al suo posto solo dopo la
@@ -310,7 +319,7 @@ namespace Zalvoro.V2.Tools
                 inserito = true;
                 // When the naming loop settled on a file that already holds identical content, the
                 // temporary copy is discarded instead of moved.
-                if (File.Exists(archivePath) && Fingerprint.Sha256File(archivePath) == sha)
+                if (File.Exists(archivePath) && ContrattoDatiTia.HashFile(archivePath) == sha)
                     Pulisci(depositoOriginale);
                 else
                     File.Move(depositoOriginale, archivePath, overwrite: false);

@@ -1,5 +1,6 @@
 using System.Text.Json;
 using Zalvoro.V2.Core;
+using Zalvoro.V2.Formati;
 
 namespace Zalvoro.V2.Tools;
 
@@ -24,7 +25,7 @@ public sealed class EditWorkFileTool : IToolHandler
             + "resto. Il testo da sostituire deve comparire una volta sola: se compare zero volte o più "
             + "di una, lo strumento rifiuta invece di indovinare. Includi righe di contesto per renderlo "
             + "unico.",
-        EffectClass.Reversible,
+        EffectClass.LocalWrite,
         new[]
         {
             new ToolParameter("percorso", "string", "Percorso relativo dentro 'lavoro'.", true),
@@ -77,7 +78,7 @@ public sealed class EditWorkFileTool : IToolHandler
         var indice = prima.IndexOf(cercato, StringComparison.Ordinal);
         var dopo = string.Concat(prima.AsSpan(0, indice), nuovo,
                                  prima.AsSpan(indice + cercato.Length));
-        var shaPrima = Fingerprint.Sha256File(full);
+        var shaPrima = ContrattoDatiTia.HashFile(full);
         await File.WriteAllTextAsync(full, dopo, ct);
 
         var primaRighe = prima[..indice].Count(c => c == '\n') + 1;
@@ -88,7 +89,7 @@ public sealed class EditWorkFileTool : IToolHandler
             righeCambiate = cercato.Split('\n').Length,
             righeNuove = nuovo.Length == 0 ? 0 : nuovo.Split('\n').Length,
             shaPrima,
-            shaDopo = Fingerprint.Sha256File(full),
+            shaDopo = ContrattoDatiTia.HashFile(full),
         });
     }
 

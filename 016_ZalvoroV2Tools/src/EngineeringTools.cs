@@ -7,6 +7,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Zalvoro.V2.Core;
 using Zalvoro.V2.Sorgenti;
+using Zalvoro.V2.Formati;
 
 namespace Zalvoro.V2.Tools;
 
@@ -16,10 +17,10 @@ public sealed class EngCompilaTool : StrumentoEngineering
         : base(env, p, "compila", "Compila il progetto " + p.Ambiente + " aperto e restituisce i messaggi " +
               "strutturati (gravita', oggetto, riga, colonna, codice), errori per primi. Una compilazione " +
               "riuscita e' una compilazione: non e' un'installazione, non e' un collaudo e non avvia " +
-              "nessun trasferimento.", EffectClass.LocalExec,
+              "nessun trasferimento.", EffectClass.EngineeringOffline,
               new ToolParameter("solo_errori", "boolean", "Lascia fuori avvisi e informazioni. " +
                   "Chiedilo quando stai correggendo.", false),
-              new ToolParameter("id_dispositivo", "string", ParametroCpu))
+              new ToolParameter("id_dispositivo", "string", ParametroCpu, false))
     { }
 
     public override Task<ToolResult> ExecuteAsync(ToolExecutionContext ctx, JsonElement a, CancellationToken ct)
@@ -103,6 +104,15 @@ public sealed class EngCompilaTool : StrumentoEngineering
 
 public sealed class EngEsportaTool : StrumentoEngineering
 {
+    public EngEsportaTool(IAmbienteEngineering env, ProfiloEngineering p)
+        : base(env, p, "esporta_" + p.UnitaNelNome,
+              "Esporta una " + p.Unita + " del progetto " + p.Ambiente + " aperto in un file nuovo dell'area " +
+              "di lavoro, per leggerla o modificarla. Non cambia il progetto.",
+              EffectClass.EngineeringOffline,
+              new ToolParameter("nome", "string", "Nome esatto dell'unita' (" + p.Unita + ") come la mostra l'elenco.", true),
+              new ToolParameter("destinazione", "string", "Percorso del file da scrivere, relativo a 'lavoro'.", true),
+              new ToolParameter("id_dispositivo", "string", ParametroCpu, false)) { }
+
     public override Task<ToolResult> ExecuteAsync(ToolExecutionContext ctx, JsonElement a, CancellationToken ct)
     {
         SessioneEngineering s;
@@ -120,7 +130,7 @@ public sealed class EngEsportaTool : StrumentoEngineering
             richiesta = Qualifica,
             blocco = r.Blocco, linguaggio = r.Linguaggio,
             percorso = "lavoro/" + dest, byte_del_file = r.Byte,
-            sha256 = Zalvoro.V2.Core.Fingerprint.Sha256File(file),
+            sha256 = ContrattoDatiTia.HashFile(file),
             nota = Env.Simulato
                 ? "Export SIMULATO: non proviene da un IDE. Non usarlo per concludere niente sul progetto vero."
                 : "Export dall'IDE. Leggilo prima di scrivere."
@@ -133,7 +143,7 @@ public sealed class EngSalvaTool : StrumentoEngineering
 {
     public EngSalvaTool(IAmbienteEngineering env, ProfiloEngineering p)
         : base(env, p, "salva_progetto", "Salva su disco la copia " + p.Ambiente + " aperta. Da chiamare " +
-              "dopo una compilazione a zero errori.", EffectClass.LocalExec) { }
+              "dopo una compilazione a zero errori.", EffectClass.EngineeringOffline) { }
 
     public override Task<ToolResult> ExecuteAsync(ToolExecutionContext ctx, JsonElement a, CancellationToken ct)
     {
@@ -170,7 +180,7 @@ public sealed class EngArchiviaTool : StrumentoEngineering
 {
     public EngArchiviaTool(IAmbienteEngineering env, ProfiloEngineering p)
         : base(env, p, "archivia", "Archivia la copia " + p.Ambiente + " aperta nell'area 'prove' del " +
-              "progetto, con data e impronta. Non cambia il progetto.", EffectClass.LocalExec) { }
+              "progetto, con data e impronta. Non cambia il progetto.", EffectClass.EngineeringOffline) { }
 
     public override Task<ToolResult> ExecuteAsync(ToolExecutionContext ctx, JsonElement a, CancellationToken ct)
     {
@@ -205,11 +215,11 @@ public sealed class EngImportaTool : StrumentoEngineering
               "SCRITTURA NEL PROGETTO: richiede un assenso esplicito per questo esatto contenuto, valido " +
               "una volta sola. Prima di scrivere si archivia il progetto e si salva una copia di quello che " +
               "si sostituisce. Non trasferisce niente nel PLC.",
-              EffectClass.ProjectWrite,
+              EffectClass.EngineeringWrite,
               new ToolParameter("percorso", "string", "Percorso del sorgente dentro 'lavoro'.", true),
               new ToolParameter("nome", "string", "Nome dell'unita' (" + p.Unita +
                                 ") che il file dichiara. Viene verificato dentro il file.", true),
-              new ToolParameter("id_dispositivo", "string", ParametroCpu)) { }
+              new ToolParameter("id_dispositivo", "string", ParametroCpu, false)) { }
 
     /// <summary>
     /// L'unita' importata, gia' nel bersaglio: il permesso copre QUELL'oggetto, non il
@@ -247,7 +257,7 @@ public sealed class EngImportaTool : StrumentoEngineering
         try
         {
             string path = project.Workspace.ResolveInside("lavoro", Args.Str(a, "percorso", ""));
-            file = File.Exists(path) ? Fingerprint.Sha256File(path) : "assente";
+            file = File.Exists(path) ? ContrattoDatiTia.HashFile(path) : "assente";
         }
         catch (Exception) { file = "irrisolvibile"; }
         return Fingerprint.Of(project.ProjectId, s?.Pid?.ToString() ?? "", s?.Percorso ?? "",
@@ -326,7 +336,7 @@ public sealed class EngImportaTool : StrumentoEngineering
             nome = r.Nome, tipo = r.Tipo, sostituita = r.Sostituita,
             linguaggio_prima = r.LinguaggioPrima, linguaggio = r.Linguaggio,
             parti = r.Parti, progetto = r.Progetto, percorso = r.Percorso,
-            sha256 = Fingerprint.Sha256File(file),
+            sha256 = ContrattoDatiTia.HashFile(file),
             archivio_progetto = r.ArchivioProgetto,
             nota_archivio = NotaSullArchivio(r.DettagliJson),
             copia_precedente = r.CopiaPrecedente,

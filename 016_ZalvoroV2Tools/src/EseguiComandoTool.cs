@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.Text;
 using System.Text.Json;
 using Zalvoro.V2.Core;
+using Zalvoro.V2.Formati;
 
 /// <summary>
 /// Esecuzione di comandi ed eseguibili, con ammissione umana.
@@ -43,13 +44,13 @@ public sealed class EseguiComandoTool : IToolHandler
             "Esegue un comando dentro lo spazio di lavoro del progetto e restituisce codice di uscita, uscita standard ed errori. " +
             "Serve per compilare, generare, lanciare prove, confrontare. " +
             "Non è un modo per aggirare le autorizzazioni: gli strumenti che toccano l'impianto restano quelli, con i loro assensi. LIMITE DICHIARATO: la cartella di partenza è dentro il progetto, ma questo NON è un recinto. Un comando può leggere e scrivere fuori dal progetto e può usare la rete, compresa la rete dell'impianto. Autorizzalo sapendolo, e delimita il permesso alle sole operazioni che servono.",
-            EffectClass.SideEffecting,
+            EffectClass.EngineeringOffline,
             new[]
             {
                 new ToolParameter("comando", "string", "Il comando o script da eseguire nella shell scelta, anche su piu righe.", Required: true),
-                new ToolParameter("shell", "string", "sistema (predefinito compatibile: cmd su Windows, sh altrove) | powershell (Windows) | pwsh | sh | bash. Su Windows preferisci powershell per nuovi script. Nessun interprete viene installato automaticamente."),
-                new ToolParameter("cartella", "string", "Cartella di lavoro, relativa all'area 'lavoro' del progetto. Vuota per la radice di 'lavoro'."),
-                new ToolParameter("timeout_secondi", "integer", $"Tempo massimo, default {TimeoutPredefinito}, massimo {TimeoutMassimo}."),
+                new ToolParameter("shell", "string", "sistema (predefinito compatibile: cmd su Windows, sh altrove) | powershell (Windows) | pwsh | sh | bash. Su Windows preferisci powershell per nuovi script. Nessun interprete viene installato automaticamente.", false),
+                new ToolParameter("cartella", "string", "Cartella di lavoro, relativa all'area 'lavoro' del progetto. Vuota per la radice di 'lavoro'.", false),
+                new ToolParameter("timeout_secondi", "integer", $"Tempo massimo, default {TimeoutPredefinito}, massimo {TimeoutMassimo}.", false),
             });
     }
 
@@ -171,8 +172,8 @@ public sealed class EseguiComandoTool : IToolHandler
                 ? "Codice di uscita 0. Leggi comunque l'uscita: molti strumenti falliscono restituendo 0."
                 : "Codice di uscita diverso da zero: leggi gli errori qui sopra prima di riprovare.",
         }, new Provenance(
-            SourceKind.ExtractorOutput, "comando: " + Primo(comando, TimeoutPredefinito), iniziato, null, null,
-            SampleQuality.Fresh));
+            SourceKind.ToolResult, "comando: " + Primo(comando, TimeoutPredefinito), iniziato, null, null,
+            SampleQuality.Good));
     }
 
     private static string Primo(string testo, int quanti) =>
@@ -281,7 +282,7 @@ public sealed class EseguiComandoTool : IToolHandler
         public object Risultato() => new
         {
             percorso = relativo,
-            sha256 = Fingerprint.Sha256File(file),
+            sha256 = ContrattoDatiTia.HashFile(file),
             @byte = new FileInfo(file).Length,
             caratteri = Caratteri,
             registrati = _registrati,

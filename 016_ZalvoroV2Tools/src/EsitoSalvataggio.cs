@@ -1,6 +1,5 @@
 using System.Text.Json;
 using Zalvoro.V2.Core;
-using Zalvoro.V2.Drivers;
 using Zalvoro.V2.Sorgenti;
 
 namespace Zalvoro.V2.Tools;

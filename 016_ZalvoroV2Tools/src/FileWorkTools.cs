@@ -8,6 +8,7 @@
  */
 using System.Text.Json;
 using Zalvoro.V2.Core;
+using Zalvoro.V2.Formati;
 
 namespace Zalvoro.V2.Tools;
 
@@ -17,7 +18,7 @@ public sealed class CopyToWorkTool : IToolHandler
     public ToolDefinition Definition { get; } = new(
         "copia_in_lavoro",
         "Copia un file o una cartella dagli originali all'area di lavoro, dove si può modificare. Gli originali non si toccano mai.",
-        EffectClass.Write,
+        EffectClass.LocalWrite,
         [new ToolParameter("origine", "string", "Percorso relativo dentro 'originali'.", true), new ToolParameter("destinazione", "string", "Percorso relativo dentro 'lavoro'.", true)]);
 
     public string TargetFingerprint(Zalvoro.V2.Core.Project project, JsonElement arguments) => "";
@@ -75,8 +76,8 @@ public sealed class CopyToWorkTool : IToolHandler
         File.Copy(origine, destinazione, overwrite: true);
         // The source and copy hashes are both returned so that the caller can confirm the copy
         // matches byte for byte.
-        return Task.FromResult(ToolResult.Success(new { tipo = "file", sha256Origine = Fingerprint.Sha256File(origine),
-            sha256Copia = Fingerprint.Sha256File(destinazione), nota = "Copia di lavoro creata. L'originale resta invariato." }));
+        return Task.FromResult(ToolResult.Success(new { tipo = "file", sha256Origine = ContrattoDatiTia.HashFile(origine),
+            sha256Copia = ContrattoDatiTia.HashFile(destinazione), nota = "Copia di lavoro creata. L'originale resta invariato." }));
     }
 }
 
@@ -89,7 +90,7 @@ public sealed class WriteWorkFileTool : IToolHandler
         "Per cambiare poche righe di un file che esiste usa 'modifica_file_di_lavoro': " +
         "riscrivere tutto un blocco da cinquecento righe per cambiarne due è il modo in cui si perde " +
         "per strada codice che era già giusto.",
-        EffectClass.Write,
+        EffectClass.LocalWrite,
         [new ToolParameter("percorso", "string", "Percorso relativo dentro 'lavoro'.", true),
          new ToolParameter("contenuto", "string", "Contenuto completo del file.", true)]);
 
@@ -104,7 +105,7 @@ public sealed class WriteWorkFileTool : IToolHandler
         Directory.CreateDirectory(Path.GetDirectoryName(full)!);
         // Existence and the old hash are captured before the write, since the write replaces them.
         bool existed = File.Exists(full);
-        string? primaSha = existed ? Fingerprint.Sha256File(full) : null;
+        string? primaSha = existed ? ContrattoDatiTia.HashFile(full) : null;
         // No encoding is passed, so the text is written as UTF-8 without a byte order mark,
         // whatever the file used before.
         await File.WriteAllTextAsync(full, content, ct);
@@ -113,7 +114,7 @@ public sealed class WriteWorkFileTool : IToolHandler
         {
             percorso = "lavoro/" + rel, sostituito = existed, righe = content.Split('\n').Length,
             @byte = new FileInfo(full).Length,
-            sha256Prima = primaSha, sha256 = Fingerprint.Sha256File(full)
+            sha256Prima = primaSha, sha256 = ContrattoDatiTia.HashFile(full)
         });
     }
 }
@@ -126,7 +127,7 @@ public sealed class EditWorkFileTool : IToolHandler
         "Sostituisce un pezzo esatto di testo dentro un file di 'lavoro', lasciando intatto tutto il resto. " +
         "Il testo da sostituire deve comparire una volta sola: se compare zero volte o più di una, lo " +
         "strumento rifiuta invece di indovinare. Includi righe di contesto per renderlo unico.",
-        EffectClass.Write,
+        EffectClass.LocalWrite,
         [new ToolParameter("percorso", "string", "Percorso relativo dentro 'lavoro'.", true),
          new ToolParameter("testo_da_sostituire", "string", "Il testo esatto da cercare, com'è nel file. Deve essere unico.", true),
          new ToolParameter("testo_nuovo", "string", "Il testo che prende il suo posto. Vuoto per cancellare.", true)]);
@@ -184,7 +185,7 @@ public sealed class EditWorkFileTool : IToolHandler
 
         // The old hash is read from disk before the write, because afterwards the file holds the
         // new content.
-        string shaPrima = Fingerprint.Sha256File(full);
+        string shaPrima = ContrattoDatiTia.HashFile(full);
         await File.WriteAllTextAsync(full, dopo, encoding, ct);
         int rigaDiInizio = prima.Take(indice).Count(c => c == '\n') + 1;
         return ToolResult.Success(new
@@ -193,7 +194,7 @@ public sealed class EditWorkFileTool : IToolHandler
             allaRiga = rigaDiInizio,
             righeTolte = cercatoEffettivo.Split('\n').Length,
             righeMesse = nuovoEffettivo.Length == 0 ? 0 : nuovoEffettivo.Split('\n').Length,
-            sha256Prima = shaPrima, sha256 = Fingerprint.Sha256File(full)
+            sha256Prima = shaPrima, sha256 = ContrattoDatiTia.HashFile(full)
         });
     }
 

@@ -263,7 +263,7 @@ public sealed partial class GestoreMonitorLoggerPlc : IBancoMonitorControlloPlc,
                 // Forces a read when the caller asks for one or when no polling cycle has run yet,
                 // so the first snapshot is not empty.
                 if (rinfrescaSubito || Interlocked.Read(ref _cicliPolling) == 0)
-                    await EseguiGiroPollingAsync(project, rinfrescaSubito, ct);
+                    await EseguiCicloLetturaAsync(project, rinfrescaSubito, ct);
             }
 
             // Recordings are listed from disk before taking the lock, keeping file access out of

@@ -219,7 +219,7 @@ public sealed partial class GestoreMonitorLoggerPlc : IBancoMonitorControlloPlc,
             if (plc is null) return;
             var tipo = IndirizziPlc.Tipo(tipoStr);
             if (tipo is null) return;
-            var vincolo = IndirizziPlc.Controlla(plc.Protocollo, indirizzo, tipo.Value, plc.Opzioni);
+            var vincolo = IndirizziPlc.Controlla(plc.Protocollo, indirizzo, tipo.Value, plc.Opzioni, out _);
             if (vincolo is not null) throw new ArgumentException(vincolo);
         }
 
@@ -356,7 +356,7 @@ public sealed partial class GestoreMonitorLoggerPlc : IBancoMonitorControlloPlc,
                 var sw = Stopwatch.StartNew();
                 // Cancellation ends the loop, while any other failure simply waits for the next
                 // cycle.
-                try { await EseguiGiroPollingAsync(progetto, forzaStatoCpu: false, ct); }
+                try { await EseguiCicloLetturaAsync(progetto, forzaStatoCpu: false, ct); }
                 catch (OperationCanceledException) { break; }
                 catch { /* Errori attesi (PLC fuori rete): si riprova al prossimo ciclo. */ }
                 // Pacing subtracts the work time from the interval, with a floor of 25 ms: with a

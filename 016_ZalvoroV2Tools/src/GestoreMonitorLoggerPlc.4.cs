@@ -170,7 +170,7 @@ public sealed partial class GestoreMonitorLoggerPlc : IBancoMonitorControlloPlc,
                 _inizio = _sessione._padre.clock.Now;
                 _inCorso = true;
                 _sw.Start();
-                _task = Task.Run(EseguiAsync);
+                _task = Task.Run(RegistraAsync);
             }
 
             public async Task FermaAsync(string motivo)

@@ -12,9 +12,6 @@
 using System.Text.Json;
 using Zalvoro.V2.Core;
 using Zalvoro.V2.Drivers;
-using Zalvoro.V2.Infrastructure.Logging;
-using Zalvoro.V2.Sorgenti.Plc;
-using Zalvoro.V2.Sorgenti.Tia;
 using ZalvoroProject = Zalvoro.V2.Core.Project;
 
 namespace Zalvoro.V2.Tools;
@@ -71,7 +68,7 @@ public sealed partial class GestoreMonitorLoggerPlc : IBancoMonitorControlloPlc,
                             _statoCpu = null;
                             _ultimoErroreConnessione = null;
                             RegistraEventoSottoLock("bersaglio", _bersaglioSelezionato,
-                                $"Bersaglio impostato su {_bersaglioSelezionato} (sola lettura).", forzaRoot: true);
+                                $"Bersaglio impostato su {_bersaglioSelezionato} (sola lettura).", riuscito: true);
                         }
                     }
                     // The catalogue cache is cleared outside the lock, after the target changed,
@@ -101,7 +98,7 @@ public sealed partial class GestoreMonitorLoggerPlc : IBancoMonitorControlloPlc,
                     // One polling round runs with forzaSettaggi set and is awaited before the
                     // background polling is ensured, so connection errors from this first round
                     // are already in the state that StatoAsync returns.
-                    await EseguiGiroPollingAsync(project, forzaSettaggi: true, ct);
+                    await EseguiCicloLetturaAsync(project, forzaStatoCpu: true, ct);
                     AssicuraPollingAvviato();
                     return await StatoAsync(project, false, ct);
                 }
@@ -116,7 +113,7 @@ public sealed partial class GestoreMonitorLoggerPlc : IBancoMonitorControlloPlc,
                         _mantenuti.Clear();
                         _statoCpu = null;
                         RegistraEventoSottoLock("connessione", _bersaglioSelezionato,
-                            "Monitoraggio live disconnesso e scritture bloccate.", forzaRoot: true);
+                            "Monitoraggio live disconnesso e scritture bloccate.", riuscito: true);
                     }
                     // Polling is stopped after the lock is released.
                     FermaPolling();
@@ -140,7 +137,7 @@ public sealed partial class GestoreMonitorLoggerPlc : IBancoMonitorControlloPlc,
                     {
                         _scritturaAbilitata = true;
                         RegistraEventoSottoLock("sicurezza", _bersaglioSelezionato,
-                            "Scritture abilitate manualmente dall'operatore.", forzaRoot: true);
+                            "Scritture abilitate manualmente dall'operatore.", riuscito: true);
                     }
                     return await StatoAsync(project, false, ct);
 
@@ -152,7 +149,7 @@ public sealed partial class GestoreMonitorLoggerPlc : IBancoMonitorControlloPlc,
                         _scritturaAbilitata = false;
                         _mantenuti.Clear();
                         RegistraEventoSottoLock("sicurezza", _bersaglioSelezionato,
-                            "Tornato in Sola Lettura; eventuali riscritture cicliche rilasciate.", forzaRoot: true);
+                            "Tornato in Sola Lettura; eventuali riscritture cicliche rilasciate.", riuscito: true);
                     }
                     return await StatoAsync(project, false, ct);
 
@@ -371,7 +368,7 @@ public sealed partial class GestoreMonitorLoggerPlc : IBancoMonitorControlloPlc,
                 {
                     // The catalogue is awaited before any lock is taken. forzaRipristino is false
                     // here, so a cached catalogue may be used.
-                    var catalogo = await OttieniCatalogoAsync(project, forzaRipristino: false, ct);
+                    var catalogo = await OttieniCatalogoAsync(project, forzaRiscansione: false, ct);
                     var grpId = Args.Str(cmd, "gruppo_id", "").Trim();
                     // "query" takes precedence; "filtro" is read only as its default value.
                     var cfg = Args.Str(cmd, "query", Args.Str(cmd, "filtro", "")).Trim();
@@ -471,7 +468,7 @@ public sealed partial class GestoreMonitorLoggerPlc : IBancoMonitorControlloPlc,
                             // The import event is logged only when something changed, in the same
                             // condition as the save.
                             RegistraEventoSottoLock("import", _bersaglioSelezionato,
-                                $"Importate {aggiunte} variabili nella tabella «{tabella.Nome}».", forzaRoot: true);
+                                $"Importate {aggiunte} variabili nella tabella «{tabella.Nome}».", riuscito: true);
                         }
                     }
                     return await StatoAsync(project, _connessoRichiesto && aggiunte > 0, ct);
@@ -481,7 +478,7 @@ public sealed partial class GestoreMonitorLoggerPlc : IBancoMonitorControlloPlc,
                 {
                     // Generation needs at least one catalogue group; an empty catalogue throws
                     // before anything is changed.
-                    var catalogo = await OttieniCatalogoAsync(project, forzaRipristino: false, ct);
+                    var catalogo = await OttieniCatalogoAsync(project, forzaRiscansione: false, ct);
                     if (catalogo.Gruppi.Count == 0)
                         throw new InvalidOperationException("Nessuna variabile rilevata nelle fonti della commessa.");
                     var cfgPlc = _padre.configurazionePlc.Invoke(project.ProjectId);
@@ -556,7 +553,7 @@ public sealed partial class GestoreMonitorLoggerPlc : IBancoMonitorControlloPlc,
                         _collezione = col with { TabellaAttivaId = primaTab ?? col.Tabelle[0].Id };
                         SalvaCollezioneSottoLock(project);
                         RegistraEventoSottoLock("import", _bersaglioSelezionato,
-                            $"Generate {creati} Watch Table tematiche ({totaleVar} variabili importate dal progetto).", forzaRoot: true);
+                            $"Generate {creati} Watch Table tematiche ({totaleVar} variabili importate dal progetto).", riuscito: true);
                     }
                     return await StatoAsync(project, _connessoRichiesto && totaleVar > 0, ct);
                 }
@@ -587,7 +584,7 @@ public sealed partial class GestoreMonitorLoggerPlc : IBancoMonitorControlloPlc,
 
                     // Se il simbolo o l'indirizzo di una riga corrisponde a una variabile del blocco nel catalogo,
                     // riscrive il campo `indirizzo` delle righe in WatchTable con l'indirizzo del catalogo.
-                    var miniCatalogo = await OttieniCatalogoAsync(project, forzaRipristino: true, ct);
+                    var miniCatalogo = await OttieniCatalogoAsync(project, forzaRiscansione: true, ct);
                     if (numeroDb > 0)
                     {
                         // The lookup maps each catalogue symbol that contains the block name, with
@@ -629,7 +626,7 @@ public sealed partial class GestoreMonitorLoggerPlc : IBancoMonitorControlloPlc,
                     {
                         // The event is logged in its own lock after the awaited catalogue fetch.
                         RegistraEventoSottoLock("import", _bersaglioSelezionato,
-                            numeroDb > 0 ? $"Associato blocco «{blocco}» → DB{numeroDb}." : $"Rimossa associazione numero DB per «{blocco}».", forzaRoot: true);
+                            numeroDb > 0 ? $"Associato blocco «{blocco}» → DB{numeroDb}." : $"Rimossa associazione numero DB per «{blocco}».", riuscito: true);
                     }
                     return await StatoAsync(project, _connessoRichiesto, ct);
                 }
@@ -654,7 +651,7 @@ public sealed partial class GestoreMonitorLoggerPlc : IBancoMonitorControlloPlc,
                     {
                         RegistraEventoSottoLock("import", _bersaglioSelezionato,
                             $"Collegata in lettura sessione TIA Portal PID {sessione.Pid} ({Path.GetFileName(sessione.ProjectPath)}).",
-                            forzaRoot: true);
+                            riuscito: true);
                     }
                     return await StatoAsync(project, false, ct);
                 }
@@ -769,9 +766,9 @@ public sealed partial class GestoreMonitorLoggerPlc : IBancoMonitorControlloPlc,
                     object? riposo = cmd.TryGetProperty("valore_riposo", out var rip) ? rip : null;
                     // The gate was already checked above, and ScriviAsync is called with
                     // consentiOperazioniOperatore false and origin "operatore".
-                    var esito = await ScriviAsync(project, null, indirizzo, tipo, valore, durata, riposo,
-                        consentiOperazioniOperatore: false, origine: "operatore",
-                        motivo: azione == "impulso" ? $"Impulso {durata} ms dal banco" : "Scrittura manuale dal banco", ct);
+                    var esito = await InviaImpulsoAsync(project, indirizzo, tipo, valore, origine: "operatore",
+                        motivo: azione == "impulso" ? $"Impulso {durata} ms dal banco" : "Scrittura manuale dal banco", ct,
+                        autorizzataEsplicitamente: false, bersaglioRichiesto: null, impulsoMs: durata, valoreRiposoRaw: riposo);
                     // A refused write becomes an exception carrying the controller error or a
                     // default message.
                     if (!esito.Accettata)
@@ -801,7 +798,7 @@ public sealed partial class GestoreMonitorLoggerPlc : IBancoMonitorControlloPlc,
                         {
                             _mantenuti.Remove(chiave);
                             RegistraEventoSottoLock("mantieni", _bersaglioSelezionato,
-                                $"Rilasciata riscrittura ciclica PC su {indirizzo}.", forzaRoot: true);
+                                $"Rilasciata riscrittura ciclica PC su {indirizzo}.", riuscito: true);
                         }
                         return await StatoAsync(project, _connessoRichiesto, ct);
                     }
@@ -811,11 +808,11 @@ public sealed partial class GestoreMonitorLoggerPlc : IBancoMonitorControlloPlc,
                     // The value must be present and convertible to the resolved PLC type;
                     // conversion errors from PlcValueParser become the exception message.
                     if (!cmd.TryGetProperty("valore", out var rawValore)
-                        || !PlcValueParser.TryConvert(rawValore, tipoPlc, ref valore, ref erroreValore))
+                        || !PlcValueParser.TryConvert(rawValore, tipoPlc, out valore, out erroreValore))
                         throw new ArgumentException(erroreValore ?? "Valore non valido per la riscrittura ciclica.");
-                    var esito = await ScriviAsync(project, null, indirizzo, tipo, valore, 0, null,
-                        consentiOperazioniOperatore: false, origine: "operatore",
-                        motivo: "Attivazione riscrittura ciclica PC", ct);
+                    var esito = await InviaImpulsoAsync(project, indirizzo, tipo, valore, origine: "operatore",
+                        motivo: "Attivazione riscrittura ciclica PC", ct,
+                        autorizzataEsplicitamente: false, bersaglioRichiesto: null, impulsoMs: 0, valoreRiposoRaw: null);
                     if (!esito.Accettata)
                         throw new InvalidOperationException(esito.Errore ?? "Scrittura iniziale rifiutata.");
                     lock (_lock)
@@ -828,7 +825,7 @@ public sealed partial class GestoreMonitorLoggerPlc : IBancoMonitorControlloPlc,
                         // runs.
                         _connessoRichiesto = true;
                         RegistraEventoSottoLock("mantieni", _bersaglioSelezionato,
-                            $"Riscrittura ciclica PC attiva su {indirizzo} = {FormattaValore(valore)} (nota: non è forzatura hardware FRCE).", forzaRoot: true);
+                            $"Riscrittura ciclica PC attiva su {indirizzo} = {FormattaValore(valore)} (nota: non è forzatura hardware FRCE).", riuscito: true);
                     }
                     AssicuraPollingAvviato();
                     return await StatoAsync(project, false, ct);
@@ -843,7 +840,7 @@ public sealed partial class GestoreMonitorLoggerPlc : IBancoMonitorControlloPlc,
                         _mantenuti.Clear();
                         if (n > 0)
                             RegistraEventoSottoLock("mantieni", _bersaglioSelezionato,
-                                $"Rilasciate tutte le {n} riscritture cicliche PC.", forzaRoot: true);
+                                $"Rilasciate tutte le {n} riscritture cicliche PC.", riuscito: true);
                     }
                     return await StatoAsync(project, _connessoRichiesto, ct);
 
@@ -855,7 +852,7 @@ public sealed partial class GestoreMonitorLoggerPlc : IBancoMonitorControlloPlc,
                         throw new InvalidOperationException("Il cambio stato CPU richiede lo strumento plc_comanda_cpu con consenso PhysicalOperation.");
                     VerificaSbloccoOperatore();
                     var run = azione == "cpu_run";
-                    var stato = await ComandaCpuAsync(project, null, run, consentiOperazioniOperatore: false,
+                    var stato = await ComandaCpuAsync(project, null, run, autorizzataEsplicitamente: false,
                         origine: "operatore", motivo: $"Comando manuale {(run ? "RUN" : "STOP")} dal banco", ct);
                     // A non-blank Error in the returned CPU state becomes an exception, so a
                     // failed command does not return a normal state.
@@ -911,7 +908,7 @@ public sealed partial class GestoreMonitorLoggerPlc : IBancoMonitorControlloPlc,
                         _loggerAttivo = nuovo;
                         RegistraEventoSottoLock("logger", bersaglio,
                             $"Data Logger avviato ({canali.Count} canali @ {intervallo} ms"
-                            + (durataSec > 0 ? $", {durataSec:0.#} s" : ", continuo") + ").", forzaRoot: true);
+                            + (durataSec > 0 ? $", {durataSec:0.#} s" : ", continuo") + ").", riuscito: true);
                     }
                     // The old logger is stopped and awaited before the new one starts.
                     if (vecchio is not null)
@@ -941,7 +938,7 @@ public sealed partial class GestoreMonitorLoggerPlc : IBancoMonitorControlloPlc,
                             // the await is left in place.
                             if (ReferenceEquals(_loggerAttivo, logger)) _loggerAttivo = null;
                             RegistraEventoSottoLock("logger", _bersaglioSelezionato,
-                                $"Data Logger salvato ({logger.CampioniRegistrati} campioni → {logger.PercorsoRelativoCsv}).", forzaRoot: true);
+                                $"Data Logger salvato ({logger.CampioniRegistrati} campioni → {logger.PercorsoRelativoCsv}).", riuscito: true);
                         }
                     }
                     return await StatoAsync(project, false, ct);

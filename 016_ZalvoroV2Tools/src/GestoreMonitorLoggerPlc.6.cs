@@ -280,5 +280,70 @@ public sealed partial class GestoreMonitorLoggerPlc : IBancoMonitorControlloPlc,
                 _ioGate.Release();
             }
         }
+
+        /// <summary>
+        /// Legge un lotto di indirizzi sul bersaglio, con lo stato della CPU se richiesto; chi chiama
+        /// tiene gia' _ioGate. Un'istanza PLCSIM passa dal ponte con una richiesta live di lettura;
+        /// il PLC della commessa dal lettore del suo protocollo. Un errore di collegamento non lancia:
+        /// torna come testo, con nessun campione, e il ciclo lo mostra come ultimo errore.
+        /// </summary>
+        private async Task<(IReadOnlyList<PlcSample> Campioni, PlcCpuState? StatoCpu, string? Errore)> LeggiLottoSuBersaglioAsync(
+            Project project, string? bersaglio, IReadOnlyList<(string Indirizzo, PlcDataType Tipo)> items, bool chiediCpu, CancellationToken ct)
+        {
+            var nessuno = (IReadOnlyList<PlcSample>)Array.Empty<PlcSample>();
+            try
+            {
+                if (bersaglio is not null && bersaglio.StartsWith("plcsim_adv:", StringComparison.OrdinalIgnoreCase))
+                {
+                    var istanza = bersaglio.Substring("plcsim_adv:".Length).Trim();
+                    var risposta = await _padre._pontePlcsim.EseguiAsync(new
+                    {
+                        Comando = "live",
+                        IstanzaLive = istanza,
+                        OperazioneLive = "leggi",
+                        ScritturaAbilitata = false,
+                        VociLive = items.Select(i => new { Indirizzo = i.Indirizzo, Tipo = i.Tipo.ToString(), Valore = "" }).ToArray()
+                    }, 15000, null, ct);
+                    var campioni = new List<PlcSample>();
+                    if (risposta.TryGetProperty("campioni", out var elenco) && elenco.ValueKind == System.Text.Json.JsonValueKind.Array)
+                    {
+                        int i = 0;
+                        foreach (var c in elenco.EnumerateArray())
+                        {
+                            if (i >= items.Count) break;
+                            var (indirizzo, tipo) = items[i++];
+                            var qualita = Enum.TryParse<SampleQuality>(Args.Str(c, "qualita", "Bad"), true, out var q) ? q : SampleQuality.Bad;
+                            object? valore = null;
+                            if (c.TryGetProperty("valore", out var v) && v.ValueKind != System.Text.Json.JsonValueKind.Null
+                                && !PlcValueParser.TryConvert(v, tipo, out valore, out _))
+                                valore = v.ToString();
+                            var istante = DateTimeOffset.TryParse(Args.Str(c, "istanteUtc", ""), out var t) ? t : _padre.clock.Now;
+                            campioni.Add(new PlcSample(indirizzo, tipo, valore, qualita, istante, Args.StrOrNull(c, "errore")));
+                        }
+                    }
+                    PlcCpuState? cpu = null;
+                    if (chiediCpu)
+                    {
+                        var raw = Args.Str(risposta, "statoCpu", "ONLINE")!.ToUpperInvariant();
+                        bool puo = risposta.TryGetProperty("puoControllareRunStop", out var p) && p.ValueKind == System.Text.Json.JsonValueKind.True;
+                        cpu = new PlcCpuState("PLCSIM_ADV", $"Istanza locale «{istanza}»", raw, raw != "OFF", puo, _padre.clock.Now);
+                    }
+                    return (campioni, cpu, null);
+                }
+
+                var config = _padre.configurazionePlc(project.ProjectId);
+                if (config is null) return (nessuno, null, "Nessun PLC configurato sulla commessa.");
+                using var lettore = _padre.apriLettore(project.ProjectId, config);
+                if (lettore is null) return (nessuno, null, "Nessun lettore disponibile per il protocollo configurato.");
+                if (!await lettore.ConnectAsync(ct)) return (nessuno, null, "Collegamento al PLC non riuscito.");
+                var letti = items.Count > 0 ? await lettore.ReadManyAsync(items, ct) : nessuno;
+                PlcCpuState? stato = chiediCpu && lettore is IPlcController controllore ? await controllore.ReadCpuStateAsync(ct) : null;
+                return (letti, stato, null);
+            }
+            catch (Exception ex) when (ex is not OperationCanceledException)
+            {
+                return (nessuno, null, ex.GetBaseException().Message);
+            }
+        }
     }
 }

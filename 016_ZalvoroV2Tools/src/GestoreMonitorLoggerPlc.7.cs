@@ -47,7 +47,7 @@ public sealed partial class GestoreMonitorLoggerPlc : IBancoMonitorControlloPlc,
             // Zero or negative means a plain write; the parameter default of 500 makes a pulse
             // when the caller omits it.
             if (impulsoMs <= 0)
-                return await EseguiSingolaScritturaAsync(project, bersaglioOverride, indirizzoNorm, tipo, convertito, origine, motivo, ct);
+                return await ScriviSuBersaglioAsync(project, bersaglioOverride, indirizzoNorm, tipo, convertito, origine, motivo, ct);
             
             // Out-of-range pulse lengths are clamped, not rejected: 50 becomes 100, 20000 becomes
             // 10000, 500 stays 500.
@@ -63,11 +63,11 @@ public sealed partial class GestoreMonitorLoggerPlc : IBancoMonitorControlloPlc,
                     throw new ArgumentException(errR);
             }
 
-            var eUp = await EseguiSingolaScritturaAsync(project, bersaglioOverride, indirizzoNorm, tipo, convertito, origine, $"{motivo} (inizio impulso {ms} ms)", ct);
+            var eUp = await ScriviSuBersaglioAsync(project, bersaglioOverride, indirizzoNorm, tipo, convertito, origine, $"{motivo} (inizio impulso {ms} ms)", ct);
             // A refused first write returns at once, so no delay and no rest write follow.
             if (!eUp.Accettata) return eUp;
             await Task.Delay(ms, ct);
-            var eDown = await EseguiSingolaScritturaAsync(project, bersaglioOverride, indirizzoNorm, tipo, valoreRiposo, origine, $"{motivo} (fine impulso → riposo)", ct);
+            var eDown = await ScriviSuBersaglioAsync(project, bersaglioOverride, indirizzoNorm, tipo, valoreRiposo, origine, $"{motivo} (fine impulso → riposo)", ct);
             // The rest write's outcome is returned, with its note prefixed by the pulse length and
             // the active and rest values, e.g. "Impulso 500 ms completato (true → false)."
             return eDown with { Nota = $"Impulso {ms} ms completato ({FormattaValore(convertito)} → {FormattaValore(valoreRiposo)}). {eDown.Nota}" };

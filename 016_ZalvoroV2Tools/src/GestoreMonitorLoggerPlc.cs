@@ -148,14 +148,14 @@ public sealed partial class GestoreMonitorLoggerPlc : IBancoMonitorControlloPlc,
     /// </summary>
     public Task<object> EseguiComandoLetturaAsync(Project project, JsonElement comando,
                                                   string? taskId, CancellationToken ct)
-        => Sessione(project).EseguiComandoAsync(project, comando, operatore: false, taskId, ct);
+        => Sessione(project).EseguiComandoMonitorPlcAsync(comando, project, taskId, consentiOperazioniOperatore: false, ct);
 
     /// <summary>
     /// Operator commands share the same session path but are marked operatore: true with the fixed
     /// task id "monitor-logger".
     /// </summary>
     public Task<object> EseguiComandoOperatoreAsync(Project project, JsonElement comando, CancellationToken ct)
-        => Sessione(project).EseguiComandoAsync(project, comando, operatore: true, "monitor-logger", ct);
+        => Sessione(project).EseguiComandoMonitorPlcAsync(comando, project, "monitor-logger", consentiOperazioniOperatore: true, ct);
 
     /// <summary>
     /// The authorized write path always passes scrivibileAPrescindere: true to the session, along
@@ -164,15 +164,16 @@ public sealed partial class GestoreMonitorLoggerPlc : IBancoMonitorControlloPlc,
     public Task<EsitoScritturaMonitorPlc> ScriviAutorizzataAsync(
         Project project, string? bersaglioRichiesto, string indirizzo, string? tipo, object? valore,
         int impulsoMs, object? valoreRiposo, string origine, string? motivo, CancellationToken ct)
-        => Sessione(project).ScriviAsync(project, bersaglioRichiesto, indirizzo, tipo, valore,
-                                         impulsoMs, valoreRiposo, scrivibileAPrescindere: true, origine, motivo, ct);
+        => Sessione(project).InviaImpulsoAsync(project, indirizzo, tipo, valore, origine, motivo, ct,
+                                         autorizzataEsplicitamente: true, bersaglioRichiesto: bersaglioRichiesto,
+                                         impulsoMs: impulsoMs, valoreRiposoRaw: valoreRiposo);
 
     /// <summary>
     /// CPU run/stop requests from this entry point are always flagged as operator requests.
     /// </summary>
     public Task<PlcCpuState> ComandaCpuAutorizzataAsync(
         Project project, string? bersaglioRichiesto, bool run, string origine, string? motivo, CancellationToken ct)
-        => Sessione(project).ComandaCpuAsync(project, bersaglioRichiesto, run, richiestaOperatore: true,
+        => Sessione(project).ComandaCpuAsync(project, bersaglioRichiesto, run, autorizzataEsplicitamente: true,
                                               origine, motivo, ct);
 
     public void Dispose()
@@ -205,7 +206,7 @@ public sealed partial class GestoreMonitorLoggerPlc : IBancoMonitorControlloPlc,
             {
                 // If scanning a root fails, that whole root is skipped and the other root is still
                 // scanned.
-                files = NavigazioneFile.Scansiona(project.Workspace, tipoRadice, radiceCorrente).Percorsi;
+                files = NavigazioneFile.Scansiona(project.Workspace, tipoRadice, radiceCorrente, CancellationToken.None).Percorsi;
             }
             catch
             {

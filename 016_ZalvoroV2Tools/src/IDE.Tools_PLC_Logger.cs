@@ -20,12 +20,12 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Threading.Tasks;
 using Microsoft.Win32;
-using L5Sharp.Core;
 using Zalvoro.V2.Core;
 using Zalvoro.V2.Documenti;
 using Zalvoro.V2.Drivers;
 using Zalvoro.V2.Sorgenti;
 using Zalvoro.V2.Tools;
+using Zalvoro.V2.Formati;
 
 namespace Zalvoro.V2.Tools;
 
@@ -102,7 +102,7 @@ public sealed partial class GestoreMonitorLoggerPlc : IBancoMonitorControlloPlc,
                                 DateTimeOffset ora = _sessione._padre.clock.Now;
                                 if (!conTrigger || idxTrg < 0)
                                 {
-                                    RigaCampioneLogger(off, ora, ss, "", ref offPrec, writer);
+                                    AggiornaAppenditiStatReati(off, ora, ss, "", ref offPrec, writer);
                                     righeDaFlush++;
                                 }
                                 else if (!_triggerScattato)
@@ -123,10 +123,10 @@ public sealed partial class GestoreMonitorLoggerPlc : IBancoMonitorControlloPlc,
                                         while (buffer.Count > 0)
                                         {
                                             (double o, DateTimeOffset t, IReadOnlyList<PlcSample> s) = buffer.Dequeue();
-                                            RigaCampioneLogger(o, t, s, "PRE_TRIGGER", ref offPrec, writer);
+                                            AggiornaAppenditiStatReati(o, t, s, "PRE_TRIGGER", ref offPrec, writer);
                                             righeDaFlush++;
                                         }
-                                        RigaCampioneLogger(off, ora, ss, desc ?? "TRIGGER", ref offPrec, writer);
+                                        AggiornaAppenditiStatReati(off, ora, ss, desc ?? "TRIGGER", ref offPrec, writer);
                                         righeDaFlush++;
                                     }
                                     else
@@ -143,7 +143,7 @@ public sealed partial class GestoreMonitorLoggerPlc : IBancoMonitorControlloPlc,
                                 }
                                 else
                                 {
-                                    RigaCampioneLogger(off, ora, ss, "", ref offPrec, writer);
+                                    AggiornaAppenditiStatReati(off, ora, ss, "", ref offPrec, writer);
                                     righeDaFlush++;
                                 }
                                 // Flushes every five written rows and only then refreshes
@@ -171,7 +171,7 @@ public sealed partial class GestoreMonitorLoggerPlc : IBancoMonitorControlloPlc,
                                 while (buffer.Count > 0)
                                 {
                                     (double o, DateTimeOffset t, IReadOnlyList<PlcSample> s) = buffer.Dequeue();
-                                    RigaCampioneLogger(o, t, s, "BUFFER_SENZA_TRIGGER", ref offPrec, writer);
+                                    AggiornaAppenditiStatReati(o, t, s, "BUFFER_SENZA_TRIGGER", ref offPrec, writer);
                                 }
                             }
                         }
@@ -241,7 +241,7 @@ public sealed partial class GestoreMonitorLoggerPlc : IBancoMonitorControlloPlc,
                             simbolo = c.Riga.Simbolo,
                             indirizzo = c.Riga.Indirizzo,
                             tipo = c.Tipo.ToString(),
-                            digitale = c.Tipo == PlcDataType.Bit,
+                            digitale = c.Tipo == PlcDataType.Bool,
                             minimo = c.Min,
                             massimo = c.Max,
                             media = c.ConteggioNumerico > 0 ? Math.Round(c.Somma / c.ConteggioNumerico, 4) : (double?)null,
@@ -264,15 +264,15 @@ public sealed partial class GestoreMonitorLoggerPlc : IBancoMonitorControlloPlc,
                     // was recorded and the CSV exists.
                     if (salvaArt != null && campioni > 0 && File.Exists(percorsoCsvAssoluto))
                     {
-                        WorkStage st = simulato ? WorkStage.Simulazione : WorkStage.Campo;
+                        WorkStage st = simulato ? WorkStage.Simulated : WorkStage.FieldVerified;
                         // Each artifact gets a fresh GUID in "n" format (32 hex digits, no
                         // hyphens), the file's SHA-256 and its current size, with the work stage
                         // chosen by the simulated flag.
                         salvaArt(new Artifact(Guid.NewGuid().ToString("n"), _project.ProjectId, _taskId, PercorsoRelativoCsv, "csv",
-                            Fingerprint.Sha256File(percorsoCsvAssoluto), new FileInfo(percorsoCsvAssoluto).Length, st,
+                            ContrattoDatiTia.HashFile(percorsoCsvAssoluto), new FileInfo(percorsoCsvAssoluto).Length, st,
                             "Data Logger PLC CSV — " + _nomeSessione + " (" + _canali.Count + " canali, " + campioni + " campioni, " + destinazione + ")", fine));
                         salvaArt(new Artifact(Guid.NewGuid().ToString("n"), _project.ProjectId, _taskId, PercorsoRelativoJson, "json",
-                            Fingerprint.Sha256File(percorsoJsonAssoluto), new FileInfo(percorsoJsonAssoluto).Length, st,
+                            ContrattoDatiTia.HashFile(percorsoJsonAssoluto), new FileInfo(percorsoJsonAssoluto).Length, st,
                             "Riepilogo Data Logger PLC — " + _nomeSessione + " (" + _canali.Count + " canali, " + campioni + " campioni)", fine));
                     }
                 }

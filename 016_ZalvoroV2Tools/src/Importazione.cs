@@ -1,7 +1,6 @@
 using System.Text.Json;
 using Zalvoro.V2.Core;
 using Zalvoro.V2.Documenti;
-using Zalvoro.V2.Drivers;
 using Zalvoro.V2.Sorgenti;
 using Document = System.Xml.Linq.XDocument;
 using Element = System.Xml.Linq.XElement;

@@ -19,7 +19,7 @@ public sealed class LeggiMemoriaProgettoTool : IToolHandler
             "leggi_memoria_progetto",
             "Rilegge quello che si sa gia' di questa commessa: fatti registrati con la loro fonte, preferenze di chi lavora, domande ancora aperte. " +
                 "Usalo PRIMA di chiedere qualcosa a una persona: quello che e' stato deciso in un'altra conversazione della stessa commessa e' qui.",
-            EffectClass.ReadOnly,
+            EffectClass.ReadOnlyAnalysis,
             new[]
             {
                 new ToolParameter("che_cosa", "string", "fatti | preferenze | domande | tutto (predefinito).", false),
@@ -42,7 +42,7 @@ public sealed class LeggiMemoriaProgettoTool : IToolHandler
         int letti = 0;
         if (tutto || che == "fatti")
         {
-            var fatti = voci.Where(v => v.Scope == MemoryScope.Progetto && (inc(v.Value) || inc(v.Key))).Take(quanti).ToList();
+            var fatti = voci.Where(v => v.Scope == MemoryScope.ProjectFact && (inc(v.Value) || inc(v.Key))).Take(quanti).ToList();
             sb.AppendLine($"## Fatti del progetto ({fatti.Count})");
             foreach (var f in fatti)
             {
@@ -56,7 +56,7 @@ public sealed class LeggiMemoriaProgettoTool : IToolHandler
         }
         if (tutto || che == "preferenze")
         {
-            var prefs = voci.Where(v => v.Scope == MemoryScope.Utente && (inc(v.Value) || inc(v.Key))).Take(quanti).ToList();
+            var prefs = voci.Where(v => v.Scope == MemoryScope.UserPreference && (inc(v.Value) || inc(v.Key))).Take(quanti).ToList();
             sb.AppendLine($"## Preferenze di chi lavora ({prefs.Count})");
             foreach (var p in prefs) { letti++; sb.AppendLine($"- [{p.Key}] {p.Value}"); }
             if (prefs.Count == 0) sb.AppendLine("- nessuna preferenza registrata");

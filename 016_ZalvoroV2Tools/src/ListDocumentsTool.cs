@@ -11,10 +11,10 @@ public sealed class ListDocumentsTool : IToolHandler
     {
         _documents = documents;
         Definition = new ToolDefinition(
-            name: "elenca_documenti",
-            description: "Elenca i documenti e i sorgenti importati in questo progetto, con revisione, hash e numero di frammenti.",
-            effect: EffectClass.ReadOnly,
-            parameters: []);
+            Name: "elenca_documenti",
+            Description: "Elenca i documenti e i sorgenti importati in questo progetto, con revisione, hash e numero di frammenti.",
+            Effect: EffectClass.ReadOnlyAnalysis,
+            Parameters: []);
     }
 
     public ToolDefinition Definition { get; }

@@ -18,7 +18,7 @@ public sealed class ListFilesTool : IToolHandler
         "Elenca a pagine i file di un'area del progetto: 'originali' (immutabili), 'lavoro' (copie " +
         "modificabili), 'artefatti', 'prove'. Continua con prossimoOffset finché è nullo. L'ordine " +
         "è per percorso; ogni chiamata esamina lo stato corrente.",
-        EffectClass.Read,
+        EffectClass.ReadOnlyAnalysis,
         [
             new ToolParameter("area", "string", "originali | lavoro | artefatti | prove", true),
             new ToolParameter("sottocartella", "string", "Sottocartella relativa, vuota per la radice dell'area.", false),

@@ -10,7 +10,7 @@ namespace Zalvoro.V2.Tools;
 
 public sealed class LogixIspezionaL5xTool : IToolHandler
 {
-    public ToolDefinition Definition { get; } = new("logix_ispeziona_l5x", "Ispeziona un export L5X con L5Sharp: controller, programmi, routine e tag con ambito. Legge solo il file in lavoro. Usa filtro per nomi e pagina per proseguire l'inventario; non prova compilazione o stato del PLC.", EffectClass.ReadOnly, [
+    public ToolDefinition Definition { get; } = new("logix_ispeziona_l5x", "Ispeziona un export L5X con L5Sharp: controller, programmi, routine e tag con ambito. Legge solo il file in lavoro. Usa filtro per nomi e pagina per proseguire l'inventario; non prova compilazione o stato del PLC.", EffectClass.ReadOnlyAnalysis, [
         new("percorso","string","File L5X in lavoro.",true),new("filtro","string","Parte del nome da cercare.",false),new("pagina","integer","Pagina da 0, 100 elementi per pagina.",false)]);
     public string TargetFingerprint(Project project, JsonElement arguments) => "";
     public Task<ToolResult> ExecuteAsync(ToolExecutionContext ctx, JsonElement a, CancellationToken ct)
@@ -53,7 +53,7 @@ public sealed class LogixIspezionaL5xTool : IToolHandler
 
 public sealed class LogixModificaStL5xTool : IToolHandler
 {
-    public ToolDefinition Definition { get; } = new("logix_modifica_st_l5x", "Sostituisce il corpo di una routine ST esistente in un NUOVO file L5X in lavoro, mantenendo gli altri componenti dell'export. Richiede programma, routine, sorgente .st e SHA256 dell'export letto: rifiuta file cambiato, destinazione esistente e routine non ST. Produce una proposta da importare e compilare con gli strumenti Studio 5000; non modifica l'originale né il PLC.", EffectClass.Mutating, [
+    public ToolDefinition Definition { get; } = new("logix_modifica_st_l5x", "Sostituisce il corpo di una routine ST esistente in un NUOVO file L5X in lavoro, mantenendo gli altri componenti dell'export. Richiede programma, routine, sorgente .st e SHA256 dell'export letto: rifiuta file cambiato, destinazione esistente e routine non ST. Produce una proposta da importare e compilare con gli strumenti Studio 5000; non modifica l'originale né il PLC.", EffectClass.LocalWrite, [
         new("percorso","string","L5X originale in lavoro.",true),new("sha256","string","Impronta dell'export ispezionato.",true),
         new("programma","string","Nome esatto del programma.",true),new("routine","string","Nome esatto routine ST.",true),
         new("sorgente","string","File .st in lavoro.",true),new("destinazione","string","NUOVO file .L5X in lavoro.",true)]);

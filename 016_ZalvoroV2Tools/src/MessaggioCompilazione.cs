@@ -1,7 +1,6 @@
 using System.Text.Json;
 using Zalvoro.V2.Core;
 using Zalvoro.V2.Documenti;
-using Zalvoro.V2.Drivers;
 
 namespace Zalvoro.V2.Tools;
 

@@ -79,7 +79,7 @@ public sealed class CodesysAnalizzaExportTool:IToolHandler
         }catch(Exception ex) when(MultimarcaFile.Expected(ex)){return Task.FromResult(ToolResult.Failure(ex.Message));}
     }
     private static string? Value(XElement e,string n)=>e.Elements().FirstOrDefault(x=>(string?)x.Attribute("Name")==n)?.Value;
-    public ToolDefinition Definition{get;}=new("codesys_analizza_export","Ispeziona un export XML nativo CODESYS/cds-text-sync in lavoro: nomi, GUID e collocazione. Ricava parentGuid e parentViewGuid da un oggetto fratello reale prima di generare una visualizzazione. Non apre l'IDE.",EffectClass.ReadOnly,new[]{new ToolParameter("percorso","string","Export .xml in lavoro",true),new ToolParameter("offset","integer","Primo oggetto, default zero",false)});
+    public ToolDefinition Definition{get;}=new("codesys_analizza_export","Ispeziona un export XML nativo CODESYS/cds-text-sync in lavoro: nomi, GUID e collocazione. Ricava parentGuid e parentViewGuid da un oggetto fratello reale prima di generare una visualizzazione. Non apre l'IDE.",EffectClass.ReadOnlyAnalysis,new[]{new ToolParameter("percorso","string","Export .xml in lavoro",true),new ToolParameter("offset","integer","Primo oggetto, default zero",false)});
 }
 public sealed class CodesysCatalogoVisualizzazioneTool:IToolHandler
 {
@@ -92,7 +92,7 @@ public sealed class CodesysCatalogoVisualizzazioneTool:IToolHandler
             return types.TryGetProperty(requested,out var item)?ToolResult.Success(item):ToolResult.Failure("Tipo assente dal catalogo.");
         }catch(OperationCanceledException) when(!ct.IsCancellationRequested){return ToolResult.Failure("Generatore scaduto; nessun risultato dichiarato.");}catch(Exception ex) when(MultimarcaFile.Expected(ex)){return ToolResult.Failure(ex.Message);}
     }
-    public ToolDefinition Definition{get;}=new("codesys_catalogo_visualizzazione","Legge il catalogo dei componenti CODESYS Visualization inclusi: tipi, parametri, collegamenti a variabili. Usa il Python incluso in Zalvoro; in sviluppo Python 3 locale (ZALVORO_PYTHON opzionale). Nessun IDE o PLC.",EffectClass.ReadOnly,new[]{new ToolParameter("tipo","string","Tipo di elemento; omesso elenca solo nomi e descrizioni",false)});
+    public ToolDefinition Definition{get;}=new("codesys_catalogo_visualizzazione","Legge il catalogo dei componenti CODESYS Visualization inclusi: tipi, parametri, collegamenti a variabili. Usa il Python incluso in Zalvoro; in sviluppo Python 3 locale (ZALVORO_PYTHON opzionale). Nessun IDE o PLC.",EffectClass.ReadOnlyAnalysis,new[]{new ToolParameter("tipo","string","Tipo di elemento; omesso elenca solo nomi e descrizioni",false)});
 }
 public sealed class CodesysGeneraVisualizzazioneTool:IToolHandler
 {
@@ -108,5 +108,5 @@ public sealed class CodesysGeneraVisualizzazioneTool:IToolHandler
             return ToolResult.Success(new{producedArtifact=destination,hash=MultimarcaFile.Hash(target),name=generated.GetProperty("name"),guid=generated.GetProperty("guid"),elements=generated.GetProperty("elements"),role="Proposed",nativeRequest=false,guiObserved=false,generator="cds-text-sync e4eab3789b726245dafe2e325fad5c406493502e (MIT)",nextAction="Importare nella copia con codesys_importa_visualizzazione, quindi compilare con codesys_compila (o il prefisso Machine Expert)."});
         }catch(OperationCanceledException) when(!ct.IsCancellationRequested){return ToolResult.Failure("Generazione scaduta; nessun file consegnato.");}catch(Exception ex) when(MultimarcaFile.Expected(ex)){return ToolResult.Failure(ex.Message);}
     }
-    public ToolDefinition Definition{get;}=new("codesys_genera_visualizzazione","Genera XML nativo CODESYS Visualization da specifica JSON in lavoro usando cds-text-sync MIT. Specifica: {name,width,height,parentGuid,parentViewGuid,path:[nomi],background,elements:[{type,params:{...}}]}. GUID dei genitori devono provenire dall'export della copia. Consulta codesys_catalogo_visualizzazione per elementi e parametri. Produce un nuovo file, non sovrascrive; non importa e non compila. Usa il Python incluso in Zalvoro.",EffectClass.LocalArtifact,new[]{new ToolParameter("specifica","string","File .json in lavoro",true),new ToolParameter("destinazione","string","Nuovo .xml in lavoro",true)});
+    public ToolDefinition Definition{get;}=new("codesys_genera_visualizzazione","Genera XML nativo CODESYS Visualization da specifica JSON in lavoro usando cds-text-sync MIT. Specifica: {name,width,height,parentGuid,parentViewGuid,path:[nomi],background,elements:[{type,params:{...}}]}. GUID dei genitori devono provenire dall'export della copia. Consulta codesys_catalogo_visualizzazione per elementi e parametri. Produce un nuovo file, non sovrascrive; non importa e non compila. Usa il Python incluso in Zalvoro.",EffectClass.LocalWrite,new[]{new ToolParameter("specifica","string","File .json in lavoro",true),new ToolParameter("destinazione","string","Nuovo .xml in lavoro",true)});
 }

@@ -54,7 +54,7 @@ public sealed class SimulatedPlcEnvironment
     /// <see cref="SampleQuality.Uncertain"/>, che resta comunque una lettura.
     /// </summary>
     public void DeclareNotWired(string name, string note)
-        => _tags[name] = new SimulatedTag(name, null, SampleQuality.NotWired, null, note);
+        => _tags[name] = new SimulatedTag(name, null, SampleQuality.Absent, null, note);
 
     public IReadOnlyCollection<string> Names => _tags.Keys;
 
@@ -81,12 +81,12 @@ public sealed class PlcReadSampleTool : IToolHandler
         _env = env;
         _clock = clock;
         Definition = new ToolDefinition(
-            name: "plc_leggi_campione",
-            description:
+            Name: "plc_leggi_campione",
+            Description:
                 "Legge un valore dal sistema di campo. Il risultato porta sempre qualità e istante "
                 + "di acquisizione. Un campione assente, incerto o scaduto NON prova lo stato attuale.",
-            effectClass: EffectClass.ObserveField,
-            parameters: [new("tag", "string", "Nome del segnale da leggere.", Required: true)]);
+            Effect: EffectClass.RuntimeRead,
+            Parameters: [new("tag", "string", "Nome del segnale da leggere.", Required: true)]);
     }
 
     public ToolDefinition Definition { get; }
@@ -108,7 +108,7 @@ public sealed class PlcReadSampleTool : IToolHandler
                 $"Segnale '{name}' non presente nella mappa del progetto. Segnali disponibili: "
                 + $"{string.Join(", ", _env.Names.Take(40))}."));
 
-        if (tag.Quality == SampleQuality.NotWired)
+        if (tag.Quality == SampleQuality.Absent)
             return Task.FromResult(ToolResult.NotObservable(
                 name,
                 tag.Note ?? "nessuna interfaccia fisica: il segnale non è cablato o non è disponibile",
@@ -116,11 +116,11 @@ public sealed class PlcReadSampleTool : IToolHandler
                 + "introdurre un bypass per proseguire"));
 
         var provenance = new Provenance(
-            SourceKind.Field,
-            SourceRef: $"campo:{name}",
-            ObservedAt: tag.CapturedAt ?? _clock.Now,
-            ObservedRevision: null,
-            ObservedSnapshot: null,
+            SourceKind.LiveSample,
+            Reference: $"campo:{name}",
+            CapturedAt: tag.CapturedAt ?? _clock.Now,
+            Revision: null,
+            Sha256: null,
             Quality: tag.Quality,
             MaxAge: _env.MaxSampleAge);
 
@@ -147,12 +147,12 @@ public sealed class PlcWriteTagTool : IToolHandler
     {
         _env = env;
         Definition = new ToolDefinition(
-            name: "plc_scrivi_tag",
-            description:
+            Name: "plc_scrivi_tag",
+            Description:
                 "Scrive un valore su un segnale del sistema di campo. OPERAZIONE FISICA. Richiede "
                 + "un assenso esplicito per questi esatti segnale e valore. Non si ripete da sola.",
-            effectClass: EffectClass.OperateField,
-            parameters:
+            Effect: EffectClass.PhysicalOperation,
+            Parameters:
             [
                 new("tag", "string", "Segnale da scrivere.", Required: true),
                 new("valore", "string", "Valore da scrivere.", Required: true),

@@ -12,6 +12,7 @@ using System.Diagnostics;
 using System.Text.Json;
 using Zalvoro.V2.Core;
 using Zalvoro.V2.Drivers;
+using Zalvoro.V2.Formati;
 
 namespace Zalvoro.V2.Tools;
 
@@ -58,7 +59,7 @@ public sealed class PlcCampionaFinestraTool : IToolHandler
         Definition = new ToolDefinition(
             "plc_campiona_finestra",
             "Campiona in sola lettura dal PC una finestra temporale di segnali PLC (da 1 a 32 indirizzi) con buffer pre-trigger e post-trigger, per catturare micro-cadute di consensi, rimbalzi di sensori e l'ordine cronologico esatto di chi si è mosso per primo prima di un fermo. Zero scritture verso il PLC e nessun caricamento di Trace sulla CPU. Salva la traccia multicanale interattiva in artefatti/campionamenti/*.campionamento-plc.json apribile come Logic Analyzer nell'anteprima. Dichiara sempre il jitter reale di rete/PC misurato: impulsi più brevi di 2x l'intervallo effettivo possono non essere visti dal polling esterno.",
-            EffectClass.LocalReadProcess,
+            EffectClass.RuntimeRead,
             new ToolParameter[]
             {
                 new("voci", "array", "Array (1..32) di oggetti {\"indirizzo\":\"...\",\"tipo\":\"Bool|Byte|Int|Word|DInt|DWord|Real\",\"etichetta\":\"...\"}.", true),
@@ -508,9 +509,9 @@ public sealed class PlcCampionaFinestraTool : IToolHandler
             ctx.TaskId,
             rel,
             "json",
-            Fingerprint.Sha256File(completo),
+            ContrattoDatiTia.HashFile(completo),
             new FileInfo(completo).Length,
-            almenoUnaBuona ? WorkStage.Completato : WorkStage.Fallito,
+            almenoUnaBuona ? WorkStage.FieldVerified : WorkStage.Unknown,
             $"Scatola Nera PLC ({canali.Count} canali, {registrati.Count} campioni, med. {medianaMs:0.#} ms" +
             (triggerAttivo ? (triggerScattato ? ", trigger SCATTATO" : ", trigger non scattato") : "") + ")",
             fineUtc);

@@ -25,7 +25,7 @@ public sealed class PlcTabellaMonitorTool : IToolHandler
         Definition = new ToolDefinition(
             "plc_tabella_monitor",
             "Esplora l'intero catalogo delle variabili PLC estratte dalle fonti della commessa (TIA Portal, PLCSIM Advanced, Excel .xlsx, cataloghi JSON/SCADA, SimaticML XML TagTable/DB/FB/FC/WatchTable, SCL/DB/UDT/AWL/ST, CSV/SDF/Markdown, Rockwell L5X, Schneider XST, AutomationML), organizza e popola Watch Table multiple nel Banco Monitor & Logger PLC, legge lo stato live e avvia/ferma il Data Logger continuo su file CSV. Sola lettura verso il PLC: per scrivere un valore o cambiare stato RUN/STOP usa plc_scrivi_indirizzo o plc_comanda_cpu (con consenso singolo dell'operatore).",
-            EffectClass.Execute,
+            EffectClass.RuntimeRead,
             new[] {
                 new ToolParameter("azione", "string", "stato | catalogo_progetto | cerca_variabili | scopri_importabili | crea_tabella | seleziona_tabella | svuota_tabella | aggiungi_variabili | importa_da_catalogo | genera_tabelle_automatiche | assegna_numero_db | connetti | logger_avvia | logger_ferma", true),
                 new ToolParameter("bersaglio", "string", "Opzionale: 'plc_commessa' oppure 'plcsim_adv:<nomeIstanza>'.", false),
@@ -94,7 +94,7 @@ public sealed class PlcScriviIndirizzoTool : IToolHandler
         Definition = new ToolDefinition(
             "plc_scrivi_indirizzo",
             "Scrive un valore (o invia un impulso temporizzato) su un indirizzo del PLC collegato (S7, Modbus TCP, OPC UA, EtherNet/IP) o di un'istanza locale PLCSIM Advanced, verificando immediatamente il valore riletto. OPERAZIONE FISICA: richiede sempre il consenso singolo esplicito dell'operatore per questi esatti indirizzo, tipo e valore; non si ripete mai da sola.",
-            EffectClass.Manage,
+            EffectClass.PhysicalOperation,
             new[] {
                 new ToolParameter("indirizzo", "string", "Indirizzo esatto del protocollo (es. DB10.DBX0.0, M10.1, 40001, ns=2;s=Tag, TagLogix).", true),
                 new ToolParameter("tipo", "string", "Tipo PLC esatto (Bool, Byte, SInt, Int, Word, UInt, DInt, DWord, UDInt, LInt, ULInt, Real, LReal, String).", true),
@@ -164,7 +164,7 @@ public sealed class PlcComandaCpuTool : IToolHandler
         Definition = new ToolDefinition(
             "plc_comanda_cpu",
             "Richiede il passaggio in RUN o STOP della CPU sul bersaglio attivo (supportato su PLCSIM Advanced locale e sulle CPU S7 che espongono il controllo remoto su porta 102; bloccato dal firmware su S7-1200/1500 e non previsto da Modbus/OPC UA/EtherNet-IP). OPERAZIONE FISICA: richiede sempre il consenso singolo esplicito dell'operatore.",
-            EffectClass.Manage,
+            EffectClass.PhysicalOperation,
             new[] {
                 new ToolParameter("modo", "string", "Stato richiesto: RUN oppure STOP.", true),
                 new ToolParameter("motivo", "string", "Spiegazione tecnica per l'operatore del cambio stato richiesto.", true),

@@ -40,7 +40,7 @@ public sealed class PlcLeggiIndirizziTool : IToolHandler
             "Comunicazione, sfruttando il raggruppamento nativo del protocollo (finestre S7/Modbus, " +
             "Read unica OPC UA, multi-service CIP). Sola lettura per costruzione: ogni campione " +
             "porta valore, qualità, istante e provenienza.",
-            EffectClass.Observe,
+            EffectClass.RuntimeRead,
             new[]
             {
                 new ToolParameter("voci", "array",

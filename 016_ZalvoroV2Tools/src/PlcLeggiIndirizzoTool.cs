@@ -43,7 +43,7 @@ public sealed class PlcLeggiIndirizzoTool : IToolHandler
             "Legge un indirizzo dalla connessione PLC reale dichiarata in PLC / Comunicazione, " +
             "tramite il protocollo esatto. S7 assoluto, Modbus registri, OPC UA NodeId, EtherNet/IP " +
             "tag: tipo esplicito, qualità e istante. Nessuna scrittura o fallback simulato.",
-            EffectClass.Observe,
+            EffectClass.RuntimeRead,
             new[]
             {
                 new ToolParameter("indirizzo", "string", "Indirizzo del protocollo dichiarato.", true),

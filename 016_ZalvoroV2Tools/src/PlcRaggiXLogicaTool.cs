@@ -39,7 +39,7 @@ public sealed partial class PlcRaggiXLogicaTool(
         "o confronti che bloccano la catena, incrocia gli schemi elettrici PDF importati (pagina e sigla) e salva un artefatto " +
         "interattivo in artefatti/diagnosi/*.diagnosi-plc.json apribile nell'anteprima. Gli operandi senza indirizzo runtime " +
         "o con qualità non buona restano dichiarati NON OSSERVABILI, mai presunti falsi o veri.",
-        EffectClass.ExternalReadOnly,
+        EffectClass.RuntimeRead,
         new ToolParameter[] {
             new(
                 "area",

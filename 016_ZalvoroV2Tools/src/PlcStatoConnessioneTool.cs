@@ -84,7 +84,7 @@ public sealed class PlcStatoConnessioneTool : IToolHandler
         this.configurazione = configurazione;
         Definition = new("plc_stato_connessione",
             "Legge la configurazione PLC / Comunicazione persistente: famiglia, protocollo, destinazione e limiti del driver. Non apre connessioni né legge il campo.",
-            EffectClass.ReadOnly, Array.Empty<ToolParameter>());
+            EffectClass.ReadOnlyAnalysis, Array.Empty<ToolParameter>());
     }
     public ToolDefinition Definition { get; }
     public string TargetFingerprint(Project p, JsonElement a) => "";

@@ -32,14 +32,14 @@ public abstract class ProfiloEngineering : IProfiloCostruttore
     protected abstract string Dialetto { get; }
 
     /// <summary>A che punto sta il ponte verso questo IDE.</summary>
-    public virtual StatoAmbienteEngineering Stato => StatoAmbienteEngineering.SenzaPonte;
+    public virtual StatoAmbienteEngineering Stato => StatoAmbienteEngineering.SoloProfilo;
 
     /// <summary>Quando lo stato non è pronto, una frase sola e con il costruttore dentro: chi legge il registro deve capire che cosa non sia pronto, non solo che qualcosa non è pronto.</summary>
     public virtual string NotaSulloStato =>
         Stato switch
         {
-            StatoAmbienteEngineering.Pronto => "",
-            StatoAmbienteEngineering.ImplementatoNonProvato =>
+            StatoAmbienteEngineering.ProvatoConIde => "",
+            StatoAmbienteEngineering.ImplementatoNonProvatoConIde =>
                 $"Ponte verso {Ambiente} implementato, non provato con l'IDE: nessun risultato di questo costruttore e' ancora stato visto su un {Ambiente} vero.",
             _ =>
                 $"Per {Nome} Zalvoro ha il profilo (nomi, sorgenti, regole) ma non ancora il ponte verso {Ambiente}: " +
@@ -75,10 +75,10 @@ public abstract class ProfiloEngineering : IProfiloCostruttore
     public virtual long LimiteSorgenteByte => 0;
 
     /// <summary>Si compila con questo ponte, per la versione di software del progetto? Di base non limita nessuno.</summary>
-    public virtual (bool PuoCompilare, string Motivo) PuoCompilare(string versioneProgetto) => (true, "");
+    public virtual (bool Possibile, string Motivo) PuoCompilare(string versioneProgetto) => (true, "");
 
     /// <summary>Si importa in un progetto di qualcuno fuori dall'assenso singolo? Di base no: la bottega resta chiusa.</summary>
-    public virtual (bool Ammette, string Ragione) AmmetteInBottega(string nome, string tipo, bool dichiarataDiSicurezza) =>
+    public virtual (bool Ammessa, string Motivo) AmmetteInBottega(string nome, string tipo, bool dichiarataDiSicurezza) =>
         (false, $"la bottega per {Nome} e' chiusa: l'elenco ufficiale delle unita' di sicurezza di {Ambiente} " +
                 $"non e' ancora verificato su fonte, e senza quello non si sa che cosa tenere fuori. Ogni scrittura resta a assenso singolo per contenuto esatto");
 
@@ -97,9 +97,9 @@ public sealed class ProfiloSiemens : ProfiloEngineering
     public override IReadOnlyList<string> Estensioni => [".scl"];
 
     /// <summary>Il ponte verso TIA (Zalvoro.Tia.Ponte) e' pronto.</summary>
-    public override StatoAmbienteEngineering Stato => StatoAmbienteEngineering.Pronto;
+    public override StatoAmbienteEngineering Stato => StatoAmbienteEngineering.ProvatoConIde;
 
-    public override (bool Ammette, string Ragione) AmmetteInBottega(string nome, string tipo, bool dichiarataDiSicurezza) =>
+    public override (bool Ammessa, string Motivo) AmmetteInBottega(string nome, string tipo, bool dichiarataDiSicurezza) =>
         Zalvoro.V2.Core.Bottega.Ammette(nome, tipo);
 
     /// <summary>Soltanto l'importazione del blocco: la compilazione non e' una scrittura.</summary>
@@ -131,7 +131,7 @@ public sealed class ProfiloRockwell : ProfiloEngineering
     public override IReadOnlyList<string> Estensioni => [".l5x"];
 
     /// <summary>Il ponte verso Logix e' implementato ma non ancora provato con un Logix Designer vero.</summary>
-    public override StatoAmbienteEngineering Stato => StatoAmbienteEngineering.ImplementatoNonProvato;
+    public override StatoAmbienteEngineering Stato => StatoAmbienteEngineering.ImplementatoNonProvatoConIde;
 
     public override string IstruzioniDelGiro => $"""
         ## Il giro di lavoro su {Ambiente}
@@ -152,7 +152,7 @@ public sealed class ProfiloRockwell : ProfiloEngineering
     public override long LimiteSorgenteByte => 30_000;
 
     /// <summary>Compila solo i progetti dalla v37 in su; una versione che non si legge non si tenta.</summary>
-    public override (bool PuoCompilare, string Motivo) PuoCompilare(string versioneProgetto)
+    public override (bool Possibile, string Motivo) PuoCompilare(string versioneProgetto)
     {
         int? maggiore = VersioneMaggiore(versioneProgetto);
         if (maggiore is null)
@@ -223,7 +223,7 @@ public abstract class ProfiloFamigliaCodesys : ProfiloEngineering
     public override IReadOnlyList<string> Estensioni => [".st"];
 
     /// <summary>Il ponte verso CODESYS e Machine Expert e' implementato ma non ancora provato con l'IDE vero.</summary>
-    public override StatoAmbienteEngineering Stato => StatoAmbienteEngineering.ImplementatoNonProvato;
+    public override StatoAmbienteEngineering Stato => StatoAmbienteEngineering.ImplementatoNonProvatoConIde;
 
     public override string IstruzioniDelGiro => $"""
         ## Il giro di lavoro su {Ambiente}

@@ -12,7 +12,7 @@ public sealed class ReadDocumentTool(IDocumentStore documents) : IToolHandler
         "leggi_documento",
         "Legge una porzione di un documento del progetto, per numero di frammento. Il contenuto torna " +
         "racchiuso fra i marcatori di dato non fidato.",
-        EffectClass.ReadOnly,
+        EffectClass.ReadOnlyAnalysis,
         [
             new ToolParameter("documento", "string",
                 "Identificativo del documento (dall'elenco o dalla ricerca).", true),
@@ -48,12 +48,12 @@ public sealed class ReadDocumentTool(IDocumentStore documents) : IToolHandler
             sb.AppendLine($"[frammento {c.Index}, righe {c.StartLine}-{c.EndLine}]\n{c.Text}\n");
 
         var provenance = new Provenance(
-            Kind: doc.Kind == "sorgente" ? SourceKind.WorkspaceCode : SourceKind.UserDocument,
-            SourceName: $"{doc.FileName} frammenti {startChunk}..{startChunk + chunks.Count - 1}",
-            Timestamp: doc.ImportedAt,
+            Kind: doc.Kind == "sorgente" ? SourceKind.SourceCode : SourceKind.Document,
+            Reference: $"{doc.FileName} frammenti {startChunk}..{startChunk + chunks.Count - 1}",
+            CapturedAt: doc.ImportedAt,
             Revision: doc.Revision,
-            Fingerprint: doc.Sha256,
-            Quality: SampleQuality.Verified);
+            Sha256: doc.Sha256,
+            Quality: SampleQuality.Good);
 
         return Task.FromResult(ToolResult.Success(new
         {

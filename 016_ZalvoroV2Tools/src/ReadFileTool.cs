@@ -6,6 +6,7 @@
  */
 using System.Text.Json;
 using Zalvoro.V2.Core;
+using Zalvoro.V2.Formati;
 
 namespace Zalvoro.V2.Tools;
 
@@ -15,7 +16,7 @@ public sealed class ReadFileTool : IToolHandler
     public ToolDefinition Definition { get; } = new(
         "leggi_file",
         "Legge un file di testo dentro il progetto, a finestre di righe. Gli originali si leggono ma non si modificano.",
-        EffectClass.Read,
+        EffectClass.ReadOnlyAnalysis,
         [
             new ToolParameter("area", "string", "originali | lavoro | artefatti | prove", true),
             new ToolParameter("percorso", "string", "Percorso relativo all'area.", true),
@@ -49,7 +50,7 @@ public sealed class ReadFileTool : IToolHandler
         var prov = new Provenance(
             SourceKind.ProjectFile, area + "/" + rel + ":" + fromLine + "-" + ultimaRiga,
             new DateTimeOffset(info.LastWriteTimeUtc, TimeSpan.Zero), null,
-            Fingerprint.Sha256File(full), SampleQuality.Full);
+            ContrattoDatiTia.HashFile(full), SampleQuality.Good);
         // With 1000 lines and a window ending at 400, the note reports 600 more lines and says to
         // continue from 401. When the byte cap cut the window, the total line count is reported as
         // null.

@@ -16,7 +16,7 @@ public sealed class RecordOpenQuestionTool : IToolHandler
         Description: "Registra nel progetto un'informazione che manca e che nessuno strumento può fornire: " +
                      "interfaccia fisica assente, parametro non definito, fonti discordanti. " +
                      "Usalo invece di inventare un valore o di introdurre un bypass.",
-        Effect: EffectClass.None,
+        Effect: EffectClass.LocalWrite,
         Parameters: new[]
         {
             new ToolParameter("soggetto", "string", "Segnale, funzione o utenza a cui si riferisce.", true),

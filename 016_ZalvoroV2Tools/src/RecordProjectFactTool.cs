@@ -28,7 +28,7 @@ public sealed class RecordProjectFactTool : IToolHandler
                          "che c'è davvero: un documento che non risulta importato non vale come " +
                          "fonte, e scegliere «Document» scrivendo un nome inventato non trasforma " +
                          "una deduzione in un fatto.",
-            Effect: EffectClass.ProjectData,
+            Effect: EffectClass.LocalWrite,
             Parameters: new[]
             {
                 new ToolParameter("chiave", "string", "Nome breve del fatto, es. 'CPU.indirizzo' o 'V130A.stato_automatico'.", true),
@@ -69,19 +69,18 @@ public sealed class RecordProjectFactTool : IToolHandler
                 "da un documento."));
 
         var entry = new MemoryEntry(
-            Id: Guid.NewGuid().ToString("n"),
-            Scope: MemoryScope.ProjectLocal,
+            EntryId: Guid.NewGuid().ToString("n"),
+            Scope: MemoryScope.ProjectFact,
             TenantId: _tenantId,
-            OrganizationId: null,
+            UserId: null,
             ProjectId: ctx.Project.ProjectId,
             Key: Args.Str(a, "chiave")!,
             Value: Args.Str(a, "valore")!,
-            Source: new Provenance(Source: source, Reference: riferimento, ObservedAt: _clock.Now,
-                                   Revision: revisione, SpecificationHash: null,
-                                   Quality: SampleQuality.Valid, Age: null, Address: null),
+            Provenance: new Provenance(Kind: source, Reference: riferimento, CapturedAt: _clock.Now,
+                                   Revision: revisione, Sha256: null,
+                                   Quality: SampleQuality.Good, MaxAge: null, Note: null),
             CreatedAt: _clock.Now,
-            LastUsedAt: _clock.Now,
-            ExpiresAt: null);
+            UpdatedAt: _clock.Now);
 
         try
         {

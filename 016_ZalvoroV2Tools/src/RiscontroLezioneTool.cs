@@ -10,7 +10,7 @@ public sealed class RiscontroLezioneTool(IConoscenzaDelBanco conoscenza) : ITool
     public ToolDefinition Definition { get; } = new(
         "registra_esito_lezione",
         "Dopo aver applicato una lezione condivisa, registra utile con verifica positiva, errata con verifica negativa, oppure non_applicabile. Usa ID e impronta restituiti dalla ricerca. Un fallimento non dimostra da solo che la lezione sia errata: controlla prima versione e condizioni. Invia soltanto ID, impronta ed esito, con partecipazione attiva. Non invia il registro locale; non pubblica o approva lezioni.",
-        EffectClass.WorkspaceWrite,
+        EffectClass.LocalWrite,
         [
             new ToolParameter("id", "string", "ID della lezione consultata.", true),
             new ToolParameter("impronta", "string", "Impronta del testo consultato.", true),

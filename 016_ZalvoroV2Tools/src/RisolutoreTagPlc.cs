@@ -77,7 +77,7 @@ public static class RisolutoreTagPlc
             var root = project.Workspace.WorkPath;
             if (Directory.Exists(root))
             {
-                foreach (var rel in NavigazioneFile.Scansiona(project.Workspace, "lavoro", root).Percorsi
+                foreach (var rel in NavigazioneFile.Scansiona(project.Workspace, "lavoro", root, CancellationToken.None).Percorsi
                              .Where(p => p.EndsWith(".xml", StringComparison.OrdinalIgnoreCase)))
                 {
                     var file = new FileInfo(rel);
@@ -391,7 +391,7 @@ public sealed class S7ReadTool(
             "Legge uno o più indirizzi assoluti da una CPU Siemens S7 collegata al progetto. Formato: " +
             "DB<n>.DBX<b>.<bit>, DB<n>.DBB/DBW/DBD<b>, M<b>.<bit>, MB/MW/MD<b>, e gli stessi per I e Q. " +
             "Ogni valore torna con qualità e istante: un campione scaduto non prova lo stato attuale.",
-        Effect: EffectClass.PlcReadOnly,
+        Effect: EffectClass.RuntimeRead,
         Parameters:
         [
             new("indirizzi", "string",
@@ -492,7 +492,7 @@ public sealed class S7ReadTool(
                        "diversa da Good, o scaduti, non vanno usati come misura.",
             },
             new Provenance(
-                SourceKind.S7Runtime,
+                SourceKind.LiveSample,
                 "S7 " + conn.Target.Describe(),
                 adesso,
                 null,
@@ -512,7 +512,7 @@ public sealed class S7StatoTool(
     public ToolDefinition Definition { get; } = new(
         Name: "s7_stato_connessione",
         Description: "Dice se il progetto ha una CPU S7 dichiarata, con quali parametri, e fino a dove il driver è stato provato.",
-        Effect: EffectClass.ReadOnly,
+        Effect: EffectClass.ReadOnlyAnalysis,
         Parameters: []);
 
     /// <summary>

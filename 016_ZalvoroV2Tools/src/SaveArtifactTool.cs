@@ -1,6 +1,7 @@
 using System.Text.Json;
 using Zalvoro.V2.Core;
 using Zalvoro.V2.Sorgenti;
+using Zalvoro.V2.Formati;
 
 namespace Zalvoro.V2.Tools;
 
@@ -20,7 +21,7 @@ public sealed class SaveArtifactTool : IToolHandler
             Name: "salva_artefatto",
             Description: "Salva un risultato nell'area artefatti del progetto, dichiarando a che punto è il lavoro. " +
                          "Lo stato deve essere reale: 'Compiled' significa compilato, non installato e non collaudato.",
-            Effect: EffectClass.ProjectData,
+            Effect: EffectClass.LocalWrite,
             Parameters: new[]
             {
                 new ToolParameter("percorso", "string", "Percorso relativo dentro 'artefatti'.", true),
@@ -55,16 +56,16 @@ public sealed class SaveArtifactTool : IToolHandler
         await File.WriteAllTextAsync(full, content, ct);
 
         var artifact = new Artifact(
-            Id: Guid.NewGuid().ToString("n"),
+            ArtifactId: Guid.NewGuid().ToString("n"),
             ProjectId: ctx.Project.ProjectId,
             TaskId: ctx.TaskId,
-            Path: rel!,
+            RelativePath: rel!,
             Kind: kind!,
-            Sha256: Fingerprint.Sha256File(full),
-            SizeBytes: new FileInfo(full).Length,
-            State: stage,
+            Sha256: ContrattoDatiTia.HashFile(full),
+            Bytes: new FileInfo(full).Length,
+            Stage: stage,
             Description: description,
-            RecordedAt: _clock.Now);
+            CreatedAt: _clock.Now);
 
         // Frasi che non dicono mai "corretto" o "sicuro".
         string nota = stage switch
@@ -79,6 +80,6 @@ public sealed class SaveArtifactTool : IToolHandler
 
         return ToolResult.Success(
             new { artefatto = "artefatti/" + rel, sha256 = artifact.Sha256, stato = stage.ToString(), nota },
-            produced: new[] { artifact });
+            artifacts: new[] { artifact });
     }
 }

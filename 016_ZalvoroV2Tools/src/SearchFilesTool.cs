@@ -19,7 +19,7 @@ public sealed class SearchFilesTool : IToolHandler
         "Cerca un testo nei file di un'area del progetto e restituisce percorso, riga e riscontro. Serve a trovare dove è " +
         "dichiarato o usato un simbolo senza aprire i file uno per uno. Continua con prossimoOffset " +
         "finché è nullo; ogni chiamata esamina lo stato corrente, in ordine di percorso e riga.",
-        EffectClass.Read,
+        EffectClass.ReadOnlyAnalysis,
         [new ToolParameter("area", "string", "originali | lavoro | artefatti | prove", true),
          new ToolParameter("testo", "string", "Il testo da cercare.", true),
          new ToolParameter("sottocartella", "string", "Restringe la ricerca a una sottocartella.", false),

@@ -11,7 +11,7 @@ public sealed class SearchSourcesTool(IDocumentStore documents) : IToolHandler
         "cerca_nelle_fonti",
         "Cerca nei documenti e nei sorgenti importati in QUESTO progetto. Restituisce file, righe e " +
         "un estratto per ogni riscontro. Usalo prima di dichiarare che un'informazione non c'è.",
-        EffectClass.ReadOnly,
+        EffectClass.ReadOnlyAnalysis,
         [
             new ToolParameter("query", "string",
                 "Termini da cercare: sigle di utenza, nomi di blocco, numeri di DB, parole del testo.", true),

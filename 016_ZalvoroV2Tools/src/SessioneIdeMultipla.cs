@@ -8,7 +8,6 @@ using System.Threading.Tasks;
 using System.Security.Cryptography;
 using System.Text;
 using Zalvoro.V2.Core;
-using Zalvoro.V2.Drivers;
 using Zalvoro.V2.Documenti;
 
 namespace Zalvoro.V2.Tools;
@@ -50,6 +49,11 @@ public sealed class Gelo
     public void Congela(string motivo) { lock (_serratura) if (_motivo.Length == 0) _motivo = string.IsNullOrWhiteSpace(motivo) ? "scrittura senza risposta" : motivo; }
 
     public void Controlla() { var m = Motivo; if (m.Length > 0) throw new InvalidOperationException(m); }
+
+    // Un gelo per chiave in tutto il processo: chi parla con lo stesso ponte condivide lo stesso stato.
+    private static readonly System.Collections.Concurrent.ConcurrentDictionary<string, Gelo> _perProcesso = new(StringComparer.Ordinal);
+
+    public static Gelo PerProcesso(string chiave) => _perProcesso.GetOrAdd(chiave, _ => new Gelo());
 }
 
 /// <summary>Line-delimited client to a single engineering-copy bridge.
@@ -132,7 +136,7 @@ public sealed class ClientePonte : IDisposable
     private JsonElement Invia(string comando, object? argomenti, TimeSpan attesa, bool scrittura)
     {
         int id = ++_contatore;
-        _verso!.WriteLine(JsonSerializer.Serialize(new { id, comando, args = argomenti ?? new { } }));
+        _verso!.WriteLine(JsonSerializer.Serialize(new { id, cmd = comando, arg = argomenti ?? new { } }));
         _verso.Flush();
         var riga = _da!.ReadLineAsync();
         if (!riga.Wait(attesa))

@@ -24,7 +24,7 @@ public sealed class ElencaSkillTool : IToolHandler
         Definition = new("elenca_skill",
             "Elenca i metodi di lavoro disponibili: nome, versione e una riga di descrizione. "
             + "Aprine una con «leggi_skill» solo quando ti serve davvero.",
-            EffectClass.ReadOnly, Array.Empty<ToolParameter>());
+            EffectClass.ReadOnlyAnalysis, Array.Empty<ToolParameter>());
     }
 
     public string TargetFingerprint(Project project, JsonElement arguments) => "";
@@ -68,7 +68,7 @@ public sealed class LeggiSkillTool : IToolHandler
         Definition = new("leggi_skill",
             "Apre un metodo di lavoro e ne restituisce il testo. La skill spiega COME si fa una cosa: "
             + "non concede nessun permesso.",
-            EffectClass.ReadOnly,
+            EffectClass.ReadOnlyAnalysis,
             [new ToolParameter("nome", "string", "Il nome della skill, come lo restituisce elenca_skill.", true)]);
     }
 

@@ -38,7 +38,7 @@ public abstract class StrumentoEngineering : IToolHandler
     public abstract Task<ToolResult> ExecuteAsync(ToolExecutionContext ctx, JsonElement a, CancellationToken ct);
 
     protected StrumentoEngineering(IAmbienteEngineering env, ProfiloEngineering profilo, string suffisso,
-        string descrizione, EffectClass classe, IReadOnlyList<ToolParameter> parametri)
+        string descrizione, EffectClass classe, params ToolParameter[] parametri)
     {
         // Un ambiente e un profilo di costruttori diversi non parlano tra loro.
         if (!string.Equals(env.Costruttore, profilo.Id, StringComparison.Ordinal))
@@ -74,8 +74,8 @@ public abstract class StrumentoEngineering : IToolHandler
     // La provenienza dello stato è quella dichiarata dall'ambiente. Un ambiente simulato non
     // pretende di essere il motore: lo dichiara.
     protected Provenance Provenienza(string dettaglio)
-        => new(SourceKind.Measured, Env.Provenienza + " — " + dettaglio,
-            ObservedAt: DateTimeOffset.MinValue, SampleQuality: SampleQuality.Confident,
+        => new(SourceKind.EngineeringResult, Env.Provenienza + " — " + dettaglio,
+            CapturedAt: DateTimeOffset.MinValue, Quality: SampleQuality.Good,
             Note: Env.Simulato
                 ? "ambiente simulato: non rappresenta un " + Profilo.Ambiente + " reale"
                 : Profilo.NotaSulloStato.Length > 0 ? Profilo.NotaSulloStato : null);
@@ -104,7 +104,7 @@ public sealed class EngElencaSessioniTool : StrumentoEngineering
         : base(env, p, "elenca_sessioni",
             $"Elenca i progetti {p.Ambiente} che Zalvoro vede su questo PC, con percorso e se sono " +
             "copie di lavoro. Possono essercene piu' d'uno: scegli quello giusto, non il primo.",
-            EffectClass.ReadOnly, Array.Empty<ToolParameter>())
+            EffectClass.ReadOnlyAnalysis, Array.Empty<ToolParameter>())
     { }
 
     public override Task<ToolResult> ExecuteAsync(ToolExecutionContext ctx, JsonElement a, CancellationToken ct)
@@ -142,7 +142,7 @@ public sealed class EngApriCopiaTool : StrumentoEngineering
             $"Apre in {p.Ambiente} la copia di lavoro indicata dal percorso (e, se l'IDE e' gia' aperto, " +
             "dal PID). Percorso e PID devono corrispondere; non esiste l'apertura " +
             "«del primo progetto disponibile».",
-            EffectClass.ProjectWrite,
+            EffectClass.EngineeringOffline,
             new[] { new ToolParameter("percorso_progetto", "string",
                     "Percorso completo del file di progetto, come lo mostra l'elenco delle sessioni.", true),
                 new ToolParameter("pid", "integer",
@@ -200,7 +200,7 @@ public sealed class EngChiudiTool : StrumentoEngineering
         : base(env, p, "chiudi",
             $"Lascia il progetto {p.Ambiente} aperto da Zalvoro, senza salvare. Da fare a fine lavoro; " +
             "salvare e' un'altra operazione.",
-            EffectClass.ProjectWrite, Array.Empty<ToolParameter>())
+            EffectClass.EngineeringOffline, Array.Empty<ToolParameter>())
     { }
 
     public override Task<ToolResult> ExecuteAsync(ToolExecutionContext ctx, JsonElement a, CancellationToken ct)
@@ -221,7 +221,7 @@ public sealed class EngElencaDispositiviTool : StrumentoEngineering
         : base(env, p, "elenca_dispositivi",
             $"Elenca le CPU del progetto {p.Ambiente} aperto, con identificativo, modello e firmware. " +
             "L'identificativo serve a tutti gli altri strumenti quando le CPU sono piu' d'una.",
-            EffectClass.ProjectWrite, Array.Empty<ToolParameter>())
+            EffectClass.EngineeringOffline, Array.Empty<ToolParameter>())
     { }
 
     public override Task<ToolResult> ExecuteAsync(ToolExecutionContext ctx, JsonElement a, CancellationToken ct)
@@ -256,7 +256,7 @@ public sealed class EngElencaUnitaTool : StrumentoEngineering
         : base(env, p, "elenca_" + p.UnitaPlurale.ToLowerInvariant().Replace(' ', '_'),
             $"Elenca {p.UnitaPlurale} del progetto {p.Ambiente} aperto, con tipo, contenitore, " +
             "linguaggio, protezione e sicurezza.",
-            EffectClass.ProjectWrite, new[] { new ToolParameter("id_dispositivo", "string", ParametroCpu, false) })
+            EffectClass.EngineeringOffline, new[] { new ToolParameter("id_dispositivo", "string", ParametroCpu, false) })
     { }
 
     public override Task<ToolResult> ExecuteAsync(ToolExecutionContext ctx, JsonElement a, CancellationToken ct)
@@ -288,7 +288,7 @@ public sealed class EngVariabiliTool : StrumentoEngineering
             $"Elenca le variabili del progetto {p.Ambiente} aperto, con tipo, indirizzo e commento. " +
             "Sola lettura: da usare prima di scrivere e quando la compilazione dice che un simbolo " +
             "non e' dichiarato.",
-            EffectClass.ProjectWrite,
+            EffectClass.EngineeringOffline,
             new[] { new ToolParameter("id_dispositivo", "string", ParametroCpu, false),
                 new ToolParameter("tabella", "string", "Una sola tabella o lista per nome. Vuoto per tutte.",
                     false) })

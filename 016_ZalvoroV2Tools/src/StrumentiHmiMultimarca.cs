@@ -17,8 +17,8 @@ public static class StrumentiHmiMultimarca
 
 public sealed class WeintekGeneraTagCsvTool : IToolHandler
 {
-    public ToolDefinition Definition { get; } = new("weintek_genera_tag_csv", "Genera tag.csv importabile nella libreria indirizzi EasyBuilder Pro da una specifica JSON in lavoro: {tag:[{nome,dispositivo,registro,indirizzo,tipo,commento?}]}. Tipo: bit,uint16,int16,uint32,int32,float32. Indirizzo e' una stringa numerica, eventualmente con .bit. Dispositivo e registro devono provenire dal driver/progetto scelto. Rifiuta nomi duplicati e dati ambigui. Produce file proposto e licenza in una nuova cartella; non crea un progetto Weintek completo e non compila.", EffectClass.WorkspaceWrite,
-        new ToolParameter("specifica", "string", "File JSON relativo a lavoro.", true), new ToolParameter("cartella", "string", "Nuova cartella relativa a lavoro per CSV e licenza; deve non esistere.", true));
+    public ToolDefinition Definition { get; } = new("weintek_genera_tag_csv", "Genera tag.csv importabile nella libreria indirizzi EasyBuilder Pro da una specifica JSON in lavoro: {tag:[{nome,dispositivo,registro,indirizzo,tipo,commento?}]}. Tipo: bit,uint16,int16,uint32,int32,float32. Indirizzo e' una stringa numerica, eventualmente con .bit. Dispositivo e registro devono provenire dal driver/progetto scelto. Rifiuta nomi duplicati e dati ambigui. Produce file proposto e licenza in una nuova cartella; non crea un progetto Weintek completo e non compila.", EffectClass.LocalWrite,
+        [new ToolParameter("specifica", "string", "File JSON relativo a lavoro.", true), new ToolParameter("cartella", "string", "Nuova cartella relativa a lavoro per CSV e licenza; deve non esistere.", true)]);
     public string TargetFingerprint(Project project, JsonElement arguments) => "";
     public Task<ToolResult> ExecuteAsync(ToolExecutionContext ctx, JsonElement a, CancellationToken ct) => HmiFile.Esegui(() =>
     {
@@ -28,8 +28,8 @@ public sealed class WeintekGeneraTagCsvTool : IToolHandler
 }
 public sealed class WeintekGeneraMacroTool : IToolHandler
 {
-    public ToolDefinition Definition { get; } = new("weintek_genera_macro", "Genera una macro EasyBuilder Pro di trasferimento tipizzato tra tag/indirizzi, senza eseguirla. Specifica JSON in lavoro: {nome,trasferimenti:[{tipo,elementi?:1,da:{dispositivo,registro,indirizzo},a:{dispositivo,tag}}]}. Ogni endpoint usa registro+indirizzo oppure tag simbolico; tipi bit,uint16,int16,uint32,int32,float32. Produce GetData/SetData con buffer tipizzati e dimensionati. Il file e' proposto, non compilato: SetData scriverebbe solo se la macro venisse installata ed eseguita sull'HMI.", EffectClass.WorkspaceWrite,
-        new ToolParameter("specifica", "string", "File JSON relativo a lavoro.", true), new ToolParameter("cartella", "string", "Nuova cartella relativa a lavoro; deve non esistere.", true));
+    public ToolDefinition Definition { get; } = new("weintek_genera_macro", "Genera una macro EasyBuilder Pro di trasferimento tipizzato tra tag/indirizzi, senza eseguirla. Specifica JSON in lavoro: {nome,trasferimenti:[{tipo,elementi?:1,da:{dispositivo,registro,indirizzo},a:{dispositivo,tag}}]}. Ogni endpoint usa registro+indirizzo oppure tag simbolico; tipi bit,uint16,int16,uint32,int32,float32. Produce GetData/SetData con buffer tipizzati e dimensionati. Il file e' proposto, non compilato: SetData scriverebbe solo se la macro venisse installata ed eseguita sull'HMI.", EffectClass.LocalWrite,
+        [new ToolParameter("specifica", "string", "File JSON relativo a lavoro.", true), new ToolParameter("cartella", "string", "Nuova cartella relativa a lavoro; deve non esistere.", true)]);
     public string TargetFingerprint(Project project, JsonElement arguments) => "";
     public Task<ToolResult> ExecuteAsync(ToolExecutionContext ctx, JsonElement a, CancellationToken ct) => HmiFile.Esegui(() =>
     {

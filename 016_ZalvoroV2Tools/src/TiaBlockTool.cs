@@ -39,7 +39,7 @@ public sealed class TiaImportBlockTool : IToolHandler
             "Non chiedere un ulteriore si prima di chiamare lo strumento. Prima di scrivere archivia il progetto e salva una copia del blocco che sostituisce. Crea nuovi DB e nuovi UDT. " +
             "Per GlobalDB esistenti usa tia_pianifica_db, tia_prepara_candidato_db e tia_adotta_candidato_db; l'import diretto e' rifiutato. " +
             "UDT e DB di istanza esistenti restano rifiutati. Non importa blocchi protetti e non crea, sostituisce o modifica blocchi di sicurezza (F), in nessuna modalita'. Per un nuovo UDT compila solo il tipo ed esporta l'XML di verifica; la compilazione dell'intero software resta separata. Per integrare la chiamata in Main KOP/FUP usa un export XML fresco, conserva le reti esistenti e aggiungi la chiamata. Non trasferisce niente sulla CPU: il caricamento resta una cosa che fai tu.",
-            EffectClass.SyncReal, new[] {
+            EffectClass.EngineeringWrite, new[] {
                 new ToolParameter("percorso", "string", "Percorso del singolo blocco .scl o .xml, oppure del nuovo TYPE .scl, dentro 'lavoro'.", true),
                 new ToolParameter("blocco", "string", "Nome del blocco che il file dichiara. Viene verificato dentro il file.", true),
                 new ToolParameter("piano_dati", "string", "Parametro precedente non piu' accettato dall'import diretto: passa il piano a tia_prepara_candidato_db.", false),
@@ -87,7 +87,7 @@ public sealed class TiaImportBlockTool : IToolHandler
             string risolto = project.Workspace.ResolveInside("lavoro", percorso);
             // A missing file hashes to "assente" and an unresolvable path to "irrisolvibile". The
             // two cases stay distinguishable from each other and from real content.
-            sessioneIdentita = File.Exists(risolto) ? Fingerprint.Sha256File(risolto) : "assente";
+            sessioneIdentita = File.Exists(risolto) ? ContrattoDatiTia.HashFile(risolto) : "assente";
         }
         catch (System.Exception) { sessioneIdentita = "irrisolvibile"; }
         // Stays empty when no plan is passed, so ordinary imports are unaffected by this
@@ -97,7 +97,7 @@ public sealed class TiaImportBlockTool : IToolHandler
         {
             string pianoPercorso = Args.Str(a, "piano_dati");
             if (!string.IsNullOrEmpty(pianoPercorso))
-                pianoIdentita = Fingerprint.Sha256File(project.Workspace.ResolveInside("lavoro", pianoPercorso));
+                pianoIdentita = ContrattoDatiTia.HashFile(project.Workspace.ResolveInside("lavoro", pianoPercorso));
         }
         catch (System.Exception) { pianoIdentita = "irrisolvibile"; }
         return Core.Fingerprint.Of(project.ProjectId, sessione?.Pid.ToString() ?? "",
@@ -190,7 +190,7 @@ public sealed class TiaImportBlockTool : IToolHandler
                 throw new System.IO.IOException("Il ponte non ha restituito l'export dell'oggetto scritto.");
             // A block import may return no export, and the result then carries a null hash.
             if (esito.VerificaDopoImport is not null)
-                verificaImpronta = Fingerprint.Sha256File(esito.VerificaDopoImport);
+                verificaImpronta = ContrattoDatiTia.HashFile(esito.VerificaDopoImport);
         }
         catch (System.Exception e) when (e is System.IO.IOException or System.UnauthorizedAccessException)
         {
@@ -208,7 +208,7 @@ public sealed class TiaImportBlockTool : IToolHandler
         {
             simulato = false, blocco = esito.Blocco, tipo = esito.Tipo, sostituito = esito.Sostituito, numeroPrima = esito.NumeroPrima,
             numero = esito.Numero, linguaggioPrima = esito.LinguaggioPrima, linguaggio = esito.Linguaggio, progetto = esito.Progetto,
-            percorsoProgetto = esito.Percorso, sha256Sorgente = Fingerprint.Sha256File(file), archivioDelProgetto = esito.ArchivioProgetto,
+            percorsoProgetto = esito.Percorso, sha256Sorgente = ContrattoDatiTia.HashFile(file), archivioDelProgetto = esito.ArchivioProgetto,
             copiaDelBloccoPrecedente = esito.CopiaDelBloccoPrecedente, verificaDopoImport = esito.VerificaDopoImport, sha256VerificaDopoImport = verificaImpronta,
             compilazioneTipo = esito.CompilazioneTipo, contrattoDati = esito.ContrattoDati, compilazioneDati = esito.CompilazioneDati, finestreDiTia = esito.FinestreDiTia,
             daGuardarePrimaDiCaricare = esito.Tipo == "TYPE"
@@ -234,7 +234,7 @@ public sealed class TiaImportBlockTool : IToolHandler
                 ? "Nuovo UDT scritto e compilato singolarmente nel progetto TIA, con export di verifica. Software PLC completo NON compilato da questa operazione, NON caricato sulla CPU. "
                 : "Scritto dentro il progetto TIA. NON compilato da questa operazione, NON caricato sulla CPU. ") +
                 "Il permesso è stato consumato: una seconda scrittura richiede un nuovo assenso."
-        }, new Provenance(SourceKind.Project, $"{ambiente.Provenienza} — import di {esito.Blocco} in PID {sessione.Pid}",
+        }, new Provenance(SourceKind.EngineeringResult, $"{ambiente.Provenienza} — import di {esito.Blocco} in PID {sessione.Pid}",
             System.DateTimeOffset.MinValue, null, null, SampleQuality.Good, null, null)));
     }
 }
@@ -253,7 +253,7 @@ public sealed class TiaPianificaDbTool : IToolHandler
         // the TIA project.
         Definition = new ToolDefinition("tia_pianifica_db",
             "Acquisisce il contratto fresco di un GlobalDB esistente sulla copia TIA e prepara XML e piano esatto per modificarne soltanto valori iniziali. Non scrive in TIA. Conserva schema, numero, layout, ritenzione e membri non modificati; esporta anche tutti i blocchi e tipi della CPU per confronto. modifiche_json e' un oggetto JSON percorso-membro:valore SCL, es. {\"Static/Soglia\":\"42\"}. Sono ammessi scalari e Struct; array, UDT e istanze non sono modificabili. Usa poi tia_prepara_candidato_db con percorso e piano_dati restituiti, quindi tia_adotta_candidato_db. Il piano non autorizza download o modifiche runtime.",
-            EffectClass.ReadLocal, new[] {
+            EffectClass.EngineeringOffline, new[] {
                 new ToolParameter("blocco", "string", "Nome GlobalDB esistente.", true),
                 new ToolParameter("modifiche_json", "string", "Oggetto JSON con percorsi completi e nuovi valori iniziali come stringhe.", true),
                 new ToolParameter("id_dispositivo", "string", "CPU esatta, obbligatoria se il progetto ne ha piu' di una.", false) });

@@ -27,7 +27,7 @@ public sealed class TiaCompileTool : IToolHandler
             "tia_compila",
             "Compila il software della CPU nel progetto collegato. Restituisce errori e avvisi, con gli errori per primi. "
             + "Una compilazione riuscita è una compilazione: non è un'installazione, non è un collaudo e non avvia nessun trasferimento.",
-            EffectClass.WorkspaceExecute,
+            EffectClass.EngineeringOffline,
             new[]
             {
                 new ToolParameter("solo_errori", "boolean", "Lascia fuori avvisi e informazioni. "

@@ -1,6 +1,7 @@
 using System.Security.Cryptography;
 using System.Text.Json;
 using Zalvoro.V2.Core;
+using Zalvoro.V2.Formati;
 
 namespace Zalvoro.V2.Tools;
 
@@ -14,7 +15,7 @@ public sealed class TiaConfrontaFotografieTool : IToolHandler
     public ToolDefinition Definition { get; } = new(
         "tia_confronta_fotografie",
         "Confronta due manifest prodotti da tia_fotografa_software nella stessa commessa e CPU. Verifica prima gli hash degli export locali; restituisce aggiunti, rimossi, cambiati e non confrontabili. Un file uguale non prova equivalenza di comportamento; una raccolta parziale non prova la rimozione di un blocco.",
-        EffectClass.LocalRead, new[]
+        EffectClass.ReadOnlyAnalysis, new[]
         {
             new ToolParameter("prima", "string", "Manifest precedente, percorso relativo a prove/.", true),
             new ToolParameter("dopo", "string", "Manifest successivo, percorso relativo a prove/.", true),
@@ -62,7 +63,7 @@ public sealed class TiaConfrontaFotografieTool : IToolHandler
                 if (string.IsNullOrWhiteSpace(v.File) || Path.GetFileName(v.File) != v.File || v.File.Contains('/') || v.File.Contains('\\'))
                     throw new InvalidOperationException("Percorso export non valido nel manifest.");
                 var percorsoFile = p.Workspace.ResolveInside("prove", Path.Combine(Path.GetDirectoryName(relativo) ?? "", v.File));
-                if (!File.Exists(percorsoFile) || Fingerprint.Sha256File(percorsoFile) != v.Sha256)
+                if (!File.Exists(percorsoFile) || ContrattoDatiTia.HashFile(percorsoFile) != v.Sha256)
                     throw new InvalidOperationException(
                         $"Export assente o modificato: {v.Nome}. Nessun confronto dichiarato valido.");
             }
@@ -89,10 +90,11 @@ public sealed class TiaConfrontaFotografieTool : IToolHandler
                 return Task.FromResult(ToolResult.Success("Il confronto non è interpretabile: uno o entrambi i manifest hanno "
                     + $"ambito {prima.Ambito}/{dopo.Ambito}, completezza {prima.CompletaPerAmbito}/{dopo.CompletaPerAmbito} "
                     + $"e perimetro {prima.BlocchiInclusi}/{dopo.BlocchiInclusi}-{prima.VariabiliIncluse}/{dopo.VariabiliIncluse}. "
-                    + "Serve un perimetro comune e completo; un sottoinsieme non dimostra rimozioni, cambianti o equivalenze.", Onesta.Provenienza(),
-                    new[] { Onesta.Variabilita(prima.Variabilita), Onesta.Variabilita(dopo.Variabilita) }));
-            if (amb is not "completa")
-                Onesta.Mancanza(Onesta.OrigineStatica(), "confronto parziale", "Il perimetro non è interamente completo: i risultati valgono soltanto per gli oggetti presenti e verificati.", "Raccogli un perimetro omogeneo e completo prima di concludere assenze o rimozioni.");
+                    + "Serve un perimetro comune e completo; un sottoinsieme non dimostra rimozioni, cambianti o equivalenze. "
+                    + $"Variabilita': prima {prima.Variabilita}; dopo {dopo.Variabilita}.", Onesta.Provenienza()));
+            string? mancanza = amb is not "completa"
+                ? Onesta.Mancanza(Onesta.OrigineStatica(), "confronto parziale", "Il perimetro non è interamente completo: i risultati valgono soltanto per gli oggetti presenti e verificati.", "Raccogli un perimetro omogeneo e completo prima di concludere assenze o rimozioni.")
+                : null;
             var offset = Args.Int(a, "offset", 0);
             var limite = Args.Int(a, "limite", 50);
             if (offset < 0 || limite is < 1 or > 200) return Task.FromResult(ToolResult.Failure("Paginazione non valida."));
@@ -119,7 +121,7 @@ public sealed class TiaConfrontaFotografieTool : IToolHandler
             ambitoPrecedente = prima.Ambito, ambitoSuccessivo = dopo.Ambito, ambitoConfronto = amb,
             variabilitaPrecedente = prima.Variabilita, variabilitaSuccessiva = dopo.Variabilita,
             confrontoCompleto = amb == "completa",
-            variabilitaQualificata = true, origine = Onesta.OrigineStatica(),
+            variabilitaQualificata = true, origine = Onesta.OrigineStatica(), mancanza,
             riepilogo,
             pagina,
             paginazione = new
@@ -130,7 +132,7 @@ public sealed class TiaConfrontaFotografieTool : IToolHandler
                 risultatiTotali = risultati.Length,
                 restanti = Math.Max(0, filtrati.Length - offset - pagina.Length)
             }
-        }, Onesta.Provenienza(), new[] { Onesta.Variabilita(prima.Variabilita), Onesta.Variabilita(dopo.Variabilita) }));
+        }, Onesta.Provenienza()));
         }
         catch (Exception e) when (e is InvalidOperationException or ArgumentException or JsonException
                                    or FormatException or ArgumentOutOfRangeException)

@@ -24,7 +24,7 @@ public sealed class TiaDownloadTool : IToolHandler, ITrasferimentoVersoIlPlc
             "tia_scarica_su_cpu",
             "Trasferisce il software alla CPU. OPERAZIONE FISICA. Richiede un assenso esplicito per questi esatti progetto, CPU, revisione e parametri. "
             + "Una compilazione riuscita non la autorizza.",
-            EffectClass.PhysicalDeploy,
+            EffectClass.PhysicalOperation,
             new[]
             {
                 new ToolParameter("cpu", "string", "Identificativo della CPU di destinazione.", true),

@@ -11,6 +11,7 @@ using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
 using Zalvoro.V2.Core;
+using Zalvoro.V2.Formati;
 
 namespace Zalvoro.V2.Tools;
 
@@ -24,7 +25,7 @@ public sealed class TiaExportBlockTool : IToolHandler
         Definition = new ToolDefinition(
             "tia_esporta_blocco",
             "Esporta un blocco del progetto collegato nell'area di lavoro, per poterlo leggere e confrontare.",
-            EffectClass.WorkspaceExecute,
+            EffectClass.EngineeringOffline,
             new[]
             {
                 new ToolParameter("blocco", "string", "Nome del blocco da esportare.", true),
@@ -71,7 +72,7 @@ public sealed class TiaExportBlockTool : IToolHandler
             linguaggio = esito.Linguaggio,
             destinazione = $"lavoro/{destinazione}",
             byte_ = esito.Byte,
-            sha256 = Fingerprint.Sha256File(percorso),
+            sha256 = ContrattoDatiTia.HashFile(percorso),
             nota = cri.Simulato
                 ? "Export SIMULATO: non proviene da TIA Portal. Non usarlo per concludere niente sul progetto vero."
                 : "Export da TIA Portal. Verifica sempre gli errori contenuti nel risultato, non solo l'assenza di eccezioni.",

@@ -2,6 +2,7 @@ namespace Zalvoro.V2.Tools;
 
 using System.Text.Json;
 using Zalvoro.V2.Core;
+using Zalvoro.V2.Formati;
 
 public sealed record VoceFotografiaTia(string Nome, string Tipo, string Cartella, string File,
     string? Sha256, string? Errore);
@@ -12,6 +13,13 @@ public sealed record FotografiaTia(int Formato, string ProjectId, string Cpu, st
     public bool CompletaPerAmbito => Stato == "conclusa" && Errore is null && Voci is not null
         && Voci.All(v => v is not null) && Voci.Count(v => v.Tipo != "tabella_variabili") == BlocchiAttesi
         && Voci.All(v => v.Errore is null && v.Sha256 is not null);
+    /// <summary>Commessa e CPU della raccolta: due fotografie si confrontano solo se coincidono.</summary>
+    public string TargetFingerprint => Fingerprint.Of(ProjectId, Cpu);
+    /// <summary>Il perimetro raccolto: blocchi e tabelle delle variabili.</summary>
+    public bool BlocchiInclusi => Voci is not null && Voci.Any(v => v is not null && v.Tipo != "tabella_variabili");
+    public bool VariabiliIncluse => Voci is not null && Voci.Any(v => v is not null && v.Tipo == "tabella_variabili");
+    /// <summary>Quanto il progetto poteva cambiare durante la raccolta: letture successive, non una transazione.</summary>
+    public string Variabilita => $"letture successive dal {Inizio:O} al {Fine:O} ({(Fine - Inizio).TotalSeconds:0} s), non una transazione";
     public string Ambito =>
         "Blocchi esportabili e tabelle delle variabili di una CPU, offline. Esclusi tipi PLC/UDT, hardware, librerie e HMI. Non e' un backup ripristinabile del progetto. Letture successive, non una transazione: evitare modifiche concorrenti durante la raccolta.";
 }
@@ -59,7 +67,7 @@ public sealed class TiaFotografaSoftwareTool : IToolHandler
             foreach (var b in blocchi)
             {
                 Stabile(); var nome = $"blocco-{voci.Count:D5}.xml"; var file = Path.Combine(dir, nome);
-                try { var r = _env.EsportaBlocco(ctx.Project.ProjectId, b.Name, file, cpu); Stabile(); if (r.Blocco != b.Name || !File.Exists(file) || new FileInfo(file).Length == 0) throw new InvalidOperationException("Export assente o identita del blocco diversa dalla richiesta."); voci.Add(new(b.Name, b.Kind, b.Folder, nome, Fingerprint.Sha256File(file), null)); }
+                try { var r = _env.EsportaBlocco(ctx.Project.ProjectId, b.Name, file, cpu); Stabile(); if (r.Blocco != b.Name || !File.Exists(file) || new FileInfo(file).Length == 0) throw new InvalidOperationException("Export assente o identita del blocco diversa dalla richiesta."); voci.Add(new(b.Name, b.Kind, b.Folder, nome, ContrattoDatiTia.HashFile(file), null)); }
                 catch (Exception ex) when (ex is InvalidOperationException or IOException or UnauthorizedAccessException) { voci.Add(new(b.Name, b.Kind, b.Folder, nome, null, ex.Message)); }
                 Salva(); ctx.Log($"Fotografia TIA: {voci.Count}/{blocchi.Length} blocchi esaminati.");
             }
@@ -73,7 +81,7 @@ public sealed class TiaFotografaSoftwareTool : IToolHandler
                 {
                     ct.ThrowIfCancellationRequested(); var nome = $"tag-{voci.Count:D5}.json"; var file = Path.Combine(dir, nome);
                     File.WriteAllText(file, JsonSerializer.Serialize(t with { Variabili = t.Variabili.OrderBy(v => v.Nome, StringComparer.Ordinal).ToArray() }, JsonOpts.Default));
-                    voci.Add(new(t.Tabella, "tabella_variabili", t.Cartella, nome, Fingerprint.Sha256File(file), null));
+                    voci.Add(new(t.Tabella, "tabella_variabili", t.Cartella, nome, ContrattoDatiTia.HashFile(file), null));
                 }
             }
             catch (Exception ex) when (ex is InvalidOperationException or IOException or UnauthorizedAccessException)
@@ -86,10 +94,10 @@ public sealed class TiaFotografaSoftwareTool : IToolHandler
         var f = CreaFotografia();
         return Task.FromResult(ToolResult.Success(new
         {
-            fotografia = "prove/" + id + "/manifest.json", fotografia_sha256 = Fingerprint.Sha256File(manifest), simulato = f.Simulato, stato = f.Stato,
+            fotografia = "prove/" + id + "/manifest.json", fotografia_sha256 = ContrattoDatiTia.HashFile(manifest), simulato = f.Simulato, stato = f.Stato,
             completa_per_ambito = f.CompletaPerAmbito, ambito = f.Ambito, blocchi_attesi = f.BlocchiAttesi,
             blocchi_con_hash = voci.Count(v => v.Sha256 is not null), blocchi_con_errore = voci.Count(v => v.Errore is not null), errore_dati = errore,
             nota = "Leggi il manifest e i file con leggi_file/cerca_nei_file. Il confronto usa gli hash degli export, non prova equivalenza funzionale, compilazione o installazione."
-        }, new Provenance(SourceKind.PlantRead, _env.Provenienza + ": fotografia CPU " + cpu, inizio)));
+        }, new Provenance(SourceKind.EngineeringResult, _env.Provenienza + ": fotografia CPU " + cpu, inizio)));
     }
 }

@@ -17,7 +17,7 @@ public sealed class TiaHardwareCompileTool : IToolHandler
         Definition = new ToolDefinition(
             "tia_compila_hardware",
             "Compila OFFLINE il Device nativo della CPU (HW+SW) e separatamente il DeviceItem CPU (HW), sulla copia TIA verificata. Indica sempre id_dispositivo esatto da tia_elenca_dispositivi. Conserva errori, avvisi e report distinti: hardwareCompilato riguarda soltanto il DeviceItem CPU, non HMI o altri dispositivi fuori dal suo perimetro. Nessun download, lettura runtime, simulazione o manovra PLC; il salvataggio del progetto resta separato.",
-            EffectClass.ProjectEdit,
+            EffectClass.EngineeringOffline,
             new[] { new ToolParameter("id_dispositivo", "string",
                 "Identificativo CPU esatto restituito da tia_elenca_dispositivi, obbligatorio anche con una sola CPU.", true) });
     }

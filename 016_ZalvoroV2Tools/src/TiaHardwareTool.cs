@@ -17,7 +17,7 @@ public sealed class TiaHardwareTool : IToolHandler
         Definition = new ToolDefinition(
             "tia_leggi_hardware",
             "Legge la configurazione hardware OFFLINE del progetto collegato: stazioni, moduli, canali e aree, incluse le periferiche distribuite. Prima elenca tutte le pagine; poi passa l'id come elemento per leggere attributi, indirizzi e parametri esposti da Openness (tipo/range canale quando disponibili). Non misura il PLC. Usa questo strumento prima di chiedere un export hardware o tentare script.",
-            EffectClass.ProjectEdit,
+            EffectClass.EngineeringOffline,
             new[]
             {
                 new ToolParameter("elemento", "string",

@@ -16,7 +16,7 @@ public sealed class TiaHmiReadinessTool : IToolHandler
         Definition = new ToolDefinition(
             "tia_hmi_prontezza",
             "Diagnosi OFFLINE prima di progettare/consegnare HMI: identifica WinCC classico o Unified, versione API, connessioni configurate, metodi Import/Create realmente esposti e limiti del connettore. Distingue connessioni non integrate importabili da integrate non esportabili; cerca anche i riferimenti Connection nei tag. Connections vuoto non prova assenza di connessioni integrate e non autorizza a ricrearle. Espone inventario/export template e import singolo liste testi quando disponibili. Nessun test runtime o modifica: connessioni presenti e PLC compilato non provano binding, HMI compilato o simulazione. Usa questo strumento prima di dichiarare impossibile un'operazione o chiedere all'utente di farla a mano.",
-            EffectClass.ProjectEdit,
+            EffectClass.EngineeringOffline,
             new[] { new ToolParameter("id_dispositivo", "string", "Identificativo HMI esatto da tia_hmi_inventario ambito dispositivi; nessuna scelta implicita.", true) });
     }
 

@@ -65,7 +65,7 @@ public sealed partial class TiaHmiTool : IToolHandler
                 "Legge HMI, schermate, template, liste testi, tabelle e tag offline dal progetto TIA. " +
                 "Paginato. Connections puo omettere le connessioni integrate: usa anche i binding Connection dei tag, senza dedurre assenza da una composizione vuota. " +
                 "Distingue WinCC classico da Unified; Unified viene identificato ma non gestito da questo adattatore. Non legge tag runtime.",
-                EffectClass.ReadLocal, new[]{
+                EffectClass.EngineeringOffline, new[]{
                     dispositivo, new ToolParameter("ambito", "string",
                         "dispositivi (default), schermate, template, liste_testi, tabelle_tag, tag o connessioni.", false),
                     new ToolParameter("tabella", "string", "Per ambito tag: percorso tabella da inventario; vuoto elenca tutte le tabelle.", false),
@@ -76,12 +76,12 @@ public sealed partial class TiaHmiTool : IToolHandler
                 "Confronta il template assegnato (LinkList/Template) con titoli e navigazione prima di ridisegnare: gli elementi ereditati possono sovrapporsi. " +
                 "Le connessioni integrate non sono esportabili con Openness. " +
                 "Restituisce hash del file e improntaOggetto da usare per un successivo aggiornamento. Non sovrascrive export gia esistenti.",
-                EffectClass.ReadLocal, new[]{
+                EffectClass.EngineeringOffline, new[]{
                     dispositivo, tipo, oggetto,
                     new ToolParameter("destinazione", "string", "File .xml nuovo, relativo all'area lavoro.", true) }),
             "compila" => new ToolDefinition("tia_hmi_compila",
                 "Compila il solo HmiTarget WinCC classico nella copia TIA verificata. Salva diagnostica completa nelle prove e restituisce errori/avvisi. " +
-                "Non installa o avvia runtime.", EffectClass.ReadLocal, new[]{ dispositivo }),
+                "Non installa o avvia runtime.", EffectClass.EngineeringOffline, new[]{ dispositivo }),
             "importa" => new ToolDefinition("tia_hmi_importa",
                 "Importa un solo Screen, TagTable, Connection o TextList XML WinCC classico nella copia TIA verificata. " +
                 "Liste testi: un oggetto per file/chiamata, al massimo una DefaultEntry, mai bundle multipli; " +
@@ -89,7 +89,7 @@ public sealed partial class TiaHmiTool : IToolHandler
                 "Per connessioni usa un export/template Siemens della stessa versione, con parametri espliciti: non crea connessioni integrate e non le sovrascrive. " +
                 "Prima usa tia_salva_progetto sulla copia, anche dopo una compilazione: Archive rifiuta modifiche non salvate. " +
                 "Scrittura con assenso per contenuto esatto, archivio, transazione, ricevuta persistente ed export di riscontro. Esito incerto: non ripetere neppure con nuova chiamata; rileggi oggetto e ricevuta. Per oggetti esistenti richiede impronta_precedente dall'export fresco; conserva il numero della schermata. Compilazione/salvataggio restano operazioni distinte. Non trasferisce al pannello.",
-                EffectClass.SyncReal, new[]{
+                EffectClass.EngineeringWrite, new[]{
                     dispositivo, tipo, oggetto,
                     new ToolParameter("percorso", "string", "XML proposto dentro lavoro, con nome e tipo corrispondenti all'oggetto.", true),
                     new ToolParameter("impronta_precedente", "string", "improntaOggetto dell'export letto, obbligatoria per sostituzione; omettere solo per oggetto nuovo.", false) }),
@@ -140,6 +140,93 @@ public sealed partial class TiaHmiTool : IToolHandler
         return attributi;
     }
 
+    /// <summary>
+    /// Esegue l'operazione fissata alla costruzione sull'adattatore HMI del TIA reale. Il simulatore
+    /// non ha HMI: rifiuta invece di inventare un inventario o un export. Esporta scrive solo un file
+    /// nuovo in lavoro; importa vuole la copia di lavoro verificata, archivia sotto prove/tia-hmi; la
+    /// chiave dell'operazione la ricava l'adattatore dal contenuto, così una ripetizione trova la ricevuta.
+    /// </summary>
+    public Task<ToolResult> ExecuteAsync(ToolExecutionContext ctx, JsonElement a, System.Threading.CancellationToken ct)
+    {
+        try
+        {
+            ct.ThrowIfCancellationRequested();
+            var projectId = ctx.Project.ProjectId;
+            var sessione = env.Require(projectId);
+            if (env.Simulato || env is not IHmiTia hmi)
+                return Task.FromResult(ToolResult.Failure(
+                    "HMI non disponibile: l'adattatore TIA è simulato o non espone l'HMI. Nessun inventario o export viene inventato."));
+            var dispositivo = Args.Str(a, "id_dispositivo", "");
+            if (operazione != "inventario" && string.IsNullOrWhiteSpace(dispositivo))
+                return Task.FromResult(ToolResult.Failure("Indica id_dispositivo HMI esatto da tia_hmi_inventario (ambito dispositivi)."));
+            JsonElement esito;
+            object dati;
+            switch (operazione)
+            {
+                case "inventario":
+                {
+                    int inizio = System.Math.Max(0, Args.Int(a, "inizio", 0));
+                    int quanti = Args.Int(a, "quanti", 100);
+                    if (quanti is < 1 or > 500) return Task.FromResult(ToolResult.Failure("quanti deve essere compreso tra 1 e 500."));
+                    var ambito = Args.Str(a, "ambito", "dispositivi");
+                    esito = hmi.InventarioHmi(projectId, dispositivo, string.IsNullOrWhiteSpace(ambito) ? "dispositivi" : ambito,
+                        Args.Str(a, "tabella", ""), inizio, quanti);
+                    dati = esito;
+                    break;
+                }
+                case "esporta":
+                {
+                    var rel = Args.Str(a, "destinazione");
+                    if (!System.IO.Path.GetExtension(rel).Equals(".xml", System.StringComparison.OrdinalIgnoreCase))
+                        return Task.FromResult(ToolResult.Failure("La destinazione deve essere un file .xml dentro lavoro."));
+                    var destinazione = ctx.Project.Workspace.ResolveInside("lavoro", rel);
+                    if (System.IO.File.Exists(destinazione))
+                        return Task.FromResult(ToolResult.Failure("lavoro/" + rel + " esiste già: scegli un file nuovo, un export non sovrascrive."));
+                    System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(destinazione)!);
+                    esito = hmi.EsportaHmi(projectId, dispositivo, Args.Str(a, "tipo"), Args.Str(a, "oggetto"), destinazione);
+                    if (!System.IO.File.Exists(destinazione))
+                        return Task.FromResult(ToolResult.Failure("Il ponte non ha scritto lavoro/" + rel + ": export non avvenuto."));
+                    dati = new { destinazione = "lavoro/" + rel, sha256 = ContrattoDatiTia.HashFile(destinazione), esito };
+                    break;
+                }
+                case "compila":
+                {
+                    if (!sessione.IsWorkingCopy)
+                        return Task.FromResult(ToolResult.Failure("Per compilare l'HMI serve la copia TIA verificata: usa tia_prepara_copia."));
+                    var relativo = $"hmi/compilazione-{System.Guid.NewGuid():N}.json";
+                    var prova = ctx.Project.Workspace.ResolveInside("prove", relativo);
+                    System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(prova)!);
+                    esito = hmi.CompilaHmi(projectId, dispositivo, prova);
+                    dati = new { prova = "prove/" + relativo, esito };
+                    break;
+                }
+                default:
+                {
+                    if (!sessione.IsWorkingCopy)
+                        return Task.FromResult(ToolResult.Failure(
+                            $"La sessione collegata (PID {sessione.Pid}) non risulta una copia di lavoro: usa tia_prepara_copia e prosegui sulla sessione restituita."));
+                    var rel = Args.Str(a, "percorso");
+                    var sorgente = ctx.Project.Workspace.ResolveInside("lavoro", rel);
+                    if (!System.IO.File.Exists(sorgente))
+                        return Task.FromResult(ToolResult.Failure("Il file non c'è: lavoro/" + rel + ". Scrivilo prima."));
+                    var letto = HmiXml.Leggi(sorgente);
+                    if (!letto.Importabile)
+                        return Task.FromResult(ToolResult.Failure("L'XML non è un oggetto HMI importabile (" + letto.Tipo + "): i template sono solo esportabili."));
+                    var archivio = ctx.Project.Workspace.ResolveInside("prove", "tia-hmi");
+                    System.IO.Directory.CreateDirectory(archivio);
+                    esito = hmi.ImportaHmi(projectId, dispositivo, Args.Str(a, "tipo"), Args.Str(a, "oggetto"), sorgente,
+                        Args.Str(a, "impronta_precedente", ""), archivio);
+                    dati = new { sorgente = "lavoro/" + rel, sha256Sorgente = ContrattoDatiTia.HashFile(sorgente), esito,
+                        nota = "Oggetto importato nella copia. Non compilato, non salvato, non trasferito al pannello." };
+                    break;
+                }
+            }
+            return Task.FromResult(ToolResult.Success(dati, Onesta.Provenienza(env, $"HMI {operazione} PID {sessione.Pid}")));
+        }
+        catch (System.Exception ex) when (ex is System.InvalidOperationException or System.IO.IOException or System.UnauthorizedAccessException or System.ArgumentException or System.Xml.XmlException)
+        { return Task.FromResult(ToolResult.Failure(ex.Message)); }
+    }
+
     public string TargetFingerprint(Project project, JsonElement a)
     {
         // Read operations have no write to bind, so their fingerprint is always empty.
@@ -148,7 +235,7 @@ public sealed partial class TiaHmiTool : IToolHandler
         string sorgente;
         // If the source cannot be hashed, the fixed marker "irrisolvibile" takes its place. A
         // fingerprint is still produced, and it differs from any real content hash.
-        try { sorgente = Fingerprint.Sha256File(project.Workspace.ResolveInside("lavoro", Args.Str(a, "percorso"))); }
+        try { sorgente = ContrattoDatiTia.HashFile(project.Workspace.ResolveInside("lavoro", Args.Str(a, "percorso"))); }
         catch (System.Exception) { sorgente = "irrisolvibile"; }
         // The fingerprint changes if any of these change: the session process, the opened copy,
         // the TIA version, the device, the type, the object, the exact bytes of the source file,

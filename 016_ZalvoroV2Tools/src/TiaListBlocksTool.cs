@@ -31,7 +31,7 @@ public sealed class TiaListBlocksTool : IToolHandler
         Definition = new ToolDefinition(
             "tia_elenca_blocchi",
             "Elenca i blocchi del progetto TIA collegato. Con piu' CPU serve l'identificativo del dispositivo; su progetti grandi usa filtro/tipo/limite.",
-            EffectClass.WorkspaceExecute,
+            EffectClass.EngineeringOffline,
             new[]
             {
                 new ToolParameter("id_dispositivo", "string", "Identificativo della CPU, come lo restituisce tia_elenca_dispositivi. Obbligatorio quando il progetto ha piu' di una CPU.", false),

@@ -23,7 +23,7 @@ public sealed class TiaSaveProjectTool : IToolHandler
         Definition = new ToolDefinition(
             "tia_salva_progetto",
             "Salva su disco il progetto TIA collegato. Da chiamare dopo che la compilazione e' a zero errori: finche' non si salva, quello che e' stato scritto vive solo nella memoria del TIA aperto.",
-            EffectClass.WorkspaceExecute,
+            EffectClass.EngineeringOffline,
             Array.Empty<ToolParameter>());
     }
 

@@ -5,7 +5,7 @@ namespace Zalvoro.V2.Tools;
 /// non distingue due istanze che aprono lo stesso <c>.ap20</c>.
 /// </summary>
 public sealed record TiaSession(int Pid, string ProjectName, string ProjectPath,
-                                string Version, bool IsWorkingCopy, bool OwnedByZalvoro = false)
+                                string Version, bool IsWorkingCopy = false, bool OwnedByZalvoro = false)
 {
     public string Fingerprint => Core.Fingerprint.Of([Pid.ToString(), ProjectPath]);
 }

@@ -1,5 +1,6 @@
 using System.Text.Json;
 using Zalvoro.V2.Core;
+using Zalvoro.V2.Formati;
 
 namespace Zalvoro.V2.Tools;
 
@@ -22,16 +23,16 @@ public sealed class TiaTagTool : IToolHandler
              new("sha256_piano", "string", "SHA-256 esatto restituito da tia_pianifica_tag.", true)]) :
             new("tia_pianifica_tag",
             "Pianifica creazione o rinomina di simboli PLC nella copia TIA senza scrivere nel progetto. Acquisisce inventario fresco di tutte le tabelle, commenti multilingua, attributi e nomi riservati; esporta le tabelle e produce un piano con hash. modifiche_json e' un array: rinomina {\"azione\":\"rinomina\",\"tabella\":\"Tabella standard\",\"nome\":\"Tag__1\",\"nuovo_nome\":\"PulsanteAvvio\"}; crea {\"azione\":\"crea\",\"tabella\":\"Tabella standard\",\"nome\":\"PulsanteAvvio\",\"tipo\":\"Bool\",\"indirizzo\":\"%I0.0\",\"commento\":\"Pulsante avvio ciclo\",\"lingua\":\"it-IT\"}. Per rinomina commento/lingua sono facoltativi e modificano solo quella lingua; tipo/indirizzo vietati. Le tabelle destinazione devono gia' esistere; rifiuta alias e sovrapposizioni per i tag nuovi, tag safety, collisioni e reset/remap. Usa poi tia_applica_tag con piano_tag e sha256_piano restituiti. I dati del piano non autorizzano l'esecuzione.",
-            EffectClass.ReadOnly,
+            EffectClass.ReadOnlyAnalysis,
             [daDevice, new("modifiche_json", "string", "Array JSON da 1 a 500 azioni esplicite crea/rinomina. Percorso tabella completo e case esatto da inventario.", true)]);
     }
     public IReadOnlyDictionary<string, string> AttributiBersaglio(Project p, JsonElement a)
-    { var dati = new Dictionary<string, string>(Bersaglio.Di(env, p.ProjectId, a), StringComparer.Ordinal); dati.Remove("dispositivo"); try { dati["dispositivo"] = CpuRisolta(p.ProjectId, a); } catch (Exception) { } if (applica && !env.Simulato) { var s = env.Attached(p.ProjectId); if (s is not null && s.IsWorkingCopy) dati["copia_di_lavoro_verificata"] = "1"; } if (applica) { try { var sha = Fingerprint.Sha256File(p.Workspace.ResolveInside("lavoro", Args.Str(a, "piano_tag"))); dati["tipoBlocco"]="PLC_TAG_PLAN"; dati["blocco"]="tag-plan:"+sha; } catch (Exception) {} } return dati; }
+    { var dati = new Dictionary<string, string>(Bersaglio.Di(env, p.ProjectId, a), StringComparer.Ordinal); dati.Remove("dispositivo"); try { dati["dispositivo"] = CpuRisolta(p.ProjectId, a); } catch (Exception) { } if (applica && !env.Simulato) { var s = env.Attached(p.ProjectId); if (s is not null && s.IsWorkingCopy) dati["copia_di_lavoro_verificata"] = "1"; } if (applica) { try { var sha = ContrattoDatiTia.HashFile(p.Workspace.ResolveInside("lavoro", Args.Str(a, "piano_tag"))); dati["tipoBlocco"]="PLC_TAG_PLAN"; dati["blocco"]="tag-plan:"+sha; } catch (Exception) {} } return dati; }
     public string TargetFingerprint(Project p, JsonElement a)
     {
         if (!applica) return "";
         string piano;
-        try { piano = Fingerprint.Sha256File(p.Workspace.ResolveInside("lavoro", Args.Str(a, "piano_tag"))); }
+        try { piano = ContrattoDatiTia.HashFile(p.Workspace.ResolveInside("lavoro", Args.Str(a, "piano_tag"))); }
         catch (Exception) { piano = "irrisolvibile"; }
         string device;
         try { device = CpuRisolta(p.ProjectId, a); }
@@ -70,7 +71,7 @@ public sealed class TiaTagTool : IToolHandler
                 using var firmato = new FileStream(relativo, FileMode.Open, FileAccess.Read, FileShare.Read);
                 var atteso = Args.Str(a, "sha256_piano");
                 if (!System.Text.RegularExpressions.Regex.IsMatch(atteso, "^[a-fA-F0-9]{64}$") ||
-                    !string.Equals(Fingerprint.Sha256File(relativo), atteso, StringComparison.OrdinalIgnoreCase))
+                    !string.Equals(ContrattoDatiTia.HashFile(relativo), atteso, StringComparison.OrdinalIgnoreCase))
                     throw new InvalidOperationException("Il contenuto del piano tag non corrisponde a sha256_piano: nessun tentativo inviato al ponte.");
                 dati = editor.ApplicaTag(ctx.Project.ProjectId, dispositivo, relativo, atteso, ctx.Project.Workspace.ResolveInside("prove", "tia/tag"));
             }
@@ -85,7 +86,7 @@ public sealed class TiaTagTool : IToolHandler
                 var rel = Path.GetRelativePath(ctx.Project.Workspace.WorkPath, firmato);
                 if (!string.Equals(ctx.Project.Workspace.ResolveInside("lavoro", rel), Path.GetFullPath(firmato), StringComparison.OrdinalIgnoreCase))
                     throw new InvalidOperationException("Piano tag restituito fuori dall'area lavoro della commessa.");
-                if (!string.Equals(Fingerprint.Sha256File(firmato), dati.GetProperty("sha256_piano").GetString(), StringComparison.OrdinalIgnoreCase))
+                if (!string.Equals(ContrattoDatiTia.HashFile(firmato), dati.GetProperty("sha256_piano").GetString(), StringComparison.OrdinalIgnoreCase))
                     throw new InvalidOperationException("Piano tag restituito senza hash di riscontro coerente.");
                 mutabile["piano_tag"] = JsonSerializer.SerializeToElement(rel); dati = JsonSerializer.SerializeToElement(mutabile);
             }

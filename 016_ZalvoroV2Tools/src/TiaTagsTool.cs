@@ -26,7 +26,7 @@ public sealed class TiaTagsTool : IToolHandler
             "tia_elenca_variabili",
             "Elenca le tabelle delle variabili del PLC collegato, con nome, tipo, indirizzo e commento di ogni tag. "
             + "Da usare prima di scrivere un blocco che nomina segnali, e quando la compilazione dice che un operando non e' dichiarato.",
-            EffectClass.WorkspaceExecute,
+            EffectClass.EngineeringOffline,
             new[]
             {
                 new ToolParameter("id_dispositivo", "string", "Identificativo della CPU, come lo restituisce tia_elenca_dispositivi. Obbligatorio quando il progetto ha piu' di una CPU.", false),

@@ -28,7 +28,7 @@ public sealed class TiaListSessionsTool : IToolHandler
             "Elenca le sessioni TIA Portal aperte sul PC di engineering, con PID e "
           + "percorso del progetto. Possono essercene più di una: devi scegliere quella "
           + "giusta, non la prima.",
-            EffectClass.ReadOnly);
+            EffectClass.ReadOnlyAnalysis, []);
     }
     public ToolDefinition Definition { get; }
 
@@ -79,7 +79,7 @@ public sealed class TiaAttachTool : IToolHandler
             "Si collega a una sessione TIA indicando PID E percorso del progetto. I due "
           + "devono corrispondere: se non corrispondono il collegamento viene rifiutato. "
           + "Non esiste un collegamento «alla prima sessione disponibile».",
-            EffectClass.LocalMutation,
+            EffectClass.EngineeringOffline,
             new[]
             {
                 new ToolParameter("pid", "integer", "PID del processo TIA Portal.", true),
@@ -144,7 +144,7 @@ public sealed class TiaDetachTool : IToolHandler
             "Scollega il connettore a fine sequenza. Una sessione utente rimane aperta; "
           + "un'istanza candidata creata da Zalvoro viene chiusa. Salva prima le "
           + "modifiche con tia_salva_progetto.",
-            EffectClass.LocalMutation);
+            EffectClass.EngineeringOffline, []);
     }
     public ToolDefinition Definition { get; }
 
@@ -180,7 +180,7 @@ public sealed class TiaListDevicesTool : IToolHandler
             "Elenca le CPU del progetto TIA collegato, con il loro identificativo, "
           + "articolo e firmware. L'identificativo serve a tutti gli altri strumenti TIA "
           + "quando le CPU sono piu' d'una.",
-            EffectClass.LocalMutation);
+            EffectClass.EngineeringOffline, []);
     }
     public ToolDefinition Definition { get; }
 
@@ -217,6 +217,7 @@ public sealed class TiaListDevicesTool : IToolHandler
     }
 }
 
+#if TIA_TOOLS_RIPETUTI // repeat of TiaListBlocksTool.cs, TiaCompileTool.cs, TiaExportBlockTool.cs, TiaDownloadTool.cs, TiaTagsTool.cs (fuller): built from those files
 /// <summary>Blocchi del PLC.</summary>
 public sealed class TiaListBlocksTool : IToolHandler
 {
@@ -539,3 +540,4 @@ public sealed class TiaTagsTool : IToolHandler
         }, Onesta.Provenienza(amb, $"PID {cur.Pid} — {cur.ProjectPath}")));
     }
 }
+#endif

@@ -26,7 +26,7 @@ public sealed class TiaCercaCatalogoTool : IToolHandler
     public TiaCercaCatalogoTool(IAmbienteTia env)
     {
         ambiente = env;
-        Definition = new ToolDefinition("tia_cerca_catalogo", "Cerca CPU, moduli, pannelli HMI e dispositivi nel catalogo hardware realmente installato. Richiede un progetto TIA collegato, anche vuoto appena creato. Restituisce gli esatti type_identifier, articolo, versione e descrizione. Non inventare firmware né usare una voce assente: HSP/GSD mancanti si segnalano. compatibile_con restringe alle voci inseribili con quel type_identifier; la posizione finale viene comunque validata da CanPlugNew.", EffectClass.ReadOnly, [new ToolParameter("filtro", "string", "Testo, tipo CPU/HMI oppure parte dell'articolo; vuoto per tutto il catalogo paginato.", false), new ToolParameter("compatibile_con", "string", "type_identifier esatto del componente con cui filtrare la compatibilità.", false), new ToolParameter("inizio", "integer", "Indice pagina (0 iniziale).", false), new ToolParameter("quanti", "integer", "Da 1 a 100, predefinito 50.", false)]);
+        Definition = new ToolDefinition("tia_cerca_catalogo", "Cerca CPU, moduli, pannelli HMI e dispositivi nel catalogo hardware realmente installato. Richiede un progetto TIA collegato, anche vuoto appena creato. Restituisce gli esatti type_identifier, articolo, versione e descrizione. Non inventare firmware né usare una voce assente: HSP/GSD mancanti si segnalano. compatibile_con restringe alle voci inseribili con quel type_identifier; la posizione finale viene comunque validata da CanPlugNew.", EffectClass.ReadOnlyAnalysis, [new ToolParameter("filtro", "string", "Testo, tipo CPU/HMI oppure parte dell'articolo; vuoto per tutto il catalogo paginato.", false), new ToolParameter("compatibile_con", "string", "type_identifier esatto del componente con cui filtrare la compatibilità.", false), new ToolParameter("inizio", "integer", "Indice pagina (0 iniziale).", false), new ToolParameter("quanti", "integer", "Da 1 a 100, predefinito 50.", false)]);
     }
     public ToolDefinition Definition { get; }
     public string TargetFingerprint(Project p, JsonElement a) => "";
@@ -45,7 +45,7 @@ public sealed class TiaStatoEngineeringTool : IToolHandler
     public TiaStatoEngineeringTool(IAmbienteTia env)
     {
         ambiente = env;
-        Definition = new ToolDefinition("tia_stato_engineering", "Legge la struttura hardware offline corrente con ID esatti dei contenitori, posizione e type_identifier. Restituisce impronta_hardware SHA-256 da passare alla successiva aggiunta dispositivo/modulo; rileggi dopo ogni modifica. Nessuna misura online.", EffectClass.ReadOnly, Array.Empty<ToolParameter>());
+        Definition = new ToolDefinition("tia_stato_engineering", "Legge la struttura hardware offline corrente con ID esatti dei contenitori, posizione e type_identifier. Restituisce impronta_hardware SHA-256 da passare alla successiva aggiunta dispositivo/modulo; rileggi dopo ogni modifica. Nessuna misura online.", EffectClass.ReadOnlyAnalysis, Array.Empty<ToolParameter>());
     }
     public ToolDefinition Definition { get; }
     public string TargetFingerprint(Project p, JsonElement a) => "";
@@ -88,9 +88,20 @@ public sealed class TiaInserisciModuloTool : IToolHandler
 
 internal static class Onesta
 {
+    /// <summary>Provenienza di un confronto fatto solo su file salvati: nessun TIA, nessun PLC.</summary>
+    public static Provenance Provenienza() =>
+        new(SourceKind.ToolResult, "confronto offline di export salvati in prove/", DateTimeOffset.UtcNow,
+            Quality: SampleQuality.Good, Note: OrigineStatica());
+
+    public static string OrigineStatica() => "export gia' salvati in prove/: nessun TIA aperto, nessun PLC letto";
+
+    /// <summary>Una mancanza dichiarata: da dove viene il dato, che cosa manca, perche' e come rimediare.</summary>
+    public static string Mancanza(string origine, string cosa, string perche, string rimedio) =>
+        $"{cosa}: {perche} {rimedio} (origine: {origine})";
+
     public static Provenance Provenienza(IAmbienteTia env, string dettaglio) =>
-        new(SourceKind.Measured, env.Provenienza + " — " + dettaglio, DateTimeOffset.MinValue,
-            Sample: SampleQuality.Estimated, Limitation: env.Simulato ? "adattatore simulato: non rappresenta un TIA Portal reale" : null);
+        new(SourceKind.EngineeringResult, env.Provenienza + " — " + dettaglio, DateTimeOffset.MinValue,
+            Quality: SampleQuality.Uncertain, Note: env.Simulato ? "adattatore simulato: non rappresenta un TIA Portal reale" : null);
 }
 
 internal static class Bersaglio

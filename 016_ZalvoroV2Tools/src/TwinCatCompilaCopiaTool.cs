@@ -23,7 +23,7 @@ using System;
 using System.Collections.Concurrent;
 namespace Zalvoro.V2.Tools;
 public sealed class TwinCatCompilaCopiaTool : IToolHandler {
-    public ToolDefinition Definition { get; } = new("twincat_compila_copia", "Compila una soluzione TwinCAT .sln in una NUOVA copia isolata sotto prove, con propria istanza XAE. L'IDE deve essere installato. Non si aggancia alle sessioni dell'utente, non attiva configurazioni e non scarica. Rifiuta script MSBuild personalizzati e riferimenti esterni alla cartella della soluzione. L'assenza dell'IDE non e una compilazione riuscita.", EffectClass.Immutable, new[] { new ToolParameter("percorso", "string", ".sln in una sottocartella di lavoro con tutto il progetto", true) });
+    public ToolDefinition Definition { get; } = new("twincat_compila_copia", "Compila una soluzione TwinCAT .sln in una NUOVA copia isolata sotto prove, con propria istanza XAE. L'IDE deve essere installato. Non si aggancia alle sessioni dell'utente, non attiva configurazioni e non scarica. Rifiuta script MSBuild personalizzati e riferimenti esterni alla cartella della soluzione. L'assenza dell'IDE non e una compilazione riuscita.", EffectClass.EngineeringOffline, new[] { new ToolParameter("percorso", "string", ".sln in una sottocartella di lavoro con tutto il progetto", true) });
     public string TargetFingerprint(Project p, JsonElement a) => "";
     public IReadOnlyDictionary<string, string> AttributiBersaglio(Project p, JsonElement a) => new Dictionary<string, string> { ["copia"] = p.Workspace.ResolveInside("lavoro", Args.Str(a, "percorso")) };
     public async Task<ToolResult> ExecuteAsync(ToolExecutionContext ctx, JsonElement a, CancellationToken ct) {
@@ -86,7 +86,7 @@ public sealed class TwinCatCompilaCopiaTool : IToolHandler {
             // unreadable run still leaves its raw output in the attempt folder.
             await File.WriteAllTextAsync(Path.Combine(attempt, "result.json"), result.Stdout, ct);
             await File.WriteAllTextAsync(Path.Combine(attempt, "stderr.txt"), result.Stderr, ct);
-            if (result.Exit != 0) return ToolResult.Failure($"Compilazione non verificata: {result.Stdout} {result.Stderr}");
+            if (result.ExitCode != 0) return ToolResult.Failure($"Compilazione non verificata: {result.Stdout} {result.Stderr}");
             // Clone detaches the root element from the JsonDocument, so the element can be kept
             // and returned inside the result.
             var data = JsonDocument.Parse(result.Stdout).RootElement.Clone();
@@ -120,7 +120,7 @@ public sealed class TwinCatCompilaCopiaTool : IToolHandler {
     /// </summary>
     public static IReadOnlyList<string> ValidateBuildInputs(Project p, string solution, CancellationToken ct, string area = "lavoro") {
         var root = Path.GetDirectoryName(solution)!;
-        var areaRoot = p.Workspace.ResolveInside(area);
+        var areaRoot = p.Workspace.ResolveInside(area, "");
         // A solution sitting directly in the area root is refused, because that whole area would
         // become the tree that is scanned and copied.
         if (Path.GetFullPath(root).Equals(Path.GetFullPath(areaRoot), StringComparison.OrdinalIgnoreCase)) throw new InvalidOperationException("Mettere la soluzione in una propria sottocartella con tutti i riferimenti.");

@@ -12,7 +12,7 @@ namespace Zalvoro.V2.Tools;
 /// <summary>Lettura statica dei progetti TwinCAT presenti nel workspace.</summary>
 public sealed class TwinCatLeggiProgettoTool : IToolHandler
 {
-    public ToolDefinition Definition { get; } = new("twincat_leggi_progetto", "Legge una copia .plcproj oppure .TcPOU/.TcDUT/.TcGVL in lavoro. Restituisce oggetti ST, metodi, proprieta e riferimenti con hash; non si collega al runtime. I file referenziati devono rimanere dentro lavoro.", EffectClass.ReadOnly, [
+    public ToolDefinition Definition { get; } = new("twincat_leggi_progetto", "Legge una copia .plcproj oppure .TcPOU/.TcDUT/.TcGVL in lavoro. Restituisce oggetti ST, metodi, proprieta e riferimenti con hash; non si collega al runtime. I file referenziati devono rimanere dentro lavoro.", EffectClass.ReadOnlyAnalysis, [
         new("percorso", "string", "Percorso relativo in lavoro", true),
         new("offset", "integer", "Pagina di 100 oggetti", false)]);
     public string TargetFingerprint(Project p, JsonElement a) => "";
@@ -49,7 +49,7 @@ public sealed class TwinCatLeggiProgettoTool : IToolHandler
 /// <summary>Modifica puntuale e non destrutiva del codice ST di una POU esistente in copia.</summary>
 public sealed class TwinCatModificaPouTool : IToolHandler
 {
-    public ToolDefinition Definition { get; } = new("twincat_modifica_pou", "Modifica dichiarazione e/o corpo ST di una POU/metodo/azione/proprieta gia presente in un .TcPOU della copia in lavoro. Selezione per ID esatto, SHA-256 atteso obbligatorio, archivio prima della modifica. Preserva gli oggetti figli. Non converte linguaggi grafici in ST; richiede successiva compilazione TwinCAT. Nessun runtime.", EffectClass.WorkspaceMutation, [
+    public ToolDefinition Definition { get; } = new("twincat_modifica_pou", "Modifica dichiarazione e/o corpo ST di una POU/metodo/azione/proprieta gia presente in un .TcPOU della copia in lavoro. Selezione per ID esatto, SHA-256 atteso obbligatorio, archivio prima della modifica. Preserva gli oggetti figli. Non converte linguaggi grafici in ST; richiede successiva compilazione TwinCAT. Nessun runtime.", EffectClass.LocalWrite, [
         new("percorso", "string", ".TcPOU in lavoro", true),
         new("id", "string", "ID XML dell'oggetto scelto", true),
         new("sha256_atteso", "string", "Hash restituito da twincat_leggi_progetto", true),

@@ -18,7 +18,7 @@ public sealed class ProveCorrezioneTool : IToolHandler
                 "Elenca gli ultimi cento esiti nel registro di questa attività con sequenza e "
               + "verifica positiva/negativa quando riconoscibile. Usa questi riferimenti per collegare "
               + "un errore, una correzione e la ripetizione riuscita della verifica. Null non significa successo.",
-            Effect: EffectClass.ReadOnly,
+            Effect: EffectClass.ReadOnlyAnalysis,
             Parameters: Array.Empty<ToolParameter>());
     }
     public ToolDefinition Definition { get; }
@@ -51,7 +51,7 @@ public sealed class CorrezioniLocaliTool : IToolHandler
                 "Rilegge le correzioni registrate nella sola commessa corrente, incluse quelle "
               + "rimaste locali per riservatezza. Sono esperienze da valutare, non fatti misurati o "
               + "autorizzazioni. Nessun invio al catalogo condiviso.",
-            Effect: EffectClass.ReadOnly,
+            Effect: EffectClass.ReadOnlyAnalysis,
             Parameters: new[] { new ToolParameter("cerca", "string", "Termini tecnici; vuoto per le ultime venti.", false) });
     }
     public ToolDefinition Definition { get; }

@@ -18,6 +18,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Zalvoro.V2.Core;
 using Zalvoro.V2.Documenti;
+using Zalvoro.V2.Formati;
 
 namespace Zalvoro.V2.Tools;
 
@@ -122,7 +123,7 @@ public sealed class VerificaSchemaPlcTool : IToolHandler
         Definition = new ToolDefinition(
             "verifica_schema_plc",
             "Incrocia automaticamente gli schemi elettrici e le liste I/O importati nelle Fonti della commessa (PDF, Excel, Word, CSV) con le tabelle tag PLC, la configurazione canali hardware TIA (se disponibile) e i contatti NO/NC usati nei blocchi KOP/FUP/SCL. Segnala con pagina/riga esatta: indirizzi nello schema assenti nel PLC, tag fisici PLC assenti nello schema, sigle elettriche (-SQ, -QM, -YV, -B...) discordanti, possibili inversioni di polarità NO/NC su sicurezze/termici/consensi e scale analogiche disallineate (es. 4..20 mA vs 0..10 V). Salva sia la vista interattiva in artefatti/audit/*.audit-schema.json sia il rapporto leggibile *.md.",
-            EffectClass.WriteWorkspaceReversible,
+            EffectClass.LocalWrite,
             new List<ToolParameter>
             {
                 new("area_blocchi", "string", "Area in cui leggere i blocchi PLC esportati per la verifica dei contatti NO/NC: lavoro | prove | originali (default lavoro).", false),
@@ -255,7 +256,7 @@ public sealed class VerificaSchemaPlcTool : IToolHandler
         var manifestFoto = Args.StrOrNull(a, "manifest_fotografia");
         // The resulting map is used in two ways: its values give the declared addresses, and its
         // keys are looked up by symbol when block contacts are resolved below.
-        var tutti = RisolutoreTagPlc.CostruisciMappa(ctx.Project, _tagModello, _tia, manifestFoto);
+        var tutti = RisolutoreTagPlc.CostruisciMappa(ctx.Project, _tagModello, _tia, manifestFoto, null);
         // Tags without an address, or with an address the normalizer rejects, are left out.
         // Several tags on the same address stay together in one array, and the first of them is
         // treated as the reference tag.
@@ -518,12 +519,12 @@ public sealed class VerificaSchemaPlcTool : IToolHandler
         // main view.
         var jsonArt = new Artifact(
             Guid.NewGuid().ToString("n"), ctx.Project.ProjectId, ctx.TaskId,
-            relJson, "json", Fingerprint.Sha256File(fullJson), new FileInfo(fullJson).Length,
-            WorkStage.None, $"Audit Schema ↔ PLC ({anomalie.Count} anomalie, {allineati.Count} allineati)", istante);
+            relJson, "json", ContrattoDatiTia.HashFile(fullJson), new FileInfo(fullJson).Length,
+            WorkStage.Proposed, $"Audit Schema ↔ PLC ({anomalie.Count} anomalie, {allineati.Count} allineati)", istante);
         var mdArt = new Artifact(
             Guid.NewGuid().ToString("n"), ctx.Project.ProjectId, ctx.TaskId,
-            relMd, "report", Fingerprint.Sha256File(fullMd), new FileInfo(fullMd).Length,
-            WorkStage.None, "Rapporto Markdown Audit Schema ↔ PLC", istante);
+            relMd, "report", ContrattoDatiTia.HashFile(fullMd), new FileInfo(fullMd).Length,
+            WorkStage.Proposed, "Rapporto Markdown Audit Schema ↔ PLC", istante);
 
         // Only the first 25 findings go into the reply. The full list is in the saved files.
         return ToolResult.Success(new
@@ -536,7 +537,7 @@ public sealed class VerificaSchemaPlcTool : IToolHandler
             primeAnomalie = anomalie.Take(25).ToArray(),
             nota = payload.limiti
         }, new Provenance(
-            SourceKind.Computed,
+            SourceKind.ToolResult,
             $"verifica_schema_plc su {docsCorrenti.Length} documenti e {blocchiLetti} blocchi",
             istante), new[] { jsonArt, mdArt });
     }

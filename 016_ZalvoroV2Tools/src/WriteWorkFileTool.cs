@@ -1,5 +1,6 @@
 using System.Text.Json;
 using Zalvoro.V2.Core;
+using Zalvoro.V2.Formati;
 
 namespace Zalvoro.V2.Tools;
 
@@ -14,7 +15,7 @@ public sealed class WriteWorkFileTool : IToolHandler
             + "di un file che esiste usa 'modifica_file_di_lavoro': riscrivere tutto un blocco da "
             + "cinquecento righe per cambiarne due è il modo in cui si perde per strada codice che "
             + "era già giusto.",
-        EffectClass.Reversible,
+        EffectClass.LocalWrite,
         new[]
         {
             new ToolParameter("percorso", "string", "Percorso relativo dentro 'lavoro'.", true),
@@ -32,7 +33,7 @@ public sealed class WriteWorkFileTool : IToolHandler
         var full = ctx.Project.Workspace.ResolveInside("lavoro", rel);
         Directory.CreateDirectory(Path.GetDirectoryName(full)!);
         var existed = File.Exists(full);
-        var prima = existed ? Fingerprint.Sha256File(full) : null;
+        var prima = existed ? ContrattoDatiTia.HashFile(full) : null;
         await File.WriteAllTextAsync(full, content, ct);
         return ToolResult.Success(new
         {
@@ -41,7 +42,7 @@ public sealed class WriteWorkFileTool : IToolHandler
             righe = content.Split('\n').Length,
             @byte = new FileInfo(full).Length,
             shaPrima = prima,
-            shaDopo = Fingerprint.Sha256File(full),
+            shaDopo = ContrattoDatiTia.HashFile(full),
         });
     }
 }
