@@ -240,7 +240,7 @@ public sealed class Lavoro(Func<ClienteSdk> cliente, RegistroSdk? registro = nul
                 {
                     await a.Sdk.ChiamaAsync("PartialExportToXmlFileAsync", ct, frammento, tmp);
                     string? errore = null;
-                    var doc = XmlL5x.Carica(File.ReadAllText(tmp), ref errore);
+                    var doc = XmlL5x.Carica(File.ReadAllText(tmp), out errore);
                     a.Versione = (string?)doc?.Root?.Attribute("SoftwareRevision") ?? "";
                     var controller = doc?.Root?.Elements().FirstOrDefault(e => e.Name.LocalName == "Controller");
                     a.Controller = (string?)controller?.Attribute("Name") ?? "";
@@ -419,7 +419,7 @@ public sealed class Lavoro(Func<ClienteSdk> cliente, RegistroSdk? registro = nul
             await a.Sdk.ChiamaAsync("PartialExportToXmlFileAsync",
                 ct, XPathLogix.TuttiITag(tabella), tmp);
             string? errore = null;
-            var doc = XmlL5x.Carica(File.ReadAllText(tmp), ref errore) ??
+            var doc = XmlL5x.Carica(File.ReadAllText(tmp), out errore) ??
                       throw new InvalidOperationException($"L'export dei tag non si legge: {errore}");
             var tag = doc.Descendants().Where(e => e.Name.LocalName == "Tag")
                 .Select(t =>
@@ -464,7 +464,7 @@ public sealed class Lavoro(Func<ClienteSdk> cliente, RegistroSdk? registro = nul
         // La riga esportata dice come si chiama davvero e di che tipo è, che spesso non coincidono con
         // l'indirizzo chiesto.
         string? errore = null;
-        var bersaglio = XmlL5x.Carica(File.ReadAllText(destinazione), ref errore)?.Descendants()
+        var bersaglio = XmlL5x.Carica(File.ReadAllText(destinazione), out errore)?.Descendants()
             .FirstOrDefault(e => (string?)e.Attribute("Use") == "Target");
         return new
         {
@@ -701,7 +701,7 @@ public sealed class Lavoro(Func<ClienteSdk> cliente, RegistroSdk? registro = nul
         }
 
         string? errore = null;
-        XDocument doc = XmlL5x.Carica(testo, ref errore)!;
+        XDocument doc = XmlL5x.Carica(testo, out errore)!;
         XElement bersaglio = doc.Descendants().First(e => (string?)e.Attribute("Use") == "Target");
         string tipo = bersaglio.Name.LocalName; // AddOnInstructionDefinition, Routine, DataType, Program o altro
         int? versFile = VersioneMaggiore((string?)doc.Root!.Attribute("SoftwareRevision") ?? "");
@@ -841,7 +841,7 @@ public sealed class Lavoro(Func<ClienteSdk> cliente, RegistroSdk? registro = nul
                     $"La copia di «{nomeAtteso}» prima di sostituirla non e' riuscita ({ex.GetBaseException().Message}): l'import non parte.");
             }
 
-            XDocument? frammento = XmlL5x.Carica(File.ReadAllText(prima), ref errore);
+            XDocument? frammento = XmlL5x.Carica(File.ReadAllText(prima), out errore);
             var regole = frammento is null
                 ? new List<RilievoL5x>()
                 : ValidatoreL5x.RegoleDiImport(frammento)
@@ -941,7 +941,7 @@ public sealed class Lavoro(Func<ClienteSdk> cliente, RegistroSdk? registro = nul
             }
 
             string? errore = null;
-            XDocument? esportato = XmlL5x.Carica(File.ReadAllText(tmp), ref errore);
+            XDocument? esportato = XmlL5x.Carica(File.ReadAllText(tmp), out errore);
             XElement? riesportato = esportato?.Descendants().FirstOrDefault(e =>
                 e.Name.LocalName == bersaglio.Name.LocalName && string.Equals((string?)e.Attribute("Name"), (string?)bersaglio.Attribute("Name"), StringComparison.OrdinalIgnoreCase));
             if (riesportato is null)
@@ -1028,7 +1028,7 @@ public sealed class Lavoro(Func<ClienteSdk> cliente, RegistroSdk? registro = nul
                 await a.Sdk.ChiamaAsync("PartialExportToXmlFileAsync", ct,
                     XPathLogix.TuttiITag(programma.Key), tmp);
                 string? errore = null;
-                var doc = XmlL5x.Carica(File.ReadAllText(tmp), ref errore) ??
+                var doc = XmlL5x.Carica(File.ReadAllText(tmp), out errore) ??
                           throw new InvalidOperationException("export dei tag illeggibile");
                 esistenti = new HashSet<string>(
                     doc.Descendants().Where(e => e.Name.LocalName == "Tag").Select(e => (string?)e.Attribute("Name") ?? ""),

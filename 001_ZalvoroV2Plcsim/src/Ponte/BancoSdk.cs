@@ -453,7 +453,7 @@ internal sealed class BancoSdk : IDisposable {
  private static void ValidateArchive(string file,string sha,string dir){
   if(string.IsNullOrWhiteSpace(file) || !File.Exists(file)) throw new ArgumentException("Archivio memoria assente.");
   NoLinks(file);
-  if(!Path.GetFullPath(file).StartsWith(dir.TrimEnd('\\')+"\\",StringComparison.OrdinalIgnoreCase)) throw new ArgumentException("Il servizio deve congelare l'archivio nella directory della prova.");
+  if(!Path.GetFullPath(file).StartsWith(dir.TrimEnd('\\',Path.DirectorySeparatorChar)+Path.DirectorySeparatorChar,StringComparison.OrdinalIgnoreCase)) throw new ArgumentException("Il servizio deve congelare l'archivio nella directory della prova.");
   if(!Hash(file).Equals(sha,StringComparison.OrdinalIgnoreCase)) throw new ArgumentException("SHA256 dell'archivio memoria diverso dal piano.");
   using(ZipArchive z=ZipFile.OpenRead(file)){
    LimitiArchivioPlcsim.Verifica(0,z.Entries.Count);

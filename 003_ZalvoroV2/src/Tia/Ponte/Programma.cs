@@ -24,7 +24,7 @@ internal static class Programma
     [STAThread]
     private static int Main(string[] argomenti)
     {
-        Console.OutputEncoding = Encoding.UTF8;
+        Console.OutputEncoding = new UTF8Encoding(false);
         Console.InputEncoding = Encoding.UTF8;
 
         if (argomenti.Length > 0 && argomenti[0] == "--versioni")
@@ -68,7 +68,7 @@ internal static class Programma
 
         try
         {
-            ProjectEngineering.CheckpointEChiusura(Pronta(), _collegati);
+            ProjectEngineering.CheckpointEChiusura(_api, _collegati);
         }
         catch (Exception ex)
         {
