@@ -92,7 +92,7 @@ public sealed class AgenteDiLavoro : IAsyncDisposable
     /// returns only the messages still waiting, in delivery or uncertain, with the pause flag, its
     /// reason and the active turn.
     /// </summary>
-    public StatoCoda Coda(string conversazioneId){ RecuperaCoda(conversazioneId); var p=Workbench.Store.CodaMessaggi.Pausa(conversazioneId); return new StatoCoda(Workbench.Store.CodaMessaggi.Tutti(conversazioneId).Where(m=>m.Stato is StatoMessaggioInCoda.InCoda or StatoMessaggioInCoda.InConsegna or StatoMessaggioInCoda.EsitoIncerto).ToArray(), p.Pausa, p.Motivo, TurnoAttivo(conversazioneId)); }
+    public StatoCoda Coda(string conversazioneId){ RecuperaCoda(conversazioneId); var p=Workbench.Store.CodaMessaggi.Pausa(conversazioneId); return new StatoCoda(Workbench.Store.CodaMessaggi.Tutti(conversazioneId).Where(m=>m.Stato is StatoMessaggioInCoda.InCoda or StatoMessaggioInCoda.InInvio or StatoMessaggioInCoda.Incerto).ToArray(), p.Pausa, p.Motivo, TurnoAttivo(conversazioneId)); }
     /// <summary>
     /// Marks turns left open from before as unknown and tells the queue store whether any were
     /// found. It ignores unknown conversations and, without forza, runs once per conversation per
@@ -114,7 +114,7 @@ public sealed class AgenteDiLavoro : IAsyncDisposable
      // UnknownOutcome. The first letter of the reason is upper-cased, so 'una chiamata…' becomes
      // 'Una chiamata…'. The count of revoked single-use consents is appended when it is above
      // zero.
-     foreach(var at in Workbench.Store.ListTasks(c)) if(at.Status is not (AgentTaskStatus.Completed or AgentTaskStatus.Deleted)){var esito=Workbench.IgieneDiRipresaPer(at,chiudiLeRichieste); if(esito.Fermo is {Length:>0} f){motivo??=f;Workbench.Store.AppendEvent(at,TaskEventKind.TaskStopped,Workbench.Clock.Now,new TaskStoppedPayload(AgentTaskStatus.Waiting,StopReason.UnknownOutcome,char.ToUpperInvariant(f[0])+f[1..]+(esito.Revocati>0?$" Assensi a uso singolo già dati e non ancora usati, revocati: {esito.Revocati}.":"")+" Niente si ripete da solo: la coda resta ferma finché non la riprendi tu."));}}
+     foreach(var at in Workbench.Store.ListTasks(c)) if(at.Status is not (AgentTaskStatus.Completed or AgentTaskStatus.Cancelled)){var esito=Workbench.IgieneDiRipresaPer(at,chiudiLeRichieste); if(esito.Fermo is {Length:>0} f){motivo??=f;Workbench.Store.AppendEvent(at,TaskEventKind.TaskStopped,Workbench.Clock.Now,new TaskStoppedPayload(AgentTaskStatus.WaitingUser,StopReason.IndeterminatePhysicalOperation,char.ToUpperInvariant(f[0])+f[1..]+(esito.Revocati>0?$" Assensi a uso singolo già dati e non ancora usati, revocati: {esito.Revocati}.":"")+" Niente si ripete da solo: la coda resta ferma finché non la riprendi tu."));}}
      // One pause covers all stopped tasks and uses the first reason found; callers treat a
      // non-null result as a block.
      if(motivo is not null)SospendiCoda(c,"Una chiamata è rimasta a esito ignoto: "+motivo+" Riprendi la coda dopo aver verificato: nessun messaggio parte da solo.");
@@ -134,7 +134,7 @@ public sealed class AgenteDiLavoro : IAsyncDisposable
     /// remembered for RiconciliaConclusione and pauses the queue unless its state maps to
     /// Completato, so both 'failed' and an unrecognised state pause it.
     /// </summary>
-    void OsservaCoda(string c,EventoAgente e){ if(_codaTerminata) return; if(e.Tipo==TipoEventoAgente.Errore) SospendiCoda(c,"Il motore ha segnalato un errore. Verifica il risultato prima di riprendere la coda."); if(e.Tipo==TipoEventoAgente.TurnoFinito && e.TurnoId is {Length:>0} t){_conclusioni.TryAdd(c+"|"+t,e);if(EsitoDa(e.Testo)!=EsitoTurno.Completato)SospendiCoda(c,"Il turno non è completato. Verifica il risultato e riprendi la coda quando vuoi.");} }
+    void OsservaCoda(string c,EventoAgente e){ if(_codaTerminata) return; if(e.Tipo==TipoEventoAgente.Errore) SospendiCoda(c,"Il motore ha segnalato un errore. Verifica il risultato prima di riprendere la coda."); if(e.Tipo==TipoEventoAgente.TurnoConcluso && e.TurnoId is {Length:>0} t){_conclusioni.TryAdd(c+"|"+t,e);if(EsitoDa(e.Testo)!=EsitoTurno.Completato)SospendiCoda(c,"Il turno non è completato. Verifica il risultato e riprendi la coda quando vuoi.");} }
     /// <summary>
     /// Concludes the stored turn with the remembered finish event; when no event has been seen for
     /// this turn, nothing happens.
@@ -156,7 +156,7 @@ public sealed class AgenteDiLavoro : IAsyncDisposable
     /// the conversation semaphore and ApriAsync then takes _apertura, in that order.
     /// </summary>
     async Task AssicuraApertaAsync(string c,ModelIntensity intensita,CancellationToken ct)
-    { if(_sessioniAperte.TryGetValue(c,out var a) && a.Generazione==_backend.GenerazionePerConversazione(c) && _attivitaPerConversazione.ContainsKey(c))return; var conv=Workbench.Store.GetConversation(c)??throw new InvalidOperationException("Conversazione sconosciuta."); var niet=Workbench.CicloNonCompatibile(c,ModoBackend.Locale); if(niet is not null) throw new InvalidOperationException(niet); Cancello(conv.ProjectId); var task=Workbench.Store.ListTasks(c).FirstOrDefault(t=>t.Status is AgentTaskStatus.Waiting or AgentTaskStatus.Running)??Workbench.Store.CreateTask(new(Guid.NewGuid().ToString("n"),c,conv.ProjectId,conv.Title,AgentTaskStatus.Running,StopReason.None,"",BudgetLimits.Default,Workbench.Clock.Now,Workbench.Clock.Now)); await ApriAsync(c,task.TaskId,intensita,ct); }
+    { if(_sessioniAperte.TryGetValue(c,out var a) && a.Generazione==_backend.GenerazionePerConversazione(c) && _attivitaPerConversazione.ContainsKey(c))return; var conv=Workbench.Store.GetConversation(c)??throw new InvalidOperationException("Conversazione sconosciuta."); var niet=Workbench.CicloNonCompatibile(c,ModoBackend.Codex); if(niet is not null) throw new InvalidOperationException(niet); Cancello(conv.ProjectId); var task=Workbench.Store.ListTasks(c).FirstOrDefault(t=>t.Status is AgentTaskStatus.WaitingUser or AgentTaskStatus.Running)??Workbench.Store.CreateTask(new(Guid.NewGuid().ToString("n"),c,conv.ProjectId,conv.Title,AgentTaskStatus.Running,StopReason.None,"",BudgetLimits.Default,Workbench.Clock.Now,Workbench.Clock.Now)); await ApriAsync(c,task.TaskId,intensita,ct); }
     /// <summary>
     /// Sending needs three things: a stored session, a task mapping made by ApriAsync in this
     /// process, and no shutdown in progress. A session stored before a restart is not enough until
@@ -171,7 +171,7 @@ public sealed class AgenteDiLavoro : IAsyncDisposable
     /// delivery or uncertain blocks all later ones. Otherwise the first InCoda message in store
     /// order goes next.
     /// </summary>
-    async Task AvanzaSottoSerraturaAsync(string c,CancellationToken ct){ if(_codaTerminata||!_attivitaPerConversazione.ContainsKey(c)||TurnoAttivo(c).Length>0)return; IgieneDelleChiamate(c); if(Workbench.Store.CodaMessaggi.Pausa(c).Pausa)return; var a=_attivitaPerConversazione[c]; if(Workbench.AssensiPendenti(a).Count>0){SospendiCoda(c,AttesaAssensi);return;} var tutti=Workbench.Store.CodaMessaggi.Tutti(c); if(tutti.Any(m=>m.Stato is StatoMessaggioInCoda.InConsegna or StatoMessaggioInCoda.EsitoIncerto))return; var prossimo=tutti.FirstOrDefault(m=>m.Stato==StatoMessaggioInCoda.InCoda); if(prossimo is null)return; var s=SessionePerInviare(c); Cancello(s.ProgettoId); await ConsegnaAsync(s,prossimo,ct); }
+    async Task AvanzaSottoSerraturaAsync(string c,CancellationToken ct){ if(_codaTerminata||!_attivitaPerConversazione.ContainsKey(c)||TurnoAttivo(c).Length>0)return; IgieneDelleChiamate(c); if(Workbench.Store.CodaMessaggi.Pausa(c).Pausa)return; var a=_attivitaPerConversazione[c]; if(Workbench.AssensiPendenti(a).Count>0){SospendiCoda(c,AttesaAssensi);return;} var tutti=Workbench.Store.CodaMessaggi.Tutti(c); if(tutti.Any(m=>m.Stato is StatoMessaggioInCoda.InInvio or StatoMessaggioInCoda.Incerto))return; var prossimo=tutti.FirstOrDefault(m=>m.Stato==StatoMessaggioInCoda.InCoda); if(prossimo is null)return; var s=SessionePerInviare(c); Cancello(s.ProgettoId); await ConsegnaAsync(s,prossimo,ct); }
     /// <summary>
     /// The message is marked InConsegna before the engine call, so while the call is pending, or if
     /// it never returns, it blocks later deliveries instead of being picked again. The log gets the
@@ -181,7 +181,7 @@ public sealed class AgenteDiLavoro : IAsyncDisposable
     /// EsitoIncerto and pauses the queue.
     /// </summary>
     async Task ConsegnaAsync(SessioneRegistrata s,MessaggioInCoda m,CancellationToken ct)
-    {var attivitaId=_attivitaPerConversazione[m.ConversazioneId]; Workbench.Store.CodaMessaggi.Aggiorna(m with{Stato=StatoMessaggioInCoda.InConsegna,Dettaglio=""}); var task=Workbench.Store.GetTask(attivitaId); if(task is not null)Workbench.Store.AppendEvent(task,TaskEventKind.UserMessage,Workbench.Clock.Now,new UserMessagePayload(ConGliAllegati(m.Testo,m.Allegati))); try{var turno=await _backend.AvviaTurnoAsync(s.Sessione,m.Testo,m.Intensita,m.Allegati,ct); if(string.IsNullOrWhiteSpace(turno)) throw new InvalidOperationException("Il motore non ha confermato l'identità del turno."); Workbench.Store.SessioniAgente.AvviaTurno(new(turno,m.ConversazioneId,attivitaId,s.Sessione,Workbench.Clock.Now,null,null,"")); Workbench.Store.CodaMessaggi.Aggiorna(m with{Stato=StatoMessaggioInCoda.Inviato,TurnoId=turno,Dettaglio=""}); RiconciliaConclusione(m.ConversazioneId,turno); InterrompiAllaFineDellaProva(m.ConversazioneId,turno); if(_stopRichiesto.ContainsKey(m.ConversazioneId))await InterrompiTurnoRichiestoAsync(m.ConversazioneId,s.Sessione,turno,CancellationToken.None);} catch(Exception ex){Workbench.Store.CodaMessaggi.Aggiorna(m with{Stato=StatoMessaggioInCoda.EsitoIncerto,Dettaglio="Non è arrivata conferma dell'invio. Verifica il lavoro prima di riprovare. "+ex.Message}); SospendiCoda(m.ConversazioneId,"Invio con esito incerto: nessun messaggio viene ripetuto automaticamente.");}}
+    {var attivitaId=_attivitaPerConversazione[m.ConversazioneId]; Workbench.Store.CodaMessaggi.Aggiorna(m with{Stato=StatoMessaggioInCoda.InInvio,Dettaglio=""}); var task=Workbench.Store.GetTask(attivitaId); if(task is not null)Workbench.Store.AppendEvent(task,TaskEventKind.UserMessage,Workbench.Clock.Now,new UserMessagePayload(ConGliAllegati(m.Testo,m.Allegati))); try{var turno=await _backend.AvviaTurnoAsync(s.Sessione,m.Testo,m.Intensita,m.Allegati,ct); if(string.IsNullOrWhiteSpace(turno)) throw new InvalidOperationException("Il motore non ha confermato l'identità del turno."); Workbench.Store.SessioniAgente.AvviaTurno(new(turno,m.ConversazioneId,attivitaId,s.Sessione,Workbench.Clock.Now,null,null,"")); Workbench.Store.CodaMessaggi.Aggiorna(m with{Stato=StatoMessaggioInCoda.Inviato,TurnoId=turno,Dettaglio=""}); RiconciliaConclusione(m.ConversazioneId,turno); InterrompiAllaFineDellaProva(m.ConversazioneId,turno); if(_stopRichiesto.ContainsKey(m.ConversazioneId))await InterrompiTurnoRichiestoAsync(m.ConversazioneId,s.Sessione,turno,CancellationToken.None);} catch(Exception ex){Workbench.Store.CodaMessaggi.Aggiorna(m with{Stato=StatoMessaggioInCoda.Incerto,Dettaglio="Non è arrivata conferma dell'invio. Verifica il lavoro prima di riprovare. "+ex.Message}); SospendiCoda(m.ConversazioneId,"Invio con esito incerto: nessun messaggio viene ripetuto automaticamente.");}}
     /// <summary>
     /// The conversation|turn key in _interrotti, shared with InterrompiPerIlCancelloAsync, means
     /// each turn is asked to stop at most once. When the engine call fails, the queue pauses with
@@ -193,7 +193,7 @@ public sealed class AgenteDiLavoro : IAsyncDisposable
     /// Se il backend non può confermare il turno target, non si ripiega su una domanda accodata: il messaggio resta in coda.
     /// </summary>
     public async Task<MessaggioInCoda> ReindirizzaAsync(string conversazioneId,string idMessaggio,string? turnoAtteso,CancellationToken ct)
-    { var sem=SerraturaCoda(conversazioneId); await sem.WaitAsync(ct); try{var m=Messaggio(conversazioneId,idMessaggio); if(m.Stato==StatoMessaggioInCoda.Reindirizzato) return m; if(m.Stato!=StatoMessaggioInCoda.InCoda) throw new InvalidOperationException("Si può reindirizzare solo un messaggio ancora in coda."); var s=SessionePerInviare(conversazioneId); Cancello(s.ProgettoId); if(string.IsNullOrWhiteSpace(turnoAtteso) || TurnoAttivo(conversazioneId)!=turnoAtteso) throw new InvalidOperationException("Il turno è cambiato o è concluso. Il messaggio resta in coda."); Workbench.Store.CodaMessaggi.Aggiorna(m with{Stato=StatoMessaggioInCoda.InConsegna,TurnoId=turnoAtteso,Dettaglio="Reindirizzamento in corso"}); try{var confermato=await _backend.ReindirizzaTurnoAsync(s.Sessione,turnoAtteso,m.Testo,m.Allegati,CancellationToken.None); if(confermato!=turnoAtteso) throw new InvalidOperationException("Il turno confermato non corrisponde a quello atteso."); m=m with{Stato=StatoMessaggioInCoda.Reindirizzato,TurnoId=confermato,Dettaglio=""}; Workbench.Store.CodaMessaggi.Aggiorna(m); var task=Workbench.Store.GetTask(_attivitaPerConversazione[conversazioneId]); if(task is not null)Workbench.Store.AppendEvent(task,TaskEventKind.UserMessage,Workbench.Clock.Now,new UserMessagePayload(ConGliAllegati(m.Testo,m.Allegati))); return m;} catch(Exception ex){var incerto=ex is not NotSupportedException and not ReindirizzamentoException { EsitoIncerto: false }; m=m with{Stato=incerto?StatoMessaggioInCoda.EsitoIncerto:StatoMessaggioInCoda.InCoda,TurnoId=incerto?turnoAtteso:"",Dettaglio=ex.Message}; Workbench.Store.CodaMessaggi.Aggiorna(m); SospendiCoda(conversazioneId,incerto?"Reindirizzamento con esito incerto. Verifica prima di riprovare.":"Reindirizzamento non eseguito: il messaggio è conservato in coda."); return m;}} finally{sem.Release(); NotificaCoda(conversazioneId);} }
+    { var sem=SerraturaCoda(conversazioneId); await sem.WaitAsync(ct); try{var m=Messaggio(conversazioneId,idMessaggio); if(m.Stato==StatoMessaggioInCoda.Reindirizzato) return m; if(m.Stato!=StatoMessaggioInCoda.InCoda) throw new InvalidOperationException("Si può reindirizzare solo un messaggio ancora in coda."); var s=SessionePerInviare(conversazioneId); Cancello(s.ProgettoId); if(string.IsNullOrWhiteSpace(turnoAtteso) || TurnoAttivo(conversazioneId)!=turnoAtteso) throw new InvalidOperationException("Il turno è cambiato o è concluso. Il messaggio resta in coda."); Workbench.Store.CodaMessaggi.Aggiorna(m with{Stato=StatoMessaggioInCoda.InInvio,TurnoId=turnoAtteso,Dettaglio="Reindirizzamento in corso"}); try{var confermato=await _backend.ReindirizzaTurnoAsync(s.Sessione,turnoAtteso,m.Testo,m.Allegati,CancellationToken.None); if(confermato!=turnoAtteso) throw new InvalidOperationException("Il turno confermato non corrisponde a quello atteso."); m=m with{Stato=StatoMessaggioInCoda.Reindirizzato,TurnoId=confermato,Dettaglio=""}; Workbench.Store.CodaMessaggi.Aggiorna(m); var task=Workbench.Store.GetTask(_attivitaPerConversazione[conversazioneId]); if(task is not null)Workbench.Store.AppendEvent(task,TaskEventKind.UserMessage,Workbench.Clock.Now,new UserMessagePayload(ConGliAllegati(m.Testo,m.Allegati))); return m;} catch(Exception ex){var incerto=ex is not NotSupportedException and not ReindirizzamentoException { EsitoIncerto: false }; m=m with{Stato=incerto?StatoMessaggioInCoda.Incerto:StatoMessaggioInCoda.InCoda,TurnoId=incerto?turnoAtteso:"",Dettaglio=ex.Message}; Workbench.Store.CodaMessaggi.Aggiorna(m); SospendiCoda(conversazioneId,incerto?"Reindirizzamento con esito incerto. Verifica prima di riprovare.":"Reindirizzamento non eseguito: il messaggio è conservato in coda."); return m;}} finally{sem.Release(); NotificaCoda(conversazioneId);} }
     /// <summary>
     /// The lookup is scoped to the conversation: an id from another conversation throws the same
     /// way as an unknown id. Reroute, removal and retry use it before they look at the message
@@ -206,14 +206,14 @@ public sealed class AgenteDiLavoro : IAsyncDisposable
     /// queue is not advanced here.
     /// </summary>
     public async Task RimuoviDallaCodaAsync(string conversazioneId,string idMessaggio,CancellationToken ct)
-    {var sem=SerraturaCoda(conversazioneId);await sem.WaitAsync(ct);try{var m=Messaggio(conversazioneId,idMessaggio);if(m.Stato==StatoMessaggioInCoda.Rimosso)return;if(m.Stato is not (StatoMessaggioInCoda.InCoda or StatoMessaggioInCoda.EsitoIncerto))throw new InvalidOperationException("Il messaggio è già stato consegnato: non può essere ritirato.");Workbench.Store.CodaMessaggi.Aggiorna(m with{Stato=StatoMessaggioInCoda.Rimosso});}finally{sem.Release();NotificaCoda(conversazioneId);}}
+    {var sem=SerraturaCoda(conversazioneId);await sem.WaitAsync(ct);try{var m=Messaggio(conversazioneId,idMessaggio);if(m.Stato==StatoMessaggioInCoda.Rimosso)return;if(m.Stato is not (StatoMessaggioInCoda.InCoda or StatoMessaggioInCoda.Incerto))throw new InvalidOperationException("Il messaggio è già stato consegnato: non può essere ritirato.");Workbench.Store.CodaMessaggi.Aggiorna(m with{Stato=StatoMessaggioInCoda.Rimosso});}finally{sem.Release();NotificaCoda(conversazioneId);}}
     /// <summary>
     /// Reopens the session if needed with default intensity, checks the gate, and refuses while any
     /// message is uncertain. Otherwise it clears the pause and the stop flag and tries one
     /// delivery; the pause stays cleared even when there is nothing to send.
     /// </summary>
     public async Task RiprendiCodaAsync(string conversazioneId,CancellationToken ct)
-    {var sem=SerraturaCoda(conversazioneId);await sem.WaitAsync(ct);try{await AssicuraApertaAsync(conversazioneId,ModelIntensity.Default,ct);var s=SessionePerInviare(conversazioneId);Cancello(s.ProgettoId);if(Workbench.Store.CodaMessaggi.Tutti(conversazioneId).Any(m=>m.Stato==StatoMessaggioInCoda.EsitoIncerto))throw new InvalidOperationException("Prima verifica i messaggi con esito incerto: puoi rimuoverli o riprovarli esplicitamente.");Workbench.Store.CodaMessaggi.ImpostaPausa(conversazioneId,false,"");_stopRichiesto.TryRemove(conversazioneId,out _);await AvanzaSottoSerraturaAsync(conversazioneId, CancellationToken.None);}finally{sem.Release();NotificaCoda(conversazioneId);}}
+    {var sem=SerraturaCoda(conversazioneId);await sem.WaitAsync(ct);try{await AssicuraApertaAsync(conversazioneId,ModelIntensity.Automatica,ct);var s=SessionePerInviare(conversazioneId);Cancello(s.ProgettoId);if(Workbench.Store.CodaMessaggi.Tutti(conversazioneId).Any(m=>m.Stato==StatoMessaggioInCoda.Incerto))throw new InvalidOperationException("Prima verifica i messaggi con esito incerto: puoi rimuoverli o riprovarli esplicitamente.");Workbench.Store.CodaMessaggi.ImpostaPausa(conversazioneId,false,"");_stopRichiesto.TryRemove(conversazioneId,out _);await AvanzaSottoSerraturaAsync(conversazioneId, CancellationToken.None);}finally{sem.Release();NotificaCoda(conversazioneId);}}
     /// <summary>
     /// Only an EsitoIncerto message is reset; any other state is returned unchanged and the queue
     /// is not unpaused. The reset clears the turn id, notes the explicit request, lifts the pause
@@ -222,7 +222,7 @@ public sealed class AgenteDiLavoro : IAsyncDisposable
     /// sends nothing.
     /// </summary>
     public async Task<MessaggioInCoda> RiprovaMessaggioAsync(string conversazioneId,string idMessaggio,CancellationToken ct)
-    {var sem=SerraturaCoda(conversazioneId);await sem.WaitAsync(ct);try{await AssicuraApertaAsync(conversazioneId,ModelIntensity.Default,ct);var s=SessionePerInviare(conversazioneId);Cancello(s.ProgettoId);var m=Messaggio(conversazioneId,idMessaggio);if(m.Stato!=StatoMessaggioInCoda.EsitoIncerto)return m;m=m with{Stato=StatoMessaggioInCoda.InCoda,TurnoId="",Dettaglio="Ripetizione richiesta esplicitamente dall'utente."};Workbench.Store.CodaMessaggi.Aggiorna(m);Workbench.Store.CodaMessaggi.ImpostaPausa(conversazioneId,false,"");_stopRichiesto.TryRemove(conversazioneId,out _);await AvanzaSottoSerraturaAsync(conversazioneId, CancellationToken.None);return Messaggio(conversazioneId,idMessaggio);}finally{sem.Release();NotificaCoda(conversazioneId);}}
+    {var sem=SerraturaCoda(conversazioneId);await sem.WaitAsync(ct);try{await AssicuraApertaAsync(conversazioneId,ModelIntensity.Automatica,ct);var s=SessionePerInviare(conversazioneId);Cancello(s.ProgettoId);var m=Messaggio(conversazioneId,idMessaggio);if(m.Stato!=StatoMessaggioInCoda.Incerto)return m;m=m with{Stato=StatoMessaggioInCoda.InCoda,TurnoId="",Dettaglio="Ripetizione richiesta esplicitamente dall'utente."};Workbench.Store.CodaMessaggi.Aggiorna(m);Workbench.Store.CodaMessaggi.ImpostaPausa(conversazioneId,false,"");_stopRichiesto.TryRemove(conversazioneId,out _);await AvanzaSottoSerraturaAsync(conversazioneId, CancellationToken.None);return Messaggio(conversazioneId,idMessaggio);}finally{sem.Release();NotificaCoda(conversazioneId);}}
     /// <summary>
     /// The two delegates are called only when a session opens, so the bridge path and the service
     /// address are read at that moment, not at construction.
@@ -285,7 +285,7 @@ public sealed class AgenteDiLavoro : IAsyncDisposable
             try { Evento?.Invoke(c, e); } catch { }
             // Only a finished turn can free the queue, so only that event starts an advance; the
             // task is not awaited and handles its own exceptions.
-            if(e.Tipo==TipoEventoAgente.TurnoFinito && !_codaTerminata) _ = AvanzaDopoEventoAsync(c);
+            if(e.Tipo==TipoEventoAgente.TurnoConcluso && !_codaTerminata) _ = AvanzaDopoEventoAsync(c);
         };
         _backend.Approvazione += d =>
         {
@@ -323,7 +323,7 @@ public sealed class AgenteDiLavoro : IAsyncDisposable
         // si rimanda da solo.', because trailing dots are trimmed before the fixed sentence is
         // added.
         if(Workbench.Store.GetTask(task) is {} t)
-            Workbench.Store.AppendEvent(t,TaskEventKind.TaskStopped,Workbench.Clock.Now,new TaskStoppedPayload(AgentTaskStatus.Cancelled,StopReason.ControlViolation,"Turno interrotto: "+perche.TrimEnd('.')+". Niente si rimanda da solo."));
+            Workbench.Store.AppendEvent(t,TaskEventKind.TaskStopped,Workbench.Clock.Now,new TaskStoppedPayload(AgentTaskStatus.Cancelled,StopReason.Cancelled,"Turno interrotto: "+perche.TrimEnd('.')+". Niente si rimanda da solo."));
     }
     /// <summary>
     /// Schedules a check for the end of the trial, and schedules nothing when there is no remaining
@@ -365,7 +365,7 @@ public sealed class AgenteDiLavoro : IAsyncDisposable
         // The responder is recorded only in the risposta phase and falls back to the configured
         // user id when blank; a blank reason becomes null.
         Workbench.Store.AppendEvent(attivita,TaskEventKind.ApprovazioneMotore,Workbench.Clock.Now,
-            new ApprovazioneMotorePayload(fase,d.Id,d.Genere.ToString(),d.Descrizione,comando,cartella,d.File.Count>0?d.File:null,dettagli,j?["turnId"]?.ToString(),decisione,fase=="risposta"?(string.IsNullOrWhiteSpace(da)?Workbench.Options.UserId:da):null,string.IsNullOrWhiteSpace(motivo)?null:motivo,consegnata));
+            new ApprovazioneMotorePayload(fase,d.Id,d.Genere.ToString(),d.Descrizione,comando,cartella,null,dettagli,j?["turnId"]?.ToString(),decisione,fase=="risposta"?(string.IsNullOrWhiteSpace(da)?Workbench.Options.UserId:da):null,string.IsNullOrWhiteSpace(motivo)?null:motivo,consegnata));
     }
     void Registra(string conversazioneId, EventoAgente e)
     {
@@ -377,7 +377,7 @@ public sealed class AgenteDiLavoro : IAsyncDisposable
         {
             // Empty assistant texts are skipped; the model is the one stored for the
             // conversation's session.
-            case TipoEventoAgente.MessaggioAssistente when e.Testo.Length > 0:
+            case TipoEventoAgente.MessaggioAgente when e.Testo.Length > 0:
                 Workbench.Store.AppendEvent(t, TaskEventKind.AssistantMessage, e.Quando,
                     new AssistantMessagePayload(e.Testo, _backend.Nome, ModelloDelFilo(conversazioneId),
                         null, null, e.Fase, e.ItemId, e.TurnoId));
@@ -385,7 +385,7 @@ public sealed class AgenteDiLavoro : IAsyncDisposable
             case TipoEventoAgente.Errore:
                 Workbench.Store.AppendEvent(t, TaskEventKind.ErroreAgente, e.Quando, new ErroreAgentePayload(e.TurnoId ?? "", e.Testo, e.DatiJson));
                 break;
-            case TipoEventoAgente.TurnoFinito:
+            case TipoEventoAgente.TurnoConcluso:
                 if (e.TurnoId is { Length: > 0 } turno)
                 {
                     // The turn is concluded in the store every time, but an outcome entry is added
@@ -397,10 +397,10 @@ public sealed class AgenteDiLavoro : IAsyncDisposable
                         Workbench.Store.AppendEvent(t, TaskEventKind.EsitoTurnoAgente, e.Quando, new EsitoTurnoAgentePayload(turno, esito, e.Testo));
                 }
                 break;
-            case TipoEventoAgente.ApprovazioneAutomatica:
-                Workbench.Store.AppendEvent(t, TaskEventKind.ConfermaAutomatica, e.Quando, new ConfermaAutomaticaPayload(e.TurnoId ?? "", e.Testo));
+            case TipoEventoAgente.ConfermaAutomatica:
+                Workbench.Store.AppendEvent(t, TaskEventKind.ConfermaAutomaticaMotore, e.Quando, new ConfermaAutomaticaPayload(e.TurnoId ?? "", e.Testo));
                 break;
-            case TipoEventoAgente.RichiestaStorica:
+            case TipoEventoAgente.ApprovazioneDecaduta:
                 // Il motore ha ritirato una sua richiesta (turno concluso prima della risposta, o abort):
                 // ciò che vi fa riferimento non si adempie. Mai presentarla a chi risponderebbe a vuoto.
                 if (e.ItemId is { Length: >0 } decaduta && _domande.TryRemove(decaduta,out var dec))
@@ -409,9 +409,9 @@ public sealed class AgenteDiLavoro : IAsyncDisposable
         }
         // Ogni segnale del lavoro di fondo arriva nello stesso filo: il lavoratore comincia,
         // scrive, si ferma, finisce — così a posteriori si ricostruisce cosa è successo.
-        if(e.Tipo is TipoEventoAgente.TurnoIniziato or TipoEventoAgente.AttivitaAvviata or TipoEventoAgente.LavorazioneCodice or
-           TipoEventoAgente.AttivitaFermata or TipoEventoAgente.AttivitaConclusa or TipoEventoAgente.RitardoConsiderato or TipoEventoAgente.PianoAggiornato or
-           TipoEventoAgente.DiffAggiornato or TipoEventoAgente.TurnoFinito or TipoEventoAgente.StatoAgenti)
+        if(e.Tipo is TipoEventoAgente.TurnoIniziato or TipoEventoAgente.StrumentoIniziato or TipoEventoAgente.ComandoEseguito or
+           TipoEventoAgente.StrumentoConcluso or TipoEventoAgente.QuotaAggiornata or TipoEventoAgente.Piano or
+           TipoEventoAgente.ModificaFile or TipoEventoAgente.TurnoConcluso or TipoEventoAgente.Collaborazione)
             Workbench.Store.AppendEvent(t,TaskEventKind.AttivitaAgente,e.Quando,new AttivitaAgentePayload(e.Tipo.ToString(),e.ItemId??"",e.TurnoId??"",e.Testo,e.Stato??"",e.Quando,e.Piano,e.Agenti));
     }
 
@@ -424,8 +424,8 @@ public sealed class AgenteDiLavoro : IAsyncDisposable
         "completed" => EsitoTurno.Completato,
         "cancelled" or "aborted" or "interrupted" => EsitoTurno.Interrotto,
         "failed" => EsitoTurno.Fallito,
-        "rateLimited" or "quotaExceeded" => EsitoTurno.LimiteRaggiunto,
-        _ => EsitoTurno.Sconosciuto,
+        "rateLimited" or "quotaExceeded" => EsitoTurno.QuotaEsaurita,
+        _ => EsitoTurno.Ignoto,
     };
 
     /// <summary>
@@ -453,7 +453,7 @@ public sealed class AgenteDiLavoro : IAsyncDisposable
             // Ripresa with no recovered turns.
             if (_sessioniAperte.TryGetValue(conversazioneId, out var aperta) && aperta.Generazione==_backend.GenerazionePerConversazione(conversazioneId) && _attivitaPerConversazione.ContainsKey(conversazioneId))
             { if(_backend is BackendAiScelto sceltoHot)await sceltoHot.VerificaLocaleAsync(conversazioneId,ct); return new(aperta.Sessione with { Ripresa = true }, Array.Empty<TurnoRegistrato>()); }   // già vivo e della scelta corrente
-            var niet=Workbench.CicloNonCompatibile(conversazioneId,ModoBackend.Locale); if(niet is not null) throw new InvalidOperationException(niet);
+            var niet=Workbench.CicloNonCompatibile(conversazioneId,ModoBackend.Codex); if(niet is not null) throw new InvalidOperationException(niet);
             // Il permesso si guarda prima di aprire la memoria del progetto:
             // un contesto sospeso è un divieto, non un invito a toccare altro.
             Cancello(progetto.ProjectId);
@@ -625,7 +625,7 @@ public sealed class AgenteDiLavoro : IAsyncDisposable
         var domanda=Mia(conversazioneId,idDomanda);
         // Only approvals pass the gate check; a refusal is delivered even when the project is
         // blocked.
-        if(decisione is DecisioneUmana.ApprovaQuestaVolta or DecisioneUmana.ApprovaUnaVoltaSola && Workbench.Store.GetConversation(conversazioneId) is {} conv)
+        if(decisione is DecisioneUmana.Approva && Workbench.Store.GetConversation(conversazioneId) is {} conv)
             Cancello(conv.ProjectId); // la decisione che dà avvio al lavoro passa sempre dal blocco del contesto
         // The question is removed before delivery, so it stays out of Domande even if delivery
         // fails; the failure then shows only in the log and in the thrown exception.

@@ -138,6 +138,9 @@ public sealed class Aggiornamenti
         return preA.Length.CompareTo(preB.Length);
     }
 
+    /// <summary>Se la stringa è una versione che Confronta sa leggere.</summary>
+    public static bool VersioneValida(string versione) => LeggiVersione(versione) is not null;
+
     private static (int[] Numeri, string[] PreRelease)? LeggiVersione(string versione)
     {
         // Null and strings over 160 characters are rejected before the regular expression runs.

@@ -22,7 +22,7 @@ public sealed class AnteprimaPaginaTool : IToolHandler
         Definition = new ToolDefinition(
             "scada_anteprima_pagina",
             "Disegna una pagina del sinottico con valori simulati e restituisce che cosa si vedrebbe: posizione degli oggetti, etichette nella lingua chiesta, colore di ogni porta e perché. I valori sono finti e ogni singolo valore lo dichiara.",
-            EffectClass.ReadOnly,
+            EffectClass.ReadOnlyAnalysis,
             [
                 new ToolParameter("pagina", "string", "Nome o identificativo della pagina.", true),
                 new ToolParameter("lingua", "string", "it | pl | en. Default it.", false),
@@ -78,12 +78,12 @@ public sealed class AnteprimaPaginaTool : IToolHandler
                 nota = "Valori simulati. Il colore viene dal campione e non dal clic: un dato mancante o scaduto è grigio, non spento.",
             },
             new Provenance(
-                SourceKind.Simulated,
+                SourceKind.ToolResult,
                 $"anteprima simulata di {documento.Pagina}",
                 DateTimeOffset.MinValue,
                 null,
                 null,
-                SampleQuality.Simulated,
+                SampleQuality.Uncertain,
                 null,
                 "campioni simulati: non rappresentano nessun impianto"),
             null));

@@ -3,7 +3,7 @@ using System.Text.Json;
 using Zalvoro.V2.Core;
 using Zalvoro.V2.Engine;
 using Zalvoro.V2.Scada;
-using Zalvoro.V2.Tools.Args;
+using static Zalvoro.V2.Tools.Args;
 
 namespace Zalvoro.V2.Local;
 

@@ -29,7 +29,7 @@ public sealed class BackendAiScelto : IBackendAgente
 
     public PreferenzeAi Preferenze { get; }
     public string Nome => "codex";
-    public ModoBackend Modo => ModoBackend.Esplicita;
+    public ModoBackend Modo => ModoBackend.Codex;
     public string Generazione => _account.Generazione;
     /// <summary>
     /// Una conversazione salvata con API personale non deve invalidare la lista del conto Zalvoro.
@@ -73,9 +73,9 @@ public sealed class BackendAiScelto : IBackendAgente
         var prefisso = Guid.NewGuid().ToString("n") + ":";
         b.Evento += e =>
         {
-            if (e.Tipo == TipoEventoAgente.TurnoCompleto) _attivi[e.SessioneId] = 0;
-            if (e.Tipo == TipoEventoAgente.TurnoInterrotto) _attivi.TryRemove(e.SessioneId, out _);
-            Evento?.Invoke(e.Tipo is TipoEventoAgente.TestoDelta or TipoEventoAgente.RispostaFinale
+            if (e.Tipo == TipoEventoAgente.TurnoIniziato) _attivi[e.SessioneId] = 0;
+            if (e.Tipo == TipoEventoAgente.TurnoConcluso) _attivi.TryRemove(e.SessioneId, out _);
+            Evento?.Invoke(e.Tipo is TipoEventoAgente.TestoParziale or TipoEventoAgente.MessaggioAgente
                 ? e with { ItemId = prefisso + e.ItemId }
                 : e);
         };
@@ -124,7 +124,7 @@ public sealed class BackendAiScelto : IBackendAgente
         {
             var configurato = _verificaLocale is not null && _providerLocale is not null;
             return new StatoBackend(Modo, configurato
-                    ? StatoCollegamento.Connesso : StatoCollegamento.Unsupported,
+                    ? StatoCollegamento.Autenticato : StatoCollegamento.Indisponibile,
                 new ContoAgente("locale", null, profilo.Modello), null,
                 configurato
                     ? "Modello locale configurato. Gli strumenti vengono verificati prima di aprire o riprendere il lavoro; nessun conto cloud o saldo Zalvoro viene usato."
@@ -143,7 +143,7 @@ public sealed class BackendAiScelto : IBackendAgente
                 "Rientra con quell'account oppure crea una nuova conversazione.",
                 _opzioni.Versione);
         var connesso = ChiaveDisponibile(profilo);
-        return new StatoBackend(Modo, connesso ? StatoCollegamento.Connesso : StatoCollegamento.NonCollegato,
+        return new StatoBackend(Modo, connesso ? StatoCollegamento.Autenticato : StatoCollegamento.NonCollegato,
             new ContoAgente(profilo.Modalita == "zalvoro" ? "zalvoro" : "apiKey", null, profilo.Modello), null,
             connesso ? "Collegamento configurato: disponibilità e consumo saranno verificati all'invio."
                 : profilo.Modalita == "zalvoro" ? "Accedi al portale Zalvoro per usare il saldo AI."

@@ -276,7 +276,7 @@ public static class MessaggiDelCancello
 public static partial class Modalita
 {
     /// <summary>L'effetto che nessuna modalità concede da sola.</summary>
-    public const EffectClass MaiAutomatica = EffectClass.OperazioneSulPlc;
+    public const EffectClass MaiAutomatica = EffectClass.PhysicalOperation;
 
     public static readonly IReadOnlyList<EffectClass> MaiAutomatiche = [MaiAutomatica];
 

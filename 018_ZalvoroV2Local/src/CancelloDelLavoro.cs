@@ -257,7 +257,7 @@ namespace Zalvoro.V2.Local
             if (_senzaLicenzaComePrima && !s.SoloProva &&
                 s.Caso is not ("prova-finita" or "prova-revocata" or "prova-annullata"))
             {
-                return s.Esito.Stato != StatoDiritto.Inesistente
+                return s.Esito.Stato != StatoDiritto.Assente
                     ? null
                     : Rifiuta(s, s.Caso, 402, s.Esito.Motivo);
             }
@@ -356,12 +356,12 @@ namespace Zalvoro.V2.Local
                 stato,
                 messaggio,
                 s.CodiceMacchina,
-                collegata: _licenza.Collegata,
-                progetto: di?.ProjectId,
-                progettoNome: di?.Nome,
-                richiestaDellaProva: RichiestaDellaProva.DaOffrire(s, _licenza.Collegata),
-                fonteCodice: s.FonteCodice,
-                notaCodice: s.NotaCodice);
+                Collegata: _licenza.Collegata,
+                ProgettoDellaProvaId: di?.ProjectId,
+                ProgettoDellaProva: di?.Nome,
+                ProvaDaOffrire: RichiestaDellaProva.DaOffrire(s, _licenza.Collegata),
+                FonteCodice: s.FonteCodice,
+                NotaCodice: s.NotaCodice);
         }
 
         private (string ProjectId, string Nome)? ProgettoDellaProvaDi(StatoLicenzaZalvoro s)
@@ -508,7 +508,7 @@ namespace Zalvoro.V2.Local
 
         private void PrenotaInTransazione(string licenzaId, string progettoId, string come, Project nuovo)
         {
-            _store.InTransazione(200, (cn, tx) =>
+            _store.InTransazione((cn, tx) =>
             {
                 if (nuovo != null) global::Zalvoro.V2.Engine.ZalvoroStore.InserisciProgetto(cn, tx, nuovo);
 

@@ -120,7 +120,7 @@ public sealed class ComposizioneAgente : IAsyncDisposable {
 							AvvioDiretto: true, Prima: Zalvoro.V2.Codex.ScopertaCodex.ArgomentiPrima(),
 							Versione: Motore.Versione),
 						  PreferenzeAi, _w.Options.Portale, _gettonePortale,
-						  identitaPortale: _identitaPortale,
+						  identita: _identitaPortale,
 						  verificaLocale: _verificaLocale,
 						  providerLocale: _providerLocale),
 						() => Ponte, _indirizzo);
@@ -138,7 +138,7 @@ public sealed class ComposizioneAgente : IAsyncDisposable {
 		var a=Agente;
 		// With no agent, the status reports the bridge or engine as missing, with the same reason
 		// as Motivo.
-		if (a is null) return new StatoBackend(ModoBackend.Codex, StatoCollegamento.Mancante, ContoAgente.Nessuno, null, Motivo, Motore.Versione);
+		if (a is null) return new StatoBackend(ModoBackend.Codex, StatoCollegamento.Indisponibile, ContoAgente.Nessuno, null, Motivo, Motore.Versione);
 		// A conversation id is forwarded only when it has a stored session or a fixed AI profile;
 		// an unknown id becomes null, so the backend reports the default profile instead.
 		return a.Backend is BackendAiScelto scelto

@@ -11,7 +11,7 @@ namespace Zalvoro.V2.Local;
 public sealed class ConoscenzaDelBanco : IConoscenzaDelBanco, IDisposable
 {
     private readonly ZalvoroStore _store;
-    private readonly ConoscenzaStore _archivio;
+    private readonly ArchivioConoscenza _archivio;
     private readonly IClock _clock;
     private readonly string _portale;
     private readonly HttpClient _http;
@@ -21,7 +21,7 @@ public sealed class ConoscenzaDelBanco : IConoscenzaDelBanco, IDisposable
     {
         Automatica = new PartecipazioneConoscenza(store, clock, portale);
         _store = store;
-        _archivio = new ConoscenzaStore(store);
+        _archivio = new ArchivioConoscenza(store);
         _clock = clock;
         _portale = portale?.TrimEnd('/')!;
         _http = new HttpClient(handler ?? new HttpClientHandler { AllowAutoRedirect = false, UseCookies = false })
@@ -249,7 +249,7 @@ public sealed class ConoscenzaDelBanco : IConoscenzaDelBanco, IDisposable
             throw new ConoscenzaException("La prova riguarda parametri o bersaglio diversi dall'errore: non attribuire a questa correzione il successo.");
         // Only a completed correction of a supported tool and effect class can teach an experience.
         if (correzione.Kind != TaskEventKind.ToolCallCompleted
-            || rCorrezione.Effect is not (EffectClass.WorkspaceWrite or EffectClass.ProjectWrite) && nc != "esegui_comando"
+            || rCorrezione.Effect is not EffectClass.LocalWrite && nc != "esegui_comando"
             || nc is not ("scrivi_file_di_lavoro" or "logix_modifica_st_l5x" or "esegui_comando"
                 or "tia_importa_blocco" or "tia_adotta_candidato_db" or "tia_hmi_importa" or "codesys_importa_visualizzazione"))
             throw new ConoscenzaException("L'evento indicato non documenta una correzione eseguita supportata.");

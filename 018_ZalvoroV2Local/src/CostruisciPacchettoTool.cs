@@ -34,7 +34,7 @@ public sealed class CostruisciPacchettoTool : IToolHandler
             "Costruisce il pacchetto SCADA del progetto: manifesto con versioni, driver, hash del " +
             "mapping e hash di ogni file, più il contenuto. Rifiuta di costruirlo se una pagina ha " +
             "difetti o se mancano traduzioni. Non installa niente e non tocca nessun impianto.",
-            EffectClass.Execute,
+            EffectClass.LocalWrite,
             new[]
             {
                 new ToolParameter("runtime_minimo", "string",
@@ -124,7 +124,7 @@ public sealed class CostruisciPacchettoTool : IToolHandler
 
         var artefatto = new Artifact(Guid.NewGuid().ToString("n"), ctx.Project.ProjectId, ctx.TaskId,
             Path.GetFileName(costruito.Percorso), "pacchetto", costruito.Sha256, costruito.Byte,
-            WorkStage.PlcVerifica,
+            WorkStage.Compiled,
             $"Pacchetto SCADA del progetto, revisione {costruito.Manifest.Revisione}: " +
             $"{costruito.Manifest.QuantiTag} tag, {costruito.Manifest.QuantePagine} pagine, " +
             $"lingue {string.Join("/", costruito.Manifest.Lingue)}, runtime minimo " +
@@ -183,7 +183,7 @@ public sealed class CostruisciPacchettoTool : IToolHandler
             int? polling = null;
             if (t is not null)
                 foreach (var r in modello.Recapiti(t.DeviceId))
-                    if (r.Ambiente == Ambiente.Esercizio) { polling = r.PollMs; break; }
+                    if (r.Ambiente == Ambiente.Impianto) { polling = r.PollMs; break; }
             foreach (var d in Automazione.Comando(c, t))
                 violazioni.Add($"comando '{c.Nome}' [{d.Campo}] {d.Motivo}");
             foreach (var d in Automazione.Contratto(c, contratto, t, perId, polling))
@@ -295,7 +295,7 @@ public sealed class CostruisciPacchettoTool : IToolHandler
 
     private static object DispositivoNelPacchetto(ProgettoScadaStore modello, Dispositivo d)
     {
-        var recapiti = modello.Recapiti(d.DeviceId).Where(r => r.Ambiente == Ambiente.Esercizio).ToList();
+        var recapiti = modello.Recapiti(d.DeviceId).Where(r => r.Ambiente == Ambiente.Impianto).ToList();
         // Forma invariata per i dispositivi S7 senza opzioni né parametri.
         if (d.Protocollo == "S7" && d.Opzioni is null &&
             recapiti.All(r => r.Parametri is null))

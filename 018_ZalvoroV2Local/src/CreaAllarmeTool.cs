@@ -23,7 +23,7 @@ public sealed class CreaAllarmeTool : IToolHandler
         Definition = new ToolDefinition(
             "scada_crea_allarme",
             "Dichiara un allarme su un tag booleano. Il riconoscimento resta separato dal riarmo: l'ack dice che una persona ha visto, non che il guasto sia rientrato.",
-            EffectClass.ProjectWrite,
+            EffectClass.LocalWrite,
             [
                 new ToolParameter("nome", "string", "Nome dell'allarme.", true),
                 new ToolParameter("tag", "string", "Identificativo o nome del tag. Dev'essere Bool.", true),

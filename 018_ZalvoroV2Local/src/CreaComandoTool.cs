@@ -26,7 +26,7 @@ public sealed class CreaComandoTool : IToolHandler
         Definition = new ToolDefinition(
             "scada_crea_comando",
             "Dichiara un comando operatore su un tag scrivibile. Il ruolo minimo è almeno operatore, e viene verificato dal server prima del gateway verso il PLC: non basta nascondere un pulsante.",
-            EffectClass.ProjectWrite,
+            EffectClass.LocalWrite,
             [
                 new ToolParameter("nome", "string", "Nome del comando.", true),
                 new ToolParameter("tag", "string", "Identificativo o nome del tag da scrivere. Dev'essere Bool e scrivibile.", true),

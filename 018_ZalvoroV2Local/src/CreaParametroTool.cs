@@ -25,7 +25,7 @@ public sealed class CreaParametroTool : IToolHandler
         Definition = new ToolDefinition(
             "scada_crea_parametro",
             "Dichiara un parametro impostabile, con i suoi limiti e se è ritentivo. La ritenzione va dichiarata, non dedotta: un parametro creduto ritentivo e non ritentivo torna al valore di progetto al primo riavvio della CPU.",
-            EffectClass.ProjectWrite,
+            EffectClass.LocalWrite,
             [
                 new ToolParameter("nome", "string", "Nome del parametro.", true),
                 new ToolParameter("tag", "string", "Identificativo o nome del tag. Dev'essere numerico e scrivibile.", true),

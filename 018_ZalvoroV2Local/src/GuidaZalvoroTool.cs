@@ -20,9 +20,9 @@ public sealed class GuidaZalvoroTool : IToolHandler
     public GuidaZalvoroTool()
     {
         Definition = new ToolDefinition("leggi_guida_zalvoro", "Consulta la guida della versione installata di Zalvoro: nuova commessa, conversazioni, pulsanti, colonne, manuale, lingua, account e AI. Non compie azioni.",
-            EffectClass.ReadOnly, new[]
+            EffectClass.ReadOnlyAnalysis, new[]
             {
-                new ToolParameter("argomento", "string", "Facoltativo: commesse, conversazioni, documenti-plc, interfaccia, lingua-manuale, account-ai, permessi-memoria. Vuoto restituisce l'indice.")
+                new ToolParameter("argomento", "string", "Facoltativo: commesse, conversazioni, documenti-plc, interfaccia, lingua-manuale, account-ai, permessi-memoria. Vuoto restituisce l'indice.", false)
             });
     }
 

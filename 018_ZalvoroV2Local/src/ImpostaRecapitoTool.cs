@@ -31,7 +31,7 @@ public sealed class ImpostaRecapitoTool : IToolHandler
 			"Dice dove si raggiunge un dispositivo in un ambiente. Banco e impianto sono separati apposta: l'indirizzo del banco dentro " +
 			"un pacchetto di produzione è il difetto che si scopre tardi. I campi dipendono dal protocollo del dispositivo: rack e slot per " +
 			"S7, unit_id per ModbusTcp, url, sicurezza, politica, autenticazione e credenziale per OpcUa, percorso per EtherNetIp.",
-			EffectClass.LocalProject,
+			EffectClass.LocalWrite,
 			new[]
 			{
 				new ToolParameter("dispositivo", "string", "Identificativo del dispositivo.", true),

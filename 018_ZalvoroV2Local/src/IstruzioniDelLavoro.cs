@@ -35,7 +35,7 @@ public static class IstruzioniDelLavoro {
         // Only memory items with project scope are counted, so items of other scopes returned for
         // this tenant and user do not raise the fact count.
         var fatti = w.Memory.ContextFor(p.TenantId, w.Options.UserId, p.ProjectId)
-            .Where(v => v.Scope == MemoryScope.Project)
+            .Where(v => v.Scope == MemoryScope.ProjectFact)
             .ToList();
         var domande = w.Store.OpenQuestions(p.ProjectId);
         var s = new StringBuilder();

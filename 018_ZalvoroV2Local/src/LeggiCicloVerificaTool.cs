@@ -23,9 +23,9 @@ public sealed class LeggiCicloVerificaTool : IToolHandler
         this.store = store;
         Definition = new ToolDefinition("leggi_ciclo_verifica",
             "Ricostruisce errori, modifiche concluse e verifiche esplicite dell'attività corrente dal registro. Non legge altre commesse, non espone argomenti/log, non esegue prove o ripetizioni. Un riscontro presente non certifica il comportamento: correlare criterio, bersaglio e revisione.",
-            EffectClass.ReadOnly, new[]
+            EffectClass.ReadOnlyAnalysis, new[]
             {
-                new ToolParameter("quanti", "integer", "Ultime modifiche e verifiche da mostrare: 1–40, predefinito12. I problemi aperti non sono troncati.")
+                new ToolParameter("quanti", "integer", "Ultime modifiche e verifiche da mostrare: 1–40, predefinito12. I problemi aperti non sono troncati.", false)
             });
     }
 

@@ -34,11 +34,11 @@ public sealed class LeggiContestoCommessaTool : IToolHandler
         _sinottico = sinottico;
         _automazione = automazione;
         Definition = new ToolDefinition("leggi_contesto_commessa", "Consulta il contesto già registrato di QUESTA commessa: fonti, fatti, domande, PLC, tag, relazioni SCADA e consegne. Inizia da riepilogo, poi leggi una sezione. Per l'impatto di una modifica usa relazioni con id del tag o della sorgente: sono riferimenti espliciti, non dipendenze dedotte dai nomi. Non legge il PLC, non compila e non certifica che il contenuto registrato sia installato.",
-            EffectClass.Local, new[] { new ToolParameter("sezione", "string", "riepilogo (default) | documenti | fatti | domande | dispositivi | sorgenti | tag | relazioni | pagine | automazione | artefatti."),
-                new ToolParameter("filtro", "string", "Testo contenuto nei nomi, descrizioni o riferimenti della sezione; non cerca dentro i documenti (usa cerca_nelle_fonti)."),
-                new ToolParameter("id", "string", "Identificativo esatto. In relazioni seleziona il tag o la sorgente/oggetto riferito; in domande il soggetto esatto."),
-                new ToolParameter("offset", "integer", "Prima voce, da zero. Usa prossimoOffset per leggere il seguito."),
-                new ToolParameter("limite", "integer", "Voci per pagina, da 1 a 100 (default 20). Totali e seguito sono sempre espliciti.") });
+            EffectClass.ReadOnlyAnalysis, new[] { new ToolParameter("sezione", "string", "riepilogo (default) | documenti | fatti | domande | dispositivi | sorgenti | tag | relazioni | pagine | automazione | artefatti.", false),
+                new ToolParameter("filtro", "string", "Testo contenuto nei nomi, descrizioni o riferimenti della sezione; non cerca dentro i documenti (usa cerca_nelle_fonti).", false),
+                new ToolParameter("id", "string", "Identificativo esatto. In relazioni seleziona il tag o la sorgente/oggetto riferito; in domande il soggetto esatto.", false),
+                new ToolParameter("offset", "integer", "Prima voce, da zero. Usa prossimoOffset per leggere il seguito.", false),
+                new ToolParameter("limite", "integer", "Voci per pagina, da 1 a 100 (default 20). Totali e seguito sono sempre espliciti.", false) });
     }
     private static ToolResult Risultato(object dati) =>
         ToolResult.Success(JsonSerializer.SerializeToElement(dati, JsonConNull));
@@ -53,15 +53,15 @@ public sealed class LeggiContestoCommessaTool : IToolHandler
         var limite = Args.Int(a, "limite", 20);
         if (offset < 0 || limite is < 1 or > 100)
             return Task.FromResult(ToolResult.Failure("offset deve essere almeno zero; limite deve essere tra 1 e 100."));
-        var filtro = Args.Str(a, "filtro").Trim();
-        var id = Args.Str(a, "id").Trim();
+        var filtro = Args.Str(a, "filtro", "").Trim();
+        var id = Args.Str(a, "id", "").Trim();
         var p = ctx.Project;
         ct.ThrowIfCancellationRequested();
 
         // I conteggi vengono calcolati SEMPRE, anche quando si consulta una sezione singola, così il modello sa
         // quanto esiste in tutto senza dover interrogare ogni sezione.
         var documenti = _documenti.ForProject(p.ProjectId);
-        var fatti = _memoria.ContextFor(p.TenantId, "", p.ProjectId).Where(f => f.Scope == MemoryScope.Project && f.ProjectId == p.ProjectId).ToArray();
+        var fatti = _memoria.ContextFor(p.TenantId, "", p.ProjectId).Where(f => f.Scope == MemoryScope.ProjectFact && f.ProjectId == p.ProjectId).ToArray();
         var domande = _store.OpenQuestions(p.ProjectId);
         var dispositivi = _modello.Dispositivi(p.ProjectId);
         var sorgenti = _modello.Sorgenti(p.ProjectId);

@@ -39,13 +39,13 @@ public sealed partial class LicenzaDiPostazione
       string testoLicenza = "Licenza Zalvoro firmata, intestata a " + corpo.Intestatario + (corpo.ScadeIl is { } s ? $", valida fino al {s:d}." : ", senza scadenza.") + moduli;
 
       // Una licenza valida che porta un motivo, per esempio nei giorni di tolleranza, non è piena.
-      StatoDiritto stato = esito.Motivo.Length > 0 ? StatoDiritto.Scaduto : StatoDiritto.Pieno;
+      StatoDiritto stato = esito.Motivo.Length > 0 ? StatoDiritto.InTolleranza : StatoDiritto.Valido;
       string motivo = horoLoginParaAviso
           ? string.Join(". ", new[] { esito.Motivo.TrimEnd('.'), MessaggiDelCancello.OraDellaLicenzaVecchia(ora!.Ultima, ora.OrologioIndietro) }
             .Where(x => x.Length > 0))
         : esito.Motivo;
 
-      EsitoDiritto diritto = new(Diritto.Zalvoro, stato, motivo, testoLicenza);
+      EsitoDiritto diritto = new(Diritto.LicenzaZalvoro, stato, motivo, testoLicenza);
       StatoLicenzaZalvoro licenza = new(diritto, corpo, questa.Codice, Cartella, file, null, "", false, "", null, null,
         ora is null ? null : corpo, ora is null ? "" : testo.Trim(), horoLoginParaAviso, ora?.Ultima,
         ora?.DalPortale ?? false, "", "", ora?.SenzaPortale, ora?.DaRisposta ?? false, ora?.OrologioIndietro ?? false, false);
@@ -56,7 +56,7 @@ public sealed partial class LicenzaDiPostazione
     if (malconcia is { ScadeIl: { } data } && string.Equals(malconcia.Prodotto, Prodotto, StringComparison.OrdinalIgnoreCase)
                                            && ImprontaMacchina.Stessa(malconcia.Impronta, questa.Codice) && adessoLicenza > data.AddDays(Math.Max(0, malconcia.TolleranzaGiorni)))
     {
-      EsitoDiritto diritto = new(Diritto.Zalvoro, StatoDiritto.Sospeso,
+      EsitoDiritto diritto = new(Diritto.LicenzaZalvoro, StatoDiritto.Scaduto,
         esito.Motivo + ". Rinnovala dal portale e carica il file nuovo: fino ad allora il lavoro è fermo.",
         "Intestata a " + malconcia.Intestatario + ".");
       StatoLicenzaZalvoro licenza = new(diritto, null, questa.Codice, Cartella, file, null, "scaduta", false, "", data, null, malconcia, testo.Trim(), false,
@@ -90,7 +90,7 @@ public sealed partial class LicenzaDiPostazione
     if (ora is { Item2: { Stato: var stato } } && stato != "attiva")
     {
       bool annullata = stato == "annullata";
-      EsitoDiritto diritto = new(Diritto.Zalvoro, StatoDiritto.Sospeso,
+      EsitoDiritto diritto = new(Diritto.LicenzaZalvoro, StatoDiritto.Scaduto,
         MessaggiDelCancello.ProvaRevocata(annullata, ora.Value.Item2.StatoIl),
         "Prova di Zalvoro, intestata a " + c.Intestatario + ".");
       return (new StatoLicenzaZalvoro(diritto, null, questa.Codice, Cartella, file, null, annullata ? "prova-annullata" : "prova-revocata",
@@ -99,7 +99,7 @@ public sealed partial class LicenzaDiPostazione
 
     if (ora is { Item1: var oraVista } && oraVista > scade)
     {
-      EsitoDiritto diritto = new(Diritto.Zalvoro, StatoDiritto.Sospeso,
+      EsitoDiritto diritto = new(Diritto.LicenzaZalvoro, StatoDiritto.Scaduto,
         MessaggiDelCancello.ProvaFinita(scade, PortaleDaScrivere),
         "Prova di Zalvoro, intestata a " + c.Intestatario + ".");
       return (new StatoLicenzaZalvoro(diritto, null, questa.Codice, Cartella, file, null, "prova-finita",
@@ -109,7 +109,7 @@ public sealed partial class LicenzaDiPostazione
     string moduli = c.Moduli.Count == 0 ? "" : " Moduli: " + string.Join(", ", c.Moduli) + ".";
     string testoLicenza = $"Prova di Zalvoro, intestata a {c.Intestatario}, fino al {MessaggiDelCancello.Fine(scade)}: "
                           + "un progetto." + moduli + (ora is null ? " Ora del portale da verificare." : "");
-    EsitoDiritto d = new(Diritto.Zalvoro, StatoDiritto.Pieno, "", testoLicenza);
+    EsitoDiritto d = new(Diritto.LicenzaZalvoro, StatoDiritto.Valido, "", testoLicenza);
     return (new StatoLicenzaZalvoro(d, c, questa.Codice, Cartella, file, null, "", ora is null, testo.Trim(), scade, null, null, "", false, null, false, "", "", null, false, false, false), "", "");
   }
 

@@ -98,7 +98,7 @@ public sealed partial class LicenzaDiPostazione
       // (senza scadenza prima di tutte), poi quella emessa per ultima.
       StatoLicenzaZalvoro scelta = piene
         .OrderBy(v => v.OltreLaTolleranzaOffline ? 1 : 0)
-        .ThenBy(v => v.Esito.Stato == StatoDiritto.Pieno ? 0 : 1)
+        .ThenBy(v => v.Esito.Stato == StatoDiritto.Valido ? 0 : 1)
         .ThenByDescending(v => v.Corpo!.ScadeIl ?? DateTimeOffset.MaxValue)
         .ThenByDescending(v => v.Corpo!.EmessaIl)
         .First();

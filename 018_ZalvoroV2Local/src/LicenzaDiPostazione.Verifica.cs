@@ -23,6 +23,6 @@ public sealed partial class LicenzaDiPostazione
 
   /// <summary>Lo stato di una postazione senza licenza valida, con il caso e il motivo.</summary>
   private StatoLicenzaZalvoro Assente(Impronta questa, string caso, string motivo) =>
-    new(new EsitoDiritto(Diritto.Zalvoro, StatoDiritto.Assente, motivo, ""), null, questa.Codice, Cartella, "", null, caso,
+    new(new EsitoDiritto(Diritto.LicenzaZalvoro, StatoDiritto.Assente, motivo, ""), null, questa.Codice, Cartella, "", null, caso,
       false, "", null, null, null, "", false, null, false, "", "", null, false, false, false);
 }

@@ -4,7 +4,7 @@ using System.Text.RegularExpressions;
 
 namespace Zalvoro.V2.Local;
 
-public static class LinguaInterfaccia
+public static partial class LinguaInterfaccia
 {
     private static readonly object Serratura = new();
     public static readonly string[] Supportate = ["it", "en", "es", "de", "fr"];

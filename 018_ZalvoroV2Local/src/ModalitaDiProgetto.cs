@@ -55,8 +55,8 @@ public sealed class ModalitaDiProgetto
         cmd.Parameters.AddWithValue("$p", projectId);
         var valore = cmd.ExecuteScalar() as string;
         // A project with no row, or with text that does not parse as a ModalitaAssenso, reads as
-        // Controllata.
-        return valore is not null && Enum.TryParse(valore, out ModalitaAssenso m) ? m : ModalitaAssenso.Controllata;
+        // Manuale.
+        return valore is not null && Enum.TryParse(valore, out ModalitaAssenso m) ? m : ModalitaAssenso.Manuale;
     });
 
     public void Imposta(string projectId, ModalitaAssenso modalita)
@@ -115,10 +115,10 @@ public sealed class PolicyConModalita(IAuthorizationPolicy dentro, IGrantStore p
         // Cleanup runs first, so a grant left by an earlier mode cannot authorize anything under
         // the current one.
         var decisione = SenzaResiduiDiModalita(r, dentro.Evaluate(r, adesso), adesso);
-        if (decisione.Outcome != AuthorizationOutcome.RequiresReview) return decisione; // rifiuto: quel che dice lei
+        if (decisione.Outcome != AuthorizationOutcome.RequiresUserApproval) return decisione; // rifiuto: quel che dice lei
         // Solo per chi è Siemens si ammette l'import automatico: su un progetto di un altro
         // costruttore resta l'assenso.
-        if (r.Effect == EffectClass.TiaExternalSoftwareWrite)
+        if (r.Effect == EffectClass.EngineeringWrite)
         {
             // TIA external writes never reach the automatic-set path below. If ImportAutomatico
             // fails, the review answer stands.
@@ -136,7 +136,7 @@ public sealed class PolicyConModalita(IAuthorizationPolicy dentro, IGrantStore p
                     "Questo tentativo di importazione e gia registrato: verificarne l'esito prima di una nuova chiamata.");
             // No grant is written here. The decision carries idImport as its GrantId, and
             // ConsumeForExecution relies on that id to recognize this path.
-            return new AuthorizationDecision(AuthorizationOutcome.Authorized,
+            return new AuthorizationDecision(AuthorizationOutcome.Allowed,
                 "Import sulla copia TIA autorizzato dalla modalita Tutto scelta per questo progetto.", idImport);
         }
         // Effects in MaiAutomatiche keep their review answer under every mode.
@@ -147,8 +147,8 @@ public sealed class PolicyConModalita(IAuthorizationPolicy dentro, IGrantStore p
         // The new grant has no target fingerprint, is neither reusable nor one-shot, and takes its
         // issuer text from Modalita.ConcessoDa.
         permessi.Add(new AuthorizationGrant(Guid.NewGuid().ToString("n"),
-            r.Project.ProjectId, r.Effect, null, Reusable: false, OneShot: false,
-            Modalita.ConcessoDa(modalita), IssuedAt: adesso));
+            r.Project.ProjectId, r.Effect, null, SingleUse: false, Consumed: false,
+            Modalita.ConcessoDa(modalita), GrantedAt: adesso, ExpiresAt: null, RevokedReason: null));
         // The final answer, including which grant id it names, comes from the inner policy. If the
         // inner policy still wants review, that answer is returned.
         return dentro.Evaluate(r, adesso); // il permesso ora c'è: ciò che resta è quel che direbbe normalmente
@@ -166,7 +166,7 @@ public sealed class PolicyConModalita(IAuthorizationPolicy dentro, IGrantStore p
         for (var i = 0; i < 64; i++)
         {
             // Any answer that is not Authorized, or that names no grant, is returned unchanged.
-            if (decisione?.Outcome != AuthorizationOutcome.Authorized || decisione.GrantId is not { } id) return decisione;
+            if (decisione?.Outcome != AuthorizationOutcome.Allowed || decisione.GrantId is not { } id) return decisione;
             var g = permessi.ForProject(r.Project.ProjectId).FirstOrDefault(x => x.GrantId == id);
             // The grant is kept when it cannot be found among the project's grants or was not
             // issued by a mode.
@@ -178,7 +178,7 @@ public sealed class PolicyConModalita(IAuthorizationPolicy dentro, IGrantStore p
             permessi.Revoke(id, Modalita.MotivoRevoca(g, modalita));
             decisione = dentro.Evaluate(r, adesso);
         }
-        return new AuthorizationDecision(AuthorizationOutcome.RequiresReview,
+        return new AuthorizationDecision(AuthorizationOutcome.RequiresUserApproval,
             "i permessi lasciati da una modalità precedente non si sono potuti revocare: serve un assenso esplicito");
     }
 
@@ -189,17 +189,17 @@ public sealed class PolicyConModalita(IAuthorizationPolicy dentro, IGrantStore p
     public string ConsumeForExecution(AuthorizationRequest r, DateTimeOffset adesso)
     {
         var decisione = Evaluate(r, adesso);
-        if (decisione.Outcome != AuthorizationOutcome.Authorized)
+        if (decisione.Outcome != AuthorizationOutcome.Allowed)
             throw new PolicyViolationException(decisione.Reason);
         // This branch is taken only when the authorization came from the import path, recognized
         // by the deterministic id.
-        if (r.Effect == EffectClass.TiaExternalSoftwareWrite && decisione.GrantId == IdImport(r))
+        if (r.Effect == EffectClass.EngineeringWrite && decisione.GrantId == IdImport(r))
         {
             // Una scrittura singola: dopo il gate diventa one-shot, come quella che un assenso darebbe.
             var g = new AuthorizationGrant(IdImport(r), r.Project.ProjectId, r.Effect, r.TargetFingerprint,
-                Reusable: true, OneShot: true, "modalità Tutto",
-                IssuedAt: adesso,
-                Scope: new AmbitoPermesso(r.Bersaglio["copia"], r.Bersaglio["dispositivo"], [r.ToolName], r.Bersaglio["blocco"]));
+                SingleUse: true, Consumed: true, "modalità Tutto",
+                GrantedAt: adesso, ExpiresAt: null, RevokedReason: null,
+                Ambito: new AmbitoPermesso(r.Bersaglio["copia"], r.Bersaglio["dispositivo"], [r.ToolName], r.Bersaglio["blocco"]));
             // The key lookups above cannot miss because ImportAutomatico already required
             // non-blank "copia", "dispositivo" and "blocco". Storing this grant is what makes a
             // later Evaluate of the same project, task and call return Denied.
@@ -221,7 +221,7 @@ public sealed class PolicyConModalita(IAuthorizationPolicy dentro, IGrantStore p
     private bool ImportAutomatico(AuthorizationRequest r) =>
         modalitaDelProgetto(r.Project.ProjectId) == ModalitaAssenso.Tutto
         && Costruttori.ESiemens(r.Project.Costruttore)
-        && r.Effect == EffectClass.TiaExternalSoftwareWrite
+        && r.Effect == EffectClass.EngineeringWrite
         && !string.IsNullOrWhiteSpace(r.TargetFingerprint)
         && !string.IsNullOrWhiteSpace(r.TaskId) && !string.IsNullOrWhiteSpace(r.CallId)
         && r.Bersaglio.TryGetValue("copia_di_lavoro_verificata", out var copia) && copia == "1"
@@ -269,7 +269,7 @@ public sealed class Officina(
     {
         // The checks run in order (effect class, license module, project mode), and the first
         // failure returns its reason.
-        if (classe != EffectClass.TiaExternalSoftwareWrite)
+        if (classe != EffectClass.EngineeringWrite)
             return new(false,
                 "il permesso di bottega esiste solo per la scrittura dentro " + Assensi.ProgettoDellIde(profiloDi?.Invoke(projectId)?.Id));
         if (!Disponibile) return new(false, "questa installazione non ha il modulo «officina» sulla licenza");
@@ -344,7 +344,7 @@ public sealed class Officina(
         public string PrefissoStrumenti => "";
         public string Unita => "unita'";
         public string UnitaPlurale => "unita'";
-        public StatoAmbienteEngineering Stato => StatoAmbienteEngineering.NonDisponibile;
+        public StatoAmbienteEngineering Stato => StatoAmbienteEngineering.SoloProfilo;
         public string NotaSulloStato => "";
         public IReadOnlyList<string> Estensioni => Array.Empty<string>();
         public long LimiteSorgenteByte => 0L;

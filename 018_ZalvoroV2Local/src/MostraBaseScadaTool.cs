@@ -13,7 +13,7 @@ public sealed class MostraBaseScadaTool : IToolHandler
 {
     public ToolDefinition Definition { get; } = new("scada_mostra_base",
         "Mostra la base dello SCADA del progetto: tema (colori e logo), menu e pagina principale, ricette, storico, e i difetti che impedirebbero di costruire il pacchetto.",
-        EffectClass.LocalNonDestructive);
+        EffectClass.ReadOnlyAnalysis, []);
 
     private readonly BaseScadaStore _basi;
     private readonly ProgettoScadaStore _modello;

@@ -199,7 +199,7 @@ public sealed class PagamentiStripe
         var cliente = commercio.ClienteDi(conto.ContoId);
         // The price is computed here only to read its VAT decision, and it is computed again under
         // the locks once the launch price is known.
-        var iva = v.Prezzo(voce, quante, cliente).Iva;
+        var iva = v.Prezzo(voce, quante, cliente, false).Iva;
         if (!iva.Automatica)
             throw new ArgumentException(iva.Motivo ?? "L'IVA di questa vendita non si può determinare: la vendita non parte.");
 
@@ -552,7 +552,7 @@ public sealed class PagamentiStripe
             // In production a top-up is refused as not accepted, so the notification answers 400.
             if (_produzione) return new EsitoEvento(false, false, false, "Le ricariche di crediti non sono abilitate in produzione.", null, null);
             string nuovo;
-            nuovo = commercio.AccreditaDaAvviso(evento.GetRawText());
+            commercio.AccreditaDaAvviso(evento.GetRawText(), out nuovo);
             if (!giaV) { v.RegistraEvento(id, tipo, Vendite.L(evento, "created") ?? 0, via, true, nuovo); }
             return new EsitoEvento(true, true, giaV, nuovo, null, null);
         }
@@ -581,7 +581,7 @@ public sealed class PagamentiStripe
             var fatto = esito with { };
             var vecchio = esito.Esito;
             var nota = await ChiudiAbbonamentoAsync(api, perChiudere, esito.PercheChiudere, ct);
-            fatto.Esito = vecchio + " " + nota;
+            fatto = fatto with { Esito = vecchio + " " + nota };
             esito = fatto;
         }
         return esito;
@@ -942,16 +942,3 @@ public sealed class PagamentiStripe
         return false;
     }
 }
-
-/// <summary>
-/// Letti is every listed event; Nuovi is those newly applied or recorded; Nostri is those of this
-/// app; Da is the start of the window read; Eventi holds one summary line per event of this app.
-/// </summary>
-public sealed record EsitoRiconciliazione(
-    int Letti,
-    int Nuovi,
-    int Nostri,
-    IReadOnlyList<string> Errori,
-    DateTimeOffset Da,
-    IReadOnlyList<string> Eventi
-);

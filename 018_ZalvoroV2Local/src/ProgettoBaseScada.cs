@@ -111,15 +111,15 @@ public static class ProgettoBaseScada
     /// per gli stati. Le voci non indicate restano vuote.
     /// </summary>
     public static ColoriTema ColoriJit => new(
-        Nero: "#181818",
-        GrigioNero: "#202020",
-        GrigioMedio: "#2d2d2d",
-        GrigioChiaro: "#303030",
-        Bianco: "#f3f3f3",
-        GrigioBianco: "#8e8e8e",
-        AzzurroCentrale: "#bd9552",
-        HeaderScuro: "#0d0d0d",
-        BottoniScuri: "#141414",
+        Fondo: "#181818",
+        Fondo2: "#202020",
+        Fondo3: "#2d2d2d",
+        Bordo: "#303030",
+        Testo: "#f3f3f3",
+        Tenue: "#8e8e8e",
+        Accento: "#bd9552",
+        Tela: "#0d0d0d",
+        SuAccento: "#141414",
         Verde: "#6cc48b",
         Rosso: "#e8705f");
 
@@ -179,19 +179,19 @@ public static class ProgettoBaseScada
         // recapito per ambiente, quindi sa dove andare in entrambi i casi.
         modello.ImpostaRecapito(new Recapito(Id(p, "recapito/plc/impianto"), plc.DeviceId, Ambiente.Impianto,
             "127.0.0.1", PortaPlcSimulato, 0, 1, 500, 2000));
-        modello.ImpostaRecapito(new Recapito(Id(p, "recapito/plc/banco"), plc.DeviceId, Ambiente.Bancone,
+        modello.ImpostaRecapito(new Recapito(Id(p, "recapito/plc/banco"), plc.DeviceId, Ambiente.Banco,
             "127.0.0.1", PortaPlcSimulato, 0, 1, 500, 2000));
         var modbus = modello.AggiungiDispositivo(new Dispositivo(
             Id(p, "dispositivo/modbus"), p, NomeModbusEsempio, GenereDispositivo.Plc, "ModbusTcp",
             "", "", "", rev, quando, new Dictionary<string, string> { ["base"] = "1", ["ordine"] = "ABCD" }));
-        modello.ImpostaRecapito(new Recapito(Id(p, "recapito/modbus/banco"), modbus.DeviceId, Ambiente.Bancone,
+        modello.ImpostaRecapito(new Recapito(Id(p, "recapito/modbus/banco"), modbus.DeviceId, Ambiente.Banco,
             "127.0.0.1", PortaModbus, 0, 0, 1000, 5000, new Dictionary<string, string> { ["unitId"] = "1" }));
 
         // ── Tag --------------------------------------------------------------
         // Gli indirizzi sono simbolici (`DBn.DBX..`). Le misure arrivano già nella loro
         // unità: il livello del serbatoio in metri, non in volt.
         AccessoTag lettura = AccessoTag.Lettura;
-        AccessoTag comandabile = AccessoTag.Comandabile;
+        AccessoTag comandabile = AccessoTag.LetturaScrittura;
         var pompaMarcia = NuovoTag(ref a, plc, "Pompa_1_Marcia", "Bool", "DB1.DBX0.0", lettura, commento: "Contatto di marcia della pompa (feedback).");
         var pompaGuasto = NuovoTag(ref a, plc, "Pompa_1_Guasto", "Bool", "DB1.DBX0.1", lettura);
         var pompaCmd = NuovoTag(ref a, plc, "Pompa_1_Comando", "Bool", "DB1.DBX0.2", comandabile, commento: "Richiesta di marcia dal supervisore.");
@@ -250,7 +250,7 @@ public static class ProgettoBaseScada
         // Il contratto del comando dice «scrivi `Pompa_1_Comando`, aspetta che
         // `Pompa_1_Marcia` lo rispecchi» entro tre secondi: senza, mancare la conferma
         // lascerebbe l'impianto su una marcia che nessuno ha misurato.
-        var comando = automazione.AggiungiComando(new Comando(Id(p, "comando/pompa_1"), p, "Pompa_1_Marcia", GenereComando.Comando, pompaCmd.TagId,
+        var comando = automazione.AggiungiComando(new Comando(Id(p, "comando/pompa_1"), p, "Pompa_1_Marcia", GenereComando.Livello, pompaCmd.TagId,
             Ruolo.Operatore, "comando.pompa_1.conferma", rev));
         automazione.ImpostaContratto(new ContrattoComando(comando.ComandoId, p,
             null, null, null, null, pompaMarcia.TagId, true, 3000, rev));
@@ -259,11 +259,11 @@ public static class ProgettoBaseScada
         automazione.AggiungiParametro(new Parametro(Id(p, "parametro/ritardo_allarme"), p, "Ritardo_Allarme", ritardo.TagId,
             0.0, 600.0, "s", Ruolo.Manutentore, false, rev));
 
-        NuovoAllarme(ref a, "Emergenza", emergenza, Gravita.Critico, "allarme.emergenza");
-        NuovoAllarme(ref a, "Pompa_1_Guasto", pompaGuasto, Gravita.Alto, "allarme.pompa_1_guasto");
-        NuovoAllarme(ref a, "Livello_Alto", allarmeLivello, Gravita.Medio, "allarme.livello_alto");
-        NuovoAllarme(ref a, "Temperatura_Alta", allarmeTemperatura, Gravita.Medio, "allarme.temperatura_alta");
-        NuovoAllarme(ref a, "Filtro_Da_Pulire", filtro, Gravita.Informativo, "allarme.filtro");
+        NuovoAllarme(ref a, "Emergenza", emergenza, Gravita.Blocco, "allarme.emergenza");
+        NuovoAllarme(ref a, "Pompa_1_Guasto", pompaGuasto, Gravita.Guasto, "allarme.pompa_1_guasto");
+        NuovoAllarme(ref a, "Livello_Alto", allarmeLivello, Gravita.Avviso, "allarme.livello_alto");
+        NuovoAllarme(ref a, "Temperatura_Alta", allarmeTemperatura, Gravita.Avviso, "allarme.temperatura_alta");
+        NuovoAllarme(ref a, "Filtro_Da_Pulire", filtro, Gravita.Segnalazione, "allarme.filtro");
         automazione.Ruoli(p);
 
         // ── Testi: tre lingue per intero -------------------------------------
@@ -278,29 +278,29 @@ public static class ProgettoBaseScada
         // ── Tema, navigazione e base dello SCADA -----------------------------
         basi.ImpostaTema(p, TemaJit(), rev);
         basi.ImpostaNavigazione(p, new NavigazioneScada(
-            ModalitaNavigazione: 1, PaginaIniziale: quadro.PageId, ScadenzaMinuti: 120,
+            Versione: 1, Principale: quadro.PageId, RitornoAllaPrincipaleS: 120,
             Voci: new VoceMenu[]
             {
-                new(quadro.PageId, null, "menu.panoramica", "casa"),
-                new(impianto.PageId, null, "menu.impianto", "sinottico"),
-                new(null, "allarmi", "menu.allarmi", "allarme"),
+                new(quadro.PageId, null, "menu.panoramica", "casa", null),
+                new(impianto.PageId, null, "menu.impianto", "sinottico", null),
+                new(null, "allarmi", "menu.allarmi", "allarme", null),
                 new(null, "comandi", "menu.comandi", "comando", "Operatore"),
                 new(null, "parametri", "menu.parametri", "parametro", "Manutentore"),
                 new(null, "ricette", "menu.ricette", "ricetta", "Operatore"),
-                new(null, "trend", "menu.trend", "trend"),
-                new(null, "impostazioni", "menu.impostazioni", "impostazioni"),
+                new(null, "trend", "menu.trend", "trend", null),
+                new(null, "impostazioni", "menu.impostazioni", "impostazioni", null),
             }), rev);
         basi.ImpostaRicetta(p, new RicettaScada(
             "Ricetta_Produzione", "ricetta.produzione",
-            GestitaDa: "Operatore", RicevutaDa: "Manutentore",
-            Variabili: new VoceRicetta[]
+            RuoloScrittura: "Operatore", RuoloModifica: "Manutentore",
+            Voci: new VoceRicetta[]
             {
-                new(spTemperatura.TagId, "ricetta.temperatura", 0, 95),
-                new(spLivello.TagId, "ricetta.livello", 0.5, 4.5),
-                new(tempoCiclo.TagId, "ricetta.tempo_ciclo", 10, 3600),
-                new(velocita.TagId, "ricetta.velocita_pompa", 0, 100),
+                new(spTemperatura.TagId, "ricetta.temperatura", 0, 95, spTemperatura.Unita),
+                new(spLivello.TagId, "ricetta.livello", 0.5, 4.5, spLivello.Unita),
+                new(tempoCiclo.TagId, "ricetta.tempo_ciclo", 10, 3600, tempoCiclo.Unita),
+                new(velocita.TagId, "ricetta.velocita_pompa", 0, 100, velocita.Unita),
             },
-            Ricette: new RecordRicetta[]
+            Record: new RecordRicetta[]
             {
                 new("Prodotto_A", "ricetta.prodotto_a", new ValoreRicetta[]
                 {
@@ -324,13 +324,13 @@ public static class ProgettoBaseScada
             Dispositivi: modello.Dispositivi(p).Select(d => d.Nome).ToList(),
             Tag: modello.Tag(p).Count,
             Pagine: sinottico.Pagine(p).OrderBy(x => x.Ordine).Select(x => x.Nome).ToList(),
-            Panoramica: quadro.Nome,
+            Principale: quadro.Nome,
             Comandi: automazione.Comandi(p).Count,
             Parametri: automazione.Parametri(p).Count,
             Allarmi: automazione.Allarmi(p).Count,
             Ricette: basi.Ricette(p).Select(r => r.Nome).ToList(),
-            PassoStoricoSecondi: basi.Storico(p)?.Serie.Count ?? 0,
-            Lingue: Testi.Count);
+            SerieStorico: basi.Storico(p)?.Serie.Count ?? 0,
+            Testi: Testi.Count);
     }
 
     private static string IdDi(string cosa, ref ContestoBase a) => Id(a.p, cosa);
@@ -438,9 +438,3 @@ public static class ProgettoBaseScada
         public AutomazioneStore automazione;
     }
 }
-
-/// <summary>Quanto è stato messo nel progetto, così quello che chiama la TUI lo racconta senza rifare il conto.</summary>
-public sealed record RiepilogoBaseScada(
-    IReadOnlyList<string> Dispositivi, int Tag, IReadOnlyList<string> Pagine, string Panoramica,
-    int Comandi, int Parametri, int Allarmi, IReadOnlyList<string> Ricette, int PassoStoricoSecondi,
-    int Lingue);

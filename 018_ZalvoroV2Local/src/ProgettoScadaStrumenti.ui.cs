@@ -18,7 +18,7 @@ public sealed class ImpostaNavigazioneTool : IToolHandler
         Definition = new ToolDefinition("scada_imposta_navigazione",
             "Dichiara il menu del player e la pagina principale. Ogni voce è una pagina del sinottico o una vista (" + string.Join(", ", BaseScada.Viste) +
             "), con un titolo (chiave di testo), un'icona (" + string.Join(", ", BaseScada.Icone) + ") e se serve un ruolo minimo, che il runtime verifica anche quando la pagina si chiede a mano. Senza voci si propone il menu standard: le pagine, poi allarmi, comandi, parametri, ricette, trend, impostazioni.",
-            EffectClass.SaveLocal,
+            EffectClass.LocalWrite,
             [
                 new ToolParameter("voci", "string", "JSON: [{\"pagina\": \"Panoramica\", \"titolo\": \"menu.panoramica\", \"icona\": \"casa\"}, {\"vista\": \"allarmi\"}, …]. La pagina per nome o identificativo.", false),
                 new ToolParameter("principale", "string", "La pagina (nome o identificativo) o la vista su cui il player si apre. Dev'essere una voce del menu.", false),
@@ -98,7 +98,7 @@ public sealed class ImpostaRicettaTool : IToolHandler
     public ImpostaRicettaTool(BaseScadaStore basi, ProgettoScadaStore modello) { _basi = basi; _modello = modello;
         Definition = new ToolDefinition("scada_imposta_ricetta",
             "Dichiara una ricetta (o la riscrive): l'elenco dei valori che si caricano insieme nel PLC, con i limiti. Ogni voce è un tag numerico, del PLC e scrivibile, tutte sulla stessa CPU. Nel runtime la ricetta si carica dalla strada dei comandi: conferma dell'elenco intero, giornale, esito per ogni valore, nessuna ripetizione. I valori si danno con scada_imposta_record_ricetta.",
-            EffectClass.SaveLocal,
+            EffectClass.LocalWrite,
             [
                 new ToolParameter("nome", "string", "Nome della ricetta (lettere, cifre, trattino basso).", true),
                 new ToolParameter("voci", "string", "JSON: [{\"tag\": \"Setpoint_Temperatura\", \"minimo\": 0, \"massimo\": 90, \"etichetta\": \"ricetta.temperatura\", \"unita\": \"°C\"}, …]", true),

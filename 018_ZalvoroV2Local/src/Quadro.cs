@@ -49,10 +49,10 @@ public sealed class QuadroDiritti
 
     public async Task<Quadro> LeggiAsync(CancellationToken ct, string? conversazioneId = null)
     {
-        ModoBackend modo = _agente.Disponibile ? ModoBackend.OpenAi : ModoBackend.Nessuno;
+        ModoBackend modo = _agente.Disponibile ? ModoBackend.Codex : ModoBackend.Interno;
 
         EsitoDiritto licenza = _licenza.Guarda().Esito;
-        EsitoDiritto quaravia = _commercio.Licenze.Stato("Quaravia", Diritto.AppQuaravia);
+        EsitoDiritto quaravia = _commercio.Licenze.Stato("Quaravia", Diritto.LicenzaQuaravia);
         EsitoDiritto backend = await OpenAiAsync(ct, conversazioneId);
         EsitoDiritto crediti = Saldo();
 
@@ -69,22 +69,22 @@ public sealed class QuadroDiritti
     {
         if (!_agente.Disponibile)
         {
-            return new EsitoDiritto(Diritto.ConnessioneBackend, StatoDiritto.MancaOVaNegato, _agente.Motivo, "");
+            return new EsitoDiritto(Diritto.CollegamentoOpenAi, StatoDiritto.Assente, _agente.Motivo, "");
         }
 
         StatoBackend stato = await _agente.StatoAsync(ct, conversazioneId);
         return stato.Collegamento switch
         {
-            StatoCollegamento.Usabile => new EsitoDiritto(Diritto.ConnessioneBackend, StatoDiritto.Consentito, "", Descrivi(stato)),
-            StatoCollegamento.QuotaFinita => new EsitoDiritto(
-                Diritto.ConnessioneBackend, StatoDiritto.QuotaFinita,
+            StatoCollegamento.Autenticato => new EsitoDiritto(Diritto.CollegamentoOpenAi, StatoDiritto.Valido, "", Descrivi(stato)),
+            StatoCollegamento.QuotaEsaurita => new EsitoDiritto(
+                Diritto.CollegamentoOpenAi, StatoDiritto.Esaurito,
                 "La quota dell'account OpenAI collegato è finita. Il lavoro resta: riprende quando la finestra si azzera.",
                 Descrivi(stato)),
-            StatoCollegamento.NonCollegato => new EsitoDiritto(Diritto.ConnessioneBackend, StatoDiritto.MancaOVaNegato, stato.Motivo, ""),
-            StatoCollegamento.NonVerificabile or StatoCollegamento.Sconosciuto => EsitoDiritto.Ignoto(
-                Diritto.ConnessioneBackend,
+            StatoCollegamento.NonCollegato => new EsitoDiritto(Diritto.CollegamentoOpenAi, StatoDiritto.Assente, stato.Motivo, ""),
+            StatoCollegamento.ErroreServizio or StatoCollegamento.ReteAssente => EsitoDiritto.Ignoto(
+                Diritto.CollegamentoOpenAi,
                 "Non è stato possibile verificare l'account OpenAI adesso: " + stato.Motivo),
-            _ => new EsitoDiritto(Diritto.ConnessioneBackend, StatoDiritto.MancaOVaNegato, stato.Motivo, ""),
+            _ => new EsitoDiritto(Diritto.CollegamentoOpenAi, StatoDiritto.Assente, stato.Motivo, ""),
         };
     }
 
@@ -110,26 +110,26 @@ public sealed class QuadroDiritti
     {
         if (!_commercio.Impostazioni.CreditiAttivi)
         {
-            return new EsitoDiritto(Diritto.CreditiApiOpenAi, StatoDiritto.Consentito, "",
+            return new EsitoDiritto(Diritto.SaldoApiZalvoro, StatoDiritto.Valido, "",
                 "Le API vendute da Zalvoro non sono attive su questa installazione: non c'è niente da scalare.");
         }
 
         string? conto = _commercio.ContoAttivo;
         if (conto is null)
         {
-            return EsitoDiritto.Ignoto(Diritto.CreditiApiOpenAi,
+            return EsitoDiritto.Ignoto(Diritto.SaldoApiZalvoro,
                 "Non si sa a quale conto attribuire il consumo: serve l'accesso.");
         }
 
         int saldo = _commercio.Crediti.Saldo(conto);
         return saldo > 0
-            ? new EsitoDiritto(Diritto.CreditiApiOpenAi, StatoDiritto.Consentito, "", $"Saldo {saldo} crediti.")
-            : new EsitoDiritto(Diritto.CreditiApiOpenAi, StatoDiritto.QuotaFinita,
+            ? new EsitoDiritto(Diritto.SaldoApiZalvoro, StatoDiritto.Valido, "", $"Saldo {saldo} crediti.")
+            : new EsitoDiritto(Diritto.SaldoApiZalvoro, StatoDiritto.Esaurito,
                 "Crediti API esauriti. Ricarica per usare le API vendute da Zalvoro: il lavoro fatto resta nel registro.",
                 $"Saldo {saldo} crediti.");
     }
 
-    public EsitoDiritto Quaravia() => _commercio.Licenze.Stato("Quaravia", Diritto.AppQuaravia);
+    public EsitoDiritto Quaravia() => _commercio.Licenze.Stato("Quaravia", Diritto.LicenzaQuaravia);
 
     /// <summary>Il motivo di fila per mostrare perché non si parte.</summary>
     public static string Perche(Quadro q)

@@ -17,4 +17,5 @@ public sealed class AcquistoNonAmmessoException : InvalidOperationException {
 }
 public sealed class VenditaNonAmmessaException : InvalidOperationException {
     public RifiutoDellaVendita Rifiuto { get; }
+    public VenditaNonAmmessaException(RifiutoDellaVendita rifiuto) : base(rifiuto.Messaggio) => Rifiuto = rifiuto;
 }

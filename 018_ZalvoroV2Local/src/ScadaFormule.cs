@@ -12,12 +12,12 @@ public sealed class ImpostaRecordRicettaTool : IToolHandler
     "scada_imposta_record_ricetta",
     "Imposta un record di una ricetta (un prodotto, un formato): un valore per ogni voce, dentro i limiti. "
     + "Sono i valori di progetto; quelli cambiati in campo restano sulla postazione e un pacchetto nuovo non li cancella.",
-    EffectClass.RemoteWrite,
+    EffectClass.LocalWrite, [
     new ToolParameter("ricetta", "string", "Nome della ricetta.", Required: true),
     new ToolParameter("nome", "string", "Nome del record (lettere, cifre, trattino basso).", Required: true),
-    new ToolParameter("valori", "string", "JSON: {\"Setpoint_Temperatura\": 65, \"Tempo_Ciclo\": 120}. Un valore per ogni voce."),
-    new ToolParameter("titolo", "string", "Chiave del testo da mostrare."),
-    new ToolParameter("togli", "boolean", "Toglie il record. Default falso."));
+    new ToolParameter("valori", "string", "JSON: {\"Setpoint_Temperatura\": 65, \"Tempo_Ciclo\": 120}. Un valore per ogni voce.", false),
+    new ToolParameter("titolo", "string", "Chiave del testo da mostrare.", false),
+    new ToolParameter("togli", "boolean", "Toglie il record. Default falso.", false)]);
 
   private readonly BaseScadaStore _basi;
   private readonly ProgettoScadaStore _modello;
@@ -72,8 +72,8 @@ public sealed class TogliRicettaTool : IToolHandler
   public ToolDefinition Definition { get; } = new ToolDefinition(
     "scada_togli_ricetta",
     "Toglie una ricetta dal progetto. Sulle postazioni i suoi valori salvati restano sul disco, e non si mostrano più.",
-    EffectClass.RemoteWrite,
-    new ToolParameter("nome", "string", "Nome della ricetta.", Required: true));
+    EffectClass.LocalWrite,
+    [new ToolParameter("nome", "string", "Nome della ricetta.", Required: true)]);
 
   private readonly BaseScadaStore _basi;
   public TogliRicettaTool(BaseScadaStore basi) { _basi = basi; }

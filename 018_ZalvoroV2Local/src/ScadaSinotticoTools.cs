@@ -23,7 +23,7 @@ public sealed class CreaPaginaTool : IToolHandler
   public ToolDefinition Definition { get; } = new(
     "scada_crea_pagina",
     "Crea una pagina del sinottico. È la stessa pagina che si apre nell'editor: non esistono due copie.",
-    EffectClass.WriteLocal,
+    EffectClass.LocalWrite,
     new[]
     {
       new ToolParameter("nome", "string", "Nome della pagina. Lettere, cifre e trattino basso.", true),
@@ -70,7 +70,7 @@ public sealed class AggiungiOggettoTool : IToolHandler
   public ToolDefinition Definition { get; } = new(
     "scada_aggiungi_oggetto",
     "Mette un simbolo su una pagina. L'etichetta è una CHIAVE dei testi, mai una scritta: un sinottico con le etichette scritte dentro il modello non si traduce, si riscrive.",
-    EffectClass.WriteLocal,
+    EffectClass.LocalWrite,
     new[]
     {
       new ToolParameter("pagina", "string", "Nome o identificativo della pagina.", true),
@@ -117,7 +117,7 @@ public sealed class SpostaOggettoTool : IToolHandler
   public ToolDefinition Definition { get; } = new(
     "scada_sposta_oggetto",
     "Sposta un oggetto sulla pagina. È lo stesso campo che muove un trascinamento nell'editor.",
-    EffectClass.WriteLocal,
+    EffectClass.LocalWrite,
     new[]
     {
       new ToolParameter("oggetto", "string", "Identificativo dell'oggetto.", true),
@@ -152,7 +152,7 @@ public sealed class CollegaBindingTool : IToolHandler
   public ToolDefinition Definition { get; } = new(
     "scada_collega_binding",
     "Collega un tag a una porta di un oggetto. Verifica che la porta esista, che il tipo combaci e che una porta che comanda non riceva un tag in sola lettura.",
-    EffectClass.WriteLocal,
+    EffectClass.LocalWrite,
     new[]
     {
       new ToolParameter("oggetto", "string", "Identificativo dell'oggetto.", true),

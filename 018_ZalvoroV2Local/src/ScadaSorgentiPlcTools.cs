@@ -24,7 +24,7 @@ public sealed class RegistraSorgentePlcTool : IToolHandler
   public ToolDefinition Definition { get; } = new(
     "scada_registra_sorgente_plc",
     "Registra nel progetto un blocco del programma PLC: quale dispositivo, che tipo, che linguaggio, ritenzione e tipo di accesso, con il file nell'area di lavoro e il suo hash. Una revisione nuova dello stesso blocco sostituisce la precedente, che resta consultabile.",
-    EffectClass.WriteLocal,
+    EffectClass.LocalWrite,
     new[]
     {
       new ToolParameter("dispositivo", "string", "Identificativo del dispositivo.", true),
@@ -64,7 +64,7 @@ public sealed class RegistraSorgentePlcTool : IToolHandler
       Args.Str(a, "blocco")!, tipo, Args.Str(a, "linguaggio", "SCL")!,
       Args.Int(a, "numero", 0) is > 0 and var n ? n : null,
       Enum.TryParse<Ritenzione>(Args.Str(a, "ritenzione", "Nessuna"), true, out var rit) ? rit : Ritenzione.Nessuna,
-      accesso, "lavoro/" + percorso, Fingerprint.Sha256File(assoluto),
+      accesso, "lavoro/" + percorso, Zalvoro.V2.Formati.ContrattoDatiTia.HashFile(assoluto),
       Args.Str(a, "stadio", "Implemented")!, ctx.Project.Revision, clock.Now);
 
     modello.RegistraSorgente(sorgente);
@@ -89,7 +89,7 @@ public sealed class ElencaSorgentiPlcTool : IToolHandler
   public ToolDefinition Definition { get; } = new(
     "scada_elenca_sorgenti_plc",
     "Elenca i blocchi del programma PLC registrati nel progetto, con revisione, hash e stadio del lavoro.",
-    EffectClass.Read,
+    EffectClass.ReadOnlyAnalysis,
     new[] { new ToolParameter("dispositivo", "string", "Restringe a un dispositivo.", false) });
 
   public ElencaSorgentiPlcTool(ProgettoScadaStore modello) => this.modello = modello;

@@ -35,7 +35,7 @@ public sealed class CreaBaseScadaTool : IToolHandler
             + "Dispositivi: un PLC S7 sul PLC virtuale del banco (127.0.0.1:" + 10102
             + ") e un Modbus TCP d'esempio disattivato (senza recapito d'impianto). Nomi generici, nessun dato di commessa. "
             + "Scrive solo nel progetto: nessun PLC viene toccato.",
-            EffectClass.WriteDraft,
+            EffectClass.LocalWrite,
             Array.Empty<ToolParameter>());
     }
 
@@ -106,7 +106,7 @@ public sealed class DichiaraDispositivoTool : IToolHandler
             + "nome cambia. Per una CPU S7 indica la chiave TIA, cioè il nome del dispositivo in TIA: è ciò "
             + "che lega questo dispositivo al progetto TIA. Per un PLC di un altro costruttore indica il "
             + "protocollo (ModbusTcp, OpcUa, EtherNetIp) e i suoi parametri del dispositivo.",
-            EffectClass.WriteDraft,
+            EffectClass.LocalWrite,
             new[]
             {
                 new ToolParameter("nome", "string", "Nome del dispositivo. Lettere, cifre e trattino basso.", true),
@@ -200,7 +200,7 @@ public sealed class ElencaDispositiviTool : IToolHandler
         Definition = new ToolDefinition(
             "scada_elenca_dispositivi",
             "Elenca i dispositivi dichiarati nel progetto, con il loro identificativo e i recapiti per ambiente.",
-            EffectClass.ReadProject,
+            EffectClass.ReadOnlyAnalysis,
             Array.Empty<ToolParameter>());
     }
 

@@ -151,6 +151,11 @@ public sealed class SessioniMcp
         }
     }
 
+    /// <summary>Se il sistema chiamante ha già chiesto gli strumenti di questa conversazione.</summary>
+    public bool HaChiestoStrumenti(string conversazioneId) =>
+        _perConversazione.TryGetValue(conversazioneId, out var gettone)
+        && _perGettone.TryGetValue(gettone, out var legame) && legame.StrumentiChiestiIl is not null;
+
     public int Aperte => _perGettone.Count;
 
     /// <summary>Le sessioni aperte, per la diagnostica: progetto, conversazione e attività di ciascuna.</summary>

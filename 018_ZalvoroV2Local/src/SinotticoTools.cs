@@ -19,7 +19,7 @@ public sealed class ValidaPaginaTool : IToolHandler
         _sinottico = sinottico;
         Definition = new ToolDefinition("scada_valida_pagina",
             "Dice che cosa manca perché una pagina si possa mostrare: porte obbligatorie senza tag, tag collegati che non esistono più. Da fare prima di costruire il pacchetto.",
-            EffectClass.Read, new[] { new ToolParameter("pagina", "string", "Nome o identificativo. Vuoto per tutte.", false) });
+            EffectClass.ReadOnlyAnalysis, new[] { new ToolParameter("pagina", "string", "Nome o identificativo. Vuoto per tutte.", false) });
     }
 
     public ToolDefinition Definition { get; }
@@ -61,7 +61,7 @@ public sealed class ImpostaTestoTool : IToolHandler
         _clock = clock;
         Definition = new ToolDefinition("testi_imposta",
             "Imposta il testo di una chiave in una lingua (it, pl, en).",
-            EffectClass.Write, new[]
+            EffectClass.LocalWrite, new[]
             {
                 new ToolParameter("chiave", "string", "La chiave, per esempio 'motore.pompa1'.", true),
                 new ToolParameter("lingua", "string", "it | pl | en.", true),
@@ -94,7 +94,7 @@ public sealed class TestiMancantiTool : IToolHandler
         _sinottico = sinottico;
         Definition = new ToolDefinition("testi_mancanti",
             "Elenca le traduzioni che mancano, e le chiavi che una pagina usa senza che esistano in nessuna lingua. Un'etichetta mancante in un sinottico si vede come uno spazio vuoto, e nessuno sa se è un difetto.",
-            EffectClass.Read, System.Array.Empty<ToolParameter>());
+            EffectClass.ReadOnlyAnalysis, System.Array.Empty<ToolParameter>());
     }
 
     public ToolDefinition Definition { get; }

@@ -39,7 +39,7 @@ public sealed record StatoLicenzaZalvoro(
     public DateTimeOffset? SenzaPortaleFinoAl =>
         PagataDaChiedere is null || UltimaOraFirmata is null ? null : UltimaOraFirmata.Value + OraDelPortale.TolleranzaOffline;
 
-    public bool Vale => Corpo is not null && Esito.Stato is StatoDiritto.Libero or StatoDiritto.Pro;
+    public bool Vale => Corpo is not null && Esito.Stato is StatoDiritto.Valido or StatoDiritto.InTolleranza;
 
     public IReadOnlyList<string> Moduli => Vale
         ? ModuliValidi ?? Corpo!.Moduli

@@ -28,7 +28,7 @@ public sealed class CreaTagTool : IToolHandler
 		Definition = new ToolDefinition("scada_crea_tag",
 			"Crea un tag nel progetto. L'identità del tag è interna e sopravvive alla rinomina: tutto quello che lo riferisce — pagine, " +
 			"allarmi, comandi — punta a quella, non al nome.",
-			EffectClass.LocalProject,
+			EffectClass.LocalWrite,
 			new[]
 			{
 				new ToolParameter("dispositivo", "string", "Identificativo del dispositivo a cui appartiene.", true),
@@ -111,7 +111,7 @@ public sealed class ElencaTagTool : IToolHandler
 		this.modello = modello;
 		Definition = new ToolDefinition("scada_elenca_tag",
 			"Elenca i tag del progetto, con tipo, indirizzo, accesso e quanti oggetti li usano.",
-			EffectClass.ReadOnly,
+			EffectClass.ReadOnlyAnalysis,
 			new[] { new ToolParameter("dispositivo", "string", "Restringe a un dispositivo.", false) });
 	}
 
@@ -160,7 +160,7 @@ public sealed class RinominaTagTool : IToolHandler
 		Definition = new ToolDefinition("scada_rinomina_tag",
 			"Cambia il nome di un tag. I riferimenti seguono da soli, perché puntano all'identità e non al nome; la rinomina resta registrata " +
 			"con quanti riferimenti ha toccato.",
-			EffectClass.LocalProject,
+			EffectClass.LocalWrite,
 			new[]
 			{
 				new ToolParameter("tag", "string", "Identificativo o nome attuale del tag.", true),
@@ -208,7 +208,7 @@ public sealed class EliminaTagTool : IToolHandler
 		this.modello = modello;
 		Definition = new ToolDefinition("scada_elimina_tag",
 			"Cancella un tag, ma solo se nessuno lo usa. Se qualcuno lo usa, elenca chi invece di cancellare.",
-			EffectClass.LocalProject,
+			EffectClass.LocalWrite,
 			new[] { new ToolParameter("tag", "string", "Identificativo o nome del tag.", true) });
 	}
 

@@ -146,7 +146,7 @@ public static class VerificaConsegnaEngineering
                     simulazione = new("bloccata_o_fallita", evento.Seq, evento.TaskId);
                 continue;
             }
-            if (evento.Kind == TaskEventKind.ToolCallOutcomeIndeterminate)
+            if (evento.Kind == TaskEventKind.ToolCallIndeterminate)
             {
                 var esitoIncerto = evento.Payload<ToolCallIndeterminatePayload>();
                 if (!RichiestaVerificata(evento, esitoIncerto.CallId, esitoIncerto.ToolName,

@@ -28,7 +28,7 @@ public sealed class VerificaConsegnaEngineeringTool : IToolHandler
         Definition = new ToolDefinition(
             "verifica_consegna_engineering",
             "Controlla le prove di tutte le conversazioni della commessa prima di consegnare un progetto PLC/HMI: compilazioni software, hardware e HMI reali sul bersaglio, modifiche successive e simulazioni. Non prende per prova il testo dell'agente o un piano FAT, non certifica la macchina. Dopo scritture richiede nuova compilazione; correlare le prove dinamiche a CPU/revisione e verificare separatamente hardware e binding HMI. Salvataggio e archivio finale sono correlati alla revisione corrente. Distingue la compilazione hardware della CPU da quella HW/SW del Device, conservando la diagnostica di entrambe; non prova l'intero progetto hardware.",
-            EffectClass.Read,
+            EffectClass.ReadOnlyAnalysis,
             new[]
             {
                 new ToolParameter("id_dispositivo", "string", "CPU esatta usata nelle compilazioni.", true),

@@ -10,6 +10,9 @@ namespace Zalvoro.V2.Local;
 /// </summary>
 public sealed partial class VerificaPacchettoTool : IToolHandler
 {
+    /// <summary>La versione del runtime che si simula quando non se ne indica una.</summary>
+    private const string VersioneRuntimeSupposta = "1.0.0";
+
     public VerificaPacchettoTool()
     {
         Definition = new ToolDefinition(
@@ -17,7 +20,7 @@ public sealed partial class VerificaPacchettoTool : IToolHandler
             "Apre un pacchetto e dice se il runtime lo accetterebbe: versione del contratto, versione minima del "
             + "runtime, driver, e l'hash di ogni file. Un contratto incompatibile dà un errore preciso, non letture "
             + "apparentemente valide.",
-            EffectClass.ReadProject,
+            EffectClass.ReadOnlyAnalysis,
             new[]
             {
                 new ToolParameter("percorso", "string", "Percorso del pacchetto dentro 'artefatti'.", true),

@@ -33,7 +33,7 @@ namespace Zalvoro.V2.Local;
 /// cammini su logica propria. Non ospita alcun percorso web né configurazione di deployment:
 /// quelli sono della variante hosted (VARIANTI.md, C2).
 /// </summary>
-public sealed class Workbench : IDisposable
+public sealed partial class Workbench : IDisposable
 {
     /// <summary>
     /// Adapter over Clock, created in the constructor once Clock is resolved. Tools, the importer,
@@ -367,6 +367,9 @@ public sealed class Workbench : IDisposable
         Importer = new Tools.DocumentImporter(Documents, _clockSource);
         Cartelle = new CartelleCommessa(Store, Importer, Clock);
         Modello = new ProgettoScadaStore(Store);
+        Sinottico = new SinotticoStore(Store, Modello);
+        Automazione = new AutomazioneStore(Store, Modello);
+        BaseScada = new BaseScadaStore(Store, Modello, Sinottico);
         // The monitor receives lookups rather than objects: the project by id, the saved PLC
         // configuration, reader and controller loans, the model tags, and the TIA environment only
         // when the builder is Siemens (null otherwise). It also gets artifact saving, the adapted
@@ -416,7 +419,7 @@ public sealed class Workbench : IDisposable
         modelloConfigurato = ModelloConfigurato, database = Store.DatabasePath,
         databaseFisico = Store.DatabasePhysicalPath,
         progetti = Store.ListProjects().Count,
-        intensitaPredefinita = ModelIntensity.Balanced.ToString(),
+        intensitaPredefinita = ModelIntensity.Normale.ToString(),
         intensita = Intensities.Tutte.Select(i =>
         {
             // The current provider is asked once per intensity in Intensities.Tutte. The snapshot
@@ -474,7 +477,7 @@ public sealed class Workbench : IDisposable
         var versione = Commercio.Impostazioni.Tia;
         // Automatica becomes an empty version line, meaning no version is imposed. Any other
         // choice is passed as its enum name.
-        var rigaVersione = versione == VersioneTia.Automatica ? "" : versione.ToString();
+        var rigaVersione = versione == VersioneTia.NonConfigurata ? "" : versione.ToString();
         // The simulated setting wins over an installed bridge: it is checked before PonteTia.Stato
         // is consulted at all.
         if (Commercio.Impostazioni.TiaSimulato)
@@ -520,15 +523,15 @@ public sealed class Workbench : IDisposable
     /// <summary>
     /// Come sta la connessione a TIA Portal: simulata per scelta, reale, o da configurare.
     /// </summary>
-    public StatoTia StatoDelTia => Commercio.Impostazioni.TiaSimulato ? StatoTia.Simulato
-                                 : PonteTia.Stato().Pronto ? StatoTia.Reale : StatoTia.DaConfigurare;
+    public StatoTia StatoDelTia => Commercio.Impostazioni.TiaSimulato ? StatoTia.SimulatoPerScelta
+                                 : PonteTia.Stato().Pronto ? StatoTia.Reale : StatoTia.Indisponibile;
 
     /// <summary>
     /// Empty unless TIA still has to be configured. In that case it is the bridge's own reason,
     /// shown by StatoDelBanco and by AvvisoSullaQualifica.
     /// </summary>
     public string MotivoTiaIndisponibile =>
-        StatoDelTia == StatoTia.DaConfigurare ? PonteTia.Stato().Motivo : "";
+        StatoDelTia == StatoTia.Indisponibile ? PonteTia.Stato().Motivo : "";
 
     /// <summary>
     /// L'avviso su TIA Portal e sul driver S7 mostrato nell'intestazione del banco: dice alla
@@ -538,7 +541,7 @@ public sealed class Workbench : IDisposable
     {
         StatoTia.Reale => $"TIA Portal è quello installato su questo PC (V{Commercio.Impostazioni.Tia}). " +
                           "Nessun trasferimento verso una CPU.",
-        StatoTia.Simulato => "TIA è simulato per scelta: l'impostazione «tia.simulato» è accesa.",
+        StatoTia.SimulatoPerScelta => "TIA è simulato per scelta: l'impostazione «tia.simulato» è accesa.",
         _ => "TIA non è disponibile: " + MotivoTiaIndisponibile,
     } + " Il driver S7 è reale ma qualificato su banco, non su hardware d'impianto. " + 
         "Nessuna manovra senza il tuo assenso.";
@@ -805,7 +808,7 @@ public sealed class Workbench : IDisposable
         foreach (var g in Grants.ForProject(projectId))
         {
             // Solo le modifiche al progetto e alla configurazione riguardano l'IDE.
-            if (g.Effect is not (EffectClass.EditProject or EffectClass.ModifyConfiguration)) continue;
+            if (g.Effect is not (EffectClass.EngineeringWrite or EffectClass.EngineeringOffline)) continue;
             if (g.IsUsable(ora)) Grants.Revoke(g.GrantId, perche);
         }
 
@@ -1025,14 +1028,14 @@ public sealed class Workbench : IDisposable
 
         // Here these analysis tools get no TIA environment. In the Siemens registry the same tools
         // receive Tia(projectId).
-        tutti.Add(new AnalizzaCatenaLogicaTool(Documents, _clockSource, TagModelloPer, env: null));
-        tutti.Add(new VerificaSchemaPlcTool(Documents, _clockSource, TagModelloPer, env: null));
+        tutti.Add(new AnalizzaCatenaLogicaTool(Documents, _clockSource, TagModelloPer, tia: null));
+        tutti.Add(new VerificaSchemaPlcTool(Documents, _clockSource, TagModelloPer, tia: null));
         tutti.Add(new PlcReadSampleTool(Plc(projectId), _clockSource));
         // The address, logic and window tools read through ApriLettorePlc, so they borrow the
         // project's shared reader instead of opening their own connection.
         tutti.Add(new PlcLeggiIndirizzoTool(PlcConfigurazione, ApriLettorePlc, _clockSource));
         tutti.Add(new PlcLeggiIndirizziTool(PlcConfigurazione, ApriLettorePlc, _clockSource));
-        tutti.Add(new PlcRaggiXLogicaTool(PlcConfigurazione, ApriLettorePlc, Documents, _clockSource, TagModelloPer, env: null));
+        tutti.Add(new PlcRaggiXLogicaTool(PlcConfigurazione, ApriLettorePlc, Documents, _clockSource, TagModelloPer, tia: null));
         tutti.Add(new PlcCampionaFinestraTool(PlcConfigurazione, ApriLettorePlc, _clockSource));
         // The monitor-table, address-write and CPU-command tools go through MonitorPlc, which
         // borrows controllers through ApriControllorePlc.
@@ -1139,7 +1142,7 @@ public sealed class Workbench : IDisposable
         new ListDocumentsTool(Documents),
         // Il contesto di PC-14 (DA CHIARIRE 73, ADR 0043): la memoria, il diario e lo stato della
         // commessa in un colpo solo
-        new LeggiContestoCommessaTool(Documents, Memory, Store, Modello),
+        new LeggiContestoCommessaTool(Documents, Memory, Store, Modello, Sinottico, Automazione),
         new InventarioSoftwareTool(_clockSource),
         new AnalizzaRelazioniPlcTool(),
         new ConfrontaSoftwarePlcTool(_clockSource),
@@ -1157,6 +1160,7 @@ public sealed class Workbench : IDisposable
         new EliminaTagTool(Modello),
         new RegistraSorgentePlcTool(Modello, _clockSource),
         new ElencaSorgentiPlcTool(Modello),
+        ..StrumentiScada(),
         new SaveArtifactTool(_clockSource),
         new LeggiMemoriaProgettoTool(new MemoriaDelBanco(Memory, Store, Options.UserId)),
         new LeggiCicloVerificaTool(Store),
@@ -1225,7 +1229,7 @@ public sealed class Workbench : IDisposable
         // including no session at all, returns null.
         var sessione = Store.SessioniAgente.Sessione(conversationId);
         if (sessione is not null && sessione.Backend == ModoBackend.ClientMcp) return MessaggioClientMcp;
-        if (sessione is not null && !SessioniAgenteStore.MotoreConosciuto(sessione)) return MessaggioMotoreSconosciuto;
+        if (sessione is not null && !Enum.IsDefined(sessione.Backend)) return MessaggioMotoreSconosciuto;
         return null;
     }
 
@@ -1247,16 +1251,16 @@ public sealed class Workbench : IDisposable
         var sessione = Store.SessioniAgente.Sessione(conversationId);
         // The internal loop may not continue a conversation whose session belongs to the Codex
         // backend.
-        if (chiamante == ModoBackend.ApiMessagesV1 && sessione?.Backend == ModoBackend.Codex)
+        if (chiamante == ModoBackend.Interno && sessione?.Backend == ModoBackend.Codex)
             return MessaggioCodex;
         if (chiamante == ModoBackend.Codex)
         {
             // The Codex caller may not continue a conversation started on the internal loop. That
             // is recognised by its session or, when there is no session, by a model call or a tool
             // proposal already in the conversation's events.
-            if (sessione?.Backend == ModoBackend.ApiMessagesV1) return MessaggioCicloInterno;
+            if (sessione?.Backend == ModoBackend.Interno) return MessaggioCicloInterno;
             if (sessione is null && Store.EventsForConversation(conversationId).Any(e =>
-                    e.Kind is TaskEventKind.ModelCallStarted or TaskEventKind.ToolCallsProposed))
+                    e.Kind is TaskEventKind.AssistantMessage or TaskEventKind.ToolCallRequested))
                 return MessaggioCicloInterno;
         }
         // A fresh conversation with no session and none of those events is open to either caller.
@@ -1275,7 +1279,7 @@ public sealed class Workbench : IDisposable
         var attivita = Store.GetTask(taskId);
         // Checked as the internal loop, so a conversation owned by an MCP client, an unknown
         // engine or the Codex backend stops here with its message.
-        if (attivita is not null && CicloNonCompatibile(attivita.ConversationId, ModoBackend.ApiMessagesV1) is { } altro)
+        if (attivita is not null && CicloNonCompatibile(attivita.ConversationId, ModoBackend.Interno) is { } altro)
             throw new InvalidOperationException(altro);
 
         SemaphoreSlim? sem;
@@ -1289,7 +1293,7 @@ public sealed class Workbench : IDisposable
         // with a message, and the cancellation token still applies to the wait.
         if (!await sem.WaitAsync(TimeSpan.Zero, ct))
             return new RunOutcome(AgentTaskStatus.Paused, StopReason.None,
-                "l'attività è già in esecuzione: attendere che il giro in corso finisca");
+                "l'attività è già in esecuzione: attendere che il giro in corso finisca", 0);
         try
         {
             // The runner is built per call, so it sees the current provider, registry and
@@ -1317,7 +1321,7 @@ public sealed class Workbench : IDisposable
         // Events and calls are read once and matched by call id.
         var eventi = Store.Events(taskId);
         // Le richieste di assenso registrate sul diario del compito
-        var richiesti = eventi.Where(e => e.Kind == TaskEventKind.AuthorizationRequested)
+        var richiesti = eventi.Where(e => e.Kind == TaskEventKind.AuthorizationRequired)
             .Select(e => e.Payload<AuthorizationPayload>()!).ToList();
         var concesse = Concesse(eventi);
         // Le chiamate del compito: quali sono ancora in attesa, e con quali parametri
@@ -1455,7 +1459,7 @@ public sealed class Workbench : IDisposable
         // A blank grantor is recorded as Options.UserId, the same default used when the grant
         // itself was issued.
         var chi = string.IsNullOrWhiteSpace(concessoDa) ? Options.UserId : concessoDa;
-        Store.AppendEvent(attivita, TaskEventKind.AuthorizationAllowed, Clock.Now,
+        Store.AppendEvent(attivita, TaskEventKind.AuthorizationGranted, Clock.Now,
             new AuthorizationPayload(callId, chiamata.ToolName, chiamata.Effect, chiamata.Fingerprint,
                 $"concesso da {chi}", permesso.GrantId, chi));
     }
@@ -1467,7 +1471,7 @@ public sealed class Workbench : IDisposable
         // skipped.
         var m = new Dictionary<string, string>(StringComparer.Ordinal);
         foreach (var e in eventi)
-            if (e.Kind == TaskEventKind.AuthorizationAllowed && e.Payload<AuthorizationPayload>() is { } p)
+            if (e.Kind == TaskEventKind.AuthorizationGranted && e.Payload<AuthorizationPayload>() is { } p)
                 m[p.CallId] = p.GrantId;
         return m;
     }
@@ -1662,7 +1666,7 @@ public sealed class Workbench : IDisposable
         // If hygiene reports something that stops the work, the task ends Failed with
         // EsitoDaVerificare and that reason appended. Otherwise it ends Cancelled with
         // ClientFermo.
-        var motivo = igiene.Fermo is not null ? StopReason.EsitoDaVerificare : StopReason.ClientFermo;
+        var motivo = igiene.Fermo is not null ? StopReason.IndeterminatePhysicalOperation : StopReason.Cancelled;
         if (igiene.Fermo is not null) dettaglio += " " + igiene.Fermo;
 
         // The record copy carries the new status, stop reason and detail. It is saved first and
@@ -1775,7 +1779,7 @@ public sealed class Workbench : IDisposable
             using var doc = JsonDocument.Parse(corpo);
             // Blocks until the asynchronous processing finishes, then returns its accepted flag
             // and text.
-            var esito = Pagamenti.ElaboraAsync(doc.RootElement.Clone(), "avviso").GetAwaiter().GetResult();
+            var esito = Pagamenti.ElaboraAsync(doc.RootElement.Clone(), "avviso", null).GetAwaiter().GetResult();
             return (esito.Accettato, esito.Esito);
         }
         catch (JsonException)
@@ -2085,7 +2089,7 @@ public sealed class Workbench : IDisposable
         // Only ReadProcess and PhysicalOperation grants that are usable now are revoked. Grants of
         // other effect classes stay in force.
         foreach (var g in Grants.ForProject(id).Where(g =>
-                     g.Effect is EffectClass.ReadProcess or EffectClass.PhysicalOperation && g.IsUsable(Clock.Now)))
+                     g.Effect is EffectClass.RuntimeRead or EffectClass.PhysicalOperation && g.IsUsable(Clock.Now)))
             Grants.Revoke(g.GrantId, "Connessione PLC cambiata: consenso riferito alla destinazione precedente.");
     }
 
@@ -2201,7 +2205,7 @@ public sealed class Workbench : IDisposable
             throw new ArgumentException("Per la prova indica un indirizzo da leggere (nessuna scrittura).");
         // The flag is passed by ref to the checker and is not read afterwards here.
         var segnalato = false;
-        if (IndirizziPlc.Controlla(c.Protocollo, indirizzo, tipoDato, c.Opzioni, ref segnalato) is { } errore)
+        if (IndirizziPlc.Controlla(c.Protocollo, indirizzo, tipoDato, c.Opzioni, out segnalato) is { } errore)
             throw new ArgumentException(errore);
 
         // Linked to the caller's token and capped at 25 seconds.

@@ -18,7 +18,7 @@ public sealed class ElencaAutomazioneTool : IToolHandler
         _modello = modello;
         Definition = new ToolDefinition("scada_elenca_automazione",
             "Elenca comandi, parametri, allarmi e ruoli dichiarati nel progetto.",
-            EffectClass.ReadOnly, Array.Empty<ToolParameter>());
+            EffectClass.ReadOnlyAnalysis, Array.Empty<ToolParameter>());
     }
 
     public string TargetFingerprint(Project project, JsonElement arguments) => "";
@@ -52,7 +52,7 @@ public sealed class ImpostaTemaTool : IToolHandler
             + "Solo #RRGGBB. Rifiuta testo illeggibile (contrasto sotto 4,5:1), stati che non si "
             + "staccano dallo sfondo (sotto 3:1) e stati che si confondono fra loro. "
             + "Il logo si imposta con scada_imposta_logo.",
-            EffectClass.AuthoredData,
+            EffectClass.LocalWrite,
             new[]
             {
                 new ToolParameter("base", "string", "scuro | chiaro. Se manca resta quella di prima (scuro per un tema nuovo).", false),
@@ -120,7 +120,7 @@ public sealed class ImpostaLogoTool : IToolHandler
             + "d'accesso lo mostrano. PNG, JPEG o SVG, al massimo 64 KB; "
             + "PNG e JPEG al massimo 960×240 pixel. "
             + "L'SVG si ripulisce: un file con script, collegamenti o oggetti esterni si rifiuta.",
-            EffectClass.AuthoredData,
+            EffectClass.LocalWrite,
             new[]
             {
                 new ToolParameter("percorso", "string", "Il file, relativo alla cartella «lavoro» del progetto (o «originali» se lì non c'è).", false),
