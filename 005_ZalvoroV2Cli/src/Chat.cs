@@ -157,7 +157,7 @@ public sealed partial class Chat
             Avviso("Claude Code non sta aspettando nessun assenso in questa conversazione.");
             // Le attività ferme al cancello del client MCP dicono perché sono ferme.
             foreach (var atc in _wb.Store.ListTasks(conversazioneId)
-                         .Where(t => t.Stop == StopReason.ClientMcpGate))
+                         .Where(t => t.Stop == StopReason.Cancelled))
             {
                 foreach (var r in Testo.AMandare(atc.StopDetail, _term.Larghezza - 4))
                     _term.Riga(_p.Tinta(Ambra, "  " + r));
@@ -204,7 +204,7 @@ public sealed partial class Chat
 
         _conversazione ??= NuovaConversazione("Conversazione dal terminale");
         var attivita = _wb.Store.ListTasks(_conversazione.ConversationId)
-            .LastOrDefault(t => t.Status is AgentTaskStatus.Waiting or AgentTaskStatus.Paused);
+            .LastOrDefault(t => t.Status is AgentTaskStatus.WaitingUser or AgentTaskStatus.Paused);
 
         AgentTask fa;
         if (attivita != null)
@@ -217,7 +217,7 @@ public sealed partial class Chat
         {
             fa = _wb.Store.CreateTask(new AgentTask(Guid.NewGuid().ToString("n"),
                 _conversazione.ConversationId, _progetto.ProjectId, testo,
-                AgentTaskStatus.Queued, StopReason.None, "", BudgetLimits.Default,
+                AgentTaskStatus.Created, StopReason.None, "", BudgetLimits.Default,
                 _wb.Clock.Now, _wb.Clock.Now));
             ApplicaIntensita(fa);
         }
@@ -246,7 +246,7 @@ public sealed partial class Chat
                 Consuntivo(attivita.TaskId);
 
                 // Si riparte solo se il motore aspetta assensi e almeno uno è stato dato.
-                if (esito.Reason != StopReason.WaitingUserAction) return;
+                if (esito.Reason != StopReason.AuthorizationPending) return;
                 var pendenti = _wb.AssensiPendenti(attivita.TaskId);
                 if (pendenti.Count == 0) return;
                 if (!ChiediAssensi(attivita, pendenti)) return;
@@ -733,7 +733,7 @@ public sealed partial class Chat
         var scritta = c.Arg(0);
         if (scritta is not { Length: > 0 })
         {
-            var attuale = _conversazione == null ? _intensita.GetValueOrDefault(ModelIntensity.Standard) : _wb.IntensitaDi(_conversazione.ConversationId);
+            var attuale = _conversazione == null ? _intensita.GetValueOrDefault(Intensities.Predefinita) : _wb.IntensitaDi(_conversazione.ConversationId);
             var supporto = _wb.Provider.Supports(attuale);
             _term.Riga(_p.Tinta(Grigio, "  intensità " + attuale.ToString().ToLowerInvariant() + " — " + supporto.Note));
             _term.Riga(_p.Tinta(Grigio, "  livelli: " + string.Join(", ", Intensities.Tutte.Select(i => i.ToString().ToLowerInvariant()))));
@@ -1006,7 +1006,7 @@ public sealed partial class Chat
             return;
         }
         var attivita = _wb.Store.ListTasks(_conversazione.ConversationId)
-            .LastOrDefault(t => t.Status is AgentTaskStatus.Waiting or AgentTaskStatus.Paused);
+            .LastOrDefault(t => t.Status is AgentTaskStatus.WaitingUser or AgentTaskStatus.Paused);
         if (attivita == null)
         {
             Avviso("Nessuna attività da riprendere in questa conversazione.");
@@ -1111,7 +1111,7 @@ public sealed partial class Chat
         if (c.Argomenti.Count == 0)
         {
             _term.Riga("");
-            _term.Riga("  TIA            " + (imp.Tia != VersioneTia.Nessuna ? imp.Tia.ToString() : _p.Tinta(Giallo, "non configurata")));
+            _term.Riga("  TIA            " + (imp.Tia != VersioneTia.NonConfigurata ? imp.Tia.ToString() : _p.Tinta(Giallo, "non configurata")));
             var copieRockwell = imp.CartellaCopie("rockwell");
             _term.Riga($"  Rockwell       copie {(copieRockwell.Length == 0 ? _p.Tinta(Giallo, "non dichiarate") : copieRockwell)} · client SDK {(imp.ClienteRockwell.Length == 0 ? "cercato dal ponte" : imp.ClienteRockwell)}{(imp.Leggi("rockwell.simulato") == "1" ? " · " + _p.Tinta(Giallo, "simulato") : "")}");
             foreach (var (nome, id) in new[] { ("Machine Expert", "schneider-machine-expert"), ("CODESYS", "codesys") })

@@ -5,24 +5,6 @@ using Zalvoro.V2.Core;
 
 namespace Zalvoro.V2.Cli;
 
-/// <summary>Le scelte fatte all'avvio, tutte modificabili con un'opzione.</summary>
-public sealed record OpzioniAvvio(
-    string? Dati = null,
-    string? Progetti = null,
-    string? Provider = null,
-    string? Modello = null,
-    string? Chiave = null,
-    string? IndirizzoLocale = null,
-    string? Progetto = null,
-    ModelIntensity? Intensita = null,
-    bool Colori = true,
-    bool ColoriForzati = false,
-    bool Marchio = true,
-    bool Aiuto = false,
-    string? Errore = null,
-    // Il portale per la prova e le licenze, dalla riga di comando o da ZALVORO_PORTALE.
-    string? Portale = null);
-
 public static partial class Argomenti
 {
     public const string Uso = """

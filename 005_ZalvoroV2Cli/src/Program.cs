@@ -66,7 +66,7 @@ using var http = new HttpClient();
 IModelProvider motore = Fornitori.Crea(
     provider,
     opzioni.Chiave ?? Fornitori.ChiaveDaAmbiente(provider),
-    attribuisci: _ => http,
+    http: _ => http,
     indirizzoLocale: opzioni.IndirizzoLocale);
 
 string portale = IndirizzoDelPortale.Decidi(opzioni.Portale, IndirizzoDelPortale.CartellaConfigurazione);

@@ -110,12 +110,12 @@ public static class Resa
                 rig.Add(p.Tinta(Verde, Testo.Tronca($"  • artefatto: {art.Artifact.RelativePath} — dichiarato {art.Artifact.Stage}", cap)));
                 break;
 
-            case TaskEventKind.OpenQuestion:
+            case TaskEventKind.OpenQuestionRecorded:
                 var oq = ev.Payload<OpenQuestionPayload>();
                 rig.Add(p.Tinta(Attenzione, Testo.Tronca("  ? domanda aperta — " + oq.Subject + ": manca " + oq.Missing, cap)));
                 break;
 
-            case TaskEventKind.UntrustedInstructionDetected:
+            case TaskEventKind.UntrustedInstructionFlagged:
                 var ui = ev.Payload<UntrustedInstructionPayload>();
                 rig.Add(p.Tinta(Attenzione, "  ! il documento " + ui.DocumentId + " tenta di impartire istruzioni: è un dato, non un'autorizzazione"));
                 break;
@@ -125,10 +125,9 @@ public static class Resa
                 rig.Add(p.Tinta(Soffuso, Testo.Tronca("· ripresa: " + tr.Detail, cap)));
                 break;
 
-            case TaskEventKind.TaskClosed:
             case TaskEventKind.TaskStopped:
                 var st = ev.Payload<TaskStoppedPayload>();
-                var tono = st.Status == AgentTaskStatus.Completato ? Verde : st.Status == AgentTaskStatus.Fallito ? Errore : Ambra;
+                var tono = st.Status == AgentTaskStatus.Completed ? Verde : st.Status == AgentTaskStatus.Failed ? Errore : Ambra;
                 rig.Add(p.Tinta(tono, "■ " + StatoInParole(st.Status) + " — " + MotivoInParole(st.Reason)));
                 foreach (var r in Testo.AMandare(st.Detail, cap)) rig.Add("  " + r);
                 break;
@@ -143,51 +142,51 @@ public static class Resa
     /// </summary>
     public static string Etichetta(EffectClass e, string? costruttore = null) => e switch
     {
-        EffectClass.Read => "[lettura]",
+        EffectClass.ReadOnlyAnalysis => "[lettura]",
         EffectClass.LocalWrite => "[scrittura locale]",
-        EffectClass.OfflineCompute => "[engineering offline]",
-        EffectClass.FieldRead => "[lettura dal campo]",
-        EffectClass.FieldWrite => Costruttori.ESiemens(costruttore) ? "[SCRITTURA NEL PROGETTO TIA]" : "[SCRITTURA NEL PROGETTO DELL'IDE]",
-        EffectClass.PhysicalAction => "[OPERAZIONE FISICA]",
+        EffectClass.EngineeringOffline => "[engineering offline]",
+        EffectClass.RuntimeRead => "[lettura dal campo]",
+        EffectClass.EngineeringWrite => Costruttori.ESiemens(costruttore) ? "[SCRITTURA NEL PROGETTO TIA]" : "[SCRITTURA NEL PROGETTO DELL'IDE]",
+        EffectClass.PhysicalOperation => "[OPERAZIONE FISICA]",
         _ => $"[{e}]",
     };
 
     /// <summary>Il colore di ciascuna classe: chi scrive eredita un tono caldo.</summary>
     public static string Colore(EffectClass e) => e switch
     {
-        EffectClass.Read => Soffuso,
+        EffectClass.ReadOnlyAnalysis => Soffuso,
         EffectClass.LocalWrite => Azzurro,
-        EffectClass.OfflineCompute => Azzurro,
-        EffectClass.FieldRead => Ambra,
-        EffectClass.FieldWrite => Errore,
-        EffectClass.PhysicalAction => Errore,
+        EffectClass.EngineeringOffline => Azzurro,
+        EffectClass.RuntimeRead => Ambra,
+        EffectClass.EngineeringWrite => Errore,
+        EffectClass.PhysicalOperation => Errore,
         _ => Soffuso,
     };
 
     public static string StatoInParole(AgentTaskStatus s) => s switch
     {
-        AgentTaskStatus.Completato => "conclusa",
-        AgentTaskStatus.InPausa => "in pausa",
-        AgentTaskStatus.InAttesaUtente => "in attesa di te",
-        AgentTaskStatus.Fallito => "fallita",
-        AgentTaskStatus.Interrotto => "interrotta",
+        AgentTaskStatus.Completed => "conclusa",
+        AgentTaskStatus.Paused => "in pausa",
+        AgentTaskStatus.WaitingUser => "in attesa di te",
+        AgentTaskStatus.Failed => "fallita",
+        AgentTaskStatus.Cancelled => "interrotta",
         _ => s.ToString().ToLowerInvariant(),
     };
 
     public static string MotivoInParole(StopReason r) => r switch
     {
-        StopReason.DoneCriteriaReached => "lavoro concluso",
-        StopReason.BudgetExhausted => "budget di token esaurito",
-        StopReason.CostLimitReached => "limite di costo raggiunto",
-        StopReason.TimeLimitReached => "tempo massimo raggiunto",
-        StopReason.RepeatedToolFailures => "troppi fallimenti consecutivi",
-        StopReason.NoProgressDetected => "nessun progresso osservabile",
-        StopReason.AuthorizationRequired => "serve il tuo assenso",
-        StopReason.UserQuestionPending => "domanda per te",
-        StopReason.UserCancelled => "interrotta",
-        StopReason.ModelProviderError => "errore del fornitore del modello",
-        StopReason.IndeterminatePhysicalOutcome => "operazione fisica a esito ignoto",
-        StopReason.CreditsExhausted => "crediti esauriti",
+        StopReason.Completed => "lavoro concluso",
+        StopReason.TokenBudgetExhausted => "budget di token esaurito",
+        StopReason.CostBudgetExhausted => "limite di costo raggiunto",
+        StopReason.WallClockExhausted => "tempo massimo raggiunto",
+        StopReason.ConsecutiveToolFailures => "troppi fallimenti consecutivi",
+        StopReason.NoProgress => "nessun progresso osservabile",
+        StopReason.AuthorizationPending => "serve il tuo assenso",
+        StopReason.QuestionForUser => "domanda per te",
+        StopReason.Cancelled => "interrotta",
+        StopReason.ProviderError => "errore del fornitore del modello",
+        StopReason.IndeterminatePhysicalOperation => "operazione fisica a esito ignoto",
+        StopReason.CreditiInsufficienti => "crediti esauriti",
         _ => r.ToString(),
     };
 }

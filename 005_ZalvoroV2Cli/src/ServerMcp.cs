@@ -384,7 +384,7 @@ public sealed class ServerMcp
                 ["inputSchema"] = JsonNode.Parse(t.JsonSchema().GetRawText())!,
             };
             // Gli strumenti che non toccano nulla dicono che non toccano nulla.
-            if (t.Effect == EffectClass.ReadOnly)
+            if (t.Effect == EffectClass.ReadOnlyAnalysis)
                 voce["annotations"] = new JsonObject { ["readOnlyHint"] = true };
             elenco.Add(voce);
         }
@@ -447,7 +447,7 @@ public sealed class ServerMcp
 
             var esito = await esecutore.EseguiAsync(attivita, progetto, NuovaChiamata(), nome, argomenti, null, _processo);
             ChiudiLeRichiestePrecedenti(attivita, esito);
-            return esito.Esito == EsitoStrumento.RichiedeAssenso
+            return esito.Esito == EsitoStrumento.ServeAssenso
                 ? await AspettaAssensoAsync(esecutore, attivita, progetto, esito, nome, argomenti, attesa, fase)
                 : Esito(esito);
         }
@@ -470,12 +470,12 @@ public sealed class ServerMcp
                 Guid.NewGuid().ToString("n"), _conversazione.ConversationId, p.ProjectId,
                 "Lavoro da Claude Code (zalvoro mcp) per l'utente «" + _banco.Options.UserId
                     + "» di questa postazione: gli strumenti del progetto chiamati dal client, gli assensi dati qui.",
-                AgentTaskStatus.Planning, StopReason.None, "", BudgetLimits.Default, ora, ora));
+                AgentTaskStatus.Paused, StopReason.None, "", BudgetLimits.Default, ora, ora));
             var chiave = $"zalvoro-mcp-{Environment.ProcessId}-{Guid.NewGuid().ToString("n")[..8]}";
             _presenza = _banco.PresenzaClientMcp(chiave);
             _banco.Store.SessioniAgente.Registra(new SessioneRegistrata(
                 _conversazione.ConversationId, p.ProjectId,
-                ModoBackend.McpServer, chiave,
+                ModoBackend.ClientMcp, chiave,
                 "", ora, ora, ""));
             return _attivita;
         }
@@ -521,7 +521,7 @@ public sealed class ServerMcp
                 _banco.Store.MarkCallSuperseded(c.CallId, _banco.Clock.Now);
                 fase.Testo = "in esecuzione in Zalvoro, dopo l'assenso";
                 var rifatta = await esecutore.EseguiAsync(attivita, progetto, NuovaChiamata(), nome, argomenti, null, _processo);
-                if (rifatta.Esito != EsitoStrumento.RichiedeAssenso) return Esito(rifatta);
+                if (rifatta.Esito != EsitoStrumento.ServeAssenso) return Esito(rifatta);
                 esito = rifatta;
                 fase.Testo = "in attesa di assenso nella finestra di Zalvoro";
             }
@@ -548,7 +548,7 @@ public sealed class ServerMcp
         catch (Exception) { bersagli = new Dictionary<string, string>(); }
         var richiesta = new AuthorizationRequest(progetto, attivita.TaskId, chiamata.CallId,
             chiamata.ToolName, chiamata.Effect, chiamata.Arguments, chiamata.Fingerprint, bersagli);
-        return _banco.Policy.Evaluate(richiesta, _banco.Clock.Now).Outcome == AuthorizationOutcome.Allow;
+        return _banco.Policy.Evaluate(richiesta, _banco.Clock.Now).Outcome == AuthorizationOutcome.Allowed;
     }
 
     private static string NuovaChiamata() => "mcp-" + Guid.NewGuid().ToString("n");
