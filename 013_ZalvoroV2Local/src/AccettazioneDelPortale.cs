@@ -108,7 +108,7 @@ public static class AccettazioneDelPortale
             // I dati del cliente, letti una volta sola.
             var datiLetti = w.Commercio.ClienteDi(conto.ContoId);
             if (datiLetti is not null) w.Commercio.PartiteIva.Assicura(conto.ContoId, datiLetti);
-            var identita = datiLetti is null ? null : Anagrafiche.IdentitaContrattuale(datiLetti);
+            (string Paese, string Numero)? identita = datiLetti is null ? null : Anagrafiche.IdentitaContrattuale(datiLetti);
             var accettazione = datiLetti is null ? null
                 : w.Commercio.Accettazioni.InVigore(conto.ContoId, testo.Versione, testo.Impronta, identita);
             var ultima = w.Commercio.Accettazioni.UltimaConfermata(conto.ContoId);

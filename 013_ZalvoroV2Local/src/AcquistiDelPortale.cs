@@ -333,21 +333,16 @@ public static class AcquistiDelPortale
                             ? v.InizioBlocco(conto.ContoId) ?? pagato : pagato).ToString("MM/yyyy", CultureInfo.InvariantCulture)
                         : null
                 }).ToArray(),
-                abbonamenti = v.AbbonamentiDi(conto.ContoId).Select(ab => new
+                abbonamenti = v.AbbonamentiDi(conto.ContoId).Select(ab =>
                 {
-                    abbonamentoId = ab.AbbonamentoId, prodotto = ab.Prodotto, postazioni = ab.Postazioni,
-                    intervallo = ab.Intervallo, prezzoEuro = E(ab.PrezzoCent), stato = ab.Stato,
-                    inizioPeriodo = ab.InizioPeriodo, finePeriodo = ab.FinePeriodo,
-                    disdetto = ab.Disdetto, rinnoviAutomatici = ab.Rinnovi,
-                    vendibile = w.Commercio.PercheNonSiVende(conto.ContoId, "rinnovare"),
-                    postazioniMassime = w.Commercio.PostazioniMassime(ab.Prodotto, ab.Postazioni),
-                    rinnovoEffettivoEuro = E(ab.RinnovoEffettivoCent),
-                    rinnovoChiuso = ab.RinnovoEffettivoCent < ab.PrezzoCent,
-                    ivaPrevista = IvaVendita.AlGiorno(ab.ProssimoAddebito ?? ab.FinePeriodo, conto is { Stato.Paese: "IT" }
-                        ? new DatiIva("IT", null, false, null) : null),
-                    imponibileRinnovoEuro = E(ab.ImponibileRinnovoCent),
-                    ivaRinnovoEuro = E(ab.IvaRinnovoCent),
-                    totaleRinnovoEuro = E(ab.TotaleRinnovoCent)
+                    var voce = v.Listino.Voce(ab.Codice);
+                    return new
+                    {
+                        abbonamentoId = ab.AbbonamentoId, codice = ab.Codice, prodotto = voce?.Prodotto, postazioni = ab.Postazioni,
+                        intervallo = voce?.Intervallo, prezzoEuro = voce is null ? (decimal?)null : E(voce.Centesimi), stato = ab.Stato,
+                        finePeriodo = ab.FinePeriodo, disdetto = ab.Disdetto, licenzaId = ab.LicenzaId,
+                        vendibile = w.Commercio.PercheNonSiVende(conto.ContoId, "rinnovare"),
+                    };
                 }).ToArray()
             });
         });
@@ -428,7 +423,7 @@ public static class AcquistiDelPortale
                     nota = "costo non misurato, a carico del servizio"
                 }).ToArray(),
                 eventi = v.UltimiEventi(50, true).Select(e => new
-                    { e.Id, e.Tipo, e.Creato, e.Via, e.Esito, e.Elaborato }).ToArray(),
+                    { Id = e.EventoId, e.Tipo, e.Creato, e.Via, e.Esito, Elaborato = e.ElaboratoIl }).ToArray(),
                 erroriRecenti = w.Pagamenti.ErroriRecenti.Select(e => new { e.Riferimento, e.Quando, e.Dove, e.Motivo }).ToArray(),
                 avvisiRinnovo = w.Commercio.AvvisiDiRinnovo.Mandati(AcquistiPerOra).Select(x => new
                 {

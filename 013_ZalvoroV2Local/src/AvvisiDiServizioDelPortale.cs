@@ -38,7 +38,7 @@ public sealed class AvvisiDiServizioDelPortale : BackgroundService
         foreach (var a in c)
         {
             var resta = avvisi.PercheNonPiu(a);
-            if (resta is not null) { avvisi.Segna(a.Chiave, resta.Value.motivo, "", resta.Value.dove); continue; }
+            if (resta is not null) { avvisi.Segna(a.Chiave, resta.Value.Stato, "", resta.Value.Motivo); continue; }
             if (!posta.Configurato || string.IsNullOrWhiteSpace(sito))
             {
                 registro?.LogWarning("Avviso {Tipo} dovuto e non mandato ({Motivo})", a.Tipo,

@@ -30,7 +30,7 @@ public static class AvvisiEConservazioneDelPortale
                         creatoIl = a.CreatoIl, mandatoIl = a.MandatoIl, tentativi = a.Tentativi, ultimoErrore = a.UltimoErrore
                     }).ToArray(),
                 mandati = w.Commercio.AvvisiDiRinnovo.Mandati(200)
-                    .Select(r => new { conto = r.ContoId, data = r.Data, dove = r.Dove, quando = r.Quando, esito = r.Esito })
+                    .Select(r => new { abbonamento = r.Abbonamento, finePeriodo = r.FinePeriodo, email = r.Email, quando = r.MandatoIl, esito = r.Esito })
                     .ToArray()
             });
         });

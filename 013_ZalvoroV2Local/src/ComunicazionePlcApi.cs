@@ -86,7 +86,7 @@ public static class ComunicazionePlcApi
         app.MapGet("/api/plc/opcua/certificati", (Workbench w) =>
         {
             var elenco = w.CertificatiOpcUa;
-            return Results.Json(new { zalvoro = elenco.DiZalvoro(), inAttesa = elenco.InAttesa(), fidati = elenco.DichiaratiFidati() });
+            return Results.Json(new { zalvoro = elenco.DiQuaravia(), inAttesa = elenco.InAttesa(), fidati = elenco.DichiaratiFidati() });
         });
 
         app.MapPost("/api/plc/opcua/certificati/fida", (Workbench w, ImprontaCertificatoOpcUaRequest r) =>

@@ -98,6 +98,58 @@ public static partial class DownloadDelPortale
         });
     }
 
+    /// <summary>
+    /// Il file, a chi ne ha diritto: ogni tentativo — consegnato, interrotto o negato, e perché — finisce
+    /// nel registro. Una richiesta che arriva da un altro sito non scarica niente.
+    /// </summary>
+    static async Task<IResult> InviaFile(Workbench w, HttpContext ctx, string id,
+        Func<Workbench, HttpContext, Conto?> chiedente, string radiceDati)
+    {
+        Conto? conto = chiedente(w, ctx);
+        if (conto == null) return Errore("Serve l'accesso.", 401);
+        if (DaUnAltroSito(Servizio.SchemaVero(ctx.Request) + "://" + ctx.Request.Host.Value,
+                ctx.Request.Headers.Origin.ToString(), ctx.Request.Headers["Sec-Fetch-Site"].ToString()))
+            return Errore("Il file si scarica dalla pagina del portale.", 403);
+        IResult? limite = Limitata(ctx, "download|conto|" + conto.ContoId, PerOraDaUnConto);
+        if (limite != null) return limite;
+        IResult? indirizzo = Limitata(ctx, "download|indirizzo|" + LimiteRichieste.Chiamante(ctx), PerOraDaUnIndirizzo);
+        if (indirizzo != null) return indirizzo;
+        if (!CatalogoDownload.IdentificativoBuono(id))
+            return Errore("Qui si chiede un file per il suo identificativo nel catalogo, non per nome o percorso.", 400);
+        CatalogoDownload catalogo = w.Commercio.Download;
+        VoceDownload? voce = catalogo.Voce(id);
+        if (voce == null || !voce.NelCatalogo) return Errore("Nel catalogo non c'è un file con questo identificativo.", 404);
+        DirittoDownload d = catalogo.Diritto(conto, voce, ctx.RequestServices.GetRequiredService<IInvioEmail>().Configurato);
+        if (!d.Si)
+        {
+            catalogo.Registra(voce, conto, d.Caso == "licenza" ? CatalogoDownload.NegatoLicenza
+                : d.Caso == "indirizzo" ? CatalogoDownload.NegatoIndirizzo : "negato: " + d.Caso);
+            return Errore(d.Motivo, 403, d.Caso);
+        }
+        (FileStream? file, string errore) = CatalogoDownload.Apri(voce, radiceDati);
+        if (file == null)
+        {
+            catalogo.Registra(voce, conto, errore);
+            return Errore(CatalogoDownload.NonDisponibile, 404, "file");
+        }
+        await using (file)
+        {
+            ctx.Response.ContentType = "application/octet-stream";
+            ctx.Response.ContentLength = voce.Byte;
+            ctx.Response.Headers.ContentDisposition = new System.Net.Mime.ContentDisposition { FileName = voce.NomeFile }.ToString();
+            try
+            {
+                await file.CopyToAsync(ctx.Response.Body, ctx.RequestAborted);
+                catalogo.Registra(voce, conto, CatalogoDownload.Consegnato, voce.Byte);
+            }
+            catch (Exception e) when (e is OperationCanceledException or IOException)
+            {
+                catalogo.Registra(voce, conto, CatalogoDownload.Interrotto, file.CanSeek ? file.Position : 0);
+            }
+        }
+        return Results.Empty;
+    }
+
     /// <summary>Il diritto com'è per il conto, salvo un file che sul server non è come dovrebbe.</summary>
     static DirittoDownload Consegnabile(DirittoDownload diritto, VoceDownload voce, string radiceDati)
     {

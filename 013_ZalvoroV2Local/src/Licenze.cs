@@ -30,6 +30,40 @@ public static class AggiornamentoDaRigaDiComando
     ///  Il valore successivo a <paramref name="nome"/> sulla riga di
     ///  comando, o nulla se manca o è l'ultimo.
     /// </summary>
+    /// <summary>
+    ///  «--firma-aggiornamento &lt;manifesto&gt; [--chiave &lt;file PEM&gt;]» firma il manifesto con la
+    ///  chiave privata del file indicato (o di quello in <see cref="FirmaAggiornamento.VariabileChiave"/>);
+    ///  «--verifica-aggiornamento &lt;manifesto&gt; [--pubblica &lt;file PEM&gt;]» lo verifica come fa il programma.
+    ///  Uscita: 0 fatto, 1 rifiutato, 2 argomenti mancanti.
+    /// </summary>
+    public static int Esegui(string[] args, TextWriter uscita, TextWriter errori)
+    {
+        var manifesto = args.Length > 1 && !args[1].StartsWith("--", StringComparison.Ordinal) ? args[1] : null;
+        if (manifesto is null)
+        {
+            errori.WriteLine($"Zalvoro.V2.Local {ComandoFirma} <manifesto.json> [--chiave <file PEM privato>]");
+            errori.WriteLine($"Zalvoro.V2.Local {ComandoVerifica} <manifesto.json> [--pubblica <file PEM pubblico>]");
+            errori.WriteLine($"Senza --chiave la chiave privata si legge dal file indicato in {FirmaAggiornamento.VariabileChiave}.");
+            return 2;
+        }
+        var pubblica = Opzione(args, "--pubblica") is { } filePubblica ? File.ReadAllText(filePubblica) : null;
+        EsitoFirmaAggiornamento esito;
+        if (args[0] == ComandoFirma)
+        {
+            var fileChiave = Opzione(args, "--chiave") ?? Environment.GetEnvironmentVariable(FirmaAggiornamento.VariabileChiave);
+            if (string.IsNullOrWhiteSpace(fileChiave) || !File.Exists(fileChiave))
+            {
+                errori.WriteLine($"Manca la chiave privata: indica --chiave <file> oppure {FirmaAggiornamento.VariabileChiave}.");
+                return 2;
+            }
+            esito = FirmaAggiornamento.FirmaFile(manifesto, File.ReadAllText(fileChiave), pubblica);
+        }
+        else
+            esito = FirmaAggiornamento.VerificaFile(manifesto, pubblica);
+        (esito.Ok ? uscita : errori).WriteLine(esito.Motivo);
+        return esito.Ok ? 0 : 1;
+    }
+
     private static string? Opzione(string[] args, string nome)
     {
         // Only the first match counts: for ["--firma-aggiornamento", "x"] i is 0 and "x" is

@@ -7,7 +7,7 @@ namespace Zalvoro.V2.Local;
 // comando e chiudono; senza comandi si avvia il servizio.
 public class Program
 {
-    private static int bda(string[] args)
+    public static int Main(string[] args)
     {
         // Una generazione che tocca una chiave di firma non si lascia sfuggire:
         // se il file esiste già si rifiuta davvero, NON avvisa e sovrascrive.
@@ -65,6 +65,14 @@ public class Program
         // Lo scaricamento da riga di comando, separato prima dell'avvio del Servizio.
         if (args.Length >= 1 && args[0] == "--download")
             return DownloadDaRigaDiComando.Esegui(args, Console.Out, Console.Error, null, null);
+
+        // Le fatture sospese da riga di comando, separate prima dell'avvio del Servizio.
+        if (args.Length >= 1 && args[0] == FattureDaRigaDiComando.Comando)
+            return FattureDaRigaDiComando.Esegui(args, Console.Out, Console.Error, null);
+
+        // Firma e verifica del manifesto di un aggiornamento: fanno i loro conti e chiudono.
+        if (args.Length >= 1 && args[0] is AggiornamentoDaRigaDiComando.ComandoFirma or AggiornamentoDaRigaDiComando.ComandoVerifica)
+            return AggiornamentoDaRigaDiComando.Esegui(args, Console.Out, Console.Error);
 
         Servizio.Costruisci(new OpzioniServizio(
             null, null, null, null, null, null, null,

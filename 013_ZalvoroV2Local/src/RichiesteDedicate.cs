@@ -14,3 +14,6 @@ public sealed record ModalitaRequest(string Modalita);
 public sealed record RevisioneRequest(string Revisione);
 public sealed record RettificaRequest(int Crediti, string Motivo);
 public sealed record RicaricaRequest(string Pacchetto);
+public sealed record ConfermaDiAccettazione(string Codice);
+public sealed record CredenzialeOpcUaRequest(string Utente, string Password);
+public sealed record ImprontaCertificatoOpcUaRequest(string Impronta);

@@ -1,7 +1,6 @@
 using System.Text;
 using Zalvoro.V2.Commerce;
 using Zalvoro.V2.Core;
-using Zalvoro.V2.Workbench;
 
 namespace Zalvoro.V2.Local;
 

@@ -48,7 +48,7 @@ public static partial class Servizio
                     r.Altezza ?? 120,
                     string.IsNullOrWhiteSpace(r.Etichetta) ? "oggetto.senza.nome" : r.Etichetta,
                     "{}"));
-                return Risposta(new { oggetto.ObjectId, oggetto.Genere, oggetto.X, oggetto.Y, oggetto.Larghezza, oggetto.Altezza });
+                return ComeJson(new { oggetto.ObjectId, oggetto.Genere, oggetto.X, oggetto.Y, oggetto.Larghezza, oggetto.Altezza });
             }
             catch (ArgumentException ex)
             {
@@ -61,7 +61,7 @@ public static partial class Servizio
             try
             {
                 Legame legame = w.Sinottico.Collega(new Legame(Guid.NewGuid().ToString("n"), oggetto, r.Porta ?? "", r.TagId ?? "", "{}"));
-                return Risposta(new { legame.Porta, legame.TagId });
+                return ComeJson(new { legame.Porta, legame.TagId });
             }
             catch (ArgumentException ex)
             {
@@ -75,7 +75,7 @@ public static partial class Servizio
 
         internal IResult CatalogoSimboli(Workbench w, string id)
         {
-            return Risposta(Simboli.Catalogo.Select(x => new
+            return ComeJson(Simboli.Catalogo.Select(x => new
             {
                 x.Genere,
                 x.ACosaServe,
@@ -92,7 +92,7 @@ public static partial class Servizio
 
         internal IResult ElencoTag(Workbench w, string id)
         {
-            return Risposta(new
+            return ComeJson(new
             {
                 tag = w.Modello.Tag(id, null).Select(t => new
                 {
@@ -116,7 +116,7 @@ public static partial class Servizio
             {
                 return Results.NotFound(new { errore = "Nessuna cartella dichiarata per questo progetto." });
             }
-            return Risposta(new { dichiarata.Percorso, dichiarata.DichiarataIl, dichiarata.AggiornataIl });
+            return ComeJson(new { dichiarata.Percorso, dichiarata.DichiarataIl, dichiarata.AggiornataIl });
         }
 
         internal IResult DichiaraCartella(Workbench w, string id, CartellaRequest r)
@@ -128,7 +128,7 @@ public static partial class Servizio
             }
             try
             {
-                return Risposta(VistaCartella(w.Cartelle.Dichiara(progetto, r.Percorso, r.Revisione ?? "0")));
+                return ComeJson(VistaCartella(w.Cartelle.Dichiara(progetto, r.Percorso, r.Revisione ?? "0")));
             }
             catch (Exception ex) when (ex is ArgumentException or DirectoryNotFoundException)
             {
@@ -145,7 +145,7 @@ public static partial class Servizio
             }
             try
             {
-                return Risposta(VistaCartella(w.Cartelle.Aggiorna(progetto, r?.Revisione ?? "0")));
+                return ComeJson(VistaCartella(w.Cartelle.Aggiorna(progetto, r?.Revisione ?? "0")));
             }
             catch (Exception ex) when (ex is InvalidOperationException or DirectoryNotFoundException)
             {
@@ -155,7 +155,7 @@ public static partial class Servizio
 
         internal IResult ElencoArtefatti(Workbench w, string id)
         {
-            return Risposta(w.Store.Artifacts(id));
+            return ComeJson(w.Store.Artifacts(id));
         }
 
         internal IResult LeggiArtefatto(Workbench w, string id, string artefattoId)
@@ -186,7 +186,7 @@ public static partial class Servizio
             byte[] contenuto = File.ReadAllBytes(percorso);
             ResaDelFile resa = TipiDiFile.Resa(artefatto.RelativePath, contenuto);
             bool testuale = resa == ResaDelFile.Testo && contenuto.Length <= 512 * 1024;
-            return Risposta(new
+            return ComeJson(new
             {
                 artefatto.ArtifactId,
                 artefatto.RelativePath,
@@ -218,22 +218,22 @@ public static partial class Servizio
                 return Results.BadRequest(new { errore = $"Colore «{colore}» non previsto. Ammessi: {string.Join(", ", Aspetto.Colori.Where(x => x.Length > 0))}." });
             }
             w.Store.AggiornaAspettoProgetto(id, icona, colore);
-            return Risposta(w.Store.GetProject(id));
+            return ComeJson(w.Store.GetProject(id));
         }
 
         internal IResult DomandeAperte(Workbench w, string id)
         {
-            return Risposta(w.Store.OpenQuestions(id));
+            return ComeJson(w.Store.OpenQuestions(id));
         }
 
         internal IResult FattiDelProgetto(Workbench w, string id)
         {
-            return Risposta(w.Memory.ProjectFacts(id));
+            return ComeJson(w.Memory.ProjectFacts(id));
         }
 
         internal IResult PermessiDelProgetto(Workbench w, string id)
         {
-            return Risposta(w.Grants.ForProject(id));
+            return ComeJson(w.Grants.ForProject(id));
         }
 
         internal IResult LeggiS7(Workbench w, string id)
@@ -244,7 +244,7 @@ public static partial class Servizio
             }
             S7Connessione connessione = w.S7Di(id);
             DriverDescriptor driver = DriverRegistry.S7;
-            return Risposta(new
+            return ComeJson(new
             {
                 Dichiarata = connessione is not null,
                 Bersaglio = connessione is null
@@ -271,7 +271,7 @@ public static partial class Servizio
             try
             {
                 S7Connessione connessione = w.DichiaraS7Controllata(id, r.Host, r.Rack, r.Slot, r.Porta, r.FreschezzaSecondi);
-                return Risposta(new
+                return ComeJson(new
                 {
                     Dichiarata = true,
                     Bersaglio = connessione.Target.Describe(),
@@ -303,7 +303,7 @@ public static partial class Servizio
                 "");
             try
             {
-                return Risposta(w.Concedi(id, classe, r.Impronta, r.ConcessoDa ?? w.Options.UserId, r.ScadeTraMinuti, ambito.Delimitato ? ambito : null));
+                return ComeJson(w.Concedi(id, classe, r.Impronta, r.ConcessoDa ?? w.Options.UserId, r.ScadeTraMinuti, ambito.Delimitato ? ambito : null));
             }
             catch (ArgumentException ex)
             {
@@ -313,7 +313,7 @@ public static partial class Servizio
 
         internal IResult ElencoConversazioni(Workbench w, string id)
         {
-            return Risposta(w.Store.ListConversations(id));
+            return ComeJson(w.Store.ListConversations(id));
         }
 
         internal IResult NuovaConversazione(Workbench w, string id, TitleRequest r)
@@ -327,12 +327,12 @@ public static partial class Servizio
                 id,
                 string.IsNullOrWhiteSpace(r.Titolo) ? "Nuova conversazione" : r.Titolo,
                 w.Clock.Now));
-            return Risposta(conversazione);
+            return ComeJson(conversazione);
         }
 
         internal IResult ElencoLavori(Workbench w, string id)
         {
-            return Risposta(w.Store.ListTasks(id));
+            return ComeJson(w.Store.ListTasks(id));
         }
 
         internal async Task<IResult> InviaMessaggio(Workbench w, string id, MessageRequest r, CancellationToken ct)
@@ -360,7 +360,7 @@ public static partial class Servizio
                 return errore;
             }
             await w.Cancello.ControllaAsync(conversation.ProjectId, ct);
-            AgentTask sospeso = w.Store.ListTasks(id).LastOrDefault(t => t.Status is AgentTaskStatus.AwaitingApproval or AgentTaskStatus.Paused);
+            AgentTask sospeso = w.Store.ListTasks(id).LastOrDefault(t => t.Status is AgentTaskStatus.WaitingUser or AgentTaskStatus.Paused);
             AgentTask task;
             if (sospeso is not null)
             {
@@ -390,7 +390,7 @@ public static partial class Servizio
                 }
             }
             RunOutcome esito = await w.RunAsync(task.TaskId, conversation.ProjectId, ct);
-            return Risposta(new { task.TaskId, Esito = esito, Eventi = w.Store.Events(task.TaskId).Count });
+            return ComeJson(new { task.TaskId, Esito = esito, Eventi = w.Store.Events(task.TaskId).Count });
         }
 
         internal IResult LeggiLavoro(Workbench w, string id)
@@ -400,7 +400,7 @@ public static partial class Servizio
             {
                 return Results.NotFound();
             }
-            return Risposta(new
+            return ComeJson(new
             {
                 Task = task,
                 Budget = w.Accountant.State(task.TaskId),
@@ -410,7 +410,7 @@ public static partial class Servizio
 
         internal IResult EventiDelLavoro(Workbench w, string id)
         {
-            return Risposta(w.Store.Events(id).Select(e => new
+            return ComeJson(w.Store.Events(id).Select(e => new
             {
                 e.Seq,
                 e.Kind,
@@ -428,7 +428,7 @@ public static partial class Servizio
             }
             if (w.ConversazioneDiUnClientMcp(t.ConversationId))
             {
-                return Risposta(new
+                return ComeJson(new
                 {
                     motore = "client-mcp",
                     messaggio = "Decisione registrata. Se Claude Code sta ancora aspettando, la sua chiamata riparte da sola; se l'attesa e' scaduta, riparte quando Claude Code la rifa'."
@@ -467,12 +467,12 @@ public static partial class Servizio
                 string risposta = await agente.RiprendiDopoDecisioneAsync(
                     t.ConversationId,
                     "La decisione sull'autorizzazione e' stata registrata. Riprendi da dove ti eri fermato: se l'assenso c'e', rifai la chiamata che era stata rifiutata; se e' stato negato, non insistere su quella strada e dillo.",
-                    intensita.GetValueOrDefault(ModelIntensity.Medium),
+                    intensita.GetValueOrDefault(ModelIntensity.Normale),
                     ct);
-                return Risposta(new { motore = "codex", risposta });
+                return ComeJson(new { motore = "codex", risposta });
             }
             RunOutcome esito = await w.RunAsync(id, t.ProjectId, ct);
-            return Risposta(esito);
+            return ComeJson(esito);
         }
 
         internal IResult AssensiPendenti(Workbench w, string id)
@@ -482,7 +482,7 @@ public static partial class Servizio
             {
                 return Results.NotFound();
             }
-            return Risposta(new { TaskId = id, Stato = task.Status.ToString(), Assensi = w.AssensiPendenti(id) });
+            return ComeJson(new { TaskId = id, Stato = task.Status.ToString(), Assensi = w.AssensiPendenti(id) });
         }
 
         internal IResult ConcediBottega(Workbench w, string id, string callId, GrantRequest r)
@@ -495,7 +495,7 @@ public static partial class Servizio
             (AuthorizationGrant grant, string errore) = w.ConcediBottega(task, callId, r?.ConcessoDa ?? w.Options.UserId);
             if (grant is not null)
             {
-                return Risposta(new { grant.GrantId, Ambito = grant.Delimitazione.Descrivi(), grant.ExpiresAt });
+                return ComeJson(new { grant.GrantId, Ambito = grant.Delimitazione.Descrivi(), grant.ExpiresAt });
             }
             return Results.BadRequest(new { errore });
         }
@@ -510,7 +510,7 @@ public static partial class Servizio
             (AuthorizationGrant grant, string errore) = w.ConcediPerRichiesta(task, callId, r?.ConcessoDa ?? w.Options.UserId);
             if (grant is not null)
             {
-                return Risposta(new { grant.GrantId, grant.SingleUse });
+                return ComeJson(new { grant.GrantId, grant.SingleUse });
             }
             return Results.Conflict(new { errore });
         }
@@ -532,7 +532,7 @@ public static partial class Servizio
             {
                 return Results.BadRequest(new { errore = "La chiamata non è in attesa di assenso (stato: " + chiamata.Status + ")." });
             }
-            return Risposta(new { CallId = callId, Motivo = motivo });
+            return ComeJson(new { CallId = callId, Motivo = motivo });
         }
 
         internal IResult Rispondi(Workbench w, string id, AnswerRequest r)
@@ -546,13 +546,13 @@ public static partial class Servizio
                 return Results.BadRequest(new { errore = "Soggetto e risposta sono obbligatori." });
             }
             return w.Store.AnswerOpenQuestion(id, r.Soggetto, r.Risposta, w.Clock.Now)
-                ? Risposta(new { r.Soggetto })
+                ? ComeJson(new { r.Soggetto })
                 : Results.NotFound();
         }
 
         internal IResult EventiDellaConversazione(Workbench w, string id)
         {
-            return Risposta(w.Store.EventsForConversation(id).Select(e => new
+            return ComeJson(w.Store.EventsForConversation(id).Select(e => new
             {
                 e.Seq,
                 e.TaskId,
@@ -569,7 +569,7 @@ public static partial class Servizio
                 return Results.NotFound();
             }
             BudgetState stato = w.Accountant.State(id);
-            return Risposta(new
+            return ComeJson(new
             {
                 stato.TokensSpent,
                 stato.TokensReserved,

@@ -21,19 +21,11 @@ public sealed record LegameRequest(string Porta, string TagId);
 
 public static partial class Servizio
 {
-    static ModelloLocale CreaModelloLocale(IServiceProvider sp, int timeoutLocaleSecondi, int? contestoLocale)
-        => new ModelloLocale(
-            sp.GetRequiredService<IHttpClientFactory>().CreateClient("zalvoro-modello-locale"),
-            () => sp.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>()?.Addresses.FirstOrDefault() ?? "",
-            TimeSpan.FromSeconds(timeoutLocaleSecondi),
-            contestoLocale,
-            c => sp.GetRequiredService<AiLocaleInstallazione>().GettonePer(c));
-
     static async Task<IResult> PonteAssistenzaAsync(PonteAssistenza ponte, HttpContext ctx)
     {
         if (!ctx.WebSockets.IsWebSocketRequest) return Results.BadRequest(new { errore = "Qui si entra solo con un collegamento WebSocket." });
         string indirizzo = LimiteRichieste.Chiamante(ctx);
-        IResult? limite = Limite(ctx, "assistenza-sportello|" + indirizzo, ponte.Opzioni.SportelliOgniOra, TimeSpan.FromHours(1));
+        IResult? limite = FrenaITentativi(ctx, "assistenza-sportello|" + indirizzo, ponte.Opzioni.SportelliOgniOra, TimeSpan.FromHours(1));
         if (limite is not null) return limite;
         using WebSocket ws = await ctx.WebSockets.AcceptWebSocketAsync();
         await ponte.ServiPostazioneAsync(ws, indirizzo, ctx.RequestAborted);
@@ -44,7 +36,7 @@ public static partial class Servizio
     {
         if (!ctx.WebSockets.IsWebSocketRequest) return Results.BadRequest(new { errore = "Qui si entra solo con un collegamento WebSocket." });
         string indirizzo = LimiteRichieste.Chiamante(ctx);
-        IResult? limite = Limite(ctx, "assistenza-permanente|" + PonteAssistenza.Gruppo(indirizzo), ponte.Opzioni.PermanentiOgniOra, TimeSpan.FromHours(1));
+        IResult? limite = FrenaITentativi(ctx, "assistenza-permanente|" + PonteAssistenza.Gruppo(indirizzo), ponte.Opzioni.PermanentiOgniOra, TimeSpan.FromHours(1));
         if (limite is not null) return limite;
         using WebSocket ws = await ctx.WebSockets.AcceptWebSocketAsync();
         await ponte.ServiPostazionePermanenteAsync(ws, indirizzo, ctx.RequestAborted);
@@ -57,13 +49,13 @@ public static partial class Servizio
         string origine = ctx.Request.Headers.Origin.ToString();
         if (origine.Length > 0 && !string.Equals(origine, SchemaVero(ctx.Request) + "://" + ctx.Request.Host.Value, StringComparison.OrdinalIgnoreCase))
             return Results.Json(new { errore = "Questo collegamento non arriva dal programma del tecnico." }, statusCode: 403);
-        Conto? conto = Account(w, ctx);
+        Conto? conto = ContoDellaSessione(w, ctx);
         if (conto is null) return Results.Json(new { errore = "Serve l'accesso." }, statusCode: StatusCodes.Status401Unauthorized);
         string indirizzo = LimiteRichieste.Chiamante(ctx);
         TimeSpan finestra = TimeSpan.FromMinutes(10);
-        IResult? limite = Limite(ctx, "assistenza-ingresso|" + indirizzo, ponte.Opzioni.IngressiOgniDieciMinuti, finestra);
+        IResult? limite = FrenaITentativi(ctx, "assistenza-ingresso|" + indirizzo, ponte.Opzioni.IngressiOgniDieciMinuti, finestra);
         if (limite is not null) return limite;
-        limite = Limite(ctx, "assistenza-ingresso-conto|" + conto.ContoId, ponte.Opzioni.IngressiOgniDieciMinuti, finestra);
+        limite = FrenaITentativi(ctx, "assistenza-ingresso-conto|" + conto.ContoId, ponte.Opzioni.IngressiOgniDieciMinuti, finestra);
         if (limite is not null) return limite;
         using WebSocket ws = await ctx.WebSockets.AcceptWebSocketAsync();
         await ponte.ServiTecnicoAsync(ws, conto.Email, indirizzo, ctx.RequestAborted);
@@ -71,9 +63,9 @@ public static partial class Servizio
     }
 
     static async Task<IResult> RegistroAssistenzaAsync(PonteAssistenza ponte, Workbench w, HttpContext ctx, CancellationToken ct)
-        => !await UtenteDelSito(w, ctx, ct)
+        => !ETitolare(w, ctx)
             ? Results.Json(new { errore = "Il registro dell'assistenza lo legge il titolare del portale." }, statusCode: 403)
-            : Json(new { voci = ponte.Registro.Ultime(500), sportelli = ponte.SportelliAperti, permanenti = ponte.PermanentiAperti });
+            : ComeJson(new { voci = ponte.Registro.Ultime(500), sportelli = ponte.SportelliAperti, permanenti = ponte.PermanentiAperti });
 
     static void InoltraEventoAgente(string id, Channel<object> coda, string conversazione, EventoAgente e)
     {
@@ -102,7 +94,7 @@ public static partial class Servizio
         try
         {
             EsitoComunicazioneS7 esito = await ProvaComunicazioneS7.EseguiAsync(target, ct);
-            return Json(esito);
+            return ComeJson(esito);
         }
         finally { testS7InCorso.Release(); }
     }

@@ -23,7 +23,6 @@ using Microsoft.Extensions.FileProviders;
 using Microsoft.Extensions.Hosting;
 using Zalvoro.V2.Core;
 using Zalvoro.V2.Commerce;
-using Zalvoro.V2.Commerce.Verifiche;
 using Zalvoro.V2.Local;
 
 namespace Zalvoro.V2.Local;
@@ -39,9 +38,7 @@ public static partial class Servizio
             ContentRootPath = RadiceDelContenuto()
         });
         builder.Services.AddHttpClient();
-        builder.Services.AddHttpClient("zalvoro-ai", c => c.Timeout = System.TimeSpan.FromMinutes(10))
-            .ConfigurePrimaryHttpMessageHandler(CatalogoAiGestita.CreaTrasporto);
-        builder.Services.AddSingleton<CatalogoAiGestita>();
+        builder.Services.AddHttpClient("stripe", c => c.Timeout = System.TimeSpan.FromSeconds(30));
         builder.Services.ConfigureHttpJsonOptions(o =>
             o.SerializerOptions.Converters.Add(new System.Text.Json.Serialization.JsonStringEnumConverter()));
         var systemData = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
@@ -54,25 +51,17 @@ public static partial class Servizio
         string providerName = opzioni.Provider
                               ?? builder.Configuration["Zalvoro:Provider"]
                               ?? "scripted";
-        bool accessoDaConfigurazione = string.Equals(
-            builder.Configuration["Zalvoro:RichiediAccesso"], "true", StringComparison.OrdinalIgnoreCase)
-            || builder.Configuration["Zalvoro:RichiediAccesso"] == "1";
         var model = opzioni.Modello
                     ?? builder.Configuration["Zalvoro:Model"]
                     ?? "non-configurato";
+        // La modalità: quella chiesta da chi avvia, oppure quella dell'impostazione
+        // Zalvoro:Modalita (Postazione o Portale).
         var modalita = opzioni.Modalita;
-        if (modalita == ModalitaServizio.Portale)
-        {
-            // In portale, le risposte libere del concierge vanno pre-calcolate
-            // all'avvio (vedi ConservazioneRisposteAi).
-            builder.Services.AddHostedService<ConservazioneRisposteAi>();
-        }
-
-        if (modalita == ModalitaServizio.Locale
+        if (modalita == ModalitaServizio.Postazione
             && Enum.TryParse<ModalitaServizio>(builder.Configuration["Zalvoro:Modalita"], ignoreCase: true, out var modale))
             modalita = modale;
 
-        if (modalita == ModalitaServizio.Locale)
+        if (modalita == ModalitaServizio.Postazione)
         {
             string timeoutConfiguratoLocale = builder.Configuration["Zalvoro:Locale:TimeoutSecondi"];
             int timeoutLocaleSecondi = timeoutConfiguratoLocale is null
@@ -87,25 +76,6 @@ public static partial class Servizio
                     ? valoreContesto
                     : throw new InvalidOperationException(
                         "Contesto locale non valido: dichiarare la capacità verificata del runtime.");
-            builder.Services.AddHttpClient("zalvoro-modello-locale",
-                    c => c.Timeout = System.Threading.Timeout.InfiniteTimeSpan)
-                .ConfigurePrimaryHttpMessageHandler(ModelloLocale.CreaTrasporto);
-            builder.Services.AddHttpClient("zalvoro-ai-locale-download",
-                    c => c.Timeout = System.Threading.Timeout.InfiniteTimeSpan)
-                .ConfigurePrimaryHttpMessageHandler(AiLocaleInstallazione.CreaTrasportoDownload);
-            builder.Services.AddSingleton(serviceProvider =>
-                new AiLocaleInstallazione(
-                    serviceProvider.GetRequiredService<IHttpClientFactory>().CreateClient(
-                        "zalvoro-ai-locale-download")));
-            builder.Services.AddSingleton(sp =>
-                new ModelloLocale(sp.GetRequiredService<IHttpClientFactory>()
-                        .CreateClient("zalvoro-modello-locale"),
-                    () => sp.GetRequiredService<IServer>().Features
-                        .Get<IServerAddressesFeature>()?.Addresses.FirstOrDefault() ?? "",
-                    System.TimeSpan.FromSeconds(timeoutLocaleSecondi),
-                    contestoLocale,
-                    configurazione => sp.GetRequiredService<AiLocaleInstallazione>()
-                        .GettonePer(configurazione)));
         }
 
         // Periodic reconciliation (portal): how often, in minutes, to look where
@@ -117,7 +87,7 @@ public static partial class Servizio
         // Portal address: when set, the local instance is linked to it.
         string? indirizzoPortale = (opzioni.Portale
                             ?? builder.Configuration["Zalvoro:Portale"])?.Trim();
-        bool collegata = modalita == ModalitaServizio.Locale
+        bool collegata = modalita == ModalitaServizio.Postazione
                     && !string.IsNullOrWhiteSpace(indirizzoPortale);
         // Linked to a portal, the model can be provided through the portal session.
         bool modelloDalPortale = collegata && (
@@ -140,6 +110,7 @@ public static partial class Servizio
         builder.Services.AddSingleton(sessione);
         // Limite sui tentativi di accesso e di registrazione.
         builder.Services.AddSingleton(new LimiteRichieste(() => DateTimeOffset.UtcNow));
+
         if (modalita == ModalitaServizio.Portale)
         {
             builder.Services.AddSingleton(new PonteAssistenza(
@@ -149,10 +120,10 @@ public static partial class Servizio
         }
 
         // Billing infrastructure: account email and VAT verification via VIES.
-        // Configurable: variables Zalvoro:Posta:* (SMTP), Zalvoro:Vies:* (VIES).
+        // Configurable: variables Zalvoro:Smtp:* (SMTP), Zalvoro:Vies:* (VIES).
         builder.Services.AddSingleton<IInvioEmail>(opzioni.Posta
             ?? CostruisciPosta(builder.Configuration));
-        builder.Services.AddSingleton(opzioni.Vies
+        builder.Services.AddSingleton<IVerificaVies>(opzioni.Vies
             ?? new ViesRest(
                 new System.Net.Http.HttpClient { Timeout = TimeSpan.FromSeconds(60) },
                 builder.Configuration["Zalvoro:Vies:Indirizzo"],
@@ -162,27 +133,41 @@ public static partial class Servizio
         if (collegata)
             builder.Services.AddSingleton(sp => new ClientePortale(
                 sp.GetRequiredService<IHttpClientFactory>().CreateClient(),
-                indirizzoPortale!, sessione));
-        builder.Services.AddSingleton(sp => new Workbench(
-            dataRoot,
-            projectsRoot,
-            providerName,
-            model,
-            accessoDaConfigurazione,
-            declaredLocal: null,
-            modalita,
-            collegata,
-            clienteDelPortale: collegata ? sp.GetRequiredService<ClientePortale>() : null,
-            modelloDalPortale: modelloDalPortale,
-            riconciliazione: modalita == ModalitaServizio.Portale ? minutiRiconciliazione : 0,
-            postaAlCliente: sp.GetRequiredService<IInvioEmail>(),
-            vies: sp.GetRequiredService<IVerificaVies>(),
-            commercioOpzioni: new OpzioniGestioneCommercio { Stripe = opzioni.Stripe },
-            indirizzoPubblico: indirizzoConfigurato,
-            launchMode: opzioni.Accesso));
+                indirizzoPortale!));
+        builder.Services.AddSingleton(sp =>
+        {
+            var fabbrica = sp.GetRequiredService<IHttpClientFactory>();
+            Zalvoro.V2.Core.IModelProvider modello = modelloDalPortale
+                ? new Zalvoro.V2.Engine.Providers.FornitorePortale(
+                    fabbrica.CreateClient(), indirizzoPortale!,
+                    () => sp.GetRequiredService<SessionePortale>().GettonePortale)
+                : Fornitori.Crea(providerName,
+                    opzioni.ChiaveApi ?? builder.Configuration["Zalvoro:ApiKey"] ?? Fornitori.ChiaveDaAmbiente(providerName),
+                    fabbrica.CreateClient, builder.Configuration["Zalvoro:ModelloLocale"]);
+            var w = new Workbench(new WorkbenchOptions(
+                DataRoot: dataRoot,
+                ProjectsRoot: projectsRoot,
+                Model: modelloDalPortale ? "modello-del-portale" : model,
+                ProviderName: modelloDalPortale ? "portale" : providerName,
+                ChiaveStripe: opzioni.ChiaveStripe
+                    ?? builder.Configuration["Zalvoro:Stripe:Chiave"] ?? Environment.GetEnvironmentVariable("STRIPE_API_KEY"),
+                SegretoWebhookStripe: opzioni.SegretoWebhookStripe
+                    ?? builder.Configuration["Zalvoro:Stripe:SegretoWebhook"] ?? Environment.GetEnvironmentVariable("STRIPE_WEBHOOK_SECRET"),
+                Portale: collegata ? indirizzoPortale : null,
+                StripeLive: StripeApi.ModalitaLive(builder.Configuration["Zalvoro:Stripe:Modalita"])),
+                modello, null, null);
+            w.Pagamenti.ContiDiProva = new HashSet<string>(
+                (builder.Configuration["Zalvoro:Stripe:ContiDiProva"] ?? "")
+                    .Split(new[] { ',', ';', ' ' }, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries),
+                StringComparer.OrdinalIgnoreCase);
+            w.Pagamenti.MinutiRiconciliazione = modalita == ModalitaServizio.Portale ? (int)minutiRiconciliazione : 0;
+            return w;
+        });
         builder.Services.AddSingleton(sp => new ComposizioneAgente(
             sp.GetRequiredService<Workbench>(),
-            builder.Configuration));
+            () => sp.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>()?.Addresses.FirstOrDefault() ?? "",
+            () => sp.GetRequiredService<SessionePortale>().GettonePortale,
+            () => sp.GetRequiredService<SessionePortale>().Email));
         builder.Services.AddSingleton(sp => new QuadroDiritti(
             sp.GetRequiredService<Workbench>().Commercio,
             sp.GetRequiredService<ComposizioneAgente>(),
@@ -191,6 +176,7 @@ public static partial class Servizio
         if (modalita == ModalitaServizio.Portale && minutiRiconciliazione > 0)
             builder.Services.AddHostedService(sp => new RiconciliazioneStripe(
                 sp.GetRequiredService<Workbench>(),
+                sp.GetRequiredService<ILogger<RiconciliazioneStripe>>(),
                 System.TimeSpan.FromMinutes(minutiRiconciliazione)));
         // VAT re-verification: every so many minutes (default 5) repeats the
         // checks of the accounts that needed it. 0 disables it.
@@ -199,6 +185,8 @@ public static partial class Servizio
         if (modalita == ModalitaServizio.Portale && minutiVies > 0)
             builder.Services.AddHostedService(sp => new RiverificaPartiteIva(
                 sp.GetRequiredService<Workbench>(),
+                sp.GetRequiredService<IVerificaVies>(),
+                sp.GetRequiredService<ILogger<RiverificaPartiteIva>>(),
                 System.TimeSpan.FromMinutes(minutiVies)));
         // Annual renewal notices: every so many minutes. 0 disables it.
         double minutiAvvisi = int.TryParse(
@@ -207,6 +195,9 @@ public static partial class Servizio
         if (modalita == ModalitaServizio.Portale && minutiAvvisi > 0)
             builder.Services.AddHostedService(sp => new AvvisiDiRinnovoAnnuale(
                 sp.GetRequiredService<Workbench>(),
+                sp.GetRequiredService<IInvioEmail>(),
+                indirizzoConfigurato ?? "",
+                sp.GetRequiredService<ILogger<AvvisiDiRinnovoAnnuale>>(),
                 System.TimeSpan.FromMinutes(minutiAvvisi)));
         // Deadline notices (digest): every so many minutes. 0 disables it.
         double minutiServizio = int.TryParse(
@@ -215,6 +206,9 @@ public static partial class Servizio
         if (modalita == ModalitaServizio.Portale && minutiServizio > 0)
             builder.Services.AddHostedService(sp => new AvvisiDiServizioDelPortale(
                 sp.GetRequiredService<Workbench>(),
+                sp.GetRequiredService<IInvioEmail>(),
+                indirizzoConfigurato ?? "",
+                sp.GetRequiredService<ILogger<AvvisiDiServizioDelPortale>>(),
                 System.TimeSpan.FromMinutes(minutiServizio)));
         // Retention of the portal's own records (tickets, audits, invoice
         // dispatches, reservations). In hours; default 24, 0 disables the job.
@@ -224,6 +218,8 @@ public static partial class Servizio
         if (modalita == ModalitaServizio.Portale && oreConservazione > 0)
             builder.Services.AddHostedService(sp => new ConservazioneDelPortale(
                 sp.GetRequiredService<Workbench>(),
+                sp.GetRequiredService<PonteAssistenza>(),
+                sp.GetRequiredService<ILogger<ConservazioneDelPortale>>(),
                 System.TimeSpan.FromHours(oreConservazione)));
         if (!string.IsNullOrEmpty(opzioni.Indirizzo))
             builder.WebHost.UseUrls(opzioni.Indirizzo);
@@ -232,6 +228,7 @@ public static partial class Servizio
             builder.Services.AddSingleton<PostaRecupero>();
             builder.Services.AddHostedService(sp => sp.GetRequiredService<PostaRecupero>());
         }
+        Func<HttpContext, string?> IndirizzoPubblicoDi = ctx => IndirizzoPubblico(ctx, indirizzoConfigurato);
         // The console never caches its assets: without this a
         // browser can keep a down-level app.js and hide new features.
         static void SenzaCache(StaticFileResponseContext ctx)
@@ -284,17 +281,6 @@ public static partial class Servizio
         // può restare dietro al browser di chi ha già aperto l'account.
         app.UseStaticFiles(new StaticFileOptions { OnPrepareResponse = SenzaCache });
         var json = JsonOpts.Pretty;
-        ConoscenzaApi.Mappa(app, modalita == ModalitaServizio.Portale, collegata,
-            ContoCorrente);
-        AiGestitaApi.Mappa(app, modalita == ModalitaServizio.Portale, collegata);
-        // Configuração de IA do Locale em si (chave, modelo, URL).
-        if (modalita == ModalitaServizio.Locale)
-        {
-            ConfigurazioneAiApi.MappaConfigurazioneAi(app);
-            ModelloLocaleApi.MappaModelloLocale(app);
-            AiLocaleInstallazioneApi.MappaInstallazioneAiLocale(app);
-            LinguaInterfacciaApi.MappaLinguaInterfaccia(app);
-        }
 
         // Same-origin guard at the API boundary: unsafe methods on /api/
         // coming from another origin are rejected.
@@ -365,7 +351,7 @@ public static partial class Servizio
                 await ctx.Response.WriteAsJsonAsync(new
                 {
                     error = bloccato.Message,
-                    tentativiResidui = TentativiResiduiDopo(bloccato.Rifiuto)
+                    rifiuto = DescriviRifiuto(bloccato.Rifiuto)
                 });
             }
             catch (ConoscenzaException compilazione) when (!ctx.Response.HasStarted)
@@ -384,39 +370,64 @@ public static partial class Servizio
                 });
             }
         });
-        app.MapGet("/api/stato", async (Workbench w, HttpContext ctx, CancellationToken c) =>
+        // Il cancello della licenza sulla richiesta, in postazione: il lavoro sotto /api/
+        // passa solo con una licenza (o una prova) valida. Ne restano fuori le rotte del
+        // conto, quelle dei diritti e della licenza stessa (per leggerla e caricarla), e
+        // quelle che LiberoDaLicenza esenta; il ponte MCP ha il suo cancello per strumento.
+        if (modalita == ModalitaServizio.Postazione)
+            app.Use(async (ctx, next) =>
+            {
+                var percorso = Percorso(ctx);
+                if (percorso.StartsWith("/api/", StringComparison.Ordinal)
+                    && !LiberoDaLicenza(ctx.Request, percorso)
+                    && !RiguardaIlConto(percorso)
+                    && !SenzaCancello(percorso))
+                    await ctx.RequestServices.GetRequiredService<Workbench>().Cancello
+                        .ControllaAsync(null, ctx.RequestAborted);
+                await next();
+            });
+
+        app.MapGet("/api/stato", (Workbench w, HttpContext ctx) =>
         {
             var conto = ctx.Items[ElementoConto] as Zalvoro.V2.Commerce.Conto;
-            if (conto is null) return Results.Json(w.Stato(), json);
-            return Results.Json(w.Stato(conto, await RispostaAgenteAsync(w, false, c)), json);
+            return Results.Json(new
+            {
+                modalita = modalita.ToString(),
+                versione = Workbench.Versione,
+                collegata,
+                conto = conto is null ? null : DescriviConto(w, conto),
+                banco = w.StatoPubblico()
+            }, json);
         });
         app.MapPost("/api/registrazione", async (Workbench w, HttpContext ctx, IscrizioneRequest request, CancellationToken c) =>
         {
-            if (request.Password != request.PasswordRipetuta)
-                return Results.BadRequest(new { error = "Le due password non coincidono." });
-            var d = request.Dati;
-            var conto = ctx.Items[ElementoConto] as Zalvoro.V2.Commerce.Conto;
-            if (conto is null && w.Commercio.Impostazioni.AccessoObbligatorio
-                && string.IsNullOrWhiteSpace(request.Modalita))
-                return Results.BadRequest(new { error =
-                    "Per creare il conto scegliere «Crea il conto»; per lasciarlo aperto (ospite) «Più tardi»." });
-            var nuovo = conto ?? w.Commercio.Registra(
-                request.Email, request.Nome, request.Password, d?.Tipo ?? "",
-                d?.Partitaiva ?? "", d?.Nome ?? "", d?.Municipio ?? "", d?.Codicefiscale ?? "");
-            var esito = w.Commercio.Verifiche.AvviaVerifica(
-                nuovo.Id, request.Password,
-                conto is null ? TipoVerifica.ConfermaNuovoConto : TipoVerifica.ConfermaModifica);
-            var agente = await RispostaAgenteAsync(w, true, c);
-            return Results.Json(new { stato = w.Stato(nuovo, agente), verifica = MessaggioVerifica(esito) }, json);
+            if (!w.Commercio.Impostazioni.RegistrazioneAperta && w.Commercio.Conti.Quanti() > 0)
+                return Results.BadRequest(new { error = "La registrazione di nuovi conti è chiusa." });
+            Conto nuovo;
+            try
+            {
+                // Il primo conto dell'installazione ne è il titolare.
+                nuovo = w.Commercio.Conti.Registra(request.Email ?? "", request.Password ?? "",
+                    w.Commercio.Conti.Quanti() == 0 ? "titolare" : "utente");
+                if (request.Cliente is not null)
+                    w.Commercio.ImpostaCliente(nuovo.ContoId, request.Cliente);
+            }
+            catch (Exception e) when (e is ArgumentException or DatiNonValidiException)
+            {
+                return Results.BadRequest(new { error = e.Message });
+            }
+            return Results.Json(new
+            {
+                conto = DescriviConto(w, nuovo),
+                verifica = await MessaggioVerificaAsync(w, ctx, nuovo, IndirizzoPubblicoDi, c)
+            }, json);
         });
         app.MapPost("/api/verifica/rinvia", async (Workbench w, HttpContext ctx, CancellationToken c) =>
         {
             var conto = ctx.Items[ElementoConto] as Conto;
             if (conto is null)
                 return Results.BadRequest(new { error = "Manca una sessione di conferma attiva." });
-            var esito = w.Commercio.Verifiche.RinviaVerifica(conto.Id);
-            var agente = await RispostaAgenteAsync(w, false, c);
-            return Results.Json(new { stato = w.Stato(conto, agente), verifica = MessaggioVerifica(esito) }, json);
+            return Results.Json(new { verifica = await MessaggioVerificaAsync(w, ctx, conto, IndirizzoPubblicoDi, c) }, json);
         });
         app.MapGet("/api/verifica/{gettone}", (Workbench w, string gettone) =>
         {
@@ -433,458 +444,86 @@ public static partial class Servizio
                     "crediti di benvenuto, per provare", "omaggio:" + esito.ContoId);
             return Results.Redirect($"/?verifica=ok&crediti={omaggio}");
         });
-        app.MapPost("/api/accesso", async (Workbench w, HttpContext ctx, CredenzialiRequest request, CancellationToken c) =>
+        app.MapPost("/api/accesso", (Workbench w, HttpContext ctx, CredenzialiRequest request) =>
         {
-            var conto = w.Commercio.Autentica(request.Email, request.Password)
-                        ?? throw new LavoroNonConsentito(Rifiuto.SbagliatoAlBanco);
-            if (!conto.Attivo)
+            var esito = w.Commercio.Conti.Accedi(request.Email ?? "", request.Password ?? "");
+            if (!esito.Riuscito)
+                return Results.Json(new { error = esito.Errore }, json, statusCode: StatusCodes.Status401Unauthorized);
+            if (!esito.Conto.Attivo)
                 return Results.BadRequest(new { error = "L'account è sospeso." });
-            string? rinnovato = null;
-            if (request.Andiamo)
-            {
-                var agente = await RispostaAgenteAsync(w, true, c);
-                var misura = agente.Sessione;
-                var scadenza = misura is { TempoRimasto: not null }
-                    ? misura.UsataDal.Add(misura.TempoRimasto.Value)
-                    : (System.DateTime?)null;
-                if (scadenza is null || scadenza != conto.SessioneScade)
-                {
-                    rinnovato = w.Commercio.RinnovaSessione(conto.Id)
-                                ?? throw new LavoroNonConsentito(Rifiuto.SenzaConferma);
-                    conto = Conto.Per(ctx.Items[ElementoConto]!, rinnovato);
-                }
-                if (agente.Sessione is not null)
-                    ctx.Response.Cookies.Append(ScadenzaAgente,
-                        agente.Sessione.UsataDal.Add(agente.Sessione.TempoRimasto!.Value).ToString("O"), OpzioniCookie(ctx));
-                ctx.Response.Cookies.Append(CookieConto, rinnovato, OpzioniCookie(ctx));
-            }
-            else ctx.Response.Cookies.Append(ScadenzaAgente, "", OpzioniCookie(ctx, durata: TimeSpan.FromMilliseconds(1)));
-            return Results.Json(new { stato = w.Stato(conto, await RispostaAgenteAsync(w, false, c)), sessioneRinnovata = rinnovato is not null }, json);
+            ctx.Response.Cookies.Append(CookieConto, esito.Gettone, OpzioniCookie(ctx));
+            return Results.Json(new { conto = DescriviConto(w, esito.Conto) }, json);
         });
         app.MapPost("/api/conto/password", (Workbench w, HttpContext ctx, CambioPasswordRequest request) =>
         {
             var conto = ctx.Items[ElementoConto] as Conto;
             if (conto is null)
-                return Results.BadRequest(new { error = "Manca una sessione di conferma attiva." });
-            var esito = w.Commercio.Verifiche.AvviaVerifica(
-                conto.Id, request.NuovaPassword, TipoVerifica.ConfermaPassword);
-            return Results.Json(new { verifica = MessaggioVerifica(esito) }, json);
+                return Results.Unauthorized();
+            var errore = w.Commercio.Conti.CambiaPassword(conto.ContoId, request.Vecchia ?? "", request.Nuova ?? "");
+            return errore is null
+                ? Results.Json(new { messaggio = "Password cambiata: le altre sessioni del conto sono chiuse." }, json)
+                : Results.BadRequest(new { error = errore });
         });
         app.MapGet("/api/conti", (Workbench w, HttpContext ctx) =>
         {
-            var conto = ContoCorrente(w, ctx);
-            if (!conto.Attivo)
-                return Results.BadRequest(new { error = "L'account è sospeso." });
+            if (!ETitolare(w, ctx)) return SoloIlTitolare("I conti");
+            var conto = ctx.Items[ElementoConto] as Conto;
             return Results.Json(new
             {
-                conti = w.Commercio.ContiDelTitolare(conto).Select(c => new
+                conti = w.Commercio.Conti.Elenco().Select(c => new
                 {
-                    id = c.Id,
+                    id = c.ContoId,
                     email = c.Email,
-                    nome = c.Nome,
-                    ruolo = c.Ruolo.ToString(),
+                    ruolo = c.Ruolo,
                     attivo = c.Attivo,
-                    ultimoAccesso = c.UltimoAccesso,
-                    principale = c.Id == conto.Id
+                    creatoIl = c.CreatoIl,
+                    principale = c.ContoId == conto?.ContoId
                 })
             }, json);
         });
         app.MapPost("/api/conti/{contoId}/ruolo", (Workbench w, HttpContext ctx, string contoId, RuoloRequest request) =>
         {
-            var conto = ContoCorrente(w, ctx);
-            if (!conto.Attivo)
-                return Results.BadRequest(new { error = "L'account è sospeso." });
-            return Results.Json(ContoCambiato(
-                w, w.Commercio.CambiaRuolo(conto, contoId, request.Ruolo), ctx));
+            if (!ETitolare(w, ctx)) return SoloIlTitolare("I ruoli");
+            var errore = w.Commercio.Conti.ImpostaRuolo(contoId, request.Ruolo ?? "");
+            return errore is null ? Results.NoContent() : Results.BadRequest(new { error = errore });
         });
         app.MapPost("/api/conti/{contoId}/stato", (Workbench w, HttpContext ctx, string contoId, StatoContoRequest request) =>
         {
-            var conto = ContoCorrente(w, ctx);
-            if (!conto.Attivo)
-                return Results.BadRequest(new { error = "L'account è sospeso." });
-            return Results.Json(ContoCambiato(
-                w, w.Commercio.ImpostaAttivo(conto, contoId, request.Attivo), ctx));
+            if (!ETitolare(w, ctx)) return SoloIlTitolare("I conti");
+            var errore = w.Commercio.Conti.ImpostaAttivo(contoId, request.Attivo);
+            return errore is null ? Results.NoContent() : Results.BadRequest(new { error = errore });
         });
         app.MapPost("/api/conti/{contoId}/crediti", (Workbench w, HttpContext ctx, string contoId,
                 RettificaRequest request) =>
         {
-            var conto = ContoCorrente(w, ctx);
-            if (!conto.Attivo)
-                return Results.BadRequest(new { error = "L'account è sospeso." });
-            w.Commercio.AccreditaACarico(conto, contoId, request.Crediti, request.Motivo ?? "");
-            return Results.Json(new { stato = w.Stato(),
-                messaggio = "Credito accreditato dall'amministratore." });
-        });
-        app.MapPost("/api/uscita", async (Workbench w, HttpContext ctx, CancellationToken c) =>
-        {
-            var conto = ContoCorrente(w, ctx);
-            if (!conto.Attivo)
-                return Results.BadRequest(new { error = "L'account è sospeso." });
-            var corpo = await JsonDocument.ParseAsync(ctx.Request.Body, cancellationToken: c);
-            bool stessaIstanza = corpo.RootElement.TryGetProperty("stessaIstanza", out var si)
-                                 && si.ValueKind == JsonValueKind.True;
-            var agente = stessaIstanza
-                ? (await w.AgenteAsync(c)).Agente
-                : await RispostaAgenteAsync(w, false, c);
-            var fineSessione = ctx.Items[ElementoScadutaSessione] as SessioneScaduta;
-            if (corpo.RootElement.TryGetProperty("consumaSessione", out var consuma)
-                && consuma.ValueKind == JsonValueKind.True)
-                fineSessione = w.Commercio.ChiudeAccesso(conto.Id, agente);
-            return Results.Json(new
+            if (!ETitolare(w, ctx)) return SoloIlTitolare("I crediti");
+            try
             {
-                stato = fineSessione is null ? w.Stato(conto, agente) : null,
-                sospensione = fineSessione,
-                finitura = w.Finitura
-            }, json);
+                w.Commercio.Crediti.Accredita(contoId, request.Crediti, TipoMovimento.Rettifica,
+                    request.Motivo ?? "", "rettifica:" + Guid.NewGuid().ToString("n"));
+            }
+            catch (ArgumentException e)
+            {
+                return Results.BadRequest(new { error = e.Message });
+            }
+            return Results.Json(new { saldo = w.Commercio.Crediti.Saldo(contoId),
+                messaggio = "Credito accreditato dall'amministratore." }, json);
         });
-        app.MapGet("/api/conto", async (Workbench w, HttpContext ctx, CancellationToken c) =>
+        app.MapPost("/api/uscita", (Workbench w, HttpContext ctx) =>
+        {
+            if (ctx.Request.Cookies[CookieConto] is { Length: > 0 } gettone)
+                w.Commercio.Conti.Esci(gettone);
+            ctx.Response.Cookies.Delete(CookieConto);
+            return Results.NoContent();
+        });
+        app.MapGet("/api/conto", (Workbench w, HttpContext ctx) =>
         {
             var conto = ctx.Items[ElementoConto] as Zalvoro.V2.Commerce.Conto;
-            if (conto is null) return Results.Json(w.Stato(), json);
-            return Results.Json(w.Stato(conto, await RispostaAgenteAsync(w, false, c)), json);
+            return conto is null ? Results.Unauthorized() : Results.Json(DescriviConto(w, conto), json);
         });
-        app.MapGet("/api/crediti/pacchetti", (Workbench w, HttpContext ctx) =>
-        {
-            var conto = ContoCorrente(w, ctx);
-            object? stripe = null;
-            if (Workbench.PagamentiAttivi)
-                stripe = new { prova = w.Pagamenti.InProva, liveSbloccabile = w.Commercio.Impostazioni.StripeLiveAbilitato,
-                    live = w.Commercio.Impostazioni.StripeLiveAbilitato || !w.Pagamenti.InProva,
-                    chiave = w.Pagamenti.ChiavePubblicabile };
-            if (w.ClientePortale() is { } cliente)
-                return Results.Json(new
-                {
-                    pacchetti = cliente.PacchettiDelPortale(conto).Catalogo,
-                    indirizzo = w.IndirizzoPortaleEffettivo(),
-                    documenti = cliente.PortaleAttivo(),
-                    pagamentiAttivi = w.Pagamenti.Disponibile,
-                    stripe
-                }, json);
-            return Results.Json(new
-            {
-                pacchetti = w.Pagamenti.Catalogo,
-                pagamentiAttivi = w.Pagamenti.Disponibile,
-                modalita = w.Pagamenti.InProva ? "prova" : "live",
-                stripe
-            }, json);
-        });
-        app.MapGet("/api/azienda", (Workbench w) =>
-            w.Commercio.DatiAzienda().Errore is { } mancanti
-                ? Results.BadRequest(new { error = mancanti }) : Results.Json(w.DatiAziendaDelFornitore(), json));
-        app.MapPost("/api/azienda", (Workbench w, HttpContext ctx, DatiAzienda dati) =>
-        {
-            try
-            {
-                w.Commercio.ImpostaAzienda(ContoCorrente(w, ctx), dati);
-                return Results.Json(new { stato = w.Stato() }, json);
-            }
-            catch (JsonException)
-            {
-                return Results.BadRequest(new { error = "Il dato cifrato del fornitore non è riconoscibile." });
-            }
-        });
-        app.MapGet("/api/conto/anagrafica", (Workbench w, HttpContext ctx) =>
-            Results.Json(new { anagrafica = w.Commercio.AnagraficaDi(ContoCorrente(w, ctx)).Dati }, json));
-        app.MapPost("/api/conto/anagrafica", async (Workbench w, HttpContext ctx, DatiCliente dati, CancellationToken c) =>
-        {
-            try
-            {
-                var conto = ContoCorrente(w, ctx);
-                await w.ImpostaAnagraficaAsync(conto, dati, c);
-                // In portal mode the record also lives in it (the invoice is issued
-                // there): propagate without failing the local registration.
-                if (w.ClientePortale() is { } cliente)
-                    try { await cliente.ImpostaAnagraficaAsync(dati, c); }
-                    catch (PortaleNonRaggiungibile) { /* torna alla sessione e riprova */ }
-                    catch (HttpRequestException) { }
-                return Results.Json(new { stato = w.Stato() }, json);
-            }
-            catch (JsonException)
-            {
-                return Results.BadRequest(new
-                {
-                    error = "Il dato cifrato di un destinatario non è riconoscibile."
-                });
-            }
-        });
-        app.MapGet("/api/fatture", (Workbench w, HttpContext ctx) =>
-        {
-            var conto = ContoCorrente(w, ctx);
-            if (w.ClientePortale() is { } cliente)
-            {
-                var esito = cliente.FattureDelPortale(conto);
-                if (esito.Elenco is not null)
-                    return Results.Json(new
-                    {
-                        fatture = esito.Elenco,
-                        documentiDisponibili = true,
-                        versioni = true,
-                        messaggio = esito.Elenco.Count == 0
-                            ? "Non hai ancora acquistato crediti: quando lo farai, le fatture e le ricevute compariranno qui."
-                            : null
-                    }, json);
-                return Results.Json(new
-                {
-                    fatture = cliente.FattureLocali(conto),
-                    documentiDisponibili = false,
-                    versioni = true,
-                    messaggio = esito.Messaggio
-                        ?? "Le fatture si leggono nell'account del portale."
-                }, json);
-            }
-            if (!w.Pagamenti.InProva)
-                return Results.Ok(new
-                {
-                    fatture = Array.Empty<FatturaRiepilogo>(),
-                    documentiDisponibili = false,
-                    versioni = false,
-                    messaggio = "Le fatture sono in elaborazione dal portale: serve una revisione del blocco Versioni prima di esporle nelle altre mappe attive."
-                });
-            var elenco = w.Fatture.DelConto(conto.Id).Select(f =>
-            {
-                var doc = Zalvoro.V2.Commerce.Fatture.A(f);
-                return new FatturaRiepilogo(
-                    doc.Anno, doc.Numero, doc.Tipo + " n. " + doc.Numero,
-                    doc.Emessa, doc.Totale, doc.Valuta, doc.Pacchetto, doc.Credito,
-                    $"/api/fatture/{doc.Anno}/{doc.Numero}?copia=" + Uri.EscapeDataString("copia del destinatario"));
-            }).ToArray();
-            return Results.Json(new { fatture = elenco, documentiDisponibili = true, versioni = false }, json);
-        });
-        app.MapGet("/api/fatture/sospese", (Workbench w, HttpContext ctx) =>
-            w.Pagamenti.InProva
-                ? Results.Json(new { fatture = w.FattureSospese.DelConto(ContoCorrente(w, ctx).Id)
-                    .Select(FatturaSospesaVista.DaFattura).ToArray() }, json)
-                // Come per l'elenco: fuori dalla fase di prova non si presentano documenti.
-                : Results.Ok(new { fatture = Array.Empty<FatturaSospesaVista>(),
-                    documentiDisponibili = false, versioni = false,
-                    messaggio = "Le fatture sono in elaborazione dal portale: serve una revisione del blocco Versioni prima di esporle nelle altre mappe attive." }));
-        app.MapGet("/api/fatture/{anno:int}/{numero:int}", (Workbench w, HttpContext ctx, int anno, int numero, string? copia) =>
-        {
-            var conto = ContoCorrente(w, ctx);
-            var fattura = w.Fatture.DelConto(conto.Id)
-                .Select(f => Zalvoro.V2.Commerce.Fatture.A(f))
-                .FirstOrDefault(doc => doc.Anno == anno && doc.Numero == numero);
-            if (fattura is null)
-            {
-                return Results.NotFound(new { error = "Fattura non trovata." });
-            }
-            return Results.Json(fattura, json);
-        });
-        app.MapPost("/api/crediti/ricarica", async (Workbench w, HttpContext ctx,
-                    IHttpClientFactory fabbrica, RicaricaRequest request, CancellationToken c) =>
-        {
-            var conto = ContoCorrente(w, ctx);
-            if (!conto.Attivo)
-                return Results.BadRequest(new { error = "L'account è sospeso." });
-            string? scusaPagamenti = !Workbench.PagamentiAttivi
-                ? $"Il locale «{Workbench.NomeProdotto}» non vende crediti: li acquisti il portale, dove li paga la manutenzione."
-                : !w.Pagamenti.Disponibile ? "Pagamenti non configurati."
-                    : w.Commercio.RiepilogoCrediti(conto.Id).Incerto
-                      || w.Commercio.Verifiche.RevocheDaComunicare(conto.Id)
-                      || w.Commercio.Verifiche.AccertamentiRecuperiVanno(conto.Id) is { Count: > 0 }
-                      || !Workbench.RecuperatoreVerificatoCompatibile(w.Catalogo) ? "Recupero in corso: l'acquisto riprende a recupero terminato."
-                        : null;
-            if (scusaPagamenti is not null || conto.Ruolo == RuoloConto.EsternoRecuperatore)
-                return Results.Json(new { stato = w.Stato(),
-                    messaggio = scusaPagamenti ?? "Sessione esterna sola-recupero: niente acquisto, niente entitlement." });
-            var radice = w.RadiceSicura(conto);
-            var griglia = w.Commercio.GrigliaSettimanale(conto.Id);
-            var strada = w.DirigeseliezioneProcesso(radice);
-            var esito = w.Commercio.Pacchetti.Cerca(request.Pacchetto);
-            var quantita = Math.Max(1, request.Quantita);
-            var importo = (esito.Conto?.Totale ?? 0) * quantita;
-            var ufficio = w.Commercio.RiepilogoCrediti(conto.Id);
-            // Mai emettere la fattura di un acquisto del quale non si è ancora
-            // sicuri.
-            if (ufficio.Incerto)
-                return Results.Json(new { stato = w.Stato(),
-                    messaggio = $"Acquisto non eseguito: {ufficio.Nota}" });
-            NotaCredito? notaResidua = ufficio.Totale == 0
-                ? null
-                : w.NoteCredito.Proponi(DateTime.UtcNow, conto, ufficio);
-            var tentativoId = Guid.NewGuid().ToString("N");
-            if (!Guid.TryParse(request.Iscrizione, out var iscrizioneTentativo))
-                iscrizioneTentativo = Guid.NewGuid();
-            var iscrizione = iscrizioneTentativo.ToString("D");
-            w.ChiedeAcquistoCrediti(conto.Id, request.Pacchetto, quantita, importo, tentativoId);
-            if (w.ClientePortale() is { } cliente)
-            {
-                cliente.ForniscePortaleIscrizioneSupplemento(iscrizioneTentativo);
-                var invio = await cliente.AcquistaSupplementoPortaleAsync(request.Pacchetto,
-                    quantita, strada, !string.IsNullOrWhiteSpace(notaResidua?.Cuf),
-                    notaResidua?.Cuf, griglia.Totale, griglia.Esito, c);
-                if (invio.Tesoro is null)
-                    return Results.Json(new { stato = w.Stato(), messaggio = invio.Messaggio });
-                Zalvoro.V2.Commerce.Fatture.Documento fatturaAcquisto;
-                if (invio.ViaPayroll)
-                    fatturaAcquisto = Zalvoro.V2.Commerce.Fatture.AIperSaper(invio.Ricevuta!) with
-                    {
-                        Tipo = "Fattura",
-                        Diritto = "Fattura di vendita",
-                        Titolo = "Fattura di vendita",
-                        Destinazione = null
-                    };
-                else
-                {
-                    var acquistatum = w.Commercio.OriginaSupplemento(
-                        conto.Id, invio.Tesoro, request.Pacchetto, quantita);
-                    fatturaAcquisto = w.DiffondeProcesso(acquistatum, w.Commercio.Importo(conto.Id));
-                }
-                w.EmetteElettron(fatturaAcquisto, "", "");
-                var attribuito = conto.Ruolo == RuoloConto.Titolare
-                    ? conto.Email : $"titolare {w.Commercio.TitolareDi(conto).Email}";
-                return Results.Json(new { fatturaNecromante = fatturaAcquisto, stato = w.Stato(),
-                    messaggio = $"Acquisto di {Workbench.Quanti(invio.Credito, "credito", "crediti")} registrato (gettone {invio.Gettone}). Fattura n. {fatturaAcquisto.Numero} scritta in fattura per {attribuito}." });
-            }
-            var quantitaRegolare = quantita;
-            var pagamento = await w.Pagamenti.CreaAsync(request.Pacchetto, quantita,
-                conto.Id, quantitaRegolare, griglia.Totale, griglia.Errore,
-                strada, tentativoId, iscrizione, c);
-            var purpose = new
-            {
-                source = "locale",
-                fatturaId = ufficio.Totale == 0 ? null : ufficio.FatturaId,
-                fatturaUsatoNetto = ufficio.Totale == 0 ? (decimal?)null : Fatture.Unicode(ufficio.Totale),
-                notaMathSegment = notaResidua?.Cuf,
-                consumeEntitlement = strada?.Cuf,
-                consumeGettone = strada?.Gettone,
-                tentativoId,
-                iscrizione,
-                ciclico = "1"
-            };
-            if (pagamento is not null)
-            {
-                w.Commercio.PendenzaPagamento(pagamento.No, pagamento.Gettone!,
-                    conto.Id, request.Pacchetto, quantita,
-                    pagamento.ImportoBolli, pagamento.Importo, quantitaRegolare,
-                    purpose, tentativoId, dataExtra: iscrizione);
-                return Results.Json(new
-                {
-                    checkout = true,
-                    url = pagamento.Url,
-                    stato = w.Stato(),
-                    messaggio = "Apertura del pagamento..."
-                });
-            }
-            // Pagamento di prova: l'acquisto è subito concluso in modo simulato.
-            var acquistato = w.Commercio.Acquista(conto.Id, request.Pacchetto, quantita,
-                pacchettoPrepagato: strada?.Cuf, riscattoComplimento: strada?.Gettone,
-                consumaComplimento: strada?.Cuf,
-                fornitorefattura: notaResidua?.Cuf, tentativoFattura: tentativoId,
-                ventoloIscrizione: iscrizione);
-            var fattura = w.Fatturazione(acquistato, notaResidua, griglia.Totale, griglia.Figura,
-                griglia.Esito, griglia.Rivedere, imponibileServizio: griglia.Totale);
-            var ingressato = w.DiffondeProcesso(fattura, w.Commercio.Importo(conto.Id));
-            w.EmetteElettron(ingressato, "", "");
-            notaResidua?.Stampa();
-            return Results.Json(new { fatturaNecromante = ingressato, stato = w.Stato(),
-                messaggio = $"Acquisto simulato: {Workbench.Quanti(acquistato.Credito, "credito", "crediti")} aggiunti. Fattura n. {ingressato.Numero} scritta in fattura per {conto.Email}." });
-        });
-        app.MapPost("/api/stripe/avvisi", async (Workbench w, HttpContext ctx,
-                    CancellationToken c) =>
-        {
-            if (w.Pagamenti.InProva)
-                return Results.Json(new { stato = w.Stato(), messaggio =
-                    "Il possesso a distanza non è consentito: segnala la copia posseduta, questa sessione va anche prima della presa in carico." });
-            if (!Workbench.PagamentiAttivi)
-                return Results.Ok(new { ricevuti = 0, completati = 0, esclusi = 0,
-                    messaggio = $"Il locale «{Workbench.NomeProdotto}» non vende crediti. Gli acquisti in attesa si chiudono dal portale, che li paga."});
-            if (w.ClientePortale() is { } cliente)
-                return Results.Json(await cliente.AvvisiDelPortalePagamentiAsync(Chiamante(ctx), c));
-            return Results.Json(await w.Pagamenti.RiconciliaAsync(Chiamante(ctx), c));
-        });
-        app.MapGet("/api/impostazioni", (Workbench w, HttpContext ctx) => Results.Json(new
-        {
-            registrazioneAperta = w.Commercio.Impostazioni.RegistrazioneAperta,
-            creditiAttivi = w.Commercio.Impostazioni.CreditiAttivi,
-            creditiOmaggio = w.Commercio.Impostazioni.CreditiOmaggio,
-            accessoObbligatorio = w.Commercio.Impostazioni.AccessoObbligatorio,
-            serraturaLocale = w.Commercio.Impostazioni.SerraturaLocale,
-            stripeLive = w.Commercio.Impostazioni.StripeLiveAbilitato,
-            stripeInProva = w.Pagamenti.InProva,
-            risparmioEventi = w.Catalogo.RisparmioDegliEventi,
-            linguaInterfaccia = w.Commercio.Impostazioni.LinguaInterfaccia,
-            gobbietti = w.Lenti.Gobbietti()
-        }));
-        app.MapPost("/api/impostazioni", async (Workbench w, HttpContext ctx, ImpostazioniRequest request, CancellationToken c) =>
-        {
-            w.Lenti.ImpostaGobbietti(ContoCorrente(w, ctx),
-                request.Gobbietti?.Where(g => g is not null).Select(g => g!.Trim()) ?? []);
-            w.Commercio.ImpostaRegistrazioneAperta(request.RegistrazioneAperta);
-            bool haChiesto = w.Commercio.Impostazioni.StripeLiveAbilitato
-                             && w.Pagamenti.RimboccaPrassiStripe == "";
-            w.Commercio.ImpostaStripeLive(request.StripeLive);
-            w.Commercio.ImpostaCreditiAttivi(request.CreditiAttivi);
-            w.Commercio.ImpostaRisparmioEventi(request.RisparmioEventi);
-            w.Commercio.ImpostaCreditiOmaggio(request.CreditiOmaggio);
-            w.Commercio.ImpostaAccessoObbligatorio(request.AccessoObbligatorio);
-            w.ImpostaSerraturaLocale(request.SerraturaLocale);
-            w.Commercio.ImpostaLinguaInterfaccia(request.LinguaInterfaccia);
-            string messaggio = "Impostazioni salvate.";
-            if (request.StripeLive && !haChiesto && w.Pagamenti.InProva)
-            {
-                try
-                {
-                    var segreto = w.Celebre.Related ??
-                                  throw new InvalidOperationException("Chiave Stripe live non configurata.");
-                    await w.Pagamenti.PromuoveAsync(segreto, c);
-                    messaggio = $"Stripe passa in produzione: titolare verificato, {w.Pagamenti.AltriContiVerificati.Count} conti in prova segnalati e webhook aggiornato.";
-                }
-                catch (Exception ex) when (ex is HttpRequestException or JsonException or InvalidOperationException)
-                {
-                    throw new InvalidOperationException("Stripe non risponde oppure non ha ancora verificato l'identità: i pagamenti restano spenti. Riprova fra poco dalle impostazioni.", ex);
-                }
-            }
-            return Results.Json(new { stato = w.Stato(), messaggio });
-        });
-        app.MapPost("/api/impostazioni/tariffe", async (Workbench w, HttpContext ctx, TariffaRequest request, CancellationToken c) =>
-        {
-            var conto = ContoCorrente(w, ctx);
-            var agente = w.TariffaAgente();
-            if (request.Servizio == CatalogoAiGestita.Servizio && agente is not null
-                && w.Commercio.Licenza.Servizi.ContainsKey(CatalogoAiGestita.Servizio)
-                && !w.Commercio.DaccordoProcesso(CatalogoAiGestita.Servizio, request.Subita, request.NonPagate))
-                return Results.BadRequest(new { error =
-                    $"Impossibile: la tariffa in uso è {agente.Tariffa:0.#######}/{agente.SenzaTariffa} {request.Valuta.ToUpper()}, inserire l'intero DECIMAL{Fatture.DecimaleFiscale} che la esprime." });
-            w.Commercio.Licenza.ImpostaScrittura(conto, request.Servizio, request.Valuta, request.Subita, request.NonPagate);
-            return Results.Json(new { stato = w.Stato(), messaggio =
-                $"Salvato: il servizio {request.Servizio.ToUpper()} — {request.Valuta.ToUpper()} {request.Subita} noleggiato, {request.NonPagate} a soggetto non obbligato a pagare." });
-        });
-        // Portal-only routes.
-        if (modalita == ModalitaServizio.Portale)
-        {
-            AccountGuest();
-            DetrazioneDelConto();
-            DownloadDelPortale.Mappa(app, dataRoot, ContoCorrente,
-                ControllaPagamentoLocalAsync);
-            AcquistiDelPortale.Mappa(app, ContoCorrente,
-                ControllaPagamentoLocalAsync,
-                IndirizzoPubblicoDi);
-            RecuperoDelPortale.Mappa(app, IndirizzoPubblicoDi);
-            AccettazioneDelPortale.Mappa(app, ContoCorrente,
-                ControllaPagamentoLocalAsync,
-                IndirizzoPubblicoDi);
-            AvvisiEConservazioneDelPortale.Mappa(app,
-                ControllaPagamentoLocalAsync);
-            var pagamenti = app.Services.GetRequiredService<Workbench>().Pagamenti;
-            if (pagamenti.Spenti is null)
-                Console.Error.WriteLine(
-                    $"Pagamenti: Stripe in modalità {(pagamenti.InProva ? "test" : "live")}; segreto del webhook {(pagamenti.WebhookConfigurato ? "presente" : "ASSENTE: solo riconciliazione")}; " +
-                    (pagamenti.InProva
-                        ? $"comprano il titolare e {pagamenti.ContiDiProva.Count} conti di prova dichiarati."
-                        : "acquisti aperti ai clienti con requisiti di vendita verificati."));
-            else
-                Console.Error.WriteLine($"Pagamenti: spenti — {pagamenti.Spenti}");
-            if (string.IsNullOrWhiteSpace(indirizzoConfigurato))
-                Console.Error.WriteLine("Indirizzo pubblico: NON configurato (Zalvoro:Portale:IndirizzoPubblico). Link delle email e ritorni da Stripe si costruiscono solo per le richieste locali; da fuori rispondono «non disponibile».");
 
-            app.MapPost("/api/modello", async (Workbench w, HttpContext ctx, RichiestaModello r, CancellationToken c)
-                => Results.Json(await w.AusilioModelloAnzitempoAsync(r, c), json));
-        }
-        if (modalita == ModalitaServizio.Locale)
-        {
-            RisorseDelLocale();
-        }
+        // I gruppi di rotte, ciascuno registrato una volta sola.
+        MappaGruppi(app, modalita, collegata, dataRoot, indirizzoPortale, IndirizzoPubblicoDi);
         return app;
     }
 }

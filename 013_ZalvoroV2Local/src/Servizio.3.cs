@@ -18,7 +18,6 @@ using Zalvoro.V2.Commerce;
 using Zalvoro.V2.Core;
 using Zalvoro.V2.Engine;
 using Zalvoro.V2.Scada;
-using Zalvoro.V2.Workbench;
 
 namespace Zalvoro.V2.Local;
 
@@ -78,7 +77,7 @@ public static partial class Servizio
                 prova.NomeMacchina,
                 Scaduta = l.ScadeIl is { } scade && w.Clock.Now > scade,
             },
-            conteggio.Attive, conteggio.Totale, PostazioniContate = conteggio.Postazioni, conteggio.Libere,
+            conteggio.Attive, Totale = w.Commercio.Attivazioni.Di(l.LicenzaId).Count, PostazioniContate = l.Postazioni, Libere = conteggio.Liberabili,
             Di = w.Commercio.Attivazioni.Di(l.LicenzaId).Where(a => a.Viva)
                 .Select(a => new { a.AttivazioneId, a.NomeMacchina, a.Impronta, attivataIl = a.AttivataIl }).ToArray() };
     }
@@ -266,7 +265,7 @@ public static partial class Servizio
 
 
     internal static ModelIntensity LeggiIntensitaOppureNormale(string? s)
-        => Enum.TryParse<ModelIntensity>(s, ignoreCase: true, out var i) ? i : ModelIntensity.Normal;
+        => Enum.TryParse<ModelIntensity>(s, ignoreCase: true, out var i) ? i : ModelIntensity.Normale;
 
 
     internal static IResult GettoneDelPonteNonValido() => Results.Json(

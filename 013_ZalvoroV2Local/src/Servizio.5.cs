@@ -28,7 +28,7 @@ public static partial class Servizio
             {
                 return Results.Json(new { errore = "Dati di fatturazione non ancora inseriti." }, (System.Text.Json.JsonSerializerOptions)null, null, 404);
             }
-            return Risposta(cliente);
+            return ComeJson(cliente);
         }
 
         internal async Task<IResult> SalvaClienteAsync(Workbench w, HttpContext ctx, DatiCliente dati, CancellationToken ct)
@@ -52,7 +52,7 @@ public static partial class Servizio
             }
             if (modalita != ModalitaServizio.Portale)
             {
-                return Risposta(dati);
+                return ComeJson(dati);
             }
             PartitaIvaVerificata verifica;
             if (ctx.RequestServices.GetRequiredService<LimiteRichieste>().Chiedi("partita-iva|" + conto.ContoId, 6, TimeSpan.FromHours(1)).Consentito)
@@ -63,7 +63,7 @@ public static partial class Servizio
             {
                 verifica = w.Commercio.PartiteIva.Per(conto.ContoId, dati);
             }
-            return Risposta(new
+            return ComeJson(new
             {
                 dati.Azienda,
                 dati.Denominazione,
@@ -88,7 +88,7 @@ public static partial class Servizio
                 return Results.StatusCode(401);
             }
             var fatture = w.Commercio.Fatture.Elenco(conto.Ruolo == "titolare" ? null : conto.ContoId, 50);
-            return Risposta(fatture.Select(f => new
+            return ComeJson(fatture.Select(f => new
             {
                 f.NumeroDocumento,
                 f.Data,
@@ -110,7 +110,7 @@ public static partial class Servizio
             {
                 return Results.StatusCode(403);
             }
-            return Risposta(w.Commercio.Fatture.Sospese(true));
+            return ComeJson(w.Commercio.Fatture.Sospese(true));
         }
 
         internal IResult ScaricaFattura(Workbench w, HttpContext ctx, int anno, int numero, string formato)
@@ -137,7 +137,7 @@ public static partial class Servizio
                 case "stampa":
                     return Results.Text(FatturaHtml.Genera(fattura), "text/html");
                 default:
-                    return Risposta(fattura);
+                    return ComeJson(fattura);
             }
         }
 
@@ -160,7 +160,7 @@ public static partial class Servizio
             try
             {
                 SessionePagamento sessione = await w.AvviaRicaricaAsync(r.Pacchetto, conto, indirizzo + "/?ricarica=ok", indirizzo + "/?ricarica=annullata", () => http.CreateClient("stripe"), ct);
-                return Risposta(new
+                return ComeJson(new
                 {
                     sessione.Id,
                     sessione.Url,
@@ -193,19 +193,19 @@ public static partial class Servizio
             string corpo = await lettore.ReadToEndAsync(ct);
             (int stato, string messaggio) = await w.Pagamenti.AvvisoAsync(corpo, (string)ctx.Request.Headers["Stripe-Signature"], ct);
             return stato == 200
-                ? Risposta(new { messaggio })
+                ? ComeJson(new { messaggio })
                 : Results.Json(new { errore = messaggio }, (System.Text.Json.JsonSerializerOptions)null, null, stato);
         }
 
         internal IResult LeggiImpostazioni(Workbench w, HttpContext ctx)
         {
             var impostazioni = w.Commercio.Impostazioni;
-            return Risposta(new
+            return ComeJson(new
             {
                 Tia = impostazioni.Tia.ToString(),
                 VersioniAmmesse = Impostazioni.VersioniAmmesse,
                 VersioniInstallate = PonteTia.VersioniInstallate(),
-                TiaDisponibile = w.StatoDelTia == StatoTia.Disponibile,
+                TiaDisponibile = w.StatoDelTia == StatoTia.Reale,
                 StatoTia = w.StatoDelTia.ToString(),
                 w.MotivoTiaIndisponibile,
                 impostazioni.TiaSimulato,
@@ -226,9 +226,9 @@ public static partial class Servizio
 
         internal async Task<IResult> SalvaImpostazioniAsync(Workbench w, HttpContext ctx, ImpostazioniRequest r, CancellationToken ct)
         {
-            if (!await EAmministratoreAsync(w, ctx, ct))
+            if (!ETitolare(w, ctx))
             {
-                return Servizio.NonAutorizzato("Le impostazioni");
+                return SoloIlTitolare("Le impostazioni");
             }
             if (!string.IsNullOrEmpty(r.Tia) || r.CopieTia != null || r.TiaSimulato.HasValue)
             {
@@ -272,10 +272,10 @@ public static partial class Servizio
                 {
                     impostazioni.ImpostaTiaSimulato(r.TiaSimulato.Value, w.Clock.Now);
                 }
-                return Risposta(new
+                return ComeJson(new
                 {
                     Tia = impostazioni.Tia.ToString(),
-                    TiaDisponibile = w.StatoDelTia == StatoTia.Disponibile,
+                    TiaDisponibile = w.StatoDelTia == StatoTia.Reale,
                     StatoTia = w.StatoDelTia.ToString(),
                     w.MotivoTiaIndisponibile,
                     impostazioni.TiaSimulato,
@@ -294,14 +294,14 @@ public static partial class Servizio
 
         internal async Task<IResult> SalvaTariffaAsync(Workbench w, HttpContext ctx, TariffaRequest r, CancellationToken ct)
         {
-            if (!await EAmministratoreAsync(w, ctx, ct))
+            if (!ETitolare(w, ctx))
             {
-                return Servizio.NonAutorizzato("Le tariffe");
+                return SoloIlTitolare("Le tariffe");
             }
             try
             {
                 w.Commercio.ImpostaTariffa(new Tariffa(r.Provider, r.Modello, r.InputPerMilione, r.OutputPerMilione, r.Valuta, r.Fonte, DateOnly.FromDateTime(w.Clock.Now.Date)));
-                return Risposta(w.Commercio.Tariffe());
+                return ComeJson(w.Commercio.Tariffe());
             }
             catch (ArgumentException ex)
             {

@@ -51,15 +51,15 @@ public static partial class Servizio
 
         app.MapGet("/api/mie-licenze", IResult (Workbench w, HttpContext ctx) =>
         {
-            Conto? conto = Conti(w, ctx);
+            Conto? conto = ContoDellaSessione(w, ctx);
             if (conto is null) return Results.Unauthorized();
-            return Rispondi(new
+            return ComeJson(new
             {
                 firmaDisponibile = w.Emissione.PuoFirmare,
                 macchinePerLicenza = 3,
                 licenze = LicenzeDelConto(w, conto.ContoId),
-                prova = ProvaDelConto(w, conto.ContoId),
-                blocco = BloccoDelConto(w, ctx, conto)?.Item1,
+                prova = DescriviProvaDelConto(w, conto.ContoId),
+                blocco = OstacoloAllaProva(w, ctx, conto)?.Item1,
                 giorniDiProva = 7,
                 prezzi = "i prezzi sono sul sito"
             });
@@ -67,20 +67,20 @@ public static partial class Servizio
 
         app.MapPost("/api/mie-licenze/prova", async Task<IResult> (Workbench w, HttpContext ctx, AttivazioneRequest r, CancellationToken ct) =>
         {
-            Conto? conto = Conti(w, ctx);
+            Conto? conto = ContoDellaSessione(w, ctx);
             if (conto is null) return Results.Unauthorized();
-            if (TroppeRichieste(ctx, "prova|indirizzo|" + LimiteRichieste.Chiamante(ctx), 5, TimeSpan.FromHours(1)) is { } perIndirizzo)
+            if (FrenaLaProva(ctx, "prova|indirizzo|" + LimiteRichieste.Chiamante(ctx), 5, TimeSpan.FromHours(1)) is { } perIndirizzo)
                 return perIndirizzo;
-            if (TroppeRichieste(ctx, "prova|conto|" + conto.ContoId, 5, TimeSpan.FromDays(1)) is { } perConto)
+            if (FrenaLaProva(ctx, "prova|conto|" + conto.ContoId, 5, TimeSpan.FromDays(1)) is { } perConto)
                 return perConto;
 
             await AccettazioneDelPortale.RiprovaLaPartitaIvaAsync(w, ctx, conto.ContoId, ct);
-            if (BloccoDelConto(w, ctx, conto) is { } blocco)
+            if (OstacoloAllaProva(w, ctx, conto) is { } blocco)
                 return Results.Json(new { errore = blocco.Item1, caso = blocco.Item2 }, statusCode: blocco.Item3);
 
             EsitoProva esito = w.Emissione.AttivaProva(conto.ContoId, conto.Email, r.Impronta ?? "", r.NomeMacchina ?? "");
             if (!esito.Fatta) return Results.BadRequest(new { errore = esito.Motivo, caso = esito.Caso });
-            return Rispondi(new
+            return ComeJson(new
             {
                 messaggio = esito.Motivo,
                 attivazioneId = esito.Attivazione.AttivazioneId,
@@ -93,20 +93,20 @@ public static partial class Servizio
 
         app.MapPost("/api/prova/ora", IResult (Workbench w, HttpContext ctx, OraDellaProvaRequest r) =>
         {
-            if (TroppeRichieste(ctx, "prova-ora|" + LimiteRichieste.Chiamante(ctx), OreDellaProvaPerOra, TimeSpan.FromHours(1)) is { } limite)
+            if (FrenaLaProva(ctx, "prova-ora|" + LimiteRichieste.Chiamante(ctx), OreDellaProvaPerOra, TimeSpan.FromHours(1)) is { } limite)
                 return limite;
             if (!w.Emissione.PuoFirmare)
                 return Results.Json(new { errore = MessaggioFirmaAssente }, statusCode: StatusCodes.Status503ServiceUnavailable);
 
             EsitoOraDelPortale esito = w.Emissione.OraDellaProva(r.Licenza, r.Nonce);
-            if (esito.Fatta && esito.Licenza.Length > 0) return Rispondi(new { ora = esito.Ora, licenza = esito.Licenza });
+            if (esito.Fatta && esito.Licenza.Length > 0) return ComeJson(new { ora = esito.Ora, licenza = esito.Licenza });
             if (!esito.Fatta) return Results.BadRequest(new { errore = esito.Motivo });
-            return Rispondi(new { ora = esito.Ora });
+            return ComeJson(new { ora = esito.Ora });
         });
 
         app.MapPost("/api/prova/progetto", IResult (Workbench w, HttpContext ctx, LegaLaProvaRequest r) =>
         {
-            if (TroppeRichieste(ctx, "prova-progetto|" + LimiteRichieste.Chiamante(ctx), LegamiDellaProvaPerOra, TimeSpan.FromHours(1)) is { } limite)
+            if (FrenaLaProva(ctx, "prova-progetto|" + LimiteRichieste.Chiamante(ctx), LegamiDellaProvaPerOra, TimeSpan.FromHours(1)) is { } limite)
                 return limite;
             if (!w.Emissione.PuoFirmare)
                 return Results.Json(new { errore = MessaggioFirmaAssente, caso = "firma" }, statusCode: StatusCodes.Status503ServiceUnavailable);
@@ -116,7 +116,7 @@ public static partial class Servizio
                 ? EmissioneLicenze.NomeFile(licenza, attivazione)
                 : null;
             if (esito!.Fatta)
-                return Rispondi(new { fatta = true, improntaProgetto = esito.Prova.ImprontaProgetto, file = esito.File, nomeFile });
+                return ComeJson(new { fatta = true, improntaProgetto = esito.Prova.ImprontaProgetto, file = esito.File, nomeFile });
             if (esito.Caso != "legata")
                 return Results.BadRequest(new { errore = esito.Motivo, caso = esito.Caso });
             return Results.Json(new
@@ -131,14 +131,14 @@ public static partial class Servizio
 
         app.MapPost("/api/mie-licenze/{id}/attiva", IResult (Workbench w, HttpContext ctx, string id, AttivazioneRequest r) =>
         {
-            Conto? conto = Conti(w, ctx);
+            Conto? conto = ContoDellaSessione(w, ctx);
             if (conto is null) return Results.Unauthorized();
             Licenza? licenza = LicenzaDelConto(w, conto.ContoId, id);
             if (licenza is null) return Results.NotFound();
 
             EsitoEmissione esito = w.Emissione.Attiva(licenza, r.Impronta ?? "", r.NomeMacchina ?? "", conto.Email);
             if (!esito.Fatta) return Results.BadRequest(new { errore = esito.Motivo });
-            return Rispondi(new
+            return ComeJson(new
             {
                 messaggio = esito.Motivo,
                 attivazioneId = esito.Attivazione.AttivazioneId,
@@ -149,7 +149,7 @@ public static partial class Servizio
 
         app.MapPost("/api/mie-licenze/{id}/attivazioni/{aid}/annulla", IResult (Workbench w, HttpContext ctx, string id, string aid, DenyRequest r) =>
         {
-            Conto? conto = Conti(w, ctx);
+            Conto? conto = ContoDellaSessione(w, ctx);
             if (conto is null) return Results.Unauthorized();
             Licenza? licenza = LicenzaDelConto(w, conto.ContoId, id);
             if (licenza is null) return Results.NotFound();
@@ -157,12 +157,12 @@ public static partial class Servizio
 
             (bool fatto, string motivo) = w.Commercio.Attivazioni.Annulla(aid, r?.Motivo ?? "annullata dal cliente", conto.Email, false);
             if (!fatto) return Results.BadRequest(new { errore = motivo });
-            return Rispondi(new { annullata = aid, licenze = LicenzeDelConto(w, conto.ContoId) });
+            return ComeJson(new { annullata = aid, licenze = LicenzeDelConto(w, conto.ContoId) });
         });
 
         app.MapGet("/api/mie-licenze/{id}/attivazioni/{aid}/file", IResult (Workbench w, HttpContext ctx, string id, string aid) =>
         {
-            Conto? conto = Conti(w, ctx);
+            Conto? conto = ContoDellaSessione(w, ctx);
             if (conto is null) return Results.Unauthorized();
             Licenza? licenza = LicenzaDelConto(w, conto.ContoId, id);
             if (licenza is null) return Results.NotFound();
@@ -176,29 +176,29 @@ public static partial class Servizio
 
         // Da qui in giù: le licenze viste dal titolare.
         app.MapGet("/api/licenze", async Task<IResult> (Workbench w, HttpContext ctx, CancellationToken ct) =>
-            !await ETitolareAsync(w, ctx, ct)
-                ? SoloTitolare("L'elenco delle licenze")
-                : Rispondi(w.Commercio.Licenze.Tutte(null).Select(l => DescriviLicenza(w, l))));
+            !ETitolare(w, ctx)
+                ? SoloIlTitolare("L'elenco delle licenze")
+                : ComeJson(w.Commercio.Licenze.Tutte(null).Select(l => DescriviLicenza(w, l))));
 
         app.MapPost("/api/licenze", CreaLicenzaAsync);
 
         app.MapDelete("/api/licenze/{id}", async Task<IResult> (Workbench w, HttpContext ctx, string id, string? motivo, CancellationToken ct) =>
         {
-            if (!await ETitolareAsync(w, ctx, ct)) return SoloTitolare("Le licenze");
+            if (!ETitolare(w, ctx)) return SoloIlTitolare("Le licenze");
             w.Commercio.Licenze.Revoca(id, motivo ?? "revocata dal titolare");
             return Results.NoContent();
         });
 
         app.MapPost("/api/licenze/{id}/attivazioni", async Task<IResult> (Workbench w, HttpContext ctx, string id, AttivazioneRequest r, CancellationToken ct) =>
         {
-            if (!await ETitolareAsync(w, ctx, ct)) return SoloTitolare("Le licenze");
+            if (!ETitolare(w, ctx)) return SoloIlTitolare("Le licenze");
             Licenza? licenza = w.Commercio.Licenze.Tutte(null).FirstOrDefault(l => l.LicenzaId == id);
             if (licenza is null) return Results.NotFound();
 
-            string chi = Titolare(w, ctx)?.Item1 ?? "titolare";
+            string chi = (ctx.Items[ElementoConto] as Conto)?.Email ?? "titolare";
             EsitoEmissione esito = w.Emissione.Attiva(licenza, r.Impronta ?? "", r.NomeMacchina ?? "", "titolare " + chi + " per conto del cliente");
             if (!esito.Fatta) return Results.BadRequest(new { errore = esito.Motivo });
-            return Rispondi(new
+            return ComeJson(new
             {
                 messaggio = esito.Motivo,
                 attivazioneId = esito.Attivazione.AttivazioneId,
@@ -209,10 +209,10 @@ public static partial class Servizio
 
         app.MapPost("/api/licenze/{id}/attivazioni/{aid}/annulla", async Task<IResult> (Workbench w, HttpContext ctx, string id, string aid, DenyRequest r, CancellationToken ct) =>
         {
-            if (!await ETitolareAsync(w, ctx, ct)) return SoloTitolare("Le licenze");
+            if (!ETitolare(w, ctx)) return SoloIlTitolare("Le licenze");
             if (!w.Commercio.Attivazioni.Di(id).Any(a => a.AttivazioneId == aid)) return Results.NotFound();
 
-            string chi = Titolare(w, ctx)?.Item1 ?? "titolare";
+            string chi = (ctx.Items[ElementoConto] as Conto)?.Email ?? "titolare";
             (bool fatto, string motivo) = w.Commercio.Attivazioni.Annulla(aid, r?.Motivo ?? "annullata dal titolare", "titolare " + chi, true);
             if (!fatto) return Results.BadRequest(new { errore = motivo });
             return Results.NoContent();
@@ -220,9 +220,9 @@ public static partial class Servizio
 
         app.MapPost("/api/licenze/{id}/prova/annulla", async Task<IResult> (Workbench w, HttpContext ctx, string id, DenyRequest r, CancellationToken ct) =>
         {
-            if (!await ETitolareAsync(w, ctx, ct)) return SoloTitolare("Le prove di Zalvoro");
+            if (!ETitolare(w, ctx)) return SoloIlTitolare("Le prove di Zalvoro");
 
-            string chi = Titolare(w, ctx)?.Item1 ?? "titolare";
+            string chi = (ctx.Items[ElementoConto] as Conto)?.Email ?? "titolare";
             (bool fatto, string motivo) = w.Commercio.ProveDiZalvoro.Annulla(id, r?.Motivo ?? "", "titolare " + chi);
             if (!fatto) return Results.BadRequest(new { errore = motivo });
             return Results.NoContent();
@@ -233,16 +233,16 @@ public static partial class Servizio
     {
         PonteAssistenza ponte = app.Services.GetRequiredService<PonteAssistenza>();
         app.UseWebSockets(new WebSocketOptions { KeepAliveInterval = TimeSpan.FromSeconds(20) });
-        app.Map("/api/assistenza/postazione", (HttpContext ctx) => PostazioneAsync(ponte, ctx));
-        app.Map("/api/assistenza/postazione-permanente", (HttpContext ctx) => PostazionePermanenteAsync(ponte, ctx));
-        app.Map("/api/assistenza/tecnico", (Workbench w, HttpContext ctx) => TecnicoAsync(ponte, w, ctx));
+        app.Map("/api/assistenza/postazione", (Func<HttpContext, Task<IResult>>)(ctx => PonteAssistenzaAsync(ponte, ctx)));
+        app.Map("/api/assistenza/postazione-permanente", (Func<HttpContext, Task<IResult>>)(ctx => PonteSportelloFissoAsync(ponte, ctx)));
+        app.Map("/api/assistenza/tecnico", (Workbench w, HttpContext ctx) => PonteTecnicoAsync(ponte, w, ctx));
         app.MapGet("/api/assistenza/registro", (Workbench w, HttpContext ctx, CancellationToken ct) => RegistroAssistenzaAsync(ponte, w, ctx, ct));
     }
 
     private static async Task<IResult> RispondiTecnicoAsync(Workbench w, HttpContext ctx, RichiestaModello r,
         CancellationToken ct)
     {
-        Conto? conto = Conti(w, ctx);
+        Conto? conto = ContoDellaSessione(w, ctx);
         if (conto is null) return Results.Unauthorized();
         if (r.Richiesta is null) return Results.BadRequest(new { errore = "Richiesta assente." });
         if (string.IsNullOrWhiteSpace(r.ChiaveUso))
@@ -271,7 +271,7 @@ public static partial class Servizio
             }));
 
         var sostegno = w.Provider.Supports(richiesta.Intensity);
-        return Rispondi(new
+        return ComeJson(new
         {
             risposta,
             saldo = w.Commercio.Crediti.Saldo(conto.ContoId),

@@ -24,8 +24,17 @@ public static partial class Servizio
     public static Task Avvio(Workbench w, ComposizioneAgente c, string root, int porta,
         string[]? soloAdmin = null)
     {
-        var app = AppWeb.Crea(w, root);
+        var app = AppWeb.Crea(w, c, root);
+        MappaConversazioniEMcp(app);
+        return app.RunAsync($"http://localhost:{porta}");
+    }
 
+    /// <summary>
+    /// Le rotte della coda dei messaggi, del contesto, degli allegati, dei turni e delle
+    /// domande di una conversazione, e quelle del ponte MCP del motore dell'agente.
+    /// </summary>
+    private static void MappaConversazioniEMcp(WebApplication app)
+    {
         app.MapPost("/api/conversazioni/{id}/messaggi/{idMessaggio}/reindirizza",
             async (Workbench w, ComposizioneAgente c, string id, string idMessaggio,
                 ReindirizzaMessaggioRequest r, CancellationToken ct) =>
@@ -92,24 +101,6 @@ public static partial class Servizio
                 catch (InvalidOperationException e) { return Results.Conflict(new { errore = e.Message }); }
             });
 
-        // Il contesto di lavoro per le conversazioni di attrezzatura e in generale per
-        // tutte quelle che non hanno un'attivita' del quadro.
-        app.MapGet("/api/conversazioni/{id}/contesto",
-            (Workbench w, ConfigurazioneAttrezzaturaAgente c, string id) =>
-            {
-                var conv = w.Store.GetConversation(id);
-                if (conv == null) return Results.NotFound();
-                var config = conv.ConfigAgenteId is null or ""
-                    ? null : c.Config(conv.ConfigAgenteId);
-                if (config is null) return Results.NotFound();
-                return Results.Ok(new
-                {
-                    idConfig = config.Id,
-                    etichetta = config.Etichetta,
-                    contestoJson = config.ContestoJson,
-                });
-            });
-
         // Un allegato messo da chi parla, e l'anteprima che mostra sulla bolla.
         app.MapPost("/api/conversazioni/{id}/allegati", async (
             Workbench w, HttpRequest richiesta, string id, CancellationToken ct) =>
@@ -148,15 +139,22 @@ public static partial class Servizio
 
         // L'allegato su disco, da mostrare sulla bolla. I controlli sul nome stanno
         // dentro all'apertura.
-        app.MapGet(AllegatiDiChat.RottaPerLaBolla + "{idConversazione}/{nome}", (
+        app.MapGet("/api/chat/{idConversazione}/allegati/{*nome}", (
             Workbench w, string idConversazione, string nome) =>
         {
             var conv = w.Store.GetConversation(idConversazione);
             if (conv == null) return Results.NotFound();
             var progetto = w.Store.GetProject(conv.ProjectId);
             if (progetto == null) return Results.NotFound();
-            var risolto = w.Allegati.Apri(progetto, idConversazione, Uri.UnescapeDataString(nome));
-            return risolto is null ? Results.NotFound() : Results.File(risolto.Value.Percorso);
+            try
+            {
+                var allegato = w.Allegati.Risolvi(progetto, idConversazione, Uri.UnescapeDataString(nome));
+                return ByteDelFile(allegato.Percorso, allegato.Nome);
+            }
+            catch (Exception errore) when (errore is PolicyViolationException or InvalidOperationException)
+            {
+                return Results.NotFound(new { errore = errore.Message });
+            }
         });
 
         // Gli ultimi turni registrati della sessione dell'agente.
@@ -196,8 +194,8 @@ public static partial class Servizio
         app.MapGet("/api/mcp/strumenti", (Workbench w, HttpContext contesto) =>
         {
             app.Logger.LogInformation("ponte MCP: chiede l'elenco degli strumenti");
-            var legame = Gettone(w, contesto);
-            if (legame is null) return SenzaLegame();
+            var legame = LegameDellaRichiesta(w, contesto);
+            if (legame is null) return GettoneDelPonteNonValido();
             var inizio = Stopwatch.StartNew();
             app.Logger.LogInformation("ponte MCP: gettone risolto, costruisco lo strumentario");
             w.Mcp.StrumentiChiesti(legame.Gettone);
@@ -224,8 +222,8 @@ public static partial class Servizio
         app.MapPost("/api/mcp/esegui",
             async (Workbench w, HttpContext contesto, EsecuzioneMcpRequest r, CancellationToken ct) =>
             {
-                var legame = Gettone(w, contesto);
-                if (legame is null) return SenzaLegame();
+                var legame = LegameDellaRichiesta(w, contesto);
+                if (legame is null) return GettoneDelPonteNonValido();
 
                 var attivita = w.Store.GetTask(legame.AttivitaId);
                 var progetto = w.Store.GetProject(legame.ProgettoId);
@@ -240,7 +238,7 @@ public static partial class Servizio
                 var callId = "mcp-" + Guid.NewGuid().ToString("n");
                 var esito = await w.EsecutorePer(legame.ProgettoId).EseguiAsync(
                     attivita, progetto, callId, r.Strumento ?? "", r.Argomenti ?? "{}",
-                    onProgress: null, ct);
+                    registra: null, ct);
 
                 // Se lo strumento ha sbattuto contro il cancello, la sessione si ferma
                 // col messaggio del cancello.
@@ -269,6 +267,5 @@ public static partial class Servizio
                 });
             });
 
-        return app.RunAsync($"http://localhost:{porta}");
     }
 }

@@ -16,19 +16,13 @@ public static partial class Servizio
     {
         internal void dcv()
         {
-            ng statoTest = new ng();
-            statoTest.dff = this;
-            statoTest.testS7InCorso = new SemaphoreSlim(1, 1);
-            dcs();
-            dce();
-            dbx();
+            var testS7InCorso = new SemaphoreSlim(1, 1);
             app.MapGet("/api/progetti", ElencaProgetti);
             app.MapPost("/api/progetti", CreaProgetto);
             app.MapGet("/api/costruttori", ElencaCostruttori);
             app.MapPost("/api/progetti/{id}/costruttore", ImpostaCostruttore);
             app.MapGet("/api/progetti/{id}", LeggiProgetto);
             app.MapGet("/api/progetti/{id}/documenti", ElencaDocumenti);
-            ImportaDocumentiApi.Mappa(app);
             app.MapPost("/api/progetti/{id}/documenti", ImportaDocumento);
             app.MapGet("/api/progetti/{id}/modalita", LeggiModalita);
             app.MapPost("/api/progetti/{id}/modalita", ImpostaModalita);
@@ -37,85 +31,85 @@ public static partial class Servizio
             app.MapPost("/api/progetti/{id}/sinottico/oggetti/{oggetto}/posizione", SpostaOggetto);
             app.MapPost("/api/progetti/{id}/sinottico/oggetti/{oggetto}/dimensione", RidimensionaOggetto);
             app.MapPost("/api/progetti/{id}/sinottico/{pagina}/oggetti",
-                new Func<Workbench, string, string, NuovoOggettoRequest, IResult>(ddj));
+                new Func<Workbench, string, string, NuovoOggettoRequest, IResult>(gestori.AggiungiOggetto));
             app.MapDelete("/api/progetti/{id}/sinottico/oggetti/{oggetto}",
-                new Func<Workbench, string, string, IResult>(ms.cux.czd));
+                new Func<Workbench, string, string, IResult>(EliminaOggetto));
             app.MapPost("/api/progetti/{id}/sinottico/oggetti/{oggetto}/legami",
-                new Func<Workbench, string, string, LegameRequest, IResult>(ddk));
+                new Func<Workbench, string, string, LegameRequest, IResult>(gestori.Collega));
             app.MapDelete("/api/progetti/{id}/sinottico/oggetti/{oggetto}/legami/{porta}",
-                new Func<Workbench, string, string, string, IResult>(ms.cux.cze));
+                new Func<Workbench, string, string, string, IResult>(Scollega));
             app.MapGet("/api/progetti/{id}/sinottico/simboli",
-                new Func<Workbench, string, IResult>(ddl));
+                new Func<Workbench, string, IResult>(gestori.CatalogoSimboli));
             app.MapGet("/api/progetti/{id}/tag",
-                new Func<Workbench, string, IResult>(ddm));
+                new Func<Workbench, string, IResult>(gestori.ElencoTag));
             app.MapGet("/api/progetti/{id}/cartella",
-                new Func<Workbench, string, IResult>(ddn));
+                new Func<Workbench, string, IResult>(gestori.LeggiCartella));
             app.MapPost("/api/progetti/{id}/cartella",
-                new Func<Workbench, string, CartellaRequest, IResult>(ddo));
+                new Func<Workbench, string, CartellaRequest, IResult>(gestori.DichiaraCartella));
             app.MapPost("/api/progetti/{id}/cartella/aggiorna",
-                new Func<Workbench, string, RevisioneRequest, IResult>(ddp));
+                new Func<Workbench, string, RevisioneRequest, IResult>(gestori.AggiornaCartella));
             app.MapDelete("/api/progetti/{id}/cartella",
-                new Func<Workbench, string, IResult>(ms.cux.czh));
+                new Func<Workbench, string, IResult>(DimenticaCartella));
             app.MapGet("/api/progetti/{id}/artefatti",
-                new Func<Workbench, string, IResult>(ddq));
+                new Func<Workbench, string, IResult>(gestori.ElencoArtefatti));
             app.MapGet("/api/progetti/{id}/artefatti/{artefattoId}",
-                new Func<Workbench, string, string, IResult>(ddr));
+                new Func<Workbench, string, string, IResult>(gestori.LeggiArtefatto));
             app.MapGet("/api/progetti/{id}/artefatti/{artefattoId}/file",
-                new Func<Workbench, string, string, IResult>(ms.cux.czi));
+                new Func<Workbench, string, string, IResult>(FileDellArtefatto));
             app.MapPost("/api/progetti/{id}/aspetto",
-                new Func<Workbench, string, AspettoRequest, IResult>(dds));
+                new Func<Workbench, string, AspettoRequest, IResult>(gestori.CambiaAspetto));
             app.MapGet("/api/progetti/{id}/domande",
-                new Func<Workbench, string, IResult>(ddt));
+                new Func<Workbench, string, IResult>(gestori.DomandeAperte));
             app.MapGet("/api/progetti/{id}/fatti",
-                new Func<Workbench, string, IResult>(ddu));
+                new Func<Workbench, string, IResult>(gestori.FattiDelProgetto));
             app.MapGet("/api/progetti/{id}/permessi",
-                new Func<Workbench, string, IResult>(ddv));
-            ComunicazionePlcApi.MappaComunicazionePlc(app, statoTest.testS7InCorso);
+                new Func<Workbench, string, IResult>(gestori.PermessiDelProgetto));
+            ComunicazionePlcApi.MappaComunicazionePlc(app, testS7InCorso);
             app.MapGet("/api/progetti/{id}/s7",
-                new Func<Workbench, string, IResult>(ddw));
+                new Func<Workbench, string, IResult>(gestori.LeggiS7));
             app.MapPost("/api/progetti/{id}/s7",
-                new Func<Workbench, string, S7Request, IResult>(ddx));
+                new Func<Workbench, string, S7Request, IResult>(gestori.DichiaraS7));
             app.MapPost("/api/progetti/{id}/s7/test",
-                new Func<Workbench, string, TestS7Request, CancellationToken, Task<IResult>>(statoTest.dfg));
+                (Workbench w, string id, TestS7Request r, CancellationToken ct) => TestS7InternoAsync(testS7InCorso, w, id, r, ct));
             app.MapDelete("/api/progetti/{id}/s7",
-                new Func<Workbench, string, IResult>(ms.cux.czl));
+                new Func<Workbench, string, IResult>(TogliS7));
             app.MapPost("/api/progetti/{id}/permessi",
-                new Func<Workbench, string, GrantRequest, IResult>(ddy));
+                new Func<Workbench, string, GrantRequest, IResult>(gestori.Concedi));
             app.MapDelete("/api/progetti/{id}/permessi/{grantId}",
-                new Func<Workbench, string, string, string, IResult>(ms.cux.czm));
+                new Func<Workbench, string, string, string, IResult>(RevocaPermesso));
             app.MapGet("/api/progetti/{id}/conversazioni",
-                new Func<Workbench, string, IResult>(ddz));
+                new Func<Workbench, string, IResult>(gestori.ElencoConversazioni));
             app.MapPost("/api/progetti/{id}/conversazioni",
-                new Func<Workbench, string, TitleRequest, IResult>(dea));
+                new Func<Workbench, string, TitleRequest, IResult>(gestori.NuovaConversazione));
             app.MapGet("/api/conversazioni/{id}/attivita",
-                new Func<Workbench, string, IResult>(deb));
+                new Func<Workbench, string, IResult>(gestori.ElencoLavori));
             app.MapPost("/api/conversazioni/{id}/messaggi",
-                new Func<Workbench, string, MessageRequest, CancellationToken, Task<IResult>>(dec));
+                new Func<Workbench, string, MessageRequest, CancellationToken, Task<IResult>>(gestori.InviaMessaggio));
             app.MapGet("/api/attivita/{id}",
-                new Func<Workbench, string, IResult>(ded));
+                new Func<Workbench, string, IResult>(gestori.LeggiLavoro));
             app.MapGet("/api/attivita/{id}/eventi",
-                new Func<Workbench, string, IResult>(dee));
+                new Func<Workbench, string, IResult>(gestori.EventiDelLavoro));
             app.MapPost("/api/attivita/{id}/riprendi",
-                new Func<Workbench, ComposizioneAgente, QuadroDiritti, string, IntensitaRequest, CancellationToken, Task<IResult>>(def));
+                new Func<Workbench, ComposizioneAgente, QuadroDiritti, string, IntensitaRequest, CancellationToken, Task<IResult>>(gestori.Riprendi));
             app.MapGet("/api/attivita/{id}/autorizzazioni-pendenti",
-                new Func<Workbench, string, IResult>(deg));
+                new Func<Workbench, string, IResult>(gestori.AssensiPendenti));
             app.MapPost("/api/attivita/{id}/autorizzazioni/{callId}/bottega",
-                new Func<Workbench, string, string, GrantRequest, IResult>(deh));
+                new Func<Workbench, string, string, GrantRequest, IResult>(gestori.ConcediBottega));
             app.MapPost("/api/attivita/{id}/autorizzazioni/{callId}/concedi",
-                new Func<Workbench, string, string, GrantRequest, IResult>(dei));
+                new Func<Workbench, string, string, GrantRequest, IResult>(gestori.ConcediPerRichiesta));
             app.MapPost("/api/attivita/{id}/autorizzazioni/{callId}/nega",
-                new Func<Workbench, string, string, DenyRequest, IResult>(dej));
+                new Func<Workbench, string, string, DenyRequest, IResult>(gestori.Nega));
             app.MapPost("/api/progetti/{id}/domande/rispondi",
-                new Func<Workbench, string, AnswerRequest, IResult>(dek));
+                new Func<Workbench, string, AnswerRequest, IResult>(gestori.Rispondi));
             app.MapGet("/api/conversazioni/{id}/eventi",
-                new Func<Workbench, string, IResult>(del));
+                new Func<Workbench, string, IResult>(gestori.EventiDellaConversazione));
             app.MapGet("/api/attivita/{id}/consuntivo",
-                new Func<Workbench, string, IResult>(dem));
+                new Func<Workbench, string, IResult>(gestori.Budget));
         }
 
         private IResult ElencaProgetti(Workbench w)
         {
-            return dad(w.Store.ListProjects());
+            return ComeJson(w.Store.ListProjects());
         }
 
         private async Task<IResult> CreaProgetto(Workbench w, CreateProjectRequest r, CancellationToken ct)
@@ -133,8 +127,8 @@ public static partial class Servizio
                 r.Nome, r.Cliente ?? "", r.Revisione ?? "0",
                 r.LegaLaProva ?? false, ct, r.Costruttore);
             if (notaLocale.Length == 0)
-                return dad(p);
-            return dad(new
+                return ComeJson(p);
+            return ComeJson(new
             {
                 p.ProjectId,
                 p.TenantId,
@@ -152,7 +146,7 @@ public static partial class Servizio
 
         private IResult ElencaCostruttori(Workbench w)
         {
-            return dad(w.Profili.Tutti.Select(x => new
+            return ComeJson(w.Profili.Tutti.Select(x => new
             {
                 x.Id,
                 x.Nome,
@@ -167,7 +161,7 @@ public static partial class Servizio
         {
             try
             {
-                return dad(w.ImpostaCostruttore(id, r.Costruttore ?? ""));
+                return ComeJson(w.ImpostaCostruttore(id, r.Costruttore ?? ""));
             }
             catch (ArgumentException ex)
             {
@@ -184,12 +178,12 @@ public static partial class Servizio
             Project? p = w.Store.GetProject(id);
             if (p is null)
                 return Results.NotFound();
-            return dad(p);
+            return ComeJson(p);
         }
 
         private IResult ElencaDocumenti(Workbench w, string id)
         {
-            return dad(w.Documents.ForProject(id));
+            return ComeJson(w.Documents.ForProject(id));
         }
 
         private IResult ImportaDocumento(Workbench w, string id, ImportRequest r)
@@ -200,7 +194,7 @@ public static partial class Servizio
             try
             {
                 ImportResult esito = w.Importer.Import(p, r.Percorso, r.Revisione ?? "0", null, null);
-                return dad(new
+                return ComeJson(new
                 {
                     documento = esito.Document,
                     giaPresente = esito.GiaPresente,
@@ -222,7 +216,7 @@ public static partial class Servizio
 
         private IResult LeggiModalita(Workbench w, string id)
         {
-            return dad(new
+            return ComeJson(new
             {
                 attuale = w.Modalita.Per(id).ToString(),
                 disponibili = Enum.GetValues<ModalitaAssenso>()
@@ -233,7 +227,7 @@ public static partial class Servizio
                         descrizione = Modalita.Descrizione(m),
                         automatiche = Modalita.Automatiche(m).Select(e => e.ToString()),
                     }),
-                sempreEsplicita = EffectClass.Physical.ToString(),
+                sempreEsplicita = EffectClass.PhysicalOperation.ToString(),
                 nota = "Nessuna modalità autorizza un'operazione fisica: quella resta un assenso esplicito, per quei parametri esatti, valido una volta sola.",
             });
         }
@@ -254,7 +248,7 @@ public static partial class Servizio
                     errore = "Il modo Officina richiede il modulo «officina» sulla licenza Zalvoro di questa installazione. Senza, non cambierebbe come si chiede l'assenso.",
                 });
             w.Modalita.Imposta(id, scelta);
-            return dad(new
+            return ComeJson(new
             {
                 modalita = scelta.ToString(),
                 descrizione = Modalita.Descrizione(scelta),
@@ -263,7 +257,7 @@ public static partial class Servizio
 
         private IResult LeggiSinottico(Workbench w, string id)
         {
-            return dad(new
+            return ComeJson(new
             {
                 pagine = w.Sinottico.Pagine(id).Select(p => new
                 {
@@ -295,7 +289,7 @@ public static partial class Servizio
                 return Results.BadRequest(new { errore = "Lingua '" + codice + "' non gestita." });
             DocumentoAnteprima anteprima = AnteprimaPaginaTool.Costruisci(
                 w.Sinottico, w.Modello, id, p, codice, new CampioniSimulati(null));
-            return dad(anteprima);
+            return ComeJson(anteprima);
         }
 
         private IResult SpostaOggetto(Workbench w, string id, string oggetto, PosizioneRequest r)
@@ -303,7 +297,7 @@ public static partial class Servizio
             try
             {
                 OggettoPagina o = w.Sinottico.Sposta(oggetto, r.X, r.Y);
-                return dad(new { o.ObjectId, o.X, o.Y });
+                return ComeJson(new { o.ObjectId, o.X, o.Y });
             }
             catch (ArgumentException ex)
             {
@@ -316,7 +310,7 @@ public static partial class Servizio
             try
             {
                 OggettoPagina o = w.Sinottico.Ridimensiona(oggetto, r.Larghezza, r.Altezza);
-                return dad(new { o.ObjectId, o.Larghezza, o.Altezza });
+                return ComeJson(new { o.ObjectId, o.Larghezza, o.Altezza });
             }
             catch (ArgumentException ex)
             {

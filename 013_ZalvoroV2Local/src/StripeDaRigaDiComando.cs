@@ -19,6 +19,59 @@ public static class StripeDaRigaDiComando
     /// <summary>Dove finisce il segreto del webhook se non si indica altrimenti.</summary>
     public const string FileSegretoPredefinito = "stripe-webhook.env";
 
+    /// <summary>
+    /// Esegue «--stripe &lt;comando&gt;». La chiave si legge da <c>STRIPE_API_KEY</c> (o
+    /// <c>Zalvoro__Stripe__Chiave</c>), la modalità da <c>Zalvoro__Stripe__Modalita</c>, l'indirizzo
+    /// dell'API da <c>Zalvoro__Stripe__Indirizzo</c> (predefinito quello di Stripe).
+    /// Uscita: 0 fatto, 1 errori, 2 uso sbagliato, 3 niente archivio, 4 chiave assente o rifiutata, 5 da root.
+    /// </summary>
+    public static int Esegui(string[] args, TextWriter uscita, TextWriter errori,
+                             Func<HttpClient>? http = null, IClock? orologio = null, Listino? listino = null)
+    {
+        var a = Argomenti(args.Skip(1));
+        var sotto = args.Length > 1 && !args[1].StartsWith("--", StringComparison.Ordinal) ? args[1] : "";
+        if (sotto is "" or "aiuto")
+        {
+            errori.WriteLine($"Zalvoro.V2.Local {Comando} <comando>");
+            errori.WriteLine();
+            errori.WriteLine("  listino                                  il listino di vendita, come lo vede il portale");
+            errori.WriteLine("  sincronizza                              crea o aggiorna su Stripe prodotti, prezzi e coupon del listino");
+            errori.WriteLine($"  webhook --url <indirizzo> [--segreto-in <file>]   registra il webhook; il segreto va in {FileSegretoPredefinito}");
+            errori.WriteLine("  riconcilia --dati <cartella> [--anche-da-root]    rilegge gli eventi di Stripe nell'archivio del portale");
+            errori.WriteLine();
+            errori.WriteLine("La chiave: STRIPE_API_KEY (o Zalvoro__Stripe__Chiave); Zalvoro__Stripe__Modalita=live per la produzione.");
+            return sotto == "aiuto" ? 0 : 2;
+        }
+        var l = listino ?? Listino.Predefinito;
+        if (sotto == "listino") return Mostra(l, uscita);
+        if (sotto is not ("sincronizza" or "webhook" or "riconcilia")) return Sconosciuto(sotto, errori);
+
+        var chiave = Environment.GetEnvironmentVariable("STRIPE_API_KEY")
+                     ?? Environment.GetEnvironmentVariable("Zalvoro__Stripe__Chiave") ?? "";
+        var produzione = StripeApi.ModalitaLive(Environment.GetEnvironmentVariable("Zalvoro__Stripe__Modalita"));
+        if (StripeApi.ChiaveRifiutata(chiave, produzione) is { } rifiuto)
+        {
+            errori.WriteLine(rifiuto);
+            return 4;
+        }
+        var cliente = http ?? (() => new HttpClient { Timeout = TimeSpan.FromSeconds(60) });
+        if (sotto == "riconcilia")
+            return Riconcilia(a, chiave, cliente, orologio, uscita, errori, produzione);
+
+        var indirizzo = Environment.GetEnvironmentVariable("Zalvoro__Stripe__Indirizzo") is { Length: > 0 } base_
+            ? base_ : StripeApi.BaseUrlPredefinito;
+        var catalogo = new CatalogoStripe(new StripeApi(cliente(), chiave, indirizzo, produzione), l);
+        try
+        {
+            return sotto == "sincronizza" ? Sincronizza(catalogo, uscita) : Webhook(catalogo, a, uscita, errori);
+        }
+        catch (Exception e) when (e is HttpRequestException or StripeException)
+        {
+            errori.WriteLine("Stripe non ha risposto come serve: " + e.Message);
+            return 1;
+        }
+    }
+
     private static int Mostra(Listino l, TextWriter uscita)
     {
         var it = CultureInfo.GetCultureInfo("it-IT");
