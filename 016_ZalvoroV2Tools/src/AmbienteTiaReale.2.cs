@@ -48,7 +48,7 @@ public sealed partial class AmbienteTiaReale :
         // All three must hold: inside the managed root, inside the destination, and owned
         // according to the bridge. Otherwise nothing is registered locally, and the re-read flag
         // raised by Domanda stays on.
-        if (!Gestita(siglata.ProjectPath) || !siglata.ProjectPath.StartsWith(destinazione + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase) || !Vero(dato, "posseduto"))
+        if (!Gestita(siglata.ProjectPath) || !siglata.ProjectPath.StartsWith(destinazione + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase) || !Vero(dato, "posseduta"))
             throw new InvalidOperationException("Esito incerto: il nuovo progetto non corrisponde alla destinazione gestita. Non ripetere la creazione; verifica il PID e il percorso restituiti.");
         _collegate[projectId] = siglata;
         _istanzePossedute.Add(projectId);

@@ -253,7 +253,7 @@ public sealed partial class AmbienteTiaReale(string percorsoPonte, string versio
     {
         // A report without an "istanze" array leaves ownership unknown, so re-reading stays
         // required and the caller gets an error instead of a guess.
-        if (!report.TryGetProperty("istanze", out JsonElement istanze) || istanze.ValueKind != JsonValueKind.Array)
+        if (!report.TryGetProperty("voci", out JsonElement istanze) || istanze.ValueKind != JsonValueKind.Array)
         {
             _ownershipEngineeringDaRileggere = true;
             throw new InvalidOperationException("Report di proprietà TIA non valido: nessuna chiusura automatica.");
@@ -273,7 +273,7 @@ public sealed partial class AmbienteTiaReale(string percorsoPonte, string versio
             // Recorded even for rejected entries, so the check after the loop flags only owned
             // projects the report omits entirely.
             viste.Add(progetto);
-            if (progetto.Length > 0 && pid > 0 && Vero(e, "progettoPresente") &&
+            if (progetto.Length > 0 && pid > 0 && Vero(e, "collegata") &&
                 Testo(e, "stato") == "collegata" &&
                 (Gestita(percorso) ||
                  (_istanzePossedute.Contains(progetto) && ECopia(percorso))))
@@ -289,7 +289,7 @@ public sealed partial class AmbienteTiaReale(string percorsoPonte, string versio
         foreach (string chiave in _istanzePossedute.Where(x => !viste.Contains(x)))
             _creazioniEngineeringDaVerificare[chiave] = "Istanza posseduta non più presente nel report del ponte: chiusura non confermata. " + _collegate.GetValueOrDefault(chiave)?.ProjectPath;
         // Only "completo" given as JSON true or the string "True" ends the need to re-read.
-        _ownershipEngineeringDaRileggere = !Vero(report, "completo");
+        _ownershipEngineeringDaRileggere = !Vero(report, "complete");
     }
 
     /// <summary>
@@ -727,10 +727,10 @@ public sealed partial class AmbienteTiaReale(string percorsoPonte, string versio
             .Select(b => new TiaBlock(
                 b.GetProperty("nome").GetString() ?? "",
                 b.GetProperty("tipo").GetString() ?? "",
-                b.GetProperty("cartella").GetString() ?? "",
+                b.GetProperty("gruppo").GetString() ?? "",
                 b.GetProperty("numero").GetInt32(),
-                Vero(b, "protetto"),
-                Testo(b, "istanzaDi"),
+                Vero(b, "protetto_knowhow"),
+                Testo(b, "forma"),
                 Testo(b, "linguaggio")))
             .ToList();
     }
@@ -864,9 +864,9 @@ public sealed partial class AmbienteTiaReale(string percorsoPonte, string versio
         Require(projectId);
         JsonElement e = Domanda("esporta", new { progetto = projectId, blocco = nomeBlocco, destinazione = percorsoAssoluto, dispositivo }, AttesaLunga);
         return new EsitoExport(
-            e.GetProperty("blocco").GetString() ?? nomeBlocco,
+            e.GetProperty("nome").GetString() ?? nomeBlocco,
             e.TryGetProperty("linguaggio", out JsonElement linguaggio) ? linguaggio.GetString() ?? "" : "",
-            e.TryGetProperty("byte_", out JsonElement byte_) ? byte_.GetInt64() : new FileInfo(percorsoAssoluto).Length);
+            e.TryGetProperty("dimensione", out JsonElement byte_) ? byte_.GetInt64() : new FileInfo(percorsoAssoluto).Length);
     }
 
     public IReadOnlyList<TabellaVariabili> Variabili(string projectId, string dispositivo = "", string tabella = "")
@@ -879,8 +879,8 @@ public sealed partial class AmbienteTiaReale(string percorsoPonte, string versio
         return tabelle.EnumerateArray()
             .Select(t => new TabellaVariabili(
                 Testo(t, "tabella"),
-                Testo(t, "cartella"),
-                t.TryGetProperty("variabili", out JsonElement variabili)
+                Testo(t, "gruppo"),
+                t.TryGetProperty("tag", out JsonElement variabili)
                     ? variabili.EnumerateArray()
                         .Select(v => new VariabilePlc(Testo(v, "nome"), Testo(v, "tipo"), Testo(v, "indirizzo"), Testo(v, "commento")))
                         .ToList()

@@ -296,7 +296,8 @@ public sealed partial class GestoreMonitorLoggerPlc : IBancoMonitorControlloPlc,
                 return new
                 {
                     progettoId = project.ProjectId, nomeProgetto = project.Name, costruttore = project.Costruttore,
-                    bersaglio = bersaglioInfo,
+                    // Una tupla si serializza vuota: i suoi campi passano per nome.
+                    bersaglio = new { bersaglioInfo.Id, bersaglioInfo.Tipo, bersaglioInfo.Etichetta, bersaglioInfo.Protocollo, bersaglioInfo.Descrizione, bersaglioInfo.Disponibile, bersaglioInfo.IndirizziDiretti, bersaglioInfo.Avviso },
                     connessoRichiesto = _connessoRichiesto, scritturaAbilitata = _scritturaAbilitata, mantenimentiAttivi = _mantenuti.Count,
                     intervalloPollingMs = _intervalloPollingMs, cicliPolling = _cicliPolling, durataUltimaLetturaMs = Math.Round(_durataUltimaLetturaMs, 1),
                     ultimoErroreConnessione = _ultimoErroreConnessione,

@@ -333,7 +333,8 @@ public sealed partial class GestoreMonitorLoggerPlc : IBancoMonitorControlloPlc,
 
                 var config = _padre.configurazionePlc(project.ProjectId);
                 if (config is null) return (nessuno, null, "Nessun PLC configurato sulla commessa.");
-                using var lettore = _padre.apriLettore(project.ProjectId, config);
+                // Lo stato della CPU lo dà il controllore; senza quella domanda basta il lettore.
+                using var lettore = chiediCpu ? _padre.apriControllore(project.ProjectId, config) : _padre.apriLettore(project.ProjectId, config);
                 if (lettore is null) return (nessuno, null, "Nessun lettore disponibile per il protocollo configurato.");
                 if (!await lettore.ConnectAsync(ct)) return (nessuno, null, "Collegamento al PLC non riuscito.");
                 var letti = items.Count > 0 ? await lettore.ReadManyAsync(items, ct) : nessuno;

@@ -65,7 +65,8 @@ public sealed class PlcsimPreparaMemoriaTool : IToolHandler
                 return Task.FromResult(ToolResult.Failure("id_dispositivo assente o ambiguo: rileggi tia_elenca_dispositivi."));
             var rel = Path.Combine("plcsim", "memoria-" + Guid.NewGuid().ToString("N")).Replace('\\', '/');
             var cartella = ctx.Project.Workspace.ResolveInside("prove", rel);
-            Directory.CreateDirectory(cartella);
+            // Il ponte vuole una cartella nuova (la crea lui e la toglie se l'export non si conferma).
+            Directory.CreateDirectory(Path.GetDirectoryName(cartella)!);
             var esito = reale.EsportaMemoriaPlcsim(ctx.Project.ProjectId, cartella, cpu);
             var ramo = Path.Combine(cartella, "SIMATIC_MC");
             if (!Directory.Exists(ramo)) return Task.FromResult(ToolResult.Failure("Il ponte non ha prodotto SIMATIC_MC: memoria non preparata."));

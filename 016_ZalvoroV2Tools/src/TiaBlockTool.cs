@@ -95,13 +95,13 @@ public sealed class TiaImportBlockTool : IToolHandler
         string pianoIdentita = "";
         try
         {
-            string pianoPercorso = Args.Str(a, "piano_dati");
+            string pianoPercorso = Args.Str(a, "piano_dati", "");
             if (!string.IsNullOrEmpty(pianoPercorso))
                 pianoIdentita = ContrattoDatiTia.HashFile(project.Workspace.ResolveInside("lavoro", pianoPercorso));
         }
         catch (System.Exception) { pianoIdentita = "irrisolvibile"; }
         return Core.Fingerprint.Of(project.ProjectId, sessione?.Pid.ToString() ?? "",
-            sessione?.ProjectPath ?? "", Args.Str(a, "id_dispositivo"), blocco, sessioneIdentita, pianoIdentita);
+            sessione?.ProjectPath ?? "", Args.Str(a, "id_dispositivo", ""), blocco, sessioneIdentita, pianoIdentita);
     }
     /// <summary>
     /// Every refusal returns a failure result before ImportaBlocco runs. Only
@@ -112,7 +112,7 @@ public sealed class TiaImportBlockTool : IToolHandler
     {
         // Checked first, before any session lookup, so a request carrying a data plan is refused
         // even when no TIA session is attached.
-        if (Args.Str(a, "piano_dati").Length > 0)
+        if (Args.Str(a, "piano_dati", "").Length > 0)
             return Task.FromResult(ToolResult.Failure("Import diretto del GlobalDB con piano rifiutato: usa tia_prepara_candidato_db e poi tia_adotta_candidato_db. TIA non consente la verifica necessaria dentro la transazione."));
         TiaSession sessione;
         // Require signals a missing session with InvalidOperationException; its message goes back
@@ -156,7 +156,7 @@ public sealed class TiaImportBlockTool : IToolHandler
         {
             // Looks up the block in the chosen CPU, if it already exists, so that its current
             // language can feed the safety rule. A new block is checked with an empty language.
-            var blocchi = ambiente.Blocchi(ctx.Project.ProjectId, Args.Str(a, "id_dispositivo"));
+            var blocchi = ambiente.Blocchi(ctx.Project.ProjectId, Args.Str(a, "id_dispositivo", ""));
             var dichiarato = blocchi.FirstOrDefault(b => string.Equals(b.Name, blocco,
                 System.StringComparison.OrdinalIgnoreCase));
             // A non-empty reason means the block is a safety block or is otherwise refused. The
@@ -178,14 +178,14 @@ public sealed class TiaImportBlockTool : IToolHandler
         // Only InvalidOperationException becomes a failure result here. Other exception types
         // propagate to the caller.
         try { esito = ambiente.ImportaBlocco(ctx.Project.ProjectId, file, blocco, archivio,
-            Args.Str(a, "id_dispositivo")); }
+            Args.Str(a, "id_dispositivo", "")); }
         catch (System.InvalidOperationException e) { return Task.FromResult(ToolResult.Failure(e.Message)); }
         string? verificaImpronta = null;
         try
         {
             // A TYPE import must return a verification export. When it does not, an IOException is
             // raised on purpose so that the partial-success message below is reported.
-            if ((esito.Tipo == "TYPE" || Args.Str(a, "piano_dati").Length > 0) &&
+            if ((esito.Tipo == "TYPE" || Args.Str(a, "piano_dati", "").Length > 0) &&
                 string.IsNullOrWhiteSpace(esito.VerificaDopoImport))
                 throw new System.IO.IOException("Il ponte non ha restituito l'export dell'oggetto scritto.");
             // A block import may return no export, and the result then carries a null hash.
@@ -284,7 +284,7 @@ public sealed class TiaPianificaDbTool : IToolHandler
             // repeated plans for the same DB never overwrite one another.
             string cartella = ctx.Project.Workspace.ResolveInside("lavoro", "piani-db/" + System.Guid.NewGuid().ToString("N"));
             var contratto = ambiente.PianificaDb(ctx.Project.ProjectId, Args.Str(a, "blocco", null),
-                Args.Str(a, "modifiche_json", null), cartella, Args.Str(a, "id_dispositivo"));
+                Args.Str(a, "modifiche_json", null), cartella, Args.Str(a, "id_dispositivo", ""));
             // Il ponte riceve e restituisce percorsi assoluti, ma il modello riceve solo il
             // contratto relativo all'area lavoro: nessun dettaglio della workstation nel risultato.
             var item = JsonSerializer.Deserialize<Dictionary<string, JsonElement>>(contratto.GetRawText())!;

@@ -65,7 +65,7 @@ public sealed class TiaHardwareCompileTool : IToolHandler
             if (!aggiornato.IsWorkingCopy || tia.Fingerprint != aggiornato.Fingerprint)
                 throw new InvalidOperationException(
                     "Sessione TIA cambiata durante la compilazione: il report non qualifica la sessione attuale.");
-            VerificaEsito(esito, id, relativo);
+            VerificaEsito(esito, id, fileProva);
             using (var file = new FileStream(ctx.Project.Workspace.ResolveInside("prove", relativo),
                 FileMode.Open, FileAccess.Read, FileShare.Read))
             {
@@ -75,7 +75,7 @@ public sealed class TiaHardwareCompileTool : IToolHandler
                         "Report compilazione hardware alterato o non corrispondente all'esito del ponte.");
                 file.Position = 0;
                 using var documento = JsonDocument.Parse(file);
-                VerificaEsito(documento.RootElement, id, relativo);
+                VerificaEsito(documento.RootElement, id, fileProva);
                 foreach (var nome in new[] { "compilazioneDispositivo", "compilazioneHardware" })
                 {
                     var rapportoFile = documento.RootElement.GetProperty(nome).GetRawText();

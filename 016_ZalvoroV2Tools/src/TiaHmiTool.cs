@@ -109,7 +109,7 @@ public sealed partial class TiaHmiTool : IToolHandler
         // "copia" out.
         var sessione = env.Attached(project.ProjectId);
         if (!string.IsNullOrWhiteSpace(sessione?.ProjectPath)) attributi["copia"] = sessione.ProjectPath!;
-        var dispositivo = Args.Str(a, "id_dispositivo");
+        var dispositivo = Args.Str(a, "id_dispositivo", "");
         if (!string.IsNullOrWhiteSpace(dispositivo)) attributi["dispositivo"] = dispositivo;
         // The flag, the object and the type are only produced for imports. Read-only operations
         // never claim a verified working copy.
@@ -243,6 +243,6 @@ public sealed partial class TiaHmiTool : IToolHandler
         // strings.
         return Core.Fingerprint.Of("HMI_CLASSICO", project.ProjectId, sessione?.Pid.ToString() ?? "",
             sessione?.ProjectPath ?? "", env.Versione, Args.Str(a, "id_dispositivo"), Args.Str(a, "tipo"),
-            Args.Str(a, "oggetto"), sorgente, Args.Str(a, "impronta_precedente"));
+            Args.Str(a, "oggetto"), sorgente, Args.Str(a, "impronta_precedente", ""));
     }
 }

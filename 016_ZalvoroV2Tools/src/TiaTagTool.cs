@@ -82,7 +82,7 @@ public sealed class TiaTagTool : IToolHandler
                 // Il ponte può restituire un percorso firmato, ma il riscontro hash e il percorso
                 // relativo restano di competenza del core: nulla viene rinominato fuori area lavoro.
                 var mutabile = JsonSerializer.Deserialize<Dictionary<string, JsonElement>>(dati.GetRawText())!;
-                var firmato = dati.GetProperty("piano_tag").GetString()!;
+                var firmato = dati.GetProperty("file_piano").GetString()!;
                 var rel = Path.GetRelativePath(ctx.Project.Workspace.WorkPath, firmato);
                 if (!string.Equals(ctx.Project.Workspace.ResolveInside("lavoro", rel), Path.GetFullPath(firmato), StringComparison.OrdinalIgnoreCase))
                     throw new InvalidOperationException("Piano tag restituito fuori dall'area lavoro della commessa.");

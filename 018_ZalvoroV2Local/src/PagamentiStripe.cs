@@ -78,10 +78,11 @@ public sealed class PagamentiStripe
     /// <summary>Nelle prove il backend Stripe è una spina: niente rete.</summary>
     public void PerLeProve(Func<System.Net.Http.HttpClient> http) => _http = http;
     public PagamentiStripe(Commercio commercio, IClock orologio, string chiave,
-                           string segretoWebhook, bool produzione = false)
+                           string segretoWebhook, bool produzione = false, string? indirizzo = null)
     {
         this.commercio = commercio; this.orologio = orologio;
         _chiave = chiave; _segretoWebhook = segretoWebhook; _produzione = produzione;
+        _indirizzo = string.IsNullOrWhiteSpace(indirizzo) ? StripeApi.BaseUrlPredefinito : indirizzo.Trim();
         _errori = new LinkedList<ErroreStripe>();
         _porte = new ConcurrentDictionary<string, SemaphoreSlim>(StringComparer.Ordinal);
     }
@@ -117,7 +118,10 @@ public sealed class PagamentiStripe
     /// <summary>
     /// A fresh wrapper on every call, over whatever client _http returns, against the v1 REST base.
     /// </summary>
-    private StripeApi Api() => new(_http(), _chiave, "https://api.stripe.com/v1", _produzione);
+    private StripeApi Api() => new(_http(), _chiave, _indirizzo, _produzione);
+
+    /// <summary>L'indirizzo dell'API di Stripe (Zalvoro:Stripe:Indirizzo), predefinito quello di Stripe.</summary>
+    private readonly string _indirizzo;
 
     /// <summary>
     /// The catalogue resolves Stripe ids (prices, launch prices, tax rates, coupons, portal

@@ -341,7 +341,8 @@ public sealed partial class Workbench : IDisposable
 
         // I pagamenti con Stripe: chiave, segreto dei webhook e modalita' live dalle opzioni
         Pagamenti = new PagamentiStripe(Commercio, Clock, options.ChiaveStripe,
-                                        options.SegretoWebhookStripe, options.StripeLive);
+                                        options.SegretoWebhookStripe, options.StripeLive,
+                                        options.IndirizzoStripe);
 
         // Il cancello viene prima: con la licenza finita sono spenti i comandi della PostazioneV2
         // (VENDITA §3.7), e il permesso a una commessa non lo accende.
@@ -1757,7 +1758,7 @@ public sealed partial class Workbench : IDisposable
 
         // La stessa fonte scrive la riga sulla fattura e somma il totale
         return await new Stripe(http(), Options.ChiaveStripe ?? "",
-                                "https://api.stripe.com/v1")
+                                Options.IndirizzoStripe ?? Stripe.BaseUrlPredefinito)
             .CreaSessioneAsync(pacchetto, prezzo.CentesimiTotale, prezzo.Imponibile, conto.ContoId, conto.Email,
                                urlRiuscita, urlAnnullo, ct);
     }

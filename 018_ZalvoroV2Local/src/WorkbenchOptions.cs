@@ -10,4 +10,5 @@ public sealed record WorkbenchOptions(
     string? ChiaveStripe = null,
     string? SegretoWebhookStripe = null,
     string? Portale = null,
-    bool StripeLive = false);
+    bool StripeLive = false,
+    string? IndirizzoStripe = null);

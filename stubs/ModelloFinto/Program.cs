@@ -15,6 +15,14 @@
 //
 // Avvio: ModelloFinto --porta N [--modello NOME ...] [--registro FILE]  (oppure MODELLO_FINTO_PORTA).
 // Zalvoro lo usa con: zalvoro --provider locale --modello-locale http://127.0.0.1:N/v1
+//
+// Sta anche al posto di llama.cpp «llama-server», il runtime dell'AI locale: ne accetta le opzioni (--port, --alias,
+// -m, -c; le altre si ignorano), chiede il gettone di LLAMA_API_KEY come «Authorization: Bearer» e risponde a
+// GET /health e GET /props (la finestra di contesto e il file del modello avuti all'avvio).
+//
+// E sta al posto dei server dei download dell'AI locale (GitHub, Hugging Face): con --cartella DIR serve in HTTPS
+// i file di DIR (GET /<nome>) con un certificato suo per 127.0.0.1, scritto in PEM nel file di --certificato.
+//   ModelloFinto --cartella DIR --porta N --certificato FILE
 using System.Globalization;
 using System.Text;
 using System.Text.Json;
@@ -23,16 +31,61 @@ using System.Text.RegularExpressions;
 
 string? Opzione(string nome) => args.SkipWhile(a => a != nome).Skip(1).FirstOrDefault();
 
-var porta = int.Parse(Opzione("--porta") ?? Environment.GetEnvironmentVariable("MODELLO_FINTO_PORTA") ?? "0",
+var porta = int.Parse(Opzione("--porta") ?? Opzione("--port") ?? Environment.GetEnvironmentVariable("MODELLO_FINTO_PORTA") ?? "0",
     CultureInfo.InvariantCulture);
 var registro = Opzione("--registro");
-var modelli = args.Select((a, i) => (a, i)).Where(x => x.a == "--modello" && x.i + 1 < args.Length)
+var modelli = args.Select((a, i) => (a, i)).Where(x => x.a is "--modello" or "--alias" && x.i + 1 < args.Length)
     .Select(x => args[x.i + 1]).DefaultIfEmpty("modello-finto").ToArray();
+var cartella = Opzione("--cartella");
+var gettone = Environment.GetEnvironmentVariable("LLAMA_API_KEY");
 
 var costruttore = WebApplication.CreateBuilder(new WebApplicationOptions { Args = [] });
 costruttore.Logging.SetMinimumLevel(LogLevel.Warning);
+if (cartella is not null)
+{
+    // Un certificato proprio per 127.0.0.1, valido un giorno: chi scarica lo riconosce dal file PEM.
+    using var chiave = System.Security.Cryptography.ECDsa.Create(System.Security.Cryptography.ECCurve.NamedCurves.nistP256);
+    var domanda = new System.Security.Cryptography.X509Certificates.CertificateRequest("CN=127.0.0.1", chiave,
+        System.Security.Cryptography.HashAlgorithmName.SHA256);
+    var nomi = new System.Security.Cryptography.X509Certificates.SubjectAlternativeNameBuilder();
+    nomi.AddIpAddress(System.Net.IPAddress.Loopback);
+    domanda.CertificateExtensions.Add(nomi.Build());
+    var certificato = domanda.CreateSelfSigned(DateTimeOffset.UtcNow.AddMinutes(-5), DateTimeOffset.UtcNow.AddDays(1));
+    certificato = System.Security.Cryptography.X509Certificates.X509CertificateLoader.LoadPkcs12(
+        certificato.Export(System.Security.Cryptography.X509Certificates.X509ContentType.Pkcs12), null);
+    if (Opzione("--certificato") is { } pem) File.WriteAllText(pem, certificato.ExportCertificatePem());
+    costruttore.WebHost.ConfigureKestrel(k => k.ConfigureHttpsDefaults(h => h.ServerCertificate = certificato));
+}
 var app = costruttore.Build();
-app.Urls.Add($"http://127.0.0.1:{porta}");
+app.Urls.Add($"{(cartella is null ? "http" : "https")}://127.0.0.1:{porta}");
+
+if (cartella is not null)
+    app.MapGet("/{nome}", (string nome) =>
+    {
+        var file = Path.Combine(cartella, nome);
+        return nome != Path.GetFileName(nome) || !File.Exists(file)
+            ? Results.NotFound()
+            : Results.File(Path.GetFullPath(file), "application/octet-stream");
+    });
+
+// Come llama-server con una chiave: ogni richiesta, tranne /health, porta «Bearer <chiave>».
+if (!string.IsNullOrEmpty(gettone))
+    app.Use(async (ctx, prossimo) =>
+    {
+        if (ctx.Request.Path != "/health" && ctx.Request.Headers.Authorization.ToString() != "Bearer " + gettone)
+        {
+            ctx.Response.StatusCode = 401;
+            await ctx.Response.WriteAsJsonAsync(Errore("chiave API mancante o sbagliata"));
+            return;
+        }
+        await prossimo();
+    });
+app.MapGet("/health", () => Results.Json(new { status = "ok" }));
+app.MapGet("/props", () => Results.Json(new
+{
+    default_generation_settings = new { n_ctx = int.Parse(Opzione("-c") ?? "4096", CultureInfo.InvariantCulture) },
+    model_path = Opzione("-m") is { } m ? Path.GetFullPath(m) : "",
+}));
 
 var serratura = new object();
 void Annota(string percorso, string corpo)
@@ -93,6 +146,16 @@ app.MapPost("/v1/chat/completions", async (HttpRequest req) =>
             ["prompt_tokens"] = ingresso, ["completion_tokens"] = d.Token, ["total_tokens"] = ingresso + d.Token,
         },
     });
+});
+
+// Il conteggio dei token d'ingresso di una richiesta Responses, alla stessa buona maniera delle risposte.
+app.MapPost("/v1/responses/input_tokens", async (HttpRequest req) =>
+{
+    var corpo = await new StreamReader(req.Body).ReadToEndAsync();
+    Annota("/v1/responses/input_tokens", corpo);
+    return JsonNode.Parse(corpo) is JsonObject
+        ? Results.Json(new { @object = "response.input_tokens", input_tokens = Token(corpo) })
+        : Results.Json(Errore("il corpo deve essere un oggetto JSON"), statusCode: 400);
 });
 
 app.MapPost("/v1/responses", async (HttpRequest req, HttpResponse res) =>

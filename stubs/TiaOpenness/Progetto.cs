@@ -57,13 +57,17 @@ namespace Siemens.Engineering
             Doc.Save(t);
             if (File.Exists(Path.FullName)) File.Delete(Path.FullName);
             File.Move(t, Path.FullName);
+            // Come TIA, il salvataggio aggiorna anche i dati persistenti del progetto (System/PEData.plf).
+            var plf = System.IO.Path.Combine(Path.DirectoryName, "System", "PEData.plf");
+            Directory.CreateDirectory(System.IO.Path.GetDirectoryName(plf));
+            File.WriteAllText(plf, DateTime.UtcNow.Ticks + "\n" + Path.Name + "\n");
             IsModified = false;
         }
 
         public void SaveAs(DirectoryInfo targetDirectory)
         {
             Directory.CreateDirectory(targetDirectory.FullName);
-            Path = new FileInfo(System.IO.Path.Combine(targetDirectory.FullName, Name + ".ap17"));
+            Path = new FileInfo(System.IO.Path.Combine(targetDirectory.FullName, Name + Path.Extension));
             Save();
             if (_padre != null) _padre.Carica(Path.FullName);
         }
@@ -87,15 +91,40 @@ namespace Siemens.Engineering.HW
         internal DeviceComposition(Project p, XElement x) { _p = p; _x = x; }
         public IEnumerator<Device> GetEnumerator() { return _x.Elements("Dispositivo").Select(d => new Device(_p, d)).GetEnumerator(); }
         IEnumerator IEnumerable.GetEnumerator() { return GetEnumerator(); }
+
+        /// <summary>
+        /// Una stazione nuova dal catalogo: una CPU va su un rack, in posizione 1, con il suo software
+        /// PLC vuoto; ogni altra voce e' l'elemento della stazione.
+        /// </summary>
+        public Device CreateWithItem(string typeIdentifier, string name, string deviceName)
+        {
+            var voce = new HardwareCatalog().Find("").FirstOrDefault(v => v.TypeIdentifier == typeIdentifier);
+            if (voce == null) throw new InvalidOperationException("The type identifier is not in the hardware catalog: " + typeIdentifier);
+            if (string.IsNullOrWhiteSpace(name) || string.IsNullOrWhiteSpace(deviceName) || this.Any(d => string.Equals(d.Name, deviceName, StringComparison.OrdinalIgnoreCase)))
+                throw new InvalidOperationException("The device name is empty or already used: " + deviceName);
+            var cpu = voce.CatalogPath.StartsWith("Controllers/", StringComparison.Ordinal);
+            var elemento = new XElement("Elemento", new XAttribute("Nome", name), new XAttribute("TypeIdentifier", typeIdentifier), new XAttribute("Firmware", voce.Version), new XAttribute("Posizione", cpu ? "1" : "0"));
+            if (cpu) elemento.Add(new XElement("Software", new XAttribute("Nome", name)));
+            var dispositivo = new XElement("Dispositivo", new XAttribute("Nome", deviceName), new XAttribute("TypeIdentifier", cpu ? "System:Device.S71500" : "System:Device.Generic"),
+                cpu ? new XElement("Elemento", new XAttribute("Nome", "Rack_0"), new XAttribute("TypeIdentifier", "System:Rack.S71500"), new XAttribute("Posizione", "0"), elemento) : elemento);
+            _x.Add(dispositivo);
+            _p.Modificato();
+            return new Device(_p, dispositivo);
+        }
     }
 
-    public sealed class Device
+    public sealed class Device : IEngineeringServiceProvider
     {
         private readonly Project _p; private readonly XElement _x;
         internal Device(Project p, XElement x) { _p = p; _x = x; }
         public string Name { get { return (string)_x.Attribute("Nome"); } }
         public string TypeIdentifier { get { return (string)_x.Attribute("TypeIdentifier") ?? ""; } }
         public DeviceItemComposition DeviceItems { get { return new DeviceItemComposition(_p, _x); } }
+
+        public T GetService<T>() where T : class, IEngineeringService
+        {
+            return typeof(T) == typeof(Compiler.ICompilable) ? (T)(object)new CompilatoreHardware(_p, _x, true) : null;
+        }
     }
 
     public sealed class DeviceItemComposition : IEnumerable<DeviceItem>
@@ -117,6 +146,34 @@ namespace Siemens.Engineering.HW
         public DeviceItemComposition DeviceItems { get { return new DeviceItemComposition(_p, _x); } }
         public IList<Address> Addresses { get { return _x.Elements("Indirizzo").Select(a => new Address(a)).ToList(); } }
 
+        /// <summary>Un modulo si innesta su un rack, in una posizione libera, con un nome nuovo e una voce di I/O del catalogo.</summary>
+        public bool CanPlugNew(string typeIdentifier, string name, int positionNumber)
+        {
+            var voce = new HardwareCatalog().Find("").FirstOrDefault(v => v.TypeIdentifier == typeIdentifier);
+            return voce != null && !voce.CatalogPath.StartsWith("Controllers/", StringComparison.Ordinal) && TypeIdentifier.StartsWith("System:Rack", StringComparison.Ordinal)
+                && positionNumber > 1 && !string.IsNullOrWhiteSpace(name)
+                && !DeviceItems.Any(d => d.PositionNumber == positionNumber || string.Equals(d.Name, name, StringComparison.OrdinalIgnoreCase));
+        }
+
+        /// <summary>Innesta il modulo; le sue aree I/O partono dopo le ultime dello stesso tipo nella stazione.</summary>
+        public DeviceItem PlugNew(string typeIdentifier, string name, int positionNumber)
+        {
+            if (!CanPlugNew(typeIdentifier, name, positionNumber)) throw new InvalidOperationException("The module cannot be plugged at position " + positionNumber + ".");
+            var voce = new HardwareCatalog().Find("").First(v => v.TypeIdentifier == typeIdentifier);
+            var modulo = new XElement("Elemento", new XAttribute("Nome", name), new XAttribute("TypeIdentifier", typeIdentifier), new XAttribute("Posizione", positionNumber));
+            var tipo = voce.CatalogPath.StartsWith("DI", StringComparison.Ordinal) ? "Input" : voce.CatalogPath.StartsWith("DQ", StringComparison.Ordinal) ? "Output" : null;
+            if (tipo != null)
+            {
+                var stazione = _x.Ancestors("Dispositivo").First();
+                var inizio = stazione.Descendants("Indirizzo").Where(a => (string)a.Attribute("Tipo") == tipo)
+                    .Select(a => ((int?)a.Attribute("Inizio") ?? 0) + (((int?)a.Attribute("Lunghezza") ?? 0) + 7) / 8).DefaultIfEmpty(0).Max();
+                modulo.Add(new XElement("Indirizzo", new XAttribute("Tipo", tipo), new XAttribute("Inizio", inizio), new XAttribute("Lunghezza", "16")));
+            }
+            _x.Add(modulo);
+            _p.Modificato();
+            return new DeviceItem(_p, modulo);
+        }
+
         public object GetAttribute(string name)
         {
             switch (name)
@@ -134,8 +191,12 @@ namespace Siemens.Engineering.HW
             if (typeof(T) == typeof(Features.SoftwareContainer))
             {
                 var sw = _x.Element("Software");
+                var hmi = _x.Element("Hmi");
+                if (sw == null && hmi != null) return (T)(object)new Features.SoftwareContainer(new Hmi.HmiTarget(_p, hmi));
                 return sw == null ? null : (T)(object)new Features.SoftwareContainer(new SW.PlcSoftware(_p, sw));
             }
+            if (typeof(T) == typeof(Compiler.ICompilable)) return (T)(object)new CompilatoreHardware(_p, _x, false);
+            if (typeof(T) == typeof(Download.DownloadProvider) && _x.Element("Software") != null) return (T)(object)new Download.DownloadProvider(_p, _x);
             return null;
         }
     }
