@@ -34,27 +34,28 @@ public sealed class Listino
     /// <summary>
     /// Il listino in vigore: Zalvoro in abbonamento mensile (29 € a postazione, primo mese a 9 € alla prima
     /// attivazione a pagamento del conto) e annuale, Quaravia a licenza perpetua (intero e touch), la scatola di
-    /// teleassistenza ad anno e la ricarica del saldo AI. Prezzi in centesimi, IVA esclusa.
+    /// teleassistenza ad anno e la ricarica del saldo AI. Prezzi in centesimi, IVA esclusa; ogni voce ha la sua
+    /// chiave del prezzo su Stripe (lookup_key), con cui il catalogo lo ritrova.
     /// </summary>
     public static Listino Predefinito { get; } = new("2026-01-01", null, 12,
     [
         new VoceListino("zalvoro-mensile", Licenza.ProdottoZalvoro, "Zalvoro mensile",
             "Zalvoro, abbonamento mensile per postazione", VoceListino.TipoAbbonamento, "mese",
-            2900, new LancioListino(900, PrimoMese: true), 1, 10, [], 7, ""),
+            2900, new LancioListino(900, PrimoMese: true), 1, 10, [], 7, "", Chiave: "zalvoro-v2-zalvoro-mensile"),
         new VoceListino("zalvoro-annuale", Licenza.ProdottoZalvoro, "Zalvoro annuale",
             "Zalvoro, abbonamento annuale per postazione", VoceListino.TipoAbbonamento, "anno",
-            29000, null, 1, 10, [], 15, ""),
+            29000, null, 1, 10, [], 15, "", Chiave: "zalvoro-v2-zalvoro-annuale"),
         new VoceListino("quaravia", Licenza.ProdottoQuaravia, "Quaravia",
             "Quaravia, licenza perpetua", VoceListino.TipoUnaTantum, "",
-            49000, null, 1, 1, [], 0, ""),
+            49000, null, 1, 1, [], 0, "", Chiave: "zalvoro-v2-quaravia"),
         new VoceListino("quaravia-touch", Licenza.ProdottoQuaravia, "Quaravia touch",
             "Quaravia touch, licenza perpetua per un pannello", VoceListino.TipoUnaTantum, "",
-            19000, null, 1, 1, [], 0, "touch"),
+            19000, null, 1, 1, [], 0, "touch", Chiave: "zalvoro-v2-quaravia-touch"),
         new VoceListino("quaravia-scatola", Licenza.ProdottoQuaravia, "Quaravia per la scatola di teleassistenza",
             "Quaravia per la scatola di teleassistenza, un anno", VoceListino.TipoAbbonamento, "anno",
-            12000, null, 1, 1, [], 15, "scatola"),
+            12000, null, 1, 1, [], 15, "scatola", Chiave: "zalvoro-v2-quaravia-scatola"),
         new VoceListino("ricarica-ai", Licenza.ProdottoZalvoro, "Ricarica AI 20 €",
             "Saldo per l'AI gestita da Zalvoro", VoceListino.TipoRicaricaAi, "",
-            2000, null, 1, 1, [], 0, ""),
+            2000, null, 1, 1, [], 0, "", Chiave: "zalvoro-v2-ricarica-ai"),
     ]);
 }

@@ -20,6 +20,17 @@ public sealed class CatalogoAiGestita
         && (_configurazione["Zalvoro:Ai:ProviderAbilitati"] ?? "openai").Split(',', StringSplitOptions.TrimEntries).Contains(m.Provider)
         && !string.IsNullOrWhiteSpace(Chiave(m.Provider))
         && ArchivioConfigurato;
+    /// <summary>L'indirizzo dell'API del fornitore: un'impostazione, altrimenti quello pubblico.</summary>
+    internal string Indirizzo(string provider) => (provider == "openai"
+        ? _configurazione["Zalvoro:Ai:OpenAiIndirizzo"] ?? "https://api.openai.com/v1"
+        : _configurazione["Zalvoro:Ai:AnthropicIndirizzo"] ?? "https://api.anthropic.com/v1").TrimEnd('/');
+    /// <summary>Il trasporto verso i fornitori: nessun reindirizzamento, proxy o cookie.</summary>
+    public static HttpClientHandler CreaTrasporto() => new()
+    {
+        AllowAutoRedirect = false,
+        UseProxy = false,
+        UseCookies = false
+    };
     internal bool ArchivioConfigurato { get { try { return Convert.FromBase64String(ChiaveArchivio).Length == 32; } catch (FormatException) { return false; } } }
 
     public CatalogoAiGestita(IConfiguration configurazione)
@@ -43,7 +54,7 @@ public sealed class CatalogoAiGestita
     }
     public TariffaAi Tariffa(ModelloAiGestita m) => new($"{Listino.Versione}:{m.Id}", m.Provider, m.Id,
         m.InputUsdPerMilione / Listino.UsdPerEuro, m.CacheUsdPerMilione / Listino.UsdPerEuro, m.OutputUsdPerMilione / Listino.UsdPerEuro,
-        m.Fonte, DateTimeOffset.Parse(Listino.Versione + "T00:00:00Z", CultureInfo.InvariantCulture), 0.15m, m.CacheScritturaUsdPerMilione / Listino.UsdPerEuro);
+        m.Fonte, DateTimeOffset.Parse(Listino.Versione + "T00:00:00Z", CultureInfo.InvariantCulture), 1.50m, m.CacheScritturaUsdPerMilione / Listino.UsdPerEuro);
     public object Pubblico() => new
     {
         attiva = Attiva,

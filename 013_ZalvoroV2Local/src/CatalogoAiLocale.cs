@@ -40,6 +40,16 @@ public sealed record CatalogoAiLocale(
         if (RuntimeExe != Path.GetFileName(RuntimeExe) || RuntimeExe.Contains(':')) throw new ArgumentException("Catalogo AI locale incompleto.");
     }
 
+    /// <summary>Il catalogo scritto in un file JSON (l'impostazione Zalvoro:Locale:Catalogo), verificato.</summary>
+    public static CatalogoAiLocale Da(string percorso)
+    {
+        var catalogo = System.Text.Json.JsonSerializer.Deserialize<CatalogoAiLocale>(File.ReadAllText(percorso),
+            new System.Text.Json.JsonSerializerOptions(System.Text.Json.JsonSerializerDefaults.Web))
+            ?? throw new ArgumentException("Catalogo AI locale mancante.");
+        catalogo.Valida();
+        return catalogo;
+    }
+
     /// <summary>Catalogo predefinito: modello Qwen3.5-4B quantizzato Q4_K_M con runtime llama.cpp per CPU Windows x64.</summary>
     public static CatalogoAiLocale QwenCpu { get; } = new(
         "qwen35-4b-q4km-llama-b11429-cpu-v1",

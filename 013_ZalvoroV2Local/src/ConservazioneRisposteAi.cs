@@ -4,7 +4,7 @@ using Zalvoro.V2.Engine;
 
 namespace Zalvoro.V2.Local;
 
-/// <summary>Toglie dall'archivio delle risposte dell'AI quelle scadute, se l'archivio è configurato.</summary>
+/// <summary>Toglie dall'archivio delle risposte dell'AI quelle scadute, se l'archivio è configurato, e chiude le richieste AI scadute.</summary>
 public sealed class ConservazioneRisposteAi : BackgroundService
 {
     private readonly Workbench banco;
@@ -27,7 +27,9 @@ public sealed class ConservazioneRisposteAi : BackgroundService
         do
         {
             // Un giro che non riesce: il tipo si scrive nel registro, il giro dopo riprova.
-            try { archivio.EliminaScaduti(); }
+            // Con le ricevute scadute si chiudono le richieste rimaste senza esito dal fornitore:
+            // la prenotazione torna al saldo e il costo non misurato resta a carico del servizio.
+            try { archivio.EliminaScaduti(); banco.Commercio.SaldoAi.ChiudiRichiesteScadute(); }
             catch (Exception e) { registro.LogError("Pulizia ricevute AI non completata: {Tipo}", e.GetType().Name); }
         }
         while (await orologio.WaitForNextTickAsync(stoppingToken));

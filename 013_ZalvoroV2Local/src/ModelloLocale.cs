@@ -97,8 +97,8 @@ public sealed class ModelloLocale
         string url = IndirizzoLocale(_indirizzoServizio(), accettaLocalhost: true) + "/api/ai/locale/v1";
         string token = _gettoni.GetOrAdd(c, p => { string n = Nonce(); _profili[n] = p; return n; });
         return new CollegamentoAiLocale(
-            new ProviderCodex("zalvoro-locale", url, VariabileGettone, null, [], ContestoToken: c.ContestoToken ?? _contestoToken,
-                TimeoutMillisecondi: (c.TimeoutSecondi.HasValue || _timeoutInferenza.HasValue) ? checked((int)TimeoutPer(c).TotalMilliseconds + 120_000) : null),
+            new ProviderCodex("zalvoro-locale", url, VariabileGettone, null, [], ContextWindow: c.ContestoToken ?? _contestoToken,
+                StreamIdleTimeoutMs: (c.TimeoutSecondi.HasValue || _timeoutInferenza.HasValue) ? checked((int)TimeoutPer(c).TotalMilliseconds + 120_000) : null),
             new Dictionary<string,string>(StringComparer.Ordinal){[VariabileGettone] = token});
     }
 

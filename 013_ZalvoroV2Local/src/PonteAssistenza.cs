@@ -205,6 +205,13 @@ public sealed class PonteAssistenza
             var daTecnico = PassaAsync(ws, sportello.Ws, n => { Interlocked.Add(ref versoPostazione, n); Interlocked.Increment(ref messaggi); }, durata.Token);
             var primoFinito = await Task.WhenAny(daPostazione, daTecnico);
             motivo = primoFinito == daPostazione ? "chiusa dalla postazione" : "chiusa dal tecnico";
+            if (primoFinito.IsCompletedSuccessfully)
+            {
+                // Il capo ancora in linea sente dal ponte «fine» con il motivo e chiude da sé.
+                await FinisciAsync(primoFinito == daPostazione ? ws : sportello.Ws, motivo);
+                await ChiudiAsync(primoFinito == daPostazione ? sportello.Ws : ws);
+                await Task.WhenAny(primoFinito == daPostazione ? daTecnico : daPostazione, Task.Delay(TimeSpan.FromSeconds(5), ct));
+            }
             durata.Cancel();
             try { await Task.WhenAll(daPostazione, daTecnico); } catch (Exception e) when (e is OperationCanceledException or WebSocketException) { }
             if (durata.IsCancellationRequested && !ct.IsCancellationRequested && primoFinito.IsCanceled)
@@ -318,6 +325,19 @@ public sealed class PonteAssistenza
             }
         }
         catch (Exception e) when (e is WebSocketException or OperationCanceledException or ObjectDisposedException) { }
+    }
+
+    /// <summary>Dice «fine» con il motivo al capo ancora in linea, poi chiude il lato del ponte.</summary>
+    private static async Task FinisciAsync(WebSocket ws, string motivo)
+    {
+        try
+        {
+            using var tempo = new CancellationTokenSource(TimeSpan.FromSeconds(2));
+            if (ws.State is WebSocketState.Open or WebSocketState.CloseReceived)
+                await MessaggiWebSocket.InviaTestoAsync(ws, new { tipo = "fine", motivo }, tempo.Token);
+        }
+        catch (Exception e) when (e is WebSocketException or OperationCanceledException or ObjectDisposedException) { }
+        await ChiudiAsync(ws);
     }
 
     private void Scrivi(string evento, Sportello s)

@@ -39,6 +39,9 @@ public static partial class Servizio
         });
         builder.Services.AddHttpClient();
         builder.Services.AddHttpClient("stripe", c => c.Timeout = System.TimeSpan.FromSeconds(30));
+        builder.Services.AddHttpClient("zalvoro-ai", c => c.Timeout = System.TimeSpan.FromMinutes(10))
+            .ConfigurePrimaryHttpMessageHandler(CatalogoAiGestita.CreaTrasporto);
+        builder.Services.AddSingleton<CatalogoAiGestita>();
         builder.Services.ConfigureHttpJsonOptions(o =>
             o.SerializerOptions.Converters.Add(new System.Text.Json.Serialization.JsonStringEnumConverter()));
         var systemData = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
@@ -60,6 +63,11 @@ public static partial class Servizio
         if (modalita == ModalitaServizio.Postazione
             && Enum.TryParse<ModalitaServizio>(builder.Configuration["Zalvoro:Modalita"], ignoreCase: true, out var modale))
             modalita = modale;
+        if (modalita == ModalitaServizio.Portale)
+        {
+            // Le risposte dell'AI gestita conservate oltre la scadenza si tolgono (ConservazioneRisposteAi).
+            builder.Services.AddHostedService<ConservazioneRisposteAi>();
+        }
 
         if (modalita == ModalitaServizio.Postazione)
         {
@@ -76,6 +84,22 @@ public static partial class Servizio
                     ? valoreContesto
                     : throw new InvalidOperationException(
                         "Contesto locale non valido: dichiarare la capacità verificata del runtime.");
+            builder.Services.AddHttpClient("zalvoro-modello-locale",
+                    c => c.Timeout = System.Threading.Timeout.InfiniteTimeSpan)
+                .ConfigurePrimaryHttpMessageHandler(ModelloLocale.CreaTrasporto);
+            // I download dell'AI locale: il trasporto dato da chi avvia il servizio, altrimenti il proprio.
+            builder.Services.AddHttpClient("zalvoro-ai-locale-download",
+                    c => c.Timeout = System.Threading.Timeout.InfiniteTimeSpan)
+                .ConfigurePrimaryHttpMessageHandler(() =>
+                    opzioni.TrasportoAi?.Invoke() ?? AiLocaleInstallazione.CreaTrasportoDownload());
+            // Il catalogo dei file dell'AI locale: quello dell'impostazione Zalvoro:Locale:Catalogo, se c'è.
+            string? catalogoLocale = builder.Configuration["Zalvoro:Locale:Catalogo"];
+            builder.Services.AddSingleton(serviceProvider =>
+                new AiLocaleInstallazione(dataRoot,
+                    serviceProvider.GetRequiredService<IHttpClientFactory>().CreateClient(
+                        "zalvoro-ai-locale-download"),
+                    string.IsNullOrWhiteSpace(catalogoLocale) ? null : CatalogoAiLocale.Da(catalogoLocale)));
+            builder.Services.AddSingleton(sp => CreaModelloLocale(sp, timeoutLocaleSecondi, contestoLocale));
         }
 
         // Periodic reconciliation (portal): how often, in minutes, to look where
@@ -154,20 +178,37 @@ public static partial class Servizio
                 SegretoWebhookStripe: opzioni.SegretoWebhookStripe
                     ?? builder.Configuration["Zalvoro:Stripe:SegretoWebhook"] ?? Environment.GetEnvironmentVariable("STRIPE_WEBHOOK_SECRET"),
                 Portale: collegata ? indirizzoPortale : null,
-                StripeLive: StripeApi.ModalitaLive(builder.Configuration["Zalvoro:Stripe:Modalita"])),
+                StripeLive: StripeApi.ModalitaLive(builder.Configuration["Zalvoro:Stripe:Modalita"]),
+                IndirizzoStripe: builder.Configuration["Zalvoro:Stripe:Indirizzo"]),
                 modello, null, null);
             w.Pagamenti.ContiDiProva = new HashSet<string>(
                 (builder.Configuration["Zalvoro:Stripe:ContiDiProva"] ?? "")
                     .Split(new[] { ',', ';', ' ' }, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries),
                 StringComparer.OrdinalIgnoreCase);
             w.Pagamenti.MinutiRiconciliazione = modalita == ModalitaServizio.Portale ? (int)minutiRiconciliazione : 0;
+            if (modalita == ModalitaServizio.Portale)
+            {
+                // La ricarica AI si vende solo con l'AI gestita attiva; le prenotazioni mai inviate si liberano.
+                w.Commercio.AiGestitaDisponibile = sp.GetRequiredService<CatalogoAiGestita>().Attiva;
+                w.Commercio.SaldoAi.AnnullaPrenotazioniNonInviateAlRiavvio();
+            }
             return w;
         });
         builder.Services.AddSingleton(sp => new ComposizioneAgente(
             sp.GetRequiredService<Workbench>(),
             () => sp.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>()?.Addresses.FirstOrDefault() ?? "",
             () => sp.GetRequiredService<SessionePortale>().GettonePortale,
-            () => sp.GetRequiredService<SessionePortale>().Email));
+            () => sp.GetRequiredService<SessionePortale>().Email,
+            modalita == ModalitaServizio.Postazione
+                ? async (config, ct) =>
+                {
+                    await AiLocaleInstallazioneApi.AssicuraProfiloAsync(sp.GetRequiredService<AiLocaleInstallazione>(), config, ct);
+                    await sp.GetRequiredService<ModelloLocale>().VerificaAsync(config, ct);
+                }
+                : null,
+            modalita == ModalitaServizio.Postazione
+                ? config => sp.GetRequiredService<ModelloLocale>().Collega(config)
+                : null));
         builder.Services.AddSingleton(sp => new QuadroDiritti(
             sp.GetRequiredService<Workbench>().Commercio,
             sp.GetRequiredService<ComposizioneAgente>(),

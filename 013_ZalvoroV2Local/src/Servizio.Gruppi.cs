@@ -158,7 +158,13 @@ public static partial class Servizio
             new mt { app = app, gestori = new Gestori() }.dcv();
             MappaConversazioniEMcp(app);
             app.MappaLinguaInterfaccia();
+            // La configurazione dell'AI e il modello locale: installazione e ponte Responses.
+            app.MappaConfigurazioneAi();
+            app.MappaModelloLocale();
+            app.MappaInstallazioneAiLocale();
         }
+        // L'AI gestita: venduta dal portale; sulla postazione collegata, catalogo e stato dal portale.
+        AiGestitaApi.Mappa(app, portale, collegata);
         // La conoscenza condivisa: il catalogo sul portale, la partecipazione sulla postazione.
         ConoscenzaApi.Mappa(app, portale, collegata, ContoDellaSessione);
     }

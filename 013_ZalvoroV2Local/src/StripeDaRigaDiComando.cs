@@ -55,11 +55,11 @@ public static class StripeDaRigaDiComando
             return 4;
         }
         var cliente = http ?? (() => new HttpClient { Timeout = TimeSpan.FromSeconds(60) });
-        if (sotto == "riconcilia")
-            return Riconcilia(a, chiave, cliente, orologio, uscita, errori, produzione);
-
         var indirizzo = Environment.GetEnvironmentVariable("Zalvoro__Stripe__Indirizzo") is { Length: > 0 } base_
             ? base_ : StripeApi.BaseUrlPredefinito;
+        if (sotto == "riconcilia")
+            return Riconcilia(a, chiave, cliente, orologio, uscita, errori, produzione, indirizzo);
+
         var catalogo = new CatalogoStripe(new StripeApi(cliente(), chiave, indirizzo, produzione), l);
         try
         {
@@ -143,7 +143,7 @@ public static class StripeDaRigaDiComando
     /// <summary>«I pagamenti non vengono contabilizzati»: non è un guasto ma una coda,
     /// e la coda si rifà da qui, rileggendo gli eventi di Stripe nell'archivio del portale.</summary>
     private static int Riconcilia(Dictionary<string, string> a, string chiave, Func<HttpClient> http,
-                                  IClock? orologio, TextWriter uscita, TextWriter errori, bool produzione)
+                                  IClock? orologio, TextWriter uscita, TextWriter errori, bool produzione, string indirizzo)
     {
         var dati = a.GetValueOrDefault("dati") ?? "";
         var archivio = Path.Combine(dati, "zalvoro-v2.db");
@@ -159,7 +159,7 @@ public static class StripeDaRigaDiComando
         }
         var clock = orologio ?? new SystemClock();
         using var store = new ZalvoroStore(archivio);
-        var pagamenti = new PagamentiStripe(new Commercio(store, clock), clock, chiave, null, produzione);
+        var pagamenti = new PagamentiStripe(new Commercio(store, clock), clock, chiave, null, produzione, indirizzo);
         pagamenti.PerLeProve(http);
         var esito = pagamenti.RiconciliaAsync(CancellationToken.None).GetAwaiter().GetResult();
         uscita.WriteLine($"Eventi letti dal {esito.Dal.ToUniversalTime().ToString("yyyy-MM-dd HH:mm", CultureInfo.InvariantCulture)} UTC: {esito.Letti}; "
