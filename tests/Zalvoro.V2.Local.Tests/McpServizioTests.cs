@@ -48,8 +48,9 @@ public class McpServizioTests
         }
     }
 
-    [Fact]
-    public async Task IlPonteElencaGliStrumentiDelServizioEIlCancelloFermaLaChiamata()
+    /// <summary>Il servizio in postazione su 127.0.0.1 e una porta libera, con una commessa e la conversazione
+    /// su cui l'agente aprirebbe il legame MCP (una conversazione con la sua attività in corso).</summary>
+    private static async Task ConLaPostazioneAsync(Func<string, Workbench, Project, Conversation, AgentTask, Task> prova)
     {
         var dati = Directory.CreateTempSubdirectory("zalvoro-mcp-013-").FullName;
         var app = Servizio.Costruisci(new OpzioniServizio(DataRoot: dati, Indirizzo: "http://127.0.0.1:0"));
@@ -63,8 +64,24 @@ public class McpServizioTests
             var conversazione = w.Store.CreateConversation(new Conversation(Guid.NewGuid().ToString("n"), progetto.ProjectId, "Ponte", ora));
             var attivita = w.Store.CreateTask(new AgentTask(Guid.NewGuid().ToString("n"), conversazione.ConversationId,
                 progetto.ProjectId, "Ponte", AgentTaskStatus.Running, StopReason.None, "", BudgetLimits.Default, ora, ora));
-            // Il gettone come lo consegna l'agente aprendo la conversazione (AgenteDiLavoro.ApriAsync):
-            // la rotta che lo apre risponde 402 senza licenza, e qui la licenza non c'è.
+            await prova(indirizzo, w, progetto, conversazione, attivita);
+        }
+        finally
+        {
+            await app.StopAsync();
+            await app.DisposeAsync();
+            Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
+            try { Directory.Delete(dati, true); } catch (IOException) { }
+        }
+    }
+
+    // Il gettone si prende come lo consegna l'agente aprendo la conversazione (AgenteDiLavoro.ApriAsync →
+    // Workbench.Mcp.Apri): la rotta che lo fa (/api/conversazioni/{id}/agente/apri) risponde 402 senza licenza,
+    // e qui la licenza non c'è; il gettone non esce dal processo del servizio se non verso il ponte.
+    [Fact]
+    public async Task IlPonteElencaGliStrumentiDelServizioEIlCancelloFermaLaChiamata() =>
+        await ConLaPostazioneAsync(async (indirizzo, w, progetto, conversazione, attivita) =>
+        {
             var legame = w.Mcp.Apri(progetto.ProjectId, conversazione.ConversationId, attivita.TaskId,
                 w.Options.UserId, w.Options.TenantId);
 
@@ -78,20 +95,27 @@ public class McpServizioTests
             var definizioni = w.ToolsFor(progetto.ProjectId).Definitions;
             Assert.NotEmpty(definizioni);
             Assert.Equal(definizioni.Select(d => d.Name), strumenti.Select(t => (string)t!["name"]!));
-            Assert.Equal(definizioni.Select(d => d.JsonSchema().GetRawText()).Select(s => JsonNode.Parse(s)!.ToJsonString()),
+            Assert.Equal(definizioni.Select(d => JsonNode.Parse(d.JsonSchema().GetRawText())!.ToJsonString()),
                 strumenti.Select(t => t!["inputSchema"]!.ToJsonString()));
 
             var rifiuto = w.Cancello.Giudica(progetto.ProjectId);
             Assert.NotNull(rifiuto);
             Assert.True((bool)risposte[3]["result"]!["isError"]!);
             Assert.StartsWith(rifiuto!.Messaggio, (string)risposte[3]["result"]!["content"]![0]!["text"]!);
-        }
-        finally
+        });
+
+    [Fact]
+    public async Task IlGettoneDiPrimaNonValePiuQuandoLaConversazioneSiRiapre() =>
+        await ConLaPostazioneAsync(async (indirizzo, w, progetto, conversazione, attivita) =>
         {
-            await app.StopAsync();
-            await app.DisposeAsync();
-            Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
-            try { Directory.Delete(dati, true); } catch (IOException) { }
-        }
-    }
+            var vecchio = w.Mcp.Apri(progetto.ProjectId, conversazione.ConversationId, attivita.TaskId,
+                w.Options.UserId, w.Options.TenantId);
+            w.Mcp.Apri(progetto.ProjectId, conversazione.ConversationId, attivita.TaskId,
+                w.Options.UserId, w.Options.TenantId);
+
+            var risposte = await ParlaAlPonteAsync(indirizzo, vecchio.Gettone, """{"jsonrpc":"2.0","id":1,"method":"tools/list"}""");
+
+            Assert.Equal(-32000, (int)risposte[1]["error"]!["code"]!);
+            Assert.Contains("401", (string)risposte[1]["error"]!["message"]!);
+        });
 }

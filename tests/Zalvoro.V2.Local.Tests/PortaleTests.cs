@@ -131,9 +131,10 @@ public class PortaleTests(SostitutiAvviati sostituti) : IClassFixture<SostitutiA
     /// L'avviso firmato di Stripe che dice pagata la sessione (com'è sul sostituto, con «paid»): solo una prova lo manda.
     /// </summary>
     private async Task<HttpResponseMessage> AvvisaPagatoAsync(ServizioAvviato s, string sessioneId, string segreto,
-        string? idEvento = null)
+        string? idEvento = null, string? abbonamento = null)
     {
         var sessione = await SessioneSuStripeAsync(sessioneId);
+        if (abbonamento is not null) sessione["subscription"] = abbonamento;
         sessione["payment_status"] = "paid";
         sessione["status"] = "complete";
         var corpo = new JsonObject
@@ -229,19 +230,19 @@ public class PortaleTests(SostitutiAvviati sostituti) : IClassFixture<SostitutiA
         Assert.Single(await s.Http.GetFromJsonAsync<JsonElement[]>("/api/fatture") ?? []);
     }
 
-    /// <summary>Il catalogo sincronizzato sul sostituto di Stripe («--stripe sincronizza»), poi Quaravia comprata e pagata.</summary>
-    private async Task<string> QuaraviaPagataAsync(ServizioAvviato s)
+    /// <summary>Il catalogo sincronizzato sul sostituto di Stripe («--stripe sincronizza»), poi la voce comprata e pagata.</summary>
+    private async Task<string> AcquistoPagatoAsync(ServizioAvviato s, string codice = "quaravia", string? abbonamento = null)
     {
         Environment.SetEnvironmentVariable("STRIPE_API_KEY", "sk_test_prove");
         Environment.SetEnvironmentVariable("Zalvoro__Stripe__Indirizzo", sostituti.Stripe);
         var righe = new StringWriter();
         Assert.Equal(0, StripeDaRigaDiComando.Esegui(["--stripe", "sincronizza"], righe, new StringWriter()));
         Assert.Contains("prezzo zalvoro-v2-quaravia", righe.ToString());
-        var acquisto = await (await s.Http.PostAsJsonAsync("/api/acquisti", new { codice = "quaravia", postazioni = 1 }))
+        var acquisto = await (await s.Http.PostAsJsonAsync("/api/acquisti", new { codice, postazioni = 1 }))
             .EnsureSuccessStatusCode().Content.ReadFromJsonAsync<JsonElement>();
         var id = acquisto.GetProperty("acquisto").GetString()!;
         Assert.Equal("aperto", (await s.Http.GetFromJsonAsync<JsonElement>($"/api/acquisti/{id}/stato")).GetProperty("stato").GetString());
-        Assert.Equal(HttpStatusCode.OK, (await AvvisaPagatoAsync(s, acquisto.GetProperty("id").GetString()!, SostitutiAvviati.SegretoWebhook)).StatusCode);
+        Assert.Equal(HttpStatusCode.OK, (await AvvisaPagatoAsync(s, acquisto.GetProperty("id").GetString()!, SostitutiAvviati.SegretoWebhook, abbonamento: abbonamento)).StatusCode);
         return id;
     }
 
@@ -250,13 +251,36 @@ public class PortaleTests(SostitutiAvviati sostituti) : IClassFixture<SostitutiA
     {
         await using var s = await sostituti.PortaleAsync();
         await PreparaPerComprareAsync(s, await EntraAsync(s));
-        var id = await QuaraviaPagataAsync(s);
+        var id = await AcquistoPagatoAsync(s);
 
         var stato = await s.Http.GetFromJsonAsync<JsonElement>($"/api/acquisti/{id}/stato");
         Assert.Equal("pagato", stato.GetProperty("stato").GetString());
         var licenze = (await s.Http.GetFromJsonAsync<JsonElement>("/api/mie-licenze")).GetProperty("licenze");
         Assert.Equal("Quaravia", Assert.Single(licenze.EnumerateArray(), l => l.GetProperty("licenzaId").GetString() == stato.GetProperty("licenzaId").GetString()).GetProperty("prodotto").GetString());
         Assert.Single(await s.Http.GetFromJsonAsync<JsonElement[]>("/api/fatture") ?? []);
+
+        // Il recesso dichiarato sull'acquisto pagato: ricevuta al cliente, riga nel registro del titolare.
+        (await s.Http.PostAsJsonAsync($"/api/acquisti/{id}/recesso", new { nome = "Mario Rossi", conferma = true })).EnsureSuccessStatusCode();
+        Assert.Contains("Ricevuta di recesso", await s.Http.GetStringAsync($"/api/acquisti/{id}/recesso"));
+        Assert.Single(await s.Http.GetFromJsonAsync<JsonElement[]>("/api/recessi?tutti=true") ?? []);
+    }
+
+    [Fact]
+    public async Task Abbonamento_PagatoSiDisdiceSuStripe_AFinePeriodo()
+    {
+        await using var s = await sostituti.PortaleAsync();
+        await PreparaPerComprareAsync(s, await EntraAsync(s));
+        using var stripe = new HttpClient();
+        stripe.DefaultRequestHeaders.Authorization = new("Bearer", "sk_test_prove");
+        var sub = (await (await stripe.PostAsync(sostituti.Stripe + "/subscriptions", new FormUrlEncodedContent(
+            [new("status", "active"), new("metadata[app]", "zalvoro-v2")]))).Content.ReadFromJsonAsync<JsonObject>())!["id"]!.ToString();
+        var id = await AcquistoPagatoAsync(s, "zalvoro-annuale", sub);
+        Assert.Equal("pagato", (await s.Http.GetFromJsonAsync<JsonElement>($"/api/acquisti/{id}/stato")).GetProperty("stato").GetString());
+
+        var disdetta = await (await s.Http.PostAsJsonAsync($"/api/abbonamenti/{sub}/disdetta", new { disdici = true }))
+            .EnsureSuccessStatusCode().Content.ReadFromJsonAsync<JsonElement>();
+        Assert.True(disdetta.GetProperty("disdetto").GetBoolean());
+        Assert.Equal("true", (await stripe.GetFromJsonAsync<JsonObject>(sostituti.Stripe + "/subscriptions/" + sub))!["cancel_at_period_end"]!.ToString());
     }
 
     [Fact]
@@ -264,7 +288,7 @@ public class PortaleTests(SostitutiAvviati sostituti) : IClassFixture<SostitutiA
     {
         await using var s = await sostituti.PortaleAsync();
         await PreparaPerComprareAsync(s, await EntraAsync(s), ClienteTedesco("DE123456789"));
-        await QuaraviaPagataAsync(s);
+        await AcquistoPagatoAsync(s);
         Assert.Empty(await s.Http.GetFromJsonAsync<JsonElement[]>("/api/fatture") ?? []);
         var sospesa = Assert.Single(await s.Http.GetFromJsonAsync<JsonElement[]>("/api/fatture/sospese") ?? []);
         Assert.Contains("paese della carta", sospesa.GetProperty("motivo").GetString());
