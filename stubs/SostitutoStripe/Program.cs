@@ -3,6 +3,9 @@
 // aliquote, clienti, sessioni di pagamento, webhook, abbonamenti…) e lo rilegge, ma non incassa mai nulla: ogni
 // sessione di pagamento resta «unpaid», nessun evento di pagamento nasce qui. Solo un test può mandare al portale
 // un avviso firmato che dice pagato.
+// Come Stripe: gli elenchi si filtrano (lookup_keys[], types[], created[gte], campi annidati), una chiave di prezzo
+// passa al prezzo nuovo con transfer_lookup_key, e la sessione di pagamento porta valuta e importi calcolati dalle
+// righe, dai coupon e dalle aliquote.
 //
 // Avvio: SostitutoStripe [--porta N]  (oppure la variabile SOSTITUTO_STRIPE_PORTA; 0 = una porta libera).
 // Il portale lo usa con l'indirizzo di base http://127.0.0.1:N/v1 e una chiave sk_test_… qualsiasi.
@@ -90,6 +93,54 @@ List<JsonObject> Raccolta(string nome) => raccolte.GetOrAdd(nome, _ => []);
 
 long Adesso() => DateTimeOffset.UtcNow.ToUnixTimeSeconds();
 
+JsonObject? Trova(string raccolta, string? id) => id is null ? null : Raccolta(raccolta).FirstOrDefault(o => (string?)o["id"] == id);
+
+// Come Stripe all'apertura della sessione: valuta e importi dalle righe (prezzo del catalogo o price_data), lo sconto
+// dei coupon e l'imposta delle aliquote (esclusa dal prezzo), arrotondati al centesimo. Chiamata sotto il lucchetto.
+void Totali(JsonObject sessione)
+{
+    long parziale = 0, sconto = 0, imposta = 0;
+    string? valuta = null;
+    var coupon = (sessione["discounts"] as JsonArray)?.Select(d => Trova("coupons", d?["coupon"]?.ToString())).FirstOrDefault(c => c is not null);
+    foreach (var riga in (sessione["line_items"] as JsonArray ?? []).OfType<JsonObject>())
+    {
+        var prezzo = riga["price_data"] as JsonObject ?? Trova("prices", riga["price"]?.ToString());
+        valuta ??= prezzo?["currency"]?.ToString();
+        var importo = (prezzo?["unit_amount"]?.GetValue<long>() ?? 0) * (riga["quantity"]?.GetValue<long>() ?? 1);
+        var meno = coupon?["percent_off"] is { } percento ? (long)Math.Round(importo * double.Parse(percento.ToString(), CultureInfo.InvariantCulture) / 100, MidpointRounding.AwayFromZero)
+            : Math.Min(importo, coupon?["amount_off"]?.GetValue<long>() ?? 0);
+        var aliquote = (riga["tax_rates"] as JsonArray ?? []).Select(t => Trova("tax_rates", t?.ToString())?["percentage"]?.ToString()).OfType<string>();
+        imposta += aliquote.Sum(a => (long)Math.Round((importo - meno) * double.Parse(a, CultureInfo.InvariantCulture) / 100, MidpointRounding.AwayFromZero));
+        parziale += importo;
+        sconto += meno;
+    }
+    sessione["currency"] = valuta;
+    sessione["amount_subtotal"] = parziale;
+    sessione["amount_total"] = parziale - sconto + imposta;
+    sessione["total_details"] = new JsonObject { ["amount_discount"] = sconto, ["amount_tax"] = imposta, ["amount_shipping"] = 0 };
+}
+
+// Un filtro d'elenco come li legge Stripe: «lookup_keys[]=a&lookup_keys[]=b» (uno dei valori del campo al singolare),
+// «created[gte]=N» (confronto numerico), «payment[type]=x» (campo annidato), altrimenti uguaglianza del campo.
+bool Filtra(JsonObject o, string chiave, Microsoft.Extensions.Primitives.StringValues valori)
+{
+    if (chiave.EndsWith("[]", StringComparison.Ordinal))
+    {
+        var campo = chiave[..^2];
+        campo = campo.EndsWith('s') ? campo[..^1] : campo;
+        return valori.Contains(o[campo]?.ToString());
+    }
+    var pezzi = chiave.Replace("]", "").Split('[');
+    if (pezzi.Length == 2 && pezzi[1] is "gte" or "gt" or "lte" or "lt")
+    {
+        if (o[pezzi[0]]?.GetValue<long>() is not { } n || !long.TryParse(valori.ToString(), out var limite)) return false;
+        return pezzi[1] switch { "gte" => n >= limite, "gt" => n > limite, "lte" => n <= limite, _ => n < limite };
+    }
+    JsonNode? nodo = o;
+    foreach (var p in pezzi) nodo = (nodo as JsonObject)?[p];
+    return nodo?.ToString() == valori.ToString();
+}
+
 app.MapGet("/v1/account", (HttpRequest r) => !Autorizzata(r) ? Errore(401, "Invalid API Key provided.", "api_key_invalid")
     : Results.Json(new { id = "acct_sostituto", @object = "account", country = "IT", default_currency = "eur",
         charges_enabled = false, settings = new { dashboard = new { display_name = "Sostituto di Stripe" } } }));
@@ -110,7 +161,7 @@ app.MapMethods("/v1/{**resto}", ["GET", "POST", "DELETE"], async (HttpRequest r,
         var dopo = r.Query["starting_after"].ToString();
         var da = dopo.Length == 0 ? 0 : Array.FindIndex(tutti, o => (string?)o["id"] == dopo) + 1;
         var filtri = r.Query.Where(q => q.Key is not ("limit" or "starting_after") && !q.Key.StartsWith("expand", StringComparison.Ordinal)).ToList();
-        var scelti = tutti.Skip(da).Where(o => filtri.All(f => o[f.Key]?.ToString() == f.Value.ToString())).ToArray();
+        var scelti = tutti.Skip(da).Where(o => filtri.All(f => Filtra(o, f.Key, f.Value))).ToArray();
         return Results.Json(new JsonObject
         {
             ["object"] = "list", ["url"] = "/v1/" + nome, ["has_more"] = scelti.Length > limite,
@@ -164,11 +215,19 @@ app.MapMethods("/v1/{**resto}", ["GET", "POST", "DELETE"], async (HttpRequest r,
                     risultato["status"] = "open";
                     risultato["payment_status"] = "unpaid";
                     risultato["url"] = $"{r.Scheme}://{r.Host}/pagamento/{risultato["id"]}";
+                    Totali(risultato);
+                    break;
+                case "prices" when risultato["transfer_lookup_key"]?.ToString() == "true" && risultato["lookup_key"] is { } chiaveNuova:
+                    // La chiave passa al prezzo nuovo: quello vecchio resta senza.
+                    foreach (var vecchio in lista.Where(o => o["lookup_key"]?.ToString() == chiaveNuova.ToString()))
+                        vecchio.Remove("lookup_key");
+                    risultato.Remove("transfer_lookup_key");
+                    risultato["active"] ??= true;
                     break;
                 case "billing_portal/sessions":
                     risultato["url"] = $"{r.Scheme}://{r.Host}/gestione/{risultato["id"]}";
                     break;
-                case "products": case "prices": case "tax_rates":
+                case "products": case "prices": case "tax_rates": case "billing_portal/configurations":
                     risultato["active"] ??= true;
                     break;
                 case "webhook_endpoints":
