@@ -489,7 +489,7 @@ public static partial class Servizio
         {
             var esito = w.Commercio.Conti.Accedi(request.Email ?? "", request.Password ?? "");
             if (!esito.Riuscito)
-                return Results.Json(new { error = esito.Errore }, json, statusCode: StatusCodes.Status401Unauthorized);
+                return Results.Json(new { errore = esito.Errore }, json, statusCode: StatusCodes.Status401Unauthorized);
             if (!esito.Conto.Attivo)
                 return Results.BadRequest(new { error = "L'account è sospeso." });
             ctx.Response.Cookies.Append(CookieConto, esito.Gettone, OpzioniCookie(ctx));
