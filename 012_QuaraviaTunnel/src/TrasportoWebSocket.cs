@@ -47,8 +47,10 @@ public sealed class TrasportoWebSocket(WebSocket ws) : ITrasporto
 
             try
             {
+                // Chi smette di leggere non fa cadere il socket (un WebSocket annullato in lettura si
+                // interrompe): il messaggio di chiusura con il motivo deve ancora poter partire.
                 messaggio = await MessaggiWebSocket.LeggiAsync(
-                    _socket, 131072, ct);
+                    _socket, 131072, _vita.Token).WaitAsync(ct);
             }
             catch (WebSocketException ex)
             {

@@ -56,8 +56,11 @@ public class AssistenzaTests
         }
         await Assert.ThrowsAsync<FlussoNegatoException>(() => tecnico.ApriFlussoAsync(7, ct));
 
+        // «Chiudi adesso» della postazione: il tecnico ne sente il motivo.
+        postazione.ChiudiAdesso("intervento finito");
+        Assert.Equal("chiusa dalla postazione: intervento finito", await tecnico.Fine.WaitAsync(ct));
+        Assert.Equal("intervento finito", await esecuzione);
         await tecnico.DisposeAsync();
-        Assert.StartsWith("chiusa dal tecnico", await esecuzione);
         Assert.Contains(giornale.Eventi, e => e.Tipo == TipoEventoAssistenza.FlussoAperto);
         Assert.Contains(giornale.Eventi, e => e.Tipo == TipoEventoAssistenza.FlussoRifiutato && e.Bersaglio == 7);
 
