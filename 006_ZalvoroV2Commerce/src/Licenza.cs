@@ -45,10 +45,10 @@ public sealed record Licenza(
     public string NomeCompleto => Touch ? Prodotto + " touch"
         : Scatola ? Prodotto + " per la scatola di teleassistenza" : Prodotto;
 
-    /// <summary>La versione minima di Quaravia richiesta dall'edizione della licenza: «2.26.0» per touch, «2.28.0» per scatola, nessuna altrimenti.</summary>
     /// <summary>La licenza è sospesa: revocata con un motivo che comincia con «sospesa: ». Solo una lettura della revoca.</summary>
     public bool Sospesa => RevocataIl != null && MotivoRevoca.StartsWith("sospesa: ", StringComparison.Ordinal);
 
+    /// <summary>La versione minima di Quaravia richiesta dall'edizione della licenza: «2.26.0» per touch, «2.28.0» per scatola, nessuna altrimenti.</summary>
     public string? VersioneMinimaQuaravia => Touch ? "2.26.0" : Scatola ? "2.28.0" : null;
 }
 

@@ -27,13 +27,10 @@ public sealed class PontePlcsim : IPontePlcsim
             return File.Exists(dichiarato) ? dichiarato : null;
         string cartella = AppContext.BaseDirectory;
         var candidati = new List<string> { Path.Combine(cartella, "plcsim", NomeEseguibile), Path.Combine(cartella, NomeEseguibile) };
-        for (DirectoryInfo? d = new(cartella); d is not null; d = d.Parent)
-        {
-            if (!File.Exists(Path.Combine(d.FullName, "Directory.Build.props"))) continue;
+        string? radice = PonteTia.Radice(cartella);
+        if (radice is not null)
             foreach (string configurazione in new[] { "Release", "Debug" })
-                candidati.Add(Path.Combine(d.FullName, "001_ZalvoroV2Plcsim", "bin", configurazione, "net48", NomeEseguibile));
-            break;
-        }
+                candidati.Add(Path.Combine(radice, "001_ZalvoroV2Plcsim", "bin", configurazione, "net48", NomeEseguibile));
         return candidati.FirstOrDefault(File.Exists);
     }
 

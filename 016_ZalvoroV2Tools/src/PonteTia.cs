@@ -70,7 +70,7 @@ public static class PonteTia
     }
 
     /// <summary>La radice del repository: quella con Directory.Build.props.</summary>
-    private static string? Radice(string da)
+    internal static string? Radice(string da)
     {
         for (DirectoryInfo? cartella = new(da); cartella is not null; cartella = cartella.Parent)
             if (File.Exists(Path.Combine(cartella.FullName, "Directory.Build.props")))

@@ -137,7 +137,7 @@ public sealed class ControlExpertValidaXstTool : IToolHandler
             var rilievi = ValidatoreXst.PerImport(testo).Concat(schemi.Length > 0 ? ValidatoreXst.ConSchemi(testo, schemi) : Array.Empty<RilievoXst>()).ToList();
             return Task.FromResult(ToolResult.Success(new
             {
-                percorso = area + "/" + rel, sha256 = ContrattoDatiTiaHash(file),
+                percorso = area + "/" + rel, sha256 = Zalvoro.V2.Formati.ContrattoDatiTia.HashFile(file),
                 importabile = !rilievi.Any(r => r.Gravita == "errore"),
                 rilievi = rilievi.Select(r => new { r.Gravita, r.Codice, r.Dove, r.Testo, r.Fonte }),
                 schemi = schemi.Length > 0 ? "validato anche contro gli schemi XSD di " + schemi : "nessuna cartella di schemi XSD dichiarata: controllo solo di Zalvoro"
@@ -146,8 +146,6 @@ public sealed class ControlExpertValidaXstTool : IToolHandler
         catch (Exception ex) when (ex is ArgumentException or InvalidOperationException or IOException or UnauthorizedAccessException)
         { return Task.FromResult(ToolResult.Failure(ex.Message)); }
     }
-
-    private static string ContrattoDatiTiaHash(string file) => Zalvoro.V2.Formati.ContrattoDatiTia.HashFile(file);
 }
 
 /// <summary>

@@ -1,6 +1,6 @@
 // Stand-in for a Logix controller's tag service: serves the libplctag stand-in (stubs/libplctag) with
 // its line protocol. «LEGGI nome» → «OK tipoCIP dati [bit]», «SCRIVI nome dati» → «OK»; errors are
-// libplctag status codes (-19 tag not found, -7 bad data, -18 not allowed). Data are little-endian.
+// libplctag status codes (-19 tag not found, -4 bad data, -18 not allowed). Data are little-endian.
 using System.Buffers.Binary;
 using System.Globalization;
 using System.Net.Sockets;
@@ -13,15 +13,7 @@ public sealed class ServerEtherNetIp(Memoria m)
     private const int NonTrovato = -19, DatiCattivi = -4, NonAmmesso = -18;
     private const int CapacitaString = 82;
 
-    public async Task ServiAsync(TcpClient tcp)
-    {
-        using var _ = tcp;
-        var s = tcp.GetStream();
-        var leggi = new StreamReader(s, Encoding.ASCII);
-        var scrivi = new StreamWriter(s, Encoding.ASCII) { AutoFlush = true, NewLine = "\n" };
-        while (await leggi.ReadLineAsync() is { } riga)
-            await scrivi.WriteLineAsync(Rispondi(riga.Split(' ', StringSplitOptions.RemoveEmptyEntries)));
-    }
+    public Task ServiAsync(TcpClient tcp) => ServerS7.ServiRigheAsync(tcp, Rispondi);
 
     private string Rispondi(string[] p)
     {

@@ -12,14 +12,17 @@ public sealed class ServerS7(Memoria m)
     private const int ErrIndirizzo = 4, ErrAreaInesistente = 5, ErrFunzione = 6;
     public const int Pdu = 480;
 
-    public async Task ServiAsync(TcpClient tcp)
+    public Task ServiAsync(TcpClient tcp) => ServiRigheAsync(tcp, Rispondi);
+
+    /// <summary>Il protocollo a righe dei sostituti (S7, EtherNet/IP): una riga di domanda, una di risposta.</summary>
+    internal static async Task ServiRigheAsync(TcpClient tcp, Func<string[], string> rispondi)
     {
         using var _ = tcp;
         var s = tcp.GetStream();
         var leggi = new StreamReader(s, Encoding.ASCII);
         var scrivi = new StreamWriter(s, Encoding.ASCII) { AutoFlush = true, NewLine = "\n" };
         while (await leggi.ReadLineAsync() is { } riga)
-            await scrivi.WriteLineAsync(Rispondi(riga.Split(' ', StringSplitOptions.RemoveEmptyEntries)));
+            await scrivi.WriteLineAsync(rispondi(riga.Split(' ', StringSplitOptions.RemoveEmptyEntries)));
     }
 
     private string Rispondi(string[] p)

@@ -294,7 +294,7 @@ namespace Siemens.Simatic.Simulation.Runtime
         public EOperatingState OperatingState { get { return S.Operativo; } }
         public EOperatingMode OperatingMode { get { return S.Modo; } set { Cambia(s => s.Modo = value); } }
         public ECommunicationInterface CommunicationInterface { get { return ECommunicationInterface.Softbus; } }
-        public ELicenseStatus LicenseStatus { get { return ELicenseStatus.TrialLicense; } }
+        public ELicenseStatus LicenseStatus { get { return ELicenseStatus.NoLicense; } }
         public string CPUType { get { return "CPU1500_Unspecified"; } }
         public string ArticleNumber { get { return S.Articolo; } }
         public string ControllerName { get { return S.Nome; } }

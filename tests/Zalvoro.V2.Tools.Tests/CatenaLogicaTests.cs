@@ -4,8 +4,6 @@ namespace Zalvoro.V2.Tools.Tests;
 
 public class CatenaLogicaTests
 {
-    private sealed class Orologio : IClockSource { public DateTimeOffset Now => DateTimeOffset.UtcNow; }
-
     private sealed class NessunDocumento : IDocumentStore
     {
         public PlantDocument Add(PlantDocument doc, IReadOnlyList<DocumentChunk> chunks) => doc;

@@ -37,3 +37,6 @@ internal sealed class ProgettoDiProva : IDisposable
         try { Directory.Delete(Radice, true); } catch (IOException) { }
     }
 }
+
+/// <summary>L'orologio di sistema, per gli strumenti che datano cio' che producono.</summary>
+internal sealed class Orologio : IClockSource { public DateTimeOffset Now => DateTimeOffset.UtcNow; }

@@ -5,8 +5,6 @@ namespace Zalvoro.V2.Tools.Tests;
 
 public class MonitorPlcTests
 {
-    private sealed class Orologio : IClockSource { public DateTimeOffset Now => DateTimeOffset.UtcNow; }
-
     // Un controllore in memoria: quello che si scrive si rilegge.
     private sealed class ControlloreInMemoria : IPlcController
     {

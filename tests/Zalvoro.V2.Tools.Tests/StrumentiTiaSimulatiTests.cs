@@ -48,8 +48,6 @@ public class StrumentiTiaSimulatiTests
 
 public class FotografieTiaTests
 {
-    private sealed class Orologio : IClockSource { public DateTimeOffset Now => DateTimeOffset.UtcNow; }
-
     [Fact]
     public async Task Due_fotografie_della_stessa_cpu_si_confrontano_e_una_cpu_diversa_no()
     {

@@ -34,6 +34,18 @@ public sealed class PontiSiemens : IDisposable
         try { Directory.Delete(Banco, true); } catch (IOException) { }
     }
 
+    /// <summary>Il sostituto di TIA Portal con un progetto nuovo aperto; la prima riga e' «pid\tpercorso».</summary>
+    public Process Tia(out string aperto) =>
+        Mono("stubs/TiaPortal.Host", "TiaPortal.Host.exe", "\"" + Path.Combine(Banco, "progetti-" + Guid.NewGuid().ToString("N")) + "\"", out aperto);
+
+    /// <summary>L'ambiente TIA reale sul ponte, con le cartelle delle copie nel progetto di prova.</summary>
+    internal AmbienteTiaReale Ambiente(ProgettoDiProva p) =>
+        new(PonteTia, "20", _ => false, () => Path.Combine(p.Radice, "copie-collaudate"), Path.Combine(p.Radice, "copie-tia"));
+
+    /// <summary>Collega la commessa al progetto aperto dal sostituto, dalla sua prima riga.</summary>
+    internal Task<Zalvoro.V2.Core.ToolResult> Collega(ProgettoDiProva p, IAmbienteTia env, string aperto) =>
+        p.Esegui(new TiaAttachTool(env), new { pid = int.Parse(aperto.Split('\t')[0]), percorso_progetto = aperto.Split('\t')[1] });
+
     /// <summary>Un programma net48 dei sostituti, con mono; torna la prima riga che scrive.</summary>
     public Process Mono(string progetto, string exe, string argomenti, out string riga)
     {
@@ -59,12 +71,12 @@ public sealed class TiaPontiTests(PontiSiemens banco)
     public async Task Strumenti_tia_sul_ponte_sessioni_copia_import_compila_tag_salva_archivia()
     {
         using var p = new ProgettoDiProva();
-        var host = banco.Mono("stubs/TiaPortal.Host", "TiaPortal.Host.exe", "\"" + Path.Combine(banco.Banco, "progetti-" + Guid.NewGuid().ToString("N")) + "\"", out var aperto);
+        var host = banco.Tia(out var aperto);
         try
         {
             var pid = int.Parse(aperto.Split('\t')[0]);
             var percorso = aperto.Split('\t')[1];
-            using var env = new AmbienteTiaReale(banco.PonteTia, "20", _ => false, () => Path.Combine(p.Radice, "copie-collaudate"), Path.Combine(p.Radice, "copie-tia"));
+            using var env = banco.Ambiente(p);
 
             var sessioni = await p.Esegui(new TiaListSessionsTool(env), new { });
             Assert.True(sessioni.Ok, sessioni.Error);
@@ -111,11 +123,11 @@ public sealed class TiaCandidatoDbPontiTests(PontiSiemens banco)
     public async Task Piano_db_candidato_verificato_e_adottato_porta_il_nuovo_valore_iniziale()
     {
         using var p = new ProgettoDiProva();
-        var host = banco.Mono("stubs/TiaPortal.Host", "TiaPortal.Host.exe", "\"" + Path.Combine(banco.Banco, "progetti-" + Guid.NewGuid().ToString("N")) + "\"", out var aperto);
+        var host = banco.Tia(out var aperto);
         try
         {
-            using var env = new AmbienteTiaReale(banco.PonteTia, "20", _ => false, () => Path.Combine(p.Radice, "copie-collaudate"), Path.Combine(p.Radice, "copie-tia"));
-            Assert.True((await p.Esegui(new TiaAttachTool(env), new { pid = int.Parse(aperto.Split('\t')[0]), percorso_progetto = aperto.Split('\t')[1] })).Ok);
+            using var env = banco.Ambiente(p);
+            Assert.True((await banco.Collega(p, env, aperto)).Ok);
             Assert.True((await p.Esegui(new TiaPreparaCopiaTool(env), new { })).Ok);
 
             var piano = await p.Esegui(new TiaPianificaDbTool(env), new { blocco = "DB_Dati", modifiche_json = "{\"Static/Soglia\":\"42\"}" });
@@ -136,17 +148,15 @@ public sealed class TiaCandidatoDbPontiTests(PontiSiemens banco)
 [Collection("PontiSiemens")]
 public sealed class TiaLetturaPontiTests(PontiSiemens banco)
 {
-    private sealed class Orologio : IClockSource { public DateTimeOffset Now => DateTimeOffset.UtcNow; }
-
     [Fact]
     public async Task Strumenti_tia_di_lettura_dispositivi_hardware_esplora_fotografia_sul_ponte()
     {
         using var p = new ProgettoDiProva();
-        var host = banco.Mono("stubs/TiaPortal.Host", "TiaPortal.Host.exe", "\"" + Path.Combine(banco.Banco, "progetti-" + Guid.NewGuid().ToString("N")) + "\"", out var aperto);
+        var host = banco.Tia(out var aperto);
         try
         {
-            using var env = new AmbienteTiaReale(banco.PonteTia, "20", _ => false, () => Path.Combine(p.Radice, "copie-collaudate"), Path.Combine(p.Radice, "copie-tia"));
-            Assert.True((await p.Esegui(new TiaAttachTool(env), new { pid = int.Parse(aperto.Split('\t')[0]), percorso_progetto = aperto.Split('\t')[1] })).Ok);
+            using var env = banco.Ambiente(p);
+            Assert.True((await banco.Collega(p, env, aperto)).Ok);
 
             var dispositivi = await p.Esegui(new TiaListDevicesTool(env), new { });
             Assert.True(dispositivi.Ok, dispositivi.Error);
@@ -172,7 +182,7 @@ public sealed class TiaCreaProgettoPontiTests(PontiSiemens banco)
     public async Task Crea_progetto_posseduto_aggiunge_stazione_e_modulo_e_rifiuta_un_impronta_superata()
     {
         using var p = new ProgettoDiProva();
-        using var env = new AmbienteTiaReale(banco.PonteTia, "20", _ => false, () => Path.Combine(p.Radice, "copie-collaudate"), Path.Combine(p.Radice, "copie-tia"));
+        using var env = banco.Ambiente(p);
         var crea = await p.Esegui(new TiaCreaProgettoTool(env), new { nome = "Nuovo", id_operazione = Guid.NewGuid().ToString() });
         Assert.True(crea.Ok, crea.Error);
         var sessione = env.Require(p.Progetto.ProjectId);
@@ -202,11 +212,11 @@ public sealed class TiaHmiPontiTests(PontiSiemens banco)
     public async Task Strumenti_hmi_inventario_export_import_e_compilazione_di_una_schermata_sul_ponte()
     {
         using var p = new ProgettoDiProva();
-        var host = banco.Mono("stubs/TiaPortal.Host", "TiaPortal.Host.exe", "\"" + Path.Combine(banco.Banco, "progetti-" + Guid.NewGuid().ToString("N")) + "\"", out var aperto);
+        var host = banco.Tia(out var aperto);
         try
         {
-            using var env = new AmbienteTiaReale(banco.PonteTia, "20", _ => false, () => Path.Combine(p.Radice, "copie-collaudate"), Path.Combine(p.Radice, "copie-tia"));
-            Assert.True((await p.Esegui(new TiaAttachTool(env), new { pid = int.Parse(aperto.Split('\t')[0]), percorso_progetto = aperto.Split('\t')[1] })).Ok);
+            using var env = banco.Ambiente(p);
+            Assert.True((await banco.Collega(p, env, aperto)).Ok);
             var strumenti = TiaHmiTool.Crea(env);
 
             var inventario = await p.Esegui(strumenti[0], new { });
@@ -262,11 +272,11 @@ public sealed class PlcsimPontiTests(PontiSiemens banco)
     public async Task Memoria_esportata_dalla_copia_tia_compilata_avvia_la_prova_su_plcsim()
     {
         using var p = new ProgettoDiProva();
-        var host = banco.Mono("stubs/TiaPortal.Host", "TiaPortal.Host.exe", "\"" + Path.Combine(banco.Banco, "progetti-" + Guid.NewGuid().ToString("N")) + "\"", out var aperto);
+        var host = banco.Tia(out var aperto);
         try
         {
-            using var env = new AmbienteTiaReale(banco.PonteTia, "20", _ => false, () => Path.Combine(p.Radice, "copie-collaudate"), Path.Combine(p.Radice, "copie-tia"));
-            Assert.True((await p.Esegui(new TiaAttachTool(env), new { pid = int.Parse(aperto.Split('\t')[0]), percorso_progetto = aperto.Split('\t')[1] })).Ok);
+            using var env = banco.Ambiente(p);
+            Assert.True((await banco.Collega(p, env, aperto)).Ok);
             Assert.True((await p.Esegui(new TiaPreparaCopiaTool(env), new { })).Ok);
             var hardware = await p.Esegui(new TiaHardwareCompileTool(env), new { id_dispositivo = "PLC_1" });
             Assert.True(hardware.Ok, hardware.Error);
