@@ -44,7 +44,7 @@ public sealed class EseguiComandoTool : IToolHandler
             "Esegue un comando dentro lo spazio di lavoro del progetto e restituisce codice di uscita, uscita standard ed errori. " +
             "Serve per compilare, generare, lanciare prove, confrontare. " +
             "Non è un modo per aggirare le autorizzazioni: gli strumenti che toccano l'impianto restano quelli, con i loro assensi. LIMITE DICHIARATO: la cartella di partenza è dentro il progetto, ma questo NON è un recinto. Un comando può leggere e scrivere fuori dal progetto e può usare la rete, compresa la rete dell'impianto. Autorizzalo sapendolo, e delimita il permesso alle sole operazioni che servono.",
-            EffectClass.EngineeringOffline,
+            EffectClass.EngineeringWrite,
             new[]
             {
                 new ToolParameter("comando", "string", "Il comando o script da eseguire nella shell scelta, anche su piu righe.", Required: true),
@@ -56,7 +56,10 @@ public sealed class EseguiComandoTool : IToolHandler
 
     public ToolDefinition Definition { get; }
 
-    public string TargetFingerprint(Project project, JsonElement arguments) => "";
+    // L'impronta di un comando è shell + cartella + testo esatto: l'assenso vale per quel comando e basta.
+    public string TargetFingerprint(Project project, JsonElement arguments) =>
+        Fingerprint.Of("SHELL", Args.Str(arguments, "shell", "sistema").Trim().ToLowerInvariant(),
+            Args.Str(arguments, "cartella", ""), Args.Str(arguments, "comando").Trim());
 
     private const int MassimoCaratteriPerFlusso = 60000;
     private const int MassimoCaratteriRegistrati = 1000000;

@@ -230,8 +230,8 @@ public sealed class StrumentiDiProgettoTests : IDisposable
         var prova = new { comando = "test -f pronto.txt", shell = "sh" };
         var errore = await ComandoConAssenso(prova);
         await Riesce("scrivi_file_di_lavoro", new { percorso = "pronto.txt", contenuto = "ok" });
-        // Il permesso dell'engineering offline concesso per il primo comando vale per il lavoro, non per una volta.
-        var riuscita = await Riesce("esegui_comando", prova);
+        // L'assenso a un comando vale una volta sola: lo stesso testo, rieseguito, chiede un assenso nuovo.
+        var riuscita = await ComandoConAssenso(prova);
         Assert.Equal(1, errore.GetProperty("codiceUscita").GetInt32());
         Assert.True(riuscita.GetProperty("riuscito").GetBoolean());
 
