@@ -104,7 +104,7 @@ public sealed partial class AmbienteTiaReale :
     /// </summary>
     public JsonElement ImportaHmi(string progetto, string dispositivo, string tipo, string oggetto, string sorgente, string improntaPrecedente, string cartellaArchivio)
         => ImportaHmiRegistrato(progetto, dispositivo, tipo, oggetto, sorgente, improntaPrecedente, cartellaArchivio,
-            ContrattoTagPlc.Hash(JsonSerializer.Serialize(new[] { "HMI_IMPORT_LEGACY_V1", progetto, dispositivo, tipo, oggetto, ContrattoDatiTia.HashFile(sorgente), improntaPrecedente }))[..32]);
+            Fingerprint.Sha256Text(JsonSerializer.Serialize(new[] { "HMI_IMPORT_LEGACY_V1", progetto, dispositivo, tipo, oggetto, Fingerprint.Sha256File(sorgente), improntaPrecedente }))[..32]);
     public JsonElement ImportaHmiRegistrato(string progetto, string dispositivo, string tipo, string oggetto, string sorgente, string improntaPrecedente, string cartellaArchivio, string operazione)
     { Require(progetto); return Domanda("hmi_importa", new { progetto, dispositivo, tipo, oggetto, sorgente, improntaPrecedente, operazione, radiceCopie = RadicePer(progetto), archivio = cartellaArchivio }, AttesaScrittura, true).Clone(); }
     public JsonElement ProntezzaHmi(string progetto, string dispositivo)

@@ -117,7 +117,7 @@ public sealed class ConfrontaSoftwarePlcTool : IToolHandler
                 var descrizione = DescriviBreve(fileDopo!, ct);
                 risultati.Add(new OggettoConfrontato(
                     descrizione.Nome, descrizione.Tipo, descrizione.Linguaggio, "aggiunto",
-                    Sha256Prima: null, Sha256Dopo: ContrattoDatiTia.HashFile(fileDopo!), ImpattoIstanzaDb: false,
+                    Sha256Prima: null, Sha256Dopo: Fingerprint.Sha256File(fileDopo!), ImpattoIstanzaDb: false,
                     Dettagli:
                     [
                         new ModificaDettaglio(
@@ -134,7 +134,7 @@ public sealed class ConfrontaSoftwarePlcTool : IToolHandler
                 var descrizione = DescriviBreve(filePrima!, ct);
                 risultati.Add(new OggettoConfrontato(
                     descrizione.Nome, descrizione.Tipo, descrizione.Linguaggio, "rimosso",
-                    Sha256Prima: ContrattoDatiTia.HashFile(filePrima!), Sha256Dopo: null, ImpattoIstanzaDb: false,
+                    Sha256Prima: Fingerprint.Sha256File(filePrima!), Sha256Dopo: null, ImpattoIstanzaDb: false,
                     Dettagli:
                     [
                         new ModificaDettaglio(
@@ -147,8 +147,8 @@ public sealed class ConfrontaSoftwarePlcTool : IToolHandler
             {
                 // Hashing comes first so that byte-identical files skip the costlier logical
                 // analysis entirely.
-                var shaPrima = ContrattoDatiTia.HashFile(filePrima!);
-                var shaDopo = ContrattoDatiTia.HashFile(fileDopo!);
+                var shaPrima = Fingerprint.Sha256File(filePrima!);
+                var shaDopo = Fingerprint.Sha256File(fileDopo!);
                 if (shaPrima == shaDopo)
                 {
                     var descrizione = DescriviBreve(fileDopo!, ct);
@@ -249,10 +249,10 @@ public sealed class ConfrontaSoftwarePlcTool : IToolHandler
         // Artifacts are built only after both writes, so the hash and size describe the files as
         // written.
         var artifact = new Artifact(Guid.NewGuid().ToString("n"), ctx.Project.ProjectId, ctx.TaskId,
-            relJson, "json", ContrattoDatiTia.HashFile(fullJson), new FileInfo(fullJson).Length,
+            relJson, "json", Fingerprint.Sha256File(fullJson), new FileInfo(fullJson).Length,
             WorkStage.Proposed, $"{titolo} ({modificati.Length} oggetti toccati)", istante);
         var report = new Artifact(Guid.NewGuid().ToString("n"), ctx.Project.ProjectId, ctx.TaskId,
-            relMd, "report", ContrattoDatiTia.HashFile(fullMd), new FileInfo(fullMd).Length,
+            relMd, "report", Fingerprint.Sha256File(fullMd), new FileInfo(fullMd).Length,
             WorkStage.Proposed, "Verbale Modifiche Markdown — " + titolo, istante);
 
         // The returned result holds at most 30 modified objects; the full list exists only in the
@@ -687,7 +687,7 @@ public sealed class ConfrontaSoftwarePlcTool : IToolHandler
                 var filePercorso = project.Workspace.ResolveInside(area, Path.Combine(Path.GetDirectoryName(percorso) ?? "", Path.GetFileName(voce.File)));
                 // Every file is hashed again. One missing or mismatched file aborts loading of the
                 // whole version.
-                if (!File.Exists(filePercorso) || ContrattoDatiTia.HashFile(filePercorso) != voce.Sha256)
+                if (!File.Exists(filePercorso) || Fingerprint.Sha256File(filePercorso) != voce.Sha256)
                     throw new InvalidOperationException($"File export alterato o mancante per '{voce.Nome}' in '{specifica}'.");
                 if (voce.Tipo == "tabella_variabili")
                 {

@@ -1,6 +1,5 @@
 using System.Text.Json;
 using Zalvoro.V2.Core;
-using Zalvoro.V2.Formati;
 
 namespace Zalvoro.V2.Tools;
 
@@ -39,6 +38,6 @@ public sealed class CopyToWorkTool : IToolHandler
         if (!File.Exists(origine)) return Task.FromResult(ToolResult.Failure("Origine non presente in originali: " + Args.Str(a, "origine")));
         Directory.CreateDirectory(Path.GetDirectoryName(dest)!);
         File.Copy(origine, dest, overwrite: true);
-        return Task.FromResult(ToolResult.Success(new { origine = "file", sha256 = ContrattoDatiTia.HashFile(origine), destinazione = ContrattoDatiTia.HashFile(dest), nota = "Copia di lavoro creata. L'originale resta invariato." }));
+        return Task.FromResult(ToolResult.Success(new { origine = "file", sha256 = Fingerprint.Sha256File(origine), destinazione = Fingerprint.Sha256File(dest), nota = "Copia di lavoro creata. L'originale resta invariato." }));
     }
 }

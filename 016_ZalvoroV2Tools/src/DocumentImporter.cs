@@ -14,7 +14,6 @@ using System.IO;
 using System.Linq;
 using Zalvoro.V2.Core;
 using Zalvoro.V2.Documenti;
-using Zalvoro.V2.Formati;
 
 namespace Zalvoro.V2.Tools
 {
@@ -134,7 +133,7 @@ namespace Zalvoro.V2.Tools
 
             // The hash is computed once and reused for the duplicate lookup, the archive-name
             // collision checks and the registered document.
-            var sha = ContrattoDatiTia.HashFile(sourceFilePath);
+            var sha = Fingerprint.Sha256File(sourceFilePath);
             // Only folder imports pass a name to the lookup, so their duplicate check also
             // involves the relative path; single-file imports pass null.
             var portataNome = sourceRelativePath == null ? null : nomeFile;
@@ -148,7 +147,7 @@ namespace Zalvoro.V2.Tools
                 // of overwriting it.
                 if (File.Exists(daScrivere))
                 {
-                    if (ContrattoDatiTia.HashFile(daScrivere) != esistente.Sha256)
+                    if (Fingerprint.Sha256File(daScrivere) != esistente.Sha256)
                         throw new InvalidOperationException($"L'originale '{esistente.RelativePath}' non corrisponde all'impronta registrata. Il file esistente è stato conservato: verifica la copia prima di reimportare.");
                     return new ImportResult(esistente, Array.Empty<(string Text, string Reason)>(), GiaPresente: true);
                 }
@@ -262,7 +261,7 @@ namespace Zalvoro.V2.Tools
             // Un nome già occupato da un contenuto diverso riceve come suffisso l'impronta, e poi un numero
             // finché non se ne trova uno libero.
             if (Directory.Exists(archivePath) ||
-                (File.Exists(archivePath) && ContrattoDatiTia.HashFile(archivePath) != sha))
+                (File.Exists(archivePath) && Fingerprint.Sha256File(archivePath) != sha))
             {
                 // Folder imports get the full hash as suffix, single files only its first 8
                 // characters. Example: if manuale.txt holds other content and the hash starts with
@@ -279,7 +278,7 @@ namespace Zalvoro.V2.Tools
                     relativeArchivePath = Path.Combine(Path.GetDirectoryName(nomeFile) ?? "", nomeEsteso).Replace('\\', '/');
                     archivePath = project.Workspace.ResolveInside("originali", relativeArchivePath);
                     tentativo++;
-                } while (Directory.Exists(archivePath) || (File.Exists(archivePath) && ContrattoDatiTia.HashFile(archivePath) != sha));
+                } while (Directory.Exists(archivePath) || (File.Exists(archivePath) && Fingerprint.Sha256File(archivePath) != sha));
             }
 
             // The note joins only the non-empty parts with spaces; the instruction-attempt
@@ -319,7 +318,7 @@ namespace Zalvoro.V2.Tools
                 inserito = true;
                 // When the naming loop settled on a file that already holds identical content, the
                 // temporary copy is discarded instead of moved.
-                if (File.Exists(archivePath) && ContrattoDatiTia.HashFile(archivePath) == sha)
+                if (File.Exists(archivePath) && Fingerprint.Sha256File(archivePath) == sha)
                     Pulisci(depositoOriginale);
                 else
                     File.Move(depositoOriginale, archivePath, overwrite: false);

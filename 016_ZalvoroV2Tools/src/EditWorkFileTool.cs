@@ -1,6 +1,5 @@
 using System.Text.Json;
 using Zalvoro.V2.Core;
-using Zalvoro.V2.Formati;
 
 namespace Zalvoro.V2.Tools;
 
@@ -78,7 +77,7 @@ public sealed class EditWorkFileTool : IToolHandler
         var indice = prima.IndexOf(cercato, StringComparison.Ordinal);
         var dopo = string.Concat(prima.AsSpan(0, indice), nuovo,
                                  prima.AsSpan(indice + cercato.Length));
-        var shaPrima = ContrattoDatiTia.HashFile(full);
+        var shaPrima = Fingerprint.Sha256File(full);
         await File.WriteAllTextAsync(full, dopo, ct);
 
         var primaRighe = prima[..indice].Count(c => c == '\n') + 1;
@@ -89,7 +88,7 @@ public sealed class EditWorkFileTool : IToolHandler
             righeCambiate = cercato.Split('\n').Length,
             righeNuove = nuovo.Length == 0 ? 0 : nuovo.Split('\n').Length,
             shaPrima,
-            shaDopo = ContrattoDatiTia.HashFile(full),
+            shaDopo = Fingerprint.Sha256File(full),
         });
     }
 

@@ -7,7 +7,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using Zalvoro.V2.Core;
 using Zalvoro.V2.Sorgenti;
-using Zalvoro.V2.Formati;
 
 namespace Zalvoro.V2.Tools;
 
@@ -130,7 +129,7 @@ public sealed class EngEsportaTool : StrumentoEngineering
             richiesta = Qualifica,
             blocco = r.Blocco, linguaggio = r.Linguaggio,
             percorso = "lavoro/" + dest, byte_del_file = r.Byte,
-            sha256 = ContrattoDatiTia.HashFile(file),
+            sha256 = Fingerprint.Sha256File(file),
             nota = Env.Simulato
                 ? "Export SIMULATO: non proviene da un IDE. Non usarlo per concludere niente sul progetto vero."
                 : "Export dall'IDE. Leggilo prima di scrivere."
@@ -257,7 +256,7 @@ public sealed class EngImportaTool : StrumentoEngineering
         try
         {
             string path = project.Workspace.ResolveInside("lavoro", Args.Str(a, "percorso", ""));
-            file = File.Exists(path) ? ContrattoDatiTia.HashFile(path) : "assente";
+            file = File.Exists(path) ? Fingerprint.Sha256File(path) : "assente";
         }
         catch (Exception) { file = "irrisolvibile"; }
         return Fingerprint.Of(project.ProjectId, s?.Pid?.ToString() ?? "", s?.Percorso ?? "",
@@ -336,7 +335,7 @@ public sealed class EngImportaTool : StrumentoEngineering
             nome = r.Nome, tipo = r.Tipo, sostituita = r.Sostituita,
             linguaggio_prima = r.LinguaggioPrima, linguaggio = r.Linguaggio,
             parti = r.Parti, progetto = r.Progetto, percorso = r.Percorso,
-            sha256 = ContrattoDatiTia.HashFile(file),
+            sha256 = Fingerprint.Sha256File(file),
             archivio_progetto = r.ArchivioProgetto,
             nota_archivio = NotaSullArchivio(r.DettagliJson),
             copia_precedente = r.CopiaPrecedente,

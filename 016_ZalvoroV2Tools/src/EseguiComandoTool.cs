@@ -4,7 +4,6 @@ using System.Diagnostics;
 using System.Text;
 using System.Text.Json;
 using Zalvoro.V2.Core;
-using Zalvoro.V2.Formati;
 
 /// <summary>
 /// Esecuzione di comandi ed eseguibili, con ammissione umana.
@@ -285,7 +284,7 @@ public sealed class EseguiComandoTool : IToolHandler
         public object Risultato() => new
         {
             percorso = relativo,
-            sha256 = ContrattoDatiTia.HashFile(file),
+            sha256 = Fingerprint.Sha256File(file),
             @byte = new FileInfo(file).Length,
             caratteri = Caratteri,
             registrati = _registrati,

@@ -8,7 +8,6 @@
  */
 using System.Text.Json;
 using Zalvoro.V2.Core;
-using Zalvoro.V2.Formati;
 
 namespace Zalvoro.V2.Tools;
 
@@ -76,8 +75,8 @@ public sealed class CopyToWorkTool : IToolHandler
         File.Copy(origine, destinazione, overwrite: true);
         // The source and copy hashes are both returned so that the caller can confirm the copy
         // matches byte for byte.
-        return Task.FromResult(ToolResult.Success(new { tipo = "file", sha256Origine = ContrattoDatiTia.HashFile(origine),
-            sha256Copia = ContrattoDatiTia.HashFile(destinazione), nota = "Copia di lavoro creata. L'originale resta invariato." }));
+        return Task.FromResult(ToolResult.Success(new { tipo = "file", sha256Origine = Fingerprint.Sha256File(origine),
+            sha256Copia = Fingerprint.Sha256File(destinazione), nota = "Copia di lavoro creata. L'originale resta invariato." }));
     }
 }
 
@@ -105,7 +104,7 @@ public sealed class WriteWorkFileTool : IToolHandler
         Directory.CreateDirectory(Path.GetDirectoryName(full)!);
         // Existence and the old hash are captured before the write, since the write replaces them.
         bool existed = File.Exists(full);
-        string? primaSha = existed ? ContrattoDatiTia.HashFile(full) : null;
+        string? primaSha = existed ? Fingerprint.Sha256File(full) : null;
         // No encoding is passed, so the text is written as UTF-8 without a byte order mark,
         // whatever the file used before.
         await File.WriteAllTextAsync(full, content, ct);
@@ -114,7 +113,7 @@ public sealed class WriteWorkFileTool : IToolHandler
         {
             percorso = "lavoro/" + rel, sostituito = existed, righe = content.Split('\n').Length,
             @byte = new FileInfo(full).Length,
-            sha256Prima = primaSha, sha256 = ContrattoDatiTia.HashFile(full)
+            sha256Prima = primaSha, sha256 = Fingerprint.Sha256File(full)
         });
     }
 }
@@ -185,7 +184,7 @@ public sealed class EditWorkFileTool : IToolHandler
 
         // The old hash is read from disk before the write, because afterwards the file holds the
         // new content.
-        string shaPrima = ContrattoDatiTia.HashFile(full);
+        string shaPrima = Fingerprint.Sha256File(full);
         await File.WriteAllTextAsync(full, dopo, encoding, ct);
         int rigaDiInizio = prima.Take(indice).Count(c => c == '\n') + 1;
         return ToolResult.Success(new
@@ -194,7 +193,7 @@ public sealed class EditWorkFileTool : IToolHandler
             allaRiga = rigaDiInizio,
             righeTolte = cercatoEffettivo.Split('\n').Length,
             righeMesse = nuovoEffettivo.Length == 0 ? 0 : nuovoEffettivo.Split('\n').Length,
-            sha256Prima = shaPrima, sha256 = ContrattoDatiTia.HashFile(full)
+            sha256Prima = shaPrima, sha256 = Fingerprint.Sha256File(full)
         });
     }
 

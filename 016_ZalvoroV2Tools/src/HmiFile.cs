@@ -10,7 +10,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using Zalvoro.V2.Core;
 using Zalvoro.V2.Tools.HmiMultimarca;
-using Zalvoro.V2.Formati;
 
 namespace Zalvoro.V2.Tools;
 
@@ -56,7 +55,7 @@ internal static class HmiFile
                 File.WriteAllText(Path.Combine(stage, kv.Key), kv.Value, new UTF8Encoding(false));
             }
         });
-        return ToolResult.Success(new { Stato = "Proposed", Messaggio = "Proposto: file generati, non importati, non compilati e non simulati nel software del costruttore.", SpecificaCaricata = false, File = files.Keys.Select(n => new { Percorso = "lavoro/" + Path.GetRelativePath(ctx.Project.Workspace.WorkPath, Path.Combine(dest, n)).Replace('\\','/'), Sha256 = ContrattoDatiTia.HashFile(Path.Combine(dest, n)) }), Manuale = istruzioni });
+        return ToolResult.Success(new { Stato = "Proposed", Messaggio = "Proposto: file generati, non importati, non compilati e non simulati nel software del costruttore.", SpecificaCaricata = false, File = files.Keys.Select(n => new { Percorso = "lavoro/" + Path.GetRelativePath(ctx.Project.Workspace.WorkPath, Path.Combine(dest, n)).Replace('\\','/'), Sha256 = Fingerprint.Sha256File(Path.Combine(dest, n)) }), Manuale = istruzioni });
     }
 
     public static string Risorsa(string suffisso)

@@ -25,7 +25,6 @@ using Zalvoro.V2.Documenti;
 using Zalvoro.V2.Drivers;
 using Zalvoro.V2.Sorgenti;
 using Zalvoro.V2.Tools;
-using Zalvoro.V2.Formati;
 
 namespace Zalvoro.V2.Tools;
 
@@ -269,10 +268,10 @@ public sealed partial class GestoreMonitorLoggerPlc : IBancoMonitorControlloPlc,
                         // hyphens), the file's SHA-256 and its current size, with the work stage
                         // chosen by the simulated flag.
                         salvaArt(new Artifact(Guid.NewGuid().ToString("n"), _project.ProjectId, _taskId, PercorsoRelativoCsv, "csv",
-                            ContrattoDatiTia.HashFile(percorsoCsvAssoluto), new FileInfo(percorsoCsvAssoluto).Length, st,
+                            Fingerprint.Sha256File(percorsoCsvAssoluto), new FileInfo(percorsoCsvAssoluto).Length, st,
                             "Data Logger PLC CSV — " + _nomeSessione + " (" + _canali.Count + " canali, " + campioni + " campioni, " + destinazione + ")", fine));
                         salvaArt(new Artifact(Guid.NewGuid().ToString("n"), _project.ProjectId, _taskId, PercorsoRelativoJson, "json",
-                            ContrattoDatiTia.HashFile(percorsoJsonAssoluto), new FileInfo(percorsoJsonAssoluto).Length, st,
+                            Fingerprint.Sha256File(percorsoJsonAssoluto), new FileInfo(percorsoJsonAssoluto).Length, st,
                             "Riepilogo Data Logger PLC — " + _nomeSessione + " (" + _canali.Count + " canali, " + campioni + " campioni)", fine));
                     }
                 }

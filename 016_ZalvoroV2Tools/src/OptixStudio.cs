@@ -8,8 +8,8 @@ using System.Text.Json.Serialization;
 using System.Threading;
 using System.Threading.Tasks;
 using Zalvoro.V2.Core;
-using Zalvoro.V2.Tools.HmiMultimarca;
 using Zalvoro.V2.Formati;
+using Zalvoro.V2.Tools.HmiMultimarca;
 
 namespace Zalvoro.V2.Tools;
 
@@ -56,16 +56,16 @@ public sealed class OptixPreparaCopiaTool : IToolHandler
             foreach (var f in inventario)
             {
                 ct.ThrowIfCancellationRequested(); var rp = Path.GetRelativePath(root, f);
-                if (ContrattoDatiTia.HashFile(f) != hashPrima[rp]) throw new IOException("Il progetto sorgente e' cambiato durante la copia.");
+                if (Fingerprint.Sha256File(f) != hashPrima[rp]) throw new IOException("Il progetto sorgente e' cambiato durante la copia.");
                 var dest = Path.Combine(stage, rp); Directory.CreateDirectory(Path.GetDirectoryName(dest)!);
                 File.Copy(f, dest, false);
-                if (ContrattoDatiTia.HashFile(dest) != hashPrima[rp]) throw new IOException("Copia non coerente con il sorgente.");
+                if (Fingerprint.Sha256File(dest) != hashPrima[rp]) throw new IOException("Copia non coerente con il sorgente.");
             }
             foreach (var kv in files) { var dest = Path.Combine(stage, kv.Key); Directory.CreateDirectory(Path.GetDirectoryName(dest)!); File.WriteAllText(dest, kv.Value, new UTF8Encoding(false)); }
             foreach (var f in inventario)
             {
                 var rp = Path.GetRelativePath(root, f);
-                if (ContrattoDatiTia.HashFile(f) != hashPrima[rp]) throw new IOException("Il progetto sorgente e' cambiato; copia non pubblicata.");
+                if (Fingerprint.Sha256File(f) != hashPrima[rp]) throw new IOException("Il progetto sorgente e' cambiato; copia non pubblicata.");
             }
         });
         return ToolResult.Success(new { Stato = "Proposed", Messaggio = "Proposto: file generati, non importati, non compilati e non simulati nel software del costruttore.", Progetto = "lavoro/" + Path.GetRelativePath(ctx.Project.Workspace.WorkPath, Path.Combine(target, Path.GetFileName(optix))).Replace('\\','/'), Sorgente = rel, FileCopiatiSorgente = inventario.Count, SpecificaCaricata = true, ClasseNetLogic = classe, Metodo = "Build", Compilato = false, Simulato = false, Manuale = "Aprire la copia in FactoryTalk Optix; eseguire NetLogic/" + classe + "/Build in design-time, compilare, verificare layout e alias nel simulatore." });

@@ -12,7 +12,6 @@ using System.Diagnostics;
 using System.Text.Json;
 using Zalvoro.V2.Core;
 using Zalvoro.V2.Drivers;
-using Zalvoro.V2.Formati;
 
 namespace Zalvoro.V2.Tools;
 
@@ -509,7 +508,7 @@ public sealed class PlcCampionaFinestraTool : IToolHandler
             ctx.TaskId,
             rel,
             "json",
-            ContrattoDatiTia.HashFile(completo),
+            Fingerprint.Sha256File(completo),
             new FileInfo(completo).Length,
             almenoUnaBuona ? WorkStage.FieldVerified : WorkStage.Unknown,
             $"Scatola Nera PLC ({canali.Count} canali, {registrati.Count} campioni, med. {medianaMs:0.#} ms" +

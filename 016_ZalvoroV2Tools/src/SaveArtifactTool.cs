@@ -1,7 +1,6 @@
 using System.Text.Json;
 using Zalvoro.V2.Core;
 using Zalvoro.V2.Sorgenti;
-using Zalvoro.V2.Formati;
 
 namespace Zalvoro.V2.Tools;
 
@@ -61,7 +60,7 @@ public sealed class SaveArtifactTool : IToolHandler
             TaskId: ctx.TaskId,
             RelativePath: rel!,
             Kind: kind!,
-            Sha256: ContrattoDatiTia.HashFile(full),
+            Sha256: Fingerprint.Sha256File(full),
             Bytes: new FileInfo(full).Length,
             Stage: stage,
             Description: description,

@@ -87,7 +87,7 @@ public sealed class TiaImportBlockTool : IToolHandler
             string risolto = project.Workspace.ResolveInside("lavoro", percorso);
             // A missing file hashes to "assente" and an unresolvable path to "irrisolvibile". The
             // two cases stay distinguishable from each other and from real content.
-            sessioneIdentita = File.Exists(risolto) ? ContrattoDatiTia.HashFile(risolto) : "assente";
+            sessioneIdentita = File.Exists(risolto) ? Fingerprint.Sha256File(risolto) : "assente";
         }
         catch (System.Exception) { sessioneIdentita = "irrisolvibile"; }
         // Stays empty when no plan is passed, so ordinary imports are unaffected by this
@@ -97,7 +97,7 @@ public sealed class TiaImportBlockTool : IToolHandler
         {
             string pianoPercorso = Args.Str(a, "piano_dati", "");
             if (!string.IsNullOrEmpty(pianoPercorso))
-                pianoIdentita = ContrattoDatiTia.HashFile(project.Workspace.ResolveInside("lavoro", pianoPercorso));
+                pianoIdentita = Fingerprint.Sha256File(project.Workspace.ResolveInside("lavoro", pianoPercorso));
         }
         catch (System.Exception) { pianoIdentita = "irrisolvibile"; }
         return Core.Fingerprint.Of(project.ProjectId, sessione?.Pid.ToString() ?? "",
@@ -190,7 +190,7 @@ public sealed class TiaImportBlockTool : IToolHandler
                 throw new System.IO.IOException("Il ponte non ha restituito l'export dell'oggetto scritto.");
             // A block import may return no export, and the result then carries a null hash.
             if (esito.VerificaDopoImport is not null)
-                verificaImpronta = ContrattoDatiTia.HashFile(esito.VerificaDopoImport);
+                verificaImpronta = Fingerprint.Sha256File(esito.VerificaDopoImport);
         }
         catch (System.Exception e) when (e is System.IO.IOException or System.UnauthorizedAccessException)
         {
@@ -208,7 +208,7 @@ public sealed class TiaImportBlockTool : IToolHandler
         {
             simulato = false, blocco = esito.Blocco, tipo = esito.Tipo, sostituito = esito.Sostituito, numeroPrima = esito.NumeroPrima,
             numero = esito.Numero, linguaggioPrima = esito.LinguaggioPrima, linguaggio = esito.Linguaggio, progetto = esito.Progetto,
-            percorsoProgetto = esito.Percorso, sha256Sorgente = ContrattoDatiTia.HashFile(file), archivioDelProgetto = esito.ArchivioProgetto,
+            percorsoProgetto = esito.Percorso, sha256Sorgente = Fingerprint.Sha256File(file), archivioDelProgetto = esito.ArchivioProgetto,
             copiaDelBloccoPrecedente = esito.CopiaDelBloccoPrecedente, verificaDopoImport = esito.VerificaDopoImport, sha256VerificaDopoImport = verificaImpronta,
             compilazioneTipo = esito.CompilazioneTipo, contrattoDati = esito.ContrattoDati, compilazioneDati = esito.CompilazioneDati, finestreDiTia = esito.FinestreDiTia,
             daGuardarePrimaDiCaricare = esito.Tipo == "TYPE"

@@ -1,7 +1,6 @@
 using System.Security.Cryptography;
 using System.Text.Json;
 using Zalvoro.V2.Core;
-using Zalvoro.V2.Formati;
 
 namespace Zalvoro.V2.Tools;
 
@@ -63,7 +62,7 @@ public sealed class TiaConfrontaFotografieTool : IToolHandler
                 if (string.IsNullOrWhiteSpace(v.File) || Path.GetFileName(v.File) != v.File || v.File.Contains('/') || v.File.Contains('\\'))
                     throw new InvalidOperationException("Percorso export non valido nel manifest.");
                 var percorsoFile = p.Workspace.ResolveInside("prove", Path.Combine(Path.GetDirectoryName(relativo) ?? "", v.File));
-                if (!File.Exists(percorsoFile) || ContrattoDatiTia.HashFile(percorsoFile) != v.Sha256)
+                if (!File.Exists(percorsoFile) || Fingerprint.Sha256File(percorsoFile) != v.Sha256)
                     throw new InvalidOperationException(
                         $"Export assente o modificato: {v.Nome}. Nessun confronto dichiarato valido.");
             }

@@ -11,7 +11,6 @@ using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
 using Zalvoro.V2.Core;
-using Zalvoro.V2.Formati;
 
 namespace Zalvoro.V2.Tools;
 
@@ -72,7 +71,7 @@ public sealed class TiaExportBlockTool : IToolHandler
             linguaggio = esito.Linguaggio,
             destinazione = $"lavoro/{destinazione}",
             byte_ = esito.Byte,
-            sha256 = ContrattoDatiTia.HashFile(percorso),
+            sha256 = Fingerprint.Sha256File(percorso),
             nota = cri.Simulato
                 ? "Export SIMULATO: non proviene da TIA Portal. Non usarlo per concludere niente sul progetto vero."
                 : "Export da TIA Portal. Verifica sempre gli errori contenuti nel risultato, non solo l'assenza di eccezioni.",

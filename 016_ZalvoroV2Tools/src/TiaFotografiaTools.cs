@@ -2,7 +2,6 @@ namespace Zalvoro.V2.Tools;
 
 using System.Text.Json;
 using Zalvoro.V2.Core;
-using Zalvoro.V2.Formati;
 
 public sealed record VoceFotografiaTia(string Nome, string Tipo, string Cartella, string File,
     string? Sha256, string? Errore);
@@ -67,7 +66,7 @@ public sealed class TiaFotografaSoftwareTool : IToolHandler
             foreach (var b in blocchi)
             {
                 Stabile(); var nome = $"blocco-{voci.Count:D5}.xml"; var file = Path.Combine(dir, nome);
-                try { var r = _env.EsportaBlocco(ctx.Project.ProjectId, b.Name, file, cpu); Stabile(); if (r.Blocco != b.Name || !File.Exists(file) || new FileInfo(file).Length == 0) throw new InvalidOperationException("Export assente o identita del blocco diversa dalla richiesta."); voci.Add(new(b.Name, b.Kind, b.Folder, nome, ContrattoDatiTia.HashFile(file), null)); }
+                try { var r = _env.EsportaBlocco(ctx.Project.ProjectId, b.Name, file, cpu); Stabile(); if (r.Blocco != b.Name || !File.Exists(file) || new FileInfo(file).Length == 0) throw new InvalidOperationException("Export assente o identita del blocco diversa dalla richiesta."); voci.Add(new(b.Name, b.Kind, b.Folder, nome, Fingerprint.Sha256File(file), null)); }
                 catch (Exception ex) when (ex is InvalidOperationException or IOException or UnauthorizedAccessException) { voci.Add(new(b.Name, b.Kind, b.Folder, nome, null, ex.Message)); }
                 Salva(); ctx.Log($"Fotografia TIA: {voci.Count}/{blocchi.Length} blocchi esaminati.");
             }
@@ -81,7 +80,7 @@ public sealed class TiaFotografaSoftwareTool : IToolHandler
                 {
                     ct.ThrowIfCancellationRequested(); var nome = $"tag-{voci.Count:D5}.json"; var file = Path.Combine(dir, nome);
                     File.WriteAllText(file, JsonSerializer.Serialize(t with { Variabili = t.Variabili.OrderBy(v => v.Nome, StringComparer.Ordinal).ToArray() }, JsonOpts.Default));
-                    voci.Add(new(t.Tabella, "tabella_variabili", t.Cartella, nome, ContrattoDatiTia.HashFile(file), null));
+                    voci.Add(new(t.Tabella, "tabella_variabili", t.Cartella, nome, Fingerprint.Sha256File(file), null));
                 }
             }
             catch (Exception ex) when (ex is InvalidOperationException or IOException or UnauthorizedAccessException)
@@ -94,7 +93,7 @@ public sealed class TiaFotografaSoftwareTool : IToolHandler
         var f = CreaFotografia();
         return Task.FromResult(ToolResult.Success(new
         {
-            fotografia = "prove/" + id + "/manifest.json", fotografia_sha256 = ContrattoDatiTia.HashFile(manifest), simulato = f.Simulato, stato = f.Stato,
+            fotografia = "prove/" + id + "/manifest.json", fotografia_sha256 = Fingerprint.Sha256File(manifest), simulato = f.Simulato, stato = f.Stato,
             completa_per_ambito = f.CompletaPerAmbito, ambito = f.Ambito, blocchi_attesi = f.BlocchiAttesi,
             blocchi_con_hash = voci.Count(v => v.Sha256 is not null), blocchi_con_errore = voci.Count(v => v.Errore is not null), errore_dati = errore,
             nota = "Leggi il manifest e i file con leggi_file/cerca_nei_file. Il confronto usa gli hash degli export, non prova equivalenza funzionale, compilazione o installazione."

@@ -235,7 +235,7 @@ public sealed partial class TiaHmiTool : IToolHandler
         string sorgente;
         // If the source cannot be hashed, the fixed marker "irrisolvibile" takes its place. A
         // fingerprint is still produced, and it differs from any real content hash.
-        try { sorgente = ContrattoDatiTia.HashFile(project.Workspace.ResolveInside("lavoro", Args.Str(a, "percorso"))); }
+        try { sorgente = Fingerprint.Sha256File(project.Workspace.ResolveInside("lavoro", Args.Str(a, "percorso"))); }
         catch (System.Exception) { sorgente = "irrisolvibile"; }
         // The fingerprint changes if any of these change: the session process, the opened copy,
         // the TIA version, the device, the type, the object, the exact bytes of the source file,

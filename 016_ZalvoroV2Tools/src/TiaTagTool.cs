@@ -1,6 +1,5 @@
 using System.Text.Json;
 using Zalvoro.V2.Core;
-using Zalvoro.V2.Formati;
 
 namespace Zalvoro.V2.Tools;
 
@@ -27,12 +26,12 @@ public sealed class TiaTagTool : IToolHandler
             [daDevice, new("modifiche_json", "string", "Array JSON da 1 a 500 azioni esplicite crea/rinomina. Percorso tabella completo e case esatto da inventario.", true)]);
     }
     public IReadOnlyDictionary<string, string> AttributiBersaglio(Project p, JsonElement a)
-    { var dati = new Dictionary<string, string>(Bersaglio.Di(env, p.ProjectId, a), StringComparer.Ordinal); dati.Remove("dispositivo"); try { dati["dispositivo"] = CpuRisolta(p.ProjectId, a); } catch (Exception) { } if (applica && !env.Simulato) { var s = env.Attached(p.ProjectId); if (s is not null && s.IsWorkingCopy) dati["copia_di_lavoro_verificata"] = "1"; } if (applica) { try { var sha = ContrattoDatiTia.HashFile(p.Workspace.ResolveInside("lavoro", Args.Str(a, "piano_tag"))); dati["tipoBlocco"]="PLC_TAG_PLAN"; dati["blocco"]="tag-plan:"+sha; } catch (Exception) {} } return dati; }
+    { var dati = new Dictionary<string, string>(Bersaglio.Di(env, p.ProjectId, a), StringComparer.Ordinal); dati.Remove("dispositivo"); try { dati["dispositivo"] = CpuRisolta(p.ProjectId, a); } catch (Exception) { } if (applica && !env.Simulato) { var s = env.Attached(p.ProjectId); if (s is not null && s.IsWorkingCopy) dati["copia_di_lavoro_verificata"] = "1"; } if (applica) { try { var sha = Fingerprint.Sha256File(p.Workspace.ResolveInside("lavoro", Args.Str(a, "piano_tag"))); dati["tipoBlocco"]="PLC_TAG_PLAN"; dati["blocco"]="tag-plan:"+sha; } catch (Exception) {} } return dati; }
     public string TargetFingerprint(Project p, JsonElement a)
     {
         if (!applica) return "";
         string piano;
-        try { piano = ContrattoDatiTia.HashFile(p.Workspace.ResolveInside("lavoro", Args.Str(a, "piano_tag"))); }
+        try { piano = Fingerprint.Sha256File(p.Workspace.ResolveInside("lavoro", Args.Str(a, "piano_tag"))); }
         catch (Exception) { piano = "irrisolvibile"; }
         string device;
         try { device = CpuRisolta(p.ProjectId, a); }
@@ -71,7 +70,7 @@ public sealed class TiaTagTool : IToolHandler
                 using var firmato = new FileStream(relativo, FileMode.Open, FileAccess.Read, FileShare.Read);
                 var atteso = Args.Str(a, "sha256_piano");
                 if (!System.Text.RegularExpressions.Regex.IsMatch(atteso, "^[a-fA-F0-9]{64}$") ||
-                    !string.Equals(ContrattoDatiTia.HashFile(relativo), atteso, StringComparison.OrdinalIgnoreCase))
+                    !string.Equals(Fingerprint.Sha256File(relativo), atteso, StringComparison.OrdinalIgnoreCase))
                     throw new InvalidOperationException("Il contenuto del piano tag non corrisponde a sha256_piano: nessun tentativo inviato al ponte.");
                 dati = editor.ApplicaTag(ctx.Project.ProjectId, dispositivo, relativo, atteso, ctx.Project.Workspace.ResolveInside("prove", "tia/tag"));
             }
@@ -86,7 +85,7 @@ public sealed class TiaTagTool : IToolHandler
                 var rel = Path.GetRelativePath(ctx.Project.Workspace.WorkPath, firmato);
                 if (!string.Equals(ctx.Project.Workspace.ResolveInside("lavoro", rel), Path.GetFullPath(firmato), StringComparison.OrdinalIgnoreCase))
                     throw new InvalidOperationException("Piano tag restituito fuori dall'area lavoro della commessa.");
-                if (!string.Equals(ContrattoDatiTia.HashFile(firmato), dati.GetProperty("sha256_piano").GetString(), StringComparison.OrdinalIgnoreCase))
+                if (!string.Equals(Fingerprint.Sha256File(firmato), dati.GetProperty("sha256_piano").GetString(), StringComparison.OrdinalIgnoreCase))
                     throw new InvalidOperationException("Piano tag restituito senza hash di riscontro coerente.");
                 mutabile["piano_tag"] = JsonSerializer.SerializeToElement(rel); dati = JsonSerializer.SerializeToElement(mutabile);
             }

@@ -18,7 +18,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using Zalvoro.V2.Core;
 using Zalvoro.V2.Documenti;
-using Zalvoro.V2.Formati;
 
 namespace Zalvoro.V2.Tools;
 
@@ -519,11 +518,11 @@ public sealed class VerificaSchemaPlcTool : IToolHandler
         // main view.
         var jsonArt = new Artifact(
             Guid.NewGuid().ToString("n"), ctx.Project.ProjectId, ctx.TaskId,
-            relJson, "json", ContrattoDatiTia.HashFile(fullJson), new FileInfo(fullJson).Length,
+            relJson, "json", Fingerprint.Sha256File(fullJson), new FileInfo(fullJson).Length,
             WorkStage.Proposed, $"Audit Schema ↔ PLC ({anomalie.Count} anomalie, {allineati.Count} allineati)", istante);
         var mdArt = new Artifact(
             Guid.NewGuid().ToString("n"), ctx.Project.ProjectId, ctx.TaskId,
-            relMd, "report", ContrattoDatiTia.HashFile(fullMd), new FileInfo(fullMd).Length,
+            relMd, "report", Fingerprint.Sha256File(fullMd), new FileInfo(fullMd).Length,
             WorkStage.Proposed, "Rapporto Markdown Audit Schema ↔ PLC", istante);
 
         // Only the first 25 findings go into the reply. The full list is in the saved files.

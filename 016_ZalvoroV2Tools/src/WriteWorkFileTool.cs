@@ -1,6 +1,5 @@
 using System.Text.Json;
 using Zalvoro.V2.Core;
-using Zalvoro.V2.Formati;
 
 namespace Zalvoro.V2.Tools;
 
@@ -33,7 +32,7 @@ public sealed class WriteWorkFileTool : IToolHandler
         var full = ctx.Project.Workspace.ResolveInside("lavoro", rel);
         Directory.CreateDirectory(Path.GetDirectoryName(full)!);
         var existed = File.Exists(full);
-        var prima = existed ? ContrattoDatiTia.HashFile(full) : null;
+        var prima = existed ? Fingerprint.Sha256File(full) : null;
         await File.WriteAllTextAsync(full, content, ct);
         return ToolResult.Success(new
         {
@@ -42,7 +41,7 @@ public sealed class WriteWorkFileTool : IToolHandler
             righe = content.Split('\n').Length,
             @byte = new FileInfo(full).Length,
             shaPrima = prima,
-            shaDopo = ContrattoDatiTia.HashFile(full),
+            shaDopo = Fingerprint.Sha256File(full),
         });
     }
 }
