@@ -5,4 +5,4 @@ public sealed record ToolParameter(
     string Name,
     string Type,
     string Description,
-    bool Required);
+    bool Required = false);

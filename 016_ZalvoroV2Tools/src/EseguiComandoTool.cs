@@ -47,9 +47,9 @@ public sealed class EseguiComandoTool : IToolHandler
             new[]
             {
                 new ToolParameter("comando", "string", "Il comando o script da eseguire nella shell scelta, anche su piu righe.", Required: true),
-                new ToolParameter("shell", "string", "sistema (predefinito compatibile: cmd su Windows, sh altrove) | powershell (Windows) | pwsh | sh | bash. Su Windows preferisci powershell per nuovi script. Nessun interprete viene installato automaticamente.", false),
-                new ToolParameter("cartella", "string", "Cartella di lavoro, relativa all'area 'lavoro' del progetto. Vuota per la radice di 'lavoro'.", false),
-                new ToolParameter("timeout_secondi", "integer", $"Tempo massimo, default {TimeoutPredefinito}, massimo {TimeoutMassimo}.", false),
+                new ToolParameter("shell", "string", "sistema (predefinito compatibile: cmd su Windows, sh altrove) | powershell (Windows) | pwsh | sh | bash. Su Windows preferisci powershell per nuovi script. Nessun interprete viene installato automaticamente."),
+                new ToolParameter("cartella", "string", "Cartella di lavoro, relativa all'area 'lavoro' del progetto. Vuota per la radice di 'lavoro'."),
+                new ToolParameter("timeout_secondi", "integer", $"Tempo massimo, default {TimeoutPredefinito}, massimo {TimeoutMassimo}."),
             });
     }
 

@@ -96,7 +96,7 @@ public sealed class ArchivioConoscenza(ZalvoroStore store)
         return l;
     }
 
-    private static int Esegui(SqliteConnection cn, SqliteTransaction tx, string sql, params (string Nome, object? Valore)[] valori)
+    internal static int Esegui(SqliteConnection cn, SqliteTransaction tx, string sql, params (string Nome, object? Valore)[] valori)
     {
         using var c = cn.CreateCommand();
         c.Transaction = tx;

@@ -22,7 +22,7 @@ public sealed class GuidaZalvoroTool : IToolHandler
         Definition = new ToolDefinition("leggi_guida_zalvoro", "Consulta la guida della versione installata di Zalvoro: nuova commessa, conversazioni, pulsanti, colonne, manuale, lingua, account e AI. Non compie azioni.",
             EffectClass.ReadOnlyAnalysis, new[]
             {
-                new ToolParameter("argomento", "string", "Facoltativo: commesse, conversazioni, documenti-plc, interfaccia, lingua-manuale, account-ai, permessi-memoria. Vuoto restituisce l'indice.", false)
+                new ToolParameter("argomento", "string", "Facoltativo: commesse, conversazioni, documenti-plc, interfaccia, lingua-manuale, account-ai, permessi-memoria. Vuoto restituisce l'indice.")
             });
     }
 

@@ -15,13 +15,13 @@ public sealed class ImpostaStoricoTool : IToolHandler
     + "per quanto tempo si conservano valori e storico degli allarmi. Ogni punto porta l'istante del prelievo e la qualità: "
     + "un campione scaduto resta scritto come scaduto, non come valore.",
     EffectClass.LocalWrite, [
-    new ToolParameter("serie", "string", "JSON: [{\"tag\": \"Livello_Serbatoio\", \"ogni_s\": 1, \"banda\": 0.1}, …]. Sostituisce l'elenco.", false),
-    new ToolParameter("aggiungi_tag", "string", "Aggiunge (o cambia) un solo tag, con ogni_s e banda.", false),
-    new ToolParameter("ogni_s", "integer", "Con aggiungi_tag: un punto ogni quanti secondi (1…3600). Default 1.", false),
-    new ToolParameter("banda", "number", "Con aggiungi_tag: banda morta. Default 0 (ogni punto).", false),
-    new ToolParameter("togli_tag", "string", "Toglie un tag dallo storico.", false),
-    new ToolParameter("conserva_giorni", "integer", "Giorni di valori sul disco (1…3650). Default 30.", false),
-    new ToolParameter("limite_mb", "integer", "Limite dello storico sul disco, in MB (10…100000). Default 200.", false),
+    new ToolParameter("serie", "string", "JSON: [{\"tag\": \"Livello_Serbatoio\", \"ogni_s\": 1, \"banda\": 0.1}, …]. Sostituisce l'elenco."),
+    new ToolParameter("aggiungi_tag", "string", "Aggiunge (o cambia) un solo tag, con ogni_s e banda."),
+    new ToolParameter("ogni_s", "integer", "Con aggiungi_tag: un punto ogni quanti secondi (1…3600). Default 1."),
+    new ToolParameter("banda", "number", "Con aggiungi_tag: banda morta. Default 0 (ogni punto)."),
+    new ToolParameter("togli_tag", "string", "Toglie un tag dallo storico."),
+    new ToolParameter("conserva_giorni", "integer", "Giorni di valori sul disco (1…3650). Default 30."),
+    new ToolParameter("limite_mb", "integer", "Limite dello storico sul disco, in MB (10…100000). Default 200."),
     new ToolParameter("allarmi_conserva_giorni", "integer", "Giorni di storico degli allarmi (7…3650). Default 365.", false)]);
 
   private readonly BaseScadaStore _basi;

@@ -25,7 +25,7 @@ public sealed class LeggiCicloVerificaTool : IToolHandler
             "Ricostruisce errori, modifiche concluse e verifiche esplicite dell'attività corrente dal registro. Non legge altre commesse, non espone argomenti/log, non esegue prove o ripetizioni. Un riscontro presente non certifica il comportamento: correlare criterio, bersaglio e revisione.",
             EffectClass.ReadOnlyAnalysis, new[]
             {
-                new ToolParameter("quanti", "integer", "Ultime modifiche e verifiche da mostrare: 1–40, predefinito12. I problemi aperti non sono troncati.", false)
+                new ToolParameter("quanti", "integer", "Ultime modifiche e verifiche da mostrare: 1–40, predefinito12. I problemi aperti non sono troncati.")
             });
     }
 

@@ -35,10 +35,10 @@ public sealed class LeggiContestoCommessaTool : IToolHandler
         _automazione = automazione;
         Definition = new ToolDefinition("leggi_contesto_commessa", "Consulta il contesto già registrato di QUESTA commessa: fonti, fatti, domande, PLC, tag, relazioni SCADA e consegne. Inizia da riepilogo, poi leggi una sezione. Per l'impatto di una modifica usa relazioni con id del tag o della sorgente: sono riferimenti espliciti, non dipendenze dedotte dai nomi. Non legge il PLC, non compila e non certifica che il contenuto registrato sia installato.",
             EffectClass.ReadOnlyAnalysis, new[] { new ToolParameter("sezione", "string", "riepilogo (default) | documenti | fatti | domande | dispositivi | sorgenti | tag | relazioni | pagine | automazione | artefatti.", false),
-                new ToolParameter("filtro", "string", "Testo contenuto nei nomi, descrizioni o riferimenti della sezione; non cerca dentro i documenti (usa cerca_nelle_fonti).", false),
-                new ToolParameter("id", "string", "Identificativo esatto. In relazioni seleziona il tag o la sorgente/oggetto riferito; in domande il soggetto esatto.", false),
-                new ToolParameter("offset", "integer", "Prima voce, da zero. Usa prossimoOffset per leggere il seguito.", false),
-                new ToolParameter("limite", "integer", "Voci per pagina, da 1 a 100 (default 20). Totali e seguito sono sempre espliciti.", false) });
+                new ToolParameter("filtro", "string", "Testo contenuto nei nomi, descrizioni o riferimenti della sezione; non cerca dentro i documenti (usa cerca_nelle_fonti)."),
+                new ToolParameter("id", "string", "Identificativo esatto. In relazioni seleziona il tag o la sorgente/oggetto riferito; in domande il soggetto esatto."),
+                new ToolParameter("offset", "integer", "Prima voce, da zero. Usa prossimoOffset per leggere il seguito."),
+                new ToolParameter("limite", "integer", "Voci per pagina, da 1 a 100 (default 20). Totali e seguito sono sempre espliciti.") });
     }
     private static ToolResult Risultato(object dati) =>
         ToolResult.Success(JsonSerializer.SerializeToElement(dati, JsonConNull));

@@ -102,6 +102,34 @@ public static class RichiestaDellaProva
     }
 
     /// <summary>
+    /// Chiede la prova con il codice macchina e il nome di questa postazione, poi carica il file di
+    /// licenza che il portale manda: la licenza passa la stessa verifica di ogni altra. Il portale
+    /// che non risponde, o la risposta che non arriva, tornano come esito con il loro messaggio.
+    /// </summary>
+    public static async Task<EsitoRichiestaProva> AttivaAsync(Workbench w, Invio invio, string portale, CancellationToken ct)
+    {
+        var stato = w.Licenza.Guarda();
+        RispostaDelPortale risposta;
+        try { risposta = await invio(stato.CodiceMacchina, Environment.MachineName, ct); }
+        catch (HttpRequestException e) when (NonPartita(e))
+        {
+            return new EsitoRichiestaProva(503, MessaggiDelCancello.NonPartita(portale, e.GetBaseException().Message), "rete");
+        }
+        catch (Exception e) when (e is HttpRequestException or TaskCanceledException or IOException)
+        {
+            return new EsitoRichiestaProva(504, MessaggiDelCancello.EsitoIncerto(portale), "incerto");
+        }
+        if (risposta.Stato != 200)
+            return new EsitoRichiestaProva(risposta.Stato, risposta.Errore, Campo(risposta.Corpo, "caso") ?? "");
+        if (Campo(risposta.Corpo, "file") is not { Length: > 0 } file)
+            return new EsitoRichiestaProva(502, "Il portale ha risposto senza il file della licenza di prova.", "risposta");
+        var (caricata, inUso) = w.Licenza.Carica(file);
+        if (!caricata.Vale)
+            return new EsitoRichiestaProva(409, caricata.Esito.Motivo, caricata.Caso, caricata, inUso);
+        return new EsitoRichiestaProva(200, Campo(risposta.Corpo, "messaggio") ?? "", "", caricata, inUso);
+    }
+
+    /// <summary>
     /// Solo il "non sono partito": qualunque altra eccezione – un errore del portale, una risposta che non si
     /// riesce a leggere – è un esito reale da far leggere, non un caso da liquidare come rete.
     /// </summary>

@@ -15,8 +15,8 @@ public sealed class ImpostaRecordRicettaTool : IToolHandler
     EffectClass.LocalWrite, [
     new ToolParameter("ricetta", "string", "Nome della ricetta.", Required: true),
     new ToolParameter("nome", "string", "Nome del record (lettere, cifre, trattino basso).", Required: true),
-    new ToolParameter("valori", "string", "JSON: {\"Setpoint_Temperatura\": 65, \"Tempo_Ciclo\": 120}. Un valore per ogni voce.", false),
-    new ToolParameter("titolo", "string", "Chiave del testo da mostrare.", false),
+    new ToolParameter("valori", "string", "JSON: {\"Setpoint_Temperatura\": 65, \"Tempo_Ciclo\": 120}. Un valore per ogni voce."),
+    new ToolParameter("titolo", "string", "Chiave del testo da mostrare."),
     new ToolParameter("togli", "boolean", "Toglie il record. Default falso.", false)]);
 
   private readonly BaseScadaStore _basi;

@@ -10,19 +10,6 @@ namespace Zalvoro.Programmi.Tests;
 
 public class ChatPortaleTests
 {
-    /// <summary>Il terminale della prova: righe scritte da leggere, e quel che la sessione scrive.</summary>
-    private sealed class Terminale(params string[] righe) : ITerminale
-    {
-        private readonly Queue<string> _righe = new(righe);
-        public List<string> Uscita { get; } = [];
-        public void Riga(string testo) => Uscita.Add(testo);
-        public string? LeggiRiga(string invito) => _righe.Count > 0 ? _righe.Dequeue() : null;
-        public string? LeggiSegreto(string invito) => LeggiRiga(invito);
-        public int Larghezza => 10000;
-        public bool Colori => false;
-        public bool EcoNecessaria => true;
-    }
-
     /// <summary>
     /// Un conto registrato sul portale (avviato qui in modo Portale) entra da «/prova» con email e
     /// password: il portale apre la sessione e risponde alla richiesta della prova, e il terminale ne
@@ -44,10 +31,8 @@ public class ChatPortaleTests
                     new { email = "mario.rossi@example.com", password = "Parola-Segreta-2026" })).StatusCode);
 
             var dati = Directory.CreateTempSubdirectory("zalvoro-").FullName;
-            using var banco = new Workbench(new WorkbenchOptions(dati, Path.Combine(dati, "progetti"), "non-configurato",
-                    "dimostrativo", "locale", "locale", null, null, indirizzo, false),
-                Fornitori.Crea("dimostrativo", null, _ => new HttpClient()));
-            var terminale = new Terminale("/prova", "mario.rossi@example.com", "Password-Sbagliata-1",
+            using var banco = ZalvoroTests.Banco(dati, indirizzo);
+            var terminale = new ZalvoroTests.TerminaleDiProva("/prova", "mario.rossi@example.com", "Password-Sbagliata-1",
                 "/prova", "mario.rossi@example.com", "Parola-Segreta-2026");
             Assert.Equal(0, await new Chat(banco, terminale, new OpzioniChat(Marchio: false)).EseguiAsync());
 

@@ -11,7 +11,7 @@ public class ZalvoroTests
     private const string Portale = "http://127.0.0.1:9";
 
     /// <summary>Il terminale dei test: righe scritte da leggere, e quel che la sessione scrive.</summary>
-    private sealed class TerminaleDiProva(params string[] righe) : ITerminale
+    internal sealed class TerminaleDiProva(params string[] righe) : ITerminale
     {
         private readonly Queue<string> _righe = new(righe);
         public List<string> Uscita { get; } = [];
@@ -28,9 +28,9 @@ public class ZalvoroTests
         public bool EcoNecessaria => true;
     }
 
-    private static Workbench Banco(string dati) =>
+    internal static Workbench Banco(string dati, string portale = Portale) =>
         new(new WorkbenchOptions(dati, Path.Combine(dati, "progetti"), "non-configurato", "dimostrativo",
-            "locale", "locale", null, null, Portale, false),
+            "locale", "locale", null, null, portale, false),
             Fornitori.Crea("dimostrativo", null, _ => new HttpClient()));
 
     /// <summary>Una sessione di Chat su una cartella dati nuova, con le righe date e poi la fine dell'ingresso.</summary>

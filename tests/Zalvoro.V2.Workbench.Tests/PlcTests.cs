@@ -41,10 +41,7 @@ public sealed class PlcTests(PlcFintoAvviato plc) : IDisposable
     /// <summary>Un banco con una commessa Siemens, il PLC dichiarato e il permesso di lettura della connessione.</summary>
     private Banco Nuovo(ConfigurazionePlc cfg)
     {
-        _wb = new Local.Workbench(
-            new WorkbenchOptions(Path.Combine(_cartella, "dati"), Path.Combine(_cartella, "progetti"),
-                Local.Workbench.ModelloNonConfigurato, "non-configurato", Portale: "http://127.0.0.1:9"),
-            Fornitori.Crea("", null, _ => new HttpClient()));
+        _wb = WorkbenchTests.Banco(_cartella);
         var p = _wb.CreateProject("Linea 1", "Cliente", "A");
         _wb.DichiaraPlc(p.ProjectId, cfg);
         _wb.Concedi(p.ProjectId, EffectClass.RuntimeRead, null, "prova");

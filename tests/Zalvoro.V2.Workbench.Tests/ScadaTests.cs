@@ -18,10 +18,7 @@ public sealed class ScadaTests : IDisposable
 
     public ScadaTests()
     {
-        _wb = new Local.Workbench(
-            new WorkbenchOptions(Path.Combine(_cartella, "dati"), Path.Combine(_cartella, "progetti"),
-                Local.Workbench.ModelloNonConfigurato, "non-configurato", Portale: "http://127.0.0.1:9"),
-            Fornitori.Crea("", null, _ => new HttpClient()));
+        _wb = WorkbenchTests.Banco(_cartella);
         _p = _wb.CreateProject("Forno Nord", "Cliente", "A");
     }
 

@@ -36,10 +36,7 @@ public sealed class StrumentiDiProgettoTests : IDisposable
         _portale.Prefixes.Add(indirizzo);
         _portale.Start();
         _ = Task.Run(RispondiCatalogo);
-        _wb = new Local.Workbench(
-            new WorkbenchOptions(Path.Combine(_cartella, "dati"), Path.Combine(_cartella, "progetti"),
-                Local.Workbench.ModelloNonConfigurato, "non-configurato", Portale: indirizzo.TrimEnd('/')),
-            Fornitori.Crea("", null, _ => new HttpClient()));
+        _wb = WorkbenchTests.Banco(_cartella, indirizzo.TrimEnd('/'));
         _p = _wb.CreateProject("Linea Nord", "Officine Rossi", "A");
         var conv = _wb.Store.CreateConversation(new Conversation(Guid.NewGuid().ToString("n"), _p.ProjectId, "prova", _wb.Clock.Now));
         _attivita = _wb.Store.CreateTask(new AgentTask(Guid.NewGuid().ToString("n"), conv.ConversationId, _p.ProjectId, "prova",

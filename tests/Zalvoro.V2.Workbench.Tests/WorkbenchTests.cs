@@ -10,11 +10,14 @@ public sealed class WorkbenchTests : IDisposable
     private readonly string _cartella = Directory.CreateTempSubdirectory("zalvoro-wb-").FullName;
     private string Dati => Path.Combine(_cartella, "dati");
 
-    // Il portale è un'impostazione: qui punta a una porta chiusa di 127.0.0.1.
-    private Local.Workbench Nuovo() => new(
-        new WorkbenchOptions(Dati, Path.Combine(_cartella, "progetti"), Local.Workbench.ModelloNonConfigurato,
-            "non-configurato", Portale: "http://127.0.0.1:9"),
+    /// <summary>Un banco senza modello su dati e progetti nella cartella data. Il portale è un'impostazione:
+    /// senza indicarlo punta a una porta chiusa di 127.0.0.1.</summary>
+    internal static Local.Workbench Banco(string cartella, string portale = "http://127.0.0.1:9") => new(
+        new WorkbenchOptions(Path.Combine(cartella, "dati"), Path.Combine(cartella, "progetti"), Local.Workbench.ModelloNonConfigurato,
+            "non-configurato", Portale: portale),
         Fornitori.Crea("", null, _ => new HttpClient()));
+
+    private Local.Workbench Nuovo() => Banco(_cartella);
 
     public void Dispose()
     {
