@@ -165,7 +165,7 @@ public static partial class AiGestitaApi
             w.Commercio.SaldoAi.Incerta(conto.ContoId, richiestaId);
             return await Fallimento(ctx, streaming, "Ricevuta del fornitore AI non verificabile: il costo verrà riconciliato.", 502);
         }
-        ctx.Response.Headers["X-Zalvoro-Request-Id"] = richiestaId;
+        ctx.Response.Headers[IntestazioneRichiesta] = richiestaId;
         return await Restituisci(ctx, risultato, streaming);
     }
 

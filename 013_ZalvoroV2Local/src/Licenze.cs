@@ -27,10 +27,6 @@ public static class AggiornamentoDaRigaDiComando
     public const string ComandoVerifica = "--verifica-aggiornamento";
 
     /// <summary>
-    ///  Il valore successivo a <paramref name="nome"/> sulla riga di
-    ///  comando, o nulla se manca o è l'ultimo.
-    /// </summary>
-    /// <summary>
     ///  «--firma-aggiornamento &lt;manifesto&gt; [--chiave &lt;file PEM&gt;]» firma il manifesto con la
     ///  chiave privata del file indicato (o di quello in <see cref="FirmaAggiornamento.VariabileChiave"/>);
     ///  «--verifica-aggiornamento &lt;manifesto&gt; [--pubblica &lt;file PEM&gt;]» lo verifica come fa il programma.
@@ -64,6 +60,10 @@ public static class AggiornamentoDaRigaDiComando
         return esito.Ok ? 0 : 1;
     }
 
+    /// <summary>
+    ///  Il valore successivo a <paramref name="nome"/> sulla riga di
+    ///  comando, o nulla se manca o è l'ultimo.
+    /// </summary>
     private static string? Opzione(string[] args, string nome)
     {
         // Only the first match counts: for ["--firma-aggiornamento", "x"] i is 0 and "x" is

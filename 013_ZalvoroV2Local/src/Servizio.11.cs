@@ -21,6 +21,14 @@ public sealed record LegameRequest(string Porta, string TagId);
 
 public static partial class Servizio
 {
+    static ModelloLocale CreaModelloLocale(IServiceProvider sp, int timeoutLocaleSecondi, int? contestoLocale)
+        => new ModelloLocale(
+            sp.GetRequiredService<IHttpClientFactory>().CreateClient("zalvoro-modello-locale"),
+            () => sp.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>()?.Addresses.FirstOrDefault() ?? "",
+            TimeSpan.FromSeconds(timeoutLocaleSecondi),
+            contestoLocale,
+            c => sp.GetRequiredService<AiLocaleInstallazione>().GettonePer(c));
+
     static async Task<IResult> PonteAssistenzaAsync(PonteAssistenza ponte, HttpContext ctx)
     {
         if (!ctx.WebSockets.IsWebSocketRequest) return Results.BadRequest(new { errore = "Qui si entra solo con un collegamento WebSocket." });

@@ -195,7 +195,7 @@ public static partial class Servizio
             Licenza? licenza = w.Commercio.Licenze.Tutte(null).FirstOrDefault(l => l.LicenzaId == id);
             if (licenza is null) return Results.NotFound();
 
-            string chi = (ctx.Items[ElementoConto] as Conto)?.Email ?? "titolare";
+            string chi = Titolare(w, ctx)?.Item1 ?? "titolare";
             EsitoEmissione esito = w.Emissione.Attiva(licenza, r.Impronta ?? "", r.NomeMacchina ?? "", "titolare " + chi + " per conto del cliente");
             if (!esito.Fatta) return Results.BadRequest(new { errore = esito.Motivo });
             return ComeJson(new
@@ -212,7 +212,7 @@ public static partial class Servizio
             if (!ETitolare(w, ctx)) return SoloIlTitolare("Le licenze");
             if (!w.Commercio.Attivazioni.Di(id).Any(a => a.AttivazioneId == aid)) return Results.NotFound();
 
-            string chi = (ctx.Items[ElementoConto] as Conto)?.Email ?? "titolare";
+            string chi = Titolare(w, ctx)?.Item1 ?? "titolare";
             (bool fatto, string motivo) = w.Commercio.Attivazioni.Annulla(aid, r?.Motivo ?? "annullata dal titolare", "titolare " + chi, true);
             if (!fatto) return Results.BadRequest(new { errore = motivo });
             return Results.NoContent();
@@ -222,7 +222,7 @@ public static partial class Servizio
         {
             if (!ETitolare(w, ctx)) return SoloIlTitolare("Le prove di Zalvoro");
 
-            string chi = (ctx.Items[ElementoConto] as Conto)?.Email ?? "titolare";
+            string chi = Titolare(w, ctx)?.Item1 ?? "titolare";
             (bool fatto, string motivo) = w.Commercio.ProveDiZalvoro.Annulla(id, r?.Motivo ?? "", "titolare " + chi);
             if (!fatto) return Results.BadRequest(new { errore = motivo });
             return Results.NoContent();

@@ -41,9 +41,13 @@ public static partial class Servizio
         MaxAge = Conti.DurataSessione,
     };
 
-    /// <summary>Il titolare; oppure chiunque, finché non esiste ancora nessun conto.</summary>
+    /// <summary>Il titolare; oppure chiunque, finché non esiste ancora nessun conto e la postazione non è collegata a un portale.</summary>
     internal static bool ETitolare(Workbench w, HttpContext ctx)
-        => (ctx.Items[ElementoConto] as Conto)?.Ruolo == "titolare" || w.Commercio.Conti.Quanti() == 0;
+        => (ctx.Items[ElementoConto] as Conto)?.Ruolo == "titolare" || (!w.Licenza.Collegata && w.Commercio.Conti.Quanti() == 0);
+
+    /// <summary>Chi è entrato: l'email e il ruolo del conto della sessione, se c'è.</summary>
+    internal static (string Email, string Ruolo)? Titolare(Workbench w, HttpContext ctx)
+        => ctx.Items[ElementoConto] is Conto conto ? (conto.Email, conto.Ruolo) : null;
 
     /// <summary>
     /// Le rotte che il cancello della licenza non ferma: lo stato, l'entrata e l'uscita, la licenza
@@ -256,7 +260,7 @@ public static partial class Servizio
         if (!ETitolare(w, ctx)) return Task.FromResult(SoloIlTitolare("Le licenze"));
         if (r.ContoId is { Length: > 0 } contoId && w.Commercio.Conti.PerId(contoId) is null)
             return Task.FromResult(Results.BadRequest(new { errore = "Il conto «" + contoId + "» non esiste." }));
-        var chi = (ctx.Items[ElementoConto] as Conto)?.Email ?? "titolare";
+        var chi = Titolare(w, ctx)?.Item1 ?? "titolare";
         try
         {
             var licenza = w.Commercio.Licenze.Registra(new Licenza(

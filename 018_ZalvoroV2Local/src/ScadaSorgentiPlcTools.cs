@@ -64,7 +64,7 @@ public sealed class RegistraSorgentePlcTool : IToolHandler
       Args.Str(a, "blocco")!, tipo, Args.Str(a, "linguaggio", "SCL")!,
       Args.Int(a, "numero", 0) is > 0 and var n ? n : null,
       Enum.TryParse<Ritenzione>(Args.Str(a, "ritenzione", "Nessuna"), true, out var rit) ? rit : Ritenzione.Nessuna,
-      accesso, "lavoro/" + percorso, Zalvoro.V2.Formati.ContrattoDatiTia.HashFile(assoluto),
+      accesso, "lavoro/" + percorso, Fingerprint.Sha256File(assoluto),
       Args.Str(a, "stadio", "Implemented")!, ctx.Project.Revision, clock.Now);
 
     modello.RegistraSorgente(sorgente);

@@ -1,9 +1,6 @@
 using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json;
-using Microsoft.AspNetCore.Builder;
-using Microsoft.AspNetCore.Hosting.Server;
-using Microsoft.AspNetCore.Hosting.Server.Features;
 using Microsoft.Extensions.DependencyInjection;
 using Zalvoro.V2.Codex;
 using Zalvoro.V2.Core;
@@ -16,25 +13,6 @@ namespace Zalvoro.V2.Local.Tests;
 /// </summary>
 public class AgenteCodexTests
 {
-    /// <summary>La postazione su 127.0.0.1 e una porta libera, i dati in una cartella temporanea.</summary>
-    private static async Task<(WebApplication App, HttpClient Http, string Dati)> AvviaAsync()
-    {
-        var dati = Directory.CreateTempSubdirectory("zalvoro-agente-").FullName;
-        var app = Servizio.Costruisci(new OpzioniServizio(DataRoot: dati, Indirizzo: "http://127.0.0.1:0"));
-        await app.StartAsync();
-        var indirizzo = app.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>()!.Addresses.First();
-        return (app, new HttpClient { BaseAddress = new Uri(indirizzo) }, dati);
-    }
-
-    private static async Task FermaAsync(WebApplication app, HttpClient http, string dati)
-    {
-        http.Dispose();
-        await app.StopAsync();
-        await app.DisposeAsync();
-        Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
-        try { Directory.Delete(dati, true); } catch (IOException) { }
-    }
-
     [Fact]
     public async Task LoStatoDellAgente_DiceMotoreTrovatoVersioneEProfiloApi()
     {
@@ -57,31 +35,27 @@ public class AgenteCodexTests
     [Fact]
     public async Task UnTurnoDallaRottaDellAgente_SiFermaAlCancelloConLeSueParole()
     {
-        var (app, http, dati) = await AvviaAsync();
-        try
-        {
-            var w = app.Services.GetRequiredService<Workbench>();
-            var (progetto, _) = await w.CreaProgettoAsync("Linea 4", "ACME", "1", false, default);
-            var conversazione = w.Store.CreateConversation(new Conversation(Guid.NewGuid().ToString("n"), progetto.ProjectId, "Codex", w.Clock.Now));
-            var id = conversazione.ConversationId;
-            var rifiuto = w.Cancello.Giudica(progetto.ProjectId);
-            Assert.NotNull(rifiuto);
+        await using var s = await ServizioAvviato.AvviaAsync();
+        var w = s.App.Services.GetRequiredService<Workbench>();
+        var (progetto, _) = await w.CreaProgettoAsync("Linea 4", "ACME", "1", false, default);
+        var conversazione = w.Store.CreateConversation(new Conversation(Guid.NewGuid().ToString("n"), progetto.ProjectId, "Codex", w.Clock.Now));
+        var id = conversazione.ConversationId;
+        var rifiuto = w.Cancello.Giudica(progetto.ProjectId);
+        Assert.NotNull(rifiuto);
 
-            var apertura = await http.PostAsJsonAsync($"/api/conversazioni/{id}/agente/apri", new { });
-            var invio = await http.PostAsJsonAsync($"/api/conversazioni/{id}/agente/messaggi", new { testo = "ciao" });
-            Assert.Equal(HttpStatusCode.PaymentRequired, apertura.StatusCode);
-            Assert.Equal(HttpStatusCode.PaymentRequired, invio.StatusCode);
-            Assert.Equal(rifiuto!.Messaggio, (await invio.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("error").GetString());
+        var apertura = await s.Http.PostAsJsonAsync($"/api/conversazioni/{id}/agente/apri", new { });
+        var invio = await s.Http.PostAsJsonAsync($"/api/conversazioni/{id}/agente/messaggi", new { testo = "ciao" });
+        Assert.Equal(HttpStatusCode.PaymentRequired, apertura.StatusCode);
+        Assert.Equal(HttpStatusCode.PaymentRequired, invio.StatusCode);
+        Assert.Equal(rifiuto!.Messaggio, (await invio.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("error").GetString());
 
-            // L'agente stesso (motore e ponte trovati) rifiuta prima di aprire il filo o mettere in coda.
-            var agente = app.Services.GetRequiredService<ComposizioneAgente>().Agente;
-            Assert.NotNull(agente);
-            var errore = await Assert.ThrowsAsync<LavoroNonConsentito>(() =>
-                agente!.RiceviAsync(id, "m1", "ciao", ModelIntensity.Normale, null, CancellationToken.None));
-            Assert.Equal(rifiuto.Messaggio, errore.Message);
-            Assert.Empty(w.Store.CodaMessaggi.Tutti(id));
-            Assert.Null(w.Store.SessioniAgente.Sessione(id));
-        }
-        finally { await FermaAsync(app, http, dati); }
+        // L'agente stesso (motore e ponte trovati) rifiuta prima di aprire il filo o mettere in coda.
+        var agente = s.App.Services.GetRequiredService<ComposizioneAgente>().Agente;
+        Assert.NotNull(agente);
+        var errore = await Assert.ThrowsAsync<LavoroNonConsentito>(() =>
+            agente!.RiceviAsync(id, "m1", "ciao", ModelIntensity.Normale, null, CancellationToken.None));
+        Assert.Equal(rifiuto.Messaggio, errore.Message);
+        Assert.Empty(w.Store.CodaMessaggi.Tutti(id));
+        Assert.Null(w.Store.SessioniAgente.Sessione(id));
     }
 }

@@ -1,8 +1,6 @@
 using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json;
-using Microsoft.AspNetCore.Hosting.Server;
-using Microsoft.AspNetCore.Hosting.Server.Features;
 using Microsoft.Extensions.DependencyInjection;
 using Zalvoro.V2.Core;
 using Zalvoro.V2.Local;
@@ -19,39 +17,22 @@ public class ConversazioniTests
     [Fact]
     public async Task SenzaLicenza_IlMessaggioAllaConversazioneSiFermaAlCancelloSenzaAprireAttivita()
     {
-        var dati = Directory.CreateTempSubdirectory("zalvoro-conv-").FullName;
-        var app = Servizio.Costruisci(new OpzioniServizio(DataRoot: dati, Indirizzo: "http://127.0.0.1:0"));
-        await app.StartAsync();
-        try
-        {
-            var w = app.Services.GetRequiredService<Workbench>();
-            var (progetto, _) = await w.CreaProgettoAsync("Linea 4", "ACME", "1", false, default, null);
-            var conversazione = w.Store.CreateConversation(
-                new Conversation(Guid.NewGuid().ToString("n"), progetto.ProjectId, "Collaudo", w.Clock.Now));
-            using var http = new HttpClient
-            {
-                BaseAddress = new Uri(app.Services.GetRequiredService<IServer>().Features
-                    .Get<IServerAddressesFeature>()!.Addresses.First()),
-            };
+        await using var s = await ServizioAvviato.AvviaAsync();
+        var w = s.App.Services.GetRequiredService<Workbench>();
+        var (progetto, _) = await w.CreaProgettoAsync("Linea 4", "ACME", "1", false, default, null);
+        var conversazione = w.Store.CreateConversation(
+            new Conversation(Guid.NewGuid().ToString("n"), progetto.ProjectId, "Collaudo", w.Clock.Now));
 
-            var risposta = await http.PostAsJsonAsync($"/api/conversazioni/{conversazione.ConversationId}/messaggi",
-                new { testo = "avvia la pompa", progettoId = progetto.ProjectId });
+        var risposta = await s.Http.PostAsJsonAsync($"/api/conversazioni/{conversazione.ConversationId}/messaggi",
+            new { testo = "avvia la pompa", progettoId = progetto.ProjectId });
 
-            Assert.Equal(HttpStatusCode.PaymentRequired, risposta.StatusCode);
-            var rifiuto = await Assert.ThrowsAsync<LavoroNonConsentito>(() => w.Cancello.ControllaAsync(progetto.ProjectId, default));
-            var corpo = await risposta.Content.ReadFromJsonAsync<JsonElement>();
-            Assert.Equal(rifiuto.Rifiuto.Messaggio, corpo.GetProperty("error").GetString());
-            Assert.Equal(rifiuto.Rifiuto.Caso, corpo.GetProperty("rifiuto").GetProperty("caso").GetString());
-            Assert.Empty(w.Store.ListTasks(conversazione.ConversationId));
-            Assert.Equal(HttpStatusCode.PaymentRequired,
-                (await http.GetAsync($"/api/conversazioni/{conversazione.ConversationId}/eventi")).StatusCode);
-        }
-        finally
-        {
-            await app.StopAsync();
-            await app.DisposeAsync();
-            Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
-            try { Directory.Delete(dati, true); } catch (IOException) { }
-        }
+        Assert.Equal(HttpStatusCode.PaymentRequired, risposta.StatusCode);
+        var rifiuto = await Assert.ThrowsAsync<LavoroNonConsentito>(() => w.Cancello.ControllaAsync(progetto.ProjectId, default));
+        var corpo = await risposta.Content.ReadFromJsonAsync<JsonElement>();
+        Assert.Equal(rifiuto.Rifiuto.Messaggio, corpo.GetProperty("error").GetString());
+        Assert.Equal(rifiuto.Rifiuto.Caso, corpo.GetProperty("rifiuto").GetProperty("caso").GetString());
+        Assert.Empty(w.Store.ListTasks(conversazione.ConversationId));
+        Assert.Equal(HttpStatusCode.PaymentRequired,
+            (await s.Http.GetAsync($"/api/conversazioni/{conversazione.ConversationId}/eventi")).StatusCode);
     }
 }

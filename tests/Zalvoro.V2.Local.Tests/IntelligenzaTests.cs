@@ -9,9 +9,6 @@ using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Text.Json;
-using Microsoft.AspNetCore.Builder;
-using Microsoft.AspNetCore.Hosting.Server;
-using Microsoft.AspNetCore.Hosting.Server.Features;
 using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.DependencyInjection;
 
@@ -62,77 +59,52 @@ internal sealed class SostitutoAvviato : IDisposable
 
 public class IntelligenzaTests
 {
-    private static async Task<(WebApplication App, HttpClient Http, string Dati)> AvviaAsync(
-        Func<HttpMessageHandler>? trasportoAi, params string[] argomenti)
-    {
-        var dati = Directory.CreateTempSubdirectory("zalvoro-ia-").FullName;
-        var app = Servizio.Costruisci(new OpzioniServizio(DataRoot: dati, Indirizzo: "http://127.0.0.1:0",
-            Argomenti: argomenti, TrasportoAi: trasportoAi));
-        await app.StartAsync();
-        var indirizzo = app.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>()!.Addresses.First();
-        var http = new HttpClient(new HttpClientHandler { CookieContainer = new CookieContainer() }) { BaseAddress = new Uri(indirizzo) };
-        return (app, http, dati);
-    }
-
-    private static async Task FermaAsync(WebApplication app, HttpClient http, string dati)
-    {
-        http.Dispose();
-        await app.StopAsync();
-        await app.DisposeAsync();
-        SqliteConnection.ClearAllPools();
-        try { Directory.Delete(dati, true); } catch (IOException) { }
-    }
-
     [Fact]
     public async Task AiGestita_SenzaSaldoRifiuta_ConSaldoPrenotaChiamaIlFornitoreELiquida()
     {
         using var fornitore = new SostitutoAvviato("--modello", "gpt-6.1-sol");
-        var (app, http, dati) = await AvviaAsync(null, "--Zalvoro:Modalita=Portale", "--Zalvoro:Ai:Attiva=true",
+        await using var s = await ServizioAvviato.AvviaAsync("--Zalvoro:Modalita=Portale", "--Zalvoro:Ai:Attiva=true",
             "--Zalvoro:Ai:OpenAiKey=chiave-di-prova", $"--Zalvoro:Ai:OpenAiIndirizzo=http://127.0.0.1:{fornitore.Porta}/v1",
             "--ZALVORO_AI_CACHE_KEY=" + Convert.ToBase64String(RandomNumberGenerator.GetBytes(32)));
-        try
+        var credenziali = new { email = "lucia.bianchi@example.com", password = "Parola-Segreta-2026" };
+        (await s.Http.PostAsJsonAsync("/api/registrazione", credenziali)).EnsureSuccessStatusCode();
+        (await s.Http.PostAsJsonAsync("/api/accesso", credenziali)).EnsureSuccessStatusCode();
+        var contoId = (await s.Http.GetFromJsonAsync<JsonElement>("/api/conto")).GetProperty("id").GetString()!;
+
+        HttpRequestMessage Domanda(string testo)
         {
-            var credenziali = new { email = "lucia.bianchi@example.com", password = "Parola-Segreta-2026" };
-            (await http.PostAsJsonAsync("/api/registrazione", credenziali)).EnsureSuccessStatusCode();
-            (await http.PostAsJsonAsync("/api/accesso", credenziali)).EnsureSuccessStatusCode();
-            var contoId = (await http.GetFromJsonAsync<JsonElement>("/api/conto")).GetProperty("id").GetString()!;
-
-            HttpRequestMessage Domanda(string testo)
-            {
-                var r = new HttpRequestMessage(HttpMethod.Post, "/api/ai/v1/responses")
-                { Content = JsonContent.Create(new { model = "gpt-6.1-sol", input = testo }) };
-                r.Headers.Add("X-Zalvoro-Work-Id", "conversazione-1");
-                r.Headers.Add("X-Zalvoro-Budget-Eur", "5");
-                return r;
-            }
-
-            var rifiutata = await http.SendAsync(Domanda("prima della ricarica"));
-            Assert.Equal(HttpStatusCode.PaymentRequired, rifiutata.StatusCode);
-
-            // Una ricarica di 20 euro già pagata: la scrive la prova, come farebbe l'avviso di Stripe.
-            using (var cn = new SqliteConnection("Data Source=" + Path.Combine(dati, "zalvoro-v2.db")))
-            {
-                cn.Open();
-                using var cmd = cn.CreateCommand();
-                cmd.CommandText = "INSERT INTO ai_lotti(id,conto_id,tipo,riferimento,iniziale,scade_il,creato_il) VALUES('acquisto:prova',$c,'acquistato','prova',20000000,'',$q);";
-                cmd.Parameters.AddWithValue("$c", contoId);
-                cmd.Parameters.AddWithValue("$q", DateTimeOffset.UtcNow.ToString("O"));
-                cmd.ExecuteNonQuery();
-            }
-
-            var risposta = await http.SendAsync(Domanda("ciao dal portale"));
-            Assert.Equal(HttpStatusCode.OK, risposta.StatusCode);
-            var corpo = await risposta.Content.ReadFromJsonAsync<JsonElement>();
-            Assert.Equal("ciao dal portale", corpo.GetProperty("output")[0].GetProperty("content")[0].GetProperty("text").GetString());
-
-            var stato = await http.GetFromJsonAsync<JsonElement>("/api/ai/stato");
-            var consumo = stato.GetProperty("movimenti").EnumerateArray().Single(m => m.GetProperty("tipo").GetString() == "consumo");
-            long addebito = -consumo.GetProperty("microEuro").GetInt64();
-            Assert.InRange(addebito, 1, 1_000_000);
-            Assert.Equal(0, stato.GetProperty("saldo").GetProperty("prenotatoMicroEuro").GetInt64());
-            Assert.Equal(20_000_000 - addebito, stato.GetProperty("saldo").GetProperty("disponibileMicroEuro").GetInt64());
+            var r = new HttpRequestMessage(HttpMethod.Post, "/api/ai/v1/responses")
+            { Content = JsonContent.Create(new { model = "gpt-6.1-sol", input = testo }) };
+            r.Headers.Add("X-Zalvoro-Work-Id", "conversazione-1");
+            r.Headers.Add("X-Zalvoro-Budget-Eur", "5");
+            return r;
         }
-        finally { await FermaAsync(app, http, dati); }
+
+        var rifiutata = await s.Http.SendAsync(Domanda("prima della ricarica"));
+        Assert.Equal(HttpStatusCode.PaymentRequired, rifiutata.StatusCode);
+
+        // Una ricarica di 20 euro già pagata: la scrive la prova, come farebbe l'avviso di Stripe.
+        using (var cn = new SqliteConnection("Data Source=" + Path.Combine(s.Dati, "zalvoro-v2.db")))
+        {
+            cn.Open();
+            using var cmd = cn.CreateCommand();
+            cmd.CommandText = "INSERT INTO ai_lotti(id,conto_id,tipo,riferimento,iniziale,scade_il,creato_il) VALUES('acquisto:prova',$c,'acquistato','prova',20000000,'',$q);";
+            cmd.Parameters.AddWithValue("$c", contoId);
+            cmd.Parameters.AddWithValue("$q", DateTimeOffset.UtcNow.ToString("O"));
+            cmd.ExecuteNonQuery();
+        }
+
+        var risposta = await s.Http.SendAsync(Domanda("ciao dal portale"));
+        Assert.Equal(HttpStatusCode.OK, risposta.StatusCode);
+        var corpo = await risposta.Content.ReadFromJsonAsync<JsonElement>();
+        Assert.Equal("ciao dal portale", corpo.GetProperty("output")[0].GetProperty("content")[0].GetProperty("text").GetString());
+
+        var stato = await s.Http.GetFromJsonAsync<JsonElement>("/api/ai/stato");
+        var consumo = stato.GetProperty("movimenti").EnumerateArray().Single(m => m.GetProperty("tipo").GetString() == "consumo");
+        long addebito = -consumo.GetProperty("microEuro").GetInt64();
+        Assert.InRange(addebito, 1, 1_000_000);
+        Assert.Equal(0, stato.GetProperty("saldo").GetProperty("prenotatoMicroEuro").GetInt64());
+        Assert.Equal(20_000_000 - addebito, stato.GetProperty("saldo").GetProperty("disponibileMicroEuro").GetInt64());
     }
 
     [Fact]
@@ -165,12 +137,12 @@ public class IntelligenzaTests
             runtimeZip = "runtime.zip", runtimeExe = "llama-server"
         }));
 
-        var (app, http, dati) = await AvviaAsync(
-            () => new HttpClientHandler { ServerCertificateCustomValidationCallback = (_, c, _, _) => c?.Thumbprint == impronta },
-            "--Zalvoro:Locale:Catalogo=" + catalogo);
         try
         {
-            var installazione = app.Services.GetRequiredService<AiLocaleInstallazione>();
+            await using var s = await ServizioAvviato.AvviaConAsync(
+                () => new HttpClientHandler { ServerCertificateCustomValidationCallback = (_, c, _, _) => c?.Thumbprint == impronta },
+                "--Zalvoro:Locale:Catalogo=" + catalogo);
+            var installazione = s.App.Services.GetRequiredService<AiLocaleInstallazione>();
             var prima = await installazione.StatoAsync();
             Assert.False(prima.Installata);
             Assert.Equal("idle", prima.Fase);
@@ -183,18 +155,17 @@ public class IntelligenzaTests
             Assert.Equal("ready", dopo.Fase);
 
             // Il profilo dell'installazione, collegato come lo collega il motore dell'agente.
-            var collegamento = app.Services.GetRequiredService<ModelloLocale>().Collega(dopo.Profilo);
+            var collegamento = s.App.Services.GetRequiredService<ModelloLocale>().Collega(dopo.Profilo);
             var domanda = new HttpRequestMessage(HttpMethod.Post, "/api/ai/locale/v1/responses")
             { Content = JsonContent.Create(new { model = dopo.Profilo.Modello, input = "ciao dal modello locale" }) };
             domanda.Headers.Authorization = new AuthenticationHeaderValue("Bearer", collegamento.Ambiente[ModelloLocale.VariabileGettone]);
-            var risposta = await http.SendAsync(domanda);
+            var risposta = await s.Http.SendAsync(domanda);
             Assert.Equal(HttpStatusCode.OK, risposta.StatusCode);
             var corpo = await risposta.Content.ReadFromJsonAsync<JsonElement>();
             Assert.Equal("ciao dal modello locale", corpo.GetProperty("output")[0].GetProperty("content")[0].GetProperty("text").GetString());
         }
         finally
         {
-            await FermaAsync(app, http, dati);
             Directory.Delete(cartella, true);
             File.Delete(certificato);
             File.Delete(catalogo);

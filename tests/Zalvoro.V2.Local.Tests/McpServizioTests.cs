@@ -1,8 +1,6 @@
 using System.Diagnostics;
 using System.Reflection;
 using System.Text.Json.Nodes;
-using Microsoft.AspNetCore.Hosting.Server;
-using Microsoft.AspNetCore.Hosting.Server.Features;
 using Microsoft.Extensions.DependencyInjection;
 using Zalvoro.V2.Core;
 
@@ -52,27 +50,14 @@ public class McpServizioTests
     /// su cui l'agente aprirebbe il legame MCP (una conversazione con la sua attività in corso).</summary>
     private static async Task ConLaPostazioneAsync(Func<string, Workbench, Project, Conversation, AgentTask, Task> prova)
     {
-        var dati = Directory.CreateTempSubdirectory("zalvoro-mcp-013-").FullName;
-        var app = Servizio.Costruisci(new OpzioniServizio(DataRoot: dati, Indirizzo: "http://127.0.0.1:0"));
-        await app.StartAsync();
-        try
-        {
-            var indirizzo = app.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>()!.Addresses.First();
-            var w = app.Services.GetRequiredService<Workbench>();
-            var (progetto, _) = await w.CreaProgettoAsync("Linea 4", "ACME", "1", false, default);
-            var ora = w.Clock.Now;
-            var conversazione = w.Store.CreateConversation(new Conversation(Guid.NewGuid().ToString("n"), progetto.ProjectId, "Ponte", ora));
-            var attivita = w.Store.CreateTask(new AgentTask(Guid.NewGuid().ToString("n"), conversazione.ConversationId,
-                progetto.ProjectId, "Ponte", AgentTaskStatus.Running, StopReason.None, "", BudgetLimits.Default, ora, ora));
-            await prova(indirizzo, w, progetto, conversazione, attivita);
-        }
-        finally
-        {
-            await app.StopAsync();
-            await app.DisposeAsync();
-            Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
-            try { Directory.Delete(dati, true); } catch (IOException) { }
-        }
+        await using var s = await ServizioAvviato.AvviaAsync();
+        var w = s.App.Services.GetRequiredService<Workbench>();
+        var (progetto, _) = await w.CreaProgettoAsync("Linea 4", "ACME", "1", false, default);
+        var ora = w.Clock.Now;
+        var conversazione = w.Store.CreateConversation(new Conversation(Guid.NewGuid().ToString("n"), progetto.ProjectId, "Ponte", ora));
+        var attivita = w.Store.CreateTask(new AgentTask(Guid.NewGuid().ToString("n"), conversazione.ConversationId,
+            progetto.ProjectId, "Ponte", AgentTaskStatus.Running, StopReason.None, "", BudgetLimits.Default, ora, ora));
+        await prova(s.Indirizzo, w, progetto, conversazione, attivita);
     }
 
     // Il gettone si prende come lo consegna l'agente aprendo la conversazione (AgenteDiLavoro.ApriAsync →

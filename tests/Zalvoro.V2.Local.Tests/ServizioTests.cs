@@ -13,27 +13,34 @@ namespace Zalvoro.V2.Local.Tests;
 public sealed class ServizioAvviato : IAsyncDisposable
 {
     private readonly WebApplication _app;
+    public WebApplication App => _app;
     public HttpClient Http { get; }
     public CookieContainer Cookies { get; } = new();
     public string Dati { get; }
+    /// <summary>L'indirizzo su cui il servizio ascolta, com'è dato dal server.</summary>
+    public string Indirizzo { get; }
 
-    private ServizioAvviato(WebApplication app, string dati, Uri indirizzo)
+    private ServizioAvviato(WebApplication app, string dati, string indirizzo)
     {
         _app = app;
         Dati = dati;
+        Indirizzo = indirizzo;
         Http = new HttpClient(new HttpClientHandler { UseCookies = true, CookieContainer = Cookies })
-        { BaseAddress = indirizzo };
+        { BaseAddress = new Uri(indirizzo) };
     }
 
-    public static async Task<ServizioAvviato> AvviaAsync(params string[] argomenti)
+    public static Task<ServizioAvviato> AvviaAsync(params string[] argomenti) => AvviaConAsync(null, argomenti);
+
+    /// <summary>Come <see cref="AvviaAsync"/>, con il trasporto dei download dell'AI locale dato dalla prova.</summary>
+    public static async Task<ServizioAvviato> AvviaConAsync(Func<HttpMessageHandler>? trasportoAi, params string[] argomenti)
     {
         var dati = Directory.CreateTempSubdirectory("zalvoro-013-").FullName;
         var app = Servizio.Costruisci(new OpzioniServizio(
-            DataRoot: dati, Indirizzo: "http://127.0.0.1:0", Argomenti: argomenti));
+            DataRoot: dati, Indirizzo: "http://127.0.0.1:0", Argomenti: argomenti, TrasportoAi: trasportoAi));
         await app.StartAsync();
         var indirizzo = app.Services.GetRequiredService<IServer>().Features
             .Get<IServerAddressesFeature>()!.Addresses.First();
-        return new ServizioAvviato(app, dati, new Uri(indirizzo));
+        return new ServizioAvviato(app, dati, indirizzo);
     }
 
     public async ValueTask DisposeAsync()
