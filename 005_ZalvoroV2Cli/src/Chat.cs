@@ -1384,7 +1384,7 @@ public sealed partial class Chat
         var versione = installata == null ? "0.0.0" : $"{installata.Major}.{installata.Minor}.{installata.Build}";
         _term.Riga(_p.Tinta(Grigio, "  versione installata: " + versione));
         using var http = new System.Net.Http.HttpClient { Timeout = TimeSpan.FromSeconds(15) };
-        var esito = await new Aggiornamenti(http, "https://aggiornamenti.example/downloads/manifest.json").ControllaAsync(versione, ct);
+        var esito = await new Aggiornamenti(http, Environment.GetEnvironmentVariable("ZALVORO_AGGIORNAMENTI") ?? "https://aggiornamenti.example/downloads/manifest.json").ControllaAsync(versione, ct);
         if (!esito.CeNeUnaNuova) { _term.Riga(_p.Tinta(Grigio, "  " + (esito.Motivo ?? "nessuna versione nuova"))); return; }
         var v = esito.Nuova!;
         _term.Riga(_p.Tinta(Ambra, "  c'è la versione " + v.Versione + (string.IsNullOrWhiteSpace(v.Note) ? "" : " — " + v.Note)));

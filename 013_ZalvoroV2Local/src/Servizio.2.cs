@@ -565,6 +565,20 @@ public static partial class Servizio
 
         // I gruppi di rotte, ciascuno registrato una volta sola.
         MappaGruppi(app, modalita, collegata, dataRoot, indirizzoPortale, IndirizzoPubblicoDi);
+        if (modalita == ModalitaServizio.Portale)
+        {
+            var pagamenti = app.Services.GetRequiredService<Workbench>().Pagamenti;
+            if (pagamenti.Spenti is null)
+                Console.Error.WriteLine(
+                    $"Pagamenti: Stripe in modalità {(pagamenti.InProva ? "test" : "live")}; segreto del webhook {(pagamenti.WebhookConfigurato ? "presente" : "ASSENTE: solo riconciliazione")}; " +
+                    (pagamenti.InProva
+                        ? $"comprano il titolare e {pagamenti.ContiDiProva.Count} conti di prova dichiarati."
+                        : "acquisti aperti ai clienti con requisiti di vendita verificati."));
+            else
+                Console.Error.WriteLine($"Pagamenti: spenti — {pagamenti.Spenti}");
+            if (string.IsNullOrWhiteSpace(indirizzoConfigurato))
+                Console.Error.WriteLine("Indirizzo pubblico: NON configurato (Zalvoro:Portale:IndirizzoPubblico). Link delle email e ritorni da Stripe si costruiscono solo per le richieste locali; da fuori rispondono «non disponibile».");
+        }
         return app;
     }
 }

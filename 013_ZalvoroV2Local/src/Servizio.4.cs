@@ -15,6 +15,7 @@ namespace Zalvoro.V2.Local;
 /// </summary>
 public static partial class Servizio
 {
+#if CREA_ALTRA_VERSIONE // il costruttore di un'altra versione: l'ospite e' Servizio.Costruisci
     public static WebApplication Crea(OpzioniServizio? opzioni = null)
     {
         opzioni ??= new OpzioniServizio();
@@ -366,6 +367,11 @@ public static partial class Servizio
             }
         });
 
+#else
+    /// <summary>Il turno dell'agente: interromperlo, rispondere alle domande del motore, decidere, seguirne gli eventi.</summary>
+    private static void MappaTurnoDellAgente(WebApplication app)
+    {
+#endif
         app.MapPost("/api/processi/{id}/interrompi",
             async (
                 ComposizioneAgente composizione,
@@ -484,6 +490,7 @@ public static partial class Servizio
                 agente.CodaCambiata -= quandoCambia;
             }
         });
+#if CREA_ALTRA_VERSIONE
 
         app.MapDelete("/api/progetti/{id}/sinottico/oggetti/{oggetto}", (Workbench w, string id, string oggetto) =>
             w.Sinottico.EliminaOggetto(oggetto)
@@ -536,5 +543,6 @@ public static partial class Servizio
         });
 
         return app;
+#endif
     }
 }

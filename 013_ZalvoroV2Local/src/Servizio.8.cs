@@ -101,6 +101,26 @@ public static partial class Servizio
                 catch (InvalidOperationException e) { return Results.Conflict(new { errore = e.Message }); }
             });
 
+#if CONTESTO_ALTRA_VERSIONE // Conversation.ConfigAgenteId e ConfigurazioneAttrezzaturaAgente sono di un'altra versione
+        // Il contesto di lavoro per le conversazioni di attrezzatura e in generale per
+        // tutte quelle che non hanno un'attivita' del quadro.
+        app.MapGet("/api/conversazioni/{id}/contesto",
+            (Workbench w, ConfigurazioneAttrezzaturaAgente c, string id) =>
+            {
+                var conv = w.Store.GetConversation(id);
+                if (conv == null) return Results.NotFound();
+                var config = conv.ConfigAgenteId is null or ""
+                    ? null : c.Config(conv.ConfigAgenteId);
+                if (config is null) return Results.NotFound();
+                return Results.Ok(new
+                {
+                    idConfig = config.Id,
+                    etichetta = config.Etichetta,
+                    contestoJson = config.ContestoJson,
+                });
+            });
+#endif
+
         // Un allegato messo da chi parla, e l'anteprima che mostra sulla bolla.
         app.MapPost("/api/conversazioni/{id}/allegati", async (
             Workbench w, HttpRequest richiesta, string id, CancellationToken ct) =>

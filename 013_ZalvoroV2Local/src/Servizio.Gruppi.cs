@@ -159,6 +159,7 @@ public static partial class Servizio
             var rotte = new Rotte { app = app, collegata = collegata, indirizzoPortale = indirizzoPortale };
             rotte.MappaLicenza();
             rotte.MappaAgente();
+            MappaTurnoDellAgente(app);
             new mt { app = app, gestori = new Gestori() }.dcv();
             MappaConversazioniEMcp(app);
             app.MappaLinguaInterfaccia();

@@ -6,7 +6,7 @@
 //     risponde con la chiamata a quello strumento, con gli argomenti scritti nel messaggio: l'oggetto JSON dopo il
 //     nome, altrimenti le coppie chiave=valore, altrimenti {}. Con tool_choice «required» e un solo strumento offerto
 //     chiama quello anche senza nome.
-//   - Dopo il risultato di uno strumento risponde con un breve testo che lo cita.
+//   - Dopo il risultato di uno strumento risponde con quel risultato, tale e quale.
 //   - Altrimenti ripete il testo dell'utente.
 // I messaggi «user» che si dichiarano note («[nota del sistema…]», «<environment_context>…») non contano come
 // parole dell'utente.
@@ -108,16 +108,8 @@ app.MapPost("/v1/chat/completions", async (HttpRequest req) =>
         return Results.Json(Errore("il corpo deve avere «messages»"), statusCode: 400);
 
     var conversazione = new List<Voce>();
-    var nomiChiamate = new Dictionary<string, string>();
     foreach (var m in messaggi.OfType<JsonObject>())
-    {
-        var ruolo = Testo(m["role"]);
-        foreach (var c in m["tool_calls"] as JsonArray ?? [])
-            nomiChiamate[Testo(c?["id"])] = Testo(c?["function"]?["name"]);
-        conversazione.Add(ruolo == "tool"
-            ? new Voce("tool", Contenuto(m["content"]), nomiChiamate.GetValueOrDefault(Testo(m["tool_call_id"])))
-            : new Voce(ruolo, Contenuto(m["content"]), null));
-    }
+        conversazione.Add(new Voce(Testo(m["role"]), Contenuto(m["content"])));
     var strumenti = (r["tools"] as JsonArray ?? []).Select(t => new Strumento(Testo(t?["function"]?["name"]), null))
         .Where(s => s.Nome.Length > 0).ToList();
     var limite = (int?)Numero(r["max_completion_tokens"]) ?? (int?)Numero(r["max_tokens"]);
@@ -170,18 +162,15 @@ app.MapPost("/v1/responses", async (HttpRequest req, HttpResponse res) =>
     }
 
     var conversazione = new List<Voce>();
-    if (Testo(r["instructions"]) is { Length: > 0 } istruzioni) conversazione.Add(new Voce("system", istruzioni, null));
-    var nomiChiamate = new Dictionary<string, string>();
-    if (r["input"] is JsonValue soloTesto) conversazione.Add(new Voce("user", Testo(soloTesto), null));
+    if (Testo(r["instructions"]) is { Length: > 0 } istruzioni) conversazione.Add(new Voce("system", istruzioni));
+    if (r["input"] is JsonValue soloTesto) conversazione.Add(new Voce("user", Testo(soloTesto)));
     foreach (var voce in (r["input"] as JsonArray ?? []).OfType<JsonObject>())
     {
         var tipo = Testo(voce?["type"]);
         if (tipo is "" or "message")
-            conversazione.Add(new Voce(Testo(voce?["role"]), Contenuto(voce?["content"]), null));
-        else if (tipo is "function_call" or "custom_tool_call")
-            nomiChiamate[Testo(voce?["call_id"])] = Testo(voce?["name"]);
+            conversazione.Add(new Voce(Testo(voce?["role"]), Contenuto(voce?["content"])));
         else if (tipo is "function_call_output" or "custom_tool_call_output")
-            conversazione.Add(new Voce("tool", Contenuto(voce?["output"]), nomiChiamate.GetValueOrDefault(Testo(voce?["call_id"]))));
+            conversazione.Add(new Voce("tool", Contenuto(voce?["output"])));
     }
     var strumenti = new List<Strumento>();
     foreach (var t in (r["tools"] as JsonArray ?? []).OfType<JsonObject>())
@@ -319,9 +308,7 @@ static Decisione Decidi(List<Voce> tutta, List<Strumento> strumenti, string scel
     string testo;
     if (ultima?.Ruolo == "tool")
     {
-        var risultato = ultima.Testo.Trim();
-        if (risultato.Length > 1500) risultato = risultato[..1500] + "…";
-        testo = $"Risultato di {ultima.Strumento ?? "strumento"}: {risultato}";
+        testo = ultima.Testo;
     }
     else
     {
@@ -407,7 +394,7 @@ static int FineOggetto(string s, int inizio)
     return -1;
 }
 
-record Voce(string Ruolo, string Testo, string? Strumento);
+record Voce(string Ruolo, string Testo);
 record Strumento(string Nome, string? Spazio);
 record Chiamata(Strumento Strumento, string Argomenti);
 record Decisione(string? Testo, Chiamata? Chiamata, int Token, bool Tagliata);

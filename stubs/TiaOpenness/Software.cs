@@ -22,6 +22,8 @@ namespace Siemens.Engineering.SW
         public string Name { get { return (string)X.Attribute("Nome"); } }
         public PlcBlockSystemGroup BlockGroup { get { return new PlcBlockSystemGroup(this); } }
         public PlcTagTableSystemGroup TagTableGroup { get { return new PlcTagTableSystemGroup(this); } }
+        public ExternalSources.PlcExternalSourceSystemGroup ExternalSourceGroup { get { return new ExternalSources.PlcExternalSourceSystemGroup(this); } }
+        public Types.PlcTypeSystemGroup TypeGroup { get { return new Types.PlcTypeSystemGroup(this); } }
 
         public T GetService<T>() where T : class, IEngineeringService
         {
@@ -71,7 +73,7 @@ namespace Siemens.Engineering.SW.Blocks
         }
     }
 
-    public abstract class PlcBlock
+    public abstract class PlcBlock : ExternalSources.IGenerateSource
     {
         internal PlcSoftware Sw; internal XElement X;
         internal XElement Corpo { get { return X.Element("Document").Elements().First(e => e.Name.LocalName.StartsWith("SW.Blocks.", StringComparison.Ordinal)); } }

@@ -1,5 +1,7 @@
 using System.Diagnostics;
+using System.Security.Cryptography;
 using System.Text.Json.Nodes;
+using Microsoft.AspNetCore.Builder;
 using Zalvoro.V2.Cli;
 using Zalvoro.V2.Local;
 
@@ -162,5 +164,27 @@ public class ZalvoroTests
         var progetto = banco.Store.ListProjects().Single();
         var cpu = banco.PlcConfigurazione(progetto.ProjectId)!;
         Assert.Equal(("S7", "127.0.0.1", 10102, 1), (cpu.Protocollo, cpu.Host, cpu.Porta, cpu.Slot));
+    }
+
+    /// <summary>«/aggiornamenti» legge il manifesto da ZALVORO_AGGIORNAMENTI (servito qui su 127.0.0.1):
+    /// uno firmato con un'altra chiave ECDSA P-256, nuova, è rifiutato con le parole del codice.</summary>
+    [Fact]
+    public async Task AggiornamentiRifiutaIlManifestoFirmatoConUnAltraChiave()
+    {
+        using var altra = ECDsa.Create(ECCurve.NamedCurves.nistP256);
+        var m = new Manifesto("99.0.0", "https://127.0.0.1/Zalvoro_Setup_99.0.0.exe", new string('a', 64), 1024);
+        var manifesto = System.Text.Json.JsonSerializer.Serialize(m with { Firma = FirmaAggiornamento.Firma(m, altra.ExportECPrivateKeyPem()) });
+        await using var sito = WebApplication.Create();
+        sito.Urls.Add("http://127.0.0.1:0");
+        sito.MapGet("/manifest.json", () => manifesto);
+        await sito.StartAsync();
+        Environment.SetEnvironmentVariable("ZALVORO_AGGIORNAMENTI", sito.Urls.First() + "/manifest.json");
+        try
+        {
+            var (banco, terminale) = await Sessione("/aggiornamenti");
+            using var _ = banco;
+            Assert.Contains("  Manifesto senza firma valida: non è verificabile.", terminale.Uscita);
+        }
+        finally { Environment.SetEnvironmentVariable("ZALVORO_AGGIORNAMENTI", null); }
     }
 }

@@ -1,6 +1,8 @@
 using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json;
+using Microsoft.AspNetCore.Http.Metadata;
+using Microsoft.AspNetCore.Routing;
 using Microsoft.Extensions.DependencyInjection;
 using Zalvoro.V2.Codex;
 using Zalvoro.V2.Core;
@@ -57,5 +59,28 @@ public class AgenteCodexTests
         Assert.Equal(rifiuto.Messaggio, errore.Message);
         Assert.Empty(w.Store.CodaMessaggi.Tutti(id));
         Assert.Null(w.Store.SessioniAgente.Sessione(id));
+    }
+
+    /// <summary>
+    /// Interrompere il turno, rispondere alle domande del motore, decidere e seguirne gli eventi: quattro rotte
+    /// dell'ospite, dietro lo stesso cancello delle altre rotte dell'agente (un percorso che non c'e' ha lo stesso 402).
+    /// </summary>
+    [Fact]
+    public async Task LeRotteDelTurno_SonoDellOspiteESiFermanoAlCancello()
+    {
+        await using var s = await ServizioAvviato.AvviaAsync();
+        var w = s.App.Services.GetRequiredService<Workbench>();
+        var (progetto, _) = await w.CreaProgettoAsync("Linea 4", "ACME", "1", false, default);
+        var id = w.Store.CreateConversation(new Conversation(Guid.NewGuid().ToString("n"), progetto.ProjectId, "Codex", w.Clock.Now)).ConversationId;
+        var rotte = ((IEndpointRouteBuilder)s.App).DataSources.SelectMany(d => d.Endpoints).OfType<RouteEndpoint>()
+            .Select(e => e.Metadata.GetMetadata<IHttpMethodMetadata>()?.HttpMethods.FirstOrDefault() + " " + e.RoutePattern.RawText).ToList();
+        foreach (var (metodo, rotta) in new[] { ("POST", "interrompi"), ("POST", "domande/{idDomanda}/risposte"), ("POST", "domande/{idDomanda}/decisione"), ("GET", "stream") })
+        {
+            Assert.Contains(metodo + " /api/processi/{id}/" + rotta, rotte);
+            var risposta = await s.Http.SendAsync(new HttpRequestMessage(new HttpMethod(metodo), $"/api/processi/{id}/" + rotta.Replace("{idDomanda}", "d1"))
+                { Content = metodo == "POST" ? JsonContent.Create(new { }) : null });
+            Assert.Equal(HttpStatusCode.PaymentRequired, risposta.StatusCode);
+            Assert.Equal(w.Cancello.Giudica(progetto.ProjectId)!.Messaggio, (await risposta.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("error").GetString());
+        }
     }
 }

@@ -153,6 +153,10 @@ public class IntelligenzaTests
             Assert.True(dopo.Installata, dopo.Errore);
             Assert.True(dopo.Pronto);
             Assert.Equal("ready", dopo.Fase);
+            // La qualifica che /api/ai/locale/verifica e /installazione/usa eseguono passa; le rotte stanno
+            // dietro il cancello della licenza, e senza licenza si fermano lì.
+            await s.App.Services.GetRequiredService<ModelloLocale>().VerificaAsync(dopo.Profilo, default);
+            Assert.Equal(HttpStatusCode.PaymentRequired, (await s.Http.PostAsJsonAsync("/api/ai/locale/verifica", dopo.Profilo)).StatusCode);
 
             // Il profilo dell'installazione, collegato come lo collega il motore dell'agente.
             var collegamento = s.App.Services.GetRequiredService<ModelloLocale>().Collega(dopo.Profilo);

@@ -1,5 +1,7 @@
 using System.Text.Json;
 using Zalvoro.V2.Core;
+using Zalvoro.V2.Commerce;
+using Zalvoro.V2.Engine;
 
 namespace Zalvoro.V2.Tools.Tests;
 
@@ -84,17 +86,20 @@ public class IngegneriaMultimarcaTests
          {"nome":"PLC_PRG","dichiarazione":"PROGRAM PLC_PRG\nVAR\n  t1 : TON;\nEND_VAR","implementazione":"t1(IN := Marcia, PT := T#2S);\nMotore := t1.Q AND NOT Termico;"}]}]}]}
         """;
 
-    /// <summary>L'ambiente CODESYS reale come Workbench lo costruisce, con l'eseguibile puntato al sostituto dell'IDE.</summary>
+    /// <summary>L'ambiente CODESYS reale come Workbench lo costruisce, con l'eseguibile del sostituto dell'IDE fissato nelle impostazioni come lo fissa l'utente.</summary>
     private static AmbienteCodesysReale Codesys(ProgettoDiProva p, ProfiloFamigliaCodesys profilo, out string copia)
     {
         var copie = Path.Combine(p.Radice, "copie");
         Directory.CreateDirectory(copie);
         copia = Path.Combine(copie, "Linea.project");
         File.WriteAllText(copia, ProgettoCodesys);
-        var ide = Path.Combine(Radice, "stubs", "CodesysIde", "CODESYS");
+        using var store = new ZalvoroStore(Path.Combine(p.Radice, "zalvoro.db"));
+        var imp = new Impostazioni(store);
+        imp.ImpostaEseguibileIde(profilo.Id, Path.Combine(Radice, "stubs", "CodesysIde",
+            profilo is ProfiloSchneiderMachineExpert ? "LogicBuilderShell.exe" : "CODESYS.exe"), DateTimeOffset.UtcNow);
         var prove = p.Progetto.Workspace.ResolveInside("prove", profilo.PrefissoStrumenti);
         return new AmbienteCodesysReale(profilo,
-            new EsecutoreScriptIde(new ComandoIde(ide), Path.Combine(p.Radice, "ponti", "codesys"), profilo.Ambiente, new Gelo()),
+            new EsecutoreScriptIde(new ComandoIde(imp.EseguibileIde(profilo.Id)), Path.Combine(p.Radice, "ponti", "codesys"), profilo.Ambiente, new Gelo()),
             () => copie, () => prove, "");
     }
 

@@ -94,6 +94,14 @@ public sealed class TiaPontiTests(PontiSiemens banco)
             var importa = await p.Esegui(new TiaImportBlockTool(env), new { percorso = "export/FB_Motore.xml", blocco = "FB_Motore" });
             Assert.True(importa.Ok, importa.Error);
             Assert.True(ProgettoDiProva.Json(importa).GetProperty("sostituito").GetBoolean());
+            p.Scrivi("lavoro", "FB_Nastro.scl", "FUNCTION_BLOCK \"FB_Nastro\"\nVAR_INPUT Marcia : Bool; END_VAR\nVAR_OUTPUT Motore : Bool; END_VAR\nBEGIN\n  #Motore := #Marcia;\nEND_FUNCTION_BLOCK\n");
+            var scl = await p.Esegui(new TiaImportBlockTool(env), new { percorso = "FB_Nastro.scl", blocco = "FB_Nastro" });
+            Assert.True(scl.Ok, scl.Error);
+            p.Scrivi("lavoro", "FB_Nastro.scl", "FUNCTION_BLOCK \"FB_Nastro\"\nBEGIN\n  ;\nEND_FUNCTION_BLOCK\n");
+            var sostituisci = await p.Esegui(new TiaImportBlockTool(env), new { percorso = "FB_Nastro.scl", blocco = "FB_Nastro" });
+            Assert.True(sostituisci.Ok && ProgettoDiProva.Json(sostituisci).GetProperty("sostituito").GetBoolean(), sostituisci.Error);
+            p.Scrivi("lavoro", "FC_Aperta.scl", "FUNCTION \"FC_Aperta\" : Void\nBEGIN\n");
+            Assert.Contains("END_FUNCTION", (await p.Esegui(new TiaImportBlockTool(env), new { percorso = "FC_Aperta.scl", blocco = "FC_Aperta" })).Error);
 
             var compila = await p.Esegui(new TiaCompileTool(env), new { });
             Assert.True(compila.Ok, compila.Error);
