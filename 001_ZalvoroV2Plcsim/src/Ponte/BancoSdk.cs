@@ -353,6 +353,7 @@ internal sealed class BancoSdk : IDisposable {
       // byteLen comes from the address width while decoding follows the type, so a mismatch such
       // as MB with type int throws and is reported as Bad for that entry.
       byte[] raw=(byte[])ioAreaType.GetMethod("ReadBytes",new Type[]{typeof(uint),typeof(uint)}).Invoke(src,new object[]{off,(uint)byteLen});
+      if(raw.Length!=CodificaBigEndianArea(typeRead,"0",byteLen).Length) throw new ArgumentException("Tipo "+typeRead+" non corrispondente all'ampiezza dell'indirizzo "+symbolRead+".");
       valore=DecodificaBigEndianArea(typeRead,raw);
      }
     } else {
