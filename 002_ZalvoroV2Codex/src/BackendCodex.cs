@@ -99,16 +99,27 @@ public sealed partial class BackendCodex : IBackendAgente, IAsyncDisposable
                 senzaCredenzialiCloud: _o.SenzaCredenzialiCloud);
             c.Notifica += AllaNotifica;
             c.Richiesta += AllaRichiesta;
-            var risposta = await c.ChiamaAsync("initialize", new JsonObject
+            JsonNode? risposta;
+            try
             {
-                ["clientInfo"] = new JsonObject
+                risposta = await c.ChiamaAsync("initialize", new JsonObject
                 {
-                    ["name"] = "Zalvoro", ["title"] = "Zalvoro V2",
-                    ["version"] = typeof(BackendCodex).Assembly.GetName().Version?.ToString(3) ?? "0"
-                }
-            }, ct, TimeSpan.FromSeconds(60));
+                    ["clientInfo"] = new JsonObject
+                    {
+                        ["name"] = "Zalvoro", ["title"] = "Zalvoro V2",
+                        ["version"] = typeof(BackendCodex).Assembly.GetName().Version?.ToString(3) ?? "0"
+                    }
+                }, ct, TimeSpan.FromSeconds(60));
+                await c.NotificaAsync("initialized");
+            }
+            catch
+            {
+                c.Notifica -= AllaNotifica;
+                c.Richiesta -= AllaRichiesta;
+                await c.DisposeAsync();
+                throw;
+            }
             _versione = risposta?["userAgent"]?.GetValue<string>() ?? "";
-            await c.NotificaAsync("initialized");
             _cliente = c;
             Generazione = Guid.NewGuid().ToString("n");
             _strumentiPerFilo.Clear();
