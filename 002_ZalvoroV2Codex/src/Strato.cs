@@ -42,13 +42,20 @@ public sealed record MessaggioInArrivo(Protocollo.Genere Genere, IdRichiesta? Id
             else if (valoreId.TryGetValue<string>(out string? testo))
                 id = IdRichiesta.Da(testo);
         }
-        ErroreProtocollo? errore = null;
-        if (oggetto["error"] is JsonObject oggettoErrore)
-            errore = new ErroreProtocollo(
-                oggettoErrore["code"]?.GetValue<long>() ?? 0,
-                oggettoErrore["message"]?.GetValue<string>() ?? "errore senza messaggio",
-                oggettoErrore["data"]);
-        return new MessaggioInArrivo(genere, id, oggetto["method"]?.GetValue<string>(), oggetto["params"], oggetto["result"], errore);
+        try
+        {
+            ErroreProtocollo? errore = null;
+            if (oggetto["error"] is JsonObject oggettoErrore)
+                errore = new ErroreProtocollo(
+                    oggettoErrore["code"]?.GetValue<long>() ?? 0,
+                    oggettoErrore["message"]?.GetValue<string>() ?? "errore senza messaggio",
+                    oggettoErrore["data"]);
+            return new MessaggioInArrivo(genere, id, oggetto["method"]?.GetValue<string>(), oggetto["params"], oggetto["result"], errore);
+        }
+        catch (Exception eccezione) when (eccezione is InvalidOperationException or FormatException)
+        {
+            return null;
+        }
     }
 }
 
@@ -87,7 +94,7 @@ public sealed record ProviderCodex(
         testo.AppendLine("web_search = \"disabled\"");
         if (ContextWindow is int finestra)
             testo.AppendLine($"model_context_window = {finestra}");
-        testo.AppendLine($"[model_providers.{Id}]");
+        testo.AppendLine($"[model_providers.{CasaCodex.Toml(Id)}]");
         testo.AppendLine($"name = {CasaCodex.Toml(Id)}");
         testo.AppendLine($"base_url = {CasaCodex.Toml(Endpoint)}");
         testo.AppendLine("wire_api = \"responses\"");
@@ -101,7 +108,7 @@ public sealed record ProviderCodex(
             testo.AppendLine($"env_key = {CasaCodex.Toml(VariabileChiave)}");
         if (IntestazioniDaAmbiente is { Count: > 0 })
         {
-            testo.AppendLine($"[model_providers.{Id}.env_http_headers]");
+            testo.AppendLine($"[model_providers.{CasaCodex.Toml(Id)}.env_http_headers]");
             foreach ((string intestazione, string origine) in IntestazioniDaAmbiente)
                 testo.AppendLine($"{CasaCodex.Toml(intestazione)} = {CasaCodex.Toml(origine)}");
         }
