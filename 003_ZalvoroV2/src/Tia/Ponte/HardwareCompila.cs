@@ -31,7 +31,11 @@ namespace Zalvoro.V2.Tia.Ponte
                 throw new InvalidOperationException("Percorso assoluto del report JSON obbligatorio.");
             string dirProva = Path.GetDirectoryName(Path.GetFullPath(prova));
             Formati.RegoleEngineeringTia.SenzaLink(dirProva); Directory.CreateDirectory(dirProva); Formati.RegoleEngineeringTia.SenzaLink(dirProva);
-            using (FileStream qualificato = new FileStream(prova, FileMode.CreateNew, FileAccess.ReadWrite, FileShare.None))
+            FileStream qualificato = new FileStream(prova, FileMode.CreateNew, FileAccess.ReadWrite, FileShare.None);
+            bool completato = false;
+            try
+            {
+            using (qualificato)
             using (Finestre finestre = new Finestre(api, c.Portale))
             using (IDisposable accesso = Api.Chiama(c.Portale, "ExclusiveAccess",
                 new object[] { "Zalvoro: compilazione hardware offline " + id }) as IDisposable)
@@ -73,8 +77,11 @@ namespace Zalvoro.V2.Tia.Ponte
                 byte[] dati = Encoding.UTF8.GetBytes(json.Serialize(o));
                 qualificato.Write(dati, 0, dati.Length); qualificato.Flush(true); qualificato.Position = 0L;
                 using (SHA256 sha = SHA256.Create()) o["provaHashSha256"] = BitConverter.ToString(sha.ComputeHash(qualificato)).Replace("-", string.Empty).ToLowerInvariant();
+                completato = true;
                 return o;
             }
+            }
+            finally { if (!completato) File.Delete(prova); }
         }
 
         static Report Compila(object servizio, string ambito, string tipo)
