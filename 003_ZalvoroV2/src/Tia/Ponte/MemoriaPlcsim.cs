@@ -4,7 +4,8 @@
  * project copy, the CPU article and the destination. It then compiles the hardware and software
  * with Compila and calls the download provider with a delegate built at run time, which answers
  * each configuration prompt. The destination folder is created only after every check passes. It
- * is deleted again unless the delegate confirmed the PLCSIM Advanced target.
+ * is deleted again unless the delegate confirmed the PLCSIM Advanced target and the download
+ * returned "Success" or "Warning".
  */
 using System;
 using System.Collections.Generic;
@@ -122,7 +123,9 @@ namespace Zalvoro.V2.Tia.Ponte
                     catch (TargetInvocationException ex) { throw ex.InnerException ?? ex; }
                 }
                 prodotti = Directory.GetFiles(ramo, "*", SearchOption.AllDirectories);
-                completato = selezionate.Contains("TargetForSoftware=PlcSimulationAdvanced");
+                var statoDownload = Api.Testo(risultato, "State");
+                completato = selezionate.Contains("TargetForSoftware=PlcSimulationAdvanced") &&
+                    (statoDownload == "Success" || statoDownload == "Warning");
             }
             finally { if (!completato) try { Directory.Delete(destinazione, true); } catch (Exception) { } }
             // Only the states "Success" and "Warning" pass. A missing State reads as an empty
