@@ -480,6 +480,12 @@ internal static class Programma
         if (corrente == null)
             throw new InvalidOperationException("La sessione PID " + pid + " non ha nessun progetto aperto.");
 
+        if (esistente != null)
+        {
+            var vecchio = esistente.Portale as IDisposable;
+            if (vecchio != null) try { vecchio.Dispose(); }
+                catch (Exception) { }  // TIA altrui: si stacca e basta
+        }
         _collegati[progetto] = new Collegamento
         {
             Pid = pid,
