@@ -98,9 +98,9 @@ namespace Zalvoro.V2.Tia.Ponte {
                 if (m != null) modificato = Convert.ToBoolean(m);
             } catch (Exception) { }
             if (!modificato)
-                return new { confermata = false, salvato = true, nome = c.Nome, percorso = percorso };
+                return new { confermata = false, salvato = false, nome = c.Nome, percorso = percorso };
             Api.Chiama(c.Progetto, "Save");
-            return new { confermata = true, salvato = false, nome = c.Nome, percorso = percorso };
+            return new { confermata = true, salvato = true, nome = c.Nome, percorso = percorso };
         }
 
         /// <summary>Importa un blocco (SCL o XML) nel dispositivo. Tutto è verificato prima di ogni scrittura.</summary>
@@ -231,9 +231,10 @@ namespace Zalvoro.V2.Tia.Ponte {
                     {
                         try { Api.Chiama(sorgente, "Delete"); } catch (Exception) { }
                     }
-                    if (importato) LiberaDicendolo(transazione, "la conferma della scrittura");
-                    else Libera(transazione);
-                    Libera(accesso);
+                    try {
+                        if (importato) LiberaDicendolo(transazione, "la conferma della scrittura");
+                        else Libera(transazione);
+                    } finally { Libera(accesso); }
                 }
 
                 // Rileggo quello che è davvero nel progetto, dopo la conferma.
@@ -341,9 +342,9 @@ namespace Zalvoro.V2.Tia.Ponte {
         /// <summary>Numero dichiarato nel file: senza, TIA assegna il primo libero e si sbaglia.</summary>
         static int NumeroDichiarato(string percorso) {
             string testo = File.ReadAllText(percorso);
-            var m = Regex.Match(testo, @"\{\s*S7_Optimized_Access[^}]*\}|^\s*//\s*BLOCK_NUMBER\s*:\s*(\d+)",
-                                RegexOptions.IgnoreCase | RegexOptions.Multiline);
-            if (m.Groups.Count > 1 && m.Groups[1].Success) return int.Parse(m.Groups[1].Value);
+            foreach (Match m in Regex.Matches(testo, @"\{\s*S7_Optimized_Access[^}]*\}|^\s*//\s*BLOCK_NUMBER\s*:\s*(\d+)",
+                                RegexOptions.IgnoreCase | RegexOptions.Multiline))
+                if (m.Groups.Count > 1 && m.Groups[1].Success) return int.Parse(m.Groups[1].Value);
             return 0;
         }
 
