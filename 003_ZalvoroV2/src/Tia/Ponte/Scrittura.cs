@@ -456,11 +456,14 @@ namespace Zalvoro.V2.Tia.Ponte {
                     // does not remove it. Errors from that delete are ignored.
                     if(!conferma&&sorgenteCreata!=null)try{Api.Chiama(sorgenteCreata,"Delete");}catch(Exception){}
                     // Solo dopo la conferma un dispose rifiutato è un errore da dire.
-                    if(conferma) LiberaDicendolo(transazione, "la conferma della scrittura");
-                    else Libera(transazione);
-                    // Access is released after the transaction, so the commit or rollback always
-                    // happens while the lock is still held.
-                    Libera(accesso);
+                    try {
+                        if(conferma) LiberaDicendolo(transazione, "la conferma della scrittura");
+                        else Libera(transazione);
+                    } finally {
+                        // Access is released after the transaction, so the commit or rollback always
+                        // happens while the lock is still held.
+                        Libera(accesso);
+                    }
                 }
                 // Dopo la conferma il blocco dev'essere rileggibile nel progetto.
                 var cercatoFinale = esUdt ? CercaTipo(Api.Prop(software,"TypeGroup"), dichiarato.Nome) : Programma.CercaBlocco(Api.Prop(software, "BlockGroup"), dichiarato.Nome);
@@ -683,13 +686,14 @@ namespace Zalvoro.V2.Tia.Ponte {
         {
             var testo = File.ReadAllText(percorso);
             // A match gives a number only when the BLOCK_NUMBER line alternative matched. For
-            // example, "// BLOCK_NUMBER: 42" at the start of a line returns 42, and a match on the
-            // S7_Optimized_Access attribute returns 0.
-            var m = Regex.Match(testo, @"\{\s*S7_Optimized_Access[^}]*\}|^\s*//\s*BLOCK_NUMBER\s*:\s*(\d+)",
-                                RegexOptions.IgnoreCase | RegexOptions.Multiline);
-            // A digit string too large for int makes int.Parse throw, and Importa stops before
-            // anything is archived.
-            return m.Groups.Count > 1 && m.Groups[1].Success ? int.Parse(m.Groups[1].Value) : 0;
+            // example, "// BLOCK_NUMBER: 42" at the start of a line returns 42, and matches on the
+            // S7_Optimized_Access attribute are skipped.
+            foreach (Match m in Regex.Matches(testo, @"\{\s*S7_Optimized_Access[^}]*\}|^\s*//\s*BLOCK_NUMBER\s*:\s*(\d+)",
+                                RegexOptions.IgnoreCase | RegexOptions.Multiline))
+                // A digit string too large for int makes int.Parse throw, and Importa stops before
+                // anything is archived.
+                if (m.Groups.Count > 1 && m.Groups[1].Success) return int.Parse(m.Groups[1].Value);
+            return 0;
         }
 
         /// <summary>Blocco *dello stesso tipo* col numero dato, se c'è. Stesso numero, tipo diverso, convive.</summary>
