@@ -53,7 +53,9 @@ public sealed class Accettazioni(ZalvoroStore store, IClock clock)
         var mancanti = clausole.Where(c => !approvate.Contains(c.Id)).ToList();
         if (mancanti.Count > 0 || approvate.Count != clausole.Count)
             return new EsitoAccettazione(false,
-                mancanti.Count == 1
+                mancanti.Count == 0
+                    ? "Tra le clausole approvate ce n'è almeno una che non fa parte di questa versione: ricarica la pagina e approva di nuovo, una per una, le clausole dell'art. 33."
+                : mancanti.Count == 1
                     ? "Manca l'approvazione di una clausola dell'art. 33: vanno approvate una per una, tutte."
                     : $"Mancano le approvazioni di {mancanti.Count} clausole dell'art. 33: vanno approvate una per una, tutte.", "clausole", null, null);
 
