@@ -280,7 +280,7 @@ public static class Anagrafiche
         {
             // For Italian customers the CAP must be five ASCII digits and the province two
             // characters, whether the customer is a company or private.
-            if (c.Cap.Length != 5 || !c.Cap.All(char.IsAsciiDigit))
+            if ((c.Cap ?? "").Length != 5 || !c.Cap.All(char.IsAsciiDigit))
                 throw new DatiNonValidiException($"CAP «{c.Cap}» non valido: cinque cifre.");
             if ((c.Provincia ?? "").Length != 2) throw new DatiNonValidiException("La provincia è di due lettere.");
 
