@@ -68,22 +68,22 @@ public static class FatturaHtml
 <div class="riga" style="margin-top:22px">
   <div>
     <div class="etichetta">Fornitore</div>
-    <strong>{{E(az.Denominazione)}}</strong><br>
-    {{E(az.Indirizzo)}}<br>
-    {{E(az.Cap)}} {{E(az.Comune)}} {{E(az.Provincia)}} — {{E(az.Nazione)}}<br>
-    P. IVA {{E(az.PartitaIva)}}{{(string.IsNullOrWhiteSpace(az.CodiceFiscale) ? "" : " · C.F. " + E(az.CodiceFiscale))}}<br>
-    {{(string.IsNullOrWhiteSpace(az.Pec) ? "" : "PEC " + E(az.Pec) + "<br>")}}
-    Regime fiscale {{E(az.RegimeFiscale)}}
+    <strong>{{E(az?.Denominazione)}}</strong><br>
+    {{E(az?.Indirizzo)}}<br>
+    {{E(az?.Cap)}} {{E(az?.Comune)}} {{E(az?.Provincia)}} — {{E(az?.Nazione)}}<br>
+    P. IVA {{E(az?.PartitaIva)}}{{(string.IsNullOrWhiteSpace(az?.CodiceFiscale) ? "" : " · C.F. " + E(az?.CodiceFiscale))}}<br>
+    {{(string.IsNullOrWhiteSpace(az?.Pec) ? "" : "PEC " + E(az?.Pec) + "<br>")}}
+    Regime fiscale {{E(az?.RegimeFiscale)}}
   </div>
   <div>
     <div class="etichetta">Cliente</div>
-    <strong>{{E(cl.Denominazione)}}</strong><br>
-    {{E(cl.Indirizzo)}}<br>
-    {{E(cl.Cap)}} {{E(cl.Comune)}} {{E(cl.Provincia)}} — {{E(cl.Nazione)}}<br>
-    {{(string.IsNullOrWhiteSpace(cl.PartitaIva) ? "" : "P. IVA " + E(cl.PartitaIva) + "<br>")}}
-    {{(string.IsNullOrWhiteSpace(cl.CodiceFiscale) ? "" : "C.F. " + E(cl.CodiceFiscale) + "<br>")}}
-    {{(string.IsNullOrWhiteSpace(cl.CodiceDestinatario) ? "" : "Codice destinatario " + E(cl.CodiceDestinatario) + "<br>")}}
-    {{(string.IsNullOrWhiteSpace(cl.Pec) ? "" : "PEC " + E(cl.Pec))}}
+    <strong>{{E(cl?.Denominazione)}}</strong><br>
+    {{E(cl?.Indirizzo)}}<br>
+    {{E(cl?.Cap)}} {{E(cl?.Comune)}} {{E(cl?.Provincia)}} — {{E(cl?.Nazione)}}<br>
+    {{(string.IsNullOrWhiteSpace(cl?.PartitaIva) ? "" : "P. IVA " + E(cl?.PartitaIva) + "<br>")}}
+    {{(string.IsNullOrWhiteSpace(cl?.CodiceFiscale) ? "" : "C.F. " + E(cl?.CodiceFiscale) + "<br>")}}
+    {{(string.IsNullOrWhiteSpace(cl?.CodiceDestinatario) ? "" : "Codice destinatario " + E(cl?.CodiceDestinatario) + "<br>")}}
+    {{(string.IsNullOrWhiteSpace(cl?.Pec) ? "" : "PEC " + E(cl?.Pec))}}
   </div>
 </div>
 
@@ -119,7 +119,7 @@ public static class FatturaHtml
         // supplier has one.
         h.Append($"""
 <div class="nota">Pagata con carta.{(f.Crediti > 0 ? " " + E(f.Crediti.ToString("N0", CultureInfo.GetCultureInfo("it-IT"))) + " crediti Zalvoro accreditati." : "")}
-{(string.IsNullOrWhiteSpace(az.Iban) ? "" : "IBAN " + E(az.Iban))}</div>
+{(string.IsNullOrWhiteSpace(az?.Iban) ? "" : "IBAN " + E(az?.Iban))}</div>
 </body>
 </html>
 """);
