@@ -81,9 +81,12 @@ public sealed class Fatture
     /// <summary>Prossimo numero libero per l'anno indicato (sola lettura).</summary>
     public int ProssimoNumero(int anno) => _store.InLettura(cn => ProssimoNumero(cn, anno));
 
-    private static int ProssimoNumero(SqliteConnection cn, int anno)
+    private static int ProssimoNumero(SqliteConnection cn, int anno) => ProssimoNumero(cn, null, anno);
+
+    private static int ProssimoNumero(SqliteConnection cn, SqliteTransaction? tx, int anno)
     {
         using var c = cn.CreateCommand();
+        c.Transaction = tx;
         c.CommandText = "SELECT COALESCE(MAX(numero),0)+1 FROM fatture WHERE anno=$a;";
         c.Parameters.AddWithValue("$a", anno);
         return Convert.ToInt32(c.ExecuteScalar());
@@ -107,12 +110,12 @@ public sealed class Fatture
         TrattamentoIva iva,
         DateTimeOffset data)
     {
-        var giaEmessa = PerChiave(cn, chiaveIdempotenza);
+        var giaEmessa = PerChiave(cn, tx, chiaveIdempotenza);
         if (giaEmessa != null) return giaEmessa;
 
         data = TimeZoneInfo.ConvertTime(data, TimeZoneInfo.FindSystemTimeZoneById("Europe/Rome"));
         var anno = data.Year;
-        var numero = ProssimoNumero(cn, anno);
+        var numero = ProssimoNumero(cn, tx, anno);
         var imposta = Iva.Imposta(imponibile, iva.Aliquota);
         var totale = imponibile + imposta;
         var nota = Iva.BolloDaVerificare(imponibile, iva.Aliquota)
@@ -218,7 +221,7 @@ public sealed class Fatture
     public Fattura? PerChiave(string chiave) => _store.InLettura(cn => PerChiave(cn, chiave));
 
     /// <summary>Fattura emessa per una chiave, leggendo dentro una transazione già aperta.</summary>
-    public Fattura? PerChiaveIn(SqliteConnection cn, SqliteTransaction tx, string chiave) => PerChiave(cn, chiave);
+    public Fattura? PerChiaveIn(SqliteConnection cn, SqliteTransaction tx, string chiave) => PerChiave(cn, tx, chiave);
 
     /// <summary>
     /// Trova una fattura emessa per numero di documento.
@@ -261,9 +264,12 @@ public sealed class Fatture
         return lista;
     });
 
-    private static Fattura? PerChiave(SqliteConnection cn, string chiave)
+    private static Fattura? PerChiave(SqliteConnection cn, string chiave) => PerChiave(cn, null, chiave);
+
+    private static Fattura? PerChiave(SqliteConnection cn, SqliteTransaction? tx, string chiave)
     {
         using var c = cn.CreateCommand();
+        c.Transaction = tx;
         c.CommandText = """
             SELECT fattura_id,anno,numero,numero_documento,conto_id,chiave_idempotenza,data,descrizione,crediti,
                    imponibile,aliquota,imposta,totale,natura,riferimento_normativo,annotazione,
