@@ -139,8 +139,12 @@ public sealed class Fatture {
     /// invoice of a year gets 1, and after numbers 1 to 41 the result is 42. The sequence restarts
     /// for each year without any counter table.
     /// </summary>
-    private static int ProssimoNumero(SqliteConnection cn, int anno) {
+    private static int ProssimoNumero(SqliteConnection cn, int anno) =>
+        ProssimoNumero(cn, null, anno);
+
+    private static int ProssimoNumero(SqliteConnection cn, SqliteTransaction? tx, int anno) {
         using var c = cn.CreateCommand();
+        c.Transaction = tx;
         c.CommandText = "SELECT COALESCE(MAX(numero),0)+1 FROM fatture WHERE anno=$a;";
         c.Parameters.AddWithValue("$a", anno);
         return Convert.ToInt32(c.ExecuteScalar());
@@ -161,7 +165,7 @@ public sealed class Fatture {
         TrattamentoIva iva, DateTimeOffset data) {
 
         // Stessa chiave: la fattura e' gia' emessa, e si restituisce quella.
-        Fattura? doppione = PerChiave(cn, chiaveIdempotenza);
+        Fattura? doppione = PerChiave(cn, tx, chiaveIdempotenza);
         // When a match is found, the stored invoice comes back as it is and nothing is written.
         // The arguments of this call, amounts included, are ignored.
         if (doppione is not null) return doppione;
@@ -172,7 +176,7 @@ public sealed class Fatture {
         int anno = data.Year;
         // The number is derived from the rows already present; ix_fatture_numero rejects the
         // insert if the same year and number are already taken.
-        int numero = ProssimoNumero(cn, anno);
+        int numero = ProssimoNumero(cn, tx, anno);
         decimal imposta = Iva.Imposta(imponibile, iva.Aliquota);
         // The total is the taxable amount plus the tax from Iva.Imposta: with an imponibile of 100
         // and an imposta of 22, the total is 122.
@@ -452,7 +456,7 @@ public sealed class Fatture {
     /// Same lookup as PerChiave, run on the connection the caller passes in.
     /// </summary>
     public Fattura? PerChiaveIn(SqliteConnection cn, SqliteTransaction tx, string chiave) =>
-        PerChiave(cn, chiave);
+        PerChiave(cn, tx, chiave);
 
     /// <summary>
     /// Matches the stored document number exactly, so the lookup needs the padded form, for example
@@ -488,8 +492,12 @@ public sealed class Fatture {
     /// <summary>
     /// The unique index on chiave_idempotenza means at most one row can match.
     /// </summary>
-    private static Fattura? PerChiave(SqliteConnection cn, string chiave) {
+    private static Fattura? PerChiave(SqliteConnection cn, string chiave) =>
+        PerChiave(cn, null, chiave);
+
+    private static Fattura? PerChiave(SqliteConnection cn, SqliteTransaction? tx, string chiave) {
         using var c = cn.CreateCommand();
+        c.Transaction = tx;
         c.CommandText = Colonne + " WHERE chiave_idempotenza=$k;";
         c.Parameters.AddWithValue("$k", chiave);
         using var r = c.ExecuteReader();
