@@ -95,6 +95,7 @@ public sealed class Stripe
         HttpResponseMessage risposta;
         try { risposta = await _http.SendAsync(richiesta, ct); }
         catch (HttpRequestException e) { throw new StripeException("Stripe non raggiungibile: " + e.Message); }
+        using var rispostaDaChiudere = risposta;
 
         var corpo = await risposta.Content.ReadAsStringAsync(ct);
         if (!risposta.IsSuccessStatusCode)
