@@ -177,11 +177,11 @@ public sealed class AutomazioneStore
         {
             List<Allarme> l = [];
             using var cmd = Cn.CreateCommand();
-            cmd.CommandText = "SELECT allarme_id,project_id,nome,tag_id,attivo_quando,gravita,testo_key,ack_separato,revisione FROM allarmi WHERE project_id=$p ORDER BY gravita DESC, nome;";
+            cmd.CommandText = "SELECT allarme_id,project_id,nome,tag_id,attivo_quando,gravita,testo_key,ack_separato,revisione FROM allarmi WHERE project_id=$p ORDER BY nome;";
             cmd.Parameters.AddWithValue("$p", projectId);
             using var r = cmd.ExecuteReader();
             while (r.Read()) l.Add(new Allarme(r.GetString(0), r.GetString(1), r.GetString(2), r.GetString(3), r.GetInt32(4) == 1, Enum.Parse<Gravita>(r.GetString(5)), r.GetString(6), r.GetInt32(7) == 1, r.GetString(8)));
-            return l;
+            return l.OrderByDescending(x => x.Gravita).ToList();
         }
     }
 
@@ -227,6 +227,6 @@ public sealed class AutomazioneStore
     private static void Unico(SqliteCommand cmd, string seDuplicato)
     {
         try { cmd.ExecuteNonQuery(); }
-        catch (SqliteException e) when (e.SqliteErrorCode == 19) { throw new ArgumentException(seDuplicato + ".", e); }
+        catch (SqliteException e) when (e.SqliteExtendedErrorCode == 2067) { throw new ArgumentException(seDuplicato + ".", e); }
     }
 }
