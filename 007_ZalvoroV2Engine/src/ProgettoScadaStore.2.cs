@@ -97,7 +97,8 @@ public sealed class ProgettoScadaStore
                 INSERT INTO device_endpoint (endpoint_id, device_id, ambiente, host, porta, rack, slot, poll_ms, scaduto_ms, parametri_json)
                 VALUES ($i,$d,$a,$h,$p,$r,$s,$pm,$sm,$par)
                 ON CONFLICT(device_id, ambiente) DO UPDATE SET
-                    host=$h, porta=$p, rack=$r, slot=$s, poll_ms=$pm, scaduto_ms=$sm, parametri_json=$par;
+                    host=$h, porta=$p, rack=$r, slot=$s, poll_ms=$pm, scaduto_ms=$sm, parametri_json=$par
+                RETURNING endpoint_id;
                 """;
             cmd.Parameters.AddWithValue("$par", ParametriJson(e.Parametri));
             cmd.Parameters.AddWithValue("$i", e.EndpointId);
@@ -109,9 +110,10 @@ public sealed class ProgettoScadaStore
             cmd.Parameters.AddWithValue("$s", e.Slot);
             cmd.Parameters.AddWithValue("$pm", e.PollMs);
             cmd.Parameters.AddWithValue("$sm", e.ScadutoDopoMs);
-            cmd.ExecuteNonQuery();
+            var idSalvato = (string)cmd.ExecuteScalar()!;
             tx.Commit();
-            return e;
+            return idSalvato == e.EndpointId ? e : new Recapito(idSalvato, e.DeviceId, e.Ambiente, e.Host, e.Porta,
+                e.Rack, e.Slot, e.PollMs, e.ScadutoDopoMs, e.Parametri);
         }
     }
 
@@ -297,7 +299,7 @@ public sealed class ProgettoScadaStore
             while (r.Read())
                 lista.Add(new Rinomina(r.GetString(0), r.GetString(1), r.GetString(2), r.GetString(3),
                     r.GetInt32(4), r.GetString(5), DateTimeOffset.Parse(r.GetString(6))));
-            return lista;
+            return lista.OrderBy(x => x.Al).ToList();
         }
     }
 
