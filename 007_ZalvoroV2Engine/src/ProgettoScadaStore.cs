@@ -7,6 +7,7 @@
  * into ArgumentException with a readable message. Tags keep their id across renames, and a newer
  * PLC page marks the older one as superseded, so list readers filter on superseded_by IS NULL.
  */
+using System.Text.RegularExpressions;
 using Microsoft.Data.Sqlite;
 using Zalvoro.V2.Scada;
 
@@ -134,13 +135,13 @@ public sealed class ProgettoScadaStore
             cmd.Transaction = tx;
             // This is an upsert keyed on (device_id, ambiente), so there is one endpoint per
             // device and environment. On conflict, endpoint_id is not in the SET list, so the
-            // first row's id stays, and the returned e can carry a different EndpointId than the
-            // one in the table.
+            // first row's id stays, and RETURNING gives it back for the returned endpoint.
             cmd.CommandText = """
                 INSERT INTO device_endpoint (endpoint_id, device_id, ambiente, host, porta, rack, slot, poll_ms, scaduto_ms, parametri_json)
                 VALUES ($i,$d,$a,$h,$p,$r,$s,$pm,$sm,$par)
                 ON CONFLICT(device_id, ambiente) DO UPDATE SET
-                    host=$h, porta=$p, rack=$r, slot=$s, poll_ms=$pm, scaduto_ms=$sm, parametri_json=$par;
+                    host=$h, porta=$p, rack=$r, slot=$s, poll_ms=$pm, scaduto_ms=$sm, parametri_json=$par
+                RETURNING endpoint_id;
                 """;
             cmd.Parameters.AddWithValue("$par", ParametriJson(e.Parametri));
             cmd.Parameters.AddWithValue("$i", e.EndpointId);
@@ -154,9 +155,9 @@ public sealed class ProgettoScadaStore
             cmd.Parameters.AddWithValue("$s", e.Slot);
             cmd.Parameters.AddWithValue("$pm", e.PollMs);
             cmd.Parameters.AddWithValue("$sm", e.ScadutoDopoMs);
-            cmd.ExecuteNonQuery();
+            var idSalvato = (string)cmd.ExecuteScalar()!;
             tx.Commit();
-            return e;
+            return e with { EndpointId = idSalvato };
         }
     }
 
@@ -314,13 +315,26 @@ public sealed class ProgettoScadaStore
             // nome dove compare.
             using var utz = this.Cn.CreateCommand();
             utz.Transaction = tx;
-            // REPLACE swaps every occurrence of the old name as plain text; with old 'T1' and new
-            // 'T9', the description 'set T1 high' becomes 'set T9 high'.
-            utz.CommandText = "UPDATE tag_utilizzi SET descrizione = REPLACE(descrizione, $vecchio, $nuovo) WHERE tag_id=$i;";
-            utz.Parameters.AddWithValue("$vecchio", t.Nome);
-            utz.Parameters.AddWithValue("$nuovo", nomeNuovo);
+            // Only whole-name occurrences of the old name are swapped; with old 'T1' and new
+            // 'T9', the description 'set T1 high' becomes 'set T9 high', while 'T10' stays.
+            utz.CommandText = "SELECT genere, oggetto_id, descrizione FROM tag_utilizzi WHERE tag_id=$i;";
             utz.Parameters.AddWithValue("$i", tagId);
-            utz.ExecuteNonQuery();
+            var descrizioni = new List<(string G, string O, string D)>();
+            using (var ru = utz.ExecuteReader())
+                while (ru.Read())
+                    descrizioni.Add((ru.GetString(0), ru.GetString(1), ru.GetString(2)));
+            var parola = new Regex($@"(?<!\w){Regex.Escape(t.Nome)}(?!\w)");
+            foreach (var (g, o, testo) in descrizioni)
+            {
+                using var w = this.Cn.CreateCommand();
+                w.Transaction = tx;
+                w.CommandText = "UPDATE tag_utilizzi SET descrizione=$d WHERE tag_id=$i AND genere=$g AND oggetto_id=$o;";
+                w.Parameters.AddWithValue("$d", parola.Replace(testo, _ => nomeNuovo));
+                w.Parameters.AddWithValue("$i", tagId);
+                w.Parameters.AddWithValue("$g", g);
+                w.Parameters.AddWithValue("$o", o);
+                w.ExecuteNonQuery();
+            }
 
             using var cnt = this.Cn.CreateCommand();
             cnt.Transaction = tx;
@@ -363,14 +377,14 @@ public sealed class ProgettoScadaStore
             var uscita = new List<Rinomina>();
             using var cmd = this.Cn.CreateCommand();
             // Ordered by the stored al text; for "O" timestamps with the same offset, this matches
-            // time order.
+            // time order. Rows with other offsets are put in time order after reading.
             cmd.CommandText = "SELECT rinomina_id,tag_id,nome_prima,nome_dopo,riferimenti,task_id,al FROM tag_rinomine WHERE tag_id=$i ORDER BY al;";
             cmd.Parameters.AddWithValue("$i", tagId);
             using var r = cmd.ExecuteReader();
             while (r.Read())
                 uscita.Add(new Rinomina(r.GetString(0), r.GetString(1), r.GetString(2), r.GetString(3),
                     r.GetInt32(4), r.GetString(5), DateTimeOffset.Parse(r.GetString(6))));
-            return uscita;
+            return uscita.OrderBy(x => x.Al).ToList();
         }
     }
 
