@@ -91,8 +91,11 @@ public sealed class FornitorePortale : IModelProvider
                 };
             }
 
-            var esito = JsonSerializer.Deserialize<EsitoModello>(testo, JsonOpts.Pretty)
-                ?? throw new ModelProviderException(Name, "Il portale ha risposto qualcosa che non si legge.", false);
+            EsitoModello? esito = null;
+            try { esito = JsonSerializer.Deserialize<EsitoModello>(testo, JsonOpts.Pretty); }
+            catch (JsonException) { }
+            if (esito is null)
+                throw new ModelProviderException(Name, "Il portale ha risposto qualcosa che non si legge.", false);
 
             if (esito.Intensita is { } i)
                 _ultimoSupporto = new IntensitySupport(i.Applied, i.Note, i.ExtraOutputTokens);
