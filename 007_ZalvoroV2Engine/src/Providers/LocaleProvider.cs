@@ -48,18 +48,23 @@ public sealed class LocaleProvider : IModelProvider
     }
 
     private readonly System.Threading.SemaphoreSlim _unaSolaVolta;
-    private EsitoDisciplina? _esito;
+    private readonly System.Collections.Concurrent.ConcurrentDictionary<string, EsitoDisciplina> _esito = new();
 
     /// <summary>
-    /// Esegue la prova al massimo una volta e memorizza l'esito: la disciplina di un
+    /// Esegue la prova al massimo una volta per modello e ne memorizza l'esito: la disciplina di un
     /// modello non cambia da una chiamata all'altra, e ogni prova è un'altra inferenza.
     /// Il lucchetto evita che due lavori in parallelo facciano la prova due volte.
     /// </summary>
     public async Task<EsitoDisciplina> EsitoDelControllo(string modello, CancellationToken ct = default)
     {
-        if (_esito is { } gia) return gia;
+        var chiave = modello ?? "";
+        if (_esito.TryGetValue(chiave, out var gia)) return gia;
         await _unaSolaVolta.WaitAsync(ct);
-        try { return _esito ??= await ProvaDisciplina(modello, ct); }
+        try
+        {
+            if (_esito.TryGetValue(chiave, out gia)) return gia;
+            return _esito[chiave] = await Prova(modello, true, ct);
+        }
         finally { _unaSolaVolta.Release(); }
     }
 
@@ -91,7 +96,10 @@ public sealed class LocaleProvider : IModelProvider
     /// Se torna a parole, il server c'è e risponde — che è già informazione —
     /// ma non strumenti: funzionerà per parlare, per Zalvoro no.
     /// </summary>
-    public async Task<EsitoDisciplina> ProvaDisciplina(string modello, CancellationToken ct = default)
+    public Task<EsitoDisciplina> ProvaDisciplina(string modello, CancellationToken ct = default)
+        => Prova(modello, false, ct);
+
+    private async Task<EsitoDisciplina> Prova(string modello, bool propaga, CancellationToken ct)
     {
         var strumento = new ToolDefinition(StrumentoDiProva,
             "Prova di collegamento: chiamalo con parola=\"ok\". Non fa niente.",
@@ -108,7 +116,7 @@ public sealed class LocaleProvider : IModelProvider
 
         ModelResponse risposta;
         try { risposta = await _dentro.CompleteAsync(req, ct); }
-        catch (Exception e)
+        catch (Exception e) when (!propaga)
         {
             return EsitoDisciplina.Male($"il server del modello a {_indirizzo} non ha risposto: {e.Message}");
         }
