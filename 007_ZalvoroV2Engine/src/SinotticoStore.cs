@@ -268,6 +268,7 @@ VALUES ($i,$p,$g,$x,$y,$l,$a,$e,$pr);
                 $"La porta '{porta.Nome}' comanda, e '{tag.Nome}' è in sola lettura: sarebbe un pulsante finto. " +
                 "Dichiara il tag LetturaScrittura, oppure non collegare il comando.");
 
+        string salvato;
         lock (_store.Gate)
         {
             using var tx = _store.Begin();
@@ -276,18 +277,19 @@ VALUES ($i,$p,$g,$x,$y,$l,$a,$e,$pr);
             cmd.CommandText = """
 INSERT INTO bindings (binding_id, object_id, porta, tag_id, opzioni_json)
 VALUES ($i,$o,$p,$t,$j)
-ON CONFLICT(object_id, porta) DO UPDATE SET tag_id=$t, opzioni_json=$j;
+ON CONFLICT(object_id, porta) DO UPDATE SET tag_id=$t, opzioni_json=$j
+RETURNING binding_id;
 """;
             cmd.Parameters.AddWithValue("$i", l.BindingId);
             cmd.Parameters.AddWithValue("$o", l.ObjectId);
             cmd.Parameters.AddWithValue("$p", porta.Nome);
             cmd.Parameters.AddWithValue("$t", l.TagId);
             cmd.Parameters.AddWithValue("$j", l.OpzioniJson);
-            cmd.ExecuteNonQuery();
+            salvato = (string)cmd.ExecuteScalar()!;
             AggiornaUtilizziBinding(tx, l.ObjectId);
             tx.Commit();
         }
-        return l with { Porta = porta.Nome };
+        return l with { BindingId = salvato, Porta = porta.Nome };
     }
 
     // Modificare un binding aggiorna l'elenco dei punti di impiego del tag
@@ -346,8 +348,10 @@ GROUP BY b.tag_id, b.object_id;
                     out_.Add(new Difetto(o.ObjectId, $"la porta obbligatoria '{porta.Nome}' di '{o.Genere}' non è collegata a nessun tag: {porta.ACosaServe}"));
 
             foreach (var l in legami)
-                if (_modello.TagPerId(l.TagId) is null)
+                if (_modello.TagPerId(l.TagId) is not { } tagLegato)
                     out_.Add(new Difetto(o.ObjectId, $"la porta '{l.Porta}' è collegata a un tag che non esiste più"));
+                else if (tagLegato.SupersededBy is not null)
+                    out_.Add(new Difetto(o.ObjectId, $"la porta '{l.Porta}' è collegata a una revisione superata del tag '{tagLegato.Nome}'"));
         }
         return out_;
     }
@@ -427,7 +431,7 @@ ON CONFLICT(project_id, chiave, lingua) DO UPDATE SET valore=$v, aggiornato_il=$
     private static void Unico(Microsoft.Data.Sqlite.SqliteCommand cmd, string seDuplicato)
     {
         try { cmd.ExecuteNonQuery(); }
-        catch (Microsoft.Data.Sqlite.SqliteException e) when (e.SqliteErrorCode == 19)
+        catch (Microsoft.Data.Sqlite.SqliteException e) when (e.SqliteExtendedErrorCode == 2067)
         { throw new ArgumentException($"{seDuplicato}.", e); }
     }
 }
