@@ -386,7 +386,7 @@ public static class SystemPrompt
             sb.AppendLine("## Procedure generali validate");
             foreach (var m in procedure)
             {
-                sb.AppendLine($"- {m.Key}: {m.Value}");
+                sb.AppendLine($"- {Dato(m.Key)}: {Dato(m.Value)}");
             }
             sb.AppendLine();
         }
