@@ -294,7 +294,7 @@ public sealed class TaskRunner
                         break;
                     case EsitoStrumento.Ignota:
                         // Un esito che non si conosce non si ritenta: il motivo resta e l'attività si ferma.
-                        return Stop(task, AgentTaskStatus.Adjourned, StopReason.Cancelled, risultato.Motivo, steps);
+                        return Stop(task, AgentTaskStatus.Adjourned, StopReason.UnknownOutcome, risultato.Motivo, steps);
                     case EsitoStrumento.Riuscita:
                         consecutiveFailures = 0;
                         if (esitiVisti.Add(Fingerprint.Of(call.ToolName, risultato.Impronta, risultato.RisultatoJson)))
