@@ -696,6 +696,10 @@ public sealed class ZalvoroStore : IDisposable
 
     public void Dispose()
     {
-        lock (_gate) _cn.Dispose();
+        lock (_gate)
+        {
+            SqliteConnection.ClearPool(_cn);
+            _cn.Dispose();
+        }
     }
 }
