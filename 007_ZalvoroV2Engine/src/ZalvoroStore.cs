@@ -504,8 +504,11 @@ public sealed class ZalvoroStore : IDisposable
         // can call back into the store.
         var ascoltatori = EventoAggiunto;
         if (ascoltatori is null) return;
-        try { ascoltatori(ev); }
-        catch (Exception) { }   // un ascoltatore non fa fallire una scrittura già confermata
+        foreach (var uno in ascoltatori.GetInvocationList())
+        {
+            try { ((Action<TaskEvent>)uno)(ev); }
+            catch (Exception) { }   // un ascoltatore non fa fallire una scrittura già confermata
+        }
     }
 
     private TaskEvent AppendEventCore(string taskId, string projectId, TaskEventKind kind, DateTimeOffset at,
@@ -883,13 +886,17 @@ public sealed class ZalvoroStore : IDisposable
         // waits on the counter, so any read that gets past the check is one that Dispose waits
         // for.
         Interlocked.Increment(ref _lettureParallele);
+        // Once disposed, reads fall back to _cn under the lock, which means after Dispose has
+        // finished. The counter is lowered first, so Dispose does not wait for this read.
+        if (_disposto)
+        {
+            Interlocked.Decrement(ref _lettureParallele);
+            gate = _gate; preso = false;
+            try { System.Threading.Monitor.Enter(gate, ref preso); return lavoro(_cn); }
+            finally { if (preso) System.Threading.Monitor.Exit(gate); }
+        }
         try
         {
-            // Once disposed, reads fall back to _cn under the lock, which means after Dispose has
-            // finished.
-            if (_disposto) { gate = _gate; preso = false;
-                try { System.Threading.Monitor.Enter(gate, ref preso); return lavoro(_cn); }
-                finally { if (preso) System.Threading.Monitor.Exit(gate); } }
             // Each parallel read opens its own connection from the same settings and closes it
             // when the call ends. Under WAL, it can read while _cn is writing.
             using var aperta = new SqliteConnection(_connectionString);
