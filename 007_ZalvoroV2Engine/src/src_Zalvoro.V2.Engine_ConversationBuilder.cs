@@ -267,6 +267,7 @@ public static class ConversationBuilder
         foreach (var m in messages)
         {
             chars += m.Text?.Length ?? 0;
+            chars += m.Reasoning?.Length ?? 0;
             if (m.ToolCalls != null)
                 foreach (var c in m.ToolCalls)
                     chars += c.ToolName.Length + c.ArgumentsJson.Length;
