@@ -50,7 +50,7 @@ public static class Intensities
             return false;
         }
         var trim = testo.Trim();
-        if (!char.IsLetter(trim[0]))
+        if (!char.IsLetter(trim[0]) || trim.Contains(','))
         {
             return false;
         }
