@@ -16,7 +16,9 @@ public sealed record LezioneTecnica(string Categoria, string Prodotto, string Ve
 {
     // Il filtro è regex, non sottostringhe; il timeout limita i tempi di risposta su input malevolo.
     private static readonly Regex Riservato = new(
-        @"(?:\b(?:\d{1,3}\.){3}\d{1,3}\b|\b[0-9a-f]{0,4}:[0-9a-f:]*:[0-9a-f:]*\b|" +
+        @"(?:\b(?:\d{1,3}\.){3}\d{1,3}\b|\b(?:[0-9a-f]{1,4}:){5,7}[0-9a-f]{1,4}\b|" +
+        @"(?<![\w:])(?=[0-9a-f:]*\d)(?:[0-9a-f]{1,4}(?::[0-9a-f]{1,4}){0,6})?::" +
+        @"(?:[0-9a-f]{1,4}(?::[0-9a-f]{1,4}){0,6})?(?![\w:])|" +
         @"[\w.+-]+@[\w.-]+\.[a-z]{2,}|https?://|[a-z]:[\\/]|\\\\|/(?:home|users|var|mnt|opt)/|" +
         @"\b(?:sk|rk)_(?:live|test)_|\bgh[pousr]_|-----BEGIN|\b(?:password|secret|token|api.?key)\s*[:=]|" +
         @"%(?:I|Q|M|DB)|\bDB\d+\b|\b[A-Z]{1,4}\d{3,}[A-Z]\b)",
