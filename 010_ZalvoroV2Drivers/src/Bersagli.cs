@@ -50,7 +50,7 @@ public static class Bersagli
     errori.AddRange(ParametriProtocollo.ControllaChiavi(canonico, parametriRecapito, ParametriProtocollo.DelRecapito(canonico), "del recapito"));
     IPlcTarget? bersaglio = canonico switch
     {
-      "S7" => new S7Target(host, rack, slot, porta),
+      "S7" => BersaglioS7(host, rack, slot, porta, errori),
       "ModbusTcp" => Modbus(host, porta, opzioniDispositivo, parametriRecapito, errori),
       "OpcUa" => OpcUa(porta, parametriRecapito, errori),
       "EtherNetIp" => EtherNetIp(host, porta, opzioniDispositivo, parametriRecapito, errori),
@@ -113,6 +113,13 @@ public static class Bersagli
   }
 
   // --- i quattro bersagli ---
+
+  private static S7Target? BersaglioS7(string host, int rack, int slot, int porta, List<string> errori)
+  {
+    Host(host, errori);
+    Porta(porta, errori);
+    return errori.Count > 0 ? null : new S7Target(host, rack, slot, porta);
+  }
 
   private static ModbusTarget? Modbus(string host, int porta,
     IReadOnlyDictionary<string, string>? dispositivo, IReadOnlyDictionary<string, string>? recapito, List<string> errori)
