@@ -168,10 +168,10 @@ public sealed partial class EtherNetIpDriver : IPlcController, IPlcReader, IDisp
         // Cleared before waiting so IsConnected turns false at once, even while a read cycle still
         // holds the gate.
         _collegato = false;
-        // Waits at most five seconds for the running operation; the tags are closed whether or not
-        // the gate was obtained, and it is released only if it was taken.
+        // Waits at most five seconds for the running operation; the tags are closed only if the
+        // gate was obtained, so handles still in use stay open, and it is released only if taken.
         var preso = _gate.Wait(TimeSpan.FromSeconds(5));
-        try { ChiudiTutti(); }
+        try { if (preso) ChiudiTutti(); }
         finally { if (preso) _gate.Release(); }
     }
 
