@@ -550,8 +550,15 @@ public sealed partial class OpcUaDriver : IPlcReader, IDisposable, IPlcWriter, I
                 riconnessa.KeepAlive += KeepAlive;
                 Interlocked.Increment(ref _sessioniAperte);
             }
-            _ultimoErrore = null;
-            Interlocked.Increment(ref _riconnessioni);
+            if (riconnessa is not null)
+            {
+                _ultimoErrore = null;
+                Interlocked.Increment(ref _riconnessioni);
+            }
+            else
+            {
+                _ultimoErrore = $"sessione OPC UA con {Endpoint} non ripresa dalla riconnessione";
+            }
             _inRiconnessione = false;
         }
         if (vecchia is not null) _ = Task.Run(() => ChiudiOrfanaAsync(vecchia));
