@@ -212,6 +212,8 @@ public sealed class OpcUaDriver : IPlcController, IPlcReader, IDisposable
         await _gate.WaitAsync(ct);
         try
         {
+            // Checked again after the wait, because Dispose may have closed everything meanwhile.
+            ObjectDisposedException.ThrowIf(_disposed, this);
             // A reconnection in progress counts as connected: the handler owns the session, and
             // ApriAsync would call Chiudi and discard that handler.
             if (IsConnected || _inRiconnessione) return true;
@@ -792,8 +794,15 @@ public sealed class OpcUaDriver : IPlcController, IPlcReader, IDisposable
                 Interlocked.Increment(ref _sessioniAperte);
             }
             // The drop message is cleared and readers may use the session again.
-            _ultimoErrore = null;
-            Interlocked.Increment(ref _riconnessioni);
+            if (nuova is not null)
+            {
+                _ultimoErrore = null;
+                Interlocked.Increment(ref _riconnessioni);
+            }
+            else
+            {
+                _ultimoErrore = $"sessione OPC UA con {Endpoint} non ripresa dalla riconnessione";
+            }
             _inRiconnessione = false;
         }
         // The replaced session is closed in the background and outside the lock, so a slow server
@@ -909,6 +918,8 @@ public sealed class OpcUaDriver : IPlcController, IPlcReader, IDisposable
         await _gate.WaitAsync(ct);
         try
         {
+            // Checked again after the wait, because Dispose may have closed everything meanwhile.
+            if (_disposed) return (null, "driver chiuso");
             lock (_stato) { sessione = _sessione; }
             // Checked again after the wait, because the caller that held the gate may have opened
             // the session in the meantime.
