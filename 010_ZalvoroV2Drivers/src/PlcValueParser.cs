@@ -188,7 +188,8 @@ public static class PlcValueParser
         var t = (Convert.ToString(raw, CultureInfo.InvariantCulture) ?? "").Trim().Replace("_", "");
         if (t.StartsWith("16#", StringComparison.OrdinalIgnoreCase) || t.StartsWith("0x", StringComparison.OrdinalIgnoreCase))
         {
-            if (!long.TryParse(t.StartsWith("16#", StringComparison.OrdinalIgnoreCase) ? t[3..] : t[2..], NumberStyles.HexNumber, CultureInfo.InvariantCulture, out result)) return false;
+            if (!ulong.TryParse(t.StartsWith("16#", StringComparison.OrdinalIgnoreCase) ? t[3..] : t[2..], NumberStyles.HexNumber, CultureInfo.InvariantCulture, out var hex) || hex > long.MaxValue) return false;
+            result = (long)hex;
             // Hex text is read as its positive value and then range-checked, so "16#FFFF" for Int
             // is 65535 and fails rather than becoming -1.
             return result >= min && result <= max;
@@ -231,6 +232,7 @@ public static class PlcValueParser
         var sign = false;
         // A single leading minus applies to the whole total, e.g. T#-2s gives -2000.
         if (t.StartsWith('-')) { sign = true; t = t[1..]; }
+        t = t.Replace("_", "");
 
         // Each segment is a number, optionally with a fractional part, followed by a unit; the
         // lookahead on m keeps "ms" from being read as minutes followed by a stray s.
@@ -240,7 +242,7 @@ public static class PlcValueParser
         var consumed = 0;
         foreach (System.Text.RegularExpressions.Match m in segments)
         {
-            consumed += m.Length;
+            consumed += m.Value.Replace(" ", "").Length;
             var number = double.Parse(m.Groups[1].Value, CultureInfo.InvariantCulture);
             total += m.Groups[2].Value.ToLowerInvariant() switch
             {
