@@ -74,10 +74,11 @@ public static class Verificatore
                 var entrata = zip.GetEntry(voce.Percorso);
                 if (entrata is null)
                 { guasti.Add(new Guasto(voce.Percorso, "Dichiarato nel manifesto e assente dal pacchetto.")); continue; }
-                var hash = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(Leggi(entrata)))).ToLowerInvariant();
+                using var flussoAsset = entrata.Open();
+                var hash = Convert.ToHexString(SHA256.HashData(flussoAsset)).ToLowerInvariant();
                 if (!string.Equals(hash, voce.Sha256, StringComparison.OrdinalIgnoreCase))
                     guasti.Add(new Guasto(voce.Percorso,
-                        $"Il contenuto non corrisponde all'hash dichiarato. Atteso {voce.Sha256[..12]}…, trovato {hash[..12]}…. " +
+                        $"Il contenuto non corrisponde all'hash dichiarato. Atteso {new string((voce.Sha256 ?? "").Take(12).ToArray())}…, trovato {hash[..12]}…. " +
                         "Il pacchetto è stato modificato dopo la costruzione, o si è rovinato: non lo attivo."));
             }
 
