@@ -63,7 +63,7 @@ public sealed class FlussoTecnico : IAsyncDisposable
     /// <summary>Chiude il flusso. Sicuro da chiamare più volte, anche se la sessione sta già chiudendo.</summary>
     public async Task ChiudiAsync()
     {
-        if (Interlocked.Exchange(ref _finito, 1) == 1) return;
+        if (Interlocked.Exchange(ref _finito, 1) == 1) { Segna(); return; }
         _arrivi.Writer.TryComplete();
         Segna();
         _sessione.Rimuovi(this);
