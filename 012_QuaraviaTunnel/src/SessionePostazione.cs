@@ -406,6 +406,7 @@ public sealed partial class SessionePostazione
             _flussi.Remove(f.Id);
         }
         try { f.Annulla.Cancel(); } catch (ObjectDisposedException) { }
+        f.Annulla.Dispose();
         f.Tcp?.Dispose();
         if (f.Aperto)
             Registra(TipoEventoAssistenza.FlussoChiuso,
