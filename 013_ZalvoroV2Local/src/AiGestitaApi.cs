@@ -126,7 +126,7 @@ public static partial class AiGestitaApi
     private static async Task<IResult> Fallimento(HttpContext ctx, bool streaming, string messaggio, int code)
     {
         if (ctx.RequestAborted.IsCancellationRequested) return Results.Empty;
-        if (!streaming) return Errore(messaggio, code);
+        if (!streaming || !ctx.Response.HasStarted) return Errore(messaggio, code);
         string dato = JsonSerializer.Serialize(new { type = "error", code = "ai_interrotta", message = messaggio });
         await ctx.Response.WriteAsync($"event: error\ndata: {dato}\n\n");
         return Results.Empty;
