@@ -37,7 +37,7 @@ public sealed partial class AiLocaleInstallazione:IAsyncDisposable{
   var pc=VerificaRisorse(await _hardware(ct),true,!_installata);lock(_gate)_pc=pc;if(!pc.Compatibile)throw new InvalidOperationException(pc.Motivo??"Il PC non ha le risorse necessarie.");
   if(_processo!=null&&!_processo.Terminato)throw new InvalidOperationException("Arresta l'AI locale prima di ripetere l'installazione.");Directory.CreateDirectory(Percorso(""));await using var licenza=ApriEsclusiva();
   long gia=0;foreach(var a in _catalogo.Artefatti){ct.ThrowIfCancellationRequested();Aggiorna("verify",a.Nome,gia);var p=Percorso(Path.Combine("download",a.Nome));if(!await ValidoAsync(p,a,ct))await ScaricaAsync(a,p,gia,ct);gia+=a.Byte;Aggiorna("verify",a.Nome,gia);}
-  Aggiorna("install",null,gia);await EstraiAsync(ct);if(_porta==0)_porta=PortaLibera();
+  Aggiorna("install",null,gia);await EstraiAsync(ct);if(_porta==0||!PortaDisponibile(_porta))_porta=PortaLibera();
   var r=new Ricevuta(_catalogo.Impronta,_porta,DateTimeOffset.UtcNow);await ScriviAtomicoAsync(Percorso("installazione.json"),JsonSerializer.SerializeToUtf8Bytes(r,Json),ct);
   lock(_gate){_installata=true;_fase="installed";}await AvviaInternoAsync(ct);});
  public StatoAiLocaleInstallazione Avvia()=>AvviaLavoro(AvviaInternoAsync);
@@ -169,5 +169,6 @@ public sealed partial class AiLocaleInstallazione:IAsyncDisposable{
  void Aggiorna(string fase,string? file,long ricevuti){lock(_gate){_fase=fase;_file=file;_ricevuti=ricevuti;}}
  HardwareAiLocale VerificaRisorse(HardwareAiLocale pc,bool avvio,bool installazione){if(!pc.Compatibile||_pronto)return pc;var motivo=avvio&&pc.RamDisponibileByte<8L*1024*1024*1024?"Servono almeno 8 GB di RAM libera: chiudi altre applicazioni prima di avviare il modello.":installazione&&pc.DiscoDisponibileByte<8L*1024*1024*1024?"Servono almeno 8 GB liberi sul disco dei dati Zalvoro per installare il modello.":null;return motivo==null?pc:pc with{Compatibile=false,Motivo=motivo};}
  static int PortaLibera(){var l=new TcpListener(IPAddress.Loopback,0);l.Start();try{return ((IPEndPoint)l.LocalEndpoint).Port;}finally{l.Stop();}}
+ static bool PortaDisponibile(int porta){try{var l=new TcpListener(IPAddress.Loopback,porta);l.Start();l.Stop();return true;}catch(SocketException){return false;}}
  public async ValueTask DisposeAsync(){lock(_gate){if(_disposto)return;_disposto=true;}using var limite=new CancellationTokenSource(TimeSpan.FromSeconds(15));try{await FermaAsync(limite.Token);}catch(OperationCanceledException){}finally{_annulla?.Dispose();if(_possiedeServizio)_servizio.Dispose();}}
  sealed record Ricevuta(string Catalogo,int Porta,DateTimeOffset InstallatoUtc);}
