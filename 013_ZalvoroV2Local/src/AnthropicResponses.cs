@@ -42,7 +42,7 @@ public static class AnthropicResponses {
       } else if (tipo == "reasoning") {
         var firma = Testo(o["encrypted_content"]);
         if (!firma.StartsWith("zalvoro-anthropic-v1:", StringComparison.Ordinal)) continue;
-        var blocco = JsonNode.Parse(Encoding.UTF8.GetString(Convert.FromBase64String(firma[20..]))) as JsonObject;
+        var blocco = JsonNode.Parse(Encoding.UTF8.GetString(Convert.FromBase64String(firma["zalvoro-anthropic-v1:".Length..]))) as JsonObject;
         if (blocco is { } && Testo(blocco["type"]) is "thinking" or "redacted_thinking") Aggiungi("assistant", blocco);
       } else if (tipo.Length > 0 && tipo != "message") {
         throw new ArgumentException("Tipo di contenuto AI non supportato: " + tipo);
