@@ -2,7 +2,7 @@ using Zalvoro.V2.Codex;
 
 namespace Zalvoro.V2.Local;
 
-public static class ConfigurazioneAiApi
+public static partial class ConfigurazioneAiApi
 {
     public sealed record BudgetRequest(decimal BudgetEuro);
 
