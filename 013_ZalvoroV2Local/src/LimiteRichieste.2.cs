@@ -29,10 +29,14 @@ public sealed class LimiteRichieste
         if (_bussate.Count > TroppeChiavi)
             Pulisci(da);
 
+        riprova:
         var quando = _bussate.GetOrAdd(chiave, static _ => []);
 
         lock (quando)
         {
+            if (!_bussate.TryGetValue(chiave, out var attuale) || !ReferenceEquals(attuale, quando))
+                goto riprova;
+
             quando.RemoveAll(q => q < da);
 
             if (quando.Count >= quante)
@@ -74,11 +78,9 @@ public sealed class LimiteRichieste
             lock (quando)
             {
                 quando.RemoveAll(q => q < da);
-                if (quando.Count > 0)
-                    continue;
+                if (quando.Count == 0)
+                    _bussate.TryRemove(new KeyValuePair<string, List<DateTimeOffset>>(chiave, quando));
             }
-
-            _bussate.TryRemove(chiave, out _);
         }
     }
 
