@@ -40,7 +40,8 @@ public sealed class RegistroAssistenza(string? file)
         {
             try
             {
-                Directory.CreateDirectory(Path.GetDirectoryName(File)!);
+                var cartella = Path.GetDirectoryName(File);
+                if (!string.IsNullOrEmpty(cartella)) Directory.CreateDirectory(cartella);
                 System.IO.File.AppendAllText(File, riga);
             }
             catch (Exception e) when (e is IOException or UnauthorizedAccessException or System.Security.SecurityException or NotSupportedException)
