@@ -2,7 +2,7 @@
  * Reconciles online card payments in the background at the interval given to the constructor.
  * After a 30-second start delay it loops, and on each pass where payments are active it calls the
  * reconciliation, records in the settings the UTC instant of the pass and an "ok" or "errore"
- * outcome, and logs the counts and up to ten error reasons. A failure other than cancellation
+ * outcome, and logs the counts and up to ten error reasons. A failure other than service cancellation
  * still writes both health keys, with "errore", and logs only the exception type. Cancellation
  * during the call or during either wait ends the loop.
  */
@@ -60,7 +60,7 @@ public sealed class RiconciliazioneStripe : BackgroundService
                 try
                 {
                     // The result supplies Letti, Nuovi, Nostri and the Errori list used below; a
-                    // cancellation thrown from this call leaves the loop without writing either
+                    // cancellation of ct thrown from this call leaves the loop without writing either
                     // health key.
                     var esito = await w.Pagamenti.RiconciliaAsync(ct);
 
@@ -97,7 +97,7 @@ public sealed class RiconciliazioneStripe : BackgroundService
                             "Stripe, riconciliazione: {Errore}",
                             e);
                 }
-                catch (OperationCanceledException) { break; }
+                catch (OperationCanceledException) when (ct.IsCancellationRequested) { break; }
                 catch (Exception e)
                 {
                     // Il tipo, non il messaggio: il messaggio può portare
