@@ -56,7 +56,7 @@ public static partial class Servizio
             || (opzioni.Accesso is not null && opzioni.ModelloInterfacciaAiEnv is not null);
         var modoSalvato = opzioni.ModalitaEnv is null
             ? ModoSalvatoServizio.Legge(dataRoot)
-            : ModalitaServizio.Locale;
+            : (ModalitaServizio?)null;
         var modalita = modoSalvato ?? (opzioni.ModalitaEnv ?? ModalitaServizio.Locale);
         if (modalita == ModalitaServizio.Portale)
         {
