@@ -95,10 +95,9 @@ public static class Validazione
     public static IReadOnlyList<Difetto> Recapito(Recapito r, Dispositivo d)
     {
         List<Difetto> errori = [];
-        // An S7 connection with no parameters yields no defects at all, so the rack/slot, poll and
-        // expiry checks are skipped as well.
-        if (d.Protocollo == "S7" && r.Parametri is not { Count: > 0 })
-            return errori;
+        // An S7 connection with no parameters skips the Bersagli checks; poll and expiry are still
+        // checked.
+        var s7SenzaParametri = d.Protocollo == "S7" && r.Parametri is not { Count: > 0 };
 
         // Rack e slot sono sintassi di S7.
         if (d.Protocollo != "S7" && (r.Rack != 0 || r.Slot != 0))
@@ -106,9 +105,12 @@ public static class Validazione
 
         // Bersagli validates host, port, rack, slot and the device's options together; its errors
         // are reported under "recapito".
-        var b = Bersagli.Costruisci(d.Protocollo, r.Host, r.Porta, r.Rack, r.Slot, d.Opzioni, r.Parametri);
-        foreach (var e in b.Errori)
-            errori.Add(new Difetto("recapito", e));
+        if (!s7SenzaParametri)
+        {
+            var b = Bersagli.Costruisci(d.Protocollo, r.Host, r.Porta, r.Rack, r.Slot, d.Opzioni, r.Parametri);
+            foreach (var e in b.Errori)
+                errori.Add(new Difetto("recapito", e));
+        }
         // The two periods are checked independently, so a connection with both at zero gives two
         // defects.
         if (r.PollMs <= 0)
