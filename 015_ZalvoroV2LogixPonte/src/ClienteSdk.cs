@@ -74,7 +74,8 @@ public sealed class ClienteSdk
 			             "Ho guardato: " + string.Join("; ", note) + ". " +
 			             "Serve Studio 5000 Logix Designer Professional (o il toolkit SDK) con il Logix Designer SDK installato, " +
 			             "oppure indica la cartella del client nelle impostazioni («/impostazioni rockwell cliente <cartella>»).");
-		string cartella = System.IO.Path.GetDirectoryName(System.IO.Path.GetFullPath(dll))!;
+		dll = System.IO.Path.GetFullPath(dll);
+		string cartella = System.IO.Path.GetDirectoryName(dll)!;
 		// A client the user named is checked and its signer recorded, but it loads even when the
 		// signature is missing or belongs to another signer.
 		if (!trovatoDaSolo)
