@@ -398,7 +398,7 @@ public sealed class Lavoro(Func<ClienteSdk> cliente, RegistroSdk? registro = nul
                 }
             }
 
-            fuori.Add(new { nome, tipo, contenitore, righe = "", daImportare = daImportare.GetValueOrDefault(), xpath = indirizzo });
+            fuori.Add(new { nome, tipo, contenitore, righe = "", daImportare, xpath = indirizzo });
         }
 
         return new { unita = fuori };
