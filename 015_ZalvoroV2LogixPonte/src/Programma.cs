@@ -297,6 +297,7 @@ public sealed class RegistroSdk
     {
         lock (_serratura)
         {
+            if (_grezzo.Count >= Massimo) { _scartati++; return; }
             _grezzo.Add(new Dictionary<string, object?>
             {
                 ["risultato"] = metodo,
@@ -313,6 +314,7 @@ public sealed class RegistroSdk
     {
         lock (_serratura)
         {
+            if (_grezzo.Count >= Massimo) { _scartati++; return; }
             _grezzo.Add(new Dictionary<string, object?>
             {
                 ["eccezione"] = metodo,
