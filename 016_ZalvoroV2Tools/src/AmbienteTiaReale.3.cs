@@ -210,6 +210,8 @@ public sealed class AmbienteTiaReale : ITiaArchivioFinale, IAmbienteTia, IDispos
             if (_processo is { HasExited: false }) _processo.Kill(true);
         }
         catch { /* il processo era già morto */ }
+        try { _processo?.Dispose(); }
+        catch { /* i canali del processo erano già chiusi */ }
         _processo = null; _verso = null; _da = null;
     }
 
