@@ -602,6 +602,9 @@ public sealed partial class AmbienteTiaReale(string percorsoPonte, string versio
         _istanzePossedute.Clear();
         try { if (_processo is { HasExited: false }) _processo.Kill(entireProcessTree: true); }
         catch { }
+        try { _verso?.Dispose(); } catch { }
+        try { _da?.Dispose(); } catch { }
+        try { _processo?.Dispose(); } catch { }
         _processo = null; _verso = null; _da = null; _stderr = null;
     }
 
