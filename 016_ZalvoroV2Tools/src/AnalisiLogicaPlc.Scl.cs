@@ -183,6 +183,13 @@ public static partial class AnalisiLogicaPlc
                 continue;
             }
 
+            // A FOR header runs up to DO; its counter initialisation is not a body assignment.
+            if (t.Genere == "ID" && t.Testo.Equals("FOR", StringComparison.OrdinalIgnoreCase))
+            {
+                var idxDo = TrovaToken(tokens, i + 1, "ID", "DO");
+                if (idxDo > i) { i = idxDo; continue; }
+            }
+
             if (t.Genere == "ID" && (t.Testo.Equals("IF", StringComparison.OrdinalIgnoreCase) || t.Testo.Equals("ELSIF", StringComparison.OrdinalIgnoreCase)))
             {
                 // The condition runs from after IF or ELSIF to the THEN found at parenthesis depth
@@ -235,6 +242,7 @@ public static partial class AnalisiLogicaPlc
                         else
                         {
                             inizioDest--;
+                            if (tokens[inizioDest].Testo == "." && inizioDest > inizio && tokens[inizioDest - 1].Genere == "ID") inizioDest--;
                         }
                     }
                     // Parametro nominato di una chiamata (dopo '(' o ','): non e' un'assegnazione.
@@ -619,6 +627,16 @@ public static partial class AnalisiLogicaPlc
                 // a number only when a digit follows, so 1.5 is one token.
                 var inizio = i++;
                 while (i < testo.Length && (char.IsDigit(testo[i]) || (testo[i] == '.' && i + 1 < testo.Length && char.IsDigit(testo[i + 1])))) i++;
+                if (i < testo.Length && testo[i] == '#')
+                {
+                    i++;
+                    while (i < testo.Length && (char.IsLetterOrDigit(testo[i]) || testo[i] == '_')) i++;
+                }
+                else if (i + 1 < testo.Length && (testo[i] is 'e' or 'E') && (char.IsDigit(testo[i + 1]) || ((testo[i + 1] is '+' or '-') && i + 2 < testo.Length && char.IsDigit(testo[i + 2]))))
+                {
+                    i += 2;
+                    while (i < testo.Length && char.IsDigit(testo[i])) i++;
+                }
                 tokens.Add(new TokScl(testo[inizio..i], riga, "NUM"));
             }
             else if (char.IsLetter(c) || c == '_')
@@ -856,12 +874,12 @@ public static partial class AnalisiLogicaPlc
                     double? destGrezzo = null;
                     if (figliValutati.Length == 2)
                     {
-                        sinGrezza = NumericoLive(figliValutati[0]);
-                        destGrezzo = NumericoLive(figliValutati[1]);
+                        sinGrezza = NumericoFresco(figliValutati[0]);
+                        destGrezzo = NumericoFresco(figliValutati[1]);
                     }
                     else if (figliValutati.Length == 1 && nodo.CostanteConfronto is { } costVal)
                     {
-                        var numDaOsservato = NumericoLive(figliValutati[0]);
+                        var numDaOsservato = NumericoFresco(figliValutati[0]);
                         var numCostante = ParseCostanteNumerica(costVal);
                         var osservatoAPrimo = nodo.Etichetta.StartsWith(figliValutati[0].Etichetta, StringComparison.Ordinal);
                         (sinGrezza, destGrezzo) = osservatoAPrimo ? (numDaOsservato, numCostante) : (numCostante, numDaOsservato);
@@ -958,6 +976,9 @@ public static partial class AnalisiLogicaPlc
             NotaOsservabilita = notaOsservabilita,
             RiferimentiSchema = schema
         };
+
+        // Valore numerico di un figlio solo se il suo campione non ha reso lo stato incerto.
+        double? NumericoFresco(NodoLogicoPlc figlio) => figlio.StatoLogico == "incerto" ? null : NumericoLive(figlio);
 
         // Valore booleano certo del campione: solo se di qualita' buona e ancora fresco.
         bool? LeggiBool(PlcSample? daLeggere)
@@ -1146,7 +1167,11 @@ public static partial class AnalisiLogicaPlc
         // A constant that looks real (REAL#, LREAL#, or a plain number with a dot or exponent)
         // turns a Bool, DInt or missing type into Real. Any other constant turns a Bool or missing
         // type into DInt, and with no constant a Bool or missing type becomes Real. A declared Int
-        // stays Int in every case.
+        // stays Int in every case. TRUE and FALSE keep the current type, or Bool when missing.
+        if (costante is { Length: > 0 } b && (b.Equals("TRUE", StringComparison.OrdinalIgnoreCase) || b.Equals("FALSE", StringComparison.OrdinalIgnoreCase)))
+        {
+            return string.IsNullOrWhiteSpace(tipoCorrente) ? "Bool" : tipoCorrente;
+        }
         if (costante is { Length: > 0 } c && (c.StartsWith("REAL#", StringComparison.OrdinalIgnoreCase) || c.StartsWith("LREAL#", StringComparison.OrdinalIgnoreCase) || (!c.Contains('#') && (c.Contains('.') || c.Contains('e') || c.Contains('E')))))
         {
             return tipoCorrente is null or "" or "Bool" or "DInt" ? "Real" : tipoCorrente;
