@@ -180,7 +180,7 @@ public static partial class AnalisiLogicaPlc
             // Members of data blocks go to the statics list and members of any other block to the
             // interface list. Each Section name becomes the path prefix, e.g.
             // Static/Motore/Velocita.
-            foreach (var sezione in interfaccia.Descendants().Where(x => x.Name.LocalName == "Section"))
+            foreach (var sezione in interfaccia.Descendants().Where(x => x.Name.LocalName == "Section" && !x.Ancestors().Any(a => a.Name.LocalName == "Member")))
             {
                 var nomeSezione = (string?)sezione.Attribute("Name") ?? "";
                 EstraiMembriSezione(sezione, nomeSezione, (nodoBlocco is "GlobalDB" or "InstanceDB") ? membriStatici : membriInterfaccia);
@@ -803,7 +803,7 @@ public static partial class AnalisiLogicaPlc
                     : tipo == "Byte" ? $"{prefisso}B{byteOffset}"
                     : tipo == "Word" || tipo == "Int" ? $"{prefisso}W{byteOffset}"
                     : $"{prefisso}D{byteOffset}";
-                return (diretto, diretto, tipo);
+                return (diretto, area is "Input" or "Output" or "Memory" ? diretto : null, tipo);
             }
         }
         // Simbolo: <Symbol><Component Name="..."/></Symbol>. Un nome non locale che e'
@@ -852,7 +852,7 @@ public static partial class AnalisiLogicaPlc
             // accesso): lo serializzo come `[espressione]`.
             var indici = componente.Elements()
                 .Where(e => e.Name.LocalName is "Access" or "ConstantValue")
-                .Select(e => e.DescendantsAndSelf().FirstOrDefault(x => x.Name.LocalName == "ConstantValue")?.Value ?? UnisciComponenti(e))
+                .Select(e => e.DescendantsAndSelf().FirstOrDefault(x => x.Name.LocalName == "ConstantValue")?.Value ?? UnisciComponenti(e.Elements().FirstOrDefault(x => x.Name.LocalName == "Symbol") ?? e))
                 .Where(s => !string.IsNullOrEmpty(s))
                 .ToArray();
             if (indici.Length > 0)
