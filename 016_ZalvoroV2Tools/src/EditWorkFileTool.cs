@@ -104,7 +104,7 @@ public sealed class EditWorkFileTool : IToolHandler
             // Si fermi appena diventa ambiguo: non serve sapere quante, basta sapere che sono
             // più di una, e contare a fondo su un file enorme sarebbe sprecato.
             if (n > 1) return n;
-            da = i + cercato.Length;
+            da = i + 1;
         }
     }
 }
