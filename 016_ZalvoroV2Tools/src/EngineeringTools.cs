@@ -340,7 +340,7 @@ public sealed class EngImportaTool : StrumentoEngineering
             nota_archivio = NotaSullArchivio(r.DettagliJson),
             copia_precedente = r.CopiaPrecedente,
             finestre = r.Finestre,
-            dettagli = string.IsNullOrEmpty(r.DettagliJson) ? (JsonElement?)null : JsonDocument.Parse(r.DettagliJson).RootElement.Clone(),
+            dettagli = string.IsNullOrEmpty(r.DettagliJson) ? (JsonElement?)null : JsonSerializer.Deserialize<JsonElement>(r.DettagliJson),
             se_e_chiamata_in_programma = r.Sostituita
                 ? new[] { "Chi richiama " + r.Nome + ": i parametri di chiamata, se l'interfaccia e' cambiata.",
                           "Le istanze e i loro valori iniziali, se l'interfaccia e' cambiata.",
