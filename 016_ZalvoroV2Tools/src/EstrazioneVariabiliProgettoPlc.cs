@@ -1110,10 +1110,10 @@ public static class EstrazioneVariabiliProgettoPlc
     {
         var testo = File.ReadAllText(file);
         EstraiHintNumeriDbDaTesto(testo, dbNumbers);
-        // The body runs from the first STRUCT after the type name to the first END_STRUCT that
-        // follows it.
+        // The body runs from the first STRUCT after the type name up to END_TYPE. The parser
+        // stops at the END_STRUCT that closes the outer level.
         var rx = new Regex(
-            @"TYPE\s+""?(?<name>[A-Za-z0-9_]+)""?[\s\S]*?\bSTRUCT\b(?<body>[\s\S]*?)\bEND_STRUCT\b[\s\S]*?\bEND_TYPE\b",
+            @"TYPE\s+""?(?<name>[A-Za-z0-9_]+)""?[\s\S]*?\bSTRUCT\b(?<body>[\s\S]*?)\bEND_TYPE\b",
             RegexOptions.IgnoreCase);
         foreach (Match m in rx.Matches(testo))
         {
@@ -1168,7 +1168,7 @@ public static class EstrazioneVariabiliProgettoPlc
             int? numeroDb = null;
             // A name like DB12 gives the number directly. Other names look up the map that the
             // first pass filled.
-            if (Regex.IsMatch(nomeDb, "^DB\\d+$", RegexOptions.IgnoreCase)) numeroDb = int.Parse(nomeDb[2..]);
+            if (Regex.IsMatch(nomeDb, "^DB\\d+$", RegexOptions.IgnoreCase)) { numeroDb = int.Parse(nomeDb[2..]); dbNumbers[PulisciNomeSimbolo(nomeDb)] = numeroDb.Value; }
             else if (dbNumbers.TryGetValue(PulisciNomeSimbolo(nomeDb), out var nTrovato)) numeroDb = nTrovato;
             var layoutStd = Regex.IsMatch(testo, @"S7_Optimized_Access\s*:=\s*'FALSE'", RegexOptions.IgnoreCase);
             var layoutTrue = Regex.IsMatch(testo, @"S7_Optimized_Access\s*:=\s*'TRUE'", RegexOptions.IgnoreCase);
@@ -1638,6 +1638,12 @@ public static class EstrazioneVariabiliProgettoPlc
             var cap = m.Success && int.TryParse(m.Groups[1].Value, out var c) ? Math.Clamp(c, 1, 254) : 254;
             return ("String", 2 + cap, false, true);
         }
+        if (t.StartsWith("WString", StringComparison.OrdinalIgnoreCase))
+        {
+            var mw = Regex.Match(t, @"\[(\d+)\]");
+            var capW = mw.Success && int.TryParse(mw.Groups[1].Value, out var cw) ? cw : 254;
+            return (null, 4 + 2 * capW, false, true);
+        }
         // Date and S5Time map to Word, TOD to DWord, and LWord, ULInt and LTime to ULInt.
         // Byte-sized types need no even start.
         return t.ToUpperInvariant() switch
@@ -1656,6 +1662,8 @@ public static class EstrazioneVariabiliProgettoPlc
             "LREAL" => ("LReal", 8, false, true),
             "LINT" => ("LInt", 8, false, true),
             "LWORD" or "ULINT" or "LTIME" => ("ULInt", 8, false, true),
+            "DTL" => (null, 12, false, true),
+            "DATE_AND_TIME" or "DT" => (null, 8, false, true),
             _ => (null, 2, false, true),
         };
     }
@@ -1702,18 +1710,39 @@ public static class EstrazioneVariabiliProgettoPlc
         var entryWb = archive.GetEntry("xl/workbook.xml");
         if (entryWb is null) return;
         var sheetNames = new List<string>();
+        var sheetRelIds = new List<string?>();
         using (var sw = entryWb.Open())
         {
             var docWb = XDocument.Load(sw);
             foreach (var sheet in docWb.Descendants().Where(e => e.Name.LocalName == "sheet"))
+            {
                 sheetNames.Add(sheet.Attribute("name")?.Value?.Trim() ?? "Sheet" + (sheetNames.Count+1));
+                sheetRelIds.Add(sheet.Attributes().FirstOrDefault(a => a.Name.LocalName == "id" && a.Name.Namespace != XNamespace.None)?.Value);
+            }
+        }
+        var relTargets = new Dictionary<string, string>(StringComparer.Ordinal);
+        var entryRels = archive.GetEntry("xl/_rels/workbook.xml.rels");
+        if (entryRels is not null)
+        {
+            using var rs = entryRels.Open();
+            foreach (var rel in XDocument.Load(rs).Descendants().Where(e => e.Name.LocalName == "Relationship"))
+            {
+                var relId = rel.Attribute("Id")?.Value;
+                var relTarget = rel.Attribute("Target")?.Value;
+                if (!string.IsNullOrEmpty(relId) && !string.IsNullOrEmpty(relTarget))
+                    relTargets[relId] = relTarget.StartsWith('/') ? relTarget.TrimStart('/') : "xl/" + relTarget;
+            }
         }
 
         for (var idx = 0; idx < sheetNames.Count; idx++)
         {
-            // The nth sheet listed in the workbook is read from xl/worksheets/sheet{n}.xml. When
-            // that part is missing, the sheet is skipped.
-            var entrySheet = archive.GetEntry($"xl/worksheets/sheet{idx + 1}.xml");
+            // Each sheet is read from the part its relationship id points to, or from
+            // xl/worksheets/sheet{n}.xml when no relationship is found. When that part is missing,
+            // the sheet is skipped.
+            var percorsoFoglio = sheetRelIds[idx] is { } rid && relTargets.TryGetValue(rid, out var tgt)
+                ? tgt
+                : $"xl/worksheets/sheet{idx + 1}.xml";
+            var entrySheet = archive.GetEntry(percorsoFoglio);
             if (entrySheet is null) continue;
             using var ss = entrySheet.Open();
             var docSheet = XDocument.Load(ss);
