@@ -118,8 +118,8 @@ public sealed partial class GestoreMonitorLoggerPlc : IBancoMonitorControlloPlc,
 
         /// <summary>
         /// Returns the cached collection, or reads the JSON file and accepts it only if it has at
-        /// least one table. A missing file, a parse error or an empty table list all fall through
-        /// to a fresh default table that is saved at once, replacing the unreadable file.
+        /// least one table. A missing file or an empty table list falls through to a fresh default
+        /// table that is saved at once; a read or parse error is passed on and the file is kept.
         /// </summary>
         private CollezioneWatchPlc CaricaOSalvaDefault(Project project)
         {
@@ -143,7 +143,7 @@ public sealed partial class GestoreMonitorLoggerPlc : IBancoMonitorControlloPlc,
                             return _collezione;
                         }
                     }
-                    catch { }
+                    catch { throw; }
                 }
                 var t = new TabellaWatchPlc("principale", "Watch Table 1", _padre.clock.Now, new List<RigaWatchPlc>());
                 _collezione = new CollezioneWatchPlc(t.Id, new List<TabellaWatchPlc> { t }, null);
