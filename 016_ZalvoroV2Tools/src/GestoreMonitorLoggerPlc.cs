@@ -395,7 +395,9 @@ public sealed partial class GestoreMonitorLoggerPlc : IBancoMonitorControlloPlc,
     private static string MappaTipoPlcsim(string dataType, string prim)
     {
         var norm = NormalizzaNomeTipo(dataType);
-        if (IndirizziPlc.Tipo(norm) is not null && !dataType.Equals("Struct", StringComparison.OrdinalIgnoreCase)) return norm;
+        var riconosciuto = norm != "Bool" || dataType.Trim().Equals("Bool", StringComparison.OrdinalIgnoreCase) ||
+                           dataType.Trim().Equals("Bit", StringComparison.OrdinalIgnoreCase) || IndirizziPlc.Tipo(dataType.Trim()) is not null;
+        if (riconosciuto && IndirizziPlc.Tipo(norm) is not null && !dataType.Equals("Struct", StringComparison.OrdinalIgnoreCase)) return norm;
         return prim switch
         {
             "Bool" => "Bool",
@@ -571,10 +573,10 @@ public sealed partial class GestoreMonitorLoggerPlc : IBancoMonitorControlloPlc,
                 // threshold, and no previous sample is needed, so every matching sample fires.
                 var atteso = FormattaValore(attuale.Value);
                 var sogliaNorm = (soglia ?? "").Trim();
-                // A threshold of "1" or "0" is rewritten to "true" or "false" so that it matches
-                // the text FormattaValore produces for bools.
-                if (sogliaNorm == "1") sogliaNorm = "true";
-                else if (sogliaNorm == "0") sogliaNorm = "false";
+                // For a bool value, a threshold of "1" or "0" is rewritten to "true" or "false" so
+                // that it matches the text FormattaValore produces for bools.
+                if (attuale.Value is bool && sogliaNorm == "1") sogliaNorm = "true";
+                else if (attuale.Value is bool && sogliaNorm == "0") sogliaNorm = "false";
                 var eguale = string.Equals(atteso, sogliaNorm,
                                            StringComparison.OrdinalIgnoreCase);
                 var match = condizione == "uguale" ? eguale : !eguale;
