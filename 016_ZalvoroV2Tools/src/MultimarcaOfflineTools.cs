@@ -51,11 +51,14 @@ internal static class MultimarcaFile
     }
     public static async Task<JsonElement> Cds(Project p, object input, CancellationToken ct)
     {
-        var dir=Runtime(p); Resource("cds_visu.py",Path.Combine(dir,"cds_visu.py")); Resource("cds-visu.zip",Path.Combine(dir,"cds-visu.zip")); ZipFile.ExtractToDirectory(Path.Combine(dir,"cds-visu.zip"),Path.Combine(dir,"vendor"));
+        var dir=Runtime(p);
+        try{
+        Resource("cds_visu.py",Path.Combine(dir,"cds_visu.py")); Resource("cds-visu.zip",Path.Combine(dir,"cds-visu.zip")); ZipFile.ExtractToDirectory(Path.Combine(dir,"cds-visu.zip"),Path.Combine(dir,"vendor"));
         var bundled=Path.Combine(AppContext.BaseDirectory,"python","python.exe");var configured=Environment.GetEnvironmentVariable("ZALVORO_PYTHON");
         var psi=new ProcessStartInfo(File.Exists(bundled)?bundled:!string.IsNullOrWhiteSpace(configured)?configured:OperatingSystem.IsWindows()?"python":"python3"){WorkingDirectory=dir,CreateNoWindow=true,UseShellExecute=false,RedirectStandardInput=true,RedirectStandardOutput=true,RedirectStandardError=true};
         psi.ArgumentList.Add("-I");psi.ArgumentList.Add("-B");psi.ArgumentList.Add(Path.Combine(dir,"cds_visu.py"));
         var res = await Run(psi, JsonSerializer.Serialize(input), TimeSpan.FromSeconds(60), ct); using var doc=JsonDocument.Parse(res.Stdout); var root=doc.RootElement.Clone(); if (res.ExitCode != 0 || !root.GetProperty("ok").GetBoolean()) throw new InvalidOperationException(root.TryGetProperty("error", out var e) ? e.GetString() : res.Stderr); return root.GetProperty("result").Clone();
+        }finally{try{Directory.Delete(dir,true);}catch(IOException){}catch(UnauthorizedAccessException){}}
     }
     public static async Task<(int ExitCode,string Stdout,string Stderr)> Run(ProcessStartInfo psi,string input,TimeSpan timeout,CancellationToken ct)
     {
