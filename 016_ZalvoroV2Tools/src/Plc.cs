@@ -121,10 +121,10 @@ public sealed class PlcReadSampleTool : IToolHandler
             CapturedAt: tag.CapturedAt ?? _clock.Now,
             Revision: null,
             Sha256: null,
-            Quality: tag.Quality,
+            Quality: tag.CapturedAt is null && tag.Quality == SampleQuality.Good ? SampleQuality.Uncertain : tag.Quality,
             MaxAge: _env.MaxSampleAge);
 
-        var prova = provenance.ProvesCurrentState(_clock.Now);
+        var prova = tag.CapturedAt is not null && provenance.ProvesCurrentState(_clock.Now);
         return Task.FromResult(ToolResult.Success(
             new { tag = name, valore = tag.Value, qualità = tag.Quality.ToString(),
                   catturatoIl = tag.CapturedAt, utilizzabile = prova,
@@ -167,10 +167,21 @@ public sealed class PlcWriteTagTool : IToolHandler
 
     public async Task<ToolResult> ExecuteAsync(ToolExecutionContext ctx, JsonElement args, CancellationToken ct)
     {
+        if (!_env.Connected)
+            return ToolResult.Failure(
+                "Nessuna connessione al sistema di campo: la scrittura è rifiutata. "
+                + "Il permesso resta comunque consumato; non ripetere alla cieca.");
+
         var tag = Args.Str(args, "tag");
-        if (_env.Read(tag) is null)
+        var current = _env.Read(tag);
+        if (current is null)
             return ToolResult.Failure(
                 $"Segnale '{tag}' non presente nella mappa del progetto: la scrittura è rifiutata. "
+                + "Il permesso resta comunque consumato; non ripetere alla cieca.");
+
+        if (current.Quality == SampleQuality.Absent)
+            return ToolResult.Failure(
+                $"Segnale '{tag}' senza interfaccia fisica ({current.Note ?? "non cablato"}): la scrittura è rifiutata. "
                 + "Il permesso resta comunque consumato; non ripetere alla cieca.");
 
         if (_env.HangOnPhysicalTool == Definition.Name)
