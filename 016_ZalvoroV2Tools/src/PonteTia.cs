@@ -93,13 +93,15 @@ public static class PonteTia
             using Process? processo = Process.Start(avvio);
             if (processo is null) return ([], "il processo non è partito");
 
-            string uscita = processo.StandardOutput.ReadToEnd();
-            string errori = processo.StandardError.ReadToEnd();
+            Task<string> lettoUscita = processo.StandardOutput.ReadToEndAsync();
+            Task<string> lettoErrori = processo.StandardError.ReadToEndAsync();
             if (!processo.WaitForExit(15000))
             {
                 try { processo.Kill(true); } catch { }
                 return ([], "non ha risposto entro 15 secondi");
             }
+            string uscita = lettoUscita.Result;
+            string errori = lettoErrori.Result;
             if (processo.ExitCode != 0) return ([], $"uscito con {processo.ExitCode}: {Primo(errori)}");
 
             return (uscita
