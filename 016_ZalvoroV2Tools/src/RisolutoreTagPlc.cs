@@ -70,8 +70,8 @@ public static class RisolutoreTagPlc
             }
         }
 
-        // An exception from any XML file reaches the empty catch and ends the scan of the
-        // remaining files, but entries already registered stay in the map.
+        // An exception from one XML file skips only that file, and the scan goes on with the
+        // remaining files; entries already registered stay in the map.
         try
         {
             var root = project.Workspace.WorkPath;
@@ -87,7 +87,13 @@ public static class RisolutoreTagPlc
                     {
                         continue;
                     }
-                    LeggiTabellaXmlSePresente(rel, NavigazioneFile.Relativo(root, rel), Registra);
+                    try
+                    {
+                        LeggiTabellaXmlSePresente(rel, NavigazioneFile.Relativo(root, rel), Registra);
+                    }
+                    catch
+                    {
+                    }
                 }
             }
         }
