@@ -157,6 +157,7 @@ public sealed class ClientePonte : IDisposable
             string voce = "";
             try { if (_stderr is not null && _stderr.Wait(2000)) voce = _stderr.Result; } catch { }
             Chiudi();
+            _rotto = true;
             throw new InvalidOperationException($"Il ponte verso {_nomeIde} si e' chiuso durante la richiesta «{comando}»."
                 + (string.IsNullOrWhiteSpace(voce) ? "" : " Ha scritto: " + voce.Trim()));
         }
