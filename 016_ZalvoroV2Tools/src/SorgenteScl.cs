@@ -49,7 +49,8 @@ public static class SorgenteScl
 
             // Commenti di blocco e commenti di riga, sulla stessa riga e a fine riga.
             var aperto = riga.IndexOf("(*", StringComparison.Ordinal);
-            if (aperto >= 0)
+            var primoDoppio = riga.IndexOf("//", StringComparison.Ordinal);
+            if (aperto >= 0 && (primoDoppio < 0 || primoDoppio > aperto))
             {
                 var chiuso = riga.IndexOf("*)", aperto + 2, StringComparison.Ordinal);
                 if (chiuso < 0) { riga = riga[..aperto]; inCommento = true; }
