@@ -40,7 +40,7 @@ public sealed class TiaHmiCollegaCampoTool : IToolHandler
             {
                 export_schermata = "lavoro/" + relDestinazione.Replace('\\', '/'),
                 origine = esito.Originale.Nome,
-                destinazione = "schermata",
+                destinazione = "lavoro/" + relDestinazione.Replace('\\', '/'),
                 campo = Args.Str(a, "campo"),
                 tag_hmi = Args.Str(a, "tag_hmi"),
                 sha256_origine = esito.Sha256Originale,
