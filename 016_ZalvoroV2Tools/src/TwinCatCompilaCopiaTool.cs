@@ -89,7 +89,8 @@ public sealed class TwinCatCompilaCopiaTool : IToolHandler {
             if (result.ExitCode != 0) return ToolResult.Failure($"Compilazione non verificata: {result.Stdout} {result.Stderr}");
             // Clone detaches the root element from the JsonDocument, so the element can be kept
             // and returned inside the result.
-            var data = JsonDocument.Parse(result.Stdout).RootElement.Clone();
+            using var parsed = JsonDocument.Parse(result.Stdout);
+            var data = parsed.RootElement.Clone();
             // Only a "completed" flag of true continues. A false value returns a failure showing
             // the raw output.
             if (!data.GetProperty("completed").GetBoolean()) return ToolResult.Failure($"XAE non ha completato la compilazione: {result.Stdout}");
