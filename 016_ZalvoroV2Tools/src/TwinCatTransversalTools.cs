@@ -82,7 +82,7 @@ public sealed class TwinCatModificaPouTool : IToolHandler
                 nodo.ReplaceNodes(new XCData(v.GetString()!)); cambiato = true;
             }
             if (!cambiato) throw new ArgumentException("Specificare almeno dichiarazione o implementazione.");
-            var output = doc.ToString(SaveOptions.DisableFormatting); MultimarcaFile.Xml(output);
+            var output = doc.Declaration + doc.ToString(SaveOptions.DisableFormatting); MultimarcaFile.Xml(output);
             var prova = ctx.Project.Workspace.ResolveInside("prove", $"twincat/{Guid.NewGuid():N}/{Path.GetFileName(f)}"); Directory.CreateDirectory(Path.GetDirectoryName(prova)!); File.WriteAllBytes(prova, attesoBytes);
             ct.ThrowIfCancellationRequested();
             using (var stream = new FileStream(f, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
