@@ -587,8 +587,9 @@ public sealed class VerificaSchemaPlcTool : IToolHandler
         var areaSpecifica = project.Workspace.ResolveInside(area, sottocartella);
         EsaminaCartella(area, areaSpecifica);
 
-        // The TIA snapshot is searched only when the chosen area gave no analyzable file at all.
-        if (fileAnalizzati.Count == 0)
+        // The TIA snapshot is searched when a manifest is given, when no subfolder is given, or
+        // when the chosen area gave no analyzable file at all.
+        if (fileAnalizzati.Count == 0 || !string.IsNullOrWhiteSpace(manifestFoto) || string.IsNullOrWhiteSpace(sottocartella))
         {
             // Fallback sulla fotografia TIA.
             var manifest = !string.IsNullOrWhiteSpace(manifestFoto)
@@ -709,7 +710,7 @@ public sealed class VerificaSchemaPlcTool : IToolHandler
             return "4..20 mA";
         if (upper.Contains("0..20MA") || upper.Contains("0-20MA") || upper.Contains("0÷20MA") || upper.Contains("0TO20MA"))
             return "0..20 mA";
-        if (upper.Contains("-10") || upper.Contains("±10") || upper.Contains("+/-10"))
+        if (Regex.IsMatch(upper, @"(?<!\d)-10") || upper.Contains("±10") || upper.Contains("+/-10"))
             return "±10 V";
         if (upper.Contains("0..10V") || upper.Contains("0-10V") || upper.Contains("0÷10V") || upper.Contains("0TO10V"))
             return "0..10 V";
