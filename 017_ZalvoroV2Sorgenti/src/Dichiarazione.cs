@@ -81,6 +81,8 @@ namespace Zalvoro.V2.Sorgenti
             {
                 int a = s.IndexOf("(*", StringComparison.Ordinal);
                 if (a < 0) break;
+                int d = s.IndexOf("//", StringComparison.Ordinal);
+                if (d >= 0 && d < a) break;
                 int b = s.IndexOf("*)", a + 2, StringComparison.Ordinal);
                 if (b < 0) { s = s.Substring(0, a); dentroCommento = true; break; }
                 s = s.Substring(0, a) + " " + s.Substring(b + 2);
