@@ -64,15 +64,16 @@ namespace Zalvoro.V2.Sorgenti
             var parola = new StringBuilder();
             foreach (var c in r)
             {
-                if (c == '(') { if (tonde == 0 && parola.Length == 0) argomenti++; tonde++; parola.Clear(); }
+                if (c == '(') { if (tonde == 0 && (parola.Length == 0 || parola.ToString().Trim().IndexOf(' ') >= 0)) argomenti++; tonde++; parola.Clear(); }
                 else if (c == ')') { tonde--; if (tonde < 0) { d.Add("una parentesi tonda si chiude senza essere aperta"); tonde = 0; } }
                 else if (c == '[') { if (tonde == 0) basse++; }
                 else if (c == ']') { if (tonde == 0) { basse--; if (basse < 0) { d.Add("un ramo si chiude senza essere aperto"); basse = 0; } } }
-                else if (c == ',') { if (tonde == 0 && basse == 0) d.Add("una virgola fuori da un ramo e da un'istruzione"); }
+                else if (c == ',') { if (tonde == 0 && parola.Length > 0) { argomenti++; parola.Clear(); } if (tonde == 0 && basse == 0) d.Add("una virgola fuori da un ramo e da un'istruzione"); }
                 else if (tonde == 0)
                 {
                     if (char.IsLetterOrDigit(c) || c == '_') parola.Append(c);
-                    else if (!char.IsWhiteSpace(c)) argomenti++;
+                    else if (char.IsWhiteSpace(c)) { if (parola.Length > 0) parola.Append(' '); }
+                    else argomenti++;
                 }
             }
             if (tonde > 0) d.Add("una parentesi tonda resta aperta");
