@@ -98,7 +98,7 @@ namespace Zalvoro.V2.Sorgenti.Logix
             else if (erroriRiepilogo.HasValue)
             {
                 certezza = "dichiarata dall'SDK";
-                errori = erroriRiepilogo.Value;
+                errori = riuscitaDichiarata == false ? Math.Max(1, erroriRiepilogo.Value) : erroriRiepilogo.Value;
                 avvisi = avvisiRiepilogo ?? avvisiLetti;
             }
             else if (riuscitaDichiarata.HasValue)
@@ -170,7 +170,7 @@ namespace Zalvoro.V2.Sorgenti.Logix
             @"\brung\s*[:#]?\s*(\d{1,6})\b",
             RegexOptions.CultureInvariant | RegexOptions.IgnoreCase);
         private static readonly Regex Routine = new Regex(
-            @"\b(?:routine|program|programma|aoi|add-on instruction)\s*[:'""]?\s*'?(?<n>[A-Za-z_][A-Za-z0-9_]*(?:\.[A-Za-z_][A-Za-z0-9_]*)?)",
+            @"\b(?:routine|programma|program|aoi|add-on instruction)\b\s*[:'""]?\s*'?(?<n>[A-Za-z_][A-Za-z0-9_]*(?:\.[A-Za-z_][A-Za-z0-9_]*)?)",
             RegexOptions.CultureInvariant | RegexOptions.IgnoreCase);
         private static readonly Regex Successo = new Regex(
             @"\b(build|compil\w*)\b.*\b(succeeded|successful|completed successfully|riuscit[ao])\b",
