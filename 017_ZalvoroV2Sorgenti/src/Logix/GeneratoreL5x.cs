@@ -40,7 +40,7 @@ namespace Zalvoro.V2.Sorgenti.Logix
             Richiedi(ctx);
             RichiediNome(programma, "programma");
             RichiediNome(routine.Nome, "routine");
-            ControllaOperandiFbd(new[] { routine.Corpo }, Dichiarati(tagController, tagProgramma));
+            ControllaOperandiFbd(new[] { routine.Corpo }, Dichiarati(tagProgramma, tagController));
 
             var prog = new XElement("Program",
                 new XAttribute("Use", OpzioniExport),
