@@ -142,7 +142,7 @@ public sealed class AgenteDiLavoro : IAsyncDisposable
     private async Task AssicuraApertaAsync(string conversazioneId, ModelIntensity intensita, CancellationToken ct)
     {
         if (_sessioniAperte.TryGetValue(conversazioneId, out var aperta) &&
-            aperta.Generazione == _backend.Generazione && _attivitaPerConversazione.ContainsKey(conversazioneId))
+            aperta.Generazione == _backend.GenerazionePerConversazione(conversazioneId) && _attivitaPerConversazione.ContainsKey(conversazioneId))
             return;
 
         var conv = _workbench.Store.GetConversation(conversazioneId)
