@@ -189,7 +189,7 @@ public sealed class Aggiornamenti
 
         // Each check returns its own reason, and the signature is verified last, only for a
         // manifest that is already well formed.
-        if (m is null || string.IsNullOrWhiteSpace(m.Versione))
+        if (m is null || string.IsNullOrWhiteSpace(m.Versione) || m.Url is null)
             return new EsitoControllo(null, "Manifesto illeggibile.");
         if (LeggiVersione(m.Versione) is null)
             return new EsitoControllo(null, "Manifesto con versione non valida.");
