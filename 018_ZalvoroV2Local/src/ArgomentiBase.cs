@@ -15,7 +15,7 @@ internal static class ArgomentiBase {
         if (v.ValueKind == JsonValueKind.String) {
             var testo = v.GetString();
             if (testo is { Length: > 0 }) {
-                try { return JsonDocument.Parse(testo).RootElement.Clone(); }
+                try { using var doc = JsonDocument.Parse(testo); return doc.RootElement.Clone(); }
                 catch (JsonException p) { throw new ArgumentException($"L'argomento '{nome}' non è JSON leggibile: {p.Message}"); }
             }
         }
