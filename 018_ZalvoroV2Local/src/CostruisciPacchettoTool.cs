@@ -104,7 +104,15 @@ public sealed class CostruisciPacchettoTool : IToolHandler
 
         var tag = _modello.Tag(progetto);
 
-        var contenuto = Contenuto(_sinottico, _modello, _automazione, ctx.Project, tag, _basi);
+        ContenutoPacchetto contenuto;
+        try
+        {
+            contenuto = Contenuto(_sinottico, _modello, _automazione, ctx.Project, tag, _basi);
+        }
+        catch (InvalidOperationException ex)
+        {
+            return Task.FromResult(ToolResult.Failure(ex.Message));
+        }
 
         var destinazione = ctx.Project.Workspace.ResolveInside("artefatti",
             $"pacchetto-{ctx.Project.Revision}.zip");
