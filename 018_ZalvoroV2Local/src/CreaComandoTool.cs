@@ -58,13 +58,18 @@ public sealed class CreaComandoTool : IToolHandler
             return Task.FromResult(ToolResult.Failure(
                 $"Modalità '{testoGenere}' sconosciuta: questo runtime sa eseguire {string.Join(", ", Enum.GetNames<GenereComando>())}. Non la sostituisco con un'altra."));
 
+        var testoRuolo = Args.Str(args, "ruolo_minimo", "Operatore");
+        if (!Enum.TryParse<Ruolo>(testoRuolo, true, out var ruolo))
+            return Task.FromResult(ToolResult.Failure(
+                $"Ruolo '{testoRuolo}' sconosciuto: i ruoli sono {string.Join(", ", Enum.GetNames<Ruolo>())}. Non lo sostituisco con un altro."));
+
         var comando = new Comando(
             Guid.NewGuid().ToString("n"),
             ctx.Project.ProjectId,
             Args.Str(args, "nome", null),
             genere,
             tag.TagId,
-            Enum.TryParse<Ruolo>(Args.Str(args, "ruolo_minimo", "Operatore"), true, out var ruolo) ? ruolo : Ruolo.Operatore,
+            ruolo,
             Args.Str(args, "conferma_chiave", null),
             ctx.Project.Revision);
 
