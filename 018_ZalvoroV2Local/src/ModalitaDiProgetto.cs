@@ -271,7 +271,7 @@ public sealed class Officina(
         // failure returns its reason.
         if (classe != EffectClass.EngineeringWrite)
             return new(false,
-                "il permesso di bottega esiste solo per la scrittura dentro " + Assensi.ProgettoDellIde(profiloDi?.Invoke(projectId)?.Id));
+                "il permesso di bottega esiste solo per la scrittura dentro " + Assensi.ProgettoDellIde(ProfiloDi(projectId)?.Id));
         if (!Disponibile) return new(false, "questa installazione non ha il modulo «officina» sulla licenza");
         if (modalita.Per(projectId) != ModalitaAssenso.Officina)
             return new(false, $"il progetto è in modo {modalita.Per(projectId)}, non in Officina");
