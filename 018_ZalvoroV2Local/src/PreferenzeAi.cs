@@ -47,7 +47,7 @@ public sealed class PreferenzeAi {
 	/// <summary>
 	/// Returns null while the conversation has no fixed profile.
 	/// </summary>
-	public ConfigurazioneAi? DellaConversazione(string? id) { lock (_gate) return LeggiFile(Percorso(id)); }
+	public ConfigurazioneAi? DellaConversazione(string? id) { if (id is null) return null; lock (_gate) return LeggiFile(Percorso(id)); }
 	public ConfigurazioneAi Fissa(string id, bool sessionePreesistente) {
 		lock (_gate) {
 			// Once fixed, a profile is returned unchanged, so later edits to the default never
