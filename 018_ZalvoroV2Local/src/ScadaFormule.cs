@@ -34,6 +34,7 @@ public sealed class ImpostaRecordRicettaTool : IToolHandler
     List<RecordRicetta> altri = ricetta.Record.Where(x => !string.Equals(x.Nome, nome, StringComparison.OrdinalIgnoreCase)).ToList();
     if (Args.Bool(a, "togli", false))
     {
+      if (altri.Count == ricetta.Record.Count) throw new ArgumentException($"Nessun record «{nome}» nella ricetta «{ricetta.Nome}».");
       _basi.ImpostaRicetta(progetto, ricetta with { Record = altri }, ctx.Project.Revision);
       return new { ricetta = ricetta.Nome, tolto = nome };
     }
