@@ -98,7 +98,7 @@ public static class TipiDiFile
         {
             // L'ultimo carattere potrebbe essere tagliato a metà: gli ultimi byte restano fuori dalla verifica.
             var coda = Math.Max(0, b.Length - 4);
-            new UTF8Encoding(encoderShouldEmitUTF8Identifier: false, throwOnInvalidBytes: true).GetString(b[..coda]);
+            new UTF8Encoding(encoderShouldEmitUTF8Identifier: false, throwOnInvalidBytes: true).GetDecoder().GetCharCount(b[..coda], flush: false);
             return true;
         }
         catch (ArgumentException)
