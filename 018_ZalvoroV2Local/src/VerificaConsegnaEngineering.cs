@@ -74,6 +74,7 @@ public static class VerificaConsegnaEngineering
                             && r.TryGetProperty("archiviato", out var arc)
                             && arc.ValueKind == JsonValueKind.True
                             && r.TryGetProperty("byte", out var byt)
+                            && byt.ValueKind == JsonValueKind.Number
                             && byt.TryGetInt64(out var dimensione) && dimensione > 0
                             && r.TryGetProperty("sha256", out var sha)
                             && sha.ValueKind == JsonValueKind.String
@@ -267,10 +268,11 @@ public static class VerificaConsegnaEngineering
             return new("provenienza_non_verificata", e.Seq, e.TaskId);
         if (sim.ValueKind == JsonValueKind.True)
             return new("esito_sintetico_non_TIA_reale", e.Seq, e.TaskId);
-        if (!r.TryGetProperty("errori", out var err) || !err.TryGetInt32(out var n))
+        if (!r.TryGetProperty("errori", out var err) || err.ValueKind != JsonValueKind.Number
+            || !err.TryGetInt32(out var n))
             return new("esito_non_interpretabile", e.Seq, e.TaskId);
         int? avvisi = r.TryGetProperty("avvisi", out var avv)
-            && avv.TryGetInt32(out var a) ? a : null;
+            && avv.ValueKind == JsonValueKind.Number && avv.TryGetInt32(out var a) ? a : null;
         return new(n == 0 ? "compilata_nel_registro" : "fallita",
             e.Seq, e.TaskId, n, avvisi);
     }
@@ -292,9 +294,9 @@ public static class VerificaConsegnaEngineering
             || !ReportCompilazione(r, "compilazioneDispositivo",
                 "Device_HW_SW",
                 "Siemens.Engineering.HW.Device", out var dispositivo)
-            || !r.TryGetProperty("errori", out var err) || !err.TryGetInt32(out var n)
+            || !r.TryGetProperty("errori", out var err) || err.ValueKind != JsonValueKind.Number || !err.TryGetInt32(out var n)
             || n != cpu.Errori || !r.TryGetProperty("avvisi", out var avv)
-            || !avv.TryGetInt32(out var a) || a != cpu.Avvisi
+            || avv.ValueKind != JsonValueKind.Number || !avv.TryGetInt32(out var a) || a != cpu.Avvisi
             || hw.ValueKind == JsonValueKind.True != (cpu.Errori == 0)
             || dev.ValueKind == JsonValueKind.True != (dispositivo.Errori == 0))
             return new("esito_non_interpretabile", e.Seq, e.TaskId);
@@ -320,9 +322,9 @@ public static class VerificaConsegnaEngineering
             || livello.ValueKind != JsonValueKind.String
             || livello.GetString() is not ("Success" or "Information" or "Warning" or "Error")
             || !oggetto.TryGetProperty("errori", out var errori)
-            || !errori.TryGetInt32(out var nErrori) || nErrori < 0
+            || errori.ValueKind != JsonValueKind.Number || !errori.TryGetInt32(out var nErrori) || nErrori < 0
             || !oggetto.TryGetProperty("avvisi", out var avvisi)
-            || !avvisi.TryGetInt32(out var nAvvisi) || nAvvisi < 0
+            || avvisi.ValueKind != JsonValueKind.Number || !avvisi.TryGetInt32(out var nAvvisi) || nAvvisi < 0
             || (livello.GetString() == "Error" && nErrori == 0))
             return false;
         report = new(livello.GetString(), nErrori, nAvvisi);
