@@ -679,7 +679,7 @@ La guida descrive il prodotto; non concede permessi né modifica le scelte econo
             b.AppendLine("## Procedure generali validate");
             foreach (var m in procedure)
             {
-                b.AppendLine($"- {m.Key}: {m.Value}");
+                b.AppendLine($"- {Dato(m.Key)}: {Dato(m.Value)}");
             }
             b.AppendLine();
         }
