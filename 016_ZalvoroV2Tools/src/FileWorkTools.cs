@@ -197,15 +197,15 @@ public sealed class EditWorkFileTool : IToolHandler
         });
     }
 
-    /// <summary>Conta le occorrenze non sovrapposte, fermandosi appena ce n'è più di una.</summary>
+    /// <summary>Conta le occorrenze, anche sovrapposte, fermandosi appena ce n'è più di una.</summary>
     private static int Occorrenze(string dentro, string cercato)
     {
-        // Each search resumes after the previous match, so matches never overlap: "aa" in "aaa" is
-        // found once, at index 0. The loop stops at two, since any count above one is rejected the
-        // same way.
+        // Each search resumes one character after the previous match, so overlapping matches
+        // count: "aa" in "aaa" is found twice, at index 0 and 1. The loop stops at two, since any
+        // count above one is rejected the same way.
         int trovate = 0;
         for (int i = dentro.IndexOf(cercato, StringComparison.Ordinal); i >= 0;
-             i = dentro.IndexOf(cercato, i + cercato.Length, StringComparison.Ordinal))
+             i = dentro.IndexOf(cercato, i + 1, StringComparison.Ordinal))
         {
             if (++trovate > 1) return trovate; // basta sapere che è ambiguo
         }
