@@ -26,5 +26,8 @@ public class ConoscenzaTests
         Assert.Equal(1, voce.Utili);
         Assert.True(store.Ritira(c.Id, "conto1", b.Clock.Now));
         Assert.Empty(store.Catalogo(0).Lezioni);
+
+        // Un nome C++ qualificato e un orario non sono indirizzi.
+        store.Invia("conto1", lezione with { Problema = "Dalle 12:30:45 std::vector non si trova in compilazione." }, true, "v1", b.Clock.Now);
     }
 }

@@ -71,11 +71,14 @@ public class FornitoriTests
     public async Task LocaleProvaLaDisciplinaPrimaDelLavoro()
     {
         var gestore = new Gestore((_, corpo) =>
-            RispostaChat(corpo.Contains(LocaleProvider.StrumentoDiProva) ? LocaleProvider.StrumentoDiProva : "eco"));
-        var r = await new LocaleProvider(new HttpClient(gestore), "http://127.0.0.1:9/v1").CompleteAsync(Richiesta(), default);
+            RispostaChat(corpo.Contains(LocaleProvider.StrumentoDiProva) && !corpo.Contains("\"altro\"") ? LocaleProvider.StrumentoDiProva : "eco"));
+        var locale = new LocaleProvider(new HttpClient(gestore), "http://127.0.0.1:9/v1");
+        var r = await locale.CompleteAsync(Richiesta(), default);
 
         Assert.Equal(2, gestore.Ricevute.Count);
         Assert.Contains(LocaleProvider.StrumentoDiProva, gestore.Ricevute[0].Corpo);
         Assert.Equal("eco", Assert.Single(r.ToolCalls).ToolName);
+        // Un altro modello sullo stesso fornitore fa la sua prova, e questo non la passa.
+        await Assert.ThrowsAsync<ModelProviderException>(() => locale.CompleteAsync(Richiesta() with { Model = "altro" }, default));
     }
 }
