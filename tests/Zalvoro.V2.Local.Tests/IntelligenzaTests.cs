@@ -9,6 +9,7 @@ using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Text.Json;
+using System.Text.Json.Nodes;
 using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.DependencyInjection;
 
@@ -105,6 +106,12 @@ public class IntelligenzaTests
         Assert.InRange(addebito, 1, 1_000_000);
         Assert.Equal(0, stato.GetProperty("saldo").GetProperty("prenotatoMicroEuro").GetInt64());
         Assert.Equal(20_000_000 - addebito, stato.GetProperty("saldo").GetProperty("disponibileMicroEuro").GetInt64());
+
+        // Il ragionamento di Anthropic reso da Converti torna al fornitore nella richiesta seguente.
+        var preparata = AnthropicResponses.Prepara(new JsonObject { ["input"] = "prima domanda" }, "claude-prova", 1000);
+        var resa = AnthropicResponses.Converti(JsonNode.Parse("""{"id":"msg_1","stop_reason":"end_turn","content":[{"type":"thinking","thinking":"ci penso","signature":"firma"}],"usage":{"input_tokens":1,"output_tokens":1}}""")!.AsObject(), preparata);
+        var seguito = AnthropicResponses.Prepara(new JsonObject { ["input"] = new JsonArray(resa["output"]![0]!.DeepClone(), new JsonObject { ["role"] = "user", ["content"] = "seconda domanda" }) }, "claude-prova", 1000);
+        Assert.Equal("ci penso", seguito.Corpo["messages"]![0]!["content"]![0]!["thinking"]!.GetValue<string>());
     }
 
     [Fact]
@@ -167,6 +174,21 @@ public class IntelligenzaTests
             Assert.Equal(HttpStatusCode.OK, risposta.StatusCode);
             var corpo = await risposta.Content.ReadFromJsonAsync<JsonElement>();
             Assert.Equal("ciao dal modello locale", corpo.GetProperty("output")[0].GetProperty("content")[0].GetProperty("text").GetString());
+
+            // La porta salvata presa da un altro programma: la nuova installazione ne sceglie un'altra e riparte.
+            await installazione.FermaAsync();
+            var occupata = new Uri(dopo.Profilo!.Endpoint).Port;
+            var altro = new TcpListener(IPAddress.Loopback, occupata);
+            altro.Start();
+            try
+            {
+                installazione.Installa();
+                await installazione.AttendiAsync().WaitAsync(TimeSpan.FromMinutes(2));
+                var reinstallata = await installazione.StatoAsync();
+                Assert.True(reinstallata.Pronto, reinstallata.Errore);
+                Assert.NotEqual(occupata, new Uri(reinstallata.Profilo!.Endpoint).Port);
+            }
+            finally { altro.Stop(); }
         }
         finally
         {
