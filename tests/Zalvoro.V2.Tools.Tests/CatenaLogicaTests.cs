@@ -39,5 +39,17 @@ public class CatenaLogicaTests
         var assente = await p.Esegui(strumento, new { percorso_blocco = "FC_Nastro.scl", bersaglio = "Valvola" });
         Assert.False(assente.Ok);
         Assert.Contains("Motore", assente.Error);
+
+        // Il contatore del FOR non è un'assegnazione: la prima del corpo resta nella catena.
+        p.Scrivi("lavoro", "FC_Ciclo.scl", """
+            FUNCTION "FC_Ciclo" : Void
+            BEGIN
+                FOR #i := 1 TO 3 DO
+                    "Motore" := "Marcia" AND NOT "Termico";
+                END_FOR;
+            END_FUNCTION
+            """);
+        var ciclo = await p.Esegui(strumento, new { percorso_blocco = "FC_Ciclo.scl", bersaglio = "Motore" });
+        Assert.True(ciclo.Ok, ciclo.Error);
     }
 }

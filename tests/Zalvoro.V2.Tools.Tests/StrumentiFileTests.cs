@@ -44,6 +44,12 @@ public class StrumentiFileTests
         var r = await p.Esegui(new EditWorkFileTool(), new { percorso = "a.st", testo_da_sostituire = "X := 1;", testo_nuovo = "X := 2;" });
         Assert.False(r.Ok);
         Assert.Equal("X := 1;\nX := 1;\n", File.ReadAllText(Path.Combine(p.Radice, "lavoro", "a.st")));
+
+        // Due righe vuote di fila contengono "\n\n" in due punti che si sovrappongono.
+        p.Scrivi("lavoro", "b.st", "A := 1;\n\n\nB := 2;\n");
+        var sovrapposto = await p.Esegui(new EditWorkFileTool(), new { percorso = "b.st", testo_da_sostituire = "\n\n", testo_nuovo = "\n" });
+        Assert.False(sovrapposto.Ok);
+        Assert.Equal("A := 1;\n\n\nB := 2;\n", File.ReadAllText(Path.Combine(p.Radice, "lavoro", "b.st")));
     }
 
     [Fact]
