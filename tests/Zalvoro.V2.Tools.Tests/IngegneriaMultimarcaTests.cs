@@ -180,5 +180,6 @@ public class IngegneriaMultimarcaTests
             sha256_atteso = letto.GetProperty("sha256").GetString(), implementazione = "bMotore := bMarcia AND NOT bMotore;" });
         var riletto = await Ok(p, t, "twincat_leggi_progetto", new { percorso = "tc/MAIN.TcPOU" });
         Assert.Equal("bMotore := bMarcia AND NOT bMotore;", riletto.GetProperty("pagina")[0].GetProperty("implementazione").GetString());
+        Assert.StartsWith("<?xml version=\"1.0\" encoding=\"utf-8\"?>\n<TcPlc", File.ReadAllText(Path.Combine(p.Radice, "lavoro", "tc", "MAIN.TcPOU")));
     }
 }

@@ -208,5 +208,9 @@ public sealed class PlcTests(PlcFintoAvviato plc) : IDisposable
         var nome = b.Wb.Plc(b.Progetto.ProjectId).Names.First();
         Json(await Esegui(b, "plc_leggi_campione", new { tag = nome }));
         Json(await EseguiConAssenso(b, "plc_scrivi_tag", new { tag = nome, valore = "1", motivo = "prova" }));
+        var nonCablato = await EseguiConAssenso(b, "plc_scrivi_tag", new { tag = "MOT01_RunningFb", valore = "1", motivo = "prova" });
+        Assert.NotEqual(EsitoStrumento.Riuscita, nonCablato.Esito);
+        b.Wb.Plc(b.Progetto.ProjectId).Set("AN03_PV", "1.0", SampleQuality.Good, null);
+        Assert.False(Json(await Esegui(b, "plc_leggi_campione", new { tag = "AN03_PV" })).GetProperty("utilizzabile").GetBoolean());
     }
 }
