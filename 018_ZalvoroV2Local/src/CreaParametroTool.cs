@@ -48,6 +48,11 @@ public sealed class CreaParametroTool : IToolHandler
         if (tag is null)
             return Task.FromResult(ToolResult.Failure($"Nessun tag '{nomeTag}' in questo progetto."));
 
+        var testoRuolo = Args.Str(args, "ruolo_minimo", "Manutentore");
+        if (!Enum.TryParse<Ruolo>(testoRuolo, true, out var ruolo))
+            return Task.FromResult(ToolResult.Failure(
+                $"Ruolo '{testoRuolo}' sconosciuto: i ruoli sono {string.Join(", ", Enum.GetNames<Ruolo>())}. Non lo sostituisco con un altro."));
+
         var parametro = new Parametro(
             Guid.NewGuid().ToString("n"),
             ctx.Project.ProjectId,
@@ -56,7 +61,7 @@ public sealed class CreaParametroTool : IToolHandler
             Args.Numero(args, "minimo", null),
             Args.Numero(args, "massimo", null),
             Args.Str(args, "unita", tag.Unita),
-            Enum.TryParse<Ruolo>(Args.Str(args, "ruolo_minimo", "Manutentore"), true, out var ruolo) ? ruolo : Ruolo.Manutentore,
+            ruolo,
             Args.Bool(args, "ritentivo", false),
             ctx.Project.Revision);
 
