@@ -127,9 +127,12 @@ public sealed class ScadaTests : IDisposable
         await Riesce("scada_crea_allarme", """{"nome":"Marcia","tag":"Pompa_Marcia","testo_chiave":"allarme.marcia","gravita":"Guasto"}""");
         var sconosciuto = await Esegui("scada_crea_comando",
             """{"nome":"Altro","tag":"Pompa_Comando","conferma_chiave":"comando.altro","genere":"Aggancio"}""");
+        var ruoloSbagliato = await Esegui("scada_crea_comando",
+            """{"nome":"Arresto","tag":"Pompa_Comando","conferma_chiave":"comando.arresto","tag_esito_fisico":"Pompa_Marcia","ruolo_minimo":"Amministatore"}""");
         var elenco = await Riesce("scada_elenca_automazione", "{}");
 
         Assert.False(sconosciuto.Ok);
+        Assert.False(ruoloSbagliato.Ok);
         Assert.Equal("Pompa_Comando", Assert.Single(elenco.GetProperty("comandi").EnumerateArray()).GetProperty("tag").GetString());
         Assert.Equal(5, Assert.Single(elenco.GetProperty("parametri").EnumerateArray()).GetProperty("massimo").GetDouble());
         Assert.Equal("Guasto", Assert.Single(elenco.GetProperty("allarmi").EnumerateArray()).GetProperty("gravita").GetString());
@@ -162,12 +165,14 @@ public sealed class ScadaTests : IDisposable
 
         await Riesce("scada_imposta_ricetta", """{"nome":"Produzione","voci":[{"tag":"Setpoint","minimo":0,"massimo":90}]}""");
         await Riesce("scada_imposta_record_ricetta", """{"ricetta":"Produzione","nome":"Prodotto_A","valori":{"Setpoint":65}}""");
+        var recordAssente = await Esegui("scada_imposta_record_ricetta", """{"ricetta":"Produzione","nome":"Prodotto_B","togli":true}""");
         await Riesce("scada_imposta_ricetta", """{"nome":"Vecchia","voci":[{"tag":"Setpoint","minimo":0,"massimo":10}]}""");
         await Riesce("scada_togli_ricetta", """{"nome":"Vecchia"}""");
         await Riesce("scada_imposta_storico", """{"aggiungi_tag":"Setpoint","ogni_s":5}""");
         await Riesce("scada_imposta_logo", """{"percorso":"logo.png"}""");
         var base_ = await Riesce("scada_mostra_base", "{}");
 
+        Assert.False(recordAssente.Ok);
         var ricetta = Assert.Single(base_.GetProperty("ricette").EnumerateArray());
         Assert.Equal(65, ricetta.GetProperty("record")[0].GetProperty("valori").GetProperty("Setpoint").GetDouble());
         Assert.Equal(5, Assert.Single(base_.GetProperty("storico").GetProperty("serie").EnumerateArray()).GetProperty("ogniS").GetInt32());
