@@ -8,7 +8,7 @@ public static class RegoleEngineeringTia
 {
     public static string Nome(string nome)
     {
-        if (nome == null || !Regex.IsMatch(nome, "^[A-Za-z_][A-Za-z0-9 _-]{0,49}$") || nome.EndsWith(" ", StringComparison.Ordinal) ||
+        if (nome == null || !Regex.IsMatch(nome, "^[A-Za-z_][A-Za-z0-9 _-]{0,49}\\z") || nome.EndsWith(" ", StringComparison.Ordinal) ||
             Regex.IsMatch(nome, "^(CON|PRN|AUX|NUL|COM[1-9]|LPT[1-9])$", RegexOptions.IgnoreCase))
             throw new InvalidOperationException("Nome non valido: usa da 1 a 50 lettere ASCII, cifre, spazi interni, trattini o underscore; inizia con lettera o underscore.");
         return nome;
@@ -23,7 +23,7 @@ public static class RegoleEngineeringTia
 
     public static string Impronta(string impronta)
     {
-        if (impronta == null || !Regex.IsMatch(impronta, "^[0-9a-fA-F]{64}$"))
+        if (impronta == null || !Regex.IsMatch(impronta, "^[0-9a-fA-F]{64}\\z"))
             throw new InvalidOperationException("impronta_hardware deve essere lo SHA-256 restituito da tia_stato_engineering sulla revisione corrente.");
         return impronta.ToLowerInvariant();
     }
