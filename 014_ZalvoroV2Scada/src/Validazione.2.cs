@@ -62,15 +62,15 @@ public static class Validazione
     public static IReadOnlyList<Difetto> Recapito(Recapito r, Dispositivo d)
     {
         var errori = new List<Difetto>();
-        // Un S7 senza parametri propri non ha altro da controllare.
-        if (d.Protocollo == "S7" && r.Parametri is not { Count: > 0 })
-            return errori;
+        // Un S7 senza parametri propri salta Bersagli; i tempi si controllano lo stesso.
+        var s7SenzaParametri = d.Protocollo == "S7" && r.Parametri is not { Count: > 0 };
         if (d.Protocollo != "S7" && (r.Rack != 0 || r.Slot != 0))
             errori.Add(new("recapito", $"Rack e slot sono di S7: con {d.Protocollo} non si usano."));
 
-        foreach (var motivo in Bersagli.Costruisci(
-                     d.Protocollo, r.Host, r.Porta, r.Rack, r.Slot, d.Opzioni, r.Parametri).Errori)
-            errori.Add(new("recapito", motivo));
+        if (!s7SenzaParametri)
+            foreach (var motivo in Bersagli.Costruisci(
+                         d.Protocollo, r.Host, r.Porta, r.Rack, r.Slot, d.Opzioni, r.Parametri).Errori)
+                errori.Add(new("recapito", motivo));
 
         if (r.PollMs <= 0) errori.Add(new("pollMs", "Il periodo di acquisizione dev'essere maggiore di zero."));
         if (r.ScadutoDopoMs <= 0) errori.Add(new("scadutoDopoMs", "Senza un tempo di scadenza un campione vecchio di " +
