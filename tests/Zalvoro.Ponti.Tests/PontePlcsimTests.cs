@@ -54,10 +54,12 @@ public sealed class PontePlcsimTests
 
         // Un altro processo rilegge lo stesso byte per simbolo.
         var leggi = Richiesta(new { Comando = "live", IstanzaLive = "Banco_1", OperazioneLive = "leggi",
-            VociLive = new[] { new { Indirizzo = "Marcatore", Tipo = "Byte", Valore = "" } } }, out _);
+            VociLive = new[] { new { Indirizzo = "Marcatore", Tipo = "Byte", Valore = "" }, new { Indirizzo = "MD10", Tipo = "Byte", Valore = "" } } }, out _);
         var campione = leggi.GetProperty("risposta").GetProperty("campioni")[0];
         Assert.Equal("Good", campione.GetProperty("qualita").GetString());
         Assert.Equal(165, campione.GetProperty("valore").GetInt32());
+        // Un indirizzo doppia parola letto come Byte non da' per buono il byte 13.
+        Assert.Equal("Bad", leggi.GetProperty("risposta").GetProperty("campioni")[1].GetProperty("qualita").GetString());
     }
 
     [Fact]

@@ -191,6 +191,8 @@ public sealed class TiaCreaProgettoPontiTests(PontiSiemens banco)
     {
         using var p = new ProgettoDiProva();
         using var env = banco.Ambiente(p);
+        var aCapo = await p.Esegui(new TiaCreaProgettoTool(env), new { nome = "Nuovo\n", id_operazione = Guid.NewGuid().ToString() });
+        Assert.Contains("Nome non valido", aCapo.Error);
         var crea = await p.Esegui(new TiaCreaProgettoTool(env), new { nome = "Nuovo", id_operazione = Guid.NewGuid().ToString() });
         Assert.True(crea.Ok, crea.Error);
         var sessione = env.Require(p.Progetto.ProjectId);
