@@ -43,6 +43,18 @@ public sealed class PacchettoTests : IDisposable
     }
 
     [Fact]
+    public void UnFileCheIniziaColBomPassaLaVerifica()
+    {
+        var contenuto = Contenuto();
+        contenuto = contenuto with { File = new Dictionary<string, string>(contenuto.File) { ["testi/en.json"] = "\uFEFF{}" } };
+        var fatto = Costruttore.Costruisci(contenuto, Path.Combine(_cartella, "a.zip"), "Zalvoro");
+
+        var esito = Verificatore.Verifica(fatto.Percorso, "1.0.0");
+
+        Assert.Empty(esito.Guasti);
+    }
+
+    [Fact]
     public void UnFileNonDichiaratoNelManifestoFaRifiutareIlPacchetto()
     {
         var fatto = Costruttore.Costruisci(Contenuto(), Path.Combine(_cartella, "a.zip"), "Zalvoro");

@@ -17,6 +17,15 @@ public class ValidazioneTests
     }
 
     [Fact]
+    public void UnRecapitoS7SenzaParametriConPeriodoZeroSiSegnala()
+    {
+        var plc = new Dispositivo("plc", "p", "PLC_1", GenereDispositivo.Plc, "S7", "", "", "PLC_1", "r", DateTimeOffset.UnixEpoch, null);
+        var recapito = new Recapito("e", "plc", Ambiente.Banco, "127.0.0.1", 102, 0, 1, 0, 2000);
+
+        Assert.Equal("pollMs", Assert.Single(Validazione.Recapito(recapito, plc)).Campo);
+    }
+
+    [Fact]
     public void UnaMailboxVaOsservataPerAlmenoTrePeriodiDiLettura()
     {
         var tag = new[]

@@ -73,6 +73,13 @@ public class LettoriTests
     }
 
     [Fact]
+    public void UnaParolaFuoriDaUnIstruzioneInUnRungSiSegnala()
+    {
+        Assert.Empty(LettoreRll.Controlla("XIC(Avvio) OTE(Motore)"));
+        Assert.Contains(LettoreRll.Controlla("Avvio XIC(Avvio)OTE(Motore)"), e => e.StartsWith("testo fuori"));
+    }
+
+    [Fact]
     public void UnaSezioneControlExpertConBlocchiVarVieneRifiutata()
     {
         Assert.Empty(StControlExpert.Controlla("IF a THEN\n  b := 1;\nEND_IF;\n"));
