@@ -47,22 +47,22 @@ public static class FatturaHtml
 <div class=""riga"" style=""margin-top:22px"">
   <div>
     <div class=""etichetta"">Fornitore</div>
-    <strong>{E(a.Denominazione)}</strong><br>
-    {E(a.Indirizzo)}<br>
-    {E(a.Cap)} {E(a.Comune)} {E(a.Provincia)} — {E(a.Nazione)}<br>
-    P. IVA {E(a.PartitaIva)}{(string.IsNullOrWhiteSpace(a.CodiceFiscale) ? "" : " · C.F. " + E(a.CodiceFiscale))}<br>
-    {(string.IsNullOrWhiteSpace(a.Pec) ? "" : "PEC " + E(a.Pec) + "<br>")}
-    Regime fiscale {E(a.RegimeFiscale)}
+    <strong>{E(a?.Denominazione)}</strong><br>
+    {E(a?.Indirizzo)}<br>
+    {E(a?.Cap)} {E(a?.Comune)} {E(a?.Provincia)} — {E(a?.Nazione)}<br>
+    P. IVA {E(a?.PartitaIva)}{(string.IsNullOrWhiteSpace(a?.CodiceFiscale) ? "" : " · C.F. " + E(a?.CodiceFiscale))}<br>
+    {(string.IsNullOrWhiteSpace(a?.Pec) ? "" : "PEC " + E(a?.Pec) + "<br>")}
+    Regime fiscale {E(a?.RegimeFiscale)}
   </div>
   <div>
     <div class=""etichetta"">Cliente</div>
-    <strong>{E(c.Denominazione)}</strong><br>
-    {E(c.Indirizzo)}<br>
-    {E(c.Cap)} {E(c.Comune)} {E(c.Provincia)} — {E(c.Nazione)}<br>
-    {(string.IsNullOrWhiteSpace(c.PartitaIva) ? "" : "P. IVA " + E(c.PartitaIva) + "<br>")}
-    {(string.IsNullOrWhiteSpace(c.CodiceFiscale) ? "" : "C.F. " + E(c.CodiceFiscale) + "<br>")}
-    {(string.IsNullOrWhiteSpace(c.CodiceDestinatario) ? "" : "Codice destinatario " + E(c.CodiceDestinatario) + "<br>")}
-    {(string.IsNullOrWhiteSpace(c.Pec) ? "" : "PEC " + E(c.Pec))}
+    <strong>{E(c?.Denominazione)}</strong><br>
+    {E(c?.Indirizzo)}<br>
+    {E(c?.Cap)} {E(c?.Comune)} {E(c?.Provincia)} — {E(c?.Nazione)}<br>
+    {(string.IsNullOrWhiteSpace(c?.PartitaIva) ? "" : "P. IVA " + E(c?.PartitaIva) + "<br>")}
+    {(string.IsNullOrWhiteSpace(c?.CodiceFiscale) ? "" : "C.F. " + E(c?.CodiceFiscale) + "<br>")}
+    {(string.IsNullOrWhiteSpace(c?.CodiceDestinatario) ? "" : "Codice destinatario " + E(c?.CodiceDestinatario) + "<br>")}
+    {(string.IsNullOrWhiteSpace(c?.Pec) ? "" : "PEC " + E(c?.Pec))}
   </div>
 </div>
 
@@ -96,7 +96,7 @@ public static class FatturaHtml
         }
 
         sb.Append($@"<div class=""nota"">Pagata con carta.{(f.Crediti > 0 ? " " + E(f.Crediti.ToString("N0", CultureInfo.GetCultureInfo("it-IT"))) + " crediti Zalvoro accreditati." : "")}
-{(string.IsNullOrWhiteSpace(a.Iban) ? "" : "IBAN " + E(a.Iban))}</div>
+{(string.IsNullOrWhiteSpace(a?.Iban) ? "" : "IBAN " + E(a?.Iban))}</div>
 </body>
 </html>");
 
