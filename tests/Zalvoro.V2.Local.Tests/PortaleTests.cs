@@ -183,6 +183,14 @@ public class PortaleTests(SostitutiAvviati sostituti) : IClassFixture<SostitutiA
         Assert.Equal("valida", await Esito("DE123456789"));
         Assert.Equal("non-valida", await Esito("DE999999999"));
         Assert.Equal("Kunde GmbH", (await s.Http.GetFromJsonAsync<JsonElement>("/api/conto/anagrafica")).GetProperty("denominazione").GetString());
+        // Un cliente italiano senza CAP: il messaggio che lo chiede, non un errore del servizio.
+        var senzaCap = await s.Http.PostAsJsonAsync("/api/conto/anagrafica", new
+        {
+            azienda = true, denominazione = "Cliente Spa", partitaIva = "01111111116", codiceFiscale = "01111111116",
+            indirizzo = "Via Roma 1", comune = "Milano", provincia = "MI", nazione = "IT", codiceDestinatario = "0000000",
+        });
+        Assert.Equal(HttpStatusCode.BadRequest, senzaCap.StatusCode);
+        Assert.Contains("CAP", await senzaCap.Content.ReadAsStringAsync());
     }
 
     [Fact]
