@@ -12,9 +12,9 @@ namespace Zalvoro.V2.Local;
 
 public static partial class Servizio
 {
-    private sealed partial class mt
+    private sealed partial class RotteDeiProgetti
     {
-        internal void dcv()
+        internal void MappaProgetti()
         {
             var testS7InCorso = new SemaphoreSlim(1, 1);
             app.MapGet("/api/progetti", ElencaProgetti);

@@ -160,7 +160,7 @@ public static partial class Servizio
             rotte.MappaLicenza();
             rotte.MappaAgente();
             MappaTurnoDellAgente(app);
-            new mt { app = app, gestori = new Gestori() }.dcv();
+            new RotteDeiProgetti { app = app, gestori = new Gestori() }.MappaProgetti();
             MappaConversazioniEMcp(app);
             app.MappaLinguaInterfaccia();
             // La configurazione dell'AI e il modello locale: installazione e ponte Responses.
@@ -193,7 +193,7 @@ public static partial class Servizio
 
 public static partial class Servizio
 {
-    private sealed partial class mt
+    private sealed partial class RotteDeiProgetti
     {
         internal WebApplication app = null!;
         internal Gestori gestori = null!;
