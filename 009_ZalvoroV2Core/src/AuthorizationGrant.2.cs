@@ -11,7 +11,7 @@ namespace Zalvoro.V2.Core;
 /// Non è l'autorizzazione a SCRIVERE nel progetto in generale, non è quella a
 /// FAR ESEGUIRE un'operazione file generica, e non è la sola autorizzazione a
 /// collegarsi a un'API o a un servizio a runtime (quella si dà alla connessione sul
-/// proprio confine, vedi <c>api-authorization.md</c>): serve in aggiunta a quelle
+/// proprio confine): serve in aggiunta a quelle
 /// per l'effetto che il singolo comando dev'esercire.
 ///
 /// Il campo <see cref="Ambito"/> aggiunge, facoltativo, la DELIMITAZIONE dell'effetto

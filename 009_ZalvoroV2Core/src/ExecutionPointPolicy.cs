@@ -194,7 +194,7 @@ public sealed class ExecutionPointPolicy : IAuthorizationPolicy
     }
 
     /// <summary>
-    /// Comprobación EN EL PUNTO DE EJECUCIÓN (TRON.NET-022 sincronía TOCTOU cerrada): reevalúa en ese instante
+    /// Comprobación EN EL PUNTO DE EJECUCIÓN (sincronía TOCTOU cerrada): reevalúa en ese instante
     /// y consume el permiso de un solo uso junto con la comprobación. Lanza si la comprobación no supera.
     /// </summary>
     public string? ConsumeForExecution(AuthorizationRequest r, DateTimeOffset now)

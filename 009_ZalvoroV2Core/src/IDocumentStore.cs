@@ -5,7 +5,7 @@ public interface IDocumentStore
     PlantDocument Add(PlantDocument doc, IReadOnlyList<DocumentChunk> chunks);
     IReadOnlyList<PlantDocument> ForProject(string projectId);
     // Ogni revisione caricata, dalla più recente: lo storico dietro "Vedi storico"
-    // (doc/90 §8.2) e il fondamento del confronto fra due revisioni.
+    // e il fondamento del confronto fra due revisioni.
     IReadOnlyList<PlantDocument> Revisioni(string projectId, string fileName);
     PlantDocument Find(string projectId, string documentId);
     /// <summary>Il documento già presente: stesso contenuto (sha256) e, se <paramref name="sourcePath"/> è dato, stesso percorso d'origine.</summary>

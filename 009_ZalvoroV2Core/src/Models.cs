@@ -2,7 +2,7 @@ namespace Zalvoro.V2.Core;
 
 public static class ModuliQuaravia
 {
-    // --- Teleassistenza remota (doc/84, doc/85) ---
+    // --- Teleassistenza remota ---
     public const string Teleassistenza = "teleassistenza";
 }
 
@@ -10,19 +10,19 @@ public static class ModuliQuaravia
 /// Il genere di domanda che l'Agente Codex pone sospendendo il turno. Le tre voci
 /// alla base: un comando e un'approvazione degli strumenti sono già trattenuti
 /// prima dell'esecuzione; una modifica di file passa dal cancello comune di Zalvoro
-/// a sua volta da sospendere (FR6.4-040..064). La quarta — `Elicitazione` — è
+/// a sua volta da sospendere. La quarta — `Elicitazione` — è
 /// aggiuntiva e viene dallo *strumento MCP stesso*, non da Codex: la parte che di
 /// solito chiede al modello quale orizzonte di progettazione adottare.
 /// </summary>
 public enum GenereApprovazione { Comando, ModificaFile, Permesso, Domanda, Elicitazione }
 
-/// <summary>Come si conclude il modo di esecuzione del turno (test doc/69 §8, B1 doc/69 §5).</summary>
+/// <summary>Come si conclude il modo di esecuzione del turno.</summary>
 public enum EsitoTurno { Completato, Interrotto, Fallito, QuotaEsaurita, Ignoto }
 
 /// <summary>
-/// Il backend di esecuzione al quale la Sessione delega un'intenzione (doc/69 §10,
-/// GT0). Scelta in impostazione chiusa fra tre modi di trattare il medesimo strumento
-/// — <see cref="ClientMcp"/> è il terzo, del GT1′ (doc/70): il Zalvoro Core espone il
+/// Il backend di esecuzione al quale la Sessione delega un'intenzione.
+/// Scelta in impostazione chiusa fra tre modi di trattare il medesimo strumento
+/// — <see cref="ClientMcp"/> è il terzo: il Zalvoro Core espone il
 /// proprio catalogo tipizzato *come* server MCP e lo consegna a un client che lo ha
 /// già preso in carico come proprio, senza policy né sessione del Core nel mezzo.
 /// </summary>
@@ -42,8 +42,8 @@ public enum StopReason
     Cancelled,
     ProviderError,
     IndeterminatePhysicalOperation,
-    /// Il motore sospende in attesa di un rifornimento del ciclo (doc/69 §7.5,
-    /// fase B1): la destinazione del verdetto `QuotaExhausted`. Non è un errore,
+    /// Il motore sospende in attesa di un rifornimento del ciclo:
+    /// la destinazione del verdetto `QuotaExhausted`. Non è un errore,
     /// non chiude la sessione, non esiste un verificatore: al rifornimento il
     /// giro riprende dal punto esatto.
     CreditiInsufficienti,
@@ -51,11 +51,11 @@ public enum StopReason
     /// una. Stavano finendo in `Conclusa`, indistinguibili dalla risposta vera:
     /// così, abilitato il backend di Codex, una risposta interrotta dalla rete
     /// sembrava la verifica portata a termine — e i turni non arrivavano mai in
-    /// `Interrotto` (doc/86 §6 I2).
+    /// `Interrotto`.
     RispostaTroncata,
     /// Il modello ha rifiutato di rispondere alla richiesta. Separato dalla
     /// risposta troncata per un motivo esatto: quella invita a riprovare, questa
-    /// chiede di cambiare richiesta (doc/86 §6 I3).
+    /// chiede di cambiare richiesta.
     RifiutoDelModello,
     /// Motivo scritto da una versione più recente: letto, non riconosciuto.
     Unknown,
@@ -65,5 +65,5 @@ public enum StopReason
 public enum EsitoRisposta { Ignoto, Conclusa, Strumenti, Troncata, Rifiuto }
 
 
-/// <summary>Un turno di conversazione con il modello (FR6.4, test doc/61 §6).</summary>
+/// <summary>Un turno di conversazione con il modello.</summary>
 public enum ModelRole { System, User, Assistant, ToolResult }

@@ -1,8 +1,8 @@
 namespace Zalvoro.V2.Core;
 
-// --- Memoria (FR6.4-040..062), onestà interattiva ---
+// --- Memoria, onestà interattiva ---
 
-// --- Autorizzazioni (FR6.4-063..092), onestà interattiva ---
+// --- Autorizzazioni, onestà interattiva ---
 
 public enum EffectClass
 {
@@ -16,17 +16,17 @@ public enum EffectClass
 
 // --- Supply chain delle fonti ---
 // Qui è presidiata la fonte; nessuna fonte dichiara una soglia di confidenza:
-// stabilire quanto una fonte basti è lavoro riservato al Banco (doc/75 §4.2).
+// stabilire quanto una fonte basti è lavoro riservato al Banco.
 public enum SourceKind { Document, SourceCode, ToolResult, LiveSample, UserStatement, ModelInference, ProjectFile, ArchiveExport, EngineeringResult, CompilationLog }
 public enum StatoCollegamento
 {
     NonCollegato, InCorso, Autenticato, Indisponibile,
-    // Esiti distinti al proprio posto (doc/69 §7.5), visibili all'operatore.
+    // Esiti distinti al proprio posto, visibili all'operatore.
     PianoNonAbilitato, ReteAssente, QuotaEsaurita, ErroreServizio, SessioneScaduta
 }
 
 /// <summary>
-/// Ciò di cui il Rifornimento dice la verità sul diritto (doc/74 GT5 F1):
+/// Ciò di cui il Rifornimento dice la verità sul diritto:
 /// <c>Valido</c> copre con margine; <c>InTolleranza</c> dice che il dato è
 /// vecchio ma il ciclo ha ancora il passo alto, e l'agente spiega la scena
 /// anziché aspettare una conferma che non verrebbe mai; <c>Assente</c> non ha
@@ -36,11 +36,11 @@ public enum StatoCollegamento
 public enum StatoDiritto { Sconosciuto, Valido, InTolleranza, Scaduto, Assente, Esaurito }
 
 /// <summary>
-/// La qualità di un campione, come FR7.1 la modella: il defunto *ha un valore
-/// proprio e speciale* — "non ha più un valore sapiente presente" (FR5.4-022).
+/// La qualità di un campione: il defunto *ha un valore
+/// proprio e speciale* — "non ha più un valore sapiente presente".
 /// Separarlo dall'<c>Inhibit</c> ambientale è ciò che permette di non
-/// destrutturare la forma di un valore sospeso (doc/83 N1; doc/70 "così come
-/// sono", FR7.5-094, FR7.4-010): <c>Valore</c> e la *sua* qualità restano
+/// destrutturare la forma di un valore sospeso:
+/// <c>Valore</c> e la *sua* qualità restano
 /// leggibili quando lo stesso campione si muove in <c>PersonalitàInibita</c>.
 /// </summary>
 public enum SampleQuality { Absent, Good, Uncertain, Bad, Stale }
@@ -51,9 +51,9 @@ public enum TaskEventKind
     TaskCreated, UserMessage, AssistantMessage, IntensitySelected, ToolCallRequested, AuthorizationRequired, AuthorizationGranted, AuthorizationDenied,
     ToolCallStarted, ToolCallCompleted, ToolCallFailed, ToolCallIndeterminate, ArtifactSaved, OpenQuestionRecorded, UntrustedInstructionFlagged,
     BudgetReserved, BudgetSettled, BudgetReleased, TaskPaused, TaskResumed, TaskStopped, RispostaTroncata, SkillUsata,
-    // Tassonomia dell'esperienza dell'operatore (test doc/69 §8, S5).
+    // Tassonomia dell'esperienza dell'operatore.
     ErroreAgente, EsitoTurnoAgente, ConfermaAutomaticaMotore,
-    // Le attività della sessione Codex durante il turno (doc/77 F2): la forma Zalvoro
+    // Le attività della sessione Codex durante il turno: la forma Zalvoro
     // di un MCP Tool Call o Command Execution, appresa da uno `ItemStarted` o
     // `ItemCompleted` del backend. Fatti di *che cosa* l'agente ha eseguito e con
     // quale esito, non un segreto del modello: il pennello li mette in scena con la

@@ -6,7 +6,7 @@
  */
 namespace Zalvoro.V2.Core;
 
-// TRON.NET-026. En la V1 un dato del modelo podía parecer una medición habiéndose modelado sin observar nada.
+// En la V1 un dato del modelo podía parecer una medición habiéndose modelado sin observar nada.
 // La procedencia distingue lo observado de lo inferido y pone la fecha que lo mide.
 // No sustituye a la autorización: un campo observado y bien fechado describe un estado, no da permiso para cambiarlo.
 
@@ -42,7 +42,7 @@ public sealed record Provenance(
 
     /// <summary>
     /// Redacción para el operador: qué es el dato y de dónde sale. Es lo que separa una medición observada de una
-    /// inferencia del modelo (TRON.NET-026).
+    /// inferencia del modelo.
     /// </summary>
     public string Describe(DateTimeOffset now)
     {

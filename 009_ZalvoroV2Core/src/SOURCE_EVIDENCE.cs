@@ -9,12 +9,12 @@ public interface IRisolutoreFonti
 
 /// <summary>
 /// Un evento del turno sia quando nasce sia quando viene riletto dal registro
-/// (doc/85 — il dizionario unico): la stessa forma per entrambi, perché non
+/// (il dizionario unico): la stessa forma per entrambi, perché non
 /// esistono due storie della medesima cosa. Il testo è <i>derivato</i>, non
 /// scelto: il formato che la riga portava fin dalla prima redazione diventava
 /// prescrittivo dal momento in cui il pennello aveva "le stesse parole del
 /// registro" scritte a mano — e la teleassistenza non si accorgeva più della
-/// storia (FR5.4-027, dove è nato, e FR5.4-042 che lo ha ampliato alle domande).
+/// storia.
 /// </summary>
 public enum TipoEventoAgente
 {
@@ -32,12 +32,12 @@ public enum TipoEventoAgente
     ConfermaAutomatica,       //             — l'automa del banco ha risposto da sé
     TurnoConcluso,            // .Completed — ha uno Stato: Conclusa | Interrotta | Fallita
     QuotaAggiornata,          // RateLimitUpdated: lo stato della finestra di consumo
-    Compattazione,            // ContextCompacted: il modello riordina la propria memoria di contesto (SA; doc/95 §10.5)
+    Compattazione,            // ContextCompacted: il modello riordina la propria memoria di contesto
     Errore,                   // DomainError .Errore / .Tempestato
-    // Le Collaborazioni Codex (doc/96 §4.1): la vita di un agente delegato, adottata
+    // Le Collaborazioni Codex: la vita di un agente delegato, adottata
     // nel dizionario unico del turno perché il pennello, il registro e i file Thread
-    // la leggano da una sola fonte. `MessaggioIniziato`, con `MessaggioAgente` che in
-    // F1 sapeva dire soltanto le conclusioni (`AGENT_MESSAGE_COMPLETED`, F2).
+    // la leggano da una sola fonte. `MessaggioIniziato`, con `MessaggioAgente` che
+    // prima sapeva dire soltanto le conclusioni (`AGENT_MESSAGE_COMPLETED`).
     MessaggioIniziato,
     Collaborazione,
 }

@@ -1,6 +1,6 @@
 namespace Zalvoro.V2.Core;
 
-/// <summary>Una riga del log append-only di un task (TaskEvent.cs). Modello da (B.1).</summary>
+/// <summary>Una riga del log append-only di un task (TaskEvent.cs).</summary>
 public sealed record TaskEvent(
     long Seq,              // monotonico per processo, ordine totale fra task
     string TaskId,

@@ -8,21 +8,21 @@
  */
 namespace Zalvoro.V2.Core;
 
-// ---- Payload tipati dei TaskEventKind introdotti dall'Alto Controllo (IMPLEMENTATION-PLAN.md, B.1) ----
+// ---- Payload tipati dei TaskEventKind introdotti dall'Alto Controllo ----
 
-/// <summary>Messaggio di chat dell'utente. Callout, mai inviato silenziosamente durante un turno agente (B.3).</summary>
+/// <summary>Messaggio di chat dell'utente. Callout, mai inviato silenziosamente durante un turno agente.</summary>
 public sealed record UserMessagePayload(string Text);
 
 /// <summary>
-/// Errore di turno interrogabile: il pannello errori del workbench legge questi (5.8) anzicché
-/// marcare lo stato a mano dagli adapter (Divieto D13).
+/// Errore di turno interrogabile: il pannello errori del workbench legge questi anzicché
+/// marcare lo stato a mano dagli adapter.
 /// </summary>
 public sealed record ErroreAgentePayload(string Turno, string Messaggio, string? Dettaglio);
 
 /// <summary>
 /// Esito analizzato di un turno agente. Il TaskController chiude in DoneToReview solo su esito
 /// Completato, avanza in ActiveAwaitingInput/ActiveCoordinating su ConClaim, e segna Blocked su
-/// errori di turno reali (non su output transienti — FM8).
+/// errori di turno reali (non su output transienti).
 /// </summary>
 public sealed record EsitoTurnoAgentePayload(string Turno, EsitoTurno Esito, string? Dettaglio);
 
@@ -33,11 +33,11 @@ public sealed record EsitoTurnoAgentePayload(string Turno, EsitoTurno Esito, str
 public sealed record ConfermaAutomaticaPayload(string? Turno, string Motivo);
 
 /// <summary>
-/// Approvazione di un comando di motore ad alto rischio (realizzazione integrale di 5.9 / E.5):
+/// Approvazione di un comando di motore ad alto rischio:
 /// le bussole "Apri Claude Code / Codex" e "Lancia" richiedevano conferma a modal nell'adapter.
 /// L'articolazione e l'autorizzazione stanno nella sessione di progetto dell'Alto Controllo: la Hall
 /// consegna questo evento nella sessione giusta e blocca finché non arriva la decisione. I prompt NON
-/// hanno un percorso di autorizzazione: non creano approvazioni (Divieto D6).
+/// hanno un percorso di autorizzazione: non creano approvazioni.
 /// </summary>
 public sealed record ApprovazioneMotorePayload(
     string Fase, string Domanda, string Genere, string Descrizione,
