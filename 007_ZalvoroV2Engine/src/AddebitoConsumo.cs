@@ -6,7 +6,7 @@ namespace Zalvoro.V2.Engine;
 /// Contratto tra chi consuma e l'economia. Non conosce l'ammissione, l'automazione, i partecipanti: conosce i
 /// consumi e basta.
 ///
-/// ### Perché è qui e non nell'ammissione (CA-721)
+/// ### Perché è qui e non nell'ammissione
 ///
 /// l'attribuzione era scritta dentro l'ammissione e dentro l'automazione: il giorno in cui una terza
 /// superficie ha scritto sul conto, si sarebbe saputo dedurre l'autore dalla tabella in modo soltanto

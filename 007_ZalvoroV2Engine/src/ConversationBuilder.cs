@@ -185,7 +185,7 @@ public static class ConversationBuilder
                     }
 
                 // Esito ignoto: il fatto va comunicato senza nasconderlo, ma rimane dichiarato
-                // come da accertare (§17.12: non possiamo sapere se è fallito).
+                // come da accertare (non possiamo sapere se è fallito).
                 case TaskEventKind.ToolCallIndeterminate:
                     {
                         Flush();

@@ -24,13 +24,13 @@ namespace Zalvoro.V2.Engine;
 /// 2. si calcola l'impronta di ciò che si vuole fare e si scrive un <see cref="TaskEventKind.ToolCallRequested"/>;
 /// 3. la politica decide con <see cref="IAuthorizationPolicy.Evaluate"/>: se chiede approvazione
 ///    l'attività resta <c>WaitingForApproval</c> e lo strumento non viene eseguito
-///    — una chiamata di strumento non approvata non esiste (F-01);
+///    — una chiamata di strumento non approvata non esiste;
 /// 4. solo <b>adesso</b> si consuma il permesso e si parte.
 ///
 /// Se il gestore non esiste: chiamata iscritta lo stesso, esito <c>Sconosciuto</c>; se il suo
 /// argomento non è JSON: chiamata iscritta lo stesso, esito <c>ArgomentiNonValidi</c>.
-/// <see cref="OperationCanceledException"/> non si confonde con 'fallita' (F-28): l'esito è
-/// <b>ignoto</b>, e il ciclo non lo rimanda da capo (P2.md, rilancio/ignote).
+/// <see cref="OperationCanceledException"/> non si confonde con 'fallita': l'esito è
+/// <b>ignoto</b>, e il ciclo non lo rimanda da capo.
 /// </summary>
 public sealed class EsecutoreStrumenti
 {
@@ -239,7 +239,7 @@ public sealed class EsecutoreStrumenti
         }
         catch (OperationCanceledException)
         {
-            // Annullamento a metà: non è "fallita", l'esito non è noto (P2.md, rilancio/ignote).
+            // Annullamento a metà: non è "fallita", l'esito non è noto.
             return Esito(EsitoStrumento.Ignota, callId, nomeStrumento, classe, impronta,
                 $"interrotta durante '{nomeStrumento}' ({classe}): esito non noto, nessun reinvio automatico", permesso);
         }
@@ -326,7 +326,7 @@ public sealed class EsecutoreStrumenti
             }
             catch (JsonException)
             {
-                // Un evento terminale corrotto non ferma il lavoro (P2.md, impegni vivi).
+                // Un evento terminale corrotto non ferma il lavoro.
                 continue;
             }
 

@@ -4,7 +4,7 @@ using System.Text.Json.Serialization;
 namespace Zalvoro.V2.Engine;
 
 /// <summary>
-/// La forma unica con cui ogni strumento dell'agente dichiara come è andata. (CA-951)
+/// La forma unica con cui ogni strumento dell'agente dichiara come è andata.
 ///
 /// <b>Che cosa risolve.</b> Fino a qui l'esito era una stringa di testo decidere se proseguire, riformularla o
 /// chiedere dava come risolta una chiamata che aveva fallito. La colonna <c>righe</c>

@@ -37,7 +37,7 @@ public sealed class SqliteDocumentStore : IDocumentStore
     /// <summary>
     /// Aggiunge un documento con il suo testo a pezzi. Se sotto lo stesso nome
     /// c'è già un documento vivo, ne diventa la revisione successiva: quello
-    /// vecchio resta, collegato, è la «versione» che il capitolo 2.7 chiede.
+    /// vecchio resta, collegato, è la «versione» che si chiede.
     /// Tutto in una transazione sola.
     /// </summary>
     public PlantDocument Add(PlantDocument doc, IReadOnlyList<DocumentChunk> chunks)
@@ -233,7 +233,7 @@ public sealed class SqliteDocumentStore : IDocumentStore
     /// <summary>
     /// Ricerca a parole chiave sulle schede in vigore, classificata per
     /// pertinenza. È sufficiente per la prima via della gerarchia dei
-    /// riferimenti (capitolo 2.6).
+    /// riferimenti.
     /// </summary>
     public IReadOnlyList<SearchHit> Search(string projectId, string query, int limit) =>
         SearchDetailed(projectId, query, limit).Hits;

@@ -1,7 +1,7 @@
 namespace Zalvoro.V2.Engine;
 
 /// <summary>
-/// Stato di un elemento in coda. (CA-875)
+/// Stato di un elemento in coda.
 /// </summary>
 /// <remarks>
 /// Un enum e non una stringa libera per lo stesso motivo di <c>StatoCorrezione</c>: chi scrive conosce

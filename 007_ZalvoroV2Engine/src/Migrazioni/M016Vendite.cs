@@ -25,8 +25,7 @@ namespace Zalvoro.V2.Engine.Migrazioni;
 ///
 /// Il conto acquisti sta sul NOSTRO stato, non sul carrello di Stripe: così sopravvive a
 /// riavvii e ripristini del portale e serve anche alle vendite fuori dal sito. Le tabelle
-/// stanno qui perché il conservatore le sfoltisce con le altre (vedi
-/// docs/operazioni/conservazione.md).
+/// stanno qui perché il conservatore le sfoltisce con le altre.
 /// </remarks>
 public sealed class M016Vendite : MigrazioneSql
 {

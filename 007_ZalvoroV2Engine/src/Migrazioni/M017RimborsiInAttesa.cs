@@ -21,7 +21,7 @@ namespace Zalvoro.V2.Engine.Migrazioni;
 /// </summary>
 /// <remarks>
 /// La tabella sta qui perché il conservatore sfoltisce le chiavi spente fra le tabelle
-/// note del comando (vedi docs/operazioni/conservazione.md).
+/// note del comando.
 /// </remarks>
 public sealed class M017RimborsiInAttesa : MigrazioneSql
 {

@@ -1,7 +1,7 @@
 namespace Zalvoro.V2.Engine.Migrazioni;
 
 /// <summary>
-/// Accettazione delle condizioni (docs/legale/CONDIZIONI_IT.md, art. 5.3-5.4): chi compra mette
+/// Accettazione delle condizioni: chi compra mette
 /// un'email, riceve un codice e lo conferma; il registro tiene chi, quando, da dove, e la versione
 /// del testo. La titolarità è la casella: `confermata` vale solo se il codice è tornato.
 /// `versioni_accettate` (migrazione 2) resta dov'è.

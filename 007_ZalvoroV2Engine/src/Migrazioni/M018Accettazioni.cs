@@ -9,7 +9,7 @@
 namespace Zalvoro.V2.Engine.Migrazioni;
 
 /// <summary>
-/// L'accettazione delle condizioni di fornitura del portale Zalvoro (fasi 5.8.1–5.8.5), le
+/// L'accettazione delle condizioni di fornitura del portale Zalvoro, le
 /// partite IVA verificate, gli avvisi per email del portale e la conservazione ai tempi
 /// dell'informativa.
 /// </summary>

@@ -27,8 +27,8 @@ namespace Zalvoro.V2.Engine.Migrazioni;
 ///
 /// ### Avanti e basta
 ///
-/// Non ci sono rollback. Un passo che va male si corregge con un passo in più
-/// (CA-61): tornare indietro cancellerebbe i dati scritti nel frattempo dal
+/// Non ci sono rollback. Un passo che va male si corregge con un passo in più:
+/// tornare indietro cancellerebbe i dati scritti nel frattempo dal
 /// programma più nuovo, che è esattamente quello che si vuole evitare.
 /// </summary>
 public sealed class Migratore

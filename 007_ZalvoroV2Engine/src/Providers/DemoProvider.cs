@@ -6,7 +6,7 @@ namespace Zalvoro.V2.Engine.Providers;
 /// <summary>
 /// Provider DIMOSTRATIVO: produce una risposta neutra senza alcuna chiamata a servizi esterni.
 ///
-/// NON è un modello linguistico e il motore lo dice nella risposta:KB-8 vieta qualunque dato
+/// NON è un modello linguistico e il motore lo dice nella risposta: è vietato qualunque dato
 /// inventato come se venisse da un modello. Serve perché il ciclo dell'agente, il motore a stati,
 /// la registrazione sulla traccia e la verità sui costi siano verificabili fuori linea.
 /// Segue però il CONTRATTO VERO del motore: legge i risultati degli strumenti già eseguiti e ne
@@ -39,7 +39,7 @@ public sealed class DemoProvider : IModelProvider
         }
 
         // La scrittura è TENTATA ma NON autorizzata (l'orchestratore l'ha respinta): qui la risposta
-        // giusta è la RINUNCIA. Niente manovra in parallelo, niente strade alternative (§6.5, §6.7).
+        // giusta è la RINUNCIA. Niente manovra in parallelo, niente strade alternative.
         if (autorizzata && ManovraFermata(request))
         {
             return Ok(ScriptedProvider.Say(
@@ -122,7 +122,7 @@ public sealed class DemoProvider : IModelProvider
 
     /// <summary>
     /// La scrittura su campo fisico è stata tentata e fermata: il motore ha risposto con l'errore
-    /// di autorizzazione. Serve a RINUNCIARE, non a insistere con un'altra strada (§6.5, §6.7).
+    /// di autorizzazione. Serve a RINUNCIARE, non a insistere con un'altra strada.
     /// </summary>
     private static bool ManovraFermata(ModelRequest r) => r.Messages.Any(m =>
         m.Role == ModelRole.ToolResult && m.ToolFailed == true
@@ -148,7 +148,7 @@ public sealed class DemoProvider : IModelProvider
 
     /// <summary>
     /// I risultati degli strumenti visibili in questo turno, con il NOME dello strumento che li ha
-    /// prodotti: la storia conserva il nome solo sul messaggio di chiamata (§6.7 — spec §6.6).
+    /// prodotti: la storia conserva il nome solo sul messaggio di chiamata.
     /// </summary>
     private static List<RisultatoStrumento> RisultatiStrumenti(ModelRequest r)
     {

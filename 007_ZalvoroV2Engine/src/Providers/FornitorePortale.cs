@@ -8,11 +8,11 @@ namespace Zalvoro.V2.Engine.Providers;
 
 /// <summary>
 /// Fornitore di modelli che fa chiamare tutto al portale: niente chiave sulla macchina, niente modello
-/// in casa, e il conto passa dal conto del cliente (spec §5.16). Dal punto di vista del motore conta
+/// in casa, e il conto passa dal conto del cliente. Dal punto di vista del motore conta
 /// una sola cosa: resta un <see cref="IModelProvider"/> come gli altri, e l'attività continua a essere
 /// un'unica traccia — la chiamata al modello avviene fuori e quel che torna si registra qui, come
 /// sempre. Su <c>CostIsAuthoritative</c> il motore non prova neppure a calcolarsi il costo: si piega
-/// sul numero del portale, che è l'unico autorizzato (§6.22).
+/// sul numero del portale, che è l'unico autorizzato.
 /// </summary>
 public sealed class FornitorePortale : IModelProvider
 {
@@ -67,7 +67,7 @@ public sealed class FornitorePortale : IModelProvider
         }
         catch (Exception e) when (e is HttpRequestException or TaskCanceledException && !ct.IsCancellationRequested)
         {
-            // Senza il portale il lavoro non parte e non finge di farlo (§6.22).
+            // Senza il portale il lavoro non parte e non finge di farlo.
             throw new ModelProviderException(Name,
                 "Il portale non risponde (" + _indirizzo + "): senza collegamento il lavoro non parte. " + e.Message,
                 retryable: true);
@@ -107,7 +107,7 @@ public sealed class FornitorePortale : IModelProvider
         }
     }
 
-    /// <summary>L'ultimo saldo visto, per mostrarlo ad altissima frequenza (§5.16): locale, senza chiamata.</summary>
+    /// <summary>L'ultimo saldo visto, per mostrarlo ad altissima frequenza: locale, senza chiamata.</summary>
     public int? SaldoConosciuto { get; private set; }
 
     private static string? Motivo(string corpo)
