@@ -95,7 +95,7 @@ public static class AcquistiDelPortale
         return Results.Json(new { errore = $"Il pagamento non è partito: riprova fra qualche minuto o scrivici indicando il riferimento {riferimento}.", riferimento }, statusCode: 502);
     }
 
-    /// <summary>Acquisto, disdetta e portale del cliente (capitolo 153).</summary>
+    /// <summary>Acquisto, disdetta e portale del cliente.</summary>
     public static void Mappa(WebApplication app, Func<Workbench, HttpContext, Conto?> chiedente,
         Func<Workbench, HttpContext, CancellationToken, Task<bool>> titolare, Func<HttpContext, string?> indirizzoPubblico)
     {
@@ -207,7 +207,7 @@ public static class AcquistiDelPortale
                 datiFatturazione = cliente is not null, consumatore = cliente is { Azienda: false },
                 primaDiComprare = rinvio?.Messaggio, casoPrimaDiComprare = rinvio?.Caso,
                 listino = v.Listino.Versione, fineLancio = v.Listino.FineLancio, bloccoMesi = v.Listino.BloccoMesi,
-                conferma = w.Pagamenti.WebhookConfigurato ? "secondi" : "minuti", // ogni quanto Stripe porta gli eventi qui (capitolo 120)
+                conferma = w.Pagamenti.WebhookConfigurato ? "secondi" : "minuti", // ogni quanto Stripe porta gli eventi qui
                 minutiRiconciliazione = w.Pagamenti.MinutiRiconciliazione,
                 voci = v.Listino.Voci
                     .Where(voce => voce.Vendibile && voce.NuoviAcquisti)

@@ -1,6 +1,6 @@
 namespace Zalvoro.V2.Local;
 
-/// <summary>Le costanti curate del vocabolario visivo del software (§5.6.4 qui) - ogni valore fuori da quelle liste rifiutato.</summary>
+/// <summary>Le costanti curate del vocabolario visivo del software - ogni valore fuori da quelle liste rifiutato.</summary>
 public static class Aspetto
 {
 	/// <summary>Le Icone curate: "" togli l'asserzione.</summary>

@@ -26,14 +26,14 @@ public sealed record AperturaRequest(string Intensita);
 
 /// <summary>
 /// Corpo di <c>POST /messaggi/invia</c>: il turno e di quanto è stato sintetizzato (testo, intensità, allegati). Il computo è nel progetto
-/// e separato: questo è il senso e le azioni dell'associato (Loop-Purpose.md; APERTURA-CENTROMETRO.md).
+/// e separato: questo è il senso e le azioni dell'associato.
 /// </summary>
 public sealed record MessaggioAgenteRequest(string Testo, string Intensita, string[]? Allegati = null, string? IdMessaggio = null);
 
 /// <summary>
 /// Corpo di <c>POST /messaggi/reindirizza</c>: il turno atteso — il micro-turno dello scambio: il Sapere preso
 /// in carico chiede all'Associato, nella sua intensità di <i>dialogo</i> già nota, di instradare un Messaggio ad
-/// un'altra parte. Serve l'<b>accompagnamento</b> passo a passo ({@code docs/idee/FLOW-ASSOCIATIVO-E-SCAMBIO.md}
-/// §6, §9.3): il Sistema non copre con set predefiniti modi che non si conoscono, ed emerge invece la via.
+/// un'altra parte. Serve l'<b>accompagnamento</b> passo a passo:
+/// il Sistema non copre con set predefiniti modi che non si conoscono, ed emerge invece la via.
 /// </summary>
 public sealed record ReindirizzaMessaggioRequest(string TurnoAtteso);

@@ -43,7 +43,7 @@ public static class LicenzeDaRigaDiComando
     private const string FattaDa = "titolare, riga di comando sul server";
 
     /// <summary>
-    /// Esegue una sottografia di <c>--licenze</c>, le stesse di Corda (la vista «Licenze», § 72):
+    /// Esegue una sottografia di <c>--licenze</c>, le stesse di Corda (la vista «Licenze»):
     /// <code>
     ///   --licenze elenco
     ///   --licenze emetti  --prodotto Quaravia|Zalvoro --email E --intestatario NOME [--moduli a,b]
@@ -52,7 +52,7 @@ public static class LicenzeDaRigaDiComando
     /// </code>
     /// Il database si cerca come lo cerca il servizio: <c>Zalvoro__DataRoot</c> dell'ambiente, o la
     /// cartella della radice di chi la lancia. Va lanciata da <c>www-data</c> (un file di WAL creato da
-    /// root fermerebbe il servizio, § 68): <c>--dati &lt;cartella&gt;</c> non si difende da solo, si lancia
+    /// root fermerebbe il servizio): <c>--dati &lt;cartella&gt;</c> non si difende da solo, si lancia
     /// come indica il messaggio di rifiuto.
     /// </summary>
     public static int Esegui(string[] args, TextWriter uscita, TextWriter errori, IClock? orologio = null)
@@ -288,8 +288,8 @@ public static class LicenzeDaRigaDiComando
             .Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
 
         // L'edizione di Quaravia emessa oggi: il runtime touch di Quaravia gira solo sui pannelli
-        // HMI di § 56, e la licenza che lo sblocca porta l'edizione con i limiti suoi — PLC e tag
-        // del pacchetto. È Zalvoro che la detta e la firma inclusa (§ 35: le nuove funzioni escono
+        // HMI previsti, e la licenza che lo sblocca porta l'edizione con i limiti suoi — PLC e tag
+        // del pacchetto. È Zalvoro che la detta e la firma inclusa (le nuove funzioni escono
         // col suo aggiornamento); un Quaravia che non la riconosce non ne usa le finestre.
         var edizione = argomenti.GetValueOrDefault("edizione") ?? "";
         // Presence is checked apart from the value, so a bare "--edizione" is refused rather than
@@ -302,7 +302,7 @@ public static class LicenzeDaRigaDiComando
         if ((touch || scatola) && prodotto != "Quaravia")
         { errori.WriteLine($"--edizione {edizione} vale solo con --prodotto Quaravia."); return 2; }
         // La scatola ha da scadere — la licenza della scatola si vende ad abbonamento annuale — e annota
-        // il modulo di cui la scatola vive (§ 65): perché si attivi da sola, non ci si ripensa in fabbrica.
+        // il modulo di cui la scatola vive: perché si attivi da sola, non ci si ripensa in fabbrica.
         if (scatola && scade is null)
         { errori.WriteLine("--edizione scatola vuole --scade: la licenza della scatola si vende ad abbonamento annuale."); return 2; }
         // La scatola da sola non serve: vive del modulo della teleassistenza, e la licenza lo porta.

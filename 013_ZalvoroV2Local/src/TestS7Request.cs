@@ -1,6 +1,6 @@
 namespace Zalvoro.V2.Local;
 
-/// <summary>La prova del PLC (§5.2.7) - un tentativo unico sulla connessione effimera del PLC. Con <see cref="AutorizzoTest"/> false rifiutata com'era prima (409 TestNonAutorizzato, nessun tentativo sulla rete).</summary>
+/// <summary>La prova del PLC - un tentativo unico sulla connessione effimera del PLC. Con <see cref="AutorizzoTest"/> false rifiutata com'era prima (409 TestNonAutorizzato, nessun tentativo sulla rete).</summary>
 /// <param name="Host">L'indirizzo del PLC.</param>
 /// <param name="Rack">Il rack del PLC.</param>
 /// <param name="Slot">Lo slot del PLC.</param>
