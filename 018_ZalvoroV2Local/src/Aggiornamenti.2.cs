@@ -32,7 +32,7 @@ public sealed record EsitoControllo(Manifesto? Nuova, string? Motivo)
 public sealed class AggiornamentoException(string message) : Exception(message);
 
 /// <summary>
-/// L'aggiornamento del workbench (<c>SAP-285</c>): interroga il manifesto sul sito e scarica l'installer verificandone l'impronta.
+/// L'aggiornamento del workbench: interroga il manifesto sul sito e scarica l'installer verificandone l'impronta.
 /// </summary>
 public sealed class Aggiornamenti
 {

@@ -31,7 +31,7 @@ namespace Zalvoro.V2.Local;
 ///
 /// È il cuore riusato dalla console, dalla GUI e dalle automazioni, così che nessuna di queste
 /// cammini su logica propria. Non ospita alcun percorso web né configurazione di deployment:
-/// quelli sono della variante hosted (VARIANTI.md, C2).
+/// quelli sono della variante hosted.
 /// </summary>
 public sealed partial class Workbench : IDisposable
 {
@@ -200,10 +200,10 @@ public sealed partial class Workbench : IDisposable
     public RegistroCostruttori Profili { get; } = new();
 
     /// <summary>
-    /// Come si chiede a LogixDesigner.exe se la scrivania di Logix risponde (il ponte di
-    /// 01_HARNESS/A4E). Snodo proprio, come LeggiTia: i test lo sostituiscono con una risposta
+    /// Come si chiede a LogixDesigner.exe se la scrivania di Logix risponde.
+    /// Snodo proprio, come LeggiTia: i test lo sostituiscono con una risposta
     /// preparata e la console con una prenotata da /ponte logix, senza un Studio 5000 davvero
-    /// installato, che su un calcolatore di prova di solito non c'è (UNISIM §2.14).
+    /// installato, che su un calcolatore di prova di solito non c'è.
     /// </summary>
     public Func<string, EsitoPonteLogix> StatoPonteLogix { get; set; } = PonteLogix.Stato;
 
@@ -213,7 +213,7 @@ public sealed partial class Workbench : IDisposable
     /// <summary>
     /// Un ambiente di engineering per progetto, scelto dal suo costruttore quando il primo
     /// strumento ne ha bisogno. Tia resta chiave a parte (<see cref="_tia"/>), perche'
-    /// ProvaPlc e i codici di stato se lo aspettano ancora com'era (DA CHIARIRE 43).
+    /// ProvaPlc e i codici di stato se lo aspettano ancora com'era.
     /// </summary>
     private readonly Dictionary<string, IAmbienteEngineering> _engineering = new(StringComparer.Ordinal);
     /// <summary>
@@ -236,10 +236,10 @@ public sealed partial class Workbench : IDisposable
     private readonly Dictionary<string, S7Driver> _driverS7 = new(StringComparer.Ordinal);
 
     /// <summary>
-    /// Il gelo di ogni costruttore - e quindi il riavvio accettato del suo ponte (ADR 0037).
+    /// Il gelo di ogni costruttore - e quindi il riavvio accettato del suo ponte.
     /// Il ponte costruito al primo uso nasce legato al gelo di allora: cambiando il gelo
     /// con l'ambiente ancora acceso, il ponte resta col suo e si capirebbe nel silenzio.
-    /// Un gelo per costruttore, perche' un'azione versa per costruttore (ADR 0037 §1.1):
+    /// Un gelo per costruttore, perche' un'azione versa per costruttore:
     /// i ponti non si pestano e gli eventi non si mescolano.
     /// </summary>
     private readonly object _envGate = new();
@@ -282,7 +282,7 @@ public sealed partial class Workbench : IDisposable
         // skills that are missing and retire those no longer distributed, before any store is
         // created.
         Skill = new ArchivioSkill(options.DataRoot);
-        // Le skill che per una consegna erano parte del prodotto (ADR 0045): una postazione
+        // Le skill che per una consegna erano parte del prodotto: una postazione
         // che le aveva gia' se le tiene cosi' come sono, senza che le si lasci ferme. Una
         // versione nuova dell'allegato non si mette da parte in silenzio - il cruscotto lo
         // dice, e si aggiorna dalla scheda.
@@ -344,8 +344,8 @@ public sealed partial class Workbench : IDisposable
                                         options.SegretoWebhookStripe, options.StripeLive,
                                         options.IndirizzoStripe);
 
-        // Il cancello viene prima: con la licenza finita sono spenti i comandi della PostazioneV2
-        // (VENDITA §3.7), e il permesso a una commessa non lo accende.
+        // Il cancello viene prima: con la licenza finita sono spenti i comandi della PostazioneV2,
+        // e il permesso a una commessa non lo accende.
         Policy = new PolicyConCancello(
             new PolicyConModalita(
                 new ExecutionPointPolicy(Grants, r =>
@@ -361,7 +361,7 @@ public sealed partial class Workbench : IDisposable
                 Grants,
                 // Le commesse che l'utente non ha ancora contato restano in affiancamento come
                 // prima; quelle che ha contato vanno in autonomia, e in autonomia si cammina da
-                // sole - salvo quel che resta bloccato a prescindere (MODALITA §7).
+                // sole - salvo quel che resta bloccato a prescindere.
                 Modalita.Per),
             Cancello);
         // The importer comes before Cartelle, which takes it.
@@ -435,7 +435,7 @@ public sealed partial class Workbench : IDisposable
         letturaDallaCpu = "Il driver S7 legge da una CPU dichiarata, dopo autorizzazione esplicita. " +
                           "Nessuna scrittura verso una CPU reale.",
         // Un banco che lavora su piu' costruttori lo dice: altrimenti quell'intestazione
-        // continuerebbe a bollare Siemens anche mentre la commessa e' sotto un altro (ADR 0029)
+        // continuerebbe a bollare Siemens anche mentre la commessa e' sotto un altro
         costruttori = Profili.Tutti.Select(p => new
         {
             id = p.Id, nome = p.Nome, ambiente = p.Ambiente,
@@ -514,7 +514,7 @@ public sealed partial class Workbench : IDisposable
                 // Una cartella sola del banco per le copie di tutti i progetti, piu' una per
                 // ciascuno: una copia per progetto solleva il limite «una sessione per
                 // progetto» del contratto, non quello «una soluzione alla volta» di TIA
-                // che resta (ADR 0024 §2.3).
+                // che resta.
                 Path.Combine(Options.DataRoot, "copie-tia", projectId),
                 GeloEngineering("siemens"));
             return this._tia[projectId];
@@ -554,7 +554,7 @@ public sealed partial class Workbench : IDisposable
     /// come fa con PlcConfigurazione, e il prossimo strumento ne costruisce uno nuovo sulla
     /// nuova scelta, letta a ogni apertura. Se una sessione è ancora collegata si rifiuta e
     /// si dice perché: cambiarle sotto quella vorrebbe dire lavorare con un ambiente e crederne
-    /// un altro (CTRL-TIA-LIMITI-001).
+    /// un altro.
     /// </summary>
     public void InvalidaTia()
     {
@@ -588,7 +588,7 @@ public sealed partial class Workbench : IDisposable
             "Questo progetto è collegato al TIA vero, non al simulato. Imposta «tia.simulato» prima di usarlo per le prove.");
 
     // =====================================================================
-    // I costruttori - un ambiente di progetto per ciascuno (ADR 0019)
+    // I costruttori - un ambiente di progetto per ciascuno
     // =====================================================================
 
     /// <summary>
@@ -721,7 +721,7 @@ public sealed partial class Workbench : IDisposable
     /// Sostituisce l'ambiente di un progetto - l'uso e' per le prove, che provano il
     /// contratto contro un finto al loro posto. Il test precedente lo faceva da fuori:
     /// inseguendo il campo per nome e cercandolo per tipo, fragile appena il campo si
-    /// chiama diversamente (COD-FRONTEND-BRANCH-GATE-2026-07-15).
+    /// chiama diversamente.
     /// </summary>
     public void UsaAmbienteEngineering(string projectId, IAmbienteEngineering env)
     {
@@ -730,7 +730,7 @@ public sealed partial class Workbench : IDisposable
     }
 
     /// <summary>
-    /// L'interruttore del ponte di un costruttore (ADR 0037 §4.5), uno per costruttore,
+    /// L'interruttore del ponte di un costruttore, uno per costruttore,
     /// creato alla prima richiesta e poi sempre lo stesso.
     /// </summary>
     public Gelo GeloEngineering(string costruttore)
@@ -753,7 +753,7 @@ public sealed partial class Workbench : IDisposable
     /// l'IDE di ieri per andare avanti in autonomia oggi non resta in piedi.
     ///
     /// È l'unico modo per cambiarla - `projects.Upsert` riscrive solo nome, cliente e revisione e
-    /// il campo sta precisamente per non poterlo riscrivere da lì (ADR 0026). La revoca dei
+    /// il campo sta precisamente per non poterlo riscrivere da lì. La revoca dei
     /// permessi porta scritto perché il cambio è avvenuto.
     /// </summary>
     public Project ImpostaCostruttore(string projectId, string costruttore)
@@ -798,7 +798,7 @@ public sealed partial class Workbench : IDisposable
                     $"C'e' un progetto aperto in {env.Provenienza} ({ide.Percorso}): " +
                     "chiudilo prima di cambiare il costruttore.");
 
-        // I permessi dati per l'IDE di prima non restano in vigore dopo il cambio (MODALITA §5).
+        // I permessi dati per l'IDE di prima non restano in vigore dopo il cambio.
         var ora = Clock.Now;
         // The reason names both builder ids, for example from «siemens» to «rockwell», and is
         // stored with each revocation.
@@ -870,7 +870,7 @@ public sealed partial class Workbench : IDisposable
     /// <summary>
     /// Dichiara la CPU S7 di una commessa, per la strada dello strumento: valida l'indirizzo e
     /// rack/slot perche' un valore sbagliato non arrivasse a farlo rispondere allo strumento
-    /// MCP (ADR 0033 §2.5 - la console fa la stessa cosa su questo campo).
+    /// MCP (la console fa la stessa cosa su questo campo).
     /// </summary>
     public S7Connessione DichiaraS7Controllata(string projectId, string host, int rack, int slot, int? porta, int? freschezzaSecondi)
     {
@@ -978,7 +978,7 @@ public sealed partial class Workbench : IDisposable
         // objects.
         var p = Store.GetProject(projectId);
 
-        // Un progetto Siemens, o senza progetto, ha il suo registro di sempre (ADR 0029);
+        // Un progetto Siemens, o senza progetto, ha il suo registro di sempre;
         // gli altri costruttori hanno i comuni, piu' quelli del loro profilo.
         if (p is null || Costruttori.ESiemens(p.Costruttore))
             return ToolsSiemens(projectId);
@@ -1109,7 +1109,7 @@ public sealed partial class Workbench : IDisposable
         tutti.Add(new S7StatoTool(S7Di));
         // Un solo punto d'ingresso per leggere qualunque indirizzo, qualunque sia il
         // protocollo: e' cosi' che lo raggiungono gli strumenti generici sopra, quando la
-        // commessa parla con qualcosa che non e' una CPU Siemens (ADR 0032 §6a).
+        // commessa parla con qualcosa che non e' una CPU Siemens.
         tutti.Add(new PlcLeggiIndirizzoTool(PlcConfigurazione, ApriLettorePlc, _clockSource));
         tutti.Add(new PlcLeggiIndirizziTool(PlcConfigurazione, ApriLettorePlc, _clockSource));
         tutti.Add(new PlcRaggiXLogicaTool(PlcConfigurazione, ApriLettorePlc, Documents, _clockSource, TagModelloPer, Tia(projectId)));
@@ -1141,7 +1141,7 @@ public sealed partial class Workbench : IDisposable
         new SearchSourcesTool(Documents),
         new ReadDocumentTool(Documents),
         new ListDocumentsTool(Documents),
-        // Il contesto di PC-14 (DA CHIARIRE 73, ADR 0043): la memoria, il diario e lo stato della
+        // Il contesto: la memoria, il diario e lo stato della
         // commessa in un colpo solo
         new LeggiContestoCommessaTool(Documents, Memory, Store, Modello, Sinottico, Automazione),
         new InventarioSoftwareTool(_clockSource),
@@ -1165,13 +1165,13 @@ public sealed partial class Workbench : IDisposable
         new SaveArtifactTool(_clockSource),
         new LeggiMemoriaProgettoTool(new MemoriaDelBanco(Memory, Store, Options.UserId)),
         new LeggiCicloVerificaTool(Store),
-        // La memoria di Zalvoro (ADR 0040): cercare e proporre non cambia nulla, e il premio
+        // La memoria di Zalvoro: cercare e proporre non cambia nulla, e il premio
         // lo paga chi riusa senza pagare a sua volta. I verificati non si modificano mai
         new CercaConoscenzaTool(Conoscenza),
         new ProponiConoscenzaTool(Conoscenza),
         new EsperienzaTecnicaTool(Conoscenza),
         new ProveCorrezioneTool(Conoscenza),
-        // Mai dalla fonte oggi (UNISIM §6.5): le correzioni che questa postazione ha
+        // Mai dalla fonte oggi: le correzioni che questa postazione ha
         // validato e usato, per la commessa - l'eco del «rimedio molto vicino noto»
         new CorrezioniLocaliTool(Conoscenza),
         new RegistraCorrezioneTool(Conoscenza),
@@ -1185,7 +1185,7 @@ public sealed partial class Workbench : IDisposable
         new LeggiSkillTool(Skill, (taskId, versione) =>
         {
             // Quale versione di quale skill ha guidato questo giro: traccia, non merito
-            // (ADR 0031 §1.2 - il premio dei verificati resta negato alle skill)
+            // (il premio dei verificati resta negato alle skill)
             var task = Store.GetTask(taskId);
             // The callback receives a task id and a skill version. An unknown task records
             // nothing, so reading a skill outside a task still works.
@@ -1311,7 +1311,7 @@ public sealed partial class Workbench : IDisposable
 
     public IReadOnlyList<RichiestaDiAssenso> AssensiPendenti(string taskId)
     {
-        // Prima di contarle, se chi doveva rispondere non c'è più (ADR 0043 E.5.4)
+        // Prima di contarle, se chi doveva rispondere non c'è più
         var attivita = Store.GetTask(taskId);
         // Before listing, a paused task whose MCP client is no longer alive is closed, so its
         // requests are closed before anything is counted.
@@ -1380,7 +1380,7 @@ public sealed partial class Workbench : IDisposable
         {
         var esito = ConcediBottegaSenzaSerratura(attivita, callId, concessoDa);
         // Il permesso si registra sul diario dentro la stessa decisione: un secondo canale
-        // che risponde subito dopo lo trova gia' concesso (ADR 0043 E.1.2)
+        // che risponde subito dopo lo trova gia' concesso
         if (esito.Grant is not null) RegistraAssenso(attivita, callId, esito.Grant, concessoDa);
         return esito;
         }
@@ -1427,7 +1427,7 @@ public sealed partial class Workbench : IDisposable
 
     /// <summary>
     /// Concede per richiesta, non per attivita': il permesso vale per la chiamata in attesa,
-    /// con l'impronta del suo bersaglio dove serve. DA CHIARIRE 49 (ADR 0038).
+    /// con l'impronta del suo bersaglio dove serve.
     /// </summary>
     public (AuthorizationGrant? Grant, string Motivo) ConcediPerRichiesta(AgentTask attivita, string callId,
         string? concessoDa)
@@ -1512,7 +1512,7 @@ public sealed partial class Workbench : IDisposable
 
     /// <summary>
     /// Se un ambito di permesso comprende un trasferimento verso il PLC: per il nome
-    /// dell'operazione, o perche' lo strumento che la porta si dichiara tale (ADR 0038).
+    /// dell'operazione, o perche' lo strumento che la porta si dichiara tale.
     /// </summary>
     public static bool ComprendeUnTrasferimento(AmbitoPermesso ambito, Func<IToolRegistry> strumenti)
     {
@@ -1526,7 +1526,7 @@ public sealed partial class Workbench : IDisposable
                                  || o.Contains("download", StringComparison.OrdinalIgnoreCase))) return true;
 
         // Il resto lo decide la tabella comandi, non un elenco scritto a mano qui: un'altra
-        // primitiva del trasferimento aggiunta domani verrebbe presa lo stesso (ADR 0038 §1.1)
+        // primitiva del trasferimento aggiunta domani verrebbe presa lo stesso
         return TryStrumenti(strumenti) is { } r && ambito.Ammesse.Any(o =>
             r.TryGet(o, out var h) && h is ITrasferimentoVersoIlPlc);
     }
@@ -1538,7 +1538,7 @@ public sealed partial class Workbench : IDisposable
     private static IToolRegistry? TryStrumenti(Func<IToolRegistry> f) { try { return f(); } catch { return null; } }
 
     /// <summary>
-    /// Il no del tecnico su una richiesta emessa (ADR 0041 §2.2).
+    /// Il no del tecnico su una richiesta emessa.
     ///
     /// Chiude la chiamata a Requested → Failed e registra AuthorizationDenied; la prossima
     /// iterazione dell'agente vede l'errore e si regola da sé. Una chiamata già servita o
@@ -1590,8 +1590,7 @@ public sealed partial class Workbench : IDisposable
     /// <summary>
     /// Il «zalvoro mcp» di questo lavoro, mentre respira - tenendo il file aperto in
     /// <see cref="FileOptions.DeleteOnClose"/>. Il file c'e' ed e' bloccato finche' il
-    /// processo lo tiene aperto: cosi' si distingue un server acceso da uno chiuso
-    /// (ADR 0043 E.5.1).
+    /// processo lo tiene aperto: cosi' si distingue un server acceso da uno chiuso.
     /// </summary>
     public IDisposable PresenzaClientMcp(string sessione)
     {
@@ -1682,7 +1681,7 @@ public sealed partial class Workbench : IDisposable
 
     /// <summary>
     /// Le stesse operazioni che <see cref="ChiudiLavoroClientMcp"/> fa sul lavoro - senza
-    /// fermarlo: e' per quando il lavoro prosegue (GIUNZIONE §5.11).
+    /// fermarlo: e' per quando il lavoro prosegue.
     /// </summary>
     public Zalvoro.V2.Engine.IgieneDiRipresa.Esito IgieneDiRipresaPer(AgentTask attivita, bool chiudiLeRichieste)
     {
@@ -1718,16 +1717,16 @@ public sealed partial class Workbench : IDisposable
     }
 
     // ------------------------------------------------------------------
-    // Il commercio — PREZZO-E-COMMERCIO.md §4
+    // Il commercio
     // ------------------------------------------------------------------
 
-    /// <summary>Le sessioni di pagamento di Stripe (CARTA-EU §1.1)</summary>
+    /// <summary>Le sessioni di pagamento di Stripe</summary>
     public PagamentiStripe Pagamenti { get; }
 
     /// <summary>
-    /// Apre una sessione di pagamento da Stripe - mai prima dell'atto d'acquisto
-    /// (COGLIERE §5.3). L'imposta si legge prima di chiedere la carta: se non si puo'
-    /// applicare la vendita si ferma qui, non dopo l'incasso (VENDITA-EU-FATTURA §3.2).
+    /// Apre una sessione di pagamento da Stripe - mai prima dell'atto d'acquisto.
+    /// L'imposta si legge prima di chiedere la carta: se non si puo'
+    /// applicare la vendita si ferma qui, non dopo l'incasso.
     /// </summary>
     public async Task<SessionePagamento> AvviaRicaricaAsync(string pacchettoId, Conto conto,
                                                             string urlRiuscita, string urlAnnullo,
@@ -1738,12 +1737,12 @@ public sealed partial class Workbench : IDisposable
         var pacchetto = Pacchetti.PerId(pacchettoId)
             ?? throw new ArgumentException($"Pacchetto «{pacchettoId}» sconosciuto. Disponibili: {string.Join(", ", Pacchetti.Tutti.Select(p => p.Id))}.");
 
-        // Chi non puo' comprare lo sa prima di aprire una sessione (REVISIONE.md D0.2)
+        // Chi non puo' comprare lo sa prima di aprire una sessione
         if (Commercio.PercheNonSiVende(conto.ContoId, "ricaricare i crediti") is { } rifiuto)
             throw new VenditaNonAmmessaException(rifiuto);
 
         // Il prezzo del pacchetto per questo cliente, con l'imposta del suo paese: il totale
-        // sulla carta e la fattura descrivono la stessa cifra (VENDITA-EU-FATTURA §3.4).
+        // sulla carta e la fattura descrivono la stessa cifra.
         var prezzo  = Commercio.Prezzo(pacchetto, Commercio.ClienteDi(conto.ContoId));
         // The price for this account's customer carries the total in cents, the taxable amount and
         // the VAT. The session below is built from the same object, so the card total and the
@@ -1765,7 +1764,7 @@ public sealed partial class Workbench : IDisposable
 
     /// <summary>
     /// Avviso di Stripe: si verifica la firma e si elabora. Un avviso non firmato da noi si
-    /// rifiuta senza accreditare (CARTA-OPERATIVITA.md §3.2).
+    /// rifiuta senza accreditare.
     /// </summary>
     public (bool Accettato, string Esito) AccreditaAvvisoStripe(string corpo, string? intestazioneFirma)
     {
@@ -1795,7 +1794,7 @@ public sealed partial class Workbench : IDisposable
                                  string? costruttore = null)
     {
         // Il costruttore su cui si apre la commessa: con un nome che il registro non ha, non
-        // si crea nulla (ADR 0021).
+        // si crea nulla.
         var profilo = Profili.Di(costruttore) ?? throw new ArgumentException(
             $"Costruttore «{costruttore}» sconosciuto. Conosciuti: " +
             string.Join(", ", Profili.Tutti.Select(x => x.Id)) + ".");
@@ -1857,7 +1856,7 @@ public sealed partial class Workbench : IDisposable
         lock (_envGate)
         {
             // Anche il monitor va chiuso: altrimenti il thread di fondo resta vivo coi suoi
-            // ambienti e il suo driver S7 (NOI.md, allarme del 25 luglio 2026)
+            // ambienti e il suo driver S7
         try
         {
             // Entries are removed one by one from a snapshot, so those already disposed are gone
@@ -1887,7 +1886,7 @@ public sealed partial class Workbench : IDisposable
     }
 
     /// <summary>
-    /// La connessione PLC di un progetto, dal database (ADR 0032 §6a, 1.9.9 §2).
+    /// La connessione PLC di un progetto, dal database.
     /// </summary>
     public ConfigurazionePlc? PlcConfigurazione(string projectId) => Store.InLettura(cn =>
     {
