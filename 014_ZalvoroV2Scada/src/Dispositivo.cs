@@ -5,7 +5,7 @@ namespace Zalvoro.V2.Scada;
 
 /// <summary>
 /// Dispositivo — un PLC, una bilancia o un lettore da inseguire.
-/// Registro Rev. 8, scheda [Dispositivo]. Nel progetto Rev. 7 non ce n'era uno: il driver
+/// Nel progetto precedente non ce n'era uno: il driver
 /// era un metodo del runtime e il tag allarme pensava di essere un indirizzo.
 /// </summary>
 public sealed record Dispositivo(

@@ -3,7 +3,7 @@ using Zalvoro.V2.Drivers;
 namespace Zalvoro.V2.Scada;
 
 /// <summary>
-/// L'esito del calcolo E il motivo — ADR 0021. Nel progetto precedente il legame
+/// L'esito del calcolo E il motivo. Nel progetto precedente il legame
 /// aveva un solo retino: tag mancante, letto completo e «qualità non buona»
 /// finivano nello stesso nero, e l'operatore non capiva se controllare il cavo o
 /// la rete.
@@ -11,7 +11,7 @@ namespace Zalvoro.V2.Scada;
 public sealed record EsitoColore(Stato Stato, string Perche = "");
 
 /// <summary>
-/// GLI INGRESSI DEL SEMAFORO — Rev. 8 li ha SEPARATI per ruolo.
+/// GLI INGRESSI DEL SEMAFORO — SEPARATI per ruolo.
 /// </summary>
 public sealed record Ingressi(
     Campione Feedback,
@@ -20,7 +20,7 @@ public sealed record Ingressi(
     bool GuastoCollegato = false);
 
 /// <summary>
-/// SEMAFORO CON RETINO — una difesa valore-per-valore, non sistemica (ADR 0008).
+/// SEMAFORO CON RETINO — una difesa valore-per-valore, non sistemica.
 /// Ogni segnale è giudicato per conto suo: qualità, età e valore.
 /// </summary>
 public static class Semaforo
@@ -85,7 +85,7 @@ public static class Semaforo
         };
         return o;
 
-        // Rev. 8, ADR 0025: prima ≠0 era «attivo» e un intero qualsiasi passava per
+        // Prima ≠0 era «attivo» e un intero qualsiasi passava per
         // booleano. Con ProfiloVisuale.SpiaDiAllarme "1" vuol dire GUASTO, e una
         // temperatura o un bilancio a 38 mi rendevano la pagina del rosso: accostato
         // a un segnale di guasto l'intero è smascherato dal backend, qui no. Un
@@ -106,7 +106,7 @@ public static class Semaforo
     }
 
     /// <summary>
-    /// ISA-101 (ADR 0019). Solo il colore: forma e testo li aggiunge il chiamante,
+    /// ISA-101. Solo il colore: forma e testo li aggiunge il chiamante,
     /// così nessun canale diventa mai l'unico depositario del significato (daltonici).
     /// </summary>
     public static string Colore(Stato s) => s switch

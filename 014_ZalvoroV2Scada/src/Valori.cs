@@ -1,7 +1,7 @@
 namespace Zalvoro.V2.Scada;
 
 /// <summary>
-/// Profilo visuale DICHIARATO (ADR 0019).
+/// Profilo visuale DICHIARATO.
 ///
 /// Nei sistemi vecchi questo profilo lo decideva il DRIVER da come era cablato il
 /// controller: un ingresso digitale di un PLC con l'allarme attivo "basso" veniva
@@ -25,7 +25,7 @@ public enum ProfiloVisuale
 ///
 /// Guasto e illeggibile sono PERICOLOSI per definizione: un finto verde che torna e
 /// ritorna come campione fresco mentre il cavo è tagliato ingannerebbe sempre, anche
-/// in una riunione (ADR 0008, ADR 0009).
+/// in una riunione.
 /// </summary>
 public enum Stato
 {
