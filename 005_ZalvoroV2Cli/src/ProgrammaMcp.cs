@@ -5,7 +5,7 @@ namespace Zalvoro.V2.Cli;
 /// <summary>
 /// Avvia il server MCP come comando <c>zalvoro mcp</c>: lo stesso eseguibile del terminale, su
 /// standard input e output al posto della tastiera. Lo usa Claude Code per registrare gli strumenti
-/// di Zalvoro (docs/CLAUDE_CODE.md).
+/// di Zalvoro.
 /// </summary>
 public static class ProgrammaMcp
 {
