@@ -13,7 +13,7 @@ using Zalvoro.V2.Drivers;
 namespace Zalvoro.V2.Tools;
 
 /// <summary>
-/// Legge in un solo giro una manciata di indirizzi dal PLC configurato (802.3.12-15/802.3.15-16). Il
+/// Legge in un solo giro una manciata di indirizzi dal PLC configurato. Il
 /// raggruppamento è del protocollo (finestre S7 per vicinanza, Multiple Read OPC UA, multi-service
 /// CIP): uno degli indirizzi non raggiungibile non invalida gli altri. Sola lettura per costruzione
 /// (IPlcReader non espone scritture): per ogni voce valore, qualità e istante, con il relativo
