@@ -31,9 +31,9 @@ namespace Zalvoro.V2.Formati {
                     + "cancello. Crea una cartella solo per le copie di lavoro.");
             foreach (var o in originali ?? new string[0]) {
                 if (string.IsNullOrWhiteSpace(o)) continue;
-                var rado = Risolvi(o);
-                if (Uguali(rado, root) || Dentro(rado, root) || Dentro(root, rado)) throw new InvalidOperationException(
-                    "La cartella delle copie «" + root + "» coincide con la cartella dichiarata degli originali («" + rado + "»), la contiene o ci "
+                var originaleRisolto = Risolvi(o);
+                if (Uguali(originaleRisolto, root) || Dentro(originaleRisolto, root) || Dentro(root, originaleRisolto)) throw new InvalidOperationException(
+                    "La cartella delle copie «" + root + "» coincide con la cartella dichiarata degli originali («" + originaleRisolto + "»), la contiene o ci "
                     + "sta dentro: copie e originali devono stare in cartelle separate.");
             }
             return root;
