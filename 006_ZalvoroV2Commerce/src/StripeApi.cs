@@ -153,15 +153,15 @@ public sealed class StripeApi
 
             using (risposta)
             {
-                var stesto = await risposta.Content.ReadAsStringAsync(ct);
+                var testoRisposta = await risposta.Content.ReadAsStringAsync(ct);
                 if (!risposta.IsSuccessStatusCode)
                     throw new StripeException(
-                        $"Stripe ha risposto {(int)risposta.StatusCode}: {MessaggioDiErrore(stesto)}",
-                        (int)risposta.StatusCode, CodiceDiErrore(stesto));
+                        $"Stripe ha risposto {(int)risposta.StatusCode}: {MessaggioDiErrore(testoRisposta)}",
+                        (int)risposta.StatusCode, CodiceDiErrore(testoRisposta));
 
                 try
                 {
-                    using var doc = JsonDocument.Parse(stesto);
+                    using var doc = JsonDocument.Parse(testoRisposta);
                     return doc.RootElement.Clone();
                 }
                 catch (JsonException)

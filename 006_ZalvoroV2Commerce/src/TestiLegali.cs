@@ -137,14 +137,14 @@ public static class TestiLegali
         // Un passaggio tolto lascia un «---» appeso o un doppio separatore: si netta.
         while (uscita.Count > 0 && (string.IsNullOrWhiteSpace(uscita[^1]) || uscita[^1].Trim() == "---"))
             uscita.RemoveAt(uscita.Count - 1);
-        var preprinte = new List<string>();
+        var pulite = new List<string>();
         foreach (var riga in uscita)
         {
-            if (riga.Trim() == "---" && preprinte.LastOrDefault(r => !string.IsNullOrWhiteSpace(r))?.Trim() == "---")
+            if (riga.Trim() == "---" && pulite.LastOrDefault(r => !string.IsNullOrWhiteSpace(r))?.Trim() == "---")
                 continue;
-            preprinte.Add(riga);
+            pulite.Add(riga);
         }
-        return string.Join("\n", preprinte) + "\n";
+        return string.Join("\n", pulite) + "\n";
     }
 
     /// <summary>I titoli, i paragrafi, le liste, le citazioni e le tabelle. Niente altro.</summary>
