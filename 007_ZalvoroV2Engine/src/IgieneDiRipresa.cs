@@ -45,7 +45,7 @@ public static class IgieneDiRipresa
         var progetto = store.GetProject(task.ProjectId)?.Costruttore;
         var nomeProgetto = Assensi.ProgettoDellIde(progetto);
         // Per i progetti Siemens la verifica si fa in TIA, per gli altri nell'IDE della copia.
-        var azioneRagginta = Costruttori.ESiemens(progetto)
+        var azioneDiVerifica = Costruttori.ESiemens(progetto)
             ? "apri TIA e guarda il blocco prima di proseguire. "
             : "apri la copia nell'IDE e guarda l'unità prima di proseguire. ";
         foreach (var c in avviate)
@@ -65,7 +65,7 @@ public static class IgieneDiRipresa
                           "leggi i suoi registri in prove/comandi e controlla quello che ha lasciato. Il permesso è stato consumato al tentativo: " +
                           "l'agente non lo ripete."
                         : $"che cosa è finito dentro {nomeProgetto} con '{c.ToolName}' (impronta {c.Fingerprint}): " +
-                          azioneRagginta + PermessoDopoInterruzione(store, permessi, task, c),
+                          azioneDiVerifica + PermessoDopoInterruzione(store, permessi, task, c),
                 EffectClass.EngineeringOffline =>
                     $"lo stato della copia di lavoro dopo '{c.ToolName}': l'operazione potrebbe essere parziale.",
                 _ => $"l'esito di '{c.ToolName}'."

@@ -196,9 +196,9 @@ public sealed class ProgettoScadaStore
             using var cmd1 = this.Cn.CreateCommand();
             cmd1.CommandText = "SELECT project_id FROM devices WHERE device_id=$d;";
             cmd1.Parameters.AddWithValue("$d", deviceId);
-            var porggilia = cmd1.ExecuteScalar() as string;
-            if (porggilia is null) return null;
-            return this.Dispositivi(porggilia).FirstOrDefault(d => d.DeviceId == deviceId);
+            var progettoId = cmd1.ExecuteScalar() as string;
+            if (progettoId is null) return null;
+            return this.Dispositivi(progettoId).FirstOrDefault(d => d.DeviceId == deviceId);
         }
     }
 
@@ -313,14 +313,14 @@ public sealed class ProgettoScadaStore
 
             // Le descrizioni scrivono il nome, non l'id: va riscritto il
             // nome dove compare.
-            using var utz = this.Cn.CreateCommand();
-            utz.Transaction = tx;
+            using var cmdUtilizzi = this.Cn.CreateCommand();
+            cmdUtilizzi.Transaction = tx;
             // Only whole-name occurrences of the old name are swapped; with old 'T1' and new
             // 'T9', the description 'set T1 high' becomes 'set T9 high', while 'T10' stays.
-            utz.CommandText = "SELECT genere, oggetto_id, descrizione FROM tag_utilizzi WHERE tag_id=$i;";
-            utz.Parameters.AddWithValue("$i", tagId);
+            cmdUtilizzi.CommandText = "SELECT genere, oggetto_id, descrizione FROM tag_utilizzi WHERE tag_id=$i;";
+            cmdUtilizzi.Parameters.AddWithValue("$i", tagId);
             var descrizioni = new List<(string G, string O, string D)>();
-            using (var ru = utz.ExecuteReader())
+            using (var ru = cmdUtilizzi.ExecuteReader())
                 while (ru.Read())
                     descrizioni.Add((ru.GetString(0), ru.GetString(1), ru.GetString(2)));
             var parola = new Regex($@"(?<!\w){Regex.Escape(t.Nome)}(?!\w)");

@@ -9,16 +9,16 @@ namespace Zalvoro.V2.Engine;
 /// <summary>Durable MemoryStore: scope + provenance + supersession preserved in SQLite.</summary>
 public sealed class SqliteMemoryStore : IMemoryStore
 {
-    private readonly ZalvoroStore ke;
-    public SqliteMemoryStore(ZalvoroStore store) { ke = store; }
-    private SqliteConnection Cn => ke.Connection;
+    private readonly ZalvoroStore _store;
+    public SqliteMemoryStore(ZalvoroStore store) { _store = store; }
+    private SqliteConnection Cn => _store.Connection;
 
     public MemoryEntry Put(MemoryEntry e)
     {
         e.Validate();
-        lock (ke.Gate)
+        lock (_store.Gate)
         {
-            using var tr = ke.Begin();
+            using var tr = _store.Begin();
             // Supersede any live entry with the same logical key in the same scope+tenant+user+project.
             using (var up = Cn.CreateCommand())
             {
@@ -63,7 +63,7 @@ ON CONFLICT(entry_id) DO UPDATE SET value=excluded.value, updated_at=excluded.up
     /// <summary>UserPreference (this tenant+user) + ProjectFact (this tenant+project) + GeneralLesson (all), live only.</summary>
     public IReadOnlyList<MemoryEntry> ContextFor(string tenantId, string? userId, string? projectId)
     {
-        lock (ke.Gate)
+        lock (_store.Gate)
         {
             var list = new List<MemoryEntry>();
             using var cmd = Cn.CreateCommand();
@@ -86,7 +86,7 @@ ORDER BY scope, key;";
     /// <summary>Live ProjectFacts for a projectId, not filtered by tenant.</summary>
     public IReadOnlyList<MemoryEntry> ProjectFacts(string projectId)
     {
-        lock (ke.Gate)
+        lock (_store.Gate)
         {
             var list = new List<MemoryEntry>();
             using var cmd = Cn.CreateCommand();

@@ -58,18 +58,18 @@ public sealed class OpenAiProvider : IModelProvider
 
     public async Task<ModelResponse> CompleteAsync(ModelRequest request, CancellationToken ct)
     {
-        var kapp = Supports(request.Intensity);
+        var support = Supports(request.Intensity);
         // Un modello di ragionamento conta in quei token quello che spende a ragionare
         // prima di rispondere: senza il margine la risposta può uscire vuota.
         var body = new Dictionary<string, object?>
         {
             ["model"] = request.Model,
-            ["max_completion_tokens"] = request.MaxOutputTokens + kapp.ExtraOutputTokens,
+            ["max_completion_tokens"] = request.MaxOutputTokens + support.ExtraOutputTokens,
             ["messages"] = BuildMessages(request)
         };
         // L'intensità la sceglie il chiamante, non il fornitore: il grado è un fatto
         // dei dati della domanda e varia lavoro per lavoro.
-        if (kapp.Applied)
+        if (support.Applied)
             body["reasoning_effort"] = Sforzo(request.Intensity);
         if (request.Tools.Count > 0)
         {
