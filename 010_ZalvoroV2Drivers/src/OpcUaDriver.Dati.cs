@@ -215,9 +215,9 @@ public sealed partial class OpcUaDriver
         if (v.TypeInfo is { ValueRank: >= 0 } info)
             return $"il nodo è un array ({info.BuiltInType}[]), il tag è uno scalare {tipo}";
 
-        var recevuto = v.TypeInfo?.BuiltInType ?? BuiltInType.Null;
-        return recevuto == atteso ? null
-            : $"il server dà un {recevuto}, il tag è dichiarato {tipo} ({atteso}): correggi il tipo del tag. " +
+        var ricevuto = v.TypeInfo?.BuiltInType ?? BuiltInType.Null;
+        return ricevuto == atteso ? null
+            : $"il server dà un {ricevuto}, il tag è dichiarato {tipo} ({atteso}): correggi il tipo del tag. " +
               "Non si converte in silenzio: un numero di un altro tipo è un altro numero";
     }
 
