@@ -59,10 +59,10 @@ public static class OpenAiResponses
 
     public static JsonObject Conteggio(JsonObject corpo)
     {
-        var conteggo = new JsonObject();
+        var conteggio = new JsonObject();
         foreach (var nome in new[] { "model", "input", "instructions", "tools", "tool_choice", "parallel_tool_calls", "reasoning", "text" })
-            if (corpo[nome] is { } v) conteggo[nome] = v.DeepClone();
-        return conteggo;
+            if (corpo[nome] is { } v) conteggio[nome] = v.DeepClone();
+        return conteggio;
     }
 
     public static long Numero(JsonNode? n, bool obbligatorio = true)

@@ -296,11 +296,11 @@ public static partial class Servizio
         // détection de type, pas de referrer.
         app.Use(async (ctx, prossimo) =>
         {
-            var réponse = ctx.Response.Headers;
-            réponse["Content-Security-Policy"] = "frame-ancestors 'self'";
-            réponse["X-Frame-Options"] = "SAMEORIGIN";
-            réponse["X-Content-Type-Options"] = "nosniff";
-            réponse["Referrer-Policy"] = "no-referrer";
+            var intestazioni = ctx.Response.Headers;
+            intestazioni["Content-Security-Policy"] = "frame-ancestors 'self'";
+            intestazioni["X-Frame-Options"] = "SAMEORIGIN";
+            intestazioni["X-Content-Type-Options"] = "nosniff";
+            intestazioni["Referrer-Policy"] = "no-referrer";
             await prossimo();
         });
         if (serveConsoleSeparata)
