@@ -116,7 +116,7 @@ public static class Anteprima
                 Campione? c = campioni.Per(t);
                 var scadenza = TimeSpan.FromMilliseconds(t.ScadutoDopoMs);
                 Porta? dichiarata = simbolo.Porta(l.Porta);
-                bool booleena = dichiarata?.Attesa == TipoPorta.Booleana;
+                bool booleana = dichiarata?.Attesa == TipoPorta.Booleana;
                 bool principale = string.Equals(l.Porta, portaBooleana, StringComparison.OrdinalIgnoreCase);
                 ProfiloVisuale profilo = principale ? simbolo.Profilo
                     : string.Equals(l.Porta, "guasto", StringComparison.OrdinalIgnoreCase) ? ProfiloVisuale.SpiaDiAllarme
@@ -124,7 +124,7 @@ public static class Anteprima
                 var ingressi = principale
                     ? new Ingressi(c, comando, guasto, guastoCollegato)
                     : new Ingressi(c, null, null, false);
-                EsitoColore esito = booleena
+                EsitoColore esito = booleana
                     ? Semaforo.Calcola(profilo, ingressi, scadenza)
                     : c is null || !c.Buono || c.Valore is null || c.Eta > scadenza
                         ? new EsitoColore(Stato.Sconosciuto, Semaforo.Perche(c, scadenza))
