@@ -81,8 +81,8 @@ public sealed class Lavoro(Func<ClienteSdk> cliente, RegistroSdk? registro = nul
         }
 
         var c = Path.TrimEndingDirectorySeparator(Path.GetFullPath(r));
-        var radcice = Path.GetPathRoot(c);
-        if (radcice is not null && string.Equals(Path.TrimEndingDirectorySeparator(radcice), c, StringComparison.OrdinalIgnoreCase))
+        var radiceUnita = Path.GetPathRoot(c);
+        if (radiceUnita is not null && string.Equals(Path.TrimEndingDirectorySeparator(radiceUnita), c, StringComparison.OrdinalIgnoreCase))
         {
             throw new InvalidOperationException(
                 $"La cartella delle copie «{c}» e' la radice di un'unita': troppo larga per essere un cancello.");
