@@ -115,12 +115,12 @@ namespace Zalvoro.V2.Sorgenti.Logix
         public static bool Separa(string scritto, out string tipo, out int dimensione)
         {
             tipo = ""; dimensione = 0;
-            var mach = System.Text.RegularExpressions.Regex.Match(scritto ?? "", @"^\s*([A-Za-z_][A-Za-z0-9_:]*)\s*(?:\[\s*(\d{1,6})\s*\])?\s*$");
-            if (!mach.Success) return false;
-            tipo = mach.Groups[1].Value;
-            if (mach.Groups[2].Success)
+            var m = System.Text.RegularExpressions.Regex.Match(scritto ?? "", @"^\s*([A-Za-z_][A-Za-z0-9_:]*)\s*(?:\[\s*(\d{1,6})\s*\])?\s*$");
+            if (!m.Success) return false;
+            tipo = m.Groups[1].Value;
+            if (m.Groups[2].Success)
             {
-                dimensione = int.Parse(mach.Groups[2].Value, CultureInfo.InvariantCulture);
+                dimensione = int.Parse(m.Groups[2].Value, CultureInfo.InvariantCulture);
                 if (dimensione < 1) return false;
             }
             return true;
