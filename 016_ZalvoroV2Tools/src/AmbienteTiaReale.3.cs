@@ -93,7 +93,7 @@ public sealed class AmbienteTiaReale : ITiaArchivioFinale, IAmbienteTia, IDispos
                 "). Reinstalla Zalvoro: senza di esso si può lavorare solo sul TIA simulato.");
 
         // Le sessioni collegate a un ponte caduto non valgono più: si dimenticano e si chiede di ricollegarsi.
-        var lieviti = _collegate.Count > 0;
+        var eranoCollegate = _collegate.Count > 0;
         _collegate.Clear(); _istanzePossedute.Clear();
 
         var avvio = new ProcessStartInfo(_ponte)
@@ -108,7 +108,7 @@ public sealed class AmbienteTiaReale : ITiaArchivioFinale, IAmbienteTia, IDispos
         try { Domanda("avvia", new { versione = Versione }, AttesaNormale); }
         catch { Chiudi(); throw; }
 
-        if (lieviti)
+        if (eranoCollegate)
             throw new InvalidOperationException(
                 "Il collegamento a TIA si è interrotto (TIA chiuso, oppure il ponte è caduto). " +
                 "Elenca di nuovo le sessioni e ricollegati: non do per buono un collegamento che non esiste più.");

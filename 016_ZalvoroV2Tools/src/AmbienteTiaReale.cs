@@ -333,7 +333,7 @@ public sealed partial class AmbienteTiaReale(string percorsoPonte, string versio
         // Le sessioni che c'erano col ponte di prima non esistono più
         // su quello nuovo: vanno dimenticate, altrimenti un «scollega» o
         // un «salva» mirano a un pid che non c'è.
-        bool collegavasi = _collegate.Count > 0;
+        bool eranoCollegate = _collegate.Count > 0;
         _collegate.Clear();
         _istanzePossedute.Clear();
         // UTF-8 without a byte-order mark in both directions, so no BOM comes before the first
@@ -363,7 +363,7 @@ public sealed partial class AmbienteTiaReale(string percorsoPonte, string versio
         // Le sessioni del ponte vecchio sono perse: lo diciamo, e si
         // ricollega a mano. L'avviso sale dopo «avvia», quando il ponte
         // nuovo gira.
-        if (collegavasi)
+        if (eranoCollegate)
             throw new InvalidOperationException("Il collegamento a TIA si è interrotto (TIA chiuso, oppure il ponte è caduto). Elenca di nuovo le sessioni e ricollegati: non do per buono un collegamento che non esiste più.");
     }
 

@@ -823,10 +823,10 @@ public static partial class AnalisiLogicaPlc
             return (nomeCompleto, null, null);
         }
         // <Constant Name="..."> : costante nominale.
-        var constante = access.Elements().FirstOrDefault(e => e.Name.LocalName == "Constant");
-        if (constante is not null)
+        var elementoCostante = access.Elements().FirstOrDefault(e => e.Name.LocalName == "Constant");
+        if (elementoCostante is not null)
         {
-            return ((string?)constante.Attribute("Name") ?? constante.Value.Trim(), null, null);
+            return ((string?)elementoCostante.Attribute("Name") ?? elementoCostante.Value.Trim(), null, null);
         }
         // Accesses with no recognized child fall back to their trimmed text content.
         return (access.Value.Trim(), null, null);

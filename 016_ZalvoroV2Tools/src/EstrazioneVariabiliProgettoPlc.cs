@@ -1015,13 +1015,13 @@ public static class EstrazioneVariabiliProgettoPlc
 
         // Blocchi FB/FC/OB: accessi a variabili globali (Access Scope=GlobalVariable).
         // Il simbolo è ricostruito dai Component (con indice da ConstantValue); l'eventuale Area dell'indirizzo va nel commento.
-        foreach (var aprocess in root.Descendants().Where(e => e.Name.LocalName is ("SW.Blocks.FB" or "SW.Blocks.FC" or "SW.Blocks.OB")))
+        foreach (var bloccoXml in root.Descendants().Where(e => e.Name.LocalName is ("SW.Blocks.FB" or "SW.Blocks.FC" or "SW.Blocks.OB")))
         {
-            var atr = aprocess.Elements().FirstOrDefault(x => x.Name.LocalName == "AttributeList");
+            var atr = bloccoXml.Elements().FirstOrDefault(x => x.Name.LocalName == "AttributeList");
             var nomeB = atr?.Elements().FirstOrDefault(x => x.Name.LocalName == "Name")?.Value?.Trim() ?? Path.GetFileNameWithoutExtension(file);
             // Only Access elements with Scope GlobalVariable inside FB, FC and OB blocks are
             // collected. Local accesses are ignored.
-            foreach (var access in aprocess.Descendants().Where(x => x.Name.LocalName == "Access"
+            foreach (var access in bloccoXml.Descendants().Where(x => x.Name.LocalName == "Access"
                                                                     && string.Equals(x.Attribute("Scope")?.Value, "GlobalVariable", StringComparison.OrdinalIgnoreCase)))
             {
                 var symbol = access.Elements().FirstOrDefault(x => x.Name.LocalName == "Symbol");
@@ -1979,7 +1979,7 @@ public static class EstrazioneVariabiliProgettoPlc
             var cQt = -1;
             var cFg = -1;
             var cPath = -1;
-            var commentiEtra = new List<int>();
+            var commentiExtra = new List<int>();
             for (var c = 0; c < header.Length; c++)
             {
                 var t = header[c].Trim().ToLowerInvariant();
@@ -2005,7 +2005,7 @@ public static class EstrazioneVariabiliProgettoPlc
                     cPath = c;
                 else if (t.Contains("comment") || t.Contains("descri") || t.Contains("note") || t.Contains("nota")
                          || t is "unità" or "unita" or "unit" or "divisore" or "morsetto oem")
-                    commentiEtra.Add(c);
+                    commentiExtra.Add(c);
             }
             if (cDiretto < 0)
             {
@@ -2027,7 +2027,7 @@ public static class EstrazioneVariabiliProgettoPlc
             colQuadro = cQt;
             colFoglio = cFg;
             colPath = cPath;
-            colCommentiExtra = commentiEtra;
+            colCommentiExtra = commentiExtra;
             break;
         }
         if (idxRigaHeader < 0) return;
@@ -2255,12 +2255,12 @@ public static class EstrazioneVariabiliProgettoPlc
         var contatore = 0;
         foreach (var property in bestVal.EnumerateObject())
         {
-            var nomePollice = property.Name.Trim();
+            var nomeProprieta = property.Name.Trim();
             // Property names shorter than three characters are skipped.
-            if (nomePollice.Length < 3) continue;
-            var addrRaw = RisolutoreTagPlc.NormalizzaIndirizzoTag(nomePollice);
+            if (nomeProprieta.Length < 3) continue;
+            var addrRaw = RisolutoreTagPlc.NormalizzaIndirizzoTag(nomeProprieta);
             // A name must be a direct address or contain a dot. Anything else is dropped.
-            var addrOk = EIndirizzoProtocolloDiretto(addrRaw) ? addrRaw : (nomePollice.Contains('.') ? nomePollice : string.Empty);
+            var addrOk = EIndirizzoProtocolloDiretto(addrRaw) ? addrRaw : (nomeProprieta.Contains('.') ? nomeProprieta : string.Empty);
             if (addrOk.Length==0) continue;
             // Il valore serve a inferire il tipo e compare nel commento
             string tipoInferito;
@@ -2276,7 +2276,7 @@ public static class EstrazioneVariabiliProgettoPlc
                         var raw = property.Value.GetRawText();
                         // A number with '.', 'e' or 'E' in its raw text is Real. Integers are
                         // typed from the name, so "Tank.Level" gives Real and "Count" gives DInt.
-                        tipoInferito = raw.Contains('.') || raw.Contains('e') || raw.Contains('E') ? "Real" : InferisciTipoNumericoDaNome(nomePollice);
+                        tipoInferito = raw.Contains('.') || raw.Contains('e') || raw.Contains('E') ? "Real" : InferisciTipoNumericoDaNome(nomeProprieta);
                         commentoVal = raw;
                         break;
                     }
@@ -2292,13 +2292,13 @@ public static class EstrazioneVariabiliProgettoPlc
                 default:
                     continue;
             }
-            var segmenti = nomePollice.Replace("\"","").Split('.');
+            var segmenti = nomeProprieta.Replace("\"","").Split('.');
             // Example: "DB_Tank.Level.Value" becomes the symbol "DB_Tank".Level.Value, the group
             // "DB_Tank · Level" and the DB name DB_Tank. Direct addresses keep their own text as
             // symbol.
             var gruppoFile = !EIndirizzoProtocolloDiretto(addrOk) && segmenti.Length>=2 && segmenti[0].StartsWith("DB_", StringComparison.OrdinalIgnoreCase)
                 ? "\"" + segmenti[0] + "\"." + string.Join('.', segmenti.Skip(1))
-                : nomePollice;
+                : nomeProprieta;
             var gruppoEff = segmenti.Length>=3 ? segmenti[0] + " · " + segmenti[1] : segmenti[0];
             candidati.Add(new CandidatoGrezzo
             {
@@ -2390,9 +2390,9 @@ public static class EstrazioneVariabiliProgettoPlc
             {
                 // A UDT tag contributes one candidate per atomic member, one level deep. Arrays of
                 // UDTs and non-atomic members add nothing.
-                foreach (var (membro,typup,comm) in membri)
+                foreach (var (membro,tipoMembro,comm) in membri)
                 {
-                    var t2 = NormalizzaTipoLogix(typup);
+                    var t2 = NormalizzaTipoLogix(tipoMembro);
                     if (t2 is null) continue;
                     candidati.Add(new CandidatoGrezzo
                     {

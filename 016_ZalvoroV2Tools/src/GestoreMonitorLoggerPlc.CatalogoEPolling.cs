@@ -333,7 +333,7 @@ public sealed partial class GestoreMonitorLoggerPlc : IBancoMonitorControlloPlc,
             while (!ct.IsCancellationRequested && !_disposed)
             {
                 int intervallo;
-                bool connesso, dormal;
+                bool connesso, dormiente;
                 lock (_lock)
                 {
                     intervallo = _intervalloPollingMs;
@@ -341,14 +341,14 @@ public sealed partial class GestoreMonitorLoggerPlc : IBancoMonitorControlloPlc,
                     // The loop goes dormant only when more than 90 seconds have passed since the
                     // last UI request, no logger is active and nothing is held in _mantenuti.
                     // Going dormant also turns writes off.
-                    dormal = _padre.clock.Now - _ultimaRichiestaUi > TimeSpan.FromSeconds(90) && _loggerAttivo is null && _mantenuti.Count == 0;
-                    if (dormal)
+                    dormiente = _padre.clock.Now - _ultimaRichiestaUi > TimeSpan.FromSeconds(90) && _loggerAttivo is null && _mantenuti.Count == 0;
+                    if (dormiente)
                     {
                         _connessoRichiesto = false;
                         _scritturaAbilitata = false;
                     }
                 }
-                if (!connesso || dormal) break;  // Esce e si svuota: la prossima richiesta riattiva il loop.
+                if (!connesso || dormiente) break;  // Esce e si svuota: la prossima richiesta riattiva il loop.
                 // The project is read again on every cycle, and the loop ends if it no longer
                 // exists.
                 var progetto = _padre.leggiProgetto(_projectId);

@@ -517,8 +517,8 @@ public sealed partial class GestoreMonitorLoggerPlc : IBancoMonitorControlloPlc,
                         {
                             // Each group adds at most 200 candidates, and each table is still
                             // capped at MaxRighePerTabella rows.
-                            var candidats = (dirette ? g.Variabili.Where(v => v.IndirizzoDiretto) : g.Variabili).Take(200).ToList();
-                            if (candidats.Count == 0) continue;
+                            var candidati = (dirette ? g.Variabili.Where(v => v.IndirizzoDiretto) : g.Variabili).Take(200).ToList();
+                            if (candidati.Count == 0) continue;
                             // Table names are cut to 42 characters, and a table whose name already
                             // exists is filled again instead of duplicated; only newly created
                             // tables count in "creati".
@@ -533,7 +533,7 @@ public sealed partial class GestoreMonitorLoggerPlc : IBancoMonitorControlloPlc,
                             }
                             // The first table used, new or existing, becomes the active one.
                             primaTab ??= tabella.Id;
-                            foreach (var v in candidats)
+                            foreach (var v in candidati)
                             {
                                 if (tabella.Righe.Count >= MaxRighePerTabella) break;
                                 if (tabella.Righe.Any(r => r.Indirizzo.Equals(v.Indirizzo, StringComparison.OrdinalIgnoreCase))) continue;

@@ -1,7 +1,7 @@
 /*
  * Records chosen controller channels for one project on a background task and keeps per-channel
  * statistics plus a bounded preview for status queries. Each sampling cycle goes through
- * AggiornaAppenditiStatReati, which updates the shared counters, statistics and preview under one
+ * AggiornaStatEAppendiRiga, which updates the shared counters, statistics and preview under one
  * lock and then appends one CSV row. StatoSnapshot reads the same state under that lock, so it
  * sees a consistent picture while the sampling task writes. Avvia must run before FermaAsync has
  * anything to wait on, and Dispose on the session stops polling and then the active logger.
@@ -143,7 +143,7 @@ public sealed partial class GestoreMonitorLoggerPlc : IBancoMonitorControlloPlc,
                 _preTriggerMax = preTriggerCampioni;
                 _taskId = taskId;
                 // Channel order here matches the order of samples passed to
-                // AggiornaAppenditiStatReati, which pairs them by index; an unrecognised type
+                // AggiornaStatEAppendiRiga, which pairs them by index; an unrecognised type
                 // falls back to the default PlcDataType.
                 _canali = canali.Select(r => new StatCanaleLogger(r, IndirizziPlc.Tipo(r.Tipo) ?? default)).ToList();
 
@@ -294,7 +294,7 @@ public sealed partial class GestoreMonitorLoggerPlc : IBancoMonitorControlloPlc,
                 return pulito.Length == 0 ? "logger" : pulito.Substring(0, Math.Min(40, pulito.Length));
             }
 
-            private void AggiornaAppenditiStatReati(double offMs, DateTimeOffset ist,
+            private void AggiornaStatEAppendiRiga(double offMs, DateTimeOffset ist,
                 IReadOnlyList<PlcSample> campioni, string notaTrig, ref double? offsetPrecedente, TextWriter writer)
             {
                 int nCSV;

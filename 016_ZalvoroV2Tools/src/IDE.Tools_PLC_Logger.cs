@@ -101,7 +101,7 @@ public sealed partial class GestoreMonitorLoggerPlc : IBancoMonitorControlloPlc,
                                 DateTimeOffset ora = _sessione._padre.clock.Now;
                                 if (!conTrigger || idxTrg < 0)
                                 {
-                                    AggiornaAppenditiStatReati(off, ora, ss, "", ref offPrec, writer);
+                                    AggiornaStatEAppendiRiga(off, ora, ss, "", ref offPrec, writer);
                                     righeDaFlush++;
                                 }
                                 else if (!_triggerScattato)
@@ -122,10 +122,10 @@ public sealed partial class GestoreMonitorLoggerPlc : IBancoMonitorControlloPlc,
                                         while (buffer.Count > 0)
                                         {
                                             (double o, DateTimeOffset t, IReadOnlyList<PlcSample> s) = buffer.Dequeue();
-                                            AggiornaAppenditiStatReati(o, t, s, "PRE_TRIGGER", ref offPrec, writer);
+                                            AggiornaStatEAppendiRiga(o, t, s, "PRE_TRIGGER", ref offPrec, writer);
                                             righeDaFlush++;
                                         }
-                                        AggiornaAppenditiStatReati(off, ora, ss, desc ?? "TRIGGER", ref offPrec, writer);
+                                        AggiornaStatEAppendiRiga(off, ora, ss, desc ?? "TRIGGER", ref offPrec, writer);
                                         righeDaFlush++;
                                     }
                                     else
@@ -142,7 +142,7 @@ public sealed partial class GestoreMonitorLoggerPlc : IBancoMonitorControlloPlc,
                                 }
                                 else
                                 {
-                                    AggiornaAppenditiStatReati(off, ora, ss, "", ref offPrec, writer);
+                                    AggiornaStatEAppendiRiga(off, ora, ss, "", ref offPrec, writer);
                                     righeDaFlush++;
                                 }
                                 // Flushes every five written rows and only then refreshes
@@ -170,7 +170,7 @@ public sealed partial class GestoreMonitorLoggerPlc : IBancoMonitorControlloPlc,
                                 while (buffer.Count > 0)
                                 {
                                     (double o, DateTimeOffset t, IReadOnlyList<PlcSample> s) = buffer.Dequeue();
-                                    AggiornaAppenditiStatReati(o, t, s, "BUFFER_SENZA_TRIGGER", ref offPrec, writer);
+                                    AggiornaStatEAppendiRiga(o, t, s, "BUFFER_SENZA_TRIGGER", ref offPrec, writer);
                                 }
                             }
                         }

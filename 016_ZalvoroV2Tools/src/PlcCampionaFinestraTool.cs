@@ -92,12 +92,12 @@ public sealed class PlcCampionaFinestraTool : IToolHandler
 
         // Anything other than a JSON array, including a missing property, fails before a
         // connection is attempted.
-        if (!a.TryGetProperty("voci", out JsonElement eliElem) || eliElem.ValueKind != JsonValueKind.Array)
+        if (!a.TryGetProperty("voci", out JsonElement vociElem) || vociElem.ValueKind != JsonValueKind.Array)
         {
             return ToolResult.Failure("Parametro 'voci' obbligatorio: array di oggetti {\"indirizzo\",\"tipo\",\"etichetta\"}.");
         }
 
-        int nCanali = eliElem.GetArrayLength();
+        int nCanali = vociElem.GetArrayLength();
         if (nCanali < 1 || nCanali > MaxCanali)
         {
             return ToolResult.Failure($"Indica da 1 a {MaxCanali} canali da campionare (ricevuti: {nCanali}).");
@@ -110,7 +110,7 @@ public sealed class PlcCampionaFinestraTool : IToolHandler
         // only in letter case are rejected.
         var visti = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         int istanza = 0;
-        foreach (JsonElement el in eliElem.EnumerateArray())
+        foreach (JsonElement el in vociElem.EnumerateArray())
         {
             istanza++;
             if (el.ValueKind != JsonValueKind.Object)
@@ -370,7 +370,7 @@ public sealed class PlcCampionaFinestraTool : IToolHandler
         double medianaMs = deltaMisurati.Count > 0 ? deltaMisurati[deltaMisurati.Count / 2] : intervalloMs;
         // Twice the slowest measured gap, rounded to 0.1 ms, e.g. a maximum of 140.37 ms gives
         // 280.7 ms.
-        double transitivoMinimoGaranzito = Math.Round(maxMs * 2.0, 1);
+        double transitorioMinimoGarantito = Math.Round(maxMs * 2.0, 1);
 
         // Transitions are collected pair by pair of consecutive scans and, within one scan, in
         // voci order. Changes seen in the same scan are therefore ordered by channel position, not
@@ -471,7 +471,7 @@ public sealed class PlcCampionaFinestraTool : IToolHandler
                 intervalloMinMs = minMs,
                 intervalloMedianoMs = medianaMs,
                 intervalloMaxMs = maxMs,
-                limiteImpulsiBreviMs = transitivoMinimoGaranzito,
+                limiteImpulsiBreviMs = transitorioMinimoGarantito,
                 durataCopertaMs = registrati.Count > 1 ? Math.Round(registrati[^1].OffsetMs - registrati[0].OffsetMs, 2) : 0.0
             },
             trigger = new
@@ -491,7 +491,7 @@ public sealed class PlcCampionaFinestraTool : IToolHandler
             cronologiaTransizioni = eventiRilevati,
             troncato = limiteRaggiunto,
             limiti = $"Campionamento esterno da PC in sola lettura ({conf.Protocollo}): intervallo misurato {minMs:0.#}..{maxMs:0.#} ms (mediana {medianaMs:0.#} ms). " +
-                     $"Transitori di durata inferiore a ~{transitivoMinimoGaranzito:0.#} ms o interni a un singolo ciclo scansione PLC non sono garantiti visibili." +
+                     $"Transitori di durata inferiore a ~{transitorioMinimoGarantito:0.#} ms o interni a un singolo ciclo scansione PLC non sono garantiti visibili." +
                      (limiteRaggiunto ? $" Acquisizione arrestata al tetto di {MaxCampioniTotali} scansioni." : "")
         };
         // The options are copied from JsonOpts.Default so that indentation is added without

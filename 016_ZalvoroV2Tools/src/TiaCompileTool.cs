@@ -18,11 +18,11 @@ namespace Zalvoro.V2.Tools;
 
 public sealed class TiaCompileTool : IToolHandler
 {
-    IAmbienteTia cri;
+    IAmbienteTia ambiente;
 
     public TiaCompileTool(IAmbienteTia env)
     {
-        cri = env;
+        ambiente = env;
         Definition = new ToolDefinition(
             "tia_compila",
             "Compila il software della CPU nel progetto collegato. Restituisce errori e avvisi, con gli errori per primi. "
@@ -40,7 +40,7 @@ public sealed class TiaCompileTool : IToolHandler
 
     // Un progetto puo' contare piu' CPU: il JSON deve nominare quella da leggere.
     public IReadOnlyDictionary<string, string> AttributiBersaglio(Project project, JsonElement arguments) =>
-        Bersaglio.Di(cri, project.ProjectId, arguments);
+        Bersaglio.Di(ambiente, project.ProjectId, arguments);
 
     /// <summary>
     /// Returns an empty fingerprint, as the read-only listing tools do.
@@ -51,7 +51,7 @@ public sealed class TiaCompileTool : IToolHandler
         ToolExecutionContext ctx, JsonElement a, CancellationToken ct)
     {
         TiaSession sessione;
-        try { sessione = cri.Require(ctx.Project.ProjectId); }
+        try { sessione = ambiente.Require(ctx.Project.ProjectId); }
         catch (InvalidOperationException ex) { return Task.FromResult(ToolResult.Failure(ex.Message)); }
 
         // La sessione condivisa puo' aver aperto qualunque progetto dell'utente. Compilare
@@ -67,7 +67,7 @@ public sealed class TiaCompileTool : IToolHandler
         CompileOutcome esito;
         // Runs only after the working-copy check has passed; errors-only defaults to false, so
         // warnings and informational messages are included unless the caller asks otherwise.
-        try { esito = cri.Compila(ctx.Project.ProjectId, Args.Bool(a, "solo_errori", false), Args.Str(a, "id_dispositivo", "")); }
+        try { esito = ambiente.Compila(ctx.Project.ProjectId, Args.Bool(a, "solo_errori", false), Args.Str(a, "id_dispositivo", "")); }
         catch (InvalidOperationException ex) { return Task.FromResult(ToolResult.Failure(ex.Message)); }
 
         // Warnings play no part here: 0 errors with 12 warnings still counts as a successful
@@ -81,7 +81,7 @@ public sealed class TiaCompileTool : IToolHandler
         // given.
         return Task.FromResult(ToolResult.Success(new
         {
-            simulato = cri.Simulato,
+            simulato = ambiente.Simulato,
             pid = sessione.Pid,
             percorsoProgetto = sessione.ProjectPath,
             versioneTia = sessione.Version,
@@ -105,6 +105,6 @@ public sealed class TiaCompileTool : IToolHandler
             nota = pulita
                 ? "Compilato con 0 errori. NON installato sulla CPU, NON collaudato. Nessun trasferimento è stato avviato e nessuno verrà avviato da solo."
                 : "Correggi gli errori indicati e ricompila. Non aggirare l'errore rimuovendo il controllo.",
-        }, Onesta.Provenienza(cri, $"compilazione PID {sessione.Pid}"), null));
+        }, Onesta.Provenienza(ambiente, $"compilazione PID {sessione.Pid}"), null));
     }
 }

@@ -15,11 +15,11 @@ namespace Zalvoro.V2.Tools;
 
 public sealed class TiaDownloadTool : IToolHandler, ITrasferimentoVersoIlPlc
 {
-    IAmbienteTia cri;
+    IAmbienteTia ambiente;
 
     public TiaDownloadTool(IAmbienteTia env)
     {
-        cri = env;
+        ambiente = env;
         Definition = new ToolDefinition(
             "tia_scarica_su_cpu",
             "Trasferisce il software alla CPU. OPERAZIONE FISICA. Richiede un assenso esplicito per questi esatti progetto, CPU, revisione e parametri. "
@@ -49,20 +49,20 @@ public sealed class TiaDownloadTool : IToolHandler, ITrasferimentoVersoIlPlc
     public async Task<ToolResult> ExecuteAsync(ToolExecutionContext ctx, JsonElement a, CancellationToken ct)
     {
         TiaSession sessione;
-        try { sessione = cri.Require(ctx.Project.ProjectId); }
+        try { sessione = ambiente.Require(ctx.Project.ProjectId); }
         catch (InvalidOperationException ex) { return ToolResult.Failure(ex.Message); }
 
         // When the environment names this tool as the one to hang, the call waits until the token
         // is cancelled. Task.Delay with an infinite timeout completes only on cancellation, so the
         // call then ends with a TaskCanceledException.
-        if (cri.HangOnPhysicalTool == Definition.Name)
+        if (ambiente.HangOnPhysicalTool == Definition.Name)
             await Task.Delay(Timeout.Infinite, ct);
 
         // Reached only when a session was resolved; unlike the other tools, no provenance is
         // attached to this result.
         return ToolResult.Success(new
         {
-            simulato = cri.Simulato,
+            simulato = ambiente.Simulato,
             eseguito = false,
             motivo = "Zalvoro non esegue trasferimenti verso una CPU. Il percorso di download non è qualificato e il ponte verso TIA non espone quel comando. "
                 + "Il trasferimento lo fai tu da TIA Portal, guardando cosa stai caricando.",

@@ -16,11 +16,11 @@ namespace Zalvoro.V2.Tools;
 
 public sealed class TiaExportBlockTool : IToolHandler
 {
-    IAmbienteTia cri;
+    IAmbienteTia ambiente;
 
     public TiaExportBlockTool(IAmbienteTia env)
     {
-        cri = env;
+        ambiente = env;
         Definition = new ToolDefinition(
             "tia_esporta_blocco",
             "Esporta un blocco del progetto collegato nell'area di lavoro, per poterlo leggere e confrontare.",
@@ -37,7 +37,7 @@ public sealed class TiaExportBlockTool : IToolHandler
 
     // Un progetto puo' contare piu' CPU: il JSON deve nominare quella da leggere.
     public IReadOnlyDictionary<string, string> AttributiBersaglio(Project project, JsonElement arguments) =>
-        Bersaglio.Di(cri, project.ProjectId, arguments);
+        Bersaglio.Di(ambiente, project.ProjectId, arguments);
 
     public string TargetFingerprint(Project project, JsonElement arguments) => "";
 
@@ -45,7 +45,7 @@ public sealed class TiaExportBlockTool : IToolHandler
         ToolExecutionContext ctx, JsonElement a, CancellationToken ct)
     {
         TiaSession sessione;
-        try { sessione = cri.Require(ctx.Project.ProjectId); }
+        try { sessione = ambiente.Require(ctx.Project.ProjectId); }
         catch (InvalidOperationException ex) { return Task.FromResult(ToolResult.Failure(ex.Message)); }
 
         // Mai scrivere fuori dall'area di lavoro di questo progetto: quella regola e' della
@@ -58,7 +58,7 @@ public sealed class TiaExportBlockTool : IToolHandler
         EsitoExport esito;
         // IOException is caught on its own, so a failed write is reported with its own prefix
         // rather than as an environment error.
-        try { esito = cri.EsportaBlocco(ctx.Project.ProjectId, Args.Str(a, "blocco", null!), percorso, Args.Str(a, "id_dispositivo", "")); }
+        try { esito = ambiente.EsportaBlocco(ctx.Project.ProjectId, Args.Str(a, "blocco", null!), percorso, Args.Str(a, "id_dispositivo", "")); }
         catch (InvalidOperationException ex) { return Task.FromResult(ToolResult.Failure(ex.Message)); }
         catch (System.IO.IOException ex) { return Task.FromResult(ToolResult.Failure($"Export non scritto: {ex.Message}")); }
 
@@ -66,15 +66,15 @@ public sealed class TiaExportBlockTool : IToolHandler
         // only on whether the environment is simulated.
         return Task.FromResult(ToolResult.Success(new
         {
-            simulato = cri.Simulato,
+            simulato = ambiente.Simulato,
             blocco = esito.Blocco,
             linguaggio = esito.Linguaggio,
             destinazione = $"lavoro/{destinazione}",
             byte_ = esito.Byte,
             sha256 = Fingerprint.Sha256File(percorso),
-            nota = cri.Simulato
+            nota = ambiente.Simulato
                 ? "Export SIMULATO: non proviene da TIA Portal. Non usarlo per concludere niente sul progetto vero."
                 : "Export da TIA Portal. Verifica sempre gli errori contenuti nel risultato, non solo l'assenza di eccezioni.",
-        }, Onesta.Provenienza(cri, $"export {esito.Blocco} da PID {sessione.Pid}"), null));
+        }, Onesta.Provenienza(ambiente, $"export {esito.Blocco} da PID {sessione.Pid}"), null));
     }
 }

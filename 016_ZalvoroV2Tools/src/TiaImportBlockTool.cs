@@ -16,11 +16,11 @@ namespace Zalvoro.V2.Tools;
 /// </summary>
 public sealed class TiaImportBlockTool : IToolHandler
 {
-    private IAmbienteTia bkt;
+    private IAmbienteTia ambiente;
 
     public TiaImportBlockTool(IAmbienteTia env)
     {
-        bkt = env;
+        ambiente = env;
         Definition = new ToolDefinition("tia_importa_blocco",
             "Importa nella copia TIA un singolo blocco da SCL oppure XML SimaticML, o un nuovo UDT dichiarato TYPE in SCL nell'area di lavoro. " +
             "SCRITTURA NEL PROGETTO: il servizio applica il consenso gia espresso dalla modalita Tutto sulla copia di lavoro; altrimenti richiede l'assenso per blocco e contenuto esatti. " +
@@ -46,10 +46,10 @@ public sealed class TiaImportBlockTool : IToolHandler
         JsonElement arguments)
     {
         var attributes = new Dictionary<string, string>(
-            Bersaglio.Di(bkt, project.ProjectId, arguments), StringComparer.Ordinal);
-        if (!bkt.Simulato)
+            Bersaglio.Di(ambiente, project.ProjectId, arguments), StringComparer.Ordinal);
+        if (!ambiente.Simulato)
         {
-            var attached = bkt.Attached(project.ProjectId);
+            var attached = ambiente.Attached(project.ProjectId);
             if (attached is { IsWorkingCopy: true })
                 attributes["copia_di_lavoro_verificata"] = "1";
         }
@@ -70,7 +70,7 @@ public sealed class TiaImportBlockTool : IToolHandler
         // Se i contenuti cambiano, il consenso deve decadere.
         var relativePath = Args.Str(arguments, "percorso", "");
         var blockName = Args.Str(arguments, "blocco", "");
-        var attached = bkt.Attached(project.ProjectId);
+        var attached = ambiente.Attached(project.ProjectId);
         string incoming;
         try
         {
@@ -98,11 +98,11 @@ public sealed class TiaImportBlockTool : IToolHandler
             return Task.FromResult(ToolResult.Failure(
                 "Import diretto del GlobalDB con piano rifiutato: usa tia_prepara_candidato_db e poi tia_adotta_candidato_db. TIA non consente la verifica necessaria dentro la transazione."));
         TiaSession session;
-        try { session = bkt.Require(ctx.Project.ProjectId); }
+        try { session = ambiente.Require(ctx.Project.ProjectId); }
         catch (InvalidOperationException e)
         { return Task.FromResult(ToolResult.Failure(e.Message)); }
 
-        if (bkt.Simulato)
+        if (ambiente.Simulato)
             return Task.FromResult(ToolResult.Failure(
                 "L'adattatore TIA è simulato: non c'è nessun progetto in cui scrivere. Un esito inventato qui sarebbe indistinguibile da una scrittura avvenuta davvero."));
         if (!session.IsWorkingCopy)
@@ -122,7 +122,7 @@ public sealed class TiaImportBlockTool : IToolHandler
         EsitoImport esito;
         try
         {
-            esito = bkt.ImportaBlocco(ctx.Project.ProjectId, incoming, blockName, stagedVerify,
+            esito = ambiente.ImportaBlocco(ctx.Project.ProjectId, incoming, blockName, stagedVerify,
                 Args.Str(arguments, "id_dispositivo", ""));
         }
         catch (InvalidOperationException e)
@@ -195,6 +195,6 @@ public sealed class TiaImportBlockTool : IToolHandler
             avvisi,
             ambito = marker + "Il permesso è stato consumato: una seconda scrittura richiede un nuovo assenso."
         }, new Provenance(SourceKind.Simulated,
-            $"{bkt.Provenienza} — import di {esito.Blocco} in PID {session.Pid}")));
+            $"{ambiente.Provenienza} — import di {esito.Blocco} in PID {session.Pid}")));
     }
 }

@@ -23,11 +23,11 @@ public sealed class TiaListBlocksTool : IToolHandler
     /// Environment shared with the other TIA tools; every call into it is keyed by the project id
     /// taken from the execution context.
     /// </summary>
-    IAmbienteTia cri;
+    IAmbienteTia ambiente;
 
     public TiaListBlocksTool(IAmbienteTia env)
     {
-        cri = env;
+        ambiente = env;
         Definition = new ToolDefinition(
             "tia_elenca_blocchi",
             "Elenca i blocchi del progetto TIA collegato. Con piu' CPU serve l'identificativo del dispositivo; su progetti grandi usa filtro/tipo/limite.",
@@ -46,7 +46,7 @@ public sealed class TiaListBlocksTool : IToolHandler
 
     // Un progetto puo' contare piu' CPU: il JSON deve nominare quella da leggere.
     public IReadOnlyDictionary<string, string> AttributiBersaglio(Project project, JsonElement arguments) =>
-        Bersaglio.Di(cri, project.ProjectId, arguments);
+        Bersaglio.Di(ambiente, project.ProjectId, arguments);
 
     // Solo-lettura: non c'e' nulla da condividere, e il fingerprint per tool identico
     // escluderebbe il token di un'altra lettura senza alcun motivo di sicurezza.
@@ -61,8 +61,8 @@ public sealed class TiaListBlocksTool : IToolHandler
         // passed on as an empty string.
         try
         {
-            sessione = cri.Require(ctx.Project.ProjectId);
-            blocks = cri.Blocchi(ctx.Project.ProjectId, Args.Str(a, "id_dispositivo", ""));
+            sessione = ambiente.Require(ctx.Project.ProjectId);
+            blocks = ambiente.Blocchi(ctx.Project.ProjectId, Args.Str(a, "id_dispositivo", ""));
         }
         catch (InvalidOperationException ex)
         {
@@ -96,7 +96,7 @@ public sealed class TiaListBlocksTool : IToolHandler
         // it: with 50 matches, offset 40 and no limit, 10 blocks come back and troncato is true.
         return Task.FromResult(ToolResult.Success(new
         {
-            simulato = cri.Simulato,
+            simulato = ambiente.Simulato,
             progetto = sessione.ProjectName,
             pid = sessione.Pid,
             quanti = matched.Count,
@@ -112,6 +112,6 @@ public sealed class TiaListBlocksTool : IToolHandler
                 protetto = b.Protetto,
                 istanzaDi = b.IstanzaDi,
             }).ToArray(),
-        }, Onesta.Provenienza(cri, $"PID {sessione.Pid} — {sessione.ProjectPath}"), null));
+        }, Onesta.Provenienza(ambiente, $"PID {sessione.Pid} — {sessione.ProjectPath}"), null));
     }
 }

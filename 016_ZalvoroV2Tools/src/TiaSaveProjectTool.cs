@@ -15,11 +15,11 @@ namespace Zalvoro.V2.Tools;
 
 public sealed class TiaSaveProjectTool : IToolHandler
 {
-    IAmbienteTia cri;
+    IAmbienteTia ambiente;
 
     public TiaSaveProjectTool(IAmbienteTia env)
     {
-        cri = env;
+        ambiente = env;
         Definition = new ToolDefinition(
             "tia_salva_progetto",
             "Salva su disco il progetto TIA collegato. Da chiamare dopo che la compilazione e' a zero errori: finche' non si salva, quello che e' stato scritto vive solo nella memoria del TIA aperto.",
@@ -33,7 +33,7 @@ public sealed class TiaSaveProjectTool : IToolHandler
     /// Arguments are passed on unchanged, even though this tool declares no parameters.
     /// </summary>
     public IReadOnlyDictionary<string, string> AttributiBersaglio(Project project, JsonElement arguments) =>
-        Bersaglio.Di(cri, project.ProjectId, arguments);
+        Bersaglio.Di(ambiente, project.ProjectId, arguments);
 
     /// <summary>
     /// Returns an empty fingerprint, as the read-only listing tools do.
@@ -44,12 +44,12 @@ public sealed class TiaSaveProjectTool : IToolHandler
         ToolExecutionContext ctx, JsonElement a, CancellationToken ct)
     {
         EsitoSalvataggio esito;
-        try { esito = cri.SalvaProgetto(ctx.Project.ProjectId); }
+        try { esito = ambiente.SalvaProgetto(ctx.Project.ProjectId); }
         catch (InvalidOperationException ex) { return Task.FromResult(ToolResult.Failure(ex.Message)); }
 
         return Task.FromResult(ToolResult.Success(new
         {
-            simulato = cri.Simulato,
+            simulato = ambiente.Simulato,
             salvato = esito.Salvato,
             giaSalvato = esito.Gia,
             progetto = esito.Progetto,
@@ -57,6 +57,6 @@ public sealed class TiaSaveProjectTool : IToolHandler
             nota = esito.Gia
                 ? "TIA dichiarava che non c'era niente da salvare: il file non e' stato toccato."
                 : "Progetto salvato su disco. Da qui in poi il lavoro sopravvive alla chiusura di TIA.",
-        }, Onesta.Provenienza(cri, esito.Percorso), null));
+        }, Onesta.Provenienza(ambiente, esito.Percorso), null));
     }
 }

@@ -17,11 +17,11 @@ namespace Zalvoro.V2.Tools;
 
 public sealed class TiaTagsTool : IToolHandler
 {
-    IAmbienteTia cri;
+    IAmbienteTia ambiente;
 
     public TiaTagsTool(IAmbienteTia env)
     {
-        cri = env;
+        ambiente = env;
         Definition = new ToolDefinition(
             "tia_elenca_variabili",
             "Elenca le tabelle delle variabili del PLC collegato, con nome, tipo, indirizzo e commento di ogni tag. "
@@ -41,7 +41,7 @@ public sealed class TiaTagsTool : IToolHandler
 
     // Un progetto puo' contare piu' CPU: il JSON deve nominare quella da leggere.
     public IReadOnlyDictionary<string, string> AttributiBersaglio(Project project, JsonElement arguments) =>
-        Bersaglio.Di(cri, project.ProjectId, arguments);
+        Bersaglio.Di(ambiente, project.ProjectId, arguments);
 
     // Solo-lettura: non c'e' nulla da condividere, e il fingerprint per tool identico
     // escluderebbe il token di un'altra lettura senza alcun motivo di sicurezza.
@@ -53,8 +53,8 @@ public sealed class TiaTagsTool : IToolHandler
         IReadOnlyList<TabellaVariabili> tabelle;
         try
         {
-            sessione = cri.Require(ctx.Project.ProjectId);
-            tabelle = cri.Variabili(ctx.Project.ProjectId, Args.Str(a, "id_dispositivo", ""), Args.Str(a, "tabella", ""));
+            sessione = ambiente.Require(ctx.Project.ProjectId);
+            tabelle = ambiente.Variabili(ctx.Project.ProjectId, Args.Str(a, "id_dispositivo", ""), Args.Str(a, "tabella", ""));
         }
         catch (InvalidOperationException ex)
         {
@@ -114,7 +114,7 @@ public sealed class TiaTagsTool : IToolHandler
         // above.
         return Task.FromResult(ToolResult.Success(new
         {
-            simulato = cri.Simulato,
+            simulato = ambiente.Simulato,
             progetto = sessione.ProjectName,
             quanteTabelle = tabelle.Count,
             quanteVariabili = totale,
@@ -123,6 +123,6 @@ public sealed class TiaTagsTool : IToolHandler
                 ? $"Risultato limitato a {limite} variabili su {totale}: usa 'filtro', 'tabella' o 'offset' per leggere il resto."
                 : null,
             tabelle = visibili.ToArray(),
-        }, Onesta.Provenienza(cri, $"PID {sessione.Pid} — {sessione.ProjectPath}"), null));
+        }, Onesta.Provenienza(ambiente, $"PID {sessione.Pid} — {sessione.ProjectPath}"), null));
     }
 }

@@ -23,11 +23,11 @@ public static class HmiCampoXml
         XDocument doc;
         using (var lettore = XmlReader.Create(sorgente, new XmlReaderSettings { DtdProcessing = DtdProcessing.Prohibit, XmlResolver = null, MaxCharactersInDocument = 32 * 1024 * 1024 })) doc = XDocument.Load(lettore, LoadOptions.PreserveWhitespace);
         if (doc.Root!.Elements("Engineering").Count() > 1 || doc.Root.Elements("DocumentInfo").Count() > 1) throw new InvalidOperationException("Metadati XML duplicati o ambigui.");
-        XElement scherma = doc.Root.Element("Hmi.Screen.Screen")!;
+        XElement schermo = doc.Root.Element("Hmi.Screen.Screen")!;
         Dictionary<BigInteger, XElement> ids = LeggiId(doc);
-        RichiediId(scherma);
+        RichiediId(schermo);
         VerificaLink(doc, ids);
-        XElement[] trovati = scherma.Descendants().Where(x => (string?)x.Attribute("CompositionName") == "ScreenItems" && x.Elements("AttributeList").Elements("ObjectName").Any(n => n.Value == campo)).ToArray();
+        XElement[] trovati = schermo.Descendants().Where(x => (string?)x.Attribute("CompositionName") == "ScreenItems" && x.Elements("AttributeList").Elements("ObjectName").Any(n => n.Value == campo)).ToArray();
         if (trovati.Length != 1 || trovati[0].Name != "Hmi.Screen.IOField") throw new InvalidOperationException("Il nome deve identificare esattamente un IOField esistente; nessuna scelta implicita fra oggetti o campi omonimi.");
         XElement io = trovati[0]; RichiediId(io);
         if (io.Elements("AttributeList").Count() != 1 || io.Element("AttributeList")!.Elements("ObjectName").Count() != 1) throw new InvalidOperationException("Identita del campo XML ambigua.");
@@ -43,9 +43,9 @@ public static class HmiCampoXml
         {
             XElement proprietaPV = pv[0]; RichiediId(proprietaPV);
             if (proprietaPV.Elements("ObjectList").Count() != 1) throw new InvalidOperationException("Dinamizzazione ProcessValue ambigua.");
-            XElement[] danamiche = proprietaPV.Element("ObjectList")!.Elements().ToArray();
-            if (danamiche.Length != 1 || danamiche[0].Name != "Hmi.Dynamic.TagConnectionDynamic" || (string?)danamiche[0].Attribute("CompositionName") != "Dynamic") throw new InvalidOperationException("ProcessValue usa una logica diversa dal collegamento tag diretto: conservarla e modificarla con un percorso qualificato.");
-            XElement dynamic = danamiche[0]; RichiediId(dynamic);
+            XElement[] dinamiche = proprietaPV.Element("ObjectList")!.Elements().ToArray();
+            if (dinamiche.Length != 1 || dinamiche[0].Name != "Hmi.Dynamic.TagConnectionDynamic" || (string?)dinamiche[0].Attribute("CompositionName") != "Dynamic") throw new InvalidOperationException("ProcessValue usa una logica diversa dal collegamento tag diretto: conservarla e modificarla con un percorso qualificato.");
+            XElement dynamic = dinamiche[0]; RichiediId(dynamic);
             if (dynamic.Elements("AttributeList").Count() != 1 || dynamic.Element("AttributeList")!.Elements("Indirect").Count() != 1 || !bool.TryParse(dynamic.Element("AttributeList")!.Element("Indirect")!.Value, out bool indiretto) || indiretto) throw new InvalidOperationException("Il collegamento indiretto o non dichiarato non si trasforma automaticamente in diretto.");
             if (dynamic.Elements("LinkList").Count() != 1 || dynamic.Element("LinkList")!.Elements("Tag").Count() != 1) throw new InvalidOperationException("Collegamento tag ProcessValue assente o multiplo.");
             XElement collegamento = dynamic.Element("LinkList")!.Element("Tag")!;
