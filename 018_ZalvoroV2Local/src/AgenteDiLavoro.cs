@@ -156,7 +156,7 @@ public sealed class AgenteDiLavoro : IAsyncDisposable
     /// the conversation semaphore and ApriAsync then takes _apertura, in that order.
     /// </summary>
     async Task AssicuraApertaAsync(string c,ModelIntensity intensita,CancellationToken ct)
-    { if(_sessioniAperte.TryGetValue(c,out var a) && a.Generazione==_backend.GenerazionePerConversazione(c) && _attivitaPerConversazione.ContainsKey(c))return; var conv=Workbench.Store.GetConversation(c)??throw new InvalidOperationException("Conversazione sconosciuta."); var niet=Workbench.CicloNonCompatibile(c,ModoBackend.Codex); if(niet is not null) throw new InvalidOperationException(niet); Cancello(conv.ProjectId); var task=Workbench.Store.ListTasks(c).FirstOrDefault(t=>t.Status is AgentTaskStatus.WaitingUser or AgentTaskStatus.Running)??Workbench.Store.CreateTask(new(Guid.NewGuid().ToString("n"),c,conv.ProjectId,conv.Title,AgentTaskStatus.Running,StopReason.None,"",BudgetLimits.Default,Workbench.Clock.Now,Workbench.Clock.Now)); await ApriAsync(c,task.TaskId,intensita,ct); }
+    { if(_sessioniAperte.TryGetValue(c,out var a) && a.Generazione==_backend.GenerazionePerConversazione(c) && _attivitaPerConversazione.ContainsKey(c))return; var conv=Workbench.Store.GetConversation(c)??throw new InvalidOperationException("Conversazione sconosciuta."); var incompatibile=Workbench.CicloNonCompatibile(c,ModoBackend.Codex); if(incompatibile is not null) throw new InvalidOperationException(incompatibile); Cancello(conv.ProjectId); var task=Workbench.Store.ListTasks(c).FirstOrDefault(t=>t.Status is AgentTaskStatus.WaitingUser or AgentTaskStatus.Running)??Workbench.Store.CreateTask(new(Guid.NewGuid().ToString("n"),c,conv.ProjectId,conv.Title,AgentTaskStatus.Running,StopReason.None,"",BudgetLimits.Default,Workbench.Clock.Now,Workbench.Clock.Now)); await ApriAsync(c,task.TaskId,intensita,ct); }
     /// <summary>
     /// Sending needs three things: a stored session, a task mapping made by ApriAsync in this
     /// process, and no shutdown in progress. A session stored before a restart is not enough until
@@ -453,7 +453,7 @@ public sealed class AgenteDiLavoro : IAsyncDisposable
             // Ripresa with no recovered turns.
             if (_sessioniAperte.TryGetValue(conversazioneId, out var aperta) && aperta.Generazione==_backend.GenerazionePerConversazione(conversazioneId) && _attivitaPerConversazione.ContainsKey(conversazioneId))
             { if(_backend is BackendAiScelto sceltoHot)await sceltoHot.VerificaLocaleAsync(conversazioneId,ct); return new(aperta.Sessione with { Ripresa = true }, Array.Empty<TurnoRegistrato>()); }   // già vivo e della scelta corrente
-            var niet=Workbench.CicloNonCompatibile(conversazioneId,ModoBackend.Codex); if(niet is not null) throw new InvalidOperationException(niet);
+            var incompatibile=Workbench.CicloNonCompatibile(conversazioneId,ModoBackend.Codex); if(incompatibile is not null) throw new InvalidOperationException(incompatibile);
             // Il permesso si guarda prima di aprire la memoria del progetto:
             // un contesto sospeso è un divieto, non un invito a toccare altro.
             Cancello(progetto.ProjectId);

@@ -286,9 +286,9 @@ public sealed class Officina(
         // With no profile, or a Siemens one, only the safety-name comparison is used. Any other
         // profile decides through its own rules, with sicurezzaDichiarata counting only when it
         // equals "1".
-        var gara = profilo is null || Costruttori.ESiemens(profilo.Id);
+        var regoleSiemens = profilo is null || Costruttori.ESiemens(profilo.Id);
         (bool Ok, string Motivo) ammette;
-        if (gara)
+        if (regoleSiemens)
             ammette = Bottega.Ammette(blocco ?? "", tipo ?? "");
         else
             ammette = Bottega.Ammette(profilo!, blocco ?? "", tipo ?? "",
@@ -309,7 +309,7 @@ public sealed class Officina(
         // the profile for non-Siemens manufacturers.
         return new(
             true, "",
-            gara ? Bottega.Ambito(copia, dispositivo, blocco) : Bottega.Ambito(copia, dispositivo, blocco, profilo!));
+            regoleSiemens ? Bottega.Ambito(copia, dispositivo, blocco) : Bottega.Ambito(copia, dispositivo, blocco, profilo!));
     }
 
     /// <summary>Il profilo del costruttore del progetto; se leggerlo fallisce, un profilo che non

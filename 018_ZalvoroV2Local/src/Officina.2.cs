@@ -80,8 +80,8 @@ public sealed class Officina
         attributi.TryGetValue("dispositivo", out var dispositivo);
         // Il profilo del costruttore del progetto. Se manca si resta alla bottega di TIA.
         var profiloDelProgetto = ProfiloDi(projectId);
-        bool asiemens = profiloDelProgetto is null || Costruttori.ESiemens(profiloDelProgetto.Id);
-        var (ammesso, motivo) = asiemens
+        bool regoleSiemens = profiloDelProgetto is null || Costruttori.ESiemens(profiloDelProgetto.Id);
+        var (ammesso, motivo) = regoleSiemens
             ? Bottega.Ammette(blocco ?? "", tipoBlocco ?? "")
             : Bottega.Ammette(profiloDelProgetto!,
                 blocco ?? "", tipoBlocco ?? "",
@@ -99,7 +99,7 @@ public sealed class Officina
             return new EsitoBottega(false, "l'operazione non dichiara su quale CPU sta scrivendo. Per il permesso di bottega la CPU va nominata: un permesso senza CPU varrebbe anche per l'altra, che e' un'altra macchina");
         }
 
-        return new EsitoBottega(true, "", asiemens
+        return new EsitoBottega(true, "", regoleSiemens
             ? Bottega.Ambito(copia, dispositivo, blocco)
             : Bottega.Ambito(copia, dispositivo, blocco, profiloDelProgetto!));
     }

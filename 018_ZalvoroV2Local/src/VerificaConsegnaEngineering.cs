@@ -79,9 +79,9 @@ public static class VerificaConsegnaEngineering
                             && r.TryGetProperty("sha256", out var sha)
                             && sha.ValueKind == JsonValueKind.String
                             && Regex.IsMatch(sha.GetString() ?? "", "^[a-fA-F0-9]{64}$")
-                            && r.TryGetProperty("archivio", out var niuArchivio)
-                            && niuArchivio.ValueKind == JsonValueKind.String
-                            && !string.IsNullOrWhiteSpace(niuArchivio.GetString());
+                            && r.TryGetProperty("archivio", out var archivioIndicato)
+                            && archivioIndicato.ValueKind == JsonValueKind.String
+                            && !string.IsNullOrWhiteSpace(archivioIndicato.GetString());
                         archivio = archiviato ? new(
                             "archiviato_nel_registro", evento.Seq, evento.TaskId,
                             r.GetProperty("archivio").GetString(),
