@@ -1117,7 +1117,7 @@ public sealed class OpcUaDriver : IPlcController, IPlcReader, IDisposable
         ushort indice;
         if (nodo.UriSpazio is { } uri)
         {
-            int posto = ((NamespaceTable)sessione.NamespaceUris).GetIndex(uri);
+            int posto = sessione.NamespaceUris.GetIndex(uri);
             if (posto < 0)
             {
                 errore = $"NodeId {nodo.Original}: lo spazio dei nomi «{uri}» non esiste su questo server.";
