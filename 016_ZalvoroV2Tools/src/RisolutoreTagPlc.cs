@@ -475,7 +475,7 @@ public sealed class S7ReadTool(
         {
             indirizzo = c.Address,
             tipo = c.DataType.ToString(),
-            valore = (object?)c.Value,
+            valore = c.Value,
             qualita = c.Quality.ToString(),
             acquisitoIl = c.CapturedAt,
             provaLoStatoAttuale = c.ToProvenance(conn.MaxSampleAge).ProvesCurrentState(adesso),
