@@ -36,7 +36,7 @@ public sealed class PonteLogixTests
         var acd = Path.Combine(copie, "Linea.ACD");
         File.WriteAllText(acd, Progetto);
         var cliente = Processi.Uscita("stubs/LogixDesignerSdk", "net10.0", "RockwellAutomation.LogixDesigner.LogixProject.CSClient.dll");
-        var ponteDll = "\"" + Processi.Uscita("015_ZalvoroV2LogixPonte", "net10.0", "Zalvoro.Logix.Ponte.dll") + "\"";
+        var ponteDll = "\"" + Processi.Uscita("Zalvoro.Logix.Ponte", "net10.0", "Zalvoro.Logix.Ponte.dll") + "\"";
 
         var sdk = Processi.Avvia(Dotnet, ponteDll + " --sdk", cartella, new Dictionary<string, string> { ["ZALVORO_LOGIX_CLIENTE"] = cliente });
         Assert.Equal(cliente + "\tRockwellAutomation.LogixDesigner.LogixProject", string.Join('\t', Processi.Riga(sdk).Split('\t').Take(2)));

@@ -5,7 +5,7 @@ using System.Text.Json;
 namespace Zalvoro.Ponti.Tests;
 
 /// <summary>
-/// Il ponte PLCSIM Advanced (net48) dallo script 001_ZalvoroV2Plcsim/zalvoro-plcsim-ponte (mono), una
+/// Il ponte PLCSIM Advanced (net48) dallo script Zalvoro.Plcsim.Ponte/zalvoro-plcsim-ponte (mono), una
 /// richiesta per processo, sul sostituto del runtime trovato sotto ZALVORO_PROGRAMMI.
 /// </summary>
 public sealed class PontePlcsimTests
@@ -25,8 +25,8 @@ public sealed class PontePlcsimTests
 
     private JsonElement Richiesta(object richiesta, out int uscita)
     {
-        Processi.Uscita("001_ZalvoroV2Plcsim", "net48", "Zalvoro.Plcsim.Ponte.exe");
-        var p = Processi.Avvia(Path.Combine(Processi.Radice, "001_ZalvoroV2Plcsim", "zalvoro-plcsim-ponte"), "", _banco, _ambiente);
+        Processi.Uscita("Zalvoro.Plcsim.Ponte", "net48", "Zalvoro.Plcsim.Ponte.exe");
+        var p = Processi.Avvia(Path.Combine(Processi.Radice, "Zalvoro.Plcsim.Ponte", "zalvoro-plcsim-ponte"), "", _banco, _ambiente);
         var r = Processi.Domanda(p, richiesta);
         uscita = Processi.Chiudi(p);
         return r;

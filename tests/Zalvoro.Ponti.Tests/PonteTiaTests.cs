@@ -5,7 +5,7 @@ namespace Zalvoro.Ponti.Tests;
 
 /// <summary>
 /// Il ponte TIA (net48) avviato come lo avvia Tools, dal percorso di ZALVORO_PONTE_TIA: su Linux lo
-/// script 003_ZalvoroV2/zalvoro-tia-ponte, che lo esegue con mono. Openness e' il sostituto, trovato
+/// script Zalvoro.Tia.Ponte/zalvoro-tia-ponte, che lo esegue con mono. Openness e' il sostituto, trovato
 /// dove il ponte cerca TIA Portal (sotto ZALVORO_PROGRAMMI).
 /// </summary>
 public sealed class PonteTiaTests
@@ -20,8 +20,8 @@ public sealed class PonteTiaTests
         Directory.CreateDirectory(api);
         File.Copy(Processi.Uscita("stubs/TiaOpenness", "net48", "Siemens.Engineering.dll"), Path.Combine(api, "Siemens.Engineering.dll"));
         _ambiente = new() { ["TIA_FINTO_DATI"] = Path.Combine(_cartella, "tia"), ["ZALVORO_PROGRAMMI"] = _cartella };
-        Processi.Uscita("003_ZalvoroV2", "net48", "Zalvoro.Tia.Ponte.exe");
-        _ponte = Path.Combine(Processi.Radice, "003_ZalvoroV2", "zalvoro-tia-ponte");
+        Processi.Uscita("Zalvoro.Tia.Ponte", "net48", "Zalvoro.Tia.Ponte.exe");
+        _ponte = Path.Combine(Processi.Radice, "Zalvoro.Tia.Ponte", "zalvoro-tia-ponte");
     }
 
     private static JsonElement Dato(JsonElement r)

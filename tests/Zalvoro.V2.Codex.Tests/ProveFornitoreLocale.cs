@@ -3,7 +3,7 @@ using Zalvoro.V2.Engine.Providers;
 
 namespace Zalvoro.V2.Codex.Tests;
 
-/// <summary>Il fornitore «locale» del motore (007) contro il sostituto del modello: la prova di disciplina e una chiamata a strumento.</summary>
+/// <summary>Il fornitore «locale» del motore contro il sostituto del modello: la prova di disciplina e una chiamata a strumento.</summary>
 [Collection("Codex")]
 public sealed class ProveFornitoreLocale(ModelloInProva modello)
 {

@@ -11,7 +11,7 @@ namespace Zalvoro.V2.Local.Tests;
 
 /// <summary>
 /// L'agente Codex dalle rotte della postazione: il motore vero (npm @openai/codex), il ponte Zalvoro.Mcp del
-/// sorgente (004) e il profilo AI «api» puntato al sostituto del modello. Senza licenza il lavoro si ferma al cancello.
+/// sorgente e il profilo AI «api» puntato al sostituto del modello. Senza licenza il lavoro si ferma al cancello.
 /// </summary>
 public class AgenteCodexTests
 {

@@ -16,7 +16,7 @@ public class McpServizioTests
         return d!.FullName;
     }
 
-    private static string Ponte => Path.Combine(Radice(), "004_ZalvoroV2Mcp", "bin",
+    private static string Ponte => Path.Combine(Radice(), "Zalvoro.Mcp", "bin",
         typeof(McpServizioTests).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>()
             .First(a => a.Key == "Configurazione").Value!, "net10.0", "Zalvoro.Mcp.dll");
 

@@ -61,7 +61,7 @@ public class IngegneriaMultimarcaTests
         var acd = Path.Combine(copie, "Linea.ACD");
         File.WriteAllText(acd, Acd);
         var cliente = Uscita("stubs/LogixDesignerSdk", "RockwellAutomation.LogixDesigner.LogixProject.CSClient.dll");
-        using var env = new AmbienteLogixReale(Uscita("015_ZalvoroV2LogixPonte", "Zalvoro.Logix.Ponte.dll"), () => copie, () => cliente, new Gelo());
+        using var env = new AmbienteLogixReale(Uscita("Zalvoro.Logix.Ponte", "Zalvoro.Logix.Ponte.dll"), () => copie, () => cliente, new Gelo());
         var t = StrumentiEngineering.Per(env, new ProfiloRockwell());
 
         var sessioni = await Ok(p, t, "logix_elenca_sessioni", new { });

@@ -5,8 +5,8 @@ using System.Text.Json;
 namespace Zalvoro.V2.Tools.Tests;
 
 /// <summary>
-/// I ponti veri (net48, avviati con mono dagli script 003_ZalvoroV2/zalvoro-tia-ponte e
-/// 001_ZalvoroV2Plcsim/zalvoro-plcsim-ponte) sui sostituti di TIA Portal e PLCSIM Advanced, trovati
+/// I ponti veri (net48, avviati con mono dagli script Zalvoro.Tia.Ponte/zalvoro-tia-ponte e
+/// Zalvoro.Plcsim.Ponte/zalvoro-plcsim-ponte) sui sostituti di TIA Portal e PLCSIM Advanced, trovati
 /// sotto ZALVORO_PROGRAMMI. Le impostazioni valgono per il processo: i test che le usano stanno in
 /// una sola raccolta e non girano insieme.
 /// </summary>
@@ -21,12 +21,12 @@ public sealed class PontiSiemens : IDisposable
         var d = new DirectoryInfo(AppContext.BaseDirectory);
         while (!File.Exists(Path.Combine(d!.FullName, "Directory.Build.props"))) d = d.Parent;
         Radice = d.FullName;
-        PonteTia = Path.Combine(Radice, "003_ZalvoroV2", "zalvoro-tia-ponte");
+        PonteTia = Path.Combine(Radice, "Zalvoro.Tia.Ponte", "zalvoro-tia-ponte");
         Environment.SetEnvironmentVariable("ZALVORO_PROGRAMMI", Path.Combine(Radice, "stubs", "bin", "Programmi"));
         Environment.SetEnvironmentVariable("TIA_FINTO_DATI", Path.Combine(Banco, "tia"));
         Environment.SetEnvironmentVariable("PLCSIM_FINTO_DATI", Path.Combine(Banco, "plcsim"));
         Environment.SetEnvironmentVariable(Tools.PonteTia.VariabileAmbiente, PonteTia);
-        Environment.SetEnvironmentVariable(PontePlcsim.VariabileAmbiente, Path.Combine(Radice, "001_ZalvoroV2Plcsim", "zalvoro-plcsim-ponte"));
+        Environment.SetEnvironmentVariable(PontePlcsim.VariabileAmbiente, Path.Combine(Radice, "Zalvoro.Plcsim.Ponte", "zalvoro-plcsim-ponte"));
     }
 
     public void Dispose()

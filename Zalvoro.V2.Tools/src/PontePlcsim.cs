@@ -30,7 +30,7 @@ public sealed class PontePlcsim : IPontePlcsim
         string? radice = PonteTia.Radice(cartella);
         if (radice is not null)
             foreach (string configurazione in new[] { "Release", "Debug" })
-                candidati.Add(Path.Combine(radice, "001_ZalvoroV2Plcsim", "bin", configurazione, "net48", NomeEseguibile));
+                candidati.Add(Path.Combine(radice, "Zalvoro.Plcsim.Ponte", "bin", configurazione, "net48", NomeEseguibile));
         return candidati.FirstOrDefault(File.Exists);
     }
 

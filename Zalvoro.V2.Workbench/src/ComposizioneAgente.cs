@@ -78,13 +78,13 @@ public sealed class ComposizioneAgente : IAsyncDisposable {
 	}
 	// Da installazione: Zalvoro.Mcp.exe sta accanto all'interfaccia, in mcp/.
 	// Da sviluppo: Zalvoro.Mcp.exe sta in src/Zalvoro.V2.Mcp/bin/Release (o Debug)/net10.0/, sotto la radice del sorgente
-	// (in questo sorgente il progetto del ponte sta in 004_ZalvoroV2Mcp/).
+	// (in questo sorgente il progetto del ponte sta in Zalvoro.Mcp/).
 	private static string TrovaPontePerSviluppo(string cartella, string nome) {
 		var radice = Radice(cartella);
 		if (radice is null) return "";
 		// Release is preferred over Debug when both builds exist.
 		return new[] { "Release", "Debug" }
-			.SelectMany(cfg => new[] { Path.Combine("src", "Zalvoro.V2.Mcp"), "004_ZalvoroV2Mcp" }
+			.SelectMany(cfg => new[] { Path.Combine("src", "Zalvoro.V2.Mcp"), "Zalvoro.Mcp" }
 				.Select(progetto => Path.Combine(radice, progetto, "bin", cfg, "net10.0", nome)))
 			.FirstOrDefault(File.Exists) ?? "";
 	}
