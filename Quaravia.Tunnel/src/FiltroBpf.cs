@@ -90,8 +90,7 @@ public static class FiltroBpf
             return (byte)fin_qui;
         }
 
-        var righe = new List<IstruzioneBpf>(programma.Select((x, i) => new IstruzioneBpf(x.Codice, uno(i, x.Vero, dove), uno(i, x.Falso, dove), x.K)));
-        return righe;
+        return new List<IstruzioneBpf>(programma.Select((x, i) => new IstruzioneBpf(x.Codice, uno(i, x.Vero, dove), uno(i, x.Falso, dove), x.K)));
     }
 
     /// <summary>Le istruzioni così come le vuole il kernel: ognuna 8 byte, in questo ordine.</summary>

@@ -183,7 +183,7 @@ public sealed class SportelloPostazione : IAsyncDisposable
                 throw new PonteException(messaggio.Motivo ?? "Lo sportello e' stato chiuso.");
 
             _consegnato = true;
-            var arrivo = new ArrivoTecnico(
+            return new ArrivoTecnico(
                 new TrasportoWebSocket(_ws),
                 MessaggiWebSocket.Campo(messaggio, "tecnico") ?? "sconosciuto")
             {
@@ -193,7 +193,6 @@ public sealed class SportelloPostazione : IAsyncDisposable
                     CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal, out var ora)
                         ? ora : null,
             };
-            return arrivo;
         }
     }
 
