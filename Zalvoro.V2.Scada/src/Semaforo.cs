@@ -77,13 +77,12 @@ public static class Semaforo
         if (c is null || !c.Buono || c.Valore is null) return null;
         if (c.Eta > scadeDopo) return null;
 
-        bool? o = c.Valore.Trim().ToLowerInvariant() switch
+        return c.Valore.Trim().ToLowerInvariant() switch
         {
             "true" or "vero" or "on" or "1" => true,
             "false" or "falso" or "off" or "0" => false,
             _ => null,
         };
-        return o;
 
         // Prima ≠0 era «attivo» e un intero qualsiasi passava per
         // booleano. Con ProfiloVisuale.SpiaDiAllarme "1" vuol dire GUASTO, e una
