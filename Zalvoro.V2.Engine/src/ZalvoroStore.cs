@@ -81,7 +81,7 @@ public sealed class ZalvoroStore : IDisposable
             ForeignKeys = true,
         }.ToString();
         _cn = new SqliteConnection(_connectionString);
-        _cn.DefaultTimeout = 30;
+        _cn.DefaultTimeout = AttesaSuOccupatoSecondi;
         try
         {
         _cn.Open();
