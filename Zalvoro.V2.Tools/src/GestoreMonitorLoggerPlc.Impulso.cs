@@ -66,8 +66,11 @@ public sealed partial class GestoreMonitorLoggerPlc : IBancoMonitorControlloPlc,
             var eUp = await ScriviSuBersaglioAsync(project, bersaglioOverride, indirizzoNorm, tipo, convertito, origine, $"{motivo} (inizio impulso {ms} ms)", ct);
             // A refused first write returns at once, so no delay and no rest write follow.
             if (!eUp.Accettata) return eUp;
-            await Task.Delay(ms, ct);
-            var eDown = await ScriviSuBersaglioAsync(project, bersaglioOverride, indirizzoNorm, tipo, valoreRiposo, origine, $"{motivo} (fine impulso → riposo)", ct);
+            EsitoScritturaMonitorPlc eDown;
+            // The rest write runs even when ct is cancelled during the wait, so the address does
+            // not stay at the active value; the cancellation then goes on to the caller.
+            try { await Task.Delay(ms, ct); }
+            finally { eDown = await ScriviSuBersaglioAsync(project, bersaglioOverride, indirizzoNorm, tipo, valoreRiposo, origine, $"{motivo} (fine impulso → riposo)", CancellationToken.None); }
             // The rest write's outcome is returned, with its note prefixed by the pulse length and
             // the active and rest values, e.g. "Impulso 500 ms completato (true → false)."
             return eDown with { Nota = $"Impulso {ms} ms completato ({FormattaValore(convertito)} → {FormattaValore(valoreRiposo)}). {eDown.Nota}" };

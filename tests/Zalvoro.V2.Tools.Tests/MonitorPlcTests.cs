@@ -55,5 +55,11 @@ public class MonitorPlcTests
         Assert.True(scrivi.Ok, scrivi.Error);
         Assert.Equal(true, plc.Memoria["M0.1"]);
         Assert.True(ProgettoDiProva.Json(scrivi).GetProperty("confermataInRilettura").GetBoolean(), scrivi.ResultJson);
+
+        // Un impulso annullato durante l'attesa torna comunque al valore di riposo.
+        using var annulla = new CancellationTokenSource(300);
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => banco.ScriviAutorizzataAsync(
+            p.Progetto, null, "M0.2", "Bool", "true", 5000, null, "prova", "impulso annullato", annulla.Token));
+        Assert.Equal(false, plc.Memoria["M0.2"]);
     }
 }
