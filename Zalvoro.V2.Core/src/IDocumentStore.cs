@@ -6,7 +6,7 @@ public interface IDocumentStore
     IReadOnlyList<PlantDocument> ForProject(string projectId);
     // Ogni revisione caricata, dalla più recente: lo storico dietro "Vedi storico"
     // e il fondamento del confronto fra due revisioni.
-    IReadOnlyList<PlantDocument> Revisioni(string projectId, string fileName);
+    IReadOnlyList<PlantDocument> Revisioni(string projectId, string fileName, string? sourcePath = null);
     PlantDocument Find(string projectId, string documentId);
     /// <summary>Il documento già presente: stesso contenuto (sha256) e, se <paramref name="sourcePath"/> è dato, stesso percorso d'origine.</summary>
     PlantDocument FindByHash(string projectId, string sha256, string? sourcePath = null);

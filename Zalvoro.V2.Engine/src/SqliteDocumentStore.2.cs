@@ -102,15 +102,16 @@ public sealed class SqliteDocumentStore : IDocumentStore
         }
     }
 
-    public IReadOnlyList<PlantDocument> Revisioni(string projectId, string fileName)
+    public IReadOnlyList<PlantDocument> Revisioni(string projectId, string fileName, string? sourcePath = null)
     {
         lock (_store.Gate)
         {
             var list = new List<PlantDocument>();
             using var cmd = Cn.CreateCommand();
-            cmd.CommandText = "SELECT document_id,project_id,file_name,relative_path,kind,sha256,bytes,revision,imported_at,chunk_count,instruction_attempts,import_note,superseded_by,supersedes,source_path FROM documents WHERE project_id=$p AND file_name=$f ORDER BY imported_at;";
+            cmd.CommandText = "SELECT document_id,project_id,file_name,relative_path,kind,sha256,bytes,revision,imported_at,chunk_count,instruction_attempts,import_note,superseded_by,supersedes,source_path FROM documents WHERE project_id=$p AND (($sp IS NULL AND source_path IS NULL AND file_name=$f) OR ($sp IS NOT NULL AND source_path=$sp)) ORDER BY imported_at;";
             cmd.Parameters.AddWithValue("$p", projectId);
             cmd.Parameters.AddWithValue("$f", fileName);
+            cmd.Parameters.AddWithValue("$sp", (object?)sourcePath ?? DBNull.Value);
             using var r = cmd.ExecuteReader();
             while (r.Read()) list.Add(Read(r));
             return list;

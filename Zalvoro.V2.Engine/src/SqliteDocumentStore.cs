@@ -150,17 +150,19 @@ public sealed class SqliteDocumentStore : IDocumentStore
     }
 
     /// <summary>Tutte le revisioni di un «pezzo» di documentazione, dalla prima all'ultima: la storia di un documento.</summary>
-    public IReadOnlyList<PlantDocument> Revisioni(string projectId, string fileName)
+    public IReadOnlyList<PlantDocument> Revisioni(string projectId, string fileName, string? sourcePath = null)
     {
         lock (store.Gate)
         {
             var list = new List<PlantDocument>();
             using var c = Cn.CreateCommand();
-            // Matches on file name alone and keeps superseded rows, so chains from different
-            // source paths that share a name come back interleaved by import time.
-            c.CommandText = "SELECT document_id,project_id,file_name,relative_path,kind,sha256,bytes,revision,imported_at,chunk_count,instruction_attempts,import_note,superseded_by,supersedes,source_path FROM documents WHERE project_id=$p AND file_name=$f ORDER BY imported_at;";
+            // Matches as Add links revisions and keeps superseded rows: with no source path, the
+            // rows without one under the same file name; with a path, that path alone. So a name
+            // imported from two folders gives two separate histories.
+            c.CommandText = "SELECT document_id,project_id,file_name,relative_path,kind,sha256,bytes,revision,imported_at,chunk_count,instruction_attempts,import_note,superseded_by,supersedes,source_path FROM documents WHERE project_id=$p AND (($sp IS NULL AND source_path IS NULL AND file_name=$f) OR ($sp IS NOT NULL AND source_path=$sp)) ORDER BY imported_at;";
             c.Parameters.AddWithValue("$p", projectId);
             c.Parameters.AddWithValue("$f", fileName);
+            c.Parameters.AddWithValue("$sp", (object?)sourcePath ?? DBNull.Value);
             using var r = c.ExecuteReader();
             while (r.Read()) list.Add(Read(r));
             return list;

@@ -8,7 +8,7 @@ public class CatenaLogicaTests
     {
         public PlantDocument Add(PlantDocument doc, IReadOnlyList<DocumentChunk> chunks) => doc;
         public IReadOnlyList<PlantDocument> ForProject(string projectId) => [];
-        public IReadOnlyList<PlantDocument> Revisioni(string projectId, string fileName) => [];
+        public IReadOnlyList<PlantDocument> Revisioni(string projectId, string fileName, string? sourcePath = null) => [];
         public PlantDocument Find(string projectId, string documentId) => null!;
         public PlantDocument FindByHash(string projectId, string sha256, string? sourcePath = null) => null!;
         public IReadOnlyList<SearchHit> Search(string projectId, string query, int limit) => [];
