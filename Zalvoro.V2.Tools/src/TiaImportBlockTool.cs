@@ -194,7 +194,7 @@ public sealed class TiaImportBlockTool : IToolHandler
             finestreDiTia = finestre,
             avvisi,
             ambito = marker + "Il permesso è stato consumato: una seconda scrittura richiede un nuovo assenso."
-        }, new Provenance(SourceKind.Simulated,
+        }, new Provenance(SourceKind.EngineeringResult,
             $"{ambiente.Provenienza} — import di {esito.Blocco} in PID {session.Pid}")));
     }
 }
