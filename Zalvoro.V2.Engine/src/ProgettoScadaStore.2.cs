@@ -112,8 +112,7 @@ public sealed class ProgettoScadaStore
             cmd.Parameters.AddWithValue("$sm", e.ScadutoDopoMs);
             var idSalvato = (string)cmd.ExecuteScalar()!;
             tx.Commit();
-            return idSalvato == e.EndpointId ? e : new Recapito(idSalvato, e.DeviceId, e.Ambiente, e.Host, e.Porta,
-                e.Rack, e.Slot, e.PollMs, e.ScadutoDopoMs, e.Parametri);
+            return e with { EndpointId = idSalvato };
         }
     }
 

@@ -129,21 +129,17 @@ public sealed partial class GestoreMonitorLoggerPlc : IBancoMonitorControlloPlc,
                 string percorso = FileTabelle(project);
                 if (File.Exists(percorso))
                 {
-                    try
+                    CollezioneWatchPlc? letta = JsonSerializer.Deserialize<CollezioneWatchPlc>(File.ReadAllText(percorso), JsonOpts.Default);
+                    if (letta?.Tabelle is { Count: > 0 })
                     {
-                        CollezioneWatchPlc? letta = JsonSerializer.Deserialize<CollezioneWatchPlc>(File.ReadAllText(percorso), JsonOpts.Default);
-                        if (letta?.Tabelle is { Count: > 0 })
-                        {
-                            // If the stored active id names no table, the first table's id becomes
-                            // active, e.g. active "x" with tables ["principale"] gives
-                            // "principale".
-                            string attiva = letta.Tabelle.Any(t => t.Id == letta.TabellaAttivaId)
-                                ? letta.TabellaAttivaId : letta.Tabelle[0].Id;
-                            _collezione = letta with { TabellaAttivaId = attiva };
-                            return _collezione;
-                        }
+                        // If the stored active id names no table, the first table's id becomes
+                        // active, e.g. active "x" with tables ["principale"] gives
+                        // "principale".
+                        string attiva = letta.Tabelle.Any(t => t.Id == letta.TabellaAttivaId)
+                            ? letta.TabellaAttivaId : letta.Tabelle[0].Id;
+                        _collezione = letta with { TabellaAttivaId = attiva };
+                        return _collezione;
                     }
-                    catch { throw; }
                 }
                 var t = new TabellaWatchPlc("principale", "Watch Table 1", _padre.clock.Now, new List<RigaWatchPlc>());
                 _collezione = new CollezioneWatchPlc(t.Id, new List<TabellaWatchPlc> { t }, null);
