@@ -79,9 +79,7 @@ public sealed class Fatture
     private static string N(decimal d) => d.ToString("0.00", System.Globalization.CultureInfo.InvariantCulture);
 
     /// <summary>Prossimo numero libero per l'anno indicato (sola lettura).</summary>
-    public int ProssimoNumero(int anno) => _store.InLettura(cn => ProssimoNumero(cn, anno));
-
-    private static int ProssimoNumero(SqliteConnection cn, int anno) => ProssimoNumero(cn, null, anno);
+    public int ProssimoNumero(int anno) => _store.InLettura(cn => ProssimoNumero(cn, null, anno));
 
     private static int ProssimoNumero(SqliteConnection cn, SqliteTransaction? tx, int anno)
     {
@@ -218,7 +216,7 @@ public sealed class Fatture
     });
 
     /// <summary>Fattura emessa per una chiave di idempotenza.</summary>
-    public Fattura? PerChiave(string chiave) => _store.InLettura(cn => PerChiave(cn, chiave));
+    public Fattura? PerChiave(string chiave) => _store.InLettura(cn => PerChiave(cn, null, chiave));
 
     /// <summary>Fattura emessa per una chiave, leggendo dentro una transazione già aperta.</summary>
     public Fattura? PerChiaveIn(SqliteConnection cn, SqliteTransaction tx, string chiave) => PerChiave(cn, tx, chiave);
@@ -263,8 +261,6 @@ public sealed class Fatture
         while (r.Read()) lista.Add(Leggi(r));
         return lista;
     });
-
-    private static Fattura? PerChiave(SqliteConnection cn, string chiave) => PerChiave(cn, null, chiave);
 
     private static Fattura? PerChiave(SqliteConnection cn, SqliteTransaction? tx, string chiave)
     {

@@ -133,15 +133,12 @@ public sealed class Fatture {
     /// </summary>
     private static string N(decimal d) => d.ToString("0.00", CultureInfo.InvariantCulture);
 
-    public int ProssimoNumero(int anno) => _store.InLettura(cn => ProssimoNumero(cn, anno));
+    public int ProssimoNumero(int anno) => _store.InLettura(cn => ProssimoNumero(cn, null, anno));
     /// <summary>
     /// Takes MAX(numero)+1 within the year, and COALESCE turns an empty year into 0. So the first
     /// invoice of a year gets 1, and after numbers 1 to 41 the result is 42. The sequence restarts
     /// for each year without any counter table.
     /// </summary>
-    private static int ProssimoNumero(SqliteConnection cn, int anno) =>
-        ProssimoNumero(cn, null, anno);
-
     private static int ProssimoNumero(SqliteConnection cn, SqliteTransaction? tx, int anno) {
         using var c = cn.CreateCommand();
         c.Transaction = tx;
@@ -450,7 +447,7 @@ public sealed class Fatture {
 
     // ---- Consultazione ---------------------------------------
 
-    public Fattura? PerChiave(string chiave) => _store.InLettura(cn => PerChiave(cn, chiave));
+    public Fattura? PerChiave(string chiave) => _store.InLettura(cn => PerChiave(cn, null, chiave));
 
     /// <summary>
     /// Same lookup as PerChiave, run on the connection the caller passes in.
@@ -492,9 +489,6 @@ public sealed class Fatture {
     /// <summary>
     /// The unique index on chiave_idempotenza means at most one row can match.
     /// </summary>
-    private static Fattura? PerChiave(SqliteConnection cn, string chiave) =>
-        PerChiave(cn, null, chiave);
-
     private static Fattura? PerChiave(SqliteConnection cn, SqliteTransaction? tx, string chiave) {
         using var c = cn.CreateCommand();
         c.Transaction = tx;
